@@ -1,0 +1,26 @@
+using Microsoft.Extensions.DependencyInjection;
+
+namespace AlreLio.Atlas.Ripe;
+
+public static class RipeAtlasHttpClientRegistration
+{
+    public static IServiceCollection AddRipeAtlasApiHttpClient(
+        this IServiceCollection services,
+        string userAgent = "AlreLio-Atlas/1.0")
+    {
+        // A singleton, so every client and handler instance shares one limit. Handlers are
+        // transient because the factory manages their lifetime.
+        services.AddSingleton<RipeAtlasApiRateLimiter>();
+        services.AddTransient<RipeAtlasApiRateLimitHandler>();
+        services.AddHttpClient("RipeAtlas.Api", client =>
+        {
+            client.BaseAddress = new Uri("https://atlas.ripe.net/");
+            // Added without validation, so a user agent that does not parse is still sent as
+            // given.
+            client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", userAgent);
+        })
+        .AddHttpMessageHandler<RipeAtlasApiRateLimitHandler>();
+
+        return services;
+    }
+}

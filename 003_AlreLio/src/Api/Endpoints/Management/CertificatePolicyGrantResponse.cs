@@ -1,0 +1,23 @@
+using AlreLio.Auth;
+using AlreLio.Core.Ca;
+using AlreLio.Core.Common;
+using AlreLio.Core.Domains.AgentGroups.Repositories;
+using AlreLio.Core.Domains.Certificates;
+using AlreLio.Core.Domains.Certificates.Data;
+using AlreLio.Core.Domains.Certificates.Repositories;
+using AlreLio.Core.Domains.Licensing.Data;
+using AlreLio.Core.Dto.Models.Common;
+using Microsoft.EntityFrameworkCore;
+
+namespace AlreLio.Api.Endpoints.Management;
+
+/// <summary>
+/// Response shape for one policy grant to an agent group; group name and kind are carried alongside
+/// the id so callers need no second lookup.
+/// </summary>
+public sealed record CertificatePolicyGrantResponse(
+    Guid Id,
+    Guid AgentGroupId,
+    string AgentGroupName,
+    string AgentGroupKind,
+    DateTime CreatedAtUtc);

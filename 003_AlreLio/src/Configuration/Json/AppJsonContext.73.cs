@@ -1,0 +1,133 @@
+using System.Text.Json.Serialization;
+using AlreLio.Shared.Configuration;
+using AlreLio.Api.Endpoints.Management;
+using AlreLio.Shared.Persistence.Requests;
+using AlreLio.Shared.Persistence.Certificate;
+using AlreLio.DNS.Sync;
+using AlreLio.Shared.Api;
+
+namespace AlreLio.Configuration.Json;
+
+// Source-generated serializer context: the generator emits metadata for each type listed here and
+// for the types reachable through their properties. A type passed directly to the serializer must
+// be listed itself; otherwise resolving it through this context fails at runtime instead of
+// falling back to reflection. Each collection shape is a separate entry, so List<T> and T[] of the
+// same element are registered one by one. LicensingRevalidateProductSummary, for example, appears
+// as a single item, an array and a List. Adding an endpoint that returns a new shape means adding
+// its entry here. The camel-case policy applies to every listed type, so a property CertificateId
+// is written and read as "certificateId". Changing the policy changes the API wire format and the
+// JSON that AppConfig is read from, unless a property sets its own name with an attribute. The
+// class must stay partial so the generator can supply its body.
+[JsonSerializable(typeof(AppConfig))]
+[JsonSerializable(typeof(ManagedDNSDomain))]
+[JsonSerializable(typeof(ManagedCertificate))]
+[JsonSerializable(typeof(EffectiveTlsCertificate))]
+[JsonSerializable(typeof(List<ManagedDNSDomain>))]
+[JsonSerializable(typeof(CertificatesConfig))]
+[JsonSerializable(typeof(WebServerConfig))]
+[JsonSerializable(typeof(LoginRequest))]
+[JsonSerializable(typeof(LoginResponse))]
+[JsonSerializable(typeof(DomainResponse))]
+[JsonSerializable(typeof(List<DomainResponse>))]
+[JsonSerializable(typeof(DNSZoneResponse))]
+[JsonSerializable(typeof(List<DNSZoneResponse>))]
+[JsonSerializable(typeof(CertificateConfigResponse))]
+[JsonSerializable(typeof(List<CertificateConfigResponse>))]
+[JsonSerializable(typeof(CertificateListItemResponse))]
+[JsonSerializable(typeof(List<CertificateListItemResponse>))]
+[JsonSerializable(typeof(CertificateManagementTableRowResponse))]
+[JsonSerializable(typeof(List<CertificateManagementTableRowResponse>))]
+[JsonSerializable(typeof(BulkDeleteCertificatesRequest))]
+[JsonSerializable(typeof(BulkDeleteCertificatesResponse))]
+[JsonSerializable(typeof(CertificateDownloadRequest))]
+[JsonSerializable(typeof(CreateDomainRequest))]
+[JsonSerializable(typeof(UpdateDomainRequest))]
+[JsonSerializable(typeof(DNSProviderResponse))]
+[JsonSerializable(typeof(List<DNSProviderResponse>))]
+[JsonSerializable(typeof(CreateDNSRecordManagementRequest))]
+[JsonSerializable(typeof(UpdateDNSRecordManagementRequest))]
+[JsonSerializable(typeof(CreateDNSProviderManagementRequest))]
+[JsonSerializable(typeof(UpdateDNSProviderManagementRequest))]
+[JsonSerializable(typeof(RegistrarProviderResponse))]
+[JsonSerializable(typeof(List<RegistrarProviderResponse>))]
+[JsonSerializable(typeof(CreateRegistrarProviderManagementRequest))]
+[JsonSerializable(typeof(UpdateRegistrarProviderManagementRequest))]
+[JsonSerializable(typeof(TestRegistrarProviderRequest))]
+[JsonSerializable(typeof(CreateRegistrarProviderRequest))]
+[JsonSerializable(typeof(UpdateRegistrarProviderRequest))]
+[JsonSerializable(typeof(CreateDNSProviderRequest))]
+[JsonSerializable(typeof(UpdateDNSProviderRequest))]
+[JsonSerializable(typeof(CreateCertificateRequest))]
+[JsonSerializable(typeof(UpdateCertificateRequest))]
+[JsonSerializable(typeof(CertificateTaskNamesPayload))]
+[JsonSerializable(typeof(CertificateTaskDNSNamePayload))]
+[JsonSerializable(typeof(CertificateTaskRenewResultPayload))]
+[JsonSerializable(typeof(CertificateTaskAutoRenewPayload))]
+[JsonSerializable(typeof(AcmeDNS01HookRequest))]
+[JsonSerializable(typeof(ApiErrorResponse))]
+[JsonSerializable(typeof(List<string>))]
+[JsonSerializable(typeof(LicensingStatusResponse))]
+[JsonSerializable(typeof(LicensingEnabledFeatures))]
+[JsonSerializable(typeof(LicensingProductAlertsResponse))]
+[JsonSerializable(typeof(LicensingProductAlertResponse))]
+[JsonSerializable(typeof(LicensingServerValidationResponse))]
+[JsonSerializable(typeof(LicensingRevalidateTaskPayload))]
+[JsonSerializable(typeof(LicensingRevalidateProductSummary))]
+[JsonSerializable(typeof(LicensingRevalidateProductSummary[]))]
+[JsonSerializable(typeof(List<LicensingRevalidateProductSummary>))]
+[JsonSerializable(typeof(LicensingBindingListItemResponse))]
+[JsonSerializable(typeof(List<LicensingBindingListItemResponse>))]
+[JsonSerializable(typeof(DNSRecordResponse))]
+[JsonSerializable(typeof(DNSRecordResponse[]))]
+[JsonSerializable(typeof(List<DNSRecordResponse>))]
+[JsonSerializable(typeof(DNSRecordProviderObservationResponse))]
+[JsonSerializable(typeof(DNSRecordProviderObservationResponse[]))]
+[JsonSerializable(typeof(DNSProviderComparisonProviderResponse))]
+[JsonSerializable(typeof(DNSProviderComparisonProviderResponse[]))]
+[JsonSerializable(typeof(ZoneDriftReportResponse))]
+[JsonSerializable(typeof(DNSSyncApplyListItemDto))]
+[JsonSerializable(typeof(DNSSyncApplyListItemDto[]))]
+[JsonSerializable(typeof(List<DNSSyncApplyListItemDto>))]
+[JsonSerializable(typeof(DNSSyncApplyDetailDto))]
+[JsonSerializable(typeof(AlreLio.Hosting.StartupNotReadyResponse))]
+[JsonSerializable(typeof(AlreLio.Hosting.HealthReadyResponse))]
+// Админка: токен enrollment-а, первичные настройки хоста, install-playbook для агента.
+[JsonSerializable(typeof(EnrollmentTokenResponse))]
+[JsonSerializable(typeof(EnrollmentSetupRequest))]
+[JsonSerializable(typeof(EnrollmentSetupResponse))]
+[JsonSerializable(typeof(EnrollmentCommandsResponse))]
+[JsonSerializable(typeof(EnrollmentCommandStepResponse))]
+[JsonSerializable(typeof(InstallPlaybookItemResponse))]
+[JsonSerializable(typeof(InstallPlaybooksResponse))]
+[JsonSerializable(typeof(CreateCertificatePolicyGrantRequest))]
+[JsonSerializable(typeof(AgentListItemResponse))]
+[JsonSerializable(typeof(List<AgentListItemResponse>))]
+[JsonSerializable(typeof(AgentResponse))]
+[JsonSerializable(typeof(BulkDeleteAgentsRequest))]
+[JsonSerializable(typeof(BulkDeleteAgentsResponse))]
+[JsonSerializable(typeof(CertificateRequestListItemResponse))]
+[JsonSerializable(typeof(List<CertificateRequestListItemResponse>))]
+[JsonSerializable(typeof(CertificateRequestDetailResponse))]
+[JsonSerializable(typeof(CertificateRequestCsrKeyResponse))]
+[JsonSerializable(typeof(CertificateSubjectDetailResponse))]
+[JsonSerializable(typeof(CertificateCatalogueSnapshotResponse))]
+[JsonSerializable(typeof(CertificateLatestIssuedSummaryResponse))]
+[JsonSerializable(typeof(CertificateDetailResponse))]
+[JsonSerializable(typeof(CertificateVersionInfoResponse))]
+[JsonSerializable(typeof(CertificateVersionManagementResponse))]
+[JsonSerializable(typeof(CertificateVersionDetailResponse))]
+[JsonSerializable(typeof(TaskLogLineResponse))]
+[JsonSerializable(typeof(TaskLogStreamStatusResponse))]
+// Облачные хосты.
+[JsonSerializable(typeof(AlreLio.Shared.Api.Cloud.CreateCloudHostRequest))]
+[JsonSerializable(typeof(AlreLio.Shared.Api.Cloud.CloudHostResponse))]
+[JsonSerializable(typeof(List<AlreLio.Shared.Api.Cloud.CloudHostResponse>))]
+[JsonSerializable(typeof(AlreLio.Shared.Api.Cloud.AgentCloudStatusResponse))]
+[JsonSerializable(typeof(AlreLio.Shared.Api.Cloud.ClaimCloudHostProvisionRequest))]
+[JsonSerializable(typeof(AlreLio.Shared.Api.Cloud.ClaimCloudHostProvisionResponse))]
+[JsonSerializable(typeof(AlreLio.Shared.Api.Cloud.ReportCloudHostProvisionRequest))]
+[JsonSerializable(typeof(AlreLio.Shared.Persistence.Cloud.CloudHostProvisionStatus))]
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+public partial class AppJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,734 @@
+using AlreLio.Shared.Persistence.Atlas;
+
+namespace AlreLio.Atlas.Seed;
+
+/// <summary>
+/// NLNOG RING anchor gateways (explicit IP targets; no RIPE measurement IDs).
+/// </summary>
+internal static class AtlasGeoReferenceNlnogRingCatalog
+{
+    /// <summary>
+    /// Yields one row per catalog entry, in source order, lazily. Rows are created only as the
+    /// sequence is enumerated, so each enumeration makes fresh Guid ids and a second priority run
+    /// starting again at startPriority.
+    /// </summary>
+    internal static IEnumerable<AtlasGeoReferenceTargetEntity> BuildRows(
+        DateTime now,
+        int startPriority)
+    {
+        // Running counter passed by ref into Row, which returns its current value and then
+        // increments it. The first entry gets startPriority and each later entry gets one more;
+        // with startPriority 100 the first row is 100, the second 101, and so on.
+        var priority = startPriority;
+
+        // Entries are grouped by country code and roughly sorted by city within each group. Their
+        // order decides priority, so inserting or reordering a line shifts the priority of every
+        // row after it.
+        yield return Row(now, ref priority, "Cazenga", "AO", "102.130.68.182", "2c0f:f828:2:100::182", -8.8390000, 13.2894000, "angolacables12.ring.nlnog.net", 37468);
+        yield return Row(now, ref priority, "Wilde", "AR", "186.0.205.106", "2800:630:830:6::2", -34.6884500, -58.3120400, "silica01.ring.nlnog.net", 7049);
+        yield return Row(now, ref priority, "Hallein", "AT", "195.192.208.28", "2a02:16a8:dd:3::de0", 47.7062785, 13.0828669, "conova02.ring.nlnog.net", 5404);
+        yield return Row(now, ref priority, "Linz", "AT", "83.164.133.228", "2a00:1860:1:3::186", 48.3069400, 14.2858300, "lagis01.ring.nlnog.net", 35369);
+        yield return Row(now, ref priority, "Perg", "AT", "185.89.162.230", "2a05:d9c0:100::2", 48.245927, 14.6198950, "riepert01.ring.nlnog.net", 200970);
+        yield return Row(now, ref priority, "Salzburg", "AT", "195.192.208.29", "2a02:16a8:dd:3::dea", 47.7921382, 13.0107850, "conova01.ring.nlnog.net", 5404);
+        yield return Row(now, ref priority, "Vienna", "AT", "77.244.245.74", "2a02:1b8:10:16::2", 48.1797370, 16.3640070, "nessus01.ring.nlnog.net", 47692);
+        yield return Row(now, ref priority, "Vösendorf", "AT", "185.92.103.10", "2a13:6602:4::10", 48.1222800, 16.3347830, "helloly01.ring.nlnog.net", 208689);
+        yield return Row(now, ref priority, "Wels", "AT", "212.52.195.161", "2a02:940:3999:2::25", 48.162322, 14.0394650, "itandtel01.ring.nlnog.net", 21013);
+        yield return Row(now, ref priority, "Wien", "AT", "83.138.55.30", "2a0d:f302:108:de5c::1", 48.2694000, 16.4107000, "alwyzon01.ring.nlnog.net", 40994);
+        yield return Row(now, ref priority, "Wien", "AT", "37.252.235.214", "2a00:11c0:d:5:37:252:235:214", 48.192978, 16.3534360, "anexia01.ring.nlnog.net", 42473);
+        yield return Row(now, ref priority, "Wien", "AT", "5.1.66.6", "2001:678:e68:ff00::6", 48.1929976, 16.3512400, "freifunkm01.ring.nlnog.net", 212567);
+        yield return Row(now, ref priority, "Wien", "AT", "78.41.116.135", "2a02:60:1:500::135", 48.178108, 16.3650580, "funkfeuer01.ring.nlnog.net", 35492);
+        yield return Row(now, ref priority, "Wien", "AT", "193.46.104.19", "2a02:850:f::19", 48.2694700, 16.4102000, "nicat01.ring.nlnog.net", 30971);
+        yield return Row(now, ref priority, "Adelaide", "AU", "103.115.210.31", "2403:5800:500:12::1", -34.9600000, 138.6000000, "aussiebb04.ring.nlnog.net", 4764);
+        yield return Row(now, ref priority, "Adelaide", "AU", "203.122.222.147", "2001:44b8:60:12::147", -34.9237860, 138.6070160, "internode01.ring.nlnog.net", 4739);
+        yield return Row(now, ref priority, "Alexandria", "AU", "175.45.73.66", "2402:7800:0:2::1CE", -33.9147400, 151.1930200, "vocus01.ring.nlnog.net", 4826);
+        yield return Row(now, ref priority, "Brisbane City", "AU", "119.18.35.7", "2403:5800:700:16::1", -27.4600000, 153.0200000, "aussiebb02.ring.nlnog.net", 4764);
+        yield return Row(now, ref priority, "Gladstone", "AU", "103.160.116.10", "2406:e940:0:10::10", -23.8511719, 151.2180895, "qldvoip01.ring.nlnog.net", 9449);
+        yield return Row(now, ref priority, "Melbourne", "AU", "180.150.59.171", "2403:5800:300:11::1", -37.8200000, 144.9100000, "aussiebb05.ring.nlnog.net", 4764);
+        yield return Row(now, ref priority, "Melbourne", "AU", "144.48.37.207", "2406:d501:f:950::739b:c708", -37.8230750, 144.9153790, "hostuniversal05.ring.nlnog.net", 136557);
+        // Some entries use documentation-range addresses and an example hostname rather than ring
+        // hostnames. They still take a priority slot like any other row, so removing one renumbers
+        // everything that follows.
+        yield return Row(now, ref priority, "Melbourne", "AU", "203.0.113.4", "2001:db8::4", -37.8225000, 144.9319440, "ringnode-p04.example", 135421);
+        yield return Row(now, ref priority, "Melbourne", "AU", "67.219.111.225", "2401:c080:2000:1cbe:5400:4ff:fe9d:c973", -37.80815658202786, 145.03369371187793, "vultr08.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Perth", "AU", "124.150.139.206", "2406:d500:11:2::76", -31.8645560, 115.8959970, "hostuniversal07.ring.nlnog.net", 136557);
+        yield return Row(now, ref priority, "Sydney", "AU", "203.129.26.145", "2403:5800:200:16::1", -33.9100000, 151.1800000, "aussiebb01.ring.nlnog.net", 4764);
+        yield return Row(now, ref priority, "Sydney", "AU", "159.196.91.171", "2403:5800:900:16::1", -31.8600000, 115.8900000, "aussiebb03.ring.nlnog.net", 4764);
+        yield return Row(now, ref priority, "Sydney", "AU", "170.64.166.192", "2400:6180:10:200::5e:6000", -33.919028064984175, 151.18967911475, "digitalocean10.ring.nlnog.net", 14061);
+        yield return Row(now, ref priority, "Sydney", "AU", "103.25.58.11", "2406:d500:7:2::50", -33.911790, 151.193252, "hostuniversal04.ring.nlnog.net", 136557);
+        yield return Row(now, ref priority, "Sydney", "AU", "119.17.170.245", "2402:c00:0:31::4", -33.9117762, 151.1929422, "overthewire01.ring.nlnog.net", 9268);
+        yield return Row(now, ref priority, "Sydney", "AU", "139.99.223.64", "2402:1f00:8102:100::294", -33.873000, 151.206, "ovh10.ring.nlnog.net", 16276);
+        yield return Row(now, ref priority, "Sydney", "AU", "121.200.47.99", "2400:ec40:11:1::99", -31.864000, 115.895, "pentanet01.ring.nlnog.net", 10214);
+        yield return Row(now, ref priority, "Sydney", "AU", "117.120.13.125", "2400:8100:ffff:0:117:120:13:125", -33.918198, 151.1893, "serversaustralia01.ring.nlnog.net", 45671);
+        yield return Row(now, ref priority, "Sydney", "AU", "95.111.216.171", "2a04:3546:8000:1000:d42a:dcff:fe53:5a6e", -33.918198, 151.1893, "upcloud10.ring.nlnog.net", 202053);
+        // This latitude is positive while the other Sydney rows are negative. The value is stored
+        // exactly as written, and nothing here checks coordinates against the city or country.
+        yield return Row(now, ref priority, "Sydney", "AU", "149.28.178.229", "2401:c080:1800:4048:5400:4ff:fe9b:4808", 33.8600000, 151.2, "vultr04.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "ঢাকা", "BD", "103.12.179.13", "2404:D900:0:A::d", 23.7800000, 90.41, "bdhub01.ring.nlnog.net", 58656);
+        yield return Row(now, ref priority, "Burcht", "BE", "203.0.113.1", "2001:db8::1", 51.210870, 4.346331, "ringnode-p01.example", 57225);
+        yield return Row(now, ref priority, "Evere", "BE", "193.191.68.50", "2001:6a8:3c80:4::50", 50.857720, 4.41212, "belnet01.ring.nlnog.net", 2611);
+        yield return Row(now, ref priority, "Gent", "BE", "2.59.64.36", "2a02:5b41:4:178:20:5906:4036:1", 51.0294412, 3.6875606, "xplose01.ring.nlnog.net", 59943);
+        yield return Row(now, ref priority, "Ixelles - Elsene", "BE", "80.67.181.30", "2001:0913:1000:200::30", 50.820000, 4.360000, "neutrinet01.ring.nlnog.net", 204059);
+        yield return Row(now, ref priority, "Leuven", "BE", "185.111.204.122", "2a04:6480:204::122", 50.845177, 4.724370, "unixsolutions01.ring.nlnog.net", 39923);
+        yield return Row(now, ref priority, "Machelen", "BE", "86.39.65.11", "2a00:6ec0:101:1:0:11::", 50.887383, 4.455481, "tigron01.ring.nlnog.net", 56837);
+        yield return Row(now, ref priority, "Zaventem", "BE", "185.160.128.147", "2a0b:5e00:100::2", 50.870398, 4.476162, "arcadiz01.ring.nlnog.net", 50309);
+        yield return Row(now, ref priority, "Zaventem", "BE", "195.234.45.126", "2a05:7300:0:201::2", 50.881702, 4.453926, "bchnetwork01.ring.nlnog.net", 35701);
+        yield return Row(now, ref priority, "Zaventem", "BE", "195.200.224.123", "2001:67c:344:1010:5054:ff:feca:6f60", 50.875425, 4.499401, "boxed-it01.ring.nlnog.net", 50156);
+        yield return Row(now, ref priority, "Zaventem", "BE", "37.148.176.54", "2a00:1c98:10:7::2", 50.870572, 4.476950, "combell01.ring.nlnog.net", 34762);
+        yield return Row(now, ref priority, "Zaventem", "BE", "109.68.162.234", "2a02:2a08:214::234", 50.875236, 4.499557, "unixsolutions02.ring.nlnog.net", 39923);
+        yield return Row(now, ref priority, "Zaventem", "BE", "185.187.101.66", "2a0a:47c0::5", 50.871618, 4.476581, "x2com01.ring.nlnog.net", 216066);
+        yield return Row(now, ref priority, "София", "BG", "217.9.226.25", "2a00:4800:20:6029::2", 42.686543, 23.318974, "a101.ring.nlnog.net", 8717);
+        yield return Row(now, ref priority, "София", "BG", "194.182.177.228", "2a04:c47:e00:ee8b:49d:18ff:fe00:1b2", 42.697708, 23.321867, "exoscale01.ring.nlnog.net", 61098);
+        yield return Row(now, ref priority, "Curitiba", "BR", "200.238.130.54", "2801:82:0:6::54", -25.445832, -49.233255, "poppr01.ring.nlnog.net", 10881);
+        yield return Row(now, ref priority, "Florianopolis", "BR", "200.237.196.2", "2801:80:a88:4017::2", -27.599548, -48.522928, "popsc01.ring.nlnog.net", 11242);
+        yield return Row(now, ref priority, "Fortaleza", "BR", "170.238.234.141", "2804:3674:0:2001::141", -3.7319000, -38.5267000, "angolacables08.ring.nlnog.net", 37468);
+        yield return Row(now, ref priority, "Guarulhos", "BR", "200.133.192.67", "2001:12f0:500:1dc::1916:12", -23.331670, -46.3711900, "rnp01.ring.nlnog.net", 1916);
+        yield return Row(now, ref priority, "Osasco", "BR", "146.19.95.73", "2001:b18:1018:300::1d", -23.492259, -46.777200, "edgoo01.ring.nlnog.net", 6424);
+        yield return Row(now, ref priority, "Ponta Grossa", "BR", "143.208.160.9", "2804:1f04:3000:138::9", -25.094657, -50.103700, "uepg01.ring.nlnog.net", 53046);
+        yield return Row(now, ref priority, "Salvador", "BR", "189.89.131.40", "2804:204:500::40", -12.980163, -38.450617, "itsbrasil01.ring.nlnog.net", 28186);
+        // City strings are stored verbatim, so spelling variants of one place, such as this one
+        // and the next two São Paulo rows, become distinct City values. No normalization or
+        // deduplication by city happens here.
+        yield return Row(now, ref priority, "SÃ£o Paulo", "BR", "200.160.6.171", "2001:12ff:0:6172::171", -23.601489, -46.6968907, "nicbr01.ring.nlnog.net", 22548);
+        yield return Row(now, ref priority, "São Paulo", "BR", "170.238.232.88", "2804:3674:0:6::88", -23.550500, -46.633300, "angolacables03.ring.nlnog.net", 37468);
+        yield return Row(now, ref priority, "São Paulo", "BR", "216.238.114.3", "2001:19f0:b800:1778:5400:4ff:fe9d:c96b", -23.54994430125708, -46.65304150814982, "vultr10.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Beauharnois", "CA", "192.99.153.129", "2607:5300:101:0:0:0:0:599", 45.315081700000, -73.877903300000, "ovh04.ring.nlnog.net", 16276);
+        yield return Row(now, ref priority, "Beauharnois", "CA", "51.79.29.232", "2607:5300:205:300::191", 45.314000, -73.876000, "ovh05.ring.nlnog.net", 16276);
+        yield return Row(now, ref priority, "Calgary", "CA", "162.246.158.103", "2605:fd00:1:1013::2", 51.083711, -114.133530, "cybera01.ring.nlnog.net", 15296);
+        yield return Row(now, ref priority, "Calgary", "CA", "154.11.253.242", "2001:56A:2:3::f2", 51.0471725, -114.0651321, "telus01.ring.nlnog.net", 852);
+        yield return Row(now, ref priority, "Montreal", "CA", "96.127.255.91", "2606:6d00:0:99::eb0a", 45.4974973, -73.57095879999997, "ebox01.ring.nlnog.net", 1403);
+        yield return Row(now, ref priority, "Montreal", "CA", "205.173.255.242", "2607:4480:2:1:205:173:255:242", 45.4988753, -73.5666958, "protectedca01.ring.nlnog.net", 40470);
+        yield return Row(now, ref priority, "Montréal", "CA", "67.221.48.38", "2606:6d00:0:302::2", 45.502340, -73.567788, "ebox02.ring.nlnog.net", 1403);
+        yield return Row(now, ref priority, "Montréal", "CA", "203.0.113.5", "2001:db8::5", 45.466944, -73.541300, "ringnode-p05.example", 60900);
+        yield return Row(now, ref priority, "Old Toronto", "CA", "170.39.230.105", "2602:fd50:0100:0901:f485:87a2:c983:9f00", 43.6507533, -79.36191, "gocode01.ring.nlnog.net", 835);
+        yield return Row(now, ref priority, "Old Toronto", "CA", "149.248.62.223", "2001:19f0:b002:f7f:5400:5ff:fe0a:7a73", 43.653481700, -79.383934700, "vultr30.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Provost", "CA", "192.187.138.2", "2605:cb40:80b3::2", 52.357000, -110.259000, "shadowinternet01.ring.nlnog.net", 46539);
+        yield return Row(now, ref priority, "Toronto", "CA", "66.207.195.18", "2607:f0c8:103::1", 43.63809, -79.425509, "beanfield01.ring.nlnog.net", 21949);
+        yield return Row(now, ref priority, "Toronto", "CA", "159.203.1.207", "2604:A880:0CAD:00D0:0000:0000:0CE6:F001", 43.6508826, -79.3639686, "digitalocean07.ring.nlnog.net", 14061);
+        yield return Row(now, ref priority, "Vancouver", "CA", "192.30.89.86", "2606:9580:89::86", 49.2847564, -123.1118716, "techfutures01.ring.nlnog.net", 394256);
+        yield return Row(now, ref priority, "Winnipeg", "CA", "192.160.102.139", "2620:132:3003:300::139", 49.8936072, -97.1451288, "hextet01.ring.nlnog.net", 395089);
+        yield return Row(now, ref priority, "Bern", "CH", "93.190.126.18", "2a11:7980:1::1:0", 46.95, 7.45, "onas01.ring.nlnog.net", 210861);
+        yield return Row(now, ref priority, "La Chaux-de-Fonds", "CH", "185.188.199.42", "2a0b:d080:2300:49::42", 47.0801663, 6.8030976, "vnv01.ring.nlnog.net", 205747);
+        yield return Row(now, ref priority, "Lausanne", "CH", "62.220.128.73", "2001:788:2:143::2", 46.524000, 6.604000, "nimag01.ring.nlnog.net", 6893);
+        yield return Row(now, ref priority, "Lausanne", "CH", "94.103.96.97", "2a00:a500:0:93::97", 46.536735, 6.617799, "swisscenter01.ring.nlnog.net", 49457);
+        yield return Row(now, ref priority, "Lausanne", "CH", "203.0.113.2", "2001:db8::2", 46.5244090, 6.6031330, "ringnode-p02.example", 2613);
+        yield return Row(now, ref priority, "Meyrin", "CH", "85.217.162.128", "2a04:c43:e00:ee8b:42b:98ff:fe00:1889", 46.2400690, 6.0550120, "exoscale02.ring.nlnog.net", 61098);
+        yield return Row(now, ref priority, "Münchenstein", "CH", "109.71.96.106", "2a00:17E0:4000:7E2::6D47:606A", 47.5143000, 7.6167260, "mironet01.ring.nlnog.net", 49983);
+        yield return Row(now, ref priority, "Opfikon", "CH", "217.147.213.237", "2001:4168:babe:2::2", 47.432544, 8.557972, "nexellent01.ring.nlnog.net", 31424);
+        yield return Row(now, ref priority, "Plan-les-Ouates", "CH", "194.1.163.146", "2001:678:d78:7::146", 46.165405, 6.107156, "ipng01.ring.nlnog.net", 8298);
+        yield return Row(now, ref priority, "Rumlang", "CH", "5.102.147.137", "2a06:c01:1:1104::9389:137", 47.44952280, 8.540425400000004, "cloudscale01.ring.nlnog.net", 59414);
+        yield return Row(now, ref priority, "Rümlang", "CH", "46.20.250.201", "2a02:2528:c01::201", 47.448979, 8.541651, "ipmax01.ring.nlnog.net", 25091);
+        yield return Row(now, ref priority, "Schaffhausen", "CH", "88.213.188.38", "2a00:d80:1520:2151::38", 47.693342, 8.629446, "sasag01.ring.nlnog.net", 35518);
+        yield return Row(now, ref priority, "Scherz", "CH", "45.136.139.248", "2a09:4c0:100:2d88::8bf8", 47.446496, 8.2088463, "securebit01.ring.nlnog.net", 58057);
+        yield return Row(now, ref priority, "Solothurn", "CH", "82.220.3.51", "2001:1680:2:100:5054:ff:fef8:73a1", 47.201820, 7.528780, "solnet01.ring.nlnog.net", 9044);
+        yield return Row(now, ref priority, "Vernier", "CH", "195.15.243.60", "2001:1600:10:100::6ab", 46.217550, 6.082680, "infomaniak01.ring.nlnog.net", 29222);
+        yield return Row(now, ref priority, "Winterthur", "CH", "5.226.144.239", "2a00:6340:2010:2800::239", 47.50088100, 8.720745, "openfactory01.ring.nlnog.net", 58299);
+        yield return Row(now, ref priority, "Zug", "CH", "85.158.27.42", "2001:4b20:100:205::42", 47.174400, 8.523300, "kantonsschulezug01.ring.nlnog.net", 34288);
+        yield return Row(now, ref priority, "Zug", "CH", "193.134.29.87", "2a10:8247:0:1013::87", 47.174000, 8.510900, "kantonzug01.ring.nlnog.net", 51907);
+        yield return Row(now, ref priority, "Zurich", "CH", "185.95.216.100", "2a05:fc80:2:21::100", 47.383398, 8.495548, "communityrack01.ring.nlnog.net", 57118);
+        yield return Row(now, ref priority, "Zurich", "CH", "212.25.27.3", "2001:8e0:40:318:0:abcd:dead:beef", 47.387639, 8.519944, "iway01.ring.nlnog.net", 8758);
+        yield return Row(now, ref priority, "Zurich", "CH", "195.176.255.11", "2001:620:0:9::a3", 47.380140, 8.544590, "switch01.ring.nlnog.net", 559);
+        yield return Row(now, ref priority, "Zürich", "CH", "212.103.71.94", "2a00:c38:1c2:fffe::10", 47.38355, 8.49576, "nts01.ring.nlnog.net", 15576);
+        yield return Row(now, ref priority, "Zürich", "CH", "193.247.170.254", "2001:918:0:64::2", 47.361969, 8.509480, "swisscom01.ring.nlnog.net", 3303);
+        yield return Row(now, ref priority, "Santiago", "CL", "200.1.120.28", "2001:1398:3:120:200:1:120:28", -33.457582, -70.663118, "nicchile01.ring.nlnog.net", 27678);
+        yield return Row(now, ref priority, "Santiago", "CL", "64.176.11.4", "2001:19f0:c800:2920:5400:4ff:fe9d:c950", -33.446327722217596, -70.67310436340824, "vultr14.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Beijing", "CN", "54.223.49.236", "2400:7fc0:8d8f:5000::10", 39.9075000, 116.3972300, "amazon10.ring.nlnog.net", 55960);
+        yield return Row(now, ref priority, "沙坡头区", "CN", "161.189.131.229", "2404:c2c0:84cd:bf00::17", 37.51462, 105.18189, "amazon17.ring.nlnog.net", 135629);
+        yield return Row(now, ref priority, "Brno", "CZ", "85.118.134.2", "2a01:430:100:2::2", 49.196986, 16.6186670, "masterinternet01.ring.nlnog.net", 24971);
+        yield return Row(now, ref priority, "Hlavní město Praha", "CZ", "81.95.101.66", "2a02:4a8:ac24:115::101:66", 50.0808600, 14.4518200, "active2401.ring.nlnog.net", 25234);
+        yield return Row(now, ref priority, "Prague", "CZ", "109.205.75.161", "2a00:1238:4:2c:3::2", 50.0601906, 14.4830350, "2connect01.ring.nlnog.net", 35236);
+        yield return Row(now, ref priority, "Prague", "CZ", "109.123.197.83", "2001:1528:1:2100:250:56ff:fea1:1b69", 50.077970, 14.472035, "casablanca01.ring.nlnog.net", 15685);
+        yield return Row(now, ref priority, "Prague", "CZ", "78.128.211.50", "2001:718:1:1f:50:56ff:feee:50", 50.101886, 14.39173, "cesnet01.ring.nlnog.net", 2852);
+        yield return Row(now, ref priority, "Prague", "CZ", "213.168.176.84", "2a02:13b8:7800::2", 50.0601906, 14.4830350, "dragon01.ring.nlnog.net", 15614);
+        yield return Row(now, ref priority, "Prague", "CZ", "185.174.170.115", "2a0b:a901::b9ff:feae:aa73", 50.08053, 14.45556, "feldsam01.ring.nlnog.net", 206712);
+        yield return Row(now, ref priority, "Prague", "CZ", "37.46.80.118", "2a03:b780:1:4:216:3eff:fe00:a76", 50.077791, 14.473725, "hosting90systems01.ring.nlnog.net", 29134);
+        yield return Row(now, ref priority, "Praha", "CZ", "185.82.214.77", "2a03:6920:0:2::77", 50.0601492, 14.5299650, "gransy01.ring.nlnog.net", 60592);
+        yield return Row(now, ref priority, "Praha", "CZ", "109.248.43.102", "2a04:ff07:d9:27::1", 50.082047, 14.533357, "skylonhost01.ring.nlnog.net", 202297);
+        yield return Row(now, ref priority, "Appenweier", "DE", "217.28.97.8", "2a02:ba8:97:0:250:56ff:feaf:546", 48.549998, 7.97348, "leitwerk01.ring.nlnog.net", 15894);
+        yield return Row(now, ref priority, "Berlin", "DE", "195.54.164.109", "2001:67c:20a0:13::109", 52.465779, 13.369905, "c3noc01.ring.nlnog.net", 50472);
+        yield return Row(now, ref priority, "Berlin", "DE", "217.197.95.68", "2001:67c:1405:1019::4", 52.5366, 13.236600, "inberlin01.ring.nlnog.net", 29670);
+        yield return Row(now, ref priority, "Berlin", "DE", "91.102.8.206", "2a02:f28:2:4::2", 52.50222222, 13.36916667, "ipbde01.ring.nlnog.net", 20647);
+        yield return Row(now, ref priority, "Berlin", "DE", "192.108.73.88", "2a0c:7286:2736::88", 52.5208420, 13.4094160, "servu01.ring.nlnog.net", 13058);
+        yield return Row(now, ref priority, "Berlin", "DE", "193.111.213.214", "2001:678:9c0::446:6", 52.502188, 13.3692651, "systemde01.ring.nlnog.net", 50030);
+        yield return Row(now, ref priority, "Bochum", "DE", "134.147.20.2", "2a05:3e00:f:2::2", 51.4444, 7.2611000, "rub01.ring.nlnog.net", 29484);
+        yield return Row(now, ref priority, "Bremen", "DE", "185.117.213.230", "2a06:8782:ff02::e6", 53.076050, 8.7717300, "freifunkbr01.ring.nlnog.net", 3624);
+        yield return Row(now, ref priority, "Bremen", "DE", "31.209.92.227", "2a00:c380:1000:2::227", 53.110660, 8.765170, "lwlcom01.ring.nlnog.net", 50629);
+        yield return Row(now, ref priority, "Bremen", "DE", "91.202.41.253", "2a02:16d0:0:2::2", 53.0761418, 8.7716442, "plutex01.ring.nlnog.net", 49855);
+        yield return Row(now, ref priority, "Coburg", "DE", "217.24.48.97", "2a00:9d80:9000:2::48:97", 50.254060, 10.9614600, "dacor01.ring.nlnog.net", 28876);
+        yield return Row(now, ref priority, "Dagersheim", "DE", "80.66.100.3", "2a0a:8ec0:4000:ffff::1", 48.6758889, 8.9683333, "atlasedge01.ring.nlnog.net", 59745);
+        yield return Row(now, ref priority, "Darmstadt", "DE", "82.195.73.60", "2001:67c:2ed8::60:0", 49.877636, 8.654469, "chaosdarmstadt01.ring.nlnog.net", 6766);
+        yield return Row(now, ref priority, "Darmstadt", "DE", "82.195.72.8", "2001:41b8:200:0:1266:6aff:feb3:b6bc", 49.861700, 8.682100, "man-da01.ring.nlnog.net", 8365);
+        yield return Row(now, ref priority, "Darmstadt", "DE", "213.157.6.2", "2a02:b98:0:107::fefe", 49.8842000, 8.6506500, "medianet01.ring.nlnog.net", 12897);
+        yield return Row(now, ref priority, "Darmstadt", "DE", "109.236.159.249", "2a00:e60:7000:1::249:1", 49.870600, 8.626900, "nynex01.ring.nlnog.net", 62023);
+        yield return Row(now, ref priority, "Dusseldorf", "DE", "203.0.113.3", "2001:db8::3", 51.266800, 6.817700, "ringnode-p03.example", 59645);
+        yield return Row(now, ref priority, "Dusseldorf", "DE", "185.138.55.231", "2a07:a40:102:1337::2", 51.188567, 6.8670680, "mauve01.ring.nlnog.net", 48821);
+        yield return Row(now, ref priority, "Dusseldorf", "DE", "91.184.33.38", "2a01:198:0:3::38", 51.187842, 6.8662480, "speedpartner01.ring.nlnog.net", 34225);
+        yield return Row(now, ref priority, "Düsseldorf", "DE", "62.141.35.164", "2001:4ba0:1337:1::2", 51.2672770, 6.8176570, "myloc01.ring.nlnog.net", 24961);
+        yield return Row(now, ref priority, "Eggenstein-Leopoldshafen", "DE", "129.13.73.30", "2a00:1398:200:602::10", 49.094860, 8.431600, "kit02.ring.nlnog.net", 34878);
+        yield return Row(now, ref priority, "Erlangen", "DE", "194.95.236.10", "2001:638:d:c402::10", 49.573800, 11.0272000, "dfn01.ring.nlnog.net", 680);
+        yield return Row(now, ref priority, "Falkenstein/Vogtland", "DE", "49.12.37.137", "2a01:4f8:c013:534b::1", 50.479495128071980, 12.335642481787064, "hetzner02.ring.nlnog.net", 24940);
+        yield return Row(now, ref priority, "Falkenstein/Vogtland", "DE", "141.98.136.68", "2a09:11c0:1200:210:ffff:ffff:8d62:8844", 50.4780977, 12.3351126, "level66network01.ring.nlnog.net", 56381);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "195.38.140.4", "2a00:1798:fff0::4", 50.11529469499107, 8.722994327545166, "claranet02.ring.nlnog.net", 8426);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "81.91.160.190", "2a02:568:100:100::5", 50.107567, 8.666123, "denic01.ring.nlnog.net", 8763);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "109.75.188.108", "2a00:12c0:1015:100:0:2:0:1", 50.096760, 8.628393, "filoo01.ring.nlnog.net", 47215);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "212.224.84.34", "2a01:7e0:fc:1:212:224:84:34", 50.116480, 8.725940, "firstcolo01.ring.nlnog.net", 44066);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "195.34.174.109", "2a01:130:8495:1001:5caf:67ff:fe2f:54e8", 50.105293, 8.666781300000025, "internetag01.ring.nlnog.net", 8495);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "185.17.144.154", "2a00:c98:2200:af0a:baaa::1", 50.096741, 8.629677, "leaseweb04.ring.nlnog.net", 28753);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "31.214.166.103", "2a03:4d40:1337:207::2", 50.0969757, 8.627851, "marbis01.ring.nlnog.net", 199610);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "85.220.161.84", "2001:1640::55:3", 50.105773, 8.647825, "mknetzdienste01.ring.nlnog.net", 25394);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "87.253.248.13", "2a01:7f8:0:10f::13", 50.1192924, 8.7355652, "nexiu01.ring.nlnog.net", 15925);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "193.160.39.24", "2001:67c:26f4:16::24", 50.102565, 8.633623, "nonattached01.ring.nlnog.net", 57821);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "5.158.213.65", "2001:728:0:5000::1533", 50.0630000, 8.405, "ntt02.ring.nlnog.net", 2914);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "94.237.24.27", "2a04:3542:1000:910:a8aa:aaff:fea0:4c3a", 50.097852, 8.689811, "upcloud02.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "Frankfurt", "DE", "185.16.196.68", "2a03:dfc0::b910:c444", 50.083242, 8.633570, "xantaro01.ring.nlnog.net", 203520);
+        yield return Row(now, ref priority, "Frankfurt am Main", "DE", "2.56.11.25", "2a0c:6500:100::25", 50.126684, 8.581712, "blahaj01.ring.nlnog.net", 34854);
+        yield return Row(now, ref priority, "Frankfurt am Main", "DE", "89.46.82.164", "2a03:b000:702:3::a4", 50.11955, 8.73784, "cleura01.ring.nlnog.net", 42695);
+        yield return Row(now, ref priority, "Frankfurt am Main", "DE", "165.22.22.72", "2a03:b0c0:3:e0::251:5001", 50.119402, 8.7332623, "digitalocean06.ring.nlnog.net", 14061);
+        yield return Row(now, ref priority, "Frankfurt am Main", "DE", "91.228.154.40", "2a02:6b40:2000:cf8::1", 50.11092, 8.68212, "fornex01.ring.nlnog.net", 44051);
+        yield return Row(now, ref priority, "Frankfurt am Main", "DE", "217.160.211.250", "2a02:247a:8000::4", 50.097030, 8.645310, "ionos01.ring.nlnog.net", 8560);
+        yield return Row(now, ref priority, "Frankfurt am Main", "DE", "51.89.117.83", "2001:41d0:701:1000::15ca", 50.050000, 8.572, "ovh06.ring.nlnog.net", 16276);
+        yield return Row(now, ref priority, "Frankfurt am Main", "DE", "213.83.46.196", "2A02:02E0:0414:101::196", 50.1198710, 8.7352440, "plusline01.ring.nlnog.net", 12306);
+        yield return Row(now, ref priority, "Frankfurt am Main", "DE", "45.32.153.113", "2001:19f0:6c00:116c:5400:5ff:fe0a:79cc", 50.110924, 8.682127, "vultr21.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Frankfurt am Main", "DE", "204.57.220.66", "2001:67c:e40:4000::66", 50.1429940, 8.7392850, "zeroservices01.ring.nlnog.net", 215197);
+        yield return Row(now, ref priority, "Freilassing", "DE", "185.58.30.154", "2a04:df80:1:530::1", 47.854770, 12.959340, "rsm01.ring.nlnog.net", 201962);
+        yield return Row(now, ref priority, "Gottingen", "DE", "185.199.219.126", "2a0a:a3c0:0:d2c9::219:126", 51.536571, 9.9234320, "sernet01.ring.nlnog.net", 41955);
+        yield return Row(now, ref priority, "Hallbergmoos", "DE", "192.162.230.35", "2001:67c:2274:4021::101", 48.328390, 11.743180, "isarnet01.ring.nlnog.net", 197164);
+        yield return Row(now, ref priority, "Hamburg", "DE", "213.128.151.161", "2001:868:100:4f10::1:1", 53.5496715, 10.048239, "iphh01.ring.nlnog.net", 12731);
+        yield return Row(now, ref priority, "Hamburg", "DE", "217.114.76.126", "2a01:688:4:65::4", 53.551020, 10.047050, "nmmn01.ring.nlnog.net", 20694);
+        yield return Row(now, ref priority, "Hanover", "DE", "83.246.46.45", "2a02:790:4:6::2", 52.328409, 9.7832990, "hostwayde01.ring.nlnog.net", 24679);
+        yield return Row(now, ref priority, "Haßfurt", "DE", "93.88.227.10", "2a02:218:2:258::10", 50.029521100000000, 10.524822, "rzhas01.ring.nlnog.net", 44973);
+        yield return Row(now, ref priority, "Hilden", "DE", "176.74.59.161", "2a04:d480:4402:1a:ffff::e5", 51.166721, 6.9312500, "syseleven01.ring.nlnog.net", 25291);
+        yield return Row(now, ref priority, "Karlsruhe", "DE", "45.140.183.51", "2001:678:6e0:1006::f", 49.001023927, 8.385116458, "freifunkkr01.ring.nlnog.net", 202329);
+        yield return Row(now, ref priority, "Karlsruhe", "DE", "129.13.55.214", "2a00:1398:200:601::10", 49.01222, 8.408150, "kit01.ring.nlnog.net", 34878);
+        yield return Row(now, ref priority, "Koln", "DE", "62.138.161.20", "2001:1520:100::4", 50.911669, 7.057272, "godaddy01.ring.nlnog.net", 34011);
+        yield return Row(now, ref priority, "Köln", "DE", "37.148.204.85", "2a00:1169:111:9d70::", 50.91155668667425, 7.0573005108731675, "gdregistry02.ring.nlnog.net", 21499);
+        yield return Row(now, ref priority, "Langenseifen", "DE", "83.97.92.215", "2001:798:3:0:250:56ff:fea1:f208", 50.119494442994856, 8.000000000000000, "geant01.ring.nlnog.net", 20965);
+        yield return Row(now, ref priority, "Leipzig", "DE", "5.61.190.124", "2a01:5240:2::124", 51.333773, 12.364357, "teleag01.ring.nlnog.net", 58243);
+        yield return Row(now, ref priority, "Leipzig", "DE", "185.142.180.252", "2a07:2ec0:2140::80:41ff:fe50:1d0a", 51.3305341, 12.3315662, "westnetz01.ring.nlnog.net", 48111);
+        yield return Row(now, ref priority, "Lüdenscheid", "DE", "185.129.252.155", "2a06:d681::113", 51.220669, 7.639515, "telemark01.ring.nlnog.net", 203593);
+        yield return Row(now, ref priority, "Munich", "DE", "94.199.91.190", "2a02:7b01:ffe::190", 48.1047, 11.60023, "retarus01.ring.nlnog.net", 48328);
+        yield return Row(now, ref priority, "Munich", "DE", "195.30.193.17", "2001:608:1:151::17", 48.1333330, 11.5666670, "spacenet01.ring.nlnog.net", 5539);
+        yield return Row(now, ref priority, "Mutterstadt", "DE", "213.183.69.198", "2a02:24d8:7:1c:20c:29ff:fe85:aff9", 49.42664, 8.35917, "pfalzkom01.ring.nlnog.net", 21473);
+        yield return Row(now, ref priority, "München", "DE", "195.200.69.3", "2a14:8180::3", 48.195477, 11.592698, "noscito01.ring.nlnog.net", 213425);
+        yield return Row(now, ref priority, "Norderstedt", "DE", "213.209.102.95", "2a02:2028:d000::9", 53.706308, 9.994200, "wilhelmtel01.ring.nlnog.net", 15943);
+        yield return Row(now, ref priority, "Nuremberg", "DE", "82.199.134.114", "2a01:4a0:61::2", 49.4539333, 11.0636334, "corebackbone01.ring.nlnog.net", 201011);
+        yield return Row(now, ref priority, "Nuremberg", "DE", "37.221.193.100", "2a03:4000:8:78::10", 49.456373, 11.0783640, "netcup01.ring.nlnog.net", 197540);
+        yield return Row(now, ref priority, "Nuremberg", "DE", "213.95.10.76", "2001:780:100:115::10", 49.410220, 11.131910, "noris01.ring.nlnog.net", 12337);
+        yield return Row(now, ref priority, "Nuremberg", "DE", "194.150.191.55", "2001:67c:14c:12f::55:1", 49.42788, 11.0221, "teamix01.ring.nlnog.net", 33988);
+        yield return Row(now, ref priority, "Nurnberg", "DE", "212.218.193.200", "2001:4cd8:4:193::200", 49.4104420, 11.130490, "nethinks01.ring.nlnog.net", 8319);
+        yield return Row(now, ref priority, "Nurnberg", "DE", "77.237.224.26", "2a01:6f0:101:1a::1", 49.4486, 11.0144, "terratransit01.ring.nlnog.net", 42366);
+        yield return Row(now, ref priority, "Nürnberg", "DE", "162.55.223.6", "2a01:4f8:1c1b:b875::1", 49.449700, 11.014200, "hetzner01.ring.nlnog.net", 24940);
+        yield return Row(now, ref priority, "Oberhausen", "DE", "82.141.39.25", "2a02:248:2:308a:5054:ff:fe80:a9", 51.505620, 6.8712580, "kampde01.ring.nlnog.net", 8648);
+        yield return Row(now, ref priority, "Offenbach am Main", "DE", "45.157.8.74", "2a0f:3786:11:1a::1", 50.106529, 8.740370, "ffam01.ring.nlnog.net", 64475);
+        yield return Row(now, ref priority, "Remscheid", "DE", "185.33.216.100", "2a04:5a00:5a00:10d3::500:1", 51.1861667, 7.2269722, "rgi01.ring.nlnog.net", 60316);
+        yield return Row(now, ref priority, "Sankt Ingbert", "DE", "109.234.105.30", "2a00:18e0:0:dc:109:234:105:30", 49.279285, 7.1074890, "skyway01.ring.nlnog.net", 196763);
+        yield return Row(now, ref priority, "Stuttgart", "DE", "129.143.77.1", "2001:7c0:0:77::1", 48.745500, 9.1037000, "belwue01.ring.nlnog.net", 553);
+        yield return Row(now, ref priority, "Stuttgart", "DE", "94.186.187.3", "2a02:c98:ffff:ff00::2", 48.774880, 9.176010, "globalways01.ring.nlnog.net", 48918);
+        yield return Row(now, ref priority, "Tangstedt", "DE", "185.70.144.117", "2a05:2a80:1::200", 53.742795, 10.0710080, "mdex01.ring.nlnog.net", 200567);
+        yield return Row(now, ref priority, "Taufkirchen", "DE", "83.170.60.36", "2001:1b10:1006::53aa:3c24", 48.0515900, 11.6598810, "iabg01.ring.nlnog.net", 29259);
+        yield return Row(now, ref priority, "Wolfsburg", "DE", "62.176.246.168", "2a01:581:b::14", 52.428200, 10.791400, "wobcom01.ring.nlnog.net", 9136);
+        yield return Row(now, ref priority, "Aarhus", "DK", "193.162.154.27", "2001:6c8:2:800::27", 56.162938, 10.2039170, "tdc01.ring.nlnog.net", 3292);
+        yield return Row(now, ref priority, "Ballerup", "DK", "213.184.86.100", "2a09:3a00:3a00::1337", 55.728092, 12.377482099999952, "hosting4real01.ring.nlnog.net", 59795);
+        yield return Row(now, ref priority, "Ballerup", "DK", "46.30.209.1", "2a02:2350:1:1201::1", 55.7268700, 12.3769800, "one01.ring.nlnog.net", 51468);
+        yield return Row(now, ref priority, "Ballerup", "DK", "81.27.111.249", "2a04:3545:8000:1000:d42a:dcff:fe53:3082", 55.726986620920336, 12.379569283957839, "upcloud14.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "Copenhagen", "DK", "185.129.63.131", "2a06:d380:0:102::11", 55.6674082, 12.3667040, "zencurity01.ring.nlnog.net", 57860);
+        yield return Row(now, ref priority, "Glostrup", "DK", "80.71.82.106", "2a02:17c0:14::2", 55.662078, 12.3773530, "fibia01.ring.nlnog.net", 44869);
+        yield return Row(now, ref priority, "Holme", "DK", "194.116.178.10", "2a02:c900:0:1::10", 56.117659, 10.156214, "itrelation01.ring.nlnog.net", 62319);
+        yield return Row(now, ref priority, "Hrning", "DK", "87.116.6.32", "2a02:188:2:d6::32", 56.069733, 9.9922480, "globalconnect02.ring.nlnog.net", 31027);
+        yield return Row(now, ref priority, "Kbenhavn", "DK", "212.97.216.247", "2001:2010:0:9::1", 55.668225, 12.622303, "teliadk01.ring.nlnog.net", 3308);
+        yield return Row(now, ref priority, "Kolding", "DK", "212.10.11.214", "2a03:7400:2205:1::d6", 55.512395100000000, 9.5047194, "norlys01.ring.nlnog.net", 39642);
+        yield return Row(now, ref priority, "Kongens Lyngby", "DK", "130.226.249.126", "2001:878:0:e000:82:e2:f9:7e", 55.784497, 12.519332, "deic01.ring.nlnog.net", 1835);
+        yield return Row(now, ref priority, "KÃ¸benhavn", "DK", "193.106.164.98", "2a03:5440:5:50::2", 55.669430, 12.539090, "fiberby01.ring.nlnog.net", 42541);
+        yield return Row(now, ref priority, "København", "DK", "45.129.167.190", "2a13:40:3062:0:be24:11ff:fee7:b441", 55.6982, 12.5404, "as8net01.ring.nlnog.net", 202361);
+        yield return Row(now, ref priority, "Næstved", "DK", "85.209.118.140", "2a09:94c4:55d1:7680::8c", 55.382060, 11.6435400, "tyktech01.ring.nlnog.net", 209327);
+        yield return Row(now, ref priority, "Skanderborg", "DK", "185.31.77.77", "2a00:b920:3:1337:77::77", 56.06, 9.98, "powerhosting01.ring.nlnog.net", 47527);
+        yield return Row(now, ref priority, "Skanderborg", "DK", "94.231.110.110", "2a02:2338:ff00::705:1", 56.052986, 9.950799, "zitcom01.ring.nlnog.net", 48854);
+        yield return Row(now, ref priority, "Taastrup", "DK", "212.237.176.70", "2a06:4000:0:9::a", 55.662101, 12.2991563, "kviknet01.ring.nlnog.net", 204151);
+        yield return Row(now, ref priority, "Taastrup", "DK", "77.66.16.178", "2001:1448:0:a602:250:56ff:feb2:41ff", 55.661857, 12.300194, "sentia01.ring.nlnog.net", 16245);
+        yield return Row(now, ref priority, "Barcelona", "ES", "92.54.7.29", "2a02:a0:1:1::9", 41.351884, 2.1370700, "claranet06.ring.nlnog.net", 8426);
+        yield return Row(now, ref priority, "Barcelona", "ES", "84.88.14.228", "2001:40b0:1:1122:ce5c:a007:0:4", 41.387549, 2.1115570, "csuc01.ring.nlnog.net", 13041);
+        yield return Row(now, ref priority, "La Rinconada", "ES", "93.93.68.99", "2a00:1d70:1::68:69", 37.484700, -5.9303900, "comvive01.ring.nlnog.net", 39020);
+        yield return Row(now, ref priority, "Madrid", "ES", "193.163.151.112", "2a0e:5f00:1::3a", 40.439323, -3.6212110, "edgoo02.ring.nlnog.net", 6424);
+        yield return Row(now, ref priority, "Madrid", "ES", "194.62.97.148", "2a04:3542:8000:1000:d42a:dcff:fe53:3568", 40.433899, -3.6240800, "upcloud12.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "Madrid", "ES", "65.20.105.187", "2a05:f480:2800:13b2:5400:5ff:fe0a:7a2c", 40.41670470, -3.703582500, "vultr25.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Espoo", "FI", "193.166.255.250", "2001:708:0:b::2", 60.203863, 24.771460, "funet01.ring.nlnog.net", 1741);
+        yield return Row(now, ref priority, "Helsinki", "FI", "194.157.148.236", "2001:998:12:58::719", 60.197486, 24.9366390, "elisa01.ring.nlnog.net", 719);
+        yield return Row(now, ref priority, "Helsinki", "FI", "87.108.57.169", "2001:a68:1:d:87:108:57:169", 60.169000, 24.959000, "equinixemea01.ring.nlnog.net", 15830);
+        yield return Row(now, ref priority, "Helsinki", "FI", "65.108.147.62", "2a01:4f9:c012:1178::1", 60.343568249794280, 25.02990611855699, "hetzner03.ring.nlnog.net", 24940);
+        yield return Row(now, ref priority, "Helsinki", "FI", "91.232.156.99", "2001:67c:1be8:1::999", 60.220000, 24.87, "kapsi01.ring.nlnog.net", 57692);
+        yield return Row(now, ref priority, "Helsinki", "FI", "45.8.131.126", "2a03:6f40:0:1f::2", 60.200000, 24.919, "s1networks01.ring.nlnog.net", 199508);
+        yield return Row(now, ref priority, "Helsinki", "FI", "217.119.42.194", "2a00:1190:0:1003::2", 60.203360, 24.923601, "suomi01.ring.nlnog.net", 16302);
+        yield return Row(now, ref priority, "Helsinki", "FI", "188.117.58.137", "2001:1bc8:200:f::2", 60.218018, 24.879240, "tin01.ring.nlnog.net", 29422);
+        yield return Row(now, ref priority, "Helsinki", "FI", "185.26.50.99", "2a04:3540:1000:310:a8aa:aaff:fea0:350d", 60.173324, 24.941025, "upcloud01.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "Helsinki", "FI", "94.237.9.232", "2a04:3545:1000:720:a8aa:aaff:fea0:1fde", 60.21603, 24.877690, "upcloud08.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "Helsinki", "FI", "185.128.18.66", "2a10:a5c1:1::66", 60.202894, 24.923787, "valoo01.ring.nlnog.net", 202246);
+        yield return Row(now, ref priority, "Jyvaskyla", "FI", "89.236.103.78", "2001:40e8:31:3:89:236:103:78", 62.239775, 25.899628, "tnnet01.ring.nlnog.net", 30798);
+        yield return Row(now, ref priority, "Kaustinen", "FI", "89.190.3.26", "2a03:7c00:feed:cafe::26", 63.549528, 23.691800, "kasenet01.ring.nlnog.net", 199087);
+        yield return Row(now, ref priority, "Tampere", "FI", "178.217.129.212", "2001:67c:224:13::1337", 61.497910, 23.775860, "cybercom01.ring.nlnog.net", 51164);
+        yield return Row(now, ref priority, "Tampere", "FI", "185.255.247.14", "2a0c:61c0:ffff:fffd::beef", 61.5014001, 23.7747105, "mfiles01.ring.nlnog.net", 203602);
+        yield return Row(now, ref priority, "Ulvila", "FI", "164.215.32.85", "2a03:e580:10::10", 61.4999960, 21.8909440, "glesys02.ring.nlnog.net", 49282);
+        yield return Row(now, ref priority, "Vantaa", "FI", "62.78.96.149", "2001:14b8:1000:1::c:100", 60.2944104, 24.9283004, "dna01.ring.nlnog.net", 16086);
+        yield return Row(now, ref priority, "Angers", "FR", "208.87.101.91", "2602:fa87:6:106::a", 47.4747030, -0.5591280, "sparkedhost02.ring.nlnog.net", 397032);
+        yield return Row(now, ref priority, "Aubervilliers", "FR", "185.122.101.168", "2a06:a400:13::168", 48.905299500000000, 2.369793, "celya01.ring.nlnog.net", 203596);
+        yield return Row(now, ref priority, "Aubervilliers", "FR", "193.19.209.153", "2a07:4b00:1:7::4", 48.9074010, 2.3706950, "enix01.ring.nlnog.net", 48813);
+        yield return Row(now, ref priority, "Aubervilliers", "FR", "185.219.12.103", "2a0c:bc00:2::1:6aa8", 48.910160000000000, 2.36827, "telerys01.ring.nlnog.net", 205344);
+        yield return Row(now, ref priority, "Bordeaux", "FR", "185.233.100.38", "2a0c:e300::38", 44.8672360, -0.5620320, "aquilenet01.ring.nlnog.net", 198985);
+        yield return Row(now, ref priority, "Courbevoie", "FR", "62.240.228.4", "2001:a70:ff:5::4", 48.905224522197365, 2.2583717107772827, "claranet05.ring.nlnog.net", 8426);
+        yield return Row(now, ref priority, "Cébazat", "FR", "185.135.238.227", "2a07:980:63:95::238:227", 45.831220, 3.1150800, "abicom01.ring.nlnog.net", 48213);
+        yield return Row(now, ref priority, "Gravelines", "FR", "37.187.111.58", "2001:41d0:a:643a::137", 50.9870700, 2.1255400, "ovh01.ring.nlnog.net", 16276);
+        yield return Row(now, ref priority, "Grenoble", "FR", "178.237.105.39", "2a00:4280:f00:100:178:237:105:39", 45.16841618, 5.715126592, "eolas01.ring.nlnog.net", 15401);
+        yield return Row(now, ref priority, "Grenoble", "FR", "91.216.110.61", "2001:912:800:212::61", 45.188820, 5.737930, "grenode01.ring.nlnog.net", 51083);
+        yield return Row(now, ref priority, "Ivry-sur-Seine", "FR", "193.106.119.59", "2001:67c:1740:9008::59", 48.815068, 2.4030530, "hivane01.ring.nlnog.net", 34019);
+        yield return Row(now, ref priority, "Labège", "FR", "141.0.202.201", "2a01:6600:10c0:808::1", 43.542635, 1.5096760, "fullsave01.ring.nlnog.net", 39405);
+        yield return Row(now, ref priority, "Lyon", "FR", "193.27.0.236", "2001:67c:ec:2022::236", 45.729310200000000, 4.8436309, "cavadore01.ring.nlnog.net", 44097);
+        yield return Row(now, ref priority, "Marseille", "FR", "185.148.115.26", "2a07:6041:0:3009:185:148:115:26", 43.2965000, 5.3698000, "angolacables07.ring.nlnog.net", 37468);
+        yield return Row(now, ref priority, "Marseille", "FR", "85.31.196.24", "2a01:240:101::24", 43.310226, 5.3733560, "jaguarnetwork01.ring.nlnog.net", 30781);
+        yield return Row(now, ref priority, "Maxeville", "FR", "62.102.235.194", "2a01:728:401:1c::194", 48.704037, 6.1409310, "adista01.ring.nlnog.net", 16347);
+        yield return Row(now, ref priority, "Mougins", "FR", "185.63.175.128", "2a04:f600:4454:48:8000:1856:3175:128", 43.60291, 6.970141, "titandc01.ring.nlnog.net", 200435);
+        yield return Row(now, ref priority, "Paris", "FR", "80.67.163.250", "2001:910:0:39::250", 48.856159, 2.3834340, "gitoyen01.ring.nlnog.net", 20766);
+        yield return Row(now, ref priority, "Paris", "FR", "95.179.211.77", "2001:19f0:6801:889:5400:5ff:fe0a:7a35", 48.8588897, 2.320041, "vultr27.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Rennes", "FR", "89.234.186.121", "2a00:5884:8204::1", 48.10882, -1.63463, "grifon01.ring.nlnog.net", 204092);
+        yield return Row(now, ref priority, "Sainghin-en-Mélantois", "FR", "193.200.43.215", "2001:67c:1740:a120::215", 50.5841220, 3.1370400, "hivane02.ring.nlnog.net", 34019);
+        yield return Row(now, ref priority, "Saint-Bernard", "FR", "5.182.144.166", "2a0e:5c00:1::166", 45.942625815867785, 4.733307270799533, "netsyst01.ring.nlnog.net", 209097);
+        yield return Row(now, ref priority, "Saint-Denis", "FR", "37.49.234.137", "2a00:a4c0:2:1::137", 48.914245, 2.362260, "franceix01.ring.nlnog.net", 57734);
+        yield return Row(now, ref priority, "Saint-Denis", "FR", "92.243.16.165", "2001:4b98:dc0:43:216:3eff:fe18:c91a", 48.92777778, 2.35111111, "gandi01.ring.nlnog.net", 29169);
+        yield return Row(now, ref priority, "Saint-Denis", "FR", "178.248.209.2", "2a02:1740:1:102::b2f8:d102", 48.9280409, 2.3520485, "mediactive01.ring.nlnog.net", 197133);
+        yield return Row(now, ref priority, "Saint-Denis", "FR", "31.14.69.20", "2a06:c484:6:1:e::1", 48.927140, 2.350350, "moji01.ring.nlnog.net", 47160);
+        yield return Row(now, ref priority, "Saint-Denis", "FR", "45.81.208.169", "2a06:6802:2002:3::7", 48.914162, 2.361730, "netalis01.ring.nlnog.net", 20565);
+        yield return Row(now, ref priority, "Saint-Ouen-l'Aumône", "FR", "51.159.51.164", "2001:bc8:1008:800::9", 49.052760, 2.136240, "scaleway01.ring.nlnog.net", 12876);
+        yield return Row(now, ref priority, "Sceaux", "FR", "185.97.141.7", "2a02:e58:2::7", 48.7711000, 2.3085080, "hopus01.ring.nlnog.net", 209523);
+        yield return Row(now, ref priority, "Strasbourg", "FR", "57.128.109.157", "2001:41d0:404:100::3c39", 48.5730000, 7.7540000, "ovh07.ring.nlnog.net", 16276);
+        yield return Row(now, ref priority, "Strasbourg", "FR", "213.225.160.175", "2001:810:0:14::175", 48.583920, 7.745530, "plurimedia01.ring.nlnog.net", 8839);
+        yield return Row(now, ref priority, "Toulouse", "FR", "91.224.149.112", "2a03:7220:8081:7000::1", 43.618470, 1.4207500, "tetaneutral01.ring.nlnog.net", 197422);
+        yield return Row(now, ref priority, "Vitry-sur-Seine", "FR", "85.118.58.163", "2a00:1b88:21:200::2", 48.774680, 2.3798700, "ielo01.ring.nlnog.net", 29075);
+        yield return Row(now, ref priority, "Vitry-sur-Seine", "FR", "91.194.60.185", "2001:67c:288::185", 48.796090, 2.412572, "octopuce01.ring.nlnog.net", 28855);
+        yield return Row(now, ref priority, "Vélizy-Villacoublay", "FR", "91.206.229.136", "2a09:5ec0:999::136", 48.783931, 2.2061840, "dscw01.ring.nlnog.net", 209428);
+        yield return Row(now, ref priority, "Aberdeen City", "GB", "89.104.249.101", "2a04:9b00:2::2", 57.152440, -2.16099, "converged01.ring.nlnog.net", 39522);
+        yield return Row(now, ref priority, "Barton-upon-Humber", "GB", "194.55.157.203", "2a0e:2e80::1004", 53.688553, -0.429242, "internetty01.ring.nlnog.net", 60255);
+        yield return Row(now, ref priority, "Britwell", "GB", "5.57.94.168", "2a00:eb20:434::168", 51.5246820, -0.635102, "lonap01.ring.nlnog.net", 8330);
+        yield return Row(now, ref priority, "City of Westminster", "GB", "185.148.112.233", "2a07:6041:0:3000:185:148:112:233", 51.507264800000000, -0.127832, "angolacables01.ring.nlnog.net", 37468);
+        yield return Row(now, ref priority, "Comrie", "GB", "93.186.40.202", "2001:4b10:1:3::10", 56.357666, -3.994834, "bogons01.ring.nlnog.net", 3213);
+        yield return Row(now, ref priority, "Greater London", "GB", "109.224.251.236", "2a06:e40:81::1:4", 51.498225300000000, -0.01571, "elevate01.ring.nlnog.net", 5631);
+        yield return Row(now, ref priority, "Hoddesdon", "GB", "81.171.183.186", "2a00:ed0:2000:4800::2", 51.760427, -0.003073, "claranet07.ring.nlnog.net", 8426);
+        yield return Row(now, ref priority, "London", "GB", "90.155.62.240", "2001:8b0:0:62::240", 51.511935, -0.002131, "aanet01.ring.nlnog.net", 20712);
+        yield return Row(now, ref priority, "London", "GB", "185.59.204.164", "2a02:6da0:44:253::164", 51.494693919764615, -0.01836619339883, "cadence01.ring.nlnog.net", 47638);
+        yield return Row(now, ref priority, "London", "GB", "195.157.9.4", "2001:a88:0:ff00::4", 51.510901, -0.003482, "claranet01.ring.nlnog.net", 8426);
+        yield return Row(now, ref priority, "London", "GB", "62.121.13.4", "2001:40a0:41:1000::4", 51.499919, -0.011278, "digitalspace01.ring.nlnog.net", 8607);
+        yield return Row(now, ref priority, "London", "GB", "185.112.251.200", "2001:b18:1001:400::3a", 51.496902, -0.018933, "edgoo05.ring.nlnog.net", 6424);
+        yield return Row(now, ref priority, "London", "GB", "46.30.8.23", "2a01:b000:5:1::a", 51.511122, -0.003533, "exnetworks01.ring.nlnog.net", 35266);
+        yield return Row(now, ref priority, "London", "GB", "46.17.60.106", "2a01:348:0:42::10", 51.512078, -0.002035, "goscomb01.ring.nlnog.net", 39326);
+        yield return Row(now, ref priority, "London", "GB", "185.73.44.67", "2001:ba8:0:d975::", 51.511539, -0.002920, "jump01.ring.nlnog.net", 8943);
+        yield return Row(now, ref priority, "London", "GB", "185.53.57.183", "2a03:2800:500::70", 51.496119, -0.0747634, "krystal01.ring.nlnog.net", 12488);
+        yield return Row(now, ref priority, "London", "GB", "213.230.217.125", "2a01:70:1:217:2::125", 51.496716, -0.017987, "lchost01.ring.nlnog.net", 25098);
+        yield return Row(now, ref priority, "London", "GB", "93.93.129.145", "2a00:1098:0:80:1000:1d:0:1", 51.499640, -0.010740, "mythicbeasts01.ring.nlnog.net", 44684);
+        yield return Row(now, ref priority, "London", "GB", "51.77.110.247", "2001:41d0:801:1000::d3", 51.50, -0.126, "ovh08.ring.nlnog.net", 16276);
+        yield return Row(now, ref priority, "London", "GB", "185.121.24.50", "2602:fa7e:11::4c", 51.4945457, -0.018341, "pdxnet01.ring.nlnog.net", 52025);
+        yield return Row(now, ref priority, "London", "GB", "78.158.81.4", "2a05:e200:1:69::1", 51.521895, -0.07293, "sargasso01.ring.nlnog.net", 39767);
+        yield return Row(now, ref priority, "London", "GB", "217.169.53.108", "2a02:298:81:1337::b33f", 51.5214, -0.0726, "sixdegrees01.ring.nlnog.net", 6908);
+        yield return Row(now, ref priority, "London", "GB", "185.250.9.236", "2a0b:9400:1000:2::236", 51.511730, -0.001590, "unchained01.ring.nlnog.net", 209505);
+        yield return Row(now, ref priority, "London", "GB", "83.136.252.93", "2a04:3541:1000:500:a8aa:aaff:fea0:6ffe", 51.512431, -0.107398, "upcloud03.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "London", "GB", "103.141.25.11", "2a03:ee40:23:200::11", 51.49827, -0.014656, "veloxserv01.ring.nlnog.net", 3170);
+        yield return Row(now, ref priority, "London", "GB", "212.126.61.70", "2a01:8aa0:0:ffff:20c:29ff:fe3f:d8e7", 51.51218, -0.002080, "viatel03.ring.nlnog.net", 31122);
+        yield return Row(now, ref priority, "London", "GB", "193.0.176.67", "2a00:e345:ee:ff::1000", 51.52348189191786, -0.10042891349115322, "vorboss01.ring.nlnog.net", 25160);
+        yield return Row(now, ref priority, "London", "GB", "45.32.177.44", "2001:19f0:7402:c80:5400:5ff:fe0a:7a07", 51.489333500000000, -0.1440551, "vultr23.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Maidenhead", "GB", "94.76.229.204", "2a02:af8:1:4300::4516", 51.500544, -0.708647, "simplytransit01.ring.nlnog.net", 29550);
+        yield return Row(now, ref priority, "Maidstone", "GB", "109.74.240.242", "2a00:1c10:0:1002::242", 51.279697300000000, 0.5490267, "custodian01.ring.nlnog.net", 50300);
+        yield return Row(now, ref priority, "Manchester", "GB", "82.219.48.9", "2a02:b80:2:7:1::1", 53.464473200000000, -2.2475544000000127, "exanetworks01.ring.nlnog.net", 30740);
+        yield return Row(now, ref priority, "Manchester", "GB", "194.187.248.66", "2001:ac8:21::d0", 53.480759, -2.242631, "mtwentyfourseven01.ring.nlnog.net", 9009);
+        yield return Row(now, ref priority, "Manchester", "GB", "80.82.242.37", "2A01:248:FF40:500::2", 53.3793, -2.25855, "pblin01.ring.nlnog.net", 28792);
+        yield return Row(now, ref priority, "Manchester", "GB", "64.176.184.61", "2a05:f480:3400:21a5:5400:5ff:fe0a:7a31", 53.4794892, -2.2451148, "vultr26.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Nether Poppleton", "GB", "5.28.62.9", "2001:41c9:1:41c::9", 53.980114, -1.130090999999993, "bytemark01.ring.nlnog.net", 35425);
+        yield return Row(now, ref priority, "Newcastle upon Tyne", "GB", "46.244.96.3", "2a03:ee40:7531:6:04db:496f:ee02:0001", 54.980320, -1.615710, "fyfeweb01.ring.nlnog.net", 212396);
+        yield return Row(now, ref priority, "Reading", "GB", "77.246.27.26", "2a00:1990:2727::2726", 51.46214, -1.007570, "amatis01.ring.nlnog.net", 34442);
+        yield return Row(now, ref priority, "Reading", "GB", "37.128.134.97", "2a02:24e0:2:ab2f:e020:8b3:cf19:9e11", 51.427652, -0.978997, "memset01.ring.nlnog.net", 50957);
+        yield return Row(now, ref priority, "Slough", "GB", "104.248.161.112", "2a03:b0c0:1:d0::1118:9001", 51.521187, -0.624160, "digitalocean01.ring.nlnog.net", 14061);
+        yield return Row(now, ref priority, "Stretford", "GB", "176.74.17.69", "2a00:b980:2:4::399:9b5c", 53.4667553, -2.2941671, "freethought01.ring.nlnog.net", 41000);
+        yield return Row(now, ref priority, "Wealden", "GB", "193.192.2.132", "2a10:6740::4:beef", 51.0000000, 0.0000000, "serverchoice01.ring.nlnog.net", 60672);
+        yield return Row(now, ref priority, "Athens", "GR", "185.157.208.249", "2a03:afe2:1001:2::249", 38.076090, 23.687580, "fusioned01.ring.nlnog.net", 51392);
+        yield return Row(now, ref priority, "Athens", "GR", "185.36.233.116", "2a04:3e00:1001::4", 38.0331006, 23.7935590, "lamdahellix01.ring.nlnog.net", 56910);
+        yield return Row(now, ref priority, "Athens", "GR", "78.108.46.118", "2001:1548:8000:1::25", 38.0739157, 23.6799650, "synapsecom01.ring.nlnog.net", 8280);
+        yield return Row(now, ref priority, "Athens", "GR", "46.227.58.30", "2001:1548:8000:1::27", 40.662726821328680, 22.86062881197578, "synapsecom02.ring.nlnog.net", 8280);
+        yield return Row(now, ref priority, "Κορωπί", "GR", "154.57.19.12", "2a14:7240:e03:f::12", 37.871240, 23.870760, "hackthebox01.ring.nlnog.net", 214618);
+        yield return Row(now, ref priority, "Hong Kong", "HK", "103.6.84.107", "2403:2500:8000:1::62e", 22.36187, 114.13502, "hostvirtual02.ring.nlnog.net", 36236);
+        yield return Row(now, ref priority, "葵青區 Kwai Tsing District", "HK", "103.206.98.8", "2400:e760:100::8", 22.362500, 114.119000, "trouble01.ring.nlnog.net", 150788);
+        yield return Row(now, ref priority, "香港 Hong Kong", "HK", "103.152.35.127", "2406:4440::127", 22.368500, 114.1352800, "apernet01.ring.nlnog.net", 38008);
+        yield return Row(now, ref priority, "Grad Zagreb", "HR", "151.145.192.93", "2a07:6cc3:e00:ee8b:4ab:84ff:fe00:56", 45.814911, 15.9785100, "exoscale03.ring.nlnog.net", 61098);
+        yield return Row(now, ref priority, "Zagreb", "HR", "185.98.14.190", "2a04:a7c0:a001:dc01::b962:ebe", 45.7867243, 16.028345100000024, "sedmiodjel01.ring.nlnog.net", 198785);
+        yield return Row(now, ref priority, "Budapest", "HU", "88.151.99.253", "2a01:270:91fd::1", 47.517702, 19.0582640, "atw01.ring.nlnog.net", 41075);
+        yield return Row(now, ref priority, "Budapest", "HU", "62.77.130.253", "2a02:2950:3:62:77:130:253:1", 47.5179647, 19.0551729, "infotechna01.ring.nlnog.net", 15566);
+        yield return Row(now, ref priority, "Budapest", "HU", "84.2.32.215", "2001:4c48:2:5:20c:29ff:fe98:e0ab", 47.4932438, 19.1001388, "telekomhu01.ring.nlnog.net", 5483);
+        yield return Row(now, ref priority, "Mumbai", "ID", "148.113.37.163", "2402:1f00:8303::5df", 19.109353, 72.901441, "ovh14.ring.nlnog.net", 16276);
+        yield return Row(now, ref priority, "Cork", "IE", "84.39.233.185", "2a02:2078:105:1337::2", 51.903610, -8.5124200, "cloudcix01.ring.nlnog.net", 47720);
+        yield return Row(now, ref priority, "Dublin", "IE", "78.153.194.4", "2a01:a8:dc3:40::aaaa", 53.349810, -6.260310, "blacknight01.ring.nlnog.net", 39122);
+        yield return Row(now, ref priority, "Dublin", "IE", "193.95.190.212", "2001:7c8:1000:5::212", 53.291844, -6.415470, "btireland01.ring.nlnog.net", 2110);
+        yield return Row(now, ref priority, "Dublin", "IE", "193.1.9.50", "2001:770:1c:1809::c101:932", 53.333145, -6.369291, "heanet01.ring.nlnog.net", 1213);
+        yield return Row(now, ref priority, "Dublin", "IE", "212.126.37.204", "2a01:258:2000:3::4", 53.406871, -6.372274, "viatel01.ring.nlnog.net", 31122);
+        yield return Row(now, ref priority, "Dublin", "IE", "88.81.100.88", "2a02:3d8:fffe:314::88", 53.292000, -6.415500, "westnet01.ring.nlnog.net", 39093);
+        yield return Row(now, ref priority, "Savyon", "IL", "185.37.148.205", "2a03:ff40:4ed1:cc15:185:37:148:205", 32.053150, 34.879355, "interhost01.ring.nlnog.net", 61102);
+        yield return Row(now, ref priority, "Tel Aviv", "IL", "128.139.197.81", "2001:bf8:900:1::808b:c551", 32.113200, 34.805300, "iucc01.ring.nlnog.net", 378);
+        yield return Row(now, ref priority, "תל אביב-יפו", "IL", "64.176.169.249", "2a05:f480:2c00:1f8c:5400:4ff:fe9d:c95b", 32.08528692185182, 34.786599339935044, "vultr12.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Bengaluru", "IN", "167.71.232.207", "2400:6180:100:d0::a7b:7001", 12.843064, 77.656476, "digitalocean05.ring.nlnog.net", 14061);
+        yield return Row(now, ref priority, "Bengaluru", "IN", "139.84.143.67", "2401:c080:3000:2e56:5400:04ff:fe9b:4912", 12.971599, 77.594566, "vultr05.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Delhi", "IN", "139.84.163.156", "2401:c080:3400:220b:5400:4ff:fea0:4f78", 28.690976994159985, 77.226425577496570, "vultr15.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Mumbai Suburban", "IN", "65.20.82.174", "2401:c080:2400:1872:5400:4ff:fea0:4f56", 19.073741438334764, 72.87773698894937, "vultr16.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Sangolda", "IN", "103.90.238.6", "2001:df1:2900:4120:103:90:238:6", 15.5355442, 73.8208930, "fastjet01.ring.nlnog.net", 142453);
+        // This entry and the next pass null for IPv6, which Row accepts because its ipv6 parameter
+        // is nullable; every other entry supplies both address families.
+        yield return Row(now, ref priority, "Mehrshahr", "IR", "188.121.119.49", null, 35.76385760, 50.83201840, "arvancloud01.ring.nlnog.net", 202468);
+        yield return Row(now, ref priority, "Tehran", "IR", "37.152.178.22", null, 35.7446496, 51.3754945, "arvancloud02.ring.nlnog.net", 202468);
+        yield return Row(now, ref priority, "Ascoli Piceno", "IT", "185.5.202.122", "2a02:cdc6:3100:0000:185:5:202:122", 42.8605620, 13.5774698, "sbtap02.ring.nlnog.net", 59715);
+        yield return Row(now, ref priority, "Bolzano - Bozen", "IT", "37.186.150.70", "2a02:490:2100:500::1", 46.481031700, 11.328315400, "brennercom01.ring.nlnog.net", 20811);
+        yield return Row(now, ref priority, "Milan", "IT", "85.94.202.10", "2001:4b78:2100:3::1", 45.478696, 9.105091, "seeweb01.ring.nlnog.net", 12637);
+        yield return Row(now, ref priority, "Milano", "IT", "79.98.45.114", "2a01:b600:1:114::1", 45.4774010, 9.1029308, "ehiweb01.ring.nlnog.net", 43989);
+        yield return Row(now, ref priority, "Milano", "IT", "93.94.94.26", "2a03:b020:0:501::26", 45.4779570, 9.1047290, "fibertelecom01.ring.nlnog.net", 41327);
+        yield return Row(now, ref priority, "Milano", "IT", "151.115.165.215", "2001:bc8:4064:f2:dc00:ff:fe00:4235", 45.4642030, 9.1899820, "scaleway04.ring.nlnog.net", 12876);
+        yield return Row(now, ref priority, "Palermo", "IT", "93.94.94.27", "2a03:b020:0:501::27", 38.1594550, 13.3171160, "fibertelecom02.ring.nlnog.net", 41327);
+        yield return Row(now, ref priority, "San Benedetto del Tronto", "IT", "185.5.201.240", "2a02:cdc5:9715:0:185:5:201:240", 42.94334338754859, 13.882770538330078, "sbtap01.ring.nlnog.net", 59715);
+        yield return Row(now, ref priority, "Turin", "IT", "213.254.1.30", "2001:1418:8:200::30", 45.091333, 7.660614, "itgate01.ring.nlnog.net", 12779);
+        yield return Row(now, ref priority, "千代田区", "JP", "103.113.56.151", "2402:b7c0:0:210:250:56ff:fe98:f800", 35.6862800, 139.7679000, "kamoike01.ring.nlnog.net", 63774);
+        yield return Row(now, ref priority, "千代田区", "JP", "167.179.83.235", "2001:19f0:7001:267a:5400:5ff:fe0a:7a84", 35.6821936, 139.762221, "vultr31.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "土浦市", "JP", "43.228.174.200", "2402:3160:1ee:53:62a4:34ff:fe4f:2ac0", 36.070947, 140.1997730, "menhera01.ring.nlnog.net", 63806);
+        yield return Row(now, ref priority, "大田区", "JP", "199.19.52.229", "2001:500:a:500::229", 35.584732, 139.748758, "afilias03.ring.nlnog.net", 13901);
+        yield return Row(now, ref priority, "大阪市", "JP", "64.176.55.183", "2401:c080:3800:21be:5400:4ff:fe9d:c970", 34.675029301706495, 135.49564684303243, "vultr09.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "新宿区", "JP", "103.202.216.11", "2403:bd80:c000::11", 35.6860000, 139.6890000, "homenoc01.ring.nlnog.net", 59105);
+        yield return Row(now, ref priority, "新宿区", "JP", "202.32.157.84", "2001:240:10c:5:0:69:696a:3031", 35.68949, 139.69171, "iij01.ring.nlnog.net", 2497);
+        yield return Row(now, ref priority, "新宿区", "JP", "61.200.92.132", "2001:218:200f:3::2", 35.6895000, 139.6917000, "ntt03.ring.nlnog.net", 2914);
+        yield return Row(now, ref priority, "Nairobi", "KE", "102.217.156.84", "2c0f:6300:100:16::2", -1.328112500000000, 36.866984, "wavex01.ring.nlnog.net", 328977);
+        yield return Row(now, ref priority, "Nairobi", "KE", "102.212.230.39", "2c0f:4140:0:10ff:1:3ff:fe51:19", -1.300118800000000, 36.81299, "xcobean01.ring.nlnog.net", 329239);
+        yield return Row(now, ref priority, "서울", "KR", "158.247.208.108", "2401:c080:1c02:0870:5400:04ff:fe9b:491a", 37.566536, 126.977966, "vultr06.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Kruonis", "LT", "88.216.146.63", "2001:4048:108:100::47", 54.75697, 24.24167, "torena01.ring.nlnog.net", 47341);
+        yield return Row(now, ref priority, "Bettembourg", "LU", "188.93.174.196", "2a0b:880:0:4::10", 49.50476, 6.113528, "lucix01.ring.nlnog.net", 210834);
+        yield return Row(now, ref priority, "Roost", "LU", "46.226.109.152", "2001:4b98:dc2:41:216:3eff:feca:f683", 49.78751, 6.08961, "gandi02.ring.nlnog.net", 29169);
+        yield return Row(now, ref priority, "Steinsel", "LU", "195.24.73.3", "2a01:608:ffff:6262::211", 49.671227, 6.125205, "rootlu01.ring.nlnog.net", 5577);
+        yield return Row(now, ref priority, "Male", "MV", "103.31.84.12", "2406:e400:1:10::10", 4.16666700000000, 73.50000000000000, "dhiraagu01.ring.nlnog.net", 7642);
+        yield return Row(now, ref priority, "Santa Fe", "MX", "216.238.72.96", "2001:19f0:b400:1cf0:5400:4ff:fe9d:c956", 19.43210667655718, -99.17796133524965, "vultr13.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "'s-Hertogenbosch", "NL", "212.83.212.122", "2001:4018:1000:b::2", 51.686672, 5.359043, "interconnect01.ring.nlnog.net", 9150);
+        yield return Row(now, ref priority, "Alblasserdam", "NL", "185.29.203.222", "2a04:4341:1:1::2", 51.845912940380195, 4.679145812988281, "maxitel01.ring.nlnog.net", 61349);
+        yield return Row(now, ref priority, "Alblasserdam", "NL", "83.96.195.104", "2001:828:100:82:11:104:0:1", 51.846185, 4.679017, "proserve01.ring.nlnog.net", 21155);
+        yield return Row(now, ref priority, "Alkmaar", "NL", "178.249.153.39", "2a02:1668:a2b:1011::39", 52.625880, 4.7704400, "a2binternet01.ring.nlnog.net", 51088);
+        yield return Row(now, ref priority, "Almere", "NL", "203.0.113.6", "2001:db8::6", 52.4, 5.17, "ringnode-p06.example", 215296);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "199.10.66.229", "2001:500:f1:500::229", 52.3439800, 4.8287100, "afilias01.ring.nlnog.net", 198260);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "95.142.96.108", "2a00:1188:4::050a", 52.27587083401595, 4.743163854980851, "atom01.ring.nlnog.net", 8455);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "37.72.101.20", "2A00:8240:1235::1235", 52.29375000000000, 4.94551, "bitency01.ring.nlnog.net", 61029);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "203.0.113.7", "2001:db8::7", 52.355980, 4.95035, "ringnode-p07.example", 202585);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "46.183.250.9", "2a01:8800:0:250::9", 52.356156, 4.955187, "businessconnect01.ring.nlnog.net", 15693);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "45.150.40.179", "2a0f:9200:0:4000::179", 52.3564000, 4.9512000, "bytepark01.ring.nlnog.net", 45009);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "83.96.202.8", "2a02:348:5e6:1::a480", 52.332910000000000, 4.919461, "cloudvps04.ring.nlnog.net", 35470);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "94.142.247.64", "2a02:898:0:201::2", 52.33305344538502, 4.919570043333317, "coloclue01.ring.nlnog.net", 8283);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "188.126.109.12", "2a09:f400:0:ff::100", 52.293000, 4.943, "copaco01.ring.nlnog.net", 38983);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "185.171.48.118", "2a0f:ddc0:0:1::", 52.356240, 4.95294, "criticalcore01.ring.nlnog.net", 49033);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "93.94.224.87", "2a01:518:1:58:2::2", 52.3003300, 4.9417600, "cyso01.ring.nlnog.net", 25151);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "195.66.134.42", "2001:67c:2464:100::42", 52.344010, 4.8288651, "deepmedia01.ring.nlnog.net", 39022);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "164.92.152.221", "2a03:b0c0:2:d0::c44:2001", 52.356156, 4.955187, "digitalocean03.ring.nlnog.net", 14061);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "82.215.71.18", "2001:b18:1031:200::18", 52.356394, 4.950837, "edgoo04.ring.nlnog.net", 6424);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "185.93.175.22", "2a10:3780:2:52:185:93:175:22", 52.356090, 4.95131, "freedomnet01.ring.nlnog.net", 206238);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "185.234.20.163", "2a05:dfc1:cb2:19:9036::", 52.33637312, 4.88741, "frumentum01.ring.nlnog.net", 216107);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "185.52.236.36", "2a00:a7c0:1000:1304::1304", 52.3039410, 4.9393390, "fusix01.ring.nlnog.net", 57866);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "134.19.182.14", "2a00:1678:da7a:247::2", 52.2821871, 4.7728604, "globallayer02.ring.nlnog.net", 49453);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "185.231.57.70", "2a10:b880:1:501::100", 52.332907600000000, 4.919533, "hostin01.ring.nlnog.net", 38965);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "217.198.20.135", "2a02:7d0:3:208:250:56ff:fe9c:1e", 52.395855, 4.841133, "in2ip01.ring.nlnog.net", 34141);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "213.207.9.61", "2a02:10:0:1::90:10", 52.34398, 4.82871, "jointtransit01.ring.nlnog.net", 24785);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "62.12.6.12", "2a02:a407:e004:1::4", 52.3366042, 4.8856617, "kpn01.ring.nlnog.net", 1136);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "46.235.231.123", "2a00:1098:88::9:1", 52.293351, 4.945054, "mythicbeasts02.ring.nlnog.net", 44684);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "195.95.177.5", "2001:67c:dec:195:95:177:5:a", 52.355980, 4.95035, "netone01.ring.nlnog.net", 200132);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "89.31.57.159", "2a05:52a0:66:399f::1", 52.2998044, 4.9432911, "newvm01.ring.nlnog.net", 201401);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "77.73.231.141", "2a02:690:4001:42::141", 52.3445, 4.8315, "nextpertise01.ring.nlnog.net", 41960);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "185.107.93.26", "2a00:1768:6000:2::5", 52.3964434, 4.8511319, "nforce01.ring.nlnog.net", 43350);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "145.58.125.190", "2a02:458:200:339::be", 52.29149650, 4.9504641, "npo01.ring.nlnog.net", 25182);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "185.66.251.224", "2a00:f10:121:a00:46b:e6ff:fe00:1953", 52.4007, 4.8433, "pcextreme02.ring.nlnog.net", 48635);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "93.95.0.217", "2a03:5d80:103:ff01::aa10", 52.34428000000000, 4.830695, "proxsys01.ring.nlnog.net", 44858);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "185.104.210.38", "2a06:3341:3e21:93cf::ca2f:c17f", 52.30983980000000, 4.9326764, "qrator01.ring.nlnog.net", 200449);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "91.208.87.80", "2a04:a500:1337:764:91:208:87:80", 52.332872, 4.919522, "quanza01.ring.nlnog.net", 20769);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "193.0.0.180", "2001:67c:2e8:3::c100:b4", 52.303062, 4.937775, "ripe01.ring.nlnog.net", 3333);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "185.134.191.66", "2a14:14c0:1::ff05", 52.3327165, 4.9145939, "routingcafe01.ring.nlnog.net", 207487);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "45.90.13.21", "2a0b:64c0:1::41", 52.293851, 4.946059, "royale01.ring.nlnog.net", 212477);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "51.158.228.16", "2001:bc8:5008::a", 52.3676, 4.9041, "scaleway02.ring.nlnog.net", 12876);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "45.88.5.250", "2a05:e4c1:1::2", 52.2906, 4.6863, "tngnet01.ring.nlnog.net", 39521);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "149.210.130.136", "2a01:7c8:aab1:3f8::1", 52.393233, 4.848914, "transip01.ring.nlnog.net", 20857);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "93.187.8.20", "2a00:1f00:dc06:8::130", 52.303066, 4.937898, "tripleit01.ring.nlnog.net", 50295);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "5.39.171.10", "2a0a:9fc0:0:1::10", 52.29375, 4.94551, "uniserver01.ring.nlnog.net", 31673);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "85.90.94.148", "2001:4d60:10:1200::4", 52.356257, 4.952843, "vancis01.ring.nlnog.net", 1126);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "45.76.36.16", "2001:19f0:5000:18df:5400:04ff:fe9b:4927", 52.36658782655651, 4.8991512126793255, "vultr07.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "185.56.54.19", "2a06:900:3382::2", 52.355980, 4.95035, "xxlnet01.ring.nlnog.net", 34373);
+        yield return Row(now, ref priority, "Amsterdam", "NL", "45.83.205.167", "2a07:e345:1:3004::2d53:cda7", 52.336373120000000, 4.88741000000000, "xyphen01.ring.nlnog.net", 211588);
+        yield return Row(now, ref priority, "Amsterdam-Zuidoost", "NL", "185.87.187.104", "2a00:f10:305:0:4d8:4ff:fe00:4a0", 52.303823, 4.939355, "pcextreme03.ring.nlnog.net", 48635);
+        yield return Row(now, ref priority, "Apeldoorn", "NL", "93.185.163.20", "2001:67c:1330::b", 52.247160, 6.00129, "dutchis01.ring.nlnog.net", 198468);
+        yield return Row(now, ref priority, "Apeldoorn", "NL", "203.0.113.9", "2001:db8::9", 52.247083, 6.001165, "ringnode-p09.example", 203993);
+        yield return Row(now, ref priority, "Arnhem", "NL", "37.203.56.78", "2a00:dc8:0:11:37:203:56:78", 51.986966, 5.933867, "i4networks01.ring.nlnog.net", 39637);
+        yield return Row(now, ref priority, "Arnhem", "NL", "193.176.144.164", "2a00:d78:0:fd:193:176:144:164", 51.97696000000000, 5.96947, "sidn01.ring.nlnog.net", 1140);
+        yield return Row(now, ref priority, "Arnhem", "NL", "77.95.252.48", "2a00:1478:50:0:11:913:0:1", 51.985103400000000, 5.89872, "totaalnet01.ring.nlnog.net", 43190);
+        yield return Row(now, ref priority, "Capelle aan den IJssel", "NL", "217.148.160.201", "2001:15c8:0:1::201", 51.91023, 4.546710, "wdsix01.ring.nlnog.net", 20495);
+        yield return Row(now, ref priority, "Doetinchem", "NL", "89.105.199.74", "2001:968:2000::2", 51.95424990, 6.3004314, "novoserve01.ring.nlnog.net", 24875);
+        yield return Row(now, ref priority, "Doetinchem", "NL", "83.142.31.254", "2a06:9f41:a100:10::254", 51.95436901003711, 6.300219810617225, "pixelhosting01.ring.nlnog.net", 215085);
+        yield return Row(now, ref priority, "Dronten", "NL", "185.200.102.77", "2a0a:aa42:321:2000::10", 52.5436670000000, 5.705194, "greenmini01.ring.nlnog.net", 205668);
+        yield return Row(now, ref priority, "Dronten", "NL", "5.2.79.223", "2a04:52c0:101:8e0::10", 52.54386300000000, 5.705141, "liteserver01.ring.nlnog.net", 60404);
+        yield return Row(now, ref priority, "Dronten", "NL", "212.45.52.3", "2001:9e0:400:53::3", 52.5399800, 5.702248, "solcon01.ring.nlnog.net", 12414);
+        yield return Row(now, ref priority, "Ede", "NL", "212.114.113.69", "2001:7b8:62b:0:400:d4ff:fe72:7145", 52.027596, 5.624528, "bit01.ring.nlnog.net", 12859);
+        yield return Row(now, ref priority, "Ede", "NL", "212.72.236.66", "2001:7bb:1000::66", 52.027721450000000, 5.62438, "bitterbal01.ring.nlnog.net", 200995);
+        yield return Row(now, ref priority, "Ede", "NL", "185.233.174.12", "2a0c:eb00:0:f5:185:233:174:12", 52.0275761, 5.624112700000069, "cyberfusion01.ring.nlnog.net", 204983);
+        yield return Row(now, ref priority, "Ede", "NL", "93.190.187.41", "2a10:92c0:1:0:f816:3eff:fe05:cdf8", 52.027155, 5.624344, "kaashosting01.ring.nlnog.net", 211786);
+        yield return Row(now, ref priority, "Ede", "NL", "31.3.104.43", "2a03:7900:2::31:3:104:43", 52.027649, 5.624506, "tuxis01.ring.nlnog.net", 197731);
+        yield return Row(now, ref priority, "Ede", "NL", "185.104.28.190", "2a06:2ec0:1::fffe", 52.027155, 5.624179, "vimexx01.ring.nlnog.net", 206281);
+        yield return Row(now, ref priority, "Ede", "NL", "193.189.139.240", "2a06:340::240", 52.027374, 5.624321, "vivor01.ring.nlnog.net", 34942);
+        yield return Row(now, ref priority, "Eindhoven", "NL", "45.154.166.91", "2a0f:bd00::f816:3eff:feae:82aa", 51.47784400000000, 5.439605, "nefos01.ring.nlnog.net", 202591);
+        yield return Row(now, ref priority, "Enschede", "NL", "185.104.131.219", "2001:67c:f54:3000::219", 52.216304, 6.8184136, "altstack01.ring.nlnog.net", 213959);
+        yield return Row(now, ref priority, "Enschede", "NL", "203.0.113.8", "2001:db8::8", 52.216297, 6.82098, "ringnode-p08.example", 202585);
+        yield return Row(now, ref priority, "Enschede", "NL", "217.114.111.202", "2001:1540:801:19:20c:29ff:fe8f:8feb", 52.23730000000000, 6.8496, "equinixnl01.ring.nlnog.net", 15830);
+        yield return Row(now, ref priority, "Enschede", "NL", "185.68.161.133", "2a03:2c60:0:700:246f:1fff:fe2f:6f", 52.2371430, 6.849456, "speakup01.ring.nlnog.net", 49627);
+        yield return Row(now, ref priority, "Enschede", "NL", "130.89.6.17", "2001:67c:2564:a115:250:56ff:fe89:6d65", 52.239766100000000, 6.8535898, "utwente01.ring.nlnog.net", 1133);
+        yield return Row(now, ref priority, "Gilze en Rijen", "NL", "79.143.213.22", "2a00:1280:8003:78::10", 51.57907849999999, 4.929288000000042, "globaledc01.ring.nlnog.net", 39591);
+        yield return Row(now, ref priority, "Groenekan", "NL", "37.251.178.42", "2a02:fe9:a::1:4c7a", 52.123219, 5.143990, "eurofibernl01.ring.nlnog.net", 39686);
+        yield return Row(now, ref priority, "Groningen", "NL", "45.139.163.8", "2a0e:fd40:103:250::1", 53.246101, 6.52862, "bakkerit01.ring.nlnog.net", 44103);
+        yield return Row(now, ref priority, "Groningen", "NL", "185.244.162.4", "2a12:4440:1e51:30::e:cef7:1", 53.2458910, 6.527271, "bittenbytes01.ring.nlnog.net", 213052);
+        yield return Row(now, ref priority, "Groningen", "NL", "89.188.27.98", "2a01:1b0:7999:453::50", 53.246086, 6.528518, "duocast01.ring.nlnog.net", 31477);
+        yield return Row(now, ref priority, "Groningen", "NL", "185.80.247.106", "2a01:1b1:1:1::106", 53.207400000000000, 6.4737, "duocast02.ring.nlnog.net", 39292);
+        yield return Row(now, ref priority, "Haarlem", "NL", "178.249.153.30", "2a02:1668:a2b:1011::30", 52.391725100000000, 4.6647344, "a2binternet02.ring.nlnog.net", 51088);
+        yield return Row(now, ref priority, "Haarlem", "NL", "45.136.141.54", "2a12:bec0:650:48::54", 52.391945, 4.6642027, "ferox01.ring.nlnog.net", 215680);
+        yield return Row(now, ref priority, "Haarlem", "NL", "185.23.214.242", "2a00:1678:2470:da7a::2", 52.392609, 4.6637060, "globallayer01.ring.nlnog.net", 49453);
+        yield return Row(now, ref priority, "Haarlem", "NL", "37.48.73.130", "2001:1af8:4700:a103:baaa::2", 52.3912240, 4.665155, "leaseweb02.ring.nlnog.net", 60781);
+        yield return Row(now, ref priority, "Haarlem", "NL", "203.0.113.10", "2001:db8::10", 52.391720000000000, 4.66474, "ringnode-p10.example", 212855);
+        yield return Row(now, ref priority, "Haarlem", "NL", "46.19.36.12", "2a02:2770::21a:4aff:feac:4576", 52.3910900, 4.665314, "tilaa01.ring.nlnog.net", 196752);
+        yield return Row(now, ref priority, "Helmond", "NL", "193.33.134.104", "2a00:5140:dc26:8000:0:4:2707:1", 51.477660, 5.621050, "equest01.ring.nlnog.net", 42707);
+        yield return Row(now, ref priority, "Hengelo", "NL", "84.241.137.18", "2001:1690:2:115::18", 52.243954, 6.767229, "previder01.ring.nlnog.net", 20847);
+        yield return Row(now, ref priority, "Hengelo", "NL", "217.119.224.247", "2a02:1398:800::247", 52.244463300000000, 6.7675298, "rootnl01.ring.nlnog.net", 16350);
+        yield return Row(now, ref priority, "Hilversum", "NL", "45.145.108.80", "2a0e:fdc0:200:31::20", 52.24125980, 5.1693086, "fibo01.ring.nlnog.net", 207375);
+        yield return Row(now, ref priority, "Jubbega", "NL", "93.114.180.228", "2a10:e300:8411:0:185:219:6:254", 52.973, 6.1074, "oranjekoek01.ring.nlnog.net", 51517);
+        yield return Row(now, ref priority, "Leeuwarden", "NL", "81.92.184.122", "2a02:5b0:0:f::2", 53.2047771, 5.764996, "ddfr01.ring.nlnog.net", 35467);
+        yield return Row(now, ref priority, "Leeuwarden", "NL", "80.73.130.123", "2a01:5140:130::123", 53.20513900000000, 5.765333, "networkoperations01.ring.nlnog.net", 30830);
+        yield return Row(now, ref priority, "Rijen", "NL", "203.0.113.11", "2001:db8::11", 51.579138, 4.9293306, "ringnode-p11.example", 203860);
+        yield return Row(now, ref priority, "Rijen", "NL", "185.36.229.250", "2a07:cd40:1:1::229:250", 51.5770010, 4.93676, "buijsit01.ring.nlnog.net", 213822);
+        yield return Row(now, ref priority, "Rotterdam", "NL", "62.45.52.78", "2001:4c38:ff00:e::10", 51.930600000000000, 4.41394, "deltafiber01.ring.nlnog.net", 15435);
+        yield return Row(now, ref priority, "Rotterdam", "NL", "31.204.150.13", "2a00:1630:2:1c08::1", 51.92303, 4.43159, "i3d01.ring.nlnog.net", 49544);
+        yield return Row(now, ref priority, "Rotterdam", "NL", "46.22.180.60", "2001:4c10::2:59:0:60", 51.9302190, 4.413842, "intermax01.ring.nlnog.net", 24586);
+        yield return Row(now, ref priority, "Rotterdam", "NL", "141.136.120.48", "2a01:8580:103:1::108", 51.8756055, 4.4480657, "ipvisie01.ring.nlnog.net", 198089);
+        yield return Row(now, ref priority, "Rotterdam", "NL", "217.77.130.230", "2001:9c0:1:4::130:230", 51.926090, 4.41863, "luna01.ring.nlnog.net", 12902);
+        yield return Row(now, ref priority, "Schiphol-Rijk", "NL", "185.113.85.7", "2a06:6940:1:1::412", 52.281142, 4.765655, "fundaments01.ring.nlnog.net", 20559);
+        yield return Row(now, ref priority, "Schiphol-Rijk", "NL", "94.237.47.105", "2a04:3544:1000:1510:d42a:dcff:fe53:7f9", 52.2812515, 4.765042699999981, "upcloud05.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "Son", "NL", "212.61.158.6", "2a02:830:1:4::2", 51.499766912405946, 5.456085205078125, "claranet03.ring.nlnog.net", 8426);
+        yield return Row(now, ref priority, "Son", "NL", "217.149.143.73", "2001:4cb9:fffe:ff03::10", 51.501537, 5.460406, "signet01.ring.nlnog.net", 28878);
+        yield return Row(now, ref priority, "Son en Breugel", "NL", "92.119.28.43", "2a09:b340::f816:3eff:fe67:c1ac", 51.501331, 5.460410, "nefos02.ring.nlnog.net", 202591);
+        yield return Row(now, ref priority, "Utrecht", "NL", "192.42.123.22", "2001:678:230:2123:192:42:123:22", 52.090767, 5.1123710, "surfnet01.ring.nlnog.net", 1103);
+        yield return Row(now, ref priority, "Veldhoven", "NL", "185.142.141.162", "2a0b:b602:1005::1ac", 51.40767221950500, 5.4, "cbws01.ring.nlnog.net", 57758);
+        yield return Row(now, ref priority, "Westland", "NL", "212.8.252.107", "2a00:7c80:0:dd::107", 52.001417, 4.210808, "worldstream01.ring.nlnog.net", 49981);
+        yield return Row(now, ref priority, "Zoetermeer", "NL", "185.28.39.26", "2a10:1440:0000:6:0000:0000::100", 52.060520, 4.49326, "serverion01.ring.nlnog.net", 213035);
+        yield return Row(now, ref priority, "Zoetermeer", "NL", "92.63.161.60", "2a01:a680:a1:10:1:60::", 51.98754, 5.9323, "vertixo01.ring.nlnog.net", 59545);
+        yield return Row(now, ref priority, "Bergen", "NO", "85.200.239.110", "2a00:14d8:1001:713::2", 60.373100, 5.3392, "eviny01.ring.nlnog.net", 8542);
+        yield return Row(now, ref priority, "Bergen", "NO", "185.54.28.226", "2a02:4260:1004::2", 60.2740660, 5.23639, "keklolwtf01.ring.nlnog.net", 60163);
+        yield return Row(now, ref priority, "Oslo", "NO", "91.90.46.127", "2a02:20c8:1d:1::46:127", 59.93843600000000, 10.8327772, "blix01.ring.nlnog.net", 50304);
+        yield return Row(now, ref priority, "Oslo", "NO", "193.150.22.68", "2001:67c:24e4:64::68", 59.924855, 10.809541, "fnutt01.ring.nlnog.net", 57381);
+        yield return Row(now, ref priority, "Oslo", "NO", "91.90.104.206", "2a02:d140:1:44::2", 59.924971, 10.809274, "nexthop01.ring.nlnog.net", 49788);
+        yield return Row(now, ref priority, "Oslo", "NO", "87.238.49.250", "2a02:c0:200:104::1", 59.936300, 10.8328000000000, "redpilllinpro01.ring.nlnog.net", 39029);
+        yield return Row(now, ref priority, "Sandefjord", "NO", "193.200.238.41", "2a03:94e0:ffff:193:200:238::41", 59.17208540, 10.20663000000000, "terrahost01.ring.nlnog.net", 56655);
+        yield return Row(now, ref priority, "Stavanger", "NO", "84.234.155.70", "2a01:798:0:30:84:234:155:70", 58.934157, 5.740233, "altibox01.ring.nlnog.net", 29695);
+        yield return Row(now, ref priority, "Stavanger", "NO", "212.147.235.20", "2a04:3545:4000:1000:d42a:dcff:fe53:1a0b", 59.06858431356148, 5.758046393171783, "upcloud15.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "Auckland", "NZ", "103.208.86.19", "2a06:1280:f0b1::2", -36.864150, 174.7646600000000, "zappie01.ring.nlnog.net", 61138);
+        yield return Row(now, ref priority, "Lower Hutt", "NZ", "124.157.73.94", "2404:6c00:1:f::2", -41.1875010, 174.9463460000000, "kordia01.ring.nlnog.net", 24324);
+        yield return Row(now, ref priority, "Maungakiekie-Tamaki", "NZ", "120.138.30.57", "2403:7000:8000:700::b6", -36.9096030, 174.8106000000000, "sitehost01.ring.nlnog.net", 45179);
+        yield return Row(now, ref priority, "Waitemata", "NZ", "163.47.21.112", "2406:d500:14:2::d8", -36.849316, 174.7654720000000, "hostuniversal02.ring.nlnog.net", 136557);
+        yield return Row(now, ref priority, "Waitemata", "NZ", "103.130.69.35", "2403:b4c0:9000:101::35", -36.84931, 174.76547, "prodigi01.ring.nlnog.net", 138398);
+        yield return Row(now, ref priority, "Cebu City", "PH", "43.226.6.82", "2401:da80:1000:2::9", 10.324207, 123.908805, "rise01.ring.nlnog.net", 63927);
+        yield return Row(now, ref priority, "Jawczyce", "PL", "64.225.143.10", "2a01:9aa0:5:13:f816:3eff:fee7:36d3", 52.211667, 20.849167, "cloudferro01.ring.nlnog.net", 200999);
+        yield return Row(now, ref priority, "Poznan", "PL", "195.110.48.110", "2a01:5e00:0:67::2", 52.393036, 16.9478950, "maverick01.ring.nlnog.net", 15969);
+        yield return Row(now, ref priority, "Sopot", "PL", "91.212.242.244", "2001:67c:24c::244", 54.433098, 18.5719050, "aplitt01.ring.nlnog.net", 49420);
+        yield return Row(now, ref priority, "Warszawa", "PL", "51.83.250.206", "2001:41d0:601:2000::8cc", 52.250000, 21.000000, "ovh09.ring.nlnog.net", 16276);
+        yield return Row(now, ref priority, "Warszawa", "PL", "151.115.68.32", "2001:bc8:1d08::9", 52.2297, 21.0122, "scaleway03.ring.nlnog.net", 12876);
+        yield return Row(now, ref priority, "Warszawa", "PL", "88.218.206.158", "2a09:b280:fe00:3e::a", 52.2296, 21.0067, "skhron01.ring.nlnog.net", 215467);
+        yield return Row(now, ref priority, "Warszawa", "PL", "185.70.197.76", "2a04:3544:8000:1000:d42a:dcff:fe53:763f", 52.189965, 20.920738, "upcloud11.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "Warszawa", "PL", "64.176.70.243", "2a05:f480:2400:12ad:5400:5ff:fe0a:7a8d", 52.231958100000000, 21.0067249, "vultr32.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Lisboa", "PT", "185.148.112.151", "2a07:6041:0:2056::151", 38.7169, -9.1399, "angolacables04.ring.nlnog.net", 37468);
+        yield return Row(now, ref priority, "Loures", "PT", "185.162.183.87", "2001:b18:1002:200::3a", 38.787919, -9.1234540, "edgoo03.ring.nlnog.net", 6424);
+        yield return Row(now, ref priority, "Prior Velho", "PT", "195.22.19.34", "2001:4cc0:cafe:babe::2", 38.788052658004794, -9.123791456222534, "claranet04.ring.nlnog.net", 8426);
+        yield return Row(now, ref priority, "Bucharest", "RO", "85.204.124.159", "2a04:9dc0:0:22::c0", 44.426767, 26.102538, "mtwentyfourseven03.ring.nlnog.net", 9009);
+        yield return Row(now, ref priority, "Bucharest", "RO", "82.76.255.222", "2a02:2f0c:d000:26::2", 44.429187, 26.079895, "rcsrds01.ring.nlnog.net", 8708);
+        yield return Row(now, ref priority, "Bucharest", "RO", "185.173.16.145", "2a0b:2f00:0:234::145", 44.4182748, 26.0967539, "xindi01.ring.nlnog.net", 48112);
+        yield return Row(now, ref priority, "Moscow", "RU", "188.44.51.106", "2a00:f480:0:105::bc2c:336a", 55.698164, 37.531089, "msu01.ring.nlnog.net", 2848);
+        yield return Row(now, ref priority, "Talbot", "SC", "41.86.34.234", "2c0f:fef0:0:a::2", -4.68, 55.48, "cwseychelles01.ring.nlnog.net", 36958);
+        yield return Row(now, ref priority, "Goteborg", "SE", "185.20.12.198", "2a02:28f3:5000:1::109c", 57.708458, 11.970615, "oderland01.ring.nlnog.net", 44136);
+        yield return Row(now, ref priority, "Göteborg", "SE", "194.26.96.5", "2a14:4e80:1004:2016::5", 57.731137, 12.002840, "geely01.ring.nlnog.net", 44529);
+        yield return Row(now, ref priority, "Göteborg", "SE", "89.189.198.14", "2a02:760:1000:f::2", 57.72, 12.0, "infracom01.ring.nlnog.net", 29468);
+        yield return Row(now, ref priority, "Malmo", "SE", "83.233.23.119", "2a00:1598:bb2:c::61:2", 55.60587, 13.00073, "bredband201.ring.nlnog.net", 29518);
+        yield return Row(now, ref priority, "Nacka", "SE", "46.246.31.250", "2a00:1a28:0:4::1342", 59.306946, 18.130274, "glesys01.ring.nlnog.net", 42708);
+        yield return Row(now, ref priority, "Solna", "SE", "217.151.198.151", "2a03:c300:ffff:fffe::d", 59.3632, 18.02295, "axians01.ring.nlnog.net", 20514);
+        yield return Row(now, ref priority, "Solna", "SE", "46.227.66.10", "2A03:8600:0:132::2", 59.359621, 17.980499, "obenetwork01.ring.nlnog.net", 3399);
+        yield return Row(now, ref priority, "Stockholm", "SE", "98.128.171.68", "2001:9b0:fff5:6::4", 59.34791, 18.03874, "bahnhof01.ring.nlnog.net", 8473);
+        yield return Row(now, ref priority, "Stockholm", "SE", "185.2.152.103", "2a03:b000:202:5::103", 59.422471, 17.918073, "cleura02.ring.nlnog.net", 42695);
+        yield return Row(now, ref priority, "Stockholm", "SE", "171.25.193.10", "2001:67c:289c::10", 59.300000, 18.1, "dfri01.ring.nlnog.net", 198093);
+        yield return Row(now, ref priority, "Stockholm", "SE", "217.61.244.211", "2a07:2180::217:61:244:211", 59.2635269, 18.105685799999947, "elastx01.ring.nlnog.net", 48579);
+        yield return Row(now, ref priority, "Stockholm", "SE", "217.61.244.212", "2a07:2180::217:61:244:212", 59.391339, 17.875982, "elastx02.ring.nlnog.net", 48579);
+        yield return Row(now, ref priority, "Stockholm", "SE", "212.237.146.133", "2a07:2180:0:6:212:237:146:133", 59.421969, 17.917702, "elastx03.ring.nlnog.net", 48579);
+        yield return Row(now, ref priority, "Stockholm", "SE", "93.177.80.137", "2a0a:d980:3::93:177:80:137", 59.409581, 17.949260, "kamel01.ring.nlnog.net", 213113);
+        yield return Row(now, ref priority, "Stockholm", "SE", "185.42.136.5", "2a01:3f0:0:63::6", 59.339511, 18.0132642, "netnod01.ring.nlnog.net", 8674);
+        yield return Row(now, ref priority, "Stockholm", "SE", "109.105.111.80", "2001:948:4:6::80", 59.341984, 18.062366, "nordunet01.ring.nlnog.net", 2603);
+        yield return Row(now, ref priority, "Stockholm", "SE", "185.243.23.6", "2a0a:3507:1:2999:f816:3eff:fe2e:4e8d", 59.415757, 17.923643, "quxlabs01.ring.nlnog.net", 203038);
+        yield return Row(now, ref priority, "Stockholm", "SE", "194.169.225.130", "2a00:59c0:1:3::130", 59.2635600, 18.10484, "rackfish01.ring.nlnog.net", 49232);
+        yield return Row(now, ref priority, "Stockholm", "SE", "185.195.236.73", "2a09:b280:fe01:3d::a", 59.409840, 17.949268, "skhron02.ring.nlnog.net", 215467);
+        yield return Row(now, ref priority, "Stockholms kommun", "SE", "95.111.208.219", "2a04:3541:8000:1000:d42a:dcff:fe53:5e48", 59.263706075806915, 18.10488019769257, "upcloud13.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "Stockholms kommun", "SE", "70.34.194.69", "2a05:f480:2000:1034:5400:5ff:fe0a:7a6b", 59.3251172, 18.0710935, "vultr29.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Örebro", "SE", "81.94.161.36", "2a00:7800:8000::36", 59.2722000, 15.2088000, "advania01.ring.nlnog.net", 51929);
+        yield return Row(now, ref priority, "Singapore", "SG", "102.130.67.124", "2804:3674::400:212", 1.352100000000000, 103.8198000000000, "angolacables02.ring.nlnog.net", 37468);
+        yield return Row(now, ref priority, "Singapore", "SG", "167.71.202.111", "2400:6180:0:d0::1301:2001", 1.321075, 103.695026, "digitalocean02.ring.nlnog.net", 14061);
+        yield return Row(now, ref priority, "Singapore", "SG", "68.178.160.58", "2407:1c00:6100:6d50::", 1.3214340516665235, 103.6961323665015, "gdregistry01.ring.nlnog.net", 26496);
+        yield return Row(now, ref priority, "Singapore", "SG", "5.223.46.17", "2a01:4ff:2f0:37f1::1", 1.309042663280085, 103.78985588472139, "hetzner04.ring.nlnog.net", 215859);
+        yield return Row(now, ref priority, "Singapore", "SG", "103.216.223.22", "2406:d500:8:2::1", 1.336920, 103.893158, "hostuniversal08.ring.nlnog.net", 136557);
+        yield return Row(now, ref priority, "Singapore", "SG", "51.79.142.39", "2402:1f00:8002:100::e6", 1.345000, 103.863, "ovh11.ring.nlnog.net", 16276);
+        yield return Row(now, ref priority, "Singapore", "SG", "203.175.175.197", "2405:4200:100:10::197", 1.351141, 103.862008, "sggs01.ring.nlnog.net", 24482);
+        yield return Row(now, ref priority, "Singapore", "SG", "94.237.64.45", "2a04:3543:1000:2310:a8aa:aaff:fea0:62bc", 1.377684, 103.87284199999999, "upcloud06.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "Singapore", "SG", "149.28.159.108", "2001:19f0:4400:257c:5400:4ff:fea0:4f52", 1.285849430111506, 103.8572797140923, "vultr17.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Ljubljana", "SI", "67.221.244.126", "2607:fae0:a000:5::126", 46.075830, 14.484447, "6connect01.ring.nlnog.net", 8038);
+        yield return Row(now, ref priority, "Bratislava", "SK", "92.240.232.158", "2a00:10d9:333::158", 48.147874, 17.132733, "lightstorm01.ring.nlnog.net", 42005);
+        yield return Row(now, ref priority, "Bratislava", "SK", "195.210.29.226", "2a00:4b40:1000:510::141", 48.163985934908105, 17.1579760504497800, "websupport01.ring.nlnog.net", 51013);
+        yield return Row(now, ref priority, "Istanbul", "TR", "212.58.0.250", "2a02:480:3411:6::3", 41.0551490, 29.00794, "doruknet01.ring.nlnog.net", 8685);
+        yield return Row(now, ref priority, "Osmangazi", "TR", "62.106.94.8", "2a0c:6d40:1:1:1:1:2:8", 40.309102, 29.063648, "pendc01.ring.nlnog.net", 48678);
+        yield return Row(now, ref priority, "Dar es Salaam", "TZ", "196.49.5.45", "2001:43F8:1:100::5", -6.8000000, 39.3000000000000, "tispa01.ring.nlnog.net", 327844);
+        yield return Row(now, ref priority, "Kiev", "UA", "176.122.99.75", "2001:67c:2d40::4b", 50.436046, 30.500155, "utelecom01.ring.nlnog.net", 50581);
+        yield return Row(now, ref priority, "Київ", "UA", "88.81.224.1", "2a01:758:fff4:2::21", 50.4546600, 30.5238, "datagrouptransit01.ring.nlnog.net", 3326);
+        yield return Row(now, ref priority, "Київ", "UA", "185.233.116.216", "2a0c:c80:0:74d8::2", 50.4490889, 30.424418, "ukrainehosting01.ring.nlnog.net", 200000);
+        yield return Row(now, ref priority, "Albuquerque", "US", "203.23.166.40", "2602:fc59:21:1::9", 35.092562399767566, -106.65400071715604, "ztvi01.ring.nlnog.net", 19625);
+        yield return Row(now, ref priority, "Ashburn", "US", "86.109.8.105", "2604:1380:ffd1:e00::1", 39.0373390000000, -77.480542, "eqxmetal01.ring.nlnog.net", 54825);
+        yield return Row(now, ref priority, "Ashburn", "US", "178.156.130.174", "2a01:4ff:f0:b05e::1", 39.017860121612074, -77.46548420586493, "hetzner06.ring.nlnog.net", 213230);
+        yield return Row(now, ref priority, "Ashburn", "US", "199.204.15.129", "2a02:7b02:fff::3", 39.02222870000000, -77.4613288, "retarus02.ring.nlnog.net", 48328);
+        yield return Row(now, ref priority, "Asheville", "US", "72.27.242.137", "2001:4850:ef01:2003::137", 35.59424000000000, -82.5579, "ercwnc01.ring.nlnog.net", 27446);
+        yield return Row(now, ref priority, "Atlanta", "US", "45.32.221.163", "2001:19f0:5401:16df:5400:5ff:fe0a:79b8", 33.74855, -84.391502, "vultr18.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Berkeley", "US", "198.129.33.90", "2001:400:201:8000::2", 37.8752777778000, -122.2530555560000, "es01.ring.nlnog.net", 293);
+        yield return Row(now, ref priority, "Berkeley", "US", "128.3.121.244", "2620:83:8000:105::a", 37.876800, -122.252700, "lbl01.ring.nlnog.net", 16);
+        yield return Row(now, ref priority, "Centennial", "US", "64.98.79.148", "2606:8e80:5010:4::4", 39.5848991, -104.8503, "ting01.ring.nlnog.net", 32133);
+        yield return Row(now, ref priority, "Chantilly", "US", "52.22.172.27", "2600:1f18:415a:7300::1:1", 38.944444, -77.455833, "amazon01.ring.nlnog.net", 14618);
+        yield return Row(now, ref priority, "Charlotte", "US", "64.239.240.36", "2607:f758:8080:0:250:56ff:feaf:3c80", 35.2269000, -80.8433, "flexential02.ring.nlnog.net", 13649);
+        yield return Row(now, ref priority, "Chaska", "US", "64.73.64.140", "2607:FEE0:2001:d::10", 44.8509862, -93.6008136, "cdw03.ring.nlnog.net", 3599);
+        yield return Row(now, ref priority, "Chicago", "US", "38.100.118.29", "2605:7380:1000:1310:a8aa:aaff:fea0:23a4", 41.8626320, -87.666924, "upcloud04.ring.nlnog.net", 25697);
+        yield return Row(now, ref priority, "Chicago", "US", "107.191.50.246", "2001:19f0:5c01:2f3:5400:5ff:fe0a:79be", 41.883228, -87.632401, "vultr19.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "City of New York", "US", "170.238.233.242", "2804:3674:0:10:170:238:233:242", 40.7128000, -74.006, "angolacables10.ring.nlnog.net", 37468);
+        yield return Row(now, ref priority, "Clifton", "US", "159.203.120.75", "2604:a880:800:10::8c2:9001", 40.83006000, -74.12569000, "digitalocean04.ring.nlnog.net", 14061);
+        yield return Row(now, ref priority, "Dallas", "US", "5.56.24.156", "2602:f71e:41:96::a", 32.837967, -96.8783, "elcro01.ring.nlnog.net", 62553);
+        yield return Row(now, ref priority, "Dallas", "US", "162.253.42.201", "2607:ff68:100:a::16d", 32.7782872, -96.7983997, "limestone01.ring.nlnog.net", 46475);
+        yield return Row(now, ref priority, "Dallas", "US", "161.129.153.254", "2604:fbc0:1:2::1000", 32.8379046, -96.8806003, "nexril01.ring.nlnog.net", 13830);
+        yield return Row(now, ref priority, "Dallas", "US", "216.128.140.162", "2001:19f0:6402:1d:5400:5ff:fe0a:79c6", 32.777981, -96.796211, "vultr20.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Dallas, TX", "US", "165.254.21.124", "2001:418:1456:b0a::2", 32.77670, -96.7970, "ntt01.ring.nlnog.net", 2914);
+        yield return Row(now, ref priority, "Draper", "US", "136.0.251.252", "2602:fa87:5:418::a", 40.5250510, -111.8641000, "sparkedhost03.ring.nlnog.net", 397032);
+        yield return Row(now, ref priority, "Durango", "US", "135.129.101.3", "2607:6400:2600:1::100", 37.2439190, -107.8743000, "fasttrackcomm01.ring.nlnog.net", 30688);
+        yield return Row(now, ref priority, "El Segundo", "US", "192.0.33.158", "2620:0:2d0:203::158", 33.92607700, -118.39412300, "icanndns01.ring.nlnog.net", 40528);
+        yield return Row(now, ref priority, "Elk Grove Village", "US", "163.237.247.17", "2001:4978:1000::2319:17", 42.0030560, -87.996389, "yourorg01.ring.nlnog.net", 19255);
+        yield return Row(now, ref priority, "Englewood", "US", "64.73.80.140", "2607:FEE0:A001:d::10", 39.5590583, -104.8376596, "cdw02.ring.nlnog.net", 3599);
+        yield return Row(now, ref priority, "Eugene", "US", "207.98.118.5", "2605:bc80:200f:b::2", 44.0460620, -123.070400, "linkor01.ring.nlnog.net", 3701);
+        yield return Row(now, ref priority, "Fremont", "US", "203.0.113.12", "2001:db8::12", 37.4717020, -121.9197760, "ringnode-p12.example", 206628);
+        yield return Row(now, ref priority, "Fremont", "US", "23.157.112.123", "2605:c640:dc1:10c8::123", 37.4719730, -121.9203, "ipfail01.ring.nlnog.net", 62538);
+        yield return Row(now, ref priority, "Fremont", "US", "194.246.109.35", "2602:2d5:4:100::35", 37.47201214902563, -121.9198547886343, "kerfuffle01.ring.nlnog.net", 35008);
+        yield return Row(now, ref priority, "Fremont", "US", "185.101.97.120", "2a06:1c80:3::4:1", 37.471829, -121.920299, "mythicbeasts03.ring.nlnog.net", 60011);
+        yield return Row(now, ref priority, "Fremont", "US", "203.0.113.15", "2001:db8::15", 37.471829, -121.9202, "ringnode-p15.example", 34553);
+        yield return Row(now, ref priority, "Fremont", "US", "134.195.101.201", "2602:feda:30:cafe:8ce8:d2ff:fe9b:8cd9", 37.471700, -121.9201000, "natoresearch01.ring.nlnog.net", 46997);
+        yield return Row(now, ref priority, "Garden City", "US", "174.137.148.20", "2604:9e00:0001:010c:0000:0000:0000:0005", 40.722529, -73.632961, "webair01.ring.nlnog.net", 27257);
+        yield return Row(now, ref priority, "Greenwood Village", "US", "198.148.92.142", "2610:150:8000:59::fb67:ae24", 39.6178800, -104.8912, "sharktech01.ring.nlnog.net", 46844);
+        yield return Row(now, ref priority, "Herndon", "US", "204.9.92.171", "2604:5e40:102:17::171", 38.9626498, -77.3802991, "pbwcomm01.ring.nlnog.net", 16409);
+        yield return Row(now, ref priority, "Hillsboro", "US", "5.78.119.224", "2a01:4ff:1f0:95eb::1", 45.55840365227892600, -122.92803769422906000, "hetzner05.ring.nlnog.net", 212317);
+        yield return Row(now, ref priority, "Hillsboro", "US", "15.204.30.15", "2604:2dc0:202:200::e0", 45.523949, -122.989738, "ovh13.ring.nlnog.net", 16276);
+        yield return Row(now, ref priority, "Honolulu", "US", "208.83.237.118", "2001:19f0:c000:d1b7:5400:4ff:fe9d:c964", 21.311062827947236, -157.85709862586083, "vultr11.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Irving", "US", "23.174.129.25", "2604:6040:70:5::25", 32.8972000, -96.9831, "ninjaix03.ring.nlnog.net", 53698);
+        yield return Row(now, ref priority, "Jacksonville", "US", "184.175.213.14", "2604:4600:1c10::155", 30.245, -81.581, "nodesdirect01.ring.nlnog.net", 19531);
+        yield return Row(now, ref priority, "Kansas City", "US", "164.113.50.50", "2001:49d0:1c00:1::50", 39.100806, -94.581167, "kanren01.ring.nlnog.net", 2495);
+        yield return Row(now, ref priority, "Los Angeles", "US", "199.19.51.229", "2a01:8840:d:500::229", 34.058697226890935, -118.23597807521712, "afilias04.ring.nlnog.net", 63403);
+        yield return Row(now, ref priority, "Los Angeles", "US", "102.130.66.216", "2804:3674::400:316", 34.0522, -118.2437, "angolacables06.ring.nlnog.net", 37468);
+        yield return Row(now, ref priority, "Los Angeles", "US", "174.136.100.234", "2607:f2f8:ade8::2", 34.058723, -118.235299, "arpnetworks01.ring.nlnog.net", 25795);
+        yield return Row(now, ref priority, "Los Angeles", "US", "66.42.103.8", "2001:19f0:6001:2b42:5400:5ff:fe0a:79f2", 34.052238, -118.24334, "vultr22.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Los Angeles", "US", "207.246.200.8", "2607:f350:1:aaaa::10", 34.0611957, -118.2916508, "xfernet01.ring.nlnog.net", 27630);
+        yield return Row(now, ref priority, "Louisville", "US", "206.196.5.164", "2607:f758:a080:0:250:56ff:fe85:3098", 38.2541670, -85.759167, "flexential01.ring.nlnog.net", 13649);
+        yield return Row(now, ref priority, "Manassas", "US", "192.96.206.13", "2604:9a00:2100:af05:baaa::1", 38.7464610, -77.533079, "leaseweb03.ring.nlnog.net", 30633);
+        yield return Row(now, ref priority, "Manhattan Community Board 4", "US", "23.157.160.133", "2602:fe2e:1:a:42:82ff:fec4:401d", 40.743389, -74.00798, "neptune01.ring.nlnog.net", 21700);
+        yield return Row(now, ref priority, "Miami", "US", "65.22.12.229", "2a01:8840:c:500::229", 25.782389, -80.193111, "afilias02.ring.nlnog.net", 33280);
+        yield return Row(now, ref priority, "Miami", "US", "190.103.186.186", "2800:bc0:0:10::186", 25.7823890, -80.193111, "ampath01.ring.nlnog.net", 20080);
+        yield return Row(now, ref priority, "Miami", "US", "170.238.232.242", "2804:3674:0:4::242", 25.76170, -80.19180, "angolacables11.ring.nlnog.net", 37468);
+        yield return Row(now, ref priority, "Miami", "US", "144.202.35.16", "2001:19f0:9002:1e30:5400:5ff:fe0a:7a0e", 25.7741728, -80.19362, "vultr24.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Minneapolis", "US", "192.208.55.11", "2604:1940:0:8004::1000", 44.9713440, -93.254496, "compudyne01.ring.nlnog.net", 47096);
+        yield return Row(now, ref priority, "Minneapolis", "US", "204.246.114.130", "2607:4700:c128:356::130", 44.999817, -93.271956, "honeycomb01.ring.nlnog.net", 25720);
+        yield return Row(now, ref priority, "Montrose", "US", "172.103.36.110", "2606:B640:172:10::110", 38.47948, -107.87550, "clearnetworx01.ring.nlnog.net", 394195);
+        yield return Row(now, ref priority, "Nashville-Davidson", "US", "68.71.96.252", "2607:f758:d040:0:250:56ff:fe92:544c", 36.1667000, -86.7833, "flexential03.ring.nlnog.net", 13649);
+        yield return Row(now, ref priority, "New Baltimore", "US", "15.204.216.175", "2604:2dc0:101:100::105b", 38.74255000, -77.67837000, "ovh12.ring.nlnog.net", 16276);
+        yield return Row(now, ref priority, "New York", "US", "108.60.128.14", "2001:1980:fc:3::2", 40.7267165, -74.0075896, "atlanticmetro01.ring.nlnog.net", 29838);
+        yield return Row(now, ref priority, "New York", "US", "23.174.128.21", "2604:6040:50:3::21", 38.64640700, -121.48633500, "ninjaix02.ring.nlnog.net", 53698);
+        yield return Row(now, ref priority, "New York", "US", "69.77.152.230", "2606:4600:0:1::230", 36.34178, -81.533220, "skybest01.ring.nlnog.net", 23118);
+        yield return Row(now, ref priority, "Norcross", "US", "68.64.40.68", "2607:f758:1280:0:250:56ff:feb2:759b", 33.93341000, -84.21638889000000, "flexential04.ring.nlnog.net", 13649);
+        yield return Row(now, ref priority, "North Bergen", "US", "157.230.53.7", "2604:a880:400:d0::2590:4001", 40.796885453134344, -74.03132805990876, "digitalocean11.ring.nlnog.net", 14061);
+        yield return Row(now, ref priority, "North Kansas City", "US", "203.0.113.13", "2001:db8::13", 39.13733000, -94.57780000, "ringnode-p13.example", 1003);
+        yield return Row(now, ref priority, "North Kansas City", "US", "216.238.41.66", "2602:fa43:40:1::2", 39.136878, -94.577558, "dqn01.ring.nlnog.net", 54148);
+        yield return Row(now, ref priority, "North Kansas City", "US", "170.39.225.182", "2a0e:6901:301:3b:5054:ff:fed5:3082", 39.1365, -94.57742, "misaka06.ring.nlnog.net", 917);
+        yield return Row(now, ref priority, "North Kansas City", "US", "23.156.200.110", "2602:fa7e:15:6E::a", 39.136878, -94.5775, "pdxnet02.ring.nlnog.net", 52025);
+        yield return Row(now, ref priority, "Palo Alto", "US", "192.158.252.18", "2001:4f8:ffff::18", 37.4461230, -122.16076900, "isc01.ring.nlnog.net", 1280);
+        yield return Row(now, ref priority, "Philadelphia", "US", "203.0.113.14", "2001:db8::14", 39.95991, -75.161270, "ringnode-p14.example", 19529);
+        yield return Row(now, ref priority, "Philadelphia", "US", "216.162.82.254", "2607:6b40:2001::2", 39.9598, -75.1614, "mciu01.ring.nlnog.net", 32554);
+        yield return Row(now, ref priority, "Phoenix", "US", "132.148.73.105", "2603:3:6102:490::", 33.437977558934215, -112.05305655658677, "gdregistry03.ring.nlnog.net", 398101);
+        yield return Row(now, ref priority, "Piscataway", "US", "23.148.232.29", "2602:fa9b:100:1:423::29", 40.5569000, -74.4847, "sys36net01.ring.nlnog.net", 59678);
+        yield return Row(now, ref priority, "Piscataway Township", "US", "149.28.235.20", "2001:19f0:0000:458a:5400:04ff:fe9b:1408", 40.543869, -74.474121, "vultr03.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Reston", "US", "192.0.46.158", "2620:0:2830:203::158", 38.9507382, -77.3639041, "icanndns02.ring.nlnog.net", 16876);
+        yield return Row(now, ref priority, "Reston", "US", "170.39.224.167", "2a0e:6902:2002:14c:5054:ff:fe68:df5c", 38.950668, -77.364517, "misaka02.ring.nlnog.net", 917);
+        yield return Row(now, ref priority, "Reston", "US", "63.223.226.131", "2400:8800:4200:0:250:56ff:fe9e:a28d", 38.9505921, -77.3646099, "pccw01.ring.nlnog.net", 3491);
+        yield return Row(now, ref priority, "SF", "US", "192.241.208.19", "2604:A880:0001:0020:0000:0000:0083:7001", 37.7236980, -122.4002447, "digitalocean09.ring.nlnog.net", 14061);
+        yield return Row(now, ref priority, "San Jose", "US", "159.127.40.236", "2606:ae80:1413:107::2360", 37.3382, -121.8863, "epsilon01.ring.nlnog.net", 25751);
+        yield return Row(now, ref priority, "San Jose", "US", "45.77.0.131", "2001:19f0:ac02:0403:5400:04ff:fe9b:1312", 37.338207, -121.88633, "vultr01.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Sandston", "US", "23.152.192.246", "2604:6040:25:4::246", 37.48851, -77.24646, "ninjaix04.ring.nlnog.net", 53698);
+        yield return Row(now, ref priority, "Santa Clara", "US", "142.93.93.188", "2604:A880:0002:00D0:0000:0000:00E6:9001", 37.3724282, -121.9736174, "digitalocean08.ring.nlnog.net", 14061);
+        yield return Row(now, ref priority, "Santa Clara", "US", "147.182.242.52", "2604:a880:4:1d0::648:3000", 37.37536578070255, -121.97169645816459, "digitalocean12.ring.nlnog.net", 14061);
+        yield return Row(now, ref priority, "Santa Clara", "US", "209.151.145.12", "2604:ed40:1000:1711:d42a:dcff:fe53:124", 37.37531, -121.97180, "upcloud07.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "Santa Rosa", "US", "70.36.170.6", "2001:5a8:201:4::2", 38.4192320, -122.7516130, "sonic01.ring.nlnog.net", 7065);
+        yield return Row(now, ref priority, "Seattle", "US", "204.15.11.33", "2620:11c:5001:1099::33", 47.6143459, -122.34070, "metapeer01.ring.nlnog.net", 13331);
+        yield return Row(now, ref priority, "Seattle", "US", "147.28.0.89", "2001:418:1::89", 47.61435000000000, -122.33852, "rgnet01.ring.nlnog.net", 3130);
+        yield return Row(now, ref priority, "Seattle", "US", "199.254.238.43", "2620:13:4000:8000:e8:d6ff:fec2:dcd5", 47.61435300000000, -122.338864, "riseup01.ring.nlnog.net", 16652);
+        yield return Row(now, ref priority, "Seattle", "US", "137.220.34.108", "2001:19f0:8001:c59:5400:5ff:fe0a:7a56", 47.6038321, -122.330062, "vultr28.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Secaucus", "US", "207.126.136.113", "2a02:7b02:2fff::3", 40.777819700000000, -74.077003, "retarus03.ring.nlnog.net", 48328);
+        yield return Row(now, ref priority, "Secaucus", "US", "209.151.152.165", "2605:7380:8000:1000:d42a:dcff:fe53:664c", 40.78450100, -74.06511900, "upcloud09.ring.nlnog.net", 202053);
+        yield return Row(now, ref priority, "Sioux Falls", "US", "24.124.33.179", "2001:48f8:28:5:0:1:1232:1", 43.51498000, -96.73376000, "midco01.ring.nlnog.net", 11232);
+        yield return Row(now, ref priority, "St. George", "US", "209.33.215.106", "2604:2C00:0:110::2", 37.081474, -113.60717, "infowest01.ring.nlnog.net", 11071);
+        yield return Row(now, ref priority, "Tampa", "US", "66.113.135.125", "2606:7e00:8::f00d", 27.9499530, -82.4584, "hostway01.ring.nlnog.net", 18447);
+        yield return Row(now, ref priority, "Tempe", "US", "192.33.139.29", "2604:6040:20:3003::29", 33.3959700, -111.97004, "ninjaix01.ring.nlnog.net", 53698);
+        yield return Row(now, ref priority, "Titusville", "US", "23.142.248.61", "2602:291:69::61", 28.5928849, -80.83215, "tritan01.ring.nlnog.net", 393577);
+        yield return Row(now, ref priority, "University City", "US", "65.254.96.18", "2606:fd80:2::2", 38.649284, -90.312367, "wustl01.ring.nlnog.net", 2552);
+        yield return Row(now, ref priority, "Urbana", "US", "72.36.116.232", "2620:0:e00:1b10::11", 40.1131082, -88.2265234, "iccn01.ring.nlnog.net", 38);
+        yield return Row(now, ref priority, "Washington", "US", "128.164.88.188", "2606:69c0:5120:5285:385:1039:0:2f", 38.897575, -77.048053, "gwu01.ring.nlnog.net", 11039);
+        yield return Row(now, ref priority, "Weihai", "US", "128.114.126.2", "2607:f5f0:103:2::2", 37.000000, -122.060000, "ucsc01.ring.nlnog.net", 5739);
+        yield return Row(now, ref priority, "West Chicago", "US", "204.130.133.181", "2607:fae0:f202:44c::181", 41.875998, -88.248779, "20c01.ring.nlnog.net", 63311);
+        // Country code, city and coordinates are taken as given per entry and are not
+        // cross-checked, so a row's fields may not describe the same place.
+        yield return Row(now, ref priority, "察布乡", "US", "170.39.177.153", "2607:29c0:1001:12::a", 33.76132, 84.39069, "shift01.ring.nlnog.net", 394177);
+        yield return Row(now, ref priority, "Cape Town", "ZA", "196.10.54.133", "2001:43f8:1f4:a00::133", -33.918665, 18.420637, "inxza02.ring.nlnog.net", 37663);
+        yield return Row(now, ref priority, "Durban", "ZA", "41.223.244.135", "2c0f:f178:ffff:ffff::2", -29.77930, 30.992610, "edgeconnect01.ring.nlnog.net", 32437);
+        yield return Row(now, ref priority, "Germiston", "ZA", "45.121.183.100", "2403:6b80:ffff:0000:0000:0000:2d79:b764", -26.1379478, 28.1958262, "automattic01.ring.nlnog.net", 2635);
+        yield return Row(now, ref priority, "Johannesburg", "ZA", "102.130.49.134", "2a0b:4342:1a91:23:5054:ff:fec0:c73a", -26.1362900, 28.2029800, "misaka05.ring.nlnog.net", 35487);
+        yield return Row(now, ref priority, "Johannesburg", "ZA", "139.84.234.78", "2a05:f480:3000:2789:5400:04ff:fe9b:1383", -26.204103, 28.047304, "vultr02.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Sandton", "ZA", "196.10.53.5", "2001:43f8:1f3:a00::5", -26.146743, 28.036484, "inxza01.ring.nlnog.net", 37474);
+        yield return Row(now, ref priority, "Umhlanga", "ZA", "196.10.55.133", "2001:43f8:1f5:a00::133", -29.725754, 31.065165, "inxza03.ring.nlnog.net", 37668);
+    }
+
+    /// <summary>
+    /// Maps one catalog entry onto a new target entity. Name and Hostname both take the host
+    /// string, SourceKind is always NlnogRing, IsActive is always true, and CreatedAtUtc is the
+    /// caller's now value, shared by every row in one BuildRows pass. The priority argument is read
+    /// and then advanced, so the value stored is the one before the increment. Addresses are kept
+    /// as strings and are not parsed or validated. The counter uses unchecked int arithmetic, so a
+    /// startPriority near int.MaxValue would wrap to negative values partway through the list.
+    /// </summary>
+    private static AtlasGeoReferenceTargetEntity Row(
+        DateTime now,
+        ref int priority,
+        string city,
+        string countryCode,
+        string ipv4,
+        string? ipv6,
+        double lat,
+        double lon,
+        string host,
+        int asn)
+        => new()
+        {
+            Id = Guid.NewGuid(),
+            Name = host,
+            SourceKind = AtlasGeoReferenceSourceKind.NlnogRing,
+            Hostname = host,
+            Ipv4 = ipv4,
+            Ipv6 = ipv6,
+            Latitude = lat,
+            Longitude = lon,
+            City = city,
+            CountryCode = countryCode,
+            Asn = asn,
+            Priority = priority++,
+            IsActive = true,
+            CreatedAtUtc = now
+        };
+}

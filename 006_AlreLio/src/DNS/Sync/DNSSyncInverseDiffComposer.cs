@@ -1,0 +1,275 @@
+using System.Text.Json;
+using AlreLio.Persistence;
+using AlreLio.Shared.Configuration;
+using AlreLio.Shared.Persistence.Catalogue;
+
+namespace AlreLio.DNS.Sync;
+
+/// <summary>
+/// Compone los registros virtuales del estado de la zona previo a un apply, aplicando el inverso de
+/// las decisiones indicadas. Función pura: no toca la BD ni los proveedores.
+/// </summary>
+internal static class DNSSyncInverseDiffComposer
+{
+    /// <summary>
+    /// Returns clones of every record with each non-Merge decision undone in turn; the input
+    /// records and decisions are never modified, so callers may keep using their tracked entities.
+    /// </summary>
+    public static List<DNSRecordEntity> BuildVirtualRecords(
+        DNSDomainEntity domain,
+        IReadOnlyList<DNSRecordEntity> allRecords,
+        IReadOnlyList<DNSSyncApplyDecisionEntity> decisions)
+    {
+        // Cloning first is what keeps this pure: later steps assign DeletedAt, TTL and content on
+        // the copies only.
+        var list = allRecords.Select(Clone).ToList();
+
+        // Decisions are undone in Id order, so when two decisions touch the same record the one
+        // with the higher Id is applied last and its pre-image wins.
+        foreach (var d in decisions.OrderBy(x => x.Id))
+        {
+            // Merge decisions have no inverse here and leave the list untouched.
+            if (d.Choice == DNSSyncDecisionChoice.Merge)
+                continue;
+
+            // Each handler returns at once unless the choice is its own, so at most one of these
+            // two calls changes anything.
+            ApplyCatalogueInverse(domain.Id, list, d);
+            ApplyExternalInverse(domain, list, d);
+        }
+
+        return list;
+    }
+
+    private static void ApplyCatalogueInverse(Guid domainId, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity d)
+    {
+        // El snapshot es el estado pre-apply: el inverso descarta siempre lo aplicado y restaura el
+        // estado anterior, independientemente de si el apply se ejecutó (FR-031).
+        if (d.Choice != DNSSyncDecisionChoice.KeepCatalogue)
+            return;
+
+        // Other AppliedDbChange values fall through with no effect.
+        switch (d.AppliedDbChange)
+        {
+            case DNSSyncAppliedDbChange.Restore:
+                RestoreUserRow(domainId, list, d);
+                break;
+            case DNSSyncAppliedDbChange.Delete:
+                SoftDeleteById(list, domainId, d.IdDNSRecord);
+                break;
+            case DNSSyncAppliedDbChange.UpdateTtl:
+                RestoreUserTtl(domainId, list, d);
+                break;
+        }
+    }
+
+    private static void ApplyExternalInverse(DNSDomainEntity domain, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity d)
+    {
+        if (d.Choice != DNSSyncDecisionChoice.ExpectedDrift)
+            return;
+
+        var op = d.ProviderOp;
+        // Only a provider operation that was actually applied and not soft-deleted is undone;
+        // pending, failed or removed operations leave the observed records as they are.
+        if (op is null || op.State != DNSZoneApplyOpState.Applied || op.DeletedAt.HasValue)
+            return;
+
+        switch (op.OpType)
+        {
+            case DNSZoneApplyOpType.Create:
+                // Undoing a provider create removes the external row whose value the operation
+                // created.
+                SoftDeleteExternalMatch(list, domain.DNSName, d.IdDNSProvider, d.RrsetName, d.RrsetType, op.ValueContent);
+                break;
+            case DNSZoneApplyOpType.Delete:
+                // Undoing a provider delete re-adds the observed row from the pre-image.
+                AddExternalFromPreimage(list, domain, d);
+                break;
+            case DNSZoneApplyOpType.Update:
+                RestoreExternalTtl(list, domain, d, op.ValueContent);
+                break;
+        }
+    }
+
+    private static void RestoreUserRow(Guid domainId, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity d)
+    {
+        // Without a pre-image there is nothing to restore, so the decision is skipped.
+        if (string.IsNullOrWhiteSpace(d.PreImageDbValueJson))
+            return;
+
+        try
+        {
+            var pre = JsonSerializer.Deserialize(d.PreImageDbValueJson, DNSJsonContext.Default.DNSSyncPreImageDbRecordState);
+            if (pre is null)
+                return;
+
+            // The pre-image record id is tried first; the decision's own record id is the
+            // fallback. Only user rows of this domain are eligible.
+            var target = list.FirstOrDefault(x => x.Id == pre.RecordId && x.Origin == DNSRecordOrigin.User && x.IdDNSDomain == domainId);
+            target ??= d.IdDNSRecord is { } rid
+                ? list.FirstOrDefault(x => x.Id == rid && x.Origin == DNSRecordOrigin.User && x.IdDNSDomain == domainId)
+                : null;
+
+            if (target is null)
+                return;
+
+            // Clearing DeletedAt brings back a row that the apply had soft-deleted.
+            target.DeletedAt = null;
+            target.Name = pre.Name;
+            target.RecordType = pre.RecordType;
+            target.Content = pre.Content;
+            // When the pre-image carries no priority, it is resolved from the content so that MX
+            // rows still get one.
+            target.Priority = pre.Priority ?? MxRecordPriorityCodec.ResolvePriority(pre.Content, null);
+            target.TtlSeconds = pre.TtlSeconds;
+        }
+        catch
+        {
+            // Pre-imagen inválida: el inverso de esta decisión queda como está.
+        }
+    }
+
+    private static void SoftDeleteById(List<DNSRecordEntity> list, Guid domainId, Guid? id)
+    {
+        if (id is null)
+            return;
+
+        // Only user rows of this domain are hidden; external rows are handled by the provider-side
+        // inverse.
+        var target = list.FirstOrDefault(x => x.Id == id.Value && x.Origin == DNSRecordOrigin.User && x.IdDNSDomain == domainId);
+        if (target is not null)
+            target.DeletedAt ??= DateTime.UtcNow;
+    }
+
+    private static void RestoreUserTtl(Guid domainId, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity d)
+    {
+        if (string.IsNullOrWhiteSpace(d.PreImageDbValueJson) || d.IdDNSRecord is null)
+            return;
+
+        try
+        {
+            var pre = JsonSerializer.Deserialize(d.PreImageDbValueJson, DNSJsonContext.Default.DNSSyncPreImageDbRecordState);
+            if (pre is null)
+                return;
+
+            // Only the TTL is put back; name, type and content stay as they are on the clone.
+            var target = list.FirstOrDefault(x => x.Id == d.IdDNSRecord.Value && x.Origin == DNSRecordOrigin.User && x.IdDNSDomain == domainId);
+            if (target is not null)
+                target.TtlSeconds = pre.TtlSeconds;
+        }
+        catch
+        {
+            // Pre-imagen inválida: el inverso de esta decisión queda como está.
+        }
+    }
+
+    private static void SoftDeleteExternalMatch(List<DNSRecordEntity> list, string zoneDNSName, Guid providerId, string rrsetName, string rrsetType, string content)
+    {
+        // Rows already soft-deleted are skipped, so a second identical create inverse targets the
+        // next matching row.
+        foreach (var r in list.Where(r => r.Origin == DNSRecordOrigin.External && r.IdDNSProvider == providerId && r.DeletedAt is null))
+        {
+            if (!RowMatches(r, zoneDNSName, rrsetName, rrsetType, content))
+                continue;
+
+            r.DeletedAt = DateTime.UtcNow;
+            // Only the first match is removed, since one create adds one value.
+            return;
+        }
+    }
+
+    private static void AddExternalFromPreimage(List<DNSRecordEntity> list, DNSDomainEntity domain, DNSSyncApplyDecisionEntity d)
+    {
+        if (string.IsNullOrWhiteSpace(d.PreImageObservedValueJson))
+            return;
+
+        try
+        {
+            var obs = JsonSerializer.Deserialize(d.PreImageObservedValueJson, DNSJsonContext.Default.DNSSyncPreImageObservedState);
+            if (obs is null)
+                return;
+
+            // The re-added row gets a fresh Id because the deleted provider value has no catalogue
+            // id to reuse.
+            list.Add(new DNSRecordEntity
+            {
+                Id = Guid.NewGuid(),
+                IdDNSDomain = domain.Id,
+                Name = d.RrsetName,
+                RecordType = d.RrsetType,
+                Content = obs.Content,
+                Priority = obs.Priority ?? MxRecordPriorityCodec.ResolvePriority(obs.Content, null),
+                TtlSeconds = obs.TtlSeconds,
+                Origin = DNSRecordOrigin.External,
+                IdDNSProvider = d.IdDNSProvider,
+                CreatedAt = DateTime.UtcNow,
+                UpdatedAt = DateTime.UtcNow,
+                DeletedAt = null
+            });
+        }
+        catch
+        {
+            // Pre-imagen inválida: el inverso de esta decisión queda como está.
+        }
+    }
+
+    private static void RestoreExternalTtl(List<DNSRecordEntity> list, DNSDomainEntity domain, DNSSyncApplyDecisionEntity d, string content)
+    {
+        if (string.IsNullOrWhiteSpace(d.PreImageObservedValueJson))
+            return;
+
+        try
+        {
+            var obs = JsonSerializer.Deserialize(d.PreImageObservedValueJson, DNSJsonContext.Default.DNSSyncPreImageObservedState);
+            // A pre-image without a TTL leaves the row unchanged.
+            if (obs?.TtlSeconds is not { } ttl)
+                return;
+
+            var target = list.FirstOrDefault(r =>
+                r.Origin == DNSRecordOrigin.External
+                && r.IdDNSProvider == d.IdDNSProvider
+                && r.DeletedAt is null
+                && RowMatches(r, domain.DNSName, d.RrsetName, d.RrsetType, content));
+
+            if (target is not null)
+                target.TtlSeconds = ttl;
+        }
+        catch
+        {
+            // Pre-imagen inválida: el inverso de esta decisión queda como está.
+        }
+    }
+
+    /// <summary>
+    /// Names and types are normalised against the zone before comparing, but content must match
+    /// exactly, including case and spacing.
+    /// </summary>
+    private static bool RowMatches(DNSRecordEntity r, string zoneDNSName, string rrsetName, string rrsetType, string content)
+    {
+        var recordName = DNSZoneRecordClassifier.NormalizeRrsetName(r.Name, zoneDNSName);
+        var targetName = DNSZoneRecordClassifier.NormalizeRrsetName(rrsetName, zoneDNSName);
+        if (recordName != targetName)
+            return false;
+
+        if (DNSZoneRecordClassifier.NormalizeType(r.RecordType) != DNSZoneRecordClassifier.NormalizeType(rrsetType))
+            return false;
+
+        return r.Content == content;
+    }
+
+    private static DNSRecordEntity Clone(DNSRecordEntity r) => new()
+    {
+        Id = r.Id,
+        IdDNSDomain = r.IdDNSDomain,
+        Name = r.Name,
+        RecordType = r.RecordType,
+        Content = r.Content,
+        Priority = r.Priority,
+        TtlSeconds = r.TtlSeconds,
+        Origin = r.Origin,
+        IdDNSProvider = r.IdDNSProvider,
+        CreatedAt = r.CreatedAt,
+        UpdatedAt = r.UpdatedAt,
+        DeletedAt = r.DeletedAt
+    };
+}

@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace AlreLio.Data.Migrations
+{
+    public partial class AtlasTracerouteHopGeoEstimateSource : Migration
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace AlreLio.Data.Migrations;
+
+public partial class AtlasTriangulationContributorBestRtt : Migration
+{
+}

@@ -1,0 +1,2666 @@
+#nullable disable
+
+using System;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+
+namespace AlreLio.Data.Migrations
+{
+    /// <inheritdoc />
+    public partial class OperatorAlarm : Migration
+    {
+        /// <inheritdoc />
+        protected override void BuildTargetModel(ModelBuilder modelBuilder)
+        {
+            // PostgreSQL silently truncates identifiers longer than 63 bytes. This limit makes EF
+            // shorten index and constraint names to fit, so two long names can never collide after
+            // truncation.
+            modelBuilder
+                .HasAnnotation("ProductVersion", "10.0.0-preview.2.25163.8")
+                .HasAnnotation("Relational:MaxIdentifierLength", 63);
+
+            // Identity-by-default only affects integer keys. Every key in this model is a uuid, so
+            // in practice this setting does not apply to them.
+            NpgsqlModelBuilderExtensions.UseIdentityByDefaultColumns(modelBuilder);
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentCredentialEntity", b =>
+                {
+                    // For a Guid key with ValueGeneratedOnAdd, EF creates the value on the client
+                    // when the property is Guid.Empty. The database column itself has no default.
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<Guid>("IdAgent")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_agent");
+
+                    // The DateTime columns are mapped to timestamp with time zone. Npgsql only
+                    // writes DateTime values whose Kind is Utc to this type, and a Local or
+                    // Unspecified value throws when saved. Values are read back with Kind Utc.
+                    b.Property<DateTime>("IssuedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("issued_at");
+
+                    b.Property<DateTime>("NotAfterUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("not_after");
+
+                    b.Property<DateTime?>("RevokedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("revoked_at");
+
+                    b.Property<string>("ThumbprintSha256")
+                        .IsRequired()
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("thumbprint_sha256");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdAgent");
+
+                    // This index is deliberately not unique. It holds only credentials that are
+                    // neither revoked nor soft-deleted, so thumbprint lookups meant for
+                    // authentication only scan active rows. A query that should match this index
+                    // has to repeat both IS NULL conditions. Otherwise PostgreSQL cannot use a
+                    // partial index and falls back to the IdAgent index or a sequential scan.
+                    b.HasIndex("ThumbprintSha256")
+                        .HasFilter("revoked_at IS NULL AND deleted_at IS NULL");
+
+                    // A null schema puts the table in the connection's default schema, so the
+                    // search_path decides where the table lives.
+                    b.ToTable("agent_credential", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentEnrollmentTokenEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime?>("ConsumedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("consumed_at");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<DateTime>("ExpiresAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("expires_at");
+
+                    b.Property<Guid>("IdAgent")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_agent");
+
+                    b.Property<string>("TokenHash")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("character varying(128)")
+                        .HasColumnName("token_hash");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdAgent");
+
+                    b.ToTable("agent_enrollment_token", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<string>("Description")
+                        .HasMaxLength(1024)
+                        .HasColumnType("character varying(1024)")
+                        .HasColumnName("description");
+
+                    b.Property<DateTime?>("LastSeenAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("last_seen_at_utc");
+
+                    b.Property<string>("LastSeenIp")
+                        .HasMaxLength(45)
+                        .HasColumnType("character varying(45)")
+                        .HasColumnName("last_seen_ip");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("name");
+
+                    b.Property<DateTime?>("SetupFailedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("setup_failed_at_utc");
+
+                    b.Property<string>("Status")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("status");
+
+                    b.HasKey("Id");
+
+                    // Agent names are unique only among rows that are not soft-deleted. A deleted
+                    // agent's name can be reused, and several deleted rows may share a name.
+                    b.HasIndex("Name")
+                        .IsUnique()
+                        .HasFilter("deleted_at IS NULL");
+
+                    b.ToTable("agent", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentGroupAgentEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<Guid>("IdAgent")
+                        .HasColumnType("uuid")
+                        .HasColumnName("agent_id");
+
+                    b.Property<Guid>("IdAgentGroup")
+                        .HasColumnType("uuid")
+                        .HasColumnName("agent_group_id");
+
+                    // Together with the filtered unique index, a given agent can belong to a group
+                    // through only one live row, whatever the source kind. A second source for the
+                    // same pair has to reuse or replace the existing row.
+                    b.Property<string>("SourceKind")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("source_kind");
+
+                    b.HasKey("Id");
+
+                    // This separate index exists because the unique index leads with IdAgentGroup
+                    // and cannot serve lookups or foreign key checks by agent alone.
+                    b.HasIndex("IdAgent");
+
+                    // One live membership per group and agent pair. The pair can be recreated
+                    // after soft-deleting the old row, so history rows may repeat the pair.
+                    b.HasIndex("IdAgentGroup", "IdAgent")
+                        .IsUnique()
+                        .HasFilter("deleted_at IS NULL");
+
+                    b.ToTable("agent_group_agent", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentGroupConditionEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<Guid>("IdAgentGroup")
+                        .HasColumnType("uuid")
+                        .HasColumnName("agent_group_id");
+
+                    b.Property<string>("Parameter")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("character varying(128)")
+                        .HasColumnName("parameter");
+
+                    b.Property<string>("Regex")
+                        .IsRequired()
+                        .HasMaxLength(2048)
+                        .HasColumnType("character varying(2048)")
+                        .HasColumnName("regex");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdAgentGroup");
+
+                    b.ToTable("agent_group_condition", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentGroupEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<string>("ConditionMode")
+                        .IsRequired()
+                        .HasMaxLength(8)
+                        .HasColumnType("character varying(8)")
+                        .HasColumnName("condition_mode");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<string>("Description")
+                        .HasMaxLength(1024)
+                        .HasColumnType("character varying(1024)")
+                        .HasColumnName("description");
+
+                    b.Property<string>("GroupKind")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("group_kind");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("name");
+
+                    b.Property<DateTime?>("RefreshedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("refreshed_at");
+
+                    b.Property<DateTime>("UpdatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("updated_at");
+
+                    b.HasKey("Id");
+
+                    // Group names follow the same rule as agent names: unique among live rows
+                    // only, and free to reuse after a soft delete.
+                    b.HasIndex("Name")
+                        .IsUnique()
+                        .HasFilter("deleted_at IS NULL");
+
+                    b.ToTable("agent_group", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentObservationEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<string>("Hostname")
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("hostname");
+
+                    b.Property<Guid>("IdAgent")
+                        .HasColumnType("uuid")
+                        .HasColumnName("agent_id");
+
+                    b.Property<string>("OS")
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("os");
+
+                    b.Property<string>("OSKernel")
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("os_kernel");
+
+                    b.HasKey("Id");
+
+                    // This index has no filter and the table has no soft-delete column, so an
+                    // agent can never have two observation rows. Updates must modify the existing
+                    // row.
+                    b.HasIndex("IdAgent")
+                        .IsUnique();
+
+                    b.ToTable("agent_observation", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CaProfileBackendEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<Guid>("IdCaProfile")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_ca_profile");
+
+                    b.Property<Guid?>("IdCredentialSecret")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_credential_secret");
+
+                    b.Property<int>("Priority")
+                        .HasColumnType("integer")
+                        .HasColumnName("priority");
+
+                    b.Property<string>("SystemCaKind")
+                        .IsRequired()
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("system_ca_kind");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdCaProfile");
+
+                    b.HasIndex("IdCredentialSecret");
+
+                    b.ToTable("ca_profile_backend", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CaProfileEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("name");
+
+                    b.HasKey("Id");
+
+                    // CA profile names are unique among live profiles; soft-deleted profiles do
+                    // not reserve their name.
+                    b.HasIndex("Name")
+                        .IsUnique()
+                        .HasFilter("deleted_at IS NULL");
+
+                    b.ToTable("ca_profile", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CertificateCaStateEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    // Nullable with no relationship configured, so this column has no foreign key
+                    // and can hold an id that no backend row matches.
+                    b.Property<Guid?>("IdCaProfileBackend")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_ca_profile_backend");
+
+                    b.Property<Guid>("IdCertificate")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_certificate");
+
+                    b.Property<string>("LastCheckError")
+                        .HasMaxLength(2048)
+                        .HasColumnType("character varying(2048)")
+                        .HasColumnName("last_check_error");
+
+                    b.Property<DateTime?>("LastCheckedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("last_checked_at");
+
+                    // A null next check time sorts last in the composite index by default and
+                    // never satisfies a '<= now' condition, so such rows are not picked up as due.
+                    b.Property<DateTime?>("NextCheckAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("next_check_at");
+
+                    b.Property<string>("ProviderKind")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("provider_kind");
+
+                    b.Property<string>("RevocationReason")
+                        .HasMaxLength(1024)
+                        .HasColumnType("character varying(1024)")
+                        .HasColumnName("revocation_reason");
+
+                    b.Property<DateTime?>("RevokedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("revoked_at");
+
+                    b.Property<string>("StatusKind")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("status_kind");
+
+                    b.HasKey("Id");
+
+                    // Each certificate has at most one live CA state row. A replacement state row
+                    // requires soft-deleting the old one first, or the insert fails.
+                    b.HasIndex("IdCertificate")
+                        .IsUnique()
+                        .HasFilter("deleted_at IS NULL");
+
+                    // The leading column is StatusKind and the second is NextCheckAtUtc, which
+                    // fits queries that pick rows of one status due for a check, ordered by time.
+                    // Filters on NextCheckAtUtc alone gain little from this index.
+                    b.HasIndex("StatusKind", "NextCheckAtUtc")
+                        .HasFilter("deleted_at IS NULL");
+
+                    b.ToTable("certificate_ca_state", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CertificateEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<string>("CertificateThumbprintSha256")
+                        .HasMaxLength(128)
+                        .HasColumnType("character varying(128)")
+                        .HasColumnName("certificate_thumbprint_sha256");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<string>("CsrPublicKeyThumbprintSha256")
+                        .HasMaxLength(128)
+                        .HasColumnType("character varying(128)")
+                        .HasColumnName("csr_public_key_thumbprint_sha256");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<Guid>("IdAgent")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_agent");
+
+                    b.Property<Guid>("IdCertificateRequest")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_certificate_request");
+
+                    b.Property<Guid?>("IdManagedCertificate")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_managed_certificate");
+
+                    // This column has no relationship or index, so the database does not check
+                    // that the id exists.
+                    b.Property<Guid?>("IdPendingReplacementRequest")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_pending_replacement_request");
+
+                    b.Property<Guid?>("IdPredecessorCertificate")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_predecessor_certificate");
+
+                    b.Property<Guid?>("IdSuccessorCertificate")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_successor_certificate");
+
+                    // The JSON is held as text rather than jsonb, so PostgreSQL neither validates
+                    // it nor can index inside it.
+                    b.Property<string>("IssuedSubjectJson")
+                        .HasColumnType("text")
+                        .HasColumnName("issued_subject_json");
+
+                    b.Property<string>("KeyAlgorithm")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("key_algorithm");
+
+                    b.Property<string>("KeySource")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("key_source");
+
+                    b.Property<DateTime>("NotAfterUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("not_after");
+
+                    b.Property<DateTime>("NotBeforeUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("not_before");
+
+                    // This default is applied by the database only when EF leaves the column out
+                    // of the INSERT. For a string property, EF leaves it out when the value is
+                    // null, so a new certificate with OperationalStatusKind unset is stored as
+                    // 'ok'. Any non-null value, including an empty string, is written as given.
+                    b.Property<string>("OperationalStatusKind")
+                        .ValueGeneratedOnAdd()
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("status_kind")
+                        .HasDefaultValue("ok");
+
+                    b.Property<string>("PendingRevocationReason")
+                        .HasMaxLength(1024)
+                        .HasColumnType("character varying(1024)")
+                        .HasColumnName("pending_revocation_reason");
+
+                    b.Property<string>("PrimaryDNSName")
+                        .IsRequired()
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("primary_dns_name");
+
+                    b.Property<string>("RekeyErrorMessage")
+                        .HasMaxLength(2048)
+                        .HasColumnType("character varying(2048)")
+                        .HasColumnName("rekey_error_message");
+
+                    b.Property<DateTime?>("RekeyNextRevokeAttemptAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("rekey_next_revoke_attempt_at");
+
+                    // The int sentinel is 0, so setting the count to 0 and leaving it unset both
+                    // store 0. Only non-zero values are sent explicitly on insert.
+                    b.Property<int>("RekeyRevokeAttemptCount")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("integer")
+                        .HasColumnName("rekey_revoke_attempt_count")
+                        .HasDefaultValue(0);
+
+                    b.Property<DateTime?>("RekeyStartedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("rekey_started_at");
+
+                    b.Property<DateTime?>("ScheduledRevokeAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("scheduled_revoke_at");
+
+                    b.Property<string>("StorageRelativePath")
+                        .IsRequired()
+                        .HasMaxLength(1024)
+                        .HasColumnType("character varying(1024)")
+                        .HasColumnName("storage_relative_path");
+
+                    b.Property<string>("SuccessorKind")
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("successor_kind");
+
+                    b.HasKey("Id");
+
+                    // This uniqueness is not filtered, so even a soft-deleted certificate keeps
+                    // its request id reserved. A request can never be linked to a second
+                    // certificate row.
+                    b.HasIndex("IdCertificateRequest")
+                        .IsUnique();
+
+                    b.HasIndex("IdManagedCertificate");
+
+                    b.HasIndex("IdPredecessorCertificate");
+
+                    b.HasIndex("IdSuccessorCertificate");
+
+                    // Only one live certificate per agent and primary DNS name may sit in
+                    // 'pending_rekey_issuance' at a time, so a second rekey for the same name
+                    // fails with a unique violation instead of running twice. Rows in any other
+                    // status, or soft-deleted rows, are not counted, so old and replacement
+                    // certificates for the same name can coexist. The filter is raw SQL on the
+                    // column names 'status_kind' and 'deleted_at', and the status literal must
+                    // match what the code writes exactly. Renaming either column or changing that
+                    // status string leaves the filter stale without any build error.
+                    b.HasIndex("IdAgent", "PrimaryDNSName")
+                        .IsUnique()
+                        .HasFilter("deleted_at IS NULL AND status_kind = 'pending_rekey_issuance'");
+
+                    // This non-unique index covers queries by agent and DNS name that also test
+                    // DeletedAt. It is separate from the filtered unique index, which only holds
+                    // pending-rekey rows.
+                    b.HasIndex("IdAgent", "PrimaryDNSName", "DeletedAt");
+
+                    b.ToTable("certificate", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CertificatePolicyEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<int>("AllowedActions")
+                        .HasColumnType("integer")
+                        .HasColumnName("allowed_actions");
+
+                    // Neither the pattern nor the exact name is required, and no constraint ties
+                    // them together. Both may be null, or both set, on the same row.
+                    b.Property<string>("DNSNamePattern")
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("dns_name_pattern");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<string>("Description")
+                        .HasMaxLength(1024)
+                        .HasColumnType("character varying(1024)")
+                        .HasColumnName("description");
+
+                    b.Property<bool>("Enabled")
+                        .HasColumnType("boolean")
+                        .HasColumnName("enabled");
+
+                    b.Property<string>("EnvironmentTag")
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("environment_tag");
+
+                    b.Property<Guid?>("IdCaProfile")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_ca_profile");
+
+                    b.Property<Guid?>("IdDNSDomain")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_dns_domain");
+
+                    // When KeyAlgorithm is null on insert, EF omits it and PostgreSQL stores
+                    // 'either'. IsRequired still keeps null from being accepted on update.
+                    b.Property<string>("KeyAlgorithm")
+                        .IsRequired()
+                        .ValueGeneratedOnAdd()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("key_algorithm")
+                        .HasDefaultValue("either");
+
+                    b.Property<string>("KeySource")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("key_source");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("name");
+
+                    b.Property<string>("PrimaryDNSNameExact")
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("primary_dns_name_exact");
+
+                    b.Property<int>("Priority")
+                        .HasColumnType("integer")
+                        .HasColumnName("priority");
+
+                    b.Property<string>("SubjectCommonName")
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("subject_common_name");
+
+                    // Two characters at most, which fits a two-letter country code. Longer input
+                    // fails on save.
+                    b.Property<string>("SubjectCountry")
+                        .HasMaxLength(2)
+                        .HasColumnType("character varying(2)")
+                        .HasColumnName("subject_country");
+
+                    b.Property<string>("SubjectLocality")
+                        .HasMaxLength(128)
+                        .HasColumnType("character varying(128)")
+                        .HasColumnName("subject_locality");
+
+                    b.Property<string>("SubjectOrganization")
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("subject_organization");
+
+                    b.Property<string>("SubjectOrganizationalUnit")
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("subject_organizational_unit");
+
+                    b.Property<string>("SubjectState")
+                        .HasMaxLength(128)
+                        .HasColumnType("character varying(128)")
+                        .HasColumnName("subject_state");
+
+                    b.Property<bool>("WildcardAllowed")
+                        .HasColumnType("boolean")
+                        .HasColumnName("wildcard_allowed");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdCaProfile");
+
+                    b.HasIndex("IdDNSDomain");
+
+                    b.ToTable("certificate_policy", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CertificatePolicyGrantEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    // A null expiry means the grant has no end time in the schema.
+                    b.Property<DateTime?>("ExpiresAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("expires_at");
+
+                    b.Property<Guid>("IdAgentGroup")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_agent_group");
+
+                    b.Property<Guid>("IdCertificatePolicy")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_certificate_policy");
+
+                    b.HasKey("Id");
+
+                    // The composite unique index leads with IdAgentGroup, so this extra index
+                    // serves lookups and cascade deletes by policy.
+                    b.HasIndex("IdCertificatePolicy");
+
+                    // Grants have no soft-delete column and this unique index has no filter. An
+                    // expired grant still blocks inserting the same group and policy pair, so
+                    // renewing must update ExpiresAtUtc on the existing row or delete it first.
+                    b.HasIndex("IdAgentGroup", "IdCertificatePolicy")
+                        .IsUnique();
+
+                    b.ToTable("certificate_policy_grant", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CertificateRequestEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime?>("CompletedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("completed_at");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<string>("CsrSubjectOverrideJson")
+                        .HasColumnType("text")
+                        .HasColumnName("csr_subject_override_json");
+
+                    b.Property<string>("FailureReason")
+                        .HasMaxLength(1024)
+                        .HasColumnType("character varying(1024)")
+                        .HasColumnName("failure_reason");
+
+                    b.Property<Guid>("IdAgent")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_agent");
+
+                    b.Property<Guid?>("IdCaProfile")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_ca_profile");
+
+                    b.Property<Guid?>("IdCaProfileBackendUsed")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_ca_profile_backend_used");
+
+                    b.Property<Guid?>("IdCsrSecret")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_csr_secret");
+
+                    b.Property<Guid?>("IdManagedCertificate")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_managed_certificate");
+
+                    b.Property<Guid?>("IdProcessingAlreLioTask")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_processing_alrelio_task");
+
+                    // Same default as the policy table: a null KeyAlgorithm on insert becomes
+                    // 'either' in the database.
+                    b.Property<string>("KeyAlgorithm")
+                        .IsRequired()
+                        .ValueGeneratedOnAdd()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("key_algorithm")
+                        .HasDefaultValue("either");
+
+                    b.Property<string>("KeySource")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("key_source");
+
+                    b.Property<string>("PrimaryDNSName")
+                        .IsRequired()
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("primary_dns_name");
+
+                    b.Property<string>("Status")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("status");
+
+                    b.Property<string>("SubjectAlternativeNamesJson")
+                        .IsRequired()
+                        .HasColumnType("text")
+                        .HasColumnName("subject_alternative_names_json");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdAgent");
+
+                    b.HasIndex("IdCaProfile");
+
+                    b.HasIndex("IdCaProfileBackendUsed");
+
+                    b.HasIndex("IdCsrSecret");
+
+                    b.HasIndex("IdManagedCertificate");
+
+                    b.HasIndex("IdProcessingAlreLioTask");
+
+                    b.ToTable("certificate_request", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AlreLioTaskEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime?>("CompletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("completed_at");
+
+                    b.Property<string>("CorrelationId")
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("correlation_id");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<string>("ErrorMessage")
+                        .HasMaxLength(4096)
+                        .HasColumnType("character varying(4096)")
+                        .HasColumnName("error_message");
+
+                    b.Property<string>("PayloadJson")
+                        .IsRequired()
+                        .HasColumnType("text")
+                        .HasColumnName("payload_json");
+
+                    b.Property<string>("PreviousStateJson")
+                        .HasColumnType("text")
+                        .HasColumnName("previous_state_json");
+
+                    b.Property<string>("RequestedBy")
+                        .IsRequired()
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("requested_by");
+
+                    b.Property<DateTime?>("StartedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("started_at");
+
+                    b.Property<string>("Status")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("status");
+
+                    b.Property<string>("TaskType")
+                        .IsRequired()
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("task_type");
+
+                    b.HasKey("Id");
+
+                    // Task lookups are indexed by creation time and by type, each on its own. A
+                    // filter on both uses one index and checks the other column row by row.
+                    b.HasIndex("CreatedAt");
+
+                    b.HasIndex("TaskType");
+
+                    b.ToTable("task", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AlreLioTaskLogEntryEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at_utc");
+
+                    b.Property<Guid>("IdAlreLioTask")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_alrelio_task");
+
+                    b.Property<string>("Kind")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("kind");
+
+                    b.Property<int>("Sequence")
+                        .HasColumnType("integer")
+                        .HasColumnName("sequence");
+
+                    b.Property<string>("Text")
+                        .IsRequired()
+                        .HasMaxLength(8192)
+                        .HasColumnType("character varying(8192)")
+                        .HasColumnName("text");
+
+                    b.HasKey("Id");
+
+                    // Log lines are ordered by (task, sequence), and a sequence number can be used
+                    // only once per task. Two writers that pick the same next number for one task
+                    // collide with a unique violation.
+                    b.HasIndex("IdAlreLioTask", "Sequence")
+                        .IsUnique();
+
+                    b.ToTable("alrelio_task_log_entry", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSDomainEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<string>("DNSName")
+                        .IsRequired()
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("dns_name");
+
+                    // The revision is stored as bigint and has no default. Code that creates a
+                    // domain has to set it.
+                    b.Property<long>("DesiredStateRevision")
+                        .HasColumnType("bigint")
+                        .HasColumnName("desired_state_revision");
+
+                    b.Property<string>("Email")
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("email");
+
+                    b.HasKey("Id");
+
+                    // DNS names are unique over all rows with no filter, because this table has no
+                    // soft-delete column. The same name cannot be added twice even temporarily.
+                    b.HasIndex("DNSName")
+                        .IsUnique();
+
+                    b.ToTable("dns_domain", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSDomainProviderLinkEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<Guid>("IdDNSDomain")
+                        .HasColumnType("uuid")
+                        .HasColumnName("dns_domain_id");
+
+                    b.Property<Guid>("IdDNSProvider")
+                        .HasColumnType("uuid")
+                        .HasColumnName("dns_provider_id");
+
+                    b.HasKey("Id");
+
+                    // The unique link index leads with the domain, so provider-side lookups and
+                    // cascade deletes need this separate index.
+                    b.HasIndex("IdDNSProvider");
+
+                    // One live link per domain and provider. A soft-deleted link can be followed
+                    // by a new one for the same pair.
+                    b.HasIndex("IdDNSDomain", "IdDNSProvider")
+                        .IsUnique()
+                        .HasFilter("deleted_at IS NULL");
+
+                    b.ToTable("dns_domain_dns_provider", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSProviderEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<string>("CapabilityKind")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("capability_kind");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<string>("ExternalSyncStatus")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("external_sync_status");
+
+                    // The property name and column name differ here: the column is
+                    // credential_secret_id.
+                    b.Property<Guid?>("IdEncryptedSecret")
+                        .HasColumnType("uuid")
+                        .HasColumnName("credential_secret_id");
+
+                    b.Property<DateTime?>("LastSyncAttemptAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("last_sync_attempt_at");
+
+                    b.Property<DateTime?>("LastSyncedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("last_synced_at");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("name");
+
+                    b.Property<string>("ProviderType")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("provider_type");
+
+                    // Nullable with no range check in the schema. Any integer, including zero or
+                    // negative values, is accepted.
+                    b.Property<int?>("RndcPort")
+                        .HasColumnType("integer")
+                        .HasColumnName("rndc_port");
+
+                    b.Property<string>("ServerAddress")
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("server_address");
+
+                    b.Property<string>("TsigAlgorithm")
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("tsig_algorithm");
+
+                    b.Property<string>("TsigKeyName")
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("tsig_key_name");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdEncryptedSecret");
+
+                    b.ToTable("dns_provider", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSRecordEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<string>("Content")
+                        .IsRequired()
+                        .HasMaxLength(4096)
+                        .HasColumnType("character varying(4096)")
+                        .HasColumnName("content");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<Guid>("IdDNSDomain")
+                        .HasColumnType("uuid")
+                        .HasColumnName("dns_domain_id");
+
+                    // The property is IdDNSProvider but the column is source_provider_id. Raw SQL
+                    // must use the column name.
+                    b.Property<Guid?>("IdDNSProvider")
+                        .HasColumnType("uuid")
+                        .HasColumnName("source_provider_id");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("name");
+
+                    b.Property<string>("Origin")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("origin");
+
+                    b.Property<int?>("Priority")
+                        .HasColumnType("integer")
+                        .HasColumnName("priority");
+
+                    b.Property<string>("RecordType")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("record_type");
+
+                    b.Property<int?>("TtlSeconds")
+                        .HasColumnType("integer")
+                        .HasColumnName("ttl_seconds");
+
+                    b.Property<DateTime>("UpdatedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("updated_at");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdDNSDomain");
+
+                    b.HasIndex("IdDNSProvider");
+
+                    // This index is not unique, so the same name, type, content and priority may
+                    // appear more than once for a domain, including among live rows. Priority is
+                    // nullable and a null priority never equals another in SQL comparisons.
+                    b.HasIndex("IdDNSDomain", "Name", "RecordType", "Content", "Priority");
+
+                    b.ToTable("dns_record", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSSyncApplyDecisionEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<string>("AppliedDbChange")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("applied_db_change");
+
+                    b.Property<string>("Choice")
+                        .IsRequired()
+                        .HasMaxLength(24)
+                        .HasColumnType("character varying(24)")
+                        .HasColumnName("choice");
+
+                    b.Property<Guid>("IdDNSProvider")
+                        .HasColumnType("uuid")
+                        .HasColumnName("dns_provider_id");
+
+                    // This column is mapped without a relationship, so it has no foreign key and
+                    // may point to a record that no longer exists.
+                    b.Property<Guid?>("IdDNSRecord")
+                        .HasColumnType("uuid")
+                        .HasColumnName("affected_record_id");
+
+                    b.Property<Guid>("IdDNSSyncApply")
+                        .HasColumnType("uuid")
+                        .HasColumnName("dns_sync_apply_id");
+
+                    // The column is provider_op_id although the property is IdDNSZoneApplyOp.
+                    b.Property<Guid?>("IdDNSZoneApplyOp")
+                        .HasColumnType("uuid")
+                        .HasColumnName("provider_op_id");
+
+                    // The pre-images use jsonb, so PostgreSQL rejects invalid JSON on write,
+                    // unlike the text JSON columns elsewhere.
+                    b.Property<string>("PreImageDbValueJson")
+                        .HasColumnType("jsonb")
+                        .HasColumnName("pre_image_db_value");
+
+                    b.Property<string>("PreImageObservedValueJson")
+                        .HasColumnType("jsonb")
+                        .HasColumnName("pre_image_observed_value");
+
+                    b.Property<string>("ProviderOutcomeMessage")
+                        .HasMaxLength(2048)
+                        .HasColumnType("character varying(2048)")
+                        .HasColumnName("provider_outcome_message");
+
+                    b.Property<string>("ProviderOutcomeState")
+                        .IsRequired()
+                        .HasMaxLength(24)
+                        .HasColumnType("character varying(24)")
+                        .HasColumnName("provider_outcome_state");
+
+                    b.Property<string>("RrsetName")
+                        .IsRequired()
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("rrset_name");
+
+                    b.Property<string>("RrsetType")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("rrset_type");
+
+                    b.Property<string>("ValueContent")
+                        .IsRequired()
+                        .HasMaxLength(4096)
+                        .HasColumnType("character varying(4096)")
+                        .HasColumnName("value_content");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdDNSProvider");
+
+                    b.HasIndex("IdDNSSyncApply");
+
+                    b.HasIndex("IdDNSZoneApplyOp");
+
+                    b.ToTable("dns_sync_apply_decision", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSSyncApplyEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime?>("ApplyCommittedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("apply_committed_at");
+
+                    b.Property<DateTime?>("ApplyStartedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("apply_started_at");
+
+                    b.Property<DateTime?>("CompletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("completed_at");
+
+                    b.Property<string>("CorrelationId")
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("correlation_id");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    // The applied and requested counts are plain integers with no check tying them
+                    // together or to the number of decision rows. Keeping them consistent is up to
+                    // the writer.
+                    b.Property<int>("DecisionCountApplied")
+                        .HasColumnType("integer")
+                        .HasColumnName("decision_count_applied");
+
+                    b.Property<int>("DecisionCountRequested")
+                        .HasColumnType("integer")
+                        .HasColumnName("decision_count_requested");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<string>("FailureReason")
+                        .HasMaxLength(2048)
+                        .HasColumnType("character varying(2048)")
+                        .HasColumnName("failure_reason");
+
+                    b.Property<Guid>("IdDNSDomain")
+                        .HasColumnType("uuid")
+                        .HasColumnName("dns_domain_id");
+
+                    b.Property<Guid?>("IdLinkedAlreLioTask")
+                        .HasColumnType("uuid")
+                        .HasColumnName("linked_alrelio_task_id");
+
+                    // This column has no foreign key and no index, so it is not checked against
+                    // existing applies, and lookups by predecessor scan the table.
+                    b.Property<Guid?>("IdPredecessorDNSSyncApply")
+                        .HasColumnType("uuid")
+                        .HasColumnName("predecessor_apply_id");
+
+                    b.Property<Guid?>("IdTrackingAlreLioTask")
+                        .HasColumnType("uuid")
+                        .HasColumnName("tracking_alrelio_task_id");
+
+                    b.Property<int>("ProviderOpCount")
+                        .HasColumnType("integer")
+                        .HasColumnName("provider_op_count");
+
+                    b.Property<string>("RequestedByUserId")
+                        .IsRequired()
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("requested_by_user_id");
+
+                    b.Property<string>("SnapshotId")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("character varying(128)")
+                        .HasColumnName("snapshot_id");
+
+                    b.Property<string>("State")
+                        .IsRequired()
+                        .HasMaxLength(48)
+                        .HasColumnType("character varying(48)")
+                        .HasColumnName("state");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdLinkedAlreLioTask");
+
+                    b.HasIndex("IdTrackingAlreLioTask");
+
+                    // This index fits per-domain history ordered by creation time.
+                    b.HasIndex("IdDNSDomain", "CreatedAt");
+
+                    b.ToTable("dns_sync_apply", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSZoneApplyOpEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<int>("AttemptCount")
+                        .HasColumnType("integer")
+                        .HasColumnName("attempt_count");
+
+                    b.Property<DateTime?>("CompletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("completed_at");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<Guid>("IdDNSDomain")
+                        .HasColumnType("uuid")
+                        .HasColumnName("dns_domain_id");
+
+                    b.Property<Guid>("IdDNSProvider")
+                        .HasColumnType("uuid")
+                        .HasColumnName("dns_provider_id");
+
+                    b.Property<Guid>("IdDNSSyncApply")
+                        .HasColumnType("uuid")
+                        .HasColumnName("dns_sync_apply_id");
+
+                    b.Property<string>("LastError")
+                        .HasMaxLength(2048)
+                        .HasColumnType("character varying(2048)")
+                        .HasColumnName("last_error");
+
+                    b.Property<string>("OpType")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("op_type");
+
+                    b.Property<string>("RrsetName")
+                        .IsRequired()
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("rrset_name");
+
+                    b.Property<string>("RrsetType")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("rrset_type");
+
+                    b.Property<string>("State")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("state");
+
+                    b.Property<int?>("TtlSeconds")
+                        .HasColumnType("integer")
+                        .HasColumnName("ttl_seconds");
+
+                    b.Property<DateTime>("UpdatedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("updated_at");
+
+                    b.Property<string>("ValueContent")
+                        .IsRequired()
+                        .HasMaxLength(4096)
+                        .HasColumnType("character varying(4096)")
+                        .HasColumnName("value_content");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdDNSProvider");
+
+                    b.HasIndex("IdDNSSyncApply");
+
+                    // State leads this index, so it fits queries for ops in a given state,
+                    // optionally narrowed to a provider.
+                    b.HasIndex("State", "IdDNSProvider");
+
+                    b.ToTable("dns_zone_apply_op", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DomainRegistrationStateEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<string>("BaselineContactsSnapshotJson")
+                        .HasColumnType("text")
+                        .HasColumnName("baseline_contacts_snapshot_json");
+
+                    b.Property<string>("ContactsSnapshotJson")
+                        .HasColumnType("text")
+                        .HasColumnName("contacts_snapshot_json");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at_utc");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<DateTime?>("ExpiresAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("expires_at_utc");
+
+                    b.Property<Guid>("IdDNSDomain")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_dns_domain");
+
+                    b.Property<string>("LastCheckError")
+                        .HasMaxLength(2048)
+                        .HasColumnType("character varying(2048)")
+                        .HasColumnName("last_check_error");
+
+                    b.Property<DateTime?>("LastCheckedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("last_checked_at_utc");
+
+                    b.Property<string>("LookupSourceKind")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("lookup_source_kind");
+
+                    b.Property<DateTime?>("NextCheckAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("next_check_at_utc");
+
+                    b.Property<string>("RegistrarName")
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("registrar_name");
+
+                    b.Property<string>("TransferLockKind")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("transfer_lock_kind");
+
+                    b.HasKey("Id");
+
+                    // Each domain has at most one live registration state row. The DNS domain
+                    // itself is not soft-deletable, but this row is.
+                    b.HasIndex("IdDNSDomain")
+                        .IsUnique()
+                        .HasFilter("deleted_at IS NULL");
+
+                    // This index only holds live rows, so due-check queries must include
+                    // 'deleted_at IS NULL' to use it.
+                    b.HasIndex("NextCheckAtUtc")
+                        .HasFilter("deleted_at IS NULL");
+
+                    b.ToTable("domain_registration_state", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.EncryptedSecretEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    // AAD, nonce, ciphertext and tag are all required, but the schema does not
+                    // check their lengths. An empty byte array is accepted.
+                    b.Property<byte[]>("Aad")
+                        .IsRequired()
+                        .HasColumnType("bytea")
+                        .HasColumnName("aad");
+
+                    // PostgreSQL has no unsigned one-byte type, so the byte maps to smallint.
+                    // Values from 0 to 255 round-trip; a larger value written directly in SQL
+                    // would fail to read back into a byte.
+                    b.Property<byte>("AlgorithmVersion")
+                        .HasColumnType("smallint")
+                        .HasColumnName("algorithm_version");
+
+                    b.Property<byte[]>("Ciphertext")
+                        .IsRequired()
+                        .HasColumnType("bytea")
+                        .HasColumnName("ciphertext");
+
+                    b.Property<string>("KeyReference")
+                        .IsRequired()
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("key_reference");
+
+                    b.Property<byte[]>("Nonce")
+                        .IsRequired()
+                        .HasColumnType("bytea")
+                        .HasColumnName("nonce");
+
+                    b.Property<string>("SecretType")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("character varying(128)")
+                        .HasColumnName("secret_type");
+
+                    b.Property<byte[]>("Tag")
+                        .IsRequired()
+                        .HasColumnType("bytea")
+                        .HasColumnName("tag");
+
+                    b.Property<string>("TenantId")
+                        .IsRequired()
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("tenant_id");
+
+                    b.HasKey("Id");
+
+                    // Key references are unique over all secrets, with no filter, since secrets
+                    // have no soft-delete column.
+                    b.HasIndex("KeyReference")
+                        .IsUnique();
+
+                    b.ToTable("encrypted_secret", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.KmcAuditLogEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<string>("AuthorizationResult")
+                        .IsRequired()
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("authorization_result");
+
+                    b.Property<string>("CorrelationId")
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("correlation_id");
+
+                    b.Property<string>("Operation")
+                        .IsRequired()
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("operation");
+
+                    b.Property<string>("RequestingService")
+                        .IsRequired()
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("requesting_service");
+
+                    b.Property<string>("TargetObject")
+                        .IsRequired()
+                        .HasMaxLength(1024)
+                        .HasColumnType("character varying(1024)")
+                        .HasColumnName("target_object");
+
+                    b.Property<string>("TenantId")
+                        .IsRequired()
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("tenant_id");
+
+                    // This is the only DateTimeOffset column here. Npgsql stores timestamptz as
+                    // UTC and, on write, rejects a DateTimeOffset whose offset is not zero. Values
+                    // read back always carry a zero offset.
+                    b.Property<DateTimeOffset>("TimestampUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("timestamp_utc");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("TimestampUtc");
+
+                    b.ToTable("kmc_audit_log", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.LicensingHubBindingEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("BoundAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("bound_at");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<string>("HubInstanceId")
+                        .IsRequired()
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("hub_instance_id");
+
+                    b.Property<Guid>("IdHubCredentialSecret")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_hub_credential_secret");
+
+                    b.Property<Guid>("IdLicenseAssertionSecret")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_license_assertion_secret");
+
+                    b.Property<Guid>("IdLicenseAttachTokenSecret")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_license_attach_token_secret");
+
+                    b.Property<Guid>("IdSubscription")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_subscription");
+
+                    b.Property<string>("ProductSlug")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("character varying(128)")
+                        .HasColumnName("product_slug");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdHubCredentialSecret");
+
+                    b.HasIndex("IdLicenseAssertionSecret");
+
+                    b.HasIndex("IdLicenseAttachTokenSecret");
+
+                    // Only one live binding may exist per subscription. After a soft delete a new
+                    // binding can be created, but the old row still holds its secrets under
+                    // Restrict.
+                    b.HasIndex("IdSubscription")
+                        .IsUnique()
+                        .HasFilter("deleted_at IS NULL");
+
+                    b.ToTable("licensing_hub_binding", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.LicensingInstallEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<Guid>("ProductInstanceId")
+                        .HasColumnType("uuid")
+                        .HasColumnName("product_instance_id");
+
+                    b.HasKey("Id");
+
+                    // No index or uniqueness on ProductInstanceId, so several install rows may
+                    // carry the same instance id.
+                    b.ToTable("licensing_install", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.ManagedCertificateEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<string>("DNSServerIp")
+                        .HasMaxLength(255)
+                        .HasColumnType("character varying(255)")
+                        .HasColumnName("dns_server_ip");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<string>("Email")
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("email");
+
+                    b.Property<Guid?>("IdCaProfile")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_ca_profile");
+
+                    b.Property<Guid>("IdDNSDomain")
+                        .HasColumnType("uuid")
+                        .HasColumnName("dns_domain_id");
+
+                    // The column is dns_server_key_secret_id while the property is
+                    // IdEncryptedSecret.
+                    b.Property<Guid?>("IdEncryptedSecret")
+                        .HasColumnType("uuid")
+                        .HasColumnName("dns_server_key_secret_id");
+
+                    b.Property<string>("KeySource")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("key_source");
+
+                    b.Property<string>("PrimaryDNSName")
+                        .IsRequired()
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("primary_dns_name");
+
+                    b.Property<string>("SubjectAlternativeNamesJson")
+                        .IsRequired()
+                        .HasColumnType("text")
+                        .HasColumnName("subject_alternative_names_json");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IdCaProfile");
+
+                    b.HasIndex("IdEncryptedSecret");
+
+                    // Each domain has at most one live managed certificate per primary DNS name.
+                    b.HasIndex("IdDNSDomain", "PrimaryDNSName")
+                        .IsUnique()
+                        .HasFilter("deleted_at IS NULL");
+
+                    b.ToTable("managed_certificate", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.OperatorAlarmEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<string>("AlarmKind")
+                        .IsRequired()
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("alarm_kind");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at_utc");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<DateTime>("OpenedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("opened_at_utc");
+
+                    // Nothing in the schema ties a resolved time to a status, so the two can
+                    // disagree.
+                    b.Property<DateTime?>("ResolvedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("resolved_at_utc");
+
+                    b.Property<string>("ResolvedByUserId")
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("resolved_by_user_id");
+
+                    b.Property<Guid>("ResourceId")
+                        .HasColumnType("uuid")
+                        .HasColumnName("resource_id");
+
+                    b.Property<string>("ResourceLabel")
+                        .IsRequired()
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("resource_label");
+
+                    b.Property<string>("ResourceType")
+                        .IsRequired()
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("resource_type");
+
+                    // Severity is a plain integer with no range check in the schema.
+                    b.Property<int>("Severity")
+                        .HasColumnType("integer")
+                        .HasColumnName("severity");
+
+                    b.Property<string>("SourceKind")
+                        .IsRequired()
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("source_kind");
+
+                    b.Property<string>("StatusKind")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("character varying(32)")
+                        .HasColumnName("status_kind");
+
+                    b.HasKey("Id");
+
+                    // This index serves lookups of all live alarms for one resource, whatever
+                    // their status.
+                    b.HasIndex("ResourceType", "ResourceId")
+                        .HasFilter("deleted_at IS NULL");
+
+                    // This index fits listing live alarms of one status, ordered by when they were
+                    // opened.
+                    b.HasIndex("StatusKind", "OpenedAtUtc")
+                        .HasFilter("deleted_at IS NULL");
+
+                    // At most one open, live alarm may exist per resource, source and alarm kind,
+                    // so raising the same condition again must find and update the open row. A
+                    // plain insert would fail with a unique violation. Once an alarm's status
+                    // leaves 'open' or it is soft-deleted, it drops out of the index and a fresh
+                    // alarm for the same key can be opened. The 'open' literal is matched byte for
+                    // byte against status_kind, so casing or spelling changes in the status values
+                    // break this rule.
+                    b.HasIndex("ResourceType", "ResourceId", "SourceKind", "AlarmKind")
+                        .IsUnique()
+                        .HasFilter("deleted_at IS NULL AND status_kind = 'open'");
+
+                    b.ToTable("operator_alarm", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.OperatorAuditLogEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    // CompletedAt is required in this table, so an audit row is written with a
+                    // completion time and cannot represent an operation still in progress.
+                    b.Property<DateTime>("CompletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("completed_at");
+
+                    b.Property<string>("CorrelationId")
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("correlation_id");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("deleted_at");
+
+                    b.Property<string>("FailureReason")
+                        .HasMaxLength(2048)
+                        .HasColumnType("character varying(2048)")
+                        .HasColumnName("failure_reason");
+
+                    // The column is linked_apply_id. Deleting the apply keeps the audit row and
+                    // clears this link.
+                    b.Property<Guid?>("IdDNSSyncApply")
+                        .HasColumnType("uuid")
+                        .HasColumnName("linked_apply_id");
+
+                    b.Property<string>("OperationType")
+                        .IsRequired()
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("operation_type");
+
+                    b.Property<string>("Outcome")
+                        .IsRequired()
+                        .HasMaxLength(16)
+                        .HasColumnType("character varying(16)")
+                        .HasColumnName("outcome");
+
+                    // The request and response summaries are jsonb, so invalid JSON is rejected on
+                    // write.
+                    b.Property<string>("RequestSummaryJson")
+                        .HasColumnType("jsonb")
+                        .HasColumnName("request_summary");
+
+                    b.Property<string>("RequestedByUserId")
+                        .IsRequired()
+                        .HasMaxLength(256)
+                        .HasColumnType("character varying(256)")
+                        .HasColumnName("requested_by_user_id");
+
+                    b.Property<string>("ResponseSummaryJson")
+                        .HasColumnType("jsonb")
+                        .HasColumnName("response_summary");
+
+                    b.Property<string>("TargetResourceId")
+                        .IsRequired()
+                        .HasMaxLength(1024)
+                        .HasColumnType("character varying(1024)")
+                        .HasColumnName("target_resource_id");
+
+                    b.Property<string>("TargetResourceLabel")
+                        .HasMaxLength(1024)
+                        .HasColumnType("character varying(1024)")
+                        .HasColumnName("target_resource_label");
+
+                    b.Property<string>("TargetResourceType")
+                        .IsRequired()
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("target_resource_type");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CreatedAt");
+
+                    b.HasIndex("IdDNSSyncApply");
+
+                    b.HasIndex("OperationType", "CreatedAt");
+
+                    b.HasIndex("RequestedByUserId", "CreatedAt");
+
+                    // This index fits per-resource audit history ordered by time. The resource id
+                    // column can hold up to 1024 characters.
+                    b.HasIndex("TargetResourceType", "TargetResourceId", "CreatedAt");
+
+                    b.ToTable("operator_audit_log", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.PlatformCertificateAuthorityEntity", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("id");
+
+                    b.Property<byte[]>("CertificateDer")
+                        .IsRequired()
+                        .HasColumnType("bytea")
+                        .HasColumnName("certificate_der");
+
+                    b.Property<DateTime>("CreatedAtUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("created_at");
+
+                    b.Property<string>("DistinguishedName")
+                        .IsRequired()
+                        .HasMaxLength(512)
+                        .HasColumnType("character varying(512)")
+                        .HasColumnName("distinguished_name");
+
+                    b.Property<Guid>("IdCaKeySecret")
+                        .HasColumnType("uuid")
+                        .HasColumnName("id_ca_key_secret");
+
+                    b.Property<DateTime>("NotAfterUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("not_after");
+
+                    b.Property<DateTime>("NotBeforeUtc")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("not_before");
+
+                    b.Property<string>("ThumbprintSha256")
+                        .IsRequired()
+                        .HasMaxLength(64)
+                        .HasColumnType("character varying(64)")
+                        .HasColumnName("thumbprint_sha256");
+
+                    b.HasKey("Id");
+
+                    // The CA table has no uniqueness on the thumbprint or the distinguished name,
+                    // so duplicates are possible.
+                    b.HasIndex("IdCaKeySecret");
+
+                    b.ToTable("platform_certificate_authority", (string)null);
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentCredentialEntity", b =>
+                {
+                    // Every Cascade rule here is a database foreign key action, so it only fires
+                    // on a real DELETE. Setting deleted_at on an agent leaves its credentials,
+                    // tokens, memberships, observation, requests and certificates untouched, and
+                    // any cleanup has to be done by code. A hard delete of an agent removes all of
+                    // those rows in one statement.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AgentEntity", "Agent")
+                        .WithMany("Credentials")
+                        .HasForeignKey("IdAgent")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("Agent");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentEnrollmentTokenEntity", b =>
+                {
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AgentEntity", "Agent")
+                        .WithMany("EnrollmentTokens")
+                        .HasForeignKey("IdAgent")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("Agent");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentGroupAgentEntity", b =>
+                {
+                    // Only the group side exposes a collection. The agent side has no
+                    // back-collection of memberships.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AgentEntity", "Agent")
+                        .WithMany()
+                        .HasForeignKey("IdAgent")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AgentGroupEntity", "AgentGroup")
+                        .WithMany("Members")
+                        .HasForeignKey("IdAgentGroup")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("Agent");
+
+                    b.Navigation("AgentGroup");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentGroupConditionEntity", b =>
+                {
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AgentGroupEntity", "AgentGroup")
+                        .WithMany("Conditions")
+                        .HasForeignKey("IdAgentGroup")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("AgentGroup");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentObservationEntity", b =>
+                {
+                    // Together with the unique IdAgent index, this makes observation
+                    // one-to-at-most-one per agent, even though it is declared as many.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AgentEntity", "Agent")
+                        .WithMany()
+                        .HasForeignKey("IdAgent")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("Agent");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CaProfileBackendEntity", b =>
+                {
+                    // Deleting a CA profile hard-deletes its backends. Policies, managed
+                    // certificates and requests that used the profile are kept with the reference
+                    // cleared.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.CaProfileEntity", "CaProfile")
+                        .WithMany("Backends")
+                        .HasForeignKey("IdCaProfile")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    // Deleting the credential secret keeps the backend with no credential.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.EncryptedSecretEntity", "CredentialSecret")
+                        .WithMany()
+                        .HasForeignKey("IdCredentialSecret")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.Navigation("CaProfile");
+
+                    b.Navigation("CredentialSecret");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CertificateCaStateEntity", b =>
+                {
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.CertificateEntity", "Certificate")
+                        .WithMany()
+                        .HasForeignKey("IdCertificate")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("Certificate");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CertificateEntity", b =>
+                {
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AgentEntity", "Agent")
+                        .WithMany()
+                        .HasForeignKey("IdAgent")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    // This is a one-to-one link: each request yields at most one certificate,
+                    // which the unique index on IdCertificateRequest enforces in the database.
+                    // With Cascade, a hard delete of the request also deletes its certificate. A
+                    // soft delete that only sets deleted_at removes nothing.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.CertificateRequestEntity", "CertificateRequest")
+                        .WithOne()
+                        .HasForeignKey("AlreLio.Shared.Persistence.Catalogue.CertificateEntity", "IdCertificateRequest")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    // Deleting a managed certificate keeps issued certificates and clears their
+                    // link to it.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.ManagedCertificateEntity", "ManagedCertificate")
+                        .WithMany()
+                        .HasForeignKey("IdManagedCertificate")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    // The certificate table references itself twice, once for the predecessor and
+                    // once for the successor. SetNull means that hard-deleting one certificate
+                    // clears the link on its neighbours and keeps them. Because both links are
+                    // independent columns, nothing in the schema forces A.successor = B to agree
+                    // with B.predecessor = A. Keeping the two in step is up to the code that
+                    // writes them.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.CertificateEntity", "PredecessorCertificate")
+                        .WithMany()
+                        .HasForeignKey("IdPredecessorCertificate")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    // Like the predecessor link, this is SetNull so that removing a certificate
+                    // never cascades along the renewal chain.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.CertificateEntity", "SuccessorCertificate")
+                        .WithMany()
+                        .HasForeignKey("IdSuccessorCertificate")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.Navigation("Agent");
+
+                    b.Navigation("CertificateRequest");
+
+                    b.Navigation("ManagedCertificate");
+
+                    b.Navigation("PredecessorCertificate");
+
+                    b.Navigation("SuccessorCertificate");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CertificatePolicyEntity", b =>
+                {
+                    // Deleting the CA profile or the DNS domain keeps the policy and clears that
+                    // reference, which may leave a policy with neither set.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.CaProfileEntity", "CaProfile")
+                        .WithMany()
+                        .HasForeignKey("IdCaProfile")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSDomainEntity", "DNSDomain")
+                        .WithMany()
+                        .HasForeignKey("IdDNSDomain")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.Navigation("CaProfile");
+
+                    b.Navigation("DNSDomain");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CertificatePolicyGrantEntity", b =>
+                {
+                    // Deleting a group or a policy removes its grants.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AgentGroupEntity", "AgentGroup")
+                        .WithMany("PolicyGrants")
+                        .HasForeignKey("IdAgentGroup")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.CertificatePolicyEntity", "CertificatePolicy")
+                        .WithMany("Grants")
+                        .HasForeignKey("IdCertificatePolicy")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("AgentGroup");
+
+                    b.Navigation("CertificatePolicy");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CertificateRequestEntity", b =>
+                {
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AgentEntity", "Agent")
+                        .WithMany()
+                        .HasForeignKey("IdAgent")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    // There is no navigation property for this relationship, only the foreign key.
+                    // Deleting the CA profile clears IdCaProfile on requests.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.CaProfileEntity", null)
+                        .WithMany()
+                        .HasForeignKey("IdCaProfile")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    // This is a foreign key without a navigation. Deleting a backend clears the
+                    // recorded backend on past requests.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.CaProfileBackendEntity", null)
+                        .WithMany()
+                        .HasForeignKey("IdCaProfileBackendUsed")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    // Deleting the CSR secret keeps the request and leaves IdCsrSecret null.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.EncryptedSecretEntity", "CsrSecret")
+                        .WithMany()
+                        .HasForeignKey("IdCsrSecret")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    // Deleting a managed certificate keeps requests and clears their link to it.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.ManagedCertificateEntity", "ManagedCertificate")
+                        .WithMany()
+                        .HasForeignKey("IdManagedCertificate")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    // Deleting the processing task clears this link and keeps the request.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AlreLioTaskEntity", "ProcessingAlreLioTask")
+                        .WithMany()
+                        .HasForeignKey("IdProcessingAlreLioTask")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.Navigation("Agent");
+
+                    b.Navigation("CsrSecret");
+
+                    b.Navigation("ManagedCertificate");
+
+                    b.Navigation("ProcessingAlreLioTask");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AlreLioTaskLogEntryEntity", b =>
+                {
+                    // Hard-deleting a task removes all of its log entries. Requests and sync
+                    // applies that point at the task are only unlinked.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AlreLioTaskEntity", "AlreLioTask")
+                        .WithMany()
+                        .HasForeignKey("IdAlreLioTask")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("AlreLioTask");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSDomainProviderLinkEntity", b =>
+                {
+                    // Hard-deleting a domain removes its provider links, records, sync applies,
+                    // registration state and managed certificates. Certificates that pointed at
+                    // those managed certificates are kept, with the link cleared.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSDomainEntity", "DNSDomain")
+                        .WithMany("ProviderLinks")
+                        .HasForeignKey("IdDNSDomain")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    // Hard-deleting a provider removes its domain links, its sync decisions and
+                    // its zone apply ops. Records it sourced are kept with their source cleared.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSProviderEntity", "DNSProvider")
+                        .WithMany("DomainLinks")
+                        .HasForeignKey("IdDNSProvider")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("DNSDomain");
+
+                    b.Navigation("DNSProvider");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSProviderEntity", b =>
+                {
+                    // Deleting the credential secret keeps the provider and clears its secret
+                    // reference.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.EncryptedSecretEntity", "CredentialSecret")
+                        .WithMany()
+                        .HasForeignKey("IdEncryptedSecret")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.Navigation("CredentialSecret");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSRecordEntity", b =>
+                {
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSDomainEntity", "DNSDomain")
+                        .WithMany("Records")
+                        .HasForeignKey("IdDNSDomain")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    // Deleting the source provider keeps the record and clears its source.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSProviderEntity", "SourceProvider")
+                        .WithMany("SourcedRecords")
+                        .HasForeignKey("IdDNSProvider")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.Navigation("DNSDomain");
+
+                    b.Navigation("SourceProvider");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSSyncApplyDecisionEntity", b =>
+                {
+                    // There are two cascade paths into the decisions table, one from the provider
+                    // and one from the apply. PostgreSQL accepts multiple cascade paths, so either
+                    // delete removes the decision.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSProviderEntity", "DNSProvider")
+                        .WithMany()
+                        .HasForeignKey("IdDNSProvider")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSSyncApplyEntity", "DNSSyncApply")
+                        .WithMany("Decisions")
+                        .HasForeignKey("IdDNSSyncApply")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    // Deleting a zone apply op keeps the decision and clears its link to that op.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSZoneApplyOpEntity", "ProviderOp")
+                        .WithMany()
+                        .HasForeignKey("IdDNSZoneApplyOp")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.Navigation("DNSProvider");
+
+                    b.Navigation("DNSSyncApply");
+
+                    b.Navigation("ProviderOp");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSSyncApplyEntity", b =>
+                {
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSDomainEntity", "DNSDomain")
+                        .WithMany("SyncApplies")
+                        .HasForeignKey("IdDNSDomain")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    // The linked and tracking tasks are separate optional references. Deleting
+                    // either task clears only its own column.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AlreLioTaskEntity", "LinkedAlreLioTask")
+                        .WithMany()
+                        .HasForeignKey("IdLinkedAlreLioTask")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.AlreLioTaskEntity", "TrackingAlreLioTask")
+                        .WithMany()
+                        .HasForeignKey("IdTrackingAlreLioTask")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.Navigation("DNSDomain");
+
+                    b.Navigation("LinkedAlreLioTask");
+
+                    b.Navigation("TrackingAlreLioTask");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSZoneApplyOpEntity", b =>
+                {
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSProviderEntity", "DNSProvider")
+                        .WithMany()
+                        .HasForeignKey("IdDNSProvider")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    // Hard-deleting an apply removes its zone ops and decisions. Audit log rows
+                    // that point at it are only unlinked.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSSyncApplyEntity", "DNSSyncApply")
+                        .WithMany("ZoneApplyOps")
+                        .HasForeignKey("IdDNSSyncApply")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("DNSProvider");
+
+                    b.Navigation("DNSSyncApply");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DomainRegistrationStateEntity", b =>
+                {
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSDomainEntity", "DNSDomain")
+                        .WithMany()
+                        .HasForeignKey("IdDNSDomain")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("DNSDomain");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.LicensingHubBindingEntity", b =>
+                {
+                    // Restrict blocks deleting any of the three referenced secrets while a binding
+                    // row, including a soft-deleted one, still points at it. To free the secrets,
+                    // the binding row must be hard-deleted first or re-pointed.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.EncryptedSecretEntity", "HubCredentialSecret")
+                        .WithMany()
+                        .HasForeignKey("IdHubCredentialSecret")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.EncryptedSecretEntity", "LicenseAssertionSecret")
+                        .WithMany()
+                        .HasForeignKey("IdLicenseAssertionSecret")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.EncryptedSecretEntity", "LicenseAttachTokenSecret")
+                        .WithMany()
+                        .HasForeignKey("IdLicenseAttachTokenSecret")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("HubCredentialSecret");
+
+                    b.Navigation("LicenseAssertionSecret");
+
+                    b.Navigation("LicenseAttachTokenSecret");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.ManagedCertificateEntity", b =>
+                {
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.CaProfileEntity", "CaProfile")
+                        .WithMany()
+                        .HasForeignKey("IdCaProfile")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    // Deleting the domain removes its managed certificates. Through SetNull,
+                    // certificates and requests that referenced them are kept with the link
+                    // cleared.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSDomainEntity", "DNSDomain")
+                        .WithMany("Certificates")
+                        .HasForeignKey("IdDNSDomain")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.EncryptedSecretEntity", "DNSServerKeySecret")
+                        .WithMany()
+                        .HasForeignKey("IdEncryptedSecret")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.Navigation("CaProfile");
+
+                    b.Navigation("DNSDomain");
+
+                    b.Navigation("DNSServerKeySecret");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.OperatorAuditLogEntity", b =>
+                {
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.DNSSyncApplyEntity", "DNSSyncApply")
+                        .WithMany()
+                        .HasForeignKey("IdDNSSyncApply")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.Navigation("DNSSyncApply");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.PlatformCertificateAuthorityEntity", b =>
+                {
+                    // Restrict keeps the CA signing-key secret from being deleted while any
+                    // platform CA row references it. Delete or re-point the CA row before removing
+                    // the secret.
+                    b.HasOne("AlreLio.Shared.Persistence.Catalogue.EncryptedSecretEntity", "CaKeySecret")
+                        .WithMany()
+                        .HasForeignKey("IdCaKeySecret")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("CaKeySecret");
+                });
+
+            // These blocks only declare the collection sides of relationships configured above.
+            // They add no columns or keys.
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentEntity", b =>
+                {
+                    b.Navigation("Credentials");
+
+                    b.Navigation("EnrollmentTokens");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.AgentGroupEntity", b =>
+                {
+                    b.Navigation("Conditions");
+
+                    b.Navigation("Members");
+
+                    b.Navigation("PolicyGrants");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CaProfileEntity", b =>
+                {
+                    b.Navigation("Backends");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.CertificatePolicyEntity", b =>
+                {
+                    b.Navigation("Grants");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSDomainEntity", b =>
+                {
+                    b.Navigation("Certificates");
+
+                    b.Navigation("ProviderLinks");
+
+                    b.Navigation("Records");
+
+                    b.Navigation("SyncApplies");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSProviderEntity", b =>
+                {
+                    b.Navigation("DomainLinks");
+
+                    b.Navigation("SourcedRecords");
+                });
+
+            modelBuilder.Entity("AlreLio.Shared.Persistence.Catalogue.DNSSyncApplyEntity", b =>
+                {
+                    b.Navigation("Decisions");
+
+                    b.Navigation("ZoneApplyOps");
+                });
+#pragma warning restore 612, 618
+        }
+    }
+}

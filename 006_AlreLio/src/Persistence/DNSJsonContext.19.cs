@@ -1,0 +1,51 @@
+using AlreLio.Persistence;
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using AlreLio.Shared.Configuration;
+using System.Text.Json.Serialization.Metadata;
+using AlreLio.Shared.Persistence.Requests;
+
+namespace AlreLio.Persistence;
+
+/// <summary>
+/// Source-generated JSON metadata for DNS task payloads and related rollback/snapshot DTOs.
+/// Use <see cref="Options"/> with <see cref="JsonSerializer"/> to avoid reflection-based serialization.
+/// </summary>
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(DomainRowRollbackDto))]
+[JsonSerializable(typeof(DomainCreatePayloadDto))]
+[JsonSerializable(typeof(DomainTaskDNSNameEmailPayload))]
+[JsonSerializable(typeof(DomainTaskDNSNamePayload))]
+[JsonSerializable(typeof(DNSRecordRollbackDto))]
+[JsonSerializable(typeof(DNSRecordCreatePayloadDto))]
+[JsonSerializable(typeof(DNSRecordDeletePayloadDto))]
+[JsonSerializable(typeof(DNSRecordDraftSnapshot))]
+[JsonSerializable(typeof(DNSRecordDraftItem))]
+[JsonSerializable(typeof(DNSRecordDraftPayload))]
+[JsonSerializable(typeof(DNSRecordCommitPlanItem))]
+[JsonSerializable(typeof(DNSRecordCommitPlanPayload))]
+[JsonSerializable(typeof(DNSRecordExecutionProgress))]
+[JsonSerializable(typeof(DNSRecordExecutionPayload))]
+[JsonSerializable(typeof(DNSRecordLaunchResult))]
+[JsonSerializable(typeof(DNSProviderLinkTaskPayload))]
+[JsonSerializable(typeof(DNSProviderUpdateTaskPayload))]
+[JsonSerializable(typeof(IdDNSProviderTaskPayload))]
+[JsonSerializable(typeof(DNSProviderCreateTaskPayload))]
+[JsonSerializable(typeof(TaskRollbackResultPayload))]
+[JsonSerializable(typeof(DNSSyncApplyTrackingAcceptedPayload))]
+[JsonSerializable(typeof(DNSSyncApplyTrackingCommitPayload))]
+[JsonSerializable(typeof(DNSSyncPreImageDbRecordState))]
+[JsonSerializable(typeof(DNSSyncPreImageObservedState))]
+[JsonSerializable(typeof(DNSZoneApplyObservedPre))]
+[JsonSerializable(typeof(DNSAxfrPollTaskPayload))]
+[JsonSerializable(typeof(List<string>))]
+[JsonSerializable(typeof(List<DNSRecordDraftItem>))]
+[JsonSerializable(typeof(DNSProviderRefreshAllResponse))]
+[JsonSerializable(typeof(DNSProviderRefreshResultResponse))]
+[JsonSerializable(typeof(SyncApplyCommitRequestSummary))]
+[JsonSerializable(typeof(SyncApplyCommitResponseSummary))]
+[JsonSerializable(typeof(SyncApplyCommitFailedRequestSummary))]
+[JsonSerializable(typeof(SyncApplyRolloutSummary))]
+[JsonSerializable(typeof(SyncApplyOrphanRequestSummary))]
+public partial class DNSJsonContext : JsonSerializerContext;

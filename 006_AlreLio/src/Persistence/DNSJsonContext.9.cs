@@ -1,0 +1,51 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using AlreLio.Shared.Dtos.DNSProvider;
+
+namespace AlreLio.Persistence;
+
+// Source-generated serializer context: only the types listed below get compile-time metadata, so
+// serializing any other type through this context fails at runtime. Adding a payload means adding
+// its attribute here. The camel-case policy applies to every listed type, so stored and sent JSON
+// uses camel-case names; changing it would stop existing payloads from matching their properties.
+// The List entries exist because collection types need their own registration when serialized or
+// deserialized at the top level.
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(DomainRowRollbackDto))]
+[JsonSerializable(typeof(DomainCreatePayloadDto))]
+[JsonSerializable(typeof(DomainTaskDNSNameEmailPayload))]
+[JsonSerializable(typeof(DomainTaskDNSNamePayload))]
+[JsonSerializable(typeof(DNSRecordRollbackDto))]
+[JsonSerializable(typeof(DNSRecordCreatePayloadDto))]
+[JsonSerializable(typeof(DNSRecordDeletePayloadDto))]
+[JsonSerializable(typeof(DNSRecordDraftSnapshot))]
+[JsonSerializable(typeof(DNSRecordDraftItem))]
+[JsonSerializable(typeof(DNSRecordDraftPayload))]
+[JsonSerializable(typeof(DNSRecordCommitPlanItem))]
+[JsonSerializable(typeof(DNSRecordCommitPlanPayload))]
+[JsonSerializable(typeof(DNSRecordExecutionProgress))]
+[JsonSerializable(typeof(DNSRecordExecutionPayload))]
+[JsonSerializable(typeof(DNSRecordLaunchResult))]
+[JsonSerializable(typeof(DNSProviderLinkTaskPayload))]
+[JsonSerializable(typeof(DNSProviderUpdateTaskPayload))]
+[JsonSerializable(typeof(IdDNSProviderTaskPayload))]
+[JsonSerializable(typeof(DNSProviderCreateTaskPayload))]
+[JsonSerializable(typeof(TaskRollbackResultPayload))]
+[JsonSerializable(typeof(DNSSyncApplyTrackingAcceptedPayload))]
+[JsonSerializable(typeof(DNSSyncApplyTrackingCommitPayload))]
+[JsonSerializable(typeof(DNSSyncPreImageDbRecordState))]
+[JsonSerializable(typeof(DNSSyncPreImageObservedState))]
+[JsonSerializable(typeof(DNSZoneApplyObservedPre))]
+[JsonSerializable(typeof(DNSAxfrPollTaskPayload))]
+[JsonSerializable(typeof(DNSProviderRefreshAllResponse))]
+[JsonSerializable(typeof(DNSProviderRefreshResultResponse))]
+[JsonSerializable(typeof(SyncApplyCommitRequestSummary))]
+[JsonSerializable(typeof(SyncApplyCommitResponseSummary))]
+[JsonSerializable(typeof(SyncApplyCommitFailedRequestSummary))]
+[JsonSerializable(typeof(SyncApplyRolloutSummary))]
+[JsonSerializable(typeof(SyncApplyOrphanRequestSummary))]
+[JsonSerializable(typeof(List<DNSRecordDraftItem>))]
+[JsonSerializable(typeof(List<string>))]
+public partial class DNSJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,19 @@
+using System;
+using AlreLio.Shared.Persistence.Requests;
+
+namespace AlreLio.Persistence;
+
+/// <summary>Payload for <c>DNSProviderLinkTask</c>.</summary>
+public sealed record DNSProviderLinkTaskPayload(string DNSName, Guid ProviderId);
+
+/// <summary>Payload for <c>DNSProviderUpdateTask</c>.</summary>
+public sealed record DNSProviderUpdateTaskPayload(Guid ProviderId, UpdateDNSProviderRequest Body);
+
+/// <summary>Payload for tasks that target a single DNS provider by id.</summary>
+public sealed record IdDNSProviderTaskPayload(Guid IdDNSProvider);
+
+/// <summary>Payload for <c>DNSProviderCreateTask</c>.</summary>
+public sealed record DNSProviderCreateTaskPayload(Guid ProviderId, string ProviderType, string Name);
+
+/// <summary>ResultPayload for a successfully rolled-back task.</summary>
+public sealed record TaskRollbackResultPayload(string OriginalTaskId, string UndoneTaskType);

@@ -1,0 +1,14 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace AlreLio.Shared.Configuration;
+
+/// <summary>
+/// External rows come from provider sync, User rows from operators.
+/// </summary>
+[JsonConverter(typeof(DNSRecordOriginJsonConverter))]
+public enum DNSRecordOrigin
+{
+  User = 0,
+  External = 1,
+}
