@@ -11,6 +11,13 @@ public enum RipeAtlasProbeSelectionKind
     Countries = 1,
 
     Probes = 2,
+
+    /// <summary>Names the Atlas callers use for the same selections.</summary>
+    CountryCodes = Countries,
+
+    ProbeIds = Probes,
+
+    RequestedProbeIds = Probes,
 }
 
 /// <summary>Lists online probes from the RIPE Atlas public catalogue.</summary>

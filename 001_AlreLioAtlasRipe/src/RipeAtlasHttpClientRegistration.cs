@@ -1,3 +1,4 @@
+using AlreLio.Shared.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AlreLio.Atlas.Ripe;
@@ -12,9 +13,11 @@ public static class RipeAtlasHttpClientRegistration
         // transient because the factory manages their lifetime.
         services.AddSingleton<RipeAtlasApiRateLimiter>();
         services.AddTransient<RipeAtlasApiRateLimitHandler>();
-        services.AddHttpClient("RipeAtlas.Api", client =>
+        services.AddHttpClient("RipeAtlas.Api", (serviceProvider, client) =>
         {
-            client.BaseAddress = new Uri("https://atlas.ripe.net/");
+            // AtlasConfig.RipeApiBaseUrl may point the client elsewhere; the public API is the default.
+            client.BaseAddress = new Uri(
+                serviceProvider.GetService<AtlasConfig>()?.RipeApiBaseUrl ?? "https://atlas.ripe.net/");
             // Added without validation, so a user agent that does not parse is still sent as
             // given.
             client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", userAgent);

@@ -53,7 +53,7 @@ public sealed class RipeAtlasMeasurementClient : IRipeAtlasMeasurementClient
                     description = command.Description,
                     type = "ping",
                     af = 4,
-                    packets = 3,
+                    packets = command.PacketsPerProbe,
                     is_public = command.IsPublic,
                     is_oneoff = command.IsOneOff
                 }

@@ -15,7 +15,10 @@ public sealed class RipeAtlasMeasurementCommand
         string probeSelectionValue = "WW",
         bool isPublic = false,
         bool isOneOff = true,
-        bool countrySpread = false)
+        bool CountrySpread = false,
+        bool IncludeHrtData = false,
+        bool KeepProbesAfterCompletion = false,
+        int packets = 3)
     {
         if (string.IsNullOrWhiteSpace(targetIpv4))
         {
@@ -51,7 +54,39 @@ public sealed class RipeAtlasMeasurementCommand
         ProbeSelectionValue = NormalizeProbeSelectionValue(probeSelectionKind, probeSelectionValue);
         IsPublic = isPublic;
         IsOneOff = isOneOff;
-        CountrySpread = countrySpread;
+        this.CountrySpread = CountrySpread;
+        this.IncludeHrtData = IncludeHrtData;
+        this.KeepProbesAfterCompletion = KeepProbesAfterCompletion;
+        // IncludeHrtData and KeepProbesAfterCompletion are kept for the callers; the create call
+        // has no field for them.
+        PacketsPerProbe = packets > 0 ? packets : throw new ArgumentOutOfRangeException(nameof(packets));
+    }
+
+    /// <summary>
+    /// Form for measuring from the probes listed in probeSelectionValue, one requested probe per
+    /// listed id. Geo-diverse selection maps to country spread; address-family fallback and
+    /// on-demand scheduling have no field in the create call.
+    /// </summary>
+    public RipeAtlasMeasurementCommand(
+        RipeAtlasCredentials credentials,
+        string targetIpv4,
+        string description,
+        int packetsPerProbe,
+        RipeAtlasProbeSelectionKind probeSelectionKind,
+        string probeSelectionValue,
+        bool allowAddressFamilyFallback,
+        bool geoDiverseProbeSelection,
+        bool onDemandScheduling)
+        : this(
+            credentials,
+            targetIpv4,
+            description,
+            probeSelectionValue?.Split(',', StringSplitOptions.RemoveEmptyEntries).Length ?? 0,
+            probeSelectionKind,
+            probeSelectionValue!,
+            CountrySpread: geoDiverseProbeSelection,
+            packets: packetsPerProbe)
+    {
     }
 
     public RipeAtlasCredentials Credentials { get; }
@@ -63,6 +98,9 @@ public sealed class RipeAtlasMeasurementCommand
     public bool IsPublic { get; }
     public bool IsOneOff { get; }
     public bool CountrySpread { get; }
+    public bool IncludeHrtData { get; }
+    public bool KeepProbesAfterCompletion { get; }
+    public int PacketsPerProbe { get; }
 
     private static string NormalizeProbeSelectionValue(
         RipeAtlasProbeSelectionKind probeSelectionKind,

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.Extensions.Logging;
 
 namespace AlreLio.DomainRegistration.Registry.Rdap;
 
@@ -12,6 +13,14 @@ internal sealed class RdapBootstrap
     private static readonly SemaphoreSlim Lock = new(1, 1);
     private static IReadOnlyDictionary<string, string[]>? _servers;
     private static DateTime _loadedAtUtc = DateTime.MinValue;
+
+    /// <summary>
+    /// The IANA directory unless DOMAIN_REGISTRATION_RDAP_BOOTSTRAP_URL names another.
+    /// </summary>
+    private static string BootstrapUrl =>
+        Environment.GetEnvironmentVariable("DOMAIN_REGISTRATION_RDAP_BOOTSTRAP_URL") is { Length: > 0 } url
+            ? url
+            : "https://data.iana.org/rdap/dns.json";
 
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILogger _logger;
@@ -43,7 +52,7 @@ internal sealed class RdapBootstrap
 
             var client = _httpClientFactory.CreateClient("DomainRegistration.Rdap");
             using var response = await client
-                .GetAsync("https://data.iana.org/rdap/dns.json", ct)
+                .GetAsync(BootstrapUrl, ct)
                 .ConfigureAwait(false);
             // A failed download throws and leaves any previous cached map and its timestamp
             // unchanged.

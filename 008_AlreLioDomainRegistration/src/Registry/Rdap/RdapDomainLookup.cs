@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.Extensions.Logging;
 
 namespace AlreLio.DomainRegistration.Registry.Rdap;
 
