@@ -203,6 +203,9 @@ public static class ApacheAlreLioConfParser
             case "ripeapikey":
                 atlas.RipeApiKey = value;
                 break;
+            case "ripeapibaseurl":
+                atlas.RipeApiBaseUrl = value;
+                break;
             case "ripemeasurementsenabled":
                 // bool.Parse accepts only true or false, in any letter case; values like yes or 1
                 // throw.

@@ -14,6 +14,9 @@ public sealed class AtlasConfig
 
     public string? RipeApiKey { get; set; }
 
+    /// <summary>Base address of the RIPE Atlas API; a local run may point it at this machine.</summary>
+    public string RipeApiBaseUrl { get; set; } = "https://atlas.ripe.net/";
+
     public bool RipeMeasurementsEnabled { get; set; }
 
     public bool RipeHopGeoPopRttSanityEnabled { get; set; }
