@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using AlreLio.Shared.Persistence.Atlas;
 
 namespace AlreLio.Shared.Api.Atlas;
 
@@ -43,7 +44,7 @@ public static class AtlasTracerouteRtt
     /// </summary>
     public static double? ResolveEndToEndRttMs(AtlasProbeResultItem result)
     {
-        if (result.StatusKind != AtlasProbeResultStatusKind.Success)
+        if (result.StatusKind != AtlasProbeStatusKind.Success)
         {
             return null;
         }
@@ -69,7 +70,7 @@ public static class AtlasTracerouteRtt
     /// </summary>
     public static double? ResolvePathTraceLegRttMs(AtlasProbeResultItem result)
     {
-        if (result.StatusKind == AtlasProbeResultStatusKind.Success)
+        if (result.StatusKind == AtlasProbeStatusKind.Success)
         {
             return ResolveEndToEndRttMs(result);
         }
@@ -85,7 +86,7 @@ public static class AtlasTracerouteRtt
     /// </summary>
     public static double? ResolvePathTraceLegLossPercent(AtlasProbeResultItem result)
     {
-        if (result.StatusKind == AtlasProbeResultStatusKind.Success)
+        if (result.StatusKind == AtlasProbeStatusKind.Success)
         {
             return result.LossPercent;
         }
