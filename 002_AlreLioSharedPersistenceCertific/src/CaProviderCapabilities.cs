@@ -21,12 +21,12 @@ public sealed class CaProviderCapabilities
     public bool SupportsCustomApproverFlow { get; set; }
 
     /// <summary>
-    /// Only LetsEncrypt has non-default flags; every other kind starts with all capabilities false.
+    /// Only AcmeNative has non-default flags; every other kind starts with all capabilities false.
     /// </summary>
     public static CaProviderCapabilities ForKind(CaProviderKind kind) =>
         kind switch
         {
-            CaProviderKind.LetsEncrypt => new CaProviderCapabilities
+            CaProviderKind.AcmeNative => new CaProviderCapabilities
             {
                 SupportsAcme = true,
                 SupportsWildcard = true,

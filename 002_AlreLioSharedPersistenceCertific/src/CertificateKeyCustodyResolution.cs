@@ -13,34 +13,34 @@ public static class CertificateKeyCustodyResolution
     /// </summary>
     public static int RequirementStrictness(CertificateKeyCustodyKind requirement) => requirement switch
     {
-        CertificateKeyCustodyKind.TpmPkcs11 => 5,
-        CertificateKeyCustodyKind.RequireTpm => 4,
-        CertificateKeyCustodyKind.TpmObject => 3,
-        CertificateKeyCustodyKind.Software => 2,
+        CertificateKeyCustodyKind.TpmRequired => 5,
+        CertificateKeyCustodyKind.TpmPreferred => 4,
+        CertificateKeyCustodyKind.TpmWrappedDisk => 3,
+        CertificateKeyCustodyKind.SoftwareSealed => 2,
         _ => 0,
     };
 
     /// <summary>
-    /// Automatic on one side defers to the other side; only when both sides are Automatic does the
-    /// merge pick RequireTpm.
+    /// Either on one side defers to the other side; only when both sides are Either does the
+    /// merge pick TpmPreferred.
     /// </summary>
     public static CertificateKeyCustodyKind MergeKeyCustodyRequirements(
         CertificateKeyCustodyKind catalogueKeyCustody,
         CertificateKeyCustodyKind policyKeyCustody)
     {
-        if (catalogueKeyCustody == CertificateKeyCustodyKind.Automatic
-            && policyKeyCustody == CertificateKeyCustodyKind.Automatic)
+        if (catalogueKeyCustody == CertificateKeyCustodyKind.Either
+            && policyKeyCustody == CertificateKeyCustodyKind.Either)
         {
-            // Both sides left unspecified still yields a TPM requirement, not Software.
-            return CertificateKeyCustodyKind.RequireTpm;
+            // Both sides left unspecified still yields a TPM preference, not SoftwareSealed.
+            return CertificateKeyCustodyKind.TpmPreferred;
         }
 
-        if (catalogueKeyCustody == CertificateKeyCustodyKind.Automatic)
+        if (catalogueKeyCustody == CertificateKeyCustodyKind.Either)
         {
             return policyKeyCustody;
         }
 
-        if (policyKeyCustody == CertificateKeyCustodyKind.Automatic)
+        if (policyKeyCustody == CertificateKeyCustodyKind.Either)
         {
             return catalogueKeyCustody;
         }
@@ -67,41 +67,41 @@ public static class CertificateKeyCustodyResolution
         AgentKeyCustodyKind agentTier,
         CertificateKeyCustodyKind requirement)
     {
-        // RequireTpm and Software accept any agent tier here; only TpmPkcs11 and TpmObject
-        // restrict which tiers pass.
+        // TpmPreferred and SoftwareSealed accept any agent tier here; only TpmRequired and
+        // TpmWrappedDisk restrict which tiers pass.
         return requirement switch
         {
-            CertificateKeyCustodyKind.Automatic => true,
-            CertificateKeyCustodyKind.RequireTpm => true,
-            CertificateKeyCustodyKind.TpmPkcs11 => agentTier == AgentKeyCustodyKind.TpmPkcs11,
-            CertificateKeyCustodyKind.TpmObject => agentTier is AgentKeyCustodyKind.TpmObject
-                or AgentKeyCustodyKind.TpmPkcs11,
-            CertificateKeyCustodyKind.Software => true,
+            CertificateKeyCustodyKind.Either => true,
+            CertificateKeyCustodyKind.TpmPreferred => true,
+            CertificateKeyCustodyKind.TpmRequired => agentTier == AgentKeyCustodyKind.Tpm,
+            CertificateKeyCustodyKind.TpmWrappedDisk => agentTier is AgentKeyCustodyKind.TpmWrappedDisk
+                or AgentKeyCustodyKind.Tpm,
+            CertificateKeyCustodyKind.SoftwareSealed => true,
             _ => true,
         };
     }
 
     /// <summary>
-    /// Automatic and RequireTpm are excluded, so these requirements skip the strict hub check.
+    /// Either and TpmPreferred are excluded, so these requirements skip the strict hub check.
     /// </summary>
     public static bool RequiresStrictHubKeyCustodyCheck(CertificateKeyCustodyKind requirement) =>
-        requirement is CertificateKeyCustodyKind.Software
-            or CertificateKeyCustodyKind.TpmObject
-            or CertificateKeyCustodyKind.TpmPkcs11;
+        requirement is CertificateKeyCustodyKind.SoftwareSealed
+            or CertificateKeyCustodyKind.TpmWrappedDisk
+            or CertificateKeyCustodyKind.TpmRequired;
 
     /// <summary>
     /// Hardware tiers that may use TPM object import/generate (OpenSSL or PKCS#11).
     /// </summary>
     public static bool AllowsTpmObjectTier(CertificateKeyCustodyKind requirement) =>
-        requirement is CertificateKeyCustodyKind.TpmPkcs11 or CertificateKeyCustodyKind.RequireTpm;
+        requirement is CertificateKeyCustodyKind.TpmRequired or CertificateKeyCustodyKind.TpmPreferred;
 
     /// <summary>
-    /// Any tier other than the two TPM tiers counts as 1, so unknown tiers rank with Software.
+    /// Any tier other than the two TPM tiers counts as 1, so unknown tiers rank with SoftwareSealed.
     /// </summary>
     public static int TierStrength(AgentKeyCustodyKind tier) => tier switch
     {
-        AgentKeyCustodyKind.TpmPkcs11 => 3,
-        AgentKeyCustodyKind.TpmObject => 2,
+        AgentKeyCustodyKind.Tpm => 3,
+        AgentKeyCustodyKind.TpmWrappedDisk => 2,
         _ => 1,
     };
 
@@ -114,19 +114,19 @@ public static class CertificateKeyCustodyResolution
         bool tpmPkcs11Available,
         bool tpmSealAvailable)
     {
-        // A seal handle alone counts as TPM availability for the TpmObject tier.
+        // A seal handle alone counts as TPM availability for the TpmWrappedDisk tier.
         var anyTpmHandle = tpmPkcs11Available || tpmSealAvailable;
 
-        // Software with any TPM handle is upgraded to TpmObject; a TpmPkcs11 minimum without
-        // PKCS#11 falls to Software, which then fails AgentTierSatisfiesRequirement.
+        // SoftwareSealed with any TPM handle is upgraded to TpmWrappedDisk; a TpmRequired minimum
+        // without PKCS#11 falls to SoftwareSealed, which then fails AgentTierSatisfiesRequirement.
         return minimum switch
         {
-            CertificateKeyCustodyKind.TpmPkcs11 when tpmPkcs11Available => AgentKeyCustodyKind.TpmPkcs11,
-            CertificateKeyCustodyKind.RequireTpm when tpmPkcs11Available => AgentKeyCustodyKind.TpmPkcs11,
-            CertificateKeyCustodyKind.RequireTpm when anyTpmHandle => AgentKeyCustodyKind.TpmObject,
-            CertificateKeyCustodyKind.TpmObject when anyTpmHandle => AgentKeyCustodyKind.TpmObject,
-            CertificateKeyCustodyKind.Software when anyTpmHandle => AgentKeyCustodyKind.TpmObject,
-            _ => AgentKeyCustodyKind.Software,
+            CertificateKeyCustodyKind.TpmRequired when tpmPkcs11Available => AgentKeyCustodyKind.Tpm,
+            CertificateKeyCustodyKind.TpmPreferred when tpmPkcs11Available => AgentKeyCustodyKind.Tpm,
+            CertificateKeyCustodyKind.TpmPreferred when anyTpmHandle => AgentKeyCustodyKind.TpmWrappedDisk,
+            CertificateKeyCustodyKind.TpmWrappedDisk when anyTpmHandle => AgentKeyCustodyKind.TpmWrappedDisk,
+            CertificateKeyCustodyKind.SoftwareSealed when anyTpmHandle => AgentKeyCustodyKind.TpmWrappedDisk,
+            _ => AgentKeyCustodyKind.SoftwareSealed,
         };
     }
 
@@ -135,27 +135,27 @@ public static class CertificateKeyCustodyResolution
         bool tpmPkcs11Available,
         bool tpmSealAvailable)
     {
-        // RequireTpm and Automatic return null here, meaning no fixed tier is resolved for them.
-        if (requirement is CertificateKeyCustodyKind.RequireTpm or CertificateKeyCustodyKind.Automatic)
+        // TpmPreferred and Either return null here, meaning no fixed tier is resolved for them.
+        if (requirement is CertificateKeyCustodyKind.TpmPreferred or CertificateKeyCustodyKind.Either)
         {
             return null;
         }
 
         var tier = SelectBestAvailableTierForMinimum(requirement, tpmPkcs11Available, tpmSealAvailable);
-        // Null when the best available tier still misses the requirement, e.g. TpmPkcs11 required
-        // with tpmPkcs11Available false.
+        // Null when the best available tier still misses the requirement, e.g. TpmRequired with
+        // tpmPkcs11Available false.
         return AgentTierSatisfiesRequirement(tier, requirement) ? tier : null;
     }
 
     public static bool TpmPkcs11ObjectTierSupportsKeyAlgorithm(CertificateKeyAlgorithmKind algorithm)
     {
-        // Automatic is treated as Rsa2048, so it counts as supported.
-        if (algorithm is CertificateKeyAlgorithmKind.Automatic or CertificateKeyAlgorithmKind.Rsa2048)
+        // Either is treated as Rsa2048, so it counts as supported.
+        if (algorithm is CertificateKeyAlgorithmKind.Either or CertificateKeyAlgorithmKind.Rsa2048)
         {
             algorithm = CertificateKeyAlgorithmKind.Rsa2048;
         }
 
-        return algorithm is CertificateKeyAlgorithmKind.Rsa2048 or CertificateKeyAlgorithmKind.Rsa3072;
+        return algorithm is CertificateKeyAlgorithmKind.Rsa2048;
     }
 
     /// <summary>
@@ -165,6 +165,6 @@ public static class CertificateKeyCustodyResolution
     public static bool ClientSuppliedIssueSatisfiesKeyCustody(
         CertificateKeyCustodyKind effectiveRequirement,
         CertificateKeyAlgorithmKind keyAlgorithm) =>
-        effectiveRequirement != CertificateKeyCustodyKind.TpmPkcs11
+        effectiveRequirement != CertificateKeyCustodyKind.TpmRequired
         || TpmPkcs11ObjectTierSupportsKeyAlgorithm(keyAlgorithm);
 }

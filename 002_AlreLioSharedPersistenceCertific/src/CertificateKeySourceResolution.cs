@@ -15,27 +15,27 @@ public static class CertificateKeySourceResolution
         CertificateKeySourceKind catalogueKeySource,
         CertificateKeySourceKind policyKeySource)
     {
-        if (catalogueKeySource != CertificateKeySourceKind.Automatic)
+        if (catalogueKeySource != CertificateKeySourceKind.Either)
         {
             return catalogueKeySource;
         }
 
-        if (policyKeySource != CertificateKeySourceKind.Automatic)
+        if (policyKeySource != CertificateKeySourceKind.Either)
         {
             return policyKeySource;
         }
 
-        return CertificateKeySourceKind.Automatic;
+        return CertificateKeySourceKind.Either;
     }
 
     public static bool MaterialMatchesEffectiveKeySource(
         CertificateKeySourceKind materialKeySource,
         CertificateKeySourceKind effectiveKeySource)
     {
-        // Automatic and any unlisted effective source accept every material source.
+        // Either and any unlisted effective source accept every material source.
         return effectiveKeySource switch
         {
-            CertificateKeySourceKind.Automatic => true,
+            CertificateKeySourceKind.Either => true,
             CertificateKeySourceKind.ServerGenerated => materialKeySource == CertificateKeySourceKind.ServerGenerated,
             CertificateKeySourceKind.ClientSupplied => materialKeySource == CertificateKeySourceKind.ClientSupplied,
             _ => true,

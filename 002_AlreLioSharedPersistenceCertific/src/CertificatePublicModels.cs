@@ -35,9 +35,9 @@ public static class CertificateRequestDiagnostics
         string primaryDNSName,
         string? inferredParentZone)
     {
-        // Only Failed and ReviewRequired get suggestions; every other status returns an empty
+        // Only Failed and Denied get suggestions; every other status returns an empty
         // list.
-        if (status is not (CertificateRequestStatusKind.Failed or CertificateRequestStatusKind.ReviewRequired))
+        if (status is not (CertificateRequestStatusKind.Failed or CertificateRequestStatusKind.Denied))
         {
             return [];
         }
@@ -125,7 +125,7 @@ public static class CertificateRequestDiagnostics
         }
 
         // The fallback counts the zone hint as a step, so a Failed request with an inferred zone
-        // and an unmatched reason gets no retry advice; ReviewRequired never gets the fallback.
+        // and an unmatched reason gets no retry advice; Denied never gets the fallback.
         if (steps.Count == 0 && status == CertificateRequestStatusKind.Failed)
         {
             steps.Add("Confirm DNS providers for the parent zone are healthy, then retry issuance from the agent.");

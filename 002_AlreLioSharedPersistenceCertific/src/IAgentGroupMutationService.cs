@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using AlreLio.Shared.Persistence;
 using AlreLio.Shared.Persistence.Catalogue;
-using AlreLio.Shared.Persistence.IdentityAccess;
 
 namespace AlreLio.Shared.Persistence.Certificate;
 

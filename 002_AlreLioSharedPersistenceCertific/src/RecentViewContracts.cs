@@ -2,6 +2,44 @@ using AlreLio.Shared.Persistence.Catalogue;
 
 namespace AlreLio.Shared.Persistence.Certificate;
 
+public sealed record PkiDashboardKpiMetric(
+	string Key,
+	string Label,
+	int Value,
+	PkiDashboardMetricTrend? Trend,
+	string? StatusKind,
+	IReadOnlyList<int> SparklineValues);
+
+public sealed record PkiDashboardIssuanceDayPoint(
+	DateOnly Date,
+	int IssuedCount,
+	int RenewedCount);
+
+public sealed record PkiDashboardIssuanceSeries(
+	IReadOnlyList<PkiDashboardIssuanceDayPoint> DailyPoints,
+	int TotalIssuedCount,
+	int TotalRenewedCount,
+	string PeriodChangeLabel,
+	string PeriodLabel);
+
+public sealed record PkiDashboardHealthCheck(
+	string Key,
+	string Label,
+	string StatusKind);
+
+public sealed record PkiDashboardHealthSummary(
+	int Score,
+	string RatingLabel,
+	IReadOnlyList<PkiDashboardHealthCheck> Checks);
+
+public sealed record PkiDashboardCapability(
+	string Key,
+	string Label,
+	string Description,
+	string StatusKind,
+	string RouteArea,
+	string IconId);
+
 public sealed record PkiDashboardRoadmapItem(
 	string Title,
 	string Description,

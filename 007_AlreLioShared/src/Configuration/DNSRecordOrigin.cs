@@ -11,4 +11,8 @@ public enum DNSRecordOrigin
 {
   User = 0,
   External = 1,
+
+  // Other names of User used by the change-set and draft code.
+  Local = User,
+  UserManaged = User,
 }
