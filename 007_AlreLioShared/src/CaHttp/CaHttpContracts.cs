@@ -93,3 +93,13 @@ public sealed class CaProfileBackendConfig
         }
     }
 }
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(CreateCertificateOrderRequest))]
+[JsonSerializable(typeof(CertificateOrderResponse))]
+[JsonSerializable(typeof(CertificateBundleResponse))]
+[JsonSerializable(typeof(CaProfileBackendConfig))]
+[JsonSerializable(typeof(CaDNSChallengeCallbackRequest))]
+public partial class CaHttpJsonContext : JsonSerializerContext
+{
+}

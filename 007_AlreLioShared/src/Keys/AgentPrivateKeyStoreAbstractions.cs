@@ -6,36 +6,6 @@ using AlreLio.Shared.Persistence.Catalogue;
 
 namespace AlreLio.Shared.Keys;
 
-/// <summary>
-/// Custody backend for agent private keys; the kind selects the material files.
-/// </summary>
-public interface IAgentPrivateKeyStore : IDisposable
-{
-  AgentKeyCustodyKind StorageKind { get; }
-
-  /// <summary>
-  /// Returns false and sets error when the backend cannot be used.
-  /// </summary>
-  bool ValidateAvailable(out string error);
-
-  AgentKeyGenerationResult GenerateEnrollmentKey(string subjectDn, string keyOutputPath);
-
-  AgentKeyGenerationResult GenerateClientSuppliedKey(string objectLabel, string primaryDnsName, IReadOnlyList<string> dnsNames,
-    CertificateKeyAlgorithmKind algorithm, ClientCsrSubjectOptions? subject);
-
-  /// <summary>
-  /// Signs with the referenced key without returning key matter.
-  /// </summary>
-  RSA CreateRsaSigner(AgentPrivateKeyReference reference);
-
-  AgentPrivateKeyReference ImportServerGeneratedPrivateKey(string objectLabel, string privateKeyPem);
-
-  /// <summary>
-  /// Removes key matter for a label created by generate or import.
-  /// </summary>
-  void DestroyPrivateKeyByLabel(string objectLabel);
-}
-
 public enum AgentKeyCustodyKind
 {
   /// <summary>
