@@ -13,7 +13,7 @@ public class ClientConfig
     public int? IdentityRenewBeforeDays { get; set; }
     public int? IdentityKeyRotationDays { get; set; }
     public List<string>? DefaultDownloadTypes { get; set; }
-    public List<ClientCertificateRule>? CertificateRules { get; set; }
+    public List<ClientCertificateRule>? CertificateRules { get; set; } = new();
     public bool AtlasMeshEnabled { get; set; } = false;
 
     /// <summary>

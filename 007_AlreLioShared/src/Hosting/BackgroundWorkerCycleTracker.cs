@@ -72,8 +72,8 @@ public static class BackgroundWorkerCycleTracker
                 await tasks.TrackAsync(
                         taskType,
                         SystemRequester,
-                        requestJson: null,
-                        payloadJson: null,
+                        correlationId: null,
+                        previousStateJson: null,
                         async () =>
                         {
                             await work(cancellationToken).ConfigureAwait(false);
@@ -82,7 +82,7 @@ public static class BackgroundWorkerCycleTracker
                             return "{\"worker\":\"" + workerName + "\"}";
                         },
                         cancellationToken,
-                        terminalSuccessStatus: AlreLioTaskStatus.Completed)
+                        successStatus: AlreLioTaskStatus.Completed)
                     .ConfigureAwait(false);
             }
             finally
@@ -142,7 +142,7 @@ public static class BackgroundWorkerCycleTracker
                         taskType,
                         SystemRequester,
                         "{}",
-                        cancellationToken: cancellationToken)
+                        ct: cancellationToken)
                     .ConfigureAwait(false);
                 taskId = task.Id;
                 var progress = new TaskCycleProgress(task.Id, reporter);

@@ -13,4 +13,7 @@ public enum AtlasCarrierKind
     Cogent = 1,
     Sparkle = 2,
     Telia = 3,
+
+    /// <summary>Stored as "unknown": the carrier could not be told.</summary>
+    Unknown = 4,
 }

@@ -21,4 +21,7 @@ public enum AtlasGeoReferenceSourceKind
 
     /// <summary>RIPE Atlas full-mesh probe (tx170) — producer of OperatorCustom references; future rows with smaller footprint.</summary>
     RipeProbe = 4,
+
+    /// <summary>Storage reading of retired source names (ripe_atlas_anchor, tier1_router, ...).</summary>
+    Unknown = 5,
 }
