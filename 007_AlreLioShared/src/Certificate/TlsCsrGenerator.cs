@@ -34,8 +34,8 @@ public static class TlsCsrGenerator
             names.Add(primaryDNSName.Trim());
         }
 
-        // Unknown key kind falls back to RSA 2048.
-        keyAlgorithm = keyAlgorithm == CertificateKeyAlgorithmKind.Unknown
+        // Either (no preference) falls back to RSA 2048.
+        keyAlgorithm = keyAlgorithm == CertificateKeyAlgorithmKind.Either
             ? CertificateKeyAlgorithmKind.RSA2048
             : keyAlgorithm;
 

@@ -42,7 +42,7 @@ public sealed class AgentIdentityMeta {
     AgentIdentityCustodyProfileKind profile,
     string? fingerprint = null) {
     // Both profiles record the enrollment date.
-    return profile == AgentIdentityCustodyProfileKind.HardwareProtected
+    return profile == AgentIdentityCustodyProfileKind.TpmBacked
       ? new AgentIdentityMeta {
           CustodyProfile = profile,
           HardwareProtection = "available",
