@@ -7,6 +7,8 @@ public sealed class AlreLioTaskLogEntryEntity
 
     public Guid IdAlreLioTask { get; set; }
 
+    public AlreLioTaskEntity? AlreLioTask { get; set; }
+
     public int Sequence { get; set; }
 
     public string Kind { get; set; } = string.Empty;
