@@ -1,4 +1,3 @@
-using AlreLio.Atlas.Ripe.Storage;
 using AlreLio.Atlas.Services;
 using AlreLio.Shared.Api.Atlas;
 

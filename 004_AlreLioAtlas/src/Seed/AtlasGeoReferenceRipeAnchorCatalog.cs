@@ -1,4 +1,3 @@
-using AlreLio.Shared.Domain;
 using AlreLio.Shared.Persistence.Atlas;
 
 namespace AlreLio.Atlas.Seed;

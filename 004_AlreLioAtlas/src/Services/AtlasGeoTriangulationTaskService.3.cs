@@ -4,7 +4,6 @@ using AlreLio.Data.Persistence.Tasks;
 using AlreLio.Shared.Api.Atlas;
 using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Persistence.Atlas;
-using AlreLio.Shared.RequestExecution;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using AlreLio.Shared.Persistence.Catalogue;
@@ -20,12 +19,12 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
     public async Task<int> DismissHopGeoWorkForRegisteredCompleteEstimatesAsync(
         CancellationToken cancellationToken = default)
     {
-        if (!aln.IsRipeConfigured)
+        if (!_atlasConfig.IsRipeConfigured)
         {
             return 0;
         }
 
-        var db = await alf.CreateDbContextAsync(cancellationToken);
+        var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
         try
         {
             var dismissed = 0;
@@ -158,7 +157,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
     private async Task<bool> HasOpenTaskForIpv4Async(string hopIp, CancellationToken cancellationToken)
     {
-        var db = await alf.CreateDbContextAsync(cancellationToken);
+        var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
         try
         {
             return await HasOpenTaskForIpv4Async(db, hopIp, cancellationToken);
@@ -208,7 +207,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         }
 
         var cutoff = DateTime.UtcNow - staleAfter;
-        var db = await alf.CreateDbContextAsync(cancellationToken);
+        var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
         try
         {
             var openTasks = await AlreLioOpenTaskLookup.OpenTasks(db.Tasks, AtlasGeoTriangulationTaskCoordinator.TaskType)
@@ -257,7 +256,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
             staleTask.ErrorMessage = StaleHopGeoTaskReleaseMessage;
             staleTask.CompletedAt = utcNow;
             await db.SaveChangesAsync(cancellationToken);
-            alo.LogInformation(
+            _logger.LogInformation(
                 "Atlas hop geo sanity: released stale {Status} task {TaskId} for hop {HopIp}.",
                 releasedStatus,
                 staleTask.Id,
@@ -278,7 +277,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         string hopIp,
         CancellationToken cancellationToken = default)
     {
-        if (!aln.IsRipeConfigured)
+        if (!_atlasConfig.IsRipeConfigured)
         {
             return false;
         }
@@ -294,7 +293,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
             return false;
         }
 
-        var db = await alf.CreateDbContextAsync(cancellationToken);
+        var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
         try
         {
             if (await HasOpenTaskForIpv4Async(db, measurementHopIp, cancellationToken))
@@ -323,10 +322,10 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
             if (await AtlasHopDeviceGeoRules.IsRipeHopGeoEnqueueBlockedAsync(
                     db,
-                    all,
+                    _contributorBestRtt,
                     hop,
                     measurementHopIp,
-                    aln,
+                    _atlasConfig,
                     cancellationToken)
                 .ConfigureAwait(false))
             {
@@ -339,9 +338,9 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
             {
                 var worldwideDiscovery = await AtlasHopGeoBestProbeRttSpreadRipeGate
                     .RequiresWorldwideDiscoveryAsync(
-                        all,
+                        _contributorBestRtt,
                         measurementHopIp,
-                        aln,
+                        _atlasConfig,
                         cancellationToken)
                     .ConfigureAwait(false);
                 if (!worldwideDiscovery)
@@ -368,7 +367,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
             });
             AtlasHopDeviceGeoRules.PromoteRefinementInProgressUnlessRegisteredComplete(hop, writeTarget, now);
             await db.SaveChangesAsync(cancellationToken);
-            AtlasHopGeoTriangulationOperatorLog.RipeGeoTaskRefineStarted(alo, measurementHopIp, taskId);
+            AtlasHopGeoTriangulationOperatorLog.RipeGeoTaskRefineStarted(_logger, measurementHopIp, taskId);
 
             return true;
         }
@@ -385,12 +384,12 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
     public async Task<int> TryAdvanceRunningHopTriangulationTasksAsync(
         CancellationToken cancellationToken = default)
     {
-        if (!aln.IsRipeConfigured)
+        if (!_atlasConfig.IsRipeConfigured)
         {
             return 0;
         }
 
-        var db = await alf.CreateDbContextAsync(cancellationToken);
+        var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
         List<Guid> runningIds;
         try
         {
@@ -421,7 +420,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
             return 0;
         }
 
-        await Task.WhenAll(stalledIds.Select(id => ali.ExecuteAsync(id, cancellationToken)))
+        await Task.WhenAll(stalledIds.Select(id => _orchestrator.ExecuteAsync(id, cancellationToken)))
             .ConfigureAwait(false);
 
         return stalledIds.Count;
@@ -462,7 +461,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
             return new Dictionary<string, AtlasHopGeoPopRttPathAnchors.HopTraceRttContext>();
         }
 
-        var db = await alf.CreateDbContextAsync(cancellationToken);
+        var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
         try
         {
             var map = new Dictionary<string, AtlasHopGeoPopRttPathAnchors.HopTraceRttContext>(
@@ -475,7 +474,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
                     continue;
                 }
 
-                var hopIp = await alk
+                var hopIp = await _hopDeviceCluster
                     .ResolveMeasurementHopIpAsync(db, hop.HopIp, cancellationToken)
                     .ConfigureAwait(false);
                 map[hopIp] = new AtlasHopGeoPopRttPathAnchors.HopTraceRttContext(
@@ -493,7 +492,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
     public async Task<bool> TryExecuteNextPendingTaskAsync(CancellationToken cancellationToken = default)
     {
-        var db = await alf.CreateDbContextAsync(cancellationToken);
+        var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
         Guid pendingId;
         try
         {

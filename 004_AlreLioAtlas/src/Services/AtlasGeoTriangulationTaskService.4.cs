@@ -1,12 +1,7 @@
-using AlreLio.Atlas.Ripe.Services;
 using AlreLio.Data;
 using AlreLio.Shared.Configuration;
-using AlreLio.Shared.Contracts.RipeAtlasMeasurementSpec;
-using AlreLio.Shared.AlreLio;
-using AlreLio.Shared.Json;
 using AlreLio.Shared.Persistence.Atlas;
 using AlreLio.Shared.Persistence.Catalogue;
-using AlreLio.Worker.TaskRuntime;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Globalization;
@@ -23,7 +18,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
    /// </summary>
    private async Task<int> TryAdvanceRunningPopTriangulationTasksAsync(CancellationToken cancellationToken)
    {
-      await using AlreLioDbContext db = await alf.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+      await using AlreLioDbContext db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
       // The filter matches the serialized payload text, so it only finds POP tasks while the
       // serializer writes the "TargetKind" property with exactly this name, casing and spacing.
       List<Guid> runningIds = await db.Tasks.AsNoTracking()
@@ -55,7 +50,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
    private Task ExecuteClaimedTaskAsync(Guid taskId, CancellationToken cancellationToken)
    {
-      return ali.ExecuteAsync(taskId, cancellationToken);
+      return _orchestrator.ExecuteAsync(taskId, cancellationToken);
    }
 
    /// <summary>
@@ -87,10 +82,10 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
       if (await AtlasHopDeviceGeoRules
             .ShouldSkipStoredSampleRipeEnqueueAsync(
                db,
-               all,
+               _contributorBestRtt,
                geoRow,
                hop.HopIp,
-               aln,
+               _atlasConfig,
                cancellationToken)
             .ConfigureAwait(false))
       {
@@ -100,7 +95,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
          if (popRttTraceContext is not null &&
              geoRow.Latitude is { } rowLat &&
              geoRow.Longitude is { } rowLon &&
-             aln.RipeHopGeoRttPhysicsEnabled &&
+             _atlasConfig.RipeHopGeoRttPhysicsEnabled &&
              await AtlasHopGeoPopRttPathAnchors
                 .StoredEstimateViolatesPopAnchorsAsync(
                    db,
@@ -130,24 +125,24 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
          await AtlasHopGeoClickHouseTriangulationRefinement
             .TryApplyStoredSampleRefinementAsync(
                db,
-               all,
-               alm,
-               alk,
+               _contributorBestRtt,
+               _tracerouteStore,
+               _hopDeviceCluster,
                hop,
-               aln,
+               _atlasConfig,
                sourceAgentId,
                targetAgentId,
                utcNow,
                cancellationToken,
                popRttTraceContext,
-               alo)
+               _logger)
             .ConfigureAwait(false);
 
       // The two blocked outcomes are checked before the sample count. An estimate that breaks a
       // physical bound forces RIPE and a refining state even when enough samples exist.
       if (refinement.BlockedByPopRttBand)
       {
-         alo.LogInformation(
+         _logger.LogInformation(
             "Atlas hop geo RIPE enqueue required for {HopIp}: stored triangulation estimate violates POP RTT band.",
             hop.HopIp);
          AtlasHopDeviceGeoRules.PromoteRefinementInProgressUnlessRegisteredComplete(hop, geoRow, utcNow);
@@ -191,7 +186,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
              geoRow.Longitude is { } diskLon &&
              await AtlasHopGeoCompleteEstimateDiskAudit
                 .IsStoredEstimateOutsideBestProbeDiskAsync(
-                   all,
+                   _contributorBestRtt,
                    db,
                    hop.HopIp,
                    diskLat,
@@ -219,7 +214,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
       if (!AtlasHopDeviceGeoRules.HasStableCompleteMeshRttEstimate(geoRow) &&
           geoRow.RefinementStatusKind != AtlasHopRefinementStatusKind.ShortTracerouteClamped)
       {
-         alo.LogInformation(
+         _logger.LogInformation(
             "Atlas hop geo RIPE enqueue skipped for {HopIp}: stored mesh RTT cluster is sufficient for refinement.",
             hop.HopIp);
       }
@@ -294,7 +289,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
          throw new ArgumentException("agentId is required.", nameof(agentId));
       }
 
-      await using AlreLioDbContext db = await alf.CreateDbContextAsync(cancellationToken);
+      await using AlreLioDbContext db = await _dbFactory.CreateDbContextAsync(cancellationToken);
 
       AtlasAgentMeshProfileEntity profile = await db.AtlasAgentMeshProfiles.AsNoTracking()
                                               .FirstOrDefaultAsync(x => x.IdAgent == agentId, cancellationToken)
@@ -383,7 +378,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
          }
          catch (InvalidOperationException ex)
          {
-            alo.LogDebug(
+            _logger.LogDebug(
                "Scheduled POP geo triangulation was skipped for agent {AgentId}: {Reason}",
                agentId,
                ex.Message);
@@ -392,7 +387,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
       if (enqueued > 0)
       {
-         alo.LogInformation(
+         _logger.LogInformation(
             "Queued {Count} scheduled POP geo triangulation task(s).",
             enqueued);
       }
@@ -432,7 +427,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
             }
             catch (InvalidOperationException ex)
             {
-               alo.LogDebug(
+               _logger.LogDebug(
                   "Startup POP geo triangulation was skipped for agent {AgentId}: {Reason}",
                   agentId,
                   ex.Message);
@@ -451,7 +446,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
       if (enqueued > 0)
       {
-         alo.LogInformation(
+         _logger.LogInformation(
             "Atlas startup: queued {Count} POP geo triangulation task(s) for landmark bootstrap.",
             enqueued);
       }
@@ -475,7 +470,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
       DateTime retriangulationCutoff =
          utcNow - AtlasPopGeoCoordinates.TriangulationRetriangulationMinInterval;
 
-      await using AlreLioDbContext db = await alf.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+      await using AlreLioDbContext db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
 
       // Only POPs without declared coordinates, and not disabled, are considered. A POP is due
       // when it is Pending or Running, when it was never triangulated, or when its last run is
@@ -574,7 +569,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
       Guid popId,
       CancellationToken cancellationToken)
    {
-      await using AlreLioDbContext db = await alf.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+      await using AlreLioDbContext db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
 
       return await HasOpenTriangulationTaskForPopAsync(db, popId, cancellationToken)
          .ConfigureAwait(false);
@@ -586,7 +581,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
       CancellationToken cancellationToken = default)
    {
       List<Guid> agentIds;
-      await using (AlreLioDbContext db = await alf.CreateDbContextAsync(cancellationToken).ConfigureAwait(false))
+      await using (AlreLioDbContext db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false))
       {
          AtlasPopEntity pop = await db.AtlasPops
             .FirstOrDefaultAsync(x => x.Id == popId, cancellationToken)
@@ -607,7 +602,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
          // Samples from every agent of the POP are deleted before the estimate is cleared, so the
          // next run cannot rebuild from old data.
-         await alh.DeleteSamplesForSourceAgentsAsync(agentIds, cancellationToken)
+         await _triangulationSampleAggregator.DeleteSamplesForSourceAgentsAsync(agentIds, cancellationToken)
             .ConfigureAwait(false);
 
          AtlasPopGeoCoordinates.ClearTriangulationEstimate(pop);
@@ -617,7 +612,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
          await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
          // In-flight bootstrap is cancelled only after the reset is saved.
-         await alj.CancelInFlightBootstrapForPopAsync(
+         await _popRipeBootstrap.CancelInFlightBootstrapForPopAsync(
                popId,
                cancellationToken)
             .ConfigureAwait(false);
@@ -661,7 +656,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
          throw new ArgumentException("agentId is required.", nameof(agentId));
       }
 
-      await using AlreLioDbContext db = await alf.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+      await using AlreLioDbContext db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
 
       Guid? popId = await db.AtlasAgentMeshProfiles.AsNoTracking()
          .Where(x => x.IdAgent == agentId)

@@ -10,9 +10,6 @@ namespace AlreLio.Atlas.Services;
 
 public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangulationTaskService
 {
-    private IDbContextFactory<AlreLioDbContext> _dbFactory = null!;
-    private IAtlasMeasurementPlanner _measurementPlanner = null!;
-
     /// <summary>
     /// Minimum interval before the same hop IP is submitted for triangulation again.
     /// </summary>
@@ -157,12 +154,12 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         foreach (var agentId in agentIds)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var plan = await _measurementPlanner.BuildPlanForAgentPreservingPathTracesAsync(
+            var plan = await _planner.BuildPlanForAgentPreservingPathTracesAsync(
                     agentId,
                     true,
                     cancellationToken)
                 .ConfigureAwait(false);
-            await _measurementPlanner.PersistPlanAsync(agentId, plan, cancellationToken).ConfigureAwait(false);
+            await _planner.PersistPlanAsync(agentId, plan, cancellationToken).ConfigureAwait(false);
         }
     }
 
@@ -177,7 +174,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
     private async Task StripTriangulationFromAgentPlanAsync(Guid agentId, CancellationToken cancellationToken)
     {
-        var plan = await _measurementPlanner.GetPersistedPlanAsync(agentId, cancellationToken).ConfigureAwait(false);
+        var plan = await _planner.GetPersistedPlanAsync(agentId, cancellationToken).ConfigureAwait(false);
         if (plan is null)
             return;
 
@@ -190,7 +187,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
         // The hash is recomputed because the entry list has changed.
         var recomputed = AtlasMeasurementPlanner.RecomputeHash(entries);
-        await _measurementPlanner.PersistPlanAsync(agentId, recomputed, cancellationToken).ConfigureAwait(false);
+        await _planner.PersistPlanAsync(agentId, recomputed, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<IReadOnlyList<Guid>> ListAgentIdsForPopAsync(Guid popId, CancellationToken cancellationToken)

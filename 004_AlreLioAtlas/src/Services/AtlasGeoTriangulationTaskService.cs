@@ -1,15 +1,9 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
-using AlreLio.Atlas.Diagnostics;
-using AlreLio.Atlas.Options;
-using AlreLio.Atlas.Persistence;
 using AlreLio.Atlas.Seed;
 using AlreLio.Shared.Hosting;
-using AlreLio.Shared.JsonOptions;
 using AlreLio.Data;
 using AlreLio.Shared.Api.Atlas;
-using AlreLio.Shared.Atlas;
-using AlreLio.Shared.Discovery;
 using AlreLio.Shared.Persistence.Atlas;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;

@@ -1,5 +1,4 @@
 using AlreLio.Atlas.Ripe;
-using AlreLio.Atlas.Services.BackgroundWork;
 using AlreLio.Data;
 using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Contracts;

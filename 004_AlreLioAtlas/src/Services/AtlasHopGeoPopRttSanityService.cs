@@ -161,7 +161,7 @@ public sealed class AtlasHopGeoPopRttSanityService : IAtlasHopGeoPopRttSanitySer
             .FirstOrDefaultAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        return AtlasAgentNetworkInventoryEgress.ResolvePublicIpv4(row);
+        return AtlasMeshPathTraceTaskService.ResolvePublicIpv4(row);
     }
 
     private static bool IsPathEndpointEgressIp(

@@ -2,8 +2,6 @@ namespace AlreLio.Atlas.Services;
 
 using AlreLio.Atlas.Ripe;
 using AlreLio.Data;
-using AlreLio.Data.Models;
-using AlreLio.Data.Repositories;
 using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Contracts;
 using Microsoft.EntityFrameworkCore;

@@ -438,7 +438,7 @@ public sealed class AtlasMeshPathTraceTaskService : IAtlasMeshPathTraceTaskServi
         return (fromIp, toIp);
     }
 
-    private static string? ResolvePublicIpv4(AtlasAgentNetworkInventoryEntity? inventory) =>
+    internal static string? ResolvePublicIpv4(AtlasAgentNetworkInventoryEntity? inventory) =>
         inventory?.PublicEgressIpv4 ?? inventory?.PrimaryPublicIpv4;
 
     private static async Task<bool> HasOpenPathTraceTaskForPairAsync(AlreLioDbContext db,

@@ -1,4 +1,3 @@
-using AlreLio.Atlas.Contracts;
 
 namespace AlreLio.Atlas.Services;
 

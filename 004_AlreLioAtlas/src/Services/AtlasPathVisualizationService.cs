@@ -916,7 +916,7 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
             }
 
             // The value from ResolvePublicIpv4 is stored as is, whatever it returns for a row.
-            byAgent[row.IdAgent] = AtlasAgentNetworkInventoryEgress.ResolvePublicIpv4(row);
+            byAgent[row.IdAgent] = AtlasMeshPathTraceTaskService.ResolvePublicIpv4(row);
         }
 
         return byAgent;

@@ -41,7 +41,7 @@ public sealed class AtlasPopClassificationService : IAtlasPopClassificationServi
                 .Where(x => agentIds.Contains(x.IdAgent))
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false))
-                .Select(x => new { x.IdAgent, PublicIpv4 = AtlasAgentNetworkInventoryEgress.ResolvePublicIpv4(x) })
+                .Select(x => new { x.IdAgent, PublicIpv4 = AtlasMeshPathTraceTaskService.ResolvePublicIpv4(x) })
                 .Where(x => x.PublicIpv4 != null)
                 .ToDictionary(x => x.IdAgent, x => x.PublicIpv4!);
 
@@ -187,7 +187,7 @@ public sealed class AtlasPopClassificationService : IAtlasPopClassificationServi
         // locations share the address, which one is returned is not fixed. The comparison is
         // exact, so the key must come from the same resolver.
         Guid popId = inventories
-            .Where(x => AtlasAgentNetworkInventoryEgress.ResolvePublicIpv4(x.inventory) == publicEgressIpv4)
+            .Where(x => AtlasMeshPathTraceTaskService.ResolvePublicIpv4(x.inventory) == publicEgressIpv4)
             .Select(x => x.IdAtlasPop!.Value)
             .FirstOrDefault();
 

@@ -247,7 +247,7 @@ public sealed class AtlasPopPathTracePlanService : IAtlasPopPathTracePlanService
                 // A profile with no inventory or no public IPv4 is skipped, so a POP with no such
                 // agent is absent from the result.
                 if (!latestByAgent.TryGetValue(profile.IdAgent, out var inventory)
-                    || AtlasAgentNetworkInventoryEgress.ResolvePublicIpv4(inventory) is null)
+                    || AtlasMeshPathTraceTaskService.ResolvePublicIpv4(inventory) is null)
                 {
                     continue;
                 }
@@ -290,7 +290,7 @@ public sealed class AtlasPopPathTracePlanService : IAtlasPopPathTracePlanService
             if (!latestByAgent.TryGetValue(profile.IdAgent, out var inventory))
                 continue;
 
-            var publicIpv4 = AtlasAgentNetworkInventoryEgress.ResolvePublicIpv4(inventory);
+            var publicIpv4 = AtlasMeshPathTraceTaskService.ResolvePublicIpv4(inventory);
             if (publicIpv4 is null)
                 continue;
 
@@ -325,7 +325,7 @@ public sealed class AtlasPopPathTracePlanService : IAtlasPopPathTracePlanService
             if (!latestByAgent.TryGetValue(profile.IdAgent, out var inventory))
                 continue;
 
-            if (AtlasAgentNetworkInventoryEgress.ResolvePublicIpv4(inventory) is null)
+            if (AtlasMeshPathTraceTaskService.ResolvePublicIpv4(inventory) is null)
                 continue;
 
             // Non-null here because the query kept only profiles with a POP.

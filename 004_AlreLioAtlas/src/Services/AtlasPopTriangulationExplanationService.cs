@@ -1,7 +1,6 @@
 using System.Net.Sockets;
 using ClickHouse.Client.ADO;
 using ClickHouse.Client.ADO.Parameters;
-using AlreLio.Atlas.Ripe.Parsing;
 using Npgsql;
 
 namespace AlreLio.Atlas.Services;

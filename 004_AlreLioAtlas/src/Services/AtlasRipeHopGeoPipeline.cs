@@ -1,6 +1,5 @@
 using AlreLio.Atlas.Ripe;
 using AlreLio.Data;
-using AlreLio.Shared.Atlas;
 using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Persistence.Atlas;
 using Microsoft.EntityFrameworkCore;

@@ -1,4 +1,3 @@
-using AlreLio.Atlas.Infrastructure;
 using AlreLio.Atlas.Ripe;
 using AlreLio.Data;
 using Microsoft.EntityFrameworkCore;

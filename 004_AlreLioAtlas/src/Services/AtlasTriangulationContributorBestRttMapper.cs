@@ -1,4 +1,3 @@
-using AlreLio.Data.Services;
 
 namespace AlreLio.Atlas.Services;
 

@@ -1,0 +1,6 @@
+namespace AlreLio.Atlas.Services;
+
+public interface IAtlasGeoReferenceHealthService
+{
+    void RunHealthCheck(CancellationToken cancellationToken = default);
+}
