@@ -51,7 +51,7 @@ public sealed class AtlasOperationsService : IAtlasOperationsService
             .ConfigureAwait(false)
             + await db.AtlasTracerouteHopGeos
                 .CountAsync(
-                    x => x.RefinementStatusKind == AtlasGeoRefinementStatusKind.Pending,
+                    x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending,
                     cancellationToken)
                 .ConfigureAwait(false);
 
@@ -63,7 +63,7 @@ public sealed class AtlasOperationsService : IAtlasOperationsService
             .ConfigureAwait(false)
             + await db.AtlasTracerouteHopGeos
                 .CountAsync(
-                    x => x.RefinementStatusKind == AtlasGeoRefinementStatusKind.InProgress,
+                    x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress,
                     cancellationToken)
                 .ConfigureAwait(false);
 
@@ -102,7 +102,7 @@ public sealed class AtlasOperationsService : IAtlasOperationsService
         var censusedHopIpsTotal = await db.AtlasTracerouteHopGeos
             .CountAsync(
                 x => x.RefinementStatusKind
-                    != AtlasGeoRefinementStatusKind.NotRequired,
+                    != AtlasHopRefinementStatusKind.NotNeeded,
                 cancellationToken)
             .ConfigureAwait(false);
 
@@ -110,11 +110,11 @@ public sealed class AtlasOperationsService : IAtlasOperationsService
         // not counted as complete. The NotRequired check is redundant once status equals Complete.
         var censusedHopIpsGeoComplete = await db.AtlasTracerouteHopGeos
             .CountAsync(
-                x => x.RefinementStatusKind == AtlasGeoRefinementStatusKind.Complete
+                x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete
                     && x.Latitude != null
                     && x.Longitude != null
                     && x.RefinementStatusKind
-                        != AtlasGeoRefinementStatusKind.NotRequired,
+                        != AtlasHopRefinementStatusKind.NotNeeded,
                 cancellationToken)
             .ConfigureAwait(false);
 

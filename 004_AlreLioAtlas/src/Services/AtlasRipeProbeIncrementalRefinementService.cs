@@ -66,7 +66,7 @@ public sealed class AtlasRipeProbeIncrementalRefinementService : IAtlasRipeProbe
         }
 
         var landmarks = await db.AtlasGeoReferenceTargets.AsNoTracking()
-            .Where(x => x.SourceKind == AtlasGeoReferenceTargetSourceKind.RipeAtlasProbe && x.IsActive && x.DeletedAt == null)
+            .Where(x => x.SourceKind == AtlasGeoReferenceSourceKind.RipeProbe && x.IsActive && x.DeletedAt == null)
             .Where(x => x.ExternalId != null)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -244,9 +244,9 @@ public sealed class AtlasRipeProbeIncrementalRefinementService : IAtlasRipeProbe
         // Hop targets must have coordinates, since relevance is judged against the hop's position
         // and radius.
         var rows = await db.AtlasTracerouteHopGeos.AsNoTracking()
-            .Where(x => x.RefinementStatusKind == AtlasTracerouteHopRefinementStatusKind.Completed)
+            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
             .Where(x => x.Latitude != null && x.Longitude != null)
-            .Where(x => x.RefinementStatusKind == AtlasTracerouteHopRefinementStatusKind.Completed
+            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete
                         || x.RefinementStatusKind == AtlasTracerouteHopRefinementStatusKind.Partial)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);

@@ -99,7 +99,7 @@ internal static class AtlasRipeProbeResponseTracking
         var externalIds = latestByProbeId.Keys.Select(AtlasRipeProbeLandmarkExternalId.Format).ToList();
         var rows = await db.AtlasGeoReferenceTargets
             .Where(x =>
-                x.SourceKind == AtlasGeoReferenceTargetSourceKind.RipeProbeLandmark &&
+                x.SourceKind == AtlasGeoReferenceSourceKind.RipeProbe &&
                 x.ExternalId != null &&
                 externalIds.Contains(x.ExternalId))
             .ToListAsync(cancellationToken)

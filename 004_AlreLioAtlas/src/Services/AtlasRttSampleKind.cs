@@ -52,7 +52,7 @@ internal static class AtlasRttSampleKind
             return PathTraceHop;
         }
 
-        return row.Target.TargetKind == AtlasProbeTargetKind.Pop
+        return row.Target.TargetKind == AtlasTriangulationTargetKind.Pop
             ? PopTriangulation
             : MeshHop;
     }

@@ -44,7 +44,7 @@ public sealed class AtlasTriangulationPendingListingService : IAtlasTriangulatio
 
         var hops = await db.AtlasTracerouteHopGeos
             .AsNoTracking()
-            .Where(x => x.RefinementStatusKind == AtlasTracerouteHopRefinementStatusKind.Pending)
+            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending)
             .Select(x => new AtlasTriangulationPendingItemResponse
             {
                 TargetKind = "hop_ip",
