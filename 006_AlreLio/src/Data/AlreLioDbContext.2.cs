@@ -38,6 +38,26 @@ namespace AlreLio.Data
                         : DNSSyncAppliedDbChange.None;
 
         /// <summary>
+        /// Stores a member as its snake_case name ("rolled_back", "keep_db"); reading drops the
+        /// underscores and matches member names ignoring case, so unknown text throws.
+        /// </summary>
+        private static ValueConverter<T, string> SnakeCaseConverter<T>() where T : struct, Enum =>
+            new(
+                v => AlreLio.Data.Persistence.Atlas.AtlasEnumStorage.ToSnake(v),
+                v => Enum.Parse<T>(v.Replace("_", string.Empty), true));
+
+        private static ValueConverter<SyncApplyState, string> SyncApplyStateConverter() =>
+            SnakeCaseConverter<SyncApplyState>();
+
+        private static ValueConverter<DNSSyncDecisionChoice, string> DNSSyncDecisionChoiceConverter() =>
+            SnakeCaseConverter<DNSSyncDecisionChoice>();
+
+        private static ValueConverter<DNSSyncAppliedDbChange, string> DNSSyncAppliedDbChangeConverter() =>
+            new(
+                v => PersistDNSSyncAppliedDbChange(v),
+                v => ParseDNSSyncAppliedDbChange(v));
+
+        /// <summary>
         /// The lambdas wrap the static methods instead of passing method groups, because EF Core
         /// needs expression trees it can compile; the converter maps enum to text on write and text
         /// to enum on read.

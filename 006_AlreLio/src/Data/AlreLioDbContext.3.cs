@@ -1,8 +1,6 @@
 using AlreLio.Shared.Persistence.Atlas;
-using AlreLio.Shared.Persistence.Audit;
 using AlreLio.Shared.Persistence.Cloud;
 using AlreLio.Shared.Persistence.Catalogue;
-using AlreLio.Shared.Persistence.PostgreSql;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 

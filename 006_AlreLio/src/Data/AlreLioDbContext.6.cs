@@ -1,13 +1,6 @@
-using AlreLio.Shared.Audits;
 using AlreLio.Shared.Configuration;
-using AlreLio.Shared.Documents;
 using AlreLio.Shared.Persistence;
-using AlreLio.Shared.Persistence.Auth;
 using AlreLio.Shared.Persistence.Catalogue;
-using AlreLio.Shared.Persistence.CoreConfig;
-using AlreLio.Shared.Persistence.Documents;
-using AlreLio.Shared.Persistence.Operators;
-using AlreLio.Shared.Persistence.PeerSyncHistory;
 using Microsoft.EntityFrameworkCore;
 
 namespace AlreLio.Data

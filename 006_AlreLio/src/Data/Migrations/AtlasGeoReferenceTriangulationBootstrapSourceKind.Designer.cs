@@ -1,5 +1,4 @@
 using System;
-using AlreLio.Shared.Persistence.Foundation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;

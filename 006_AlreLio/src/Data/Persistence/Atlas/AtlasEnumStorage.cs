@@ -1,4 +1,6 @@
 using System.Runtime.CompilerServices;
+using System.Text;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using AlreLio.Shared.Persistence.Atlas;
 
 namespace AlreLio.Data.Persistence.Atlas;
@@ -148,4 +150,22 @@ internal static class AtlasEnumStorage
         // unmatched text throws instead of falling back.
         return Enum.Parse<T>(raw, ignoreCase: true);
     }
+
+    /// <summary>Writes a member name as snake_case text (PopSentinel becomes "pop_sentinel").</summary>
+    internal static string ToSnake<T>(T value) where T : struct, Enum
+    {
+        var name = value.ToString();
+        var sb = new StringBuilder(name.Length + 8);
+        for (var i = 0; i < name.Length; i++)
+        {
+            if (char.IsUpper(name[i]) && i > 0)
+                sb.Append('_');
+            sb.Append(char.ToLowerInvariant(name[i]));
+        }
+        return sb.ToString();
+    }
+
+    /// <summary>Column converter pairing <see cref="ToSnake{T}" /> with <see cref="FromSnake{T}" />.</summary>
+    internal static ValueConverter<T, string> Converter<T>() where T : struct, Enum =>
+        new(v => ToSnake(v), v => FromSnake<T>(v));
 }
