@@ -1,8 +1,6 @@
 using AlreLio.Api.Auth;
 using AlreLio.Api.Licensing;
 using AlreLio.Background;
-using AlreLio.Data.Background;
-using AlreLio.Data.Configuration;
 using AlreLio.DomainRegistration;
 using AlreLio.DomainRegistration.OpenSrs;
 using AlreLio.Data.Persistence;
