@@ -3,7 +3,6 @@ using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Persistence;
 using AlreLio.Shared.Persistence.Catalogue;
 using AlreLio.Shared.Persistence.Certificate;
-using AlreLio.Shared.Persistence.Firewall;
 using AlreLio.Data;
 using AlreLio.Data.Persistence.Agent;
 using AlreLio.Data.Persistence.Tasks;

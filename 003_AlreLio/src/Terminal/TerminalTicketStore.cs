@@ -25,7 +25,7 @@ public sealed class TerminalTicketStore : ITerminalTicketStore
 {
     private readonly ConcurrentDictionary<string, TerminalTicketRecord> _byHash = new(StringComparer.Ordinal);
 
-    public (string Ticket, TerminalTicketRecord Record) Issue(TerminalTicketRecord draft)
+    public (string PlainTicket, TerminalTicketRecord Record) Issue(TerminalTicketRecord draft)
     {
         ArgumentNullException.ThrowIfNull(draft);
         if (draft.SessionId == Guid.Empty)

@@ -1,12 +1,6 @@
-using AlreLio.Api.Authentication;
-using AlreLio.Api.Services;
-using AlreLio.Data.Models;
-using AlreLio.Data.Repositories;
-using AlreLio.Shared.Models;
 using Microsoft.AspNetCore.Mvc;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using AgentModel = AlreLio.Data.Models.Agent;
 
 namespace AlreLio.Api.Endpoints.Management;
 

@@ -1,4 +1,3 @@
-using AlreLio.Api.Endpoints.Certificates;
 using AlreLio.Data;
 using Microsoft.AspNetCore.Http.HttpResults;
 

@@ -1,7 +1,3 @@
-using AlreLio.Api.Authentication;
-using AlreLio.Api.Services;
-using AlreLio.Data.Models;
-using AlreLio.Data.Repositories;
 using Microsoft.AspNetCore.Mvc;
 
 namespace AlreLio.Api.Endpoints.Management;

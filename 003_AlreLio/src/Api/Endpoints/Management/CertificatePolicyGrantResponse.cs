@@ -1,12 +1,3 @@
-using AlreLio.Auth;
-using AlreLio.Core.Ca;
-using AlreLio.Core.Common;
-using AlreLio.Core.Domains.AgentGroups.Repositories;
-using AlreLio.Core.Domains.Certificates;
-using AlreLio.Core.Domains.Certificates.Data;
-using AlreLio.Core.Domains.Certificates.Repositories;
-using AlreLio.Core.Domains.Licensing.Data;
-using AlreLio.Core.Dto.Models.Common;
 using Microsoft.EntityFrameworkCore;
 
 namespace AlreLio.Api.Endpoints.Management;

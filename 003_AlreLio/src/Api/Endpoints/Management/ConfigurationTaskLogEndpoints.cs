@@ -4,7 +4,6 @@ using System.Text.Json;
 using AlreLio.Api.Auth;
 using AlreLio.Configuration.Json;
 using AlreLio.Shared.Persistence.Certificate;
-using AlreLio.Shared.Logging;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;

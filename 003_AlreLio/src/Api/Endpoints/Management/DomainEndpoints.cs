@@ -1,10 +1,6 @@
 using System.Text.Json;
 using AlreLio.Api.Auth;
 using AlreLio.Api.Licensing;
-using AlreLio.Atlas.Management;
-using AlreLio.Atlas.Management.Requests.Domain;
-using AlreLio.Atlas.Management.Responses.Domain;
-using AlreLio.Atlas.Management.Tasks;
 using AlreLio.Kmc;
 using AlreLio.Persistence;
 using AlreLio.Shared;

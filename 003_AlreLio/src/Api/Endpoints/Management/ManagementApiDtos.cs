@@ -49,3 +49,17 @@ public sealed record StartCertificateRenewIssuedResponse(
     Guid CertificateId,
     Guid RequestId,
     string OperationalStatusKind);
+
+public sealed record StartCertificateRevokeResponse(
+    Guid CertificateId,
+    Guid TaskId,
+    string OperationalStatusKind);
+
+public sealed record StartCertificateCaStatusRefreshResponse(
+    Guid CertificateId,
+    Guid TaskId);
+
+/// <summary>Serializes as {"error": ...}, the shape of the other management error bodies.</summary>
+public sealed record ErrorResponse<T>(T Error);
+
+public sealed record SuccessResponse<T>(T Success);

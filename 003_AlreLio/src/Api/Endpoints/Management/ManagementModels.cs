@@ -1,13 +1,8 @@
 using System.ComponentModel.DataAnnotations;
-using AlreLio.Atlas.Providers.Registrar;
 using AlreLio.Data.Persistence.Certificate;
-using AlreLio.Data.Persistence.DigitalTwin;
 using AlreLio.Data.Persistence.Domain;
-using AlreLio.Data.Persistence.Machine;
 using AlreLio.Shared.Persistence.Certificate;
 using AlreLio.Shared.Persistence.Domain;
-using AlreLio.Shared.Persistence.Machine;
-using AlreLio.Shared.Utility;
 
 namespace AlreLio.Api.Endpoints.Management;
 

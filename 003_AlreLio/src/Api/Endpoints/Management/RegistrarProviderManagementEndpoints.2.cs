@@ -1,10 +1,8 @@
 using System.Text.Json;
 using AlreLio.Api.Auth;
-using AlreLio.Api.Endpoints.Stream;
 using AlreLio.Api.Licensing;
 using AlreLio.Shared.Api;
 using AlreLio.Shared.Configuration;
-using AlreLio.Shared.Models.Api;
 using AlreLio.Shared.Persistence;
 using AlreLio.Shared.Persistence.Domain;
 using Microsoft.AspNetCore.Builder;

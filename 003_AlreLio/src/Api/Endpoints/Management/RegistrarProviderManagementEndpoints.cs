@@ -1,4 +1,3 @@
-using AlreLio.Acme.Providers;
 using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Persistence.Requests;
 using Microsoft.AspNetCore.Mvc;

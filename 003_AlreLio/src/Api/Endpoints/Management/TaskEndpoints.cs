@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using AlreLio.Api.Auth;
-using AlreLio.Api.Endpoints.StreamWriters;
 using AlreLio.Shared.Api;
 using AlreLio.Shared.Configuration;
 using AlreLio.Data.Persistence.Tasks;
