@@ -13,8 +13,11 @@ public static class AgentProductionInstallConstants
     /// <summary>Shared apt pool component on the repository.</summary>
     public const string AptComponent = "main";
 
-    /// <summary>Base URL for the apt repository.</summary>
-    public const string AptRepositoryBaseUrl = "https://apt.nimbus.example";
+    /// <summary>Base URL for the apt repository; AGENT_APT_REPOSITORY_BASE_URL replaces the default.</summary>
+    public static string AptRepositoryBaseUrl =>
+        Environment.GetEnvironmentVariable("AGENT_APT_REPOSITORY_BASE_URL") is { Length: > 0 } url
+            ? url.TrimEnd('/')
+            : "https://apt.nimbus.example";
 
     /// <summary>Public detached signing key URL (same host as APT).</summary>
     public static string AptSigningKeyUrl => $"{AptRepositoryBaseUrl}/nimbus.asc";
