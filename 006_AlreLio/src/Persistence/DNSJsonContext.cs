@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
+using AlreLio.Data.Persistence.Domain;
 
 namespace AlreLio.Persistence
 {

@@ -22,7 +22,7 @@ public static class DNSProviderValidation
         {
             "bind" => DNSProviderType.Bind,
             "cloudflare" => DNSProviderType.Cloudflare,
-            "powerdns" or "power_dns" => DNSProviderType.PowerDNS,
+            "powerdns" or "power_dns" => DNSProviderType.PowerDns,
             "rfc_2136" or "rfc2136" => DNSProviderType.Rfc2136,
             "route_53" or "route53" => DNSProviderType.Route53,
             _ => Enum.TryParse<DNSProviderType>(raw.Trim(), ignoreCase: true, out var e)
@@ -78,7 +78,7 @@ public static class DNSProviderValidation
     public static void ValidateServerAddress(DNSProviderType type, string? serverAddress)
     {
         // Cloudflare and Route53 may omit the address; the listed types need a host to reach.
-        if (type is (DNSProviderType.Bind or DNSProviderType.PowerDNS or DNSProviderType.Rfc2136) && string.IsNullOrWhiteSpace(serverAddress))
+        if (type is (DNSProviderType.Bind or DNSProviderType.PowerDns or DNSProviderType.Rfc2136) && string.IsNullOrWhiteSpace(serverAddress))
             throw new ArgumentException($"{type} requires ServerAddress.");
     }
 

@@ -1,6 +1,3 @@
-using AlreLio.Shared.Persistence.Helpers;
-using AlreLio.Shared.Persistence.Responses;
-
 namespace AlreLio.Persistence;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using AlreLio.Shared.Configuration;
-using AlreLio.Shared.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace AlreLio.Persistence;

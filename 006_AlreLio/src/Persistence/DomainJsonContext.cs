@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using AlreLio.Data.Persistence.Domain;
 
 namespace AlreLio.Persistence;
 

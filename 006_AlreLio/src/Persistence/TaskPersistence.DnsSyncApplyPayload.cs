@@ -32,8 +32,8 @@ internal static class DNSSyncApplyTrackingPayloadBuilder
         // Only the two named commit states get their own phase; every other state, including
         // rollout states, reports "committed".
         string phase;
-        if (syncState == SyncApplyState.Committed_no_rollout) phase = "committed_no_rollout";
-        else if (syncState == SyncApplyState.Committed_pending_rollout) phase = "committed_pending_rollout";
+        if (syncState == SyncApplyState.CommittedNoRollout) phase = "committed_no_rollout";
+        else if (syncState == SyncApplyState.CommittedPendingRollout) phase = "committed_pending_rollout";
         else phase = "committed";
 
         // The state goes out twice: its enum name as the sync state, and the fixed snake_case
@@ -62,9 +62,9 @@ internal static class DNSSyncApplyTrackingPayloadBuilder
         // phase.
         string phase = syncState switch
         {
-            SyncApplyState.Rollout_complete => "rollout_complete",
-            SyncApplyState.Rollout_partial => "rollout_partial",
-            SyncApplyState.Rollout_failed => "rollout_failed",
+            SyncApplyState.CommittedRolloutComplete => "rollout_complete",
+            SyncApplyState.CommittedRolloutPartial => "rollout_partial",
+            SyncApplyState.CommittedRolloutFailed => "rollout_failed",
             _ => "rollout_terminal",
         };
 

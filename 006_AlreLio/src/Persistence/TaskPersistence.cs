@@ -15,5 +15,11 @@ public sealed record IdDNSProviderTaskPayload(Guid IdDNSProvider);
 /// <summary>Payload for <c>DNSProviderCreateTask</c>.</summary>
 public sealed record DNSProviderCreateTaskPayload(Guid ProviderId, string ProviderType, string Name);
 
+/// <summary>ResultPayload of <c>domain.create</c> and <c>domain.update</c>.</summary>
+public sealed record DomainTaskDNSNameEmailPayload(string DNSName, string? Email);
+
+/// <summary>ResultPayload of <c>domain.delete</c>.</summary>
+public sealed record DomainTaskDNSNamePayload(string DNSName);
+
 /// <summary>ResultPayload for a successfully rolled-back task.</summary>
 public sealed record TaskRollbackResultPayload(string OriginalTaskId, string UndoneTaskType);

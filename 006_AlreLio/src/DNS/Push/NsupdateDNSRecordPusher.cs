@@ -30,8 +30,8 @@ public sealed class NsupdateDNSRecordPusher : IDNSRecordPushApplier
     {
         switch (context.ProviderType)
         {
-            case DNSProviderType.Rfc2136UdpTcp:
-            case DNSProviderType.Tig8027:
+            case DNSProviderType.Bind:
+            case DNSProviderType.Rfc2136:
             {
                 if (string.IsNullOrWhiteSpace(context.ServerHostOrIp))
                 {
@@ -89,7 +89,7 @@ public sealed class NsupdateDNSRecordPusher : IDNSRecordPushApplier
                         script.AppendLine(BuildAddLine(ownerFqdn, ttl, normalizedType, context.ValueContent!));
                         break;
 
-                    case DNSZoneApplyOpType.Delete:
+                    case DNSZoneApplyOpType.Remove:
                         // A delete uses the observed TTL when known, otherwise the requested TTL
                         // or the 300-second default.
                         var delTtl = context.PreviousTtlSeconds ?? ttl;

@@ -12,7 +12,7 @@ namespace AlreLio.DNS.Sync;
 internal static class DNSSyncInverseDiffComposer
 {
     /// <summary>
-    /// Returns clones of every record with each non-Merge decision undone in turn; the input
+    /// Returns clones of every record with each non-Skip decision undone in turn; the input
     /// records and decisions are never modified, so callers may keep using their tracked entities.
     /// </summary>
     public static List<DNSRecordEntity> BuildVirtualRecords(
@@ -28,8 +28,8 @@ internal static class DNSSyncInverseDiffComposer
         // with the higher Id is applied last and its pre-image wins.
         foreach (var d in decisions.OrderBy(x => x.Id))
         {
-            // Merge decisions have no inverse here and leave the list untouched.
-            if (d.Choice == DNSSyncDecisionChoice.Merge)
+            // Skip decisions have no inverse here and leave the list untouched.
+            if (d.Choice == DNSSyncDecisionChoice.Skip)
                 continue;
 
             // Each handler returns at once unless the choice is its own, so at most one of these
@@ -45,19 +45,19 @@ internal static class DNSSyncInverseDiffComposer
     {
         // El snapshot es el estado pre-apply: el inverso descarta siempre lo aplicado y restaura el
         // estado anterior, independientemente de si el apply se ejecutó (FR-031).
-        if (d.Choice != DNSSyncDecisionChoice.KeepCatalogue)
+        if (d.Choice != DNSSyncDecisionChoice.KeepProvider)
             return;
 
         // Other AppliedDbChange values fall through with no effect.
         switch (d.AppliedDbChange)
         {
-            case DNSSyncAppliedDbChange.Restore:
+            case DNSSyncAppliedDbChange.RecordSoftDeleted:
                 RestoreUserRow(domainId, list, d);
                 break;
-            case DNSSyncAppliedDbChange.Delete:
+            case DNSSyncAppliedDbChange.RecordAdded:
                 SoftDeleteById(list, domainId, d.IdDNSRecord);
                 break;
-            case DNSSyncAppliedDbChange.UpdateTtl:
+            case DNSSyncAppliedDbChange.RecordUpdated:
                 RestoreUserTtl(domainId, list, d);
                 break;
         }
@@ -65,27 +65,27 @@ internal static class DNSSyncInverseDiffComposer
 
     private static void ApplyExternalInverse(DNSDomainEntity domain, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity d)
     {
-        if (d.Choice != DNSSyncDecisionChoice.ExpectedDrift)
+        if (d.Choice != DNSSyncDecisionChoice.KeepDb)
             return;
 
         var op = d.ProviderOp;
         // Only a provider operation that was actually applied and not soft-deleted is undone;
         // pending, failed or removed operations leave the observed records as they are.
-        if (op is null || op.State != DNSZoneApplyOpState.Applied || op.DeletedAt.HasValue)
+        if (op is null || op.State != DNSZoneApplyOpState.Done || op.DeletedAt.HasValue)
             return;
 
         switch (op.OpType)
         {
-            case DNSZoneApplyOpType.Create:
+            case DNSZoneApplyOpType.Add:
                 // Undoing a provider create removes the external row whose value the operation
                 // created.
                 SoftDeleteExternalMatch(list, domain.DNSName, d.IdDNSProvider, d.RrsetName, d.RrsetType, op.ValueContent);
                 break;
-            case DNSZoneApplyOpType.Delete:
+            case DNSZoneApplyOpType.Remove:
                 // Undoing a provider delete re-adds the observed row from the pre-image.
                 AddExternalFromPreimage(list, domain, d);
                 break;
-            case DNSZoneApplyOpType.Update:
+            case DNSZoneApplyOpType.UpdateTtl:
                 RestoreExternalTtl(list, domain, d, op.ValueContent);
                 break;
         }

@@ -2,17 +2,11 @@ using System.Security.Cryptography;
 using AlreLio.DNS;
 using AlreLio.DNS.Sync;
 using AlreLio.Persistence;
-using AlreLio.InfrastructureMetrics;
-using AlreLio.Licensing;
 using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Persistence.Catalogue;
-using AlreLio.Shared.Persistence.Catalogue.Sys;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
-using AlreLio.ApiContracts;
-using AlreLio.ApiContracts.Listeners;
-using AlreLio.ApiContracts.Management;
 using AlreLio.Shared;
 
 namespace AlreLio.Api.Endpoints.Management;
@@ -28,7 +22,7 @@ internal static class DNSCatalogueSyncClassifier
         if (hasPendingPush && !DriftShowsUserRowSyncedOnAllFreshProviders(record, zoneDNSName, report))
             return DNSRecordCatalogueSyncState.Pending;
 
-        if (record.Origin == DNSRecordOrigin.Observed)
+        if (record.Origin == DNSRecordOrigin.External)
             return ClassifyObserved(record, zoneDNSName, report);
 
         if (AlreLio.Persistence.DNSZoneRecordClassifier.IsZoneManaged(record.Name, record.RecordType, zoneDNSName))
@@ -49,7 +43,7 @@ internal static class DNSCatalogueSyncClassifier
         string zoneDNSName,
         ZoneDriftReportResponse? report)
     {
-        if (record.Origin != DNSRecordOrigin.UserManaged)
+        if (record.Origin != DNSRecordOrigin.User)
             return false;
         if (report is null || report.Providers.Count == 0)
             return false;
