@@ -28,4 +28,9 @@ public interface IAtlasPopPairHopRipeCorrelationService
     /// Returns how many running correlations were advanced.
     /// </summary>
     Task<int> TryAdvanceRunningCorrelationTasksAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Advances running correlations and starts the next queued one.
+    /// </summary>
+    Task AdvanceRipeObservationsAsync(CancellationToken cancellationToken = default);
 }

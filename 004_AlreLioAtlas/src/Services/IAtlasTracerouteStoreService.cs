@@ -88,4 +88,19 @@ public interface IAtlasTracerouteStoreService
     Task<IReadOnlyList<string>> ListDistinctPublicHopIpsForTraceIdsAsync(
         IReadOnlyList<Guid> traceIds,
         CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Reads the pair's current legs and gives the round id their plan entries carry.
+    /// </summary>
+    Task<AtlasPathTraceUpsertResponse> UpsertPathTraceAsync(
+        AtlasPathTraceUpsertRequest request,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Returns null until both legs of the pair are stored.
+    /// </summary>
+    Task<AtlasPathTraceFinalization?> FinalizePathTraceWhenReadyAsync(
+        Guid sourceAgentId,
+        Guid targetAgentId,
+        CancellationToken cancellationToken = default);
 }
