@@ -238,7 +238,7 @@ internal sealed class AgentRemoteInstallExecutor
             }
 
             await _log.AppendAsync(taskId, "info", "Install finished. Waiting for agent to contact AlreLio.", ct).ConfigureAwait(false);
-            var completed = await TryFinalizeTaskAsync(taskId, AlreLioTaskStatus.Succeeded, null, ct).ConfigureAwait(false);
+            var completed = await TryFinalizeTaskAsync(taskId, AlreLioTaskStatus.Completed, null, ct).ConfigureAwait(false);
             if (!completed)
                 return;
         }
@@ -293,7 +293,7 @@ internal sealed class AgentRemoteInstallExecutor
             authMethods.Add(new PrivateKeyAuthenticationMethod(request.Username, keyFile));
         }
 
-        var connectionInfo = new ConnectionInfo(request.Host.Trim(), request.Port, request.Username.Trim(), [.. authMethods])
+        var connectionInfo = new Renci.SshNet.ConnectionInfo(request.Host.Trim(), request.Port, request.Username.Trim(), [.. authMethods])
         {
             Timeout = AgentProductionInstallConstants.SshConnectTimeout
         };
@@ -361,7 +361,7 @@ internal sealed class AgentRemoteInstallExecutor
         if (entity is null)
             return false;
 
-        if (entity.Status is AlreLioTaskStatus.Succeeded or AlreLioTaskStatus.Failed or AlreLioTaskStatus.Cancelled)
+        if (entity.Status is AlreLioTaskStatus.Completed or AlreLioTaskStatus.Failed or AlreLioTaskStatus.RolledBack)
             return false;
 
         entity.Status = status;

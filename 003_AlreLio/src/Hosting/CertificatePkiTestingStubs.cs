@@ -152,7 +152,7 @@ internal static class CertificatePkiTestingStubs
             AlreLio.Shared.Certificate.CsrSubjectDefaults? csrSubjectOverrides = null,
             string requestedBy = "system",
             string? correlationId = null,
-            CertificateIssueTaskTriggerKind trigger = CertificateIssueTaskTriggerKind.AgentClientRequest,
+            CertificateIssueTaskTriggerKind trigger = CertificateIssueTaskTriggerKind.Agent,
             Guid? managedCertificateId = null,
             AlreLio.Shared.Persistence.Catalogue.CertificateKeyAlgorithmKind catalogueKeyAlgorithm = default,
             CancellationToken ct = default) =>

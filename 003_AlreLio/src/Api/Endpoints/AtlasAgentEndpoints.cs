@@ -69,7 +69,7 @@ internal static class AtlasAgentEndpoints
                     {
                         planSource = "built_no_persisted";
                         plan = await planner
-                            .BuildPlanForAgentAsync(identity.ClientId, saveRaw: false, ct)
+                            .BuildPlanForAgentAsync(identity.ClientId, includeTriangulationBootstrap: false, ct)
                             .ConfigureAwait(false);
                     }
                     else if (persisted.Entries.Any(AtlasMeasurementPlanner.IsTriangulationEntry))

@@ -75,7 +75,7 @@ internal static class CertificateDownloadSupport
         {
             try
             {
-                CertificateDownloadExport.ValidatePrivateKeyExportPassword(password, requirePassword: true);
+                CertificateDownloadExport.ValidatePrivateKeyExportPassword(password, required: true);
             }
             catch (ArgumentException ex)
             {

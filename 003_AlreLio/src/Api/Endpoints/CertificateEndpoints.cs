@@ -149,7 +149,7 @@ internal static class CertificateEndpoints
                     dbFactory,
                     policy,
                     subject,
-                    markAgentLocalDenial: true,
+                    allowAgentReprovisionAfterCatalogueRemoval: true,
                     ct).ConfigureAwait(false);
 
                 // Every denial path records a request row first and returns its id, so operators
@@ -280,7 +280,7 @@ internal static class CertificateEndpoints
                         csrSubjectDefaults: MapCsrSubjectOverrides(body.CsrSubjectOverrides),
                         agentId: identity.ClientId.ToString("D"),
                         requestTraceId: ctx.TraceIdentifier,
-                        triggerKind: CertificateIssueTaskTriggerKind.Manual,
+                        triggerKind: CertificateIssueTaskTriggerKind.Agent,
                         priorRenewalTaskId: null,
                         catalogueEntityTypeOverride: bindingAlgorithm,
                         ct).ConfigureAwait(false);

@@ -47,9 +47,9 @@ internal static class ClientManifestEndpoints
                 .ConfigureAwait(false);
             var allInFlight = await dbAuth.CertificateRequests.AsNoTracking()
                 .Where(r => r.IdAgent == identity.ClientId
-                    && (r.Status == CertificateRequestLifecycleStatus.Queued
-                        || r.Status == CertificateRequestLifecycleStatus.Issuing
-                        || r.Status == CertificateRequestLifecycleStatus.Pending))
+                    && (r.Status == CertificateRequestStatusKind.Validating
+                        || r.Status == CertificateRequestStatusKind.Issuing
+                        || r.Status == CertificateRequestStatusKind.Pending))
                 .OrderByDescending(r => r.CreatedAtUtc)
                 .ToListAsync(ct)
                 .ConfigureAwait(false);
@@ -314,7 +314,7 @@ internal static class ClientManifestEndpoints
                     null,
                     "system",
                     ctx.TraceIdentifier,
-                    CertificateIssueTaskTriggerKind.Ensure,
+                    CertificateIssueTaskTriggerKind.Manifest,
                     null,
                     tlsCert?.KeyAlgorithm ?? CertificateKeyAlgorithmKind.Either,
                     ct)

@@ -253,7 +253,7 @@ internal static class CertificateManagementEndpoints
                                 return;
                             await issuance.IssueServerManagedAsync(
                                 effectiveCert, requestedBy, correlationId,
-                                CertificateIssueTaskTriggerKind.ManagementRenewal,
+                                CertificateIssueTaskTriggerKind.Management,
                                 true, CancellationToken.None).ConfigureAwait(false);
                         }
                         catch (Exception ex)
@@ -469,7 +469,7 @@ internal static class CertificateManagementEndpoints
                 var requestedBy = ManagementAuth.ResolveRequestedBy(ctx, authz);
                 var correlationId = ctx.TraceIdentifier;
                 var outcome = await managementIssuance.IssueServerManagedAsync(
-                        cert, requestedBy, correlationId, CertificateIssueTaskTriggerKind.ManagementRenewal, true,
+                        cert, requestedBy, correlationId, CertificateIssueTaskTriggerKind.Management, true,
                         ctx.RequestAborted)
                     .ConfigureAwait(false);
                 // Issuance here runs inline with the request's abort token, unlike the auto-issue

@@ -57,13 +57,13 @@ internal static class CloudHostTerminalEndpoints
                 if (TerminalLimits.ValidateCommand(body.Command) is { } commandError)
                     return Results.BadRequest(new { error = commandError });
 
-                // Any mode other than Ssh or Psql silently falls back to Ssh instead of being
+                // Any mode other than Interactive or Exec silently falls back to Interactive instead of being
                 // rejected; command and size are kept.
-                if (body.Mode is not (TerminalSessionMode.Ssh or TerminalSessionMode.Psql))
+                if (body.Mode is not (TerminalSessionMode.Interactive or TerminalSessionMode.Exec))
                     body = new OpenCloudHostTerminalRequest
                     {
                         Command = body.Command,
-                        Mode = TerminalSessionMode.Ssh,
+                        Mode = TerminalSessionMode.Interactive,
                         Cols = body.Cols,
                         Rows = body.Rows,
                     };

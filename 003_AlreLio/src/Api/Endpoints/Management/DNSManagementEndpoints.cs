@@ -38,7 +38,7 @@ internal static class DNSManagementEndpoints
 
             // Only PowerDNS and BIND9 list algorithms; every other provider type gets an empty
             // array with 200, not an error.
-            string[] algorithms = pt is DNSProviderType.PowerDNS or DNSProviderType.BIND9
+            string[] algorithms = pt is DNSProviderType.PowerDns or DNSProviderType.Bind
                 ? TsigAlgorithms
                 : [];
             return Results.Ok(algorithms);

@@ -309,7 +309,7 @@ internal static class DNSProviderManagementEndpoints
                 DNSProviderValidation.ValidateRndcPort(providerType, capability, rndcPort);
                 DNSProviderValidation.ValidateTsigFields(providerType, tsigAlgorithm, plaintextCredential is not null);
 
-                if (providerType == DNSProviderType.Bind || providerType == DNSProviderType.PowerDnsAuthoritative)
+                if (providerType == DNSProviderType.Bind || providerType == DNSProviderType.PowerDns)
                 {
                     // Bind with FullControl is checked over RNDC. Every other Bind or PowerDNS
                     // setup is checked with AXFR against a named zone.

@@ -352,7 +352,7 @@ internal static class DomainEndpoints
                            null,
                            CreateRollbackAsync,
                            ctx.RequestAborted,
-                           AlreLioTaskStatus.Succeeded).ConfigureAwait(false);
+                           AlreLioTaskStatus.Completed).ConfigureAwait(false);
                    }
                    else
                    {
@@ -436,7 +436,7 @@ internal static class DomainEndpoints
                                 rollbackPayload,
                                 UpdateRollbackAsync,
                                 ctx.RequestAborted,
-                                AlreLioTaskStatus.Succeeded).ConfigureAwait(false);
+                                AlreLioTaskStatus.Completed).ConfigureAwait(false);
                         }
                         else
                         {
@@ -514,7 +514,7 @@ internal static class DomainEndpoints
                            rollbackPayload,
                            DeleteRollbackAsync,
                            ctx.RequestAborted,
-                           AlreLioTaskStatus.Succeeded).ConfigureAwait(false);
+                           AlreLioTaskStatus.Completed).ConfigureAwait(false);
                    }
                    else
                    {

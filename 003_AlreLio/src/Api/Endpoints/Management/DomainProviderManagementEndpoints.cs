@@ -41,7 +41,7 @@ internal static class DomainProviderManagementEndpoints
 		// Non-AXFR provider types are reported as skipped, not failed, so they do not count
 		// against the refresh.
 		if (provider.ProviderType != DNSProviderType.Bind &&
-			provider.ProviderType != DNSProviderType.DnsProviderRFC2136)
+			provider.ProviderType != DNSProviderType.Rfc2136)
 		{
 			return new DNSProviderRefreshResultResponse(
 				provider.Id,
@@ -65,12 +65,12 @@ internal static class DomainProviderManagementEndpoints
 
 		try
 		{
-			// Syncing is set before the transfer so that any failure path below can overwrite it
+			// Running is set before the transfer so that any failure path below can overwrite it
 			// with Failed and a timestamp.
 			await DNSRecords.SetExternalZoneSyncStatusAsync(
 				DNSName,
 				provider.Id,
-				DNSProviderSyncStatus.Syncing,
+				DNSProviderSyncStatus.Running,
 				null,
 				ct).ConfigureAwait(false);
 
@@ -148,7 +148,7 @@ internal static class DomainProviderManagementEndpoints
 				DNSName,
 				provider.Id);
 			// Stamping the failure is best effort. If it throws, only a warning is logged, and the
-			// provider may stay in Syncing while the caller still receives a "failed" row.
+			// provider may stay in Running while the caller still receives a "failed" row.
 			try
 			{
 				await DNSRecords.SetExternalZoneSyncStatusAsync(
@@ -191,7 +191,7 @@ internal static class DomainProviderManagementEndpoints
 		switch (provider.ProviderType)
 		{
 			case DNSProviderType.Bind:
-			case DNSProviderType.DnsProviderRFC2136:
+			case DNSProviderType.Rfc2136:
 				// Without a server address there is nothing to transfer from, so no poll task is
 				// created at all.
 				if (string.IsNullOrWhiteSpace(provider.ServerAddress))
@@ -212,7 +212,7 @@ internal static class DomainProviderManagementEndpoints
 							await DNSRecords.SetExternalZoneSyncStatusAsync(
 								DNSName,
 								providerId,
-								DNSProviderSyncStatus.Syncing,
+								DNSProviderSyncStatus.Running,
 								null,
 								ct).ConfigureAwait(false);
 
@@ -267,7 +267,7 @@ internal static class DomainProviderManagementEndpoints
 							}
 
 
-							// OverlapCount is always 0 here, and the record count is the number
+							// IntervalSeconds is always 0 here (a one-off transfer), and the record count is the number
 							// fetched, not the number that changed.
 							return JsonSerializer.Serialize(
 								new DNSAxfrPollTaskPayload(
@@ -276,13 +276,13 @@ internal static class DomainProviderManagementEndpoints
 									provider.ProviderType.ToString(),
 									provider.Name,
 									provider.ServerAddress,
-									OverlapCount: 0,
+									IntervalSeconds: 0,
 									fetch.Records.Count,
 									DateTime.UtcNow),
 								DNSJsonContext.Default.DNSAxfrPollTaskPayload);
 						},
 						cancellationToken: ct,
-						initialTaskStatus: AlreLioTaskStatus.Queued).ConfigureAwait(false);
+						initialTaskStatus: AlreLioTaskStatus.Pending).ConfigureAwait(false);
 				}
 				catch (Exception ex) when (ex is not OperationCanceledException)
 				{
@@ -385,7 +385,7 @@ internal static class DomainProviderManagementEndpoints
 									DNSJsonContext.Default.DNSProviderLinkTaskPayload);
 							},
 							cancellationToken: ctx.RequestAborted,
-							initialTaskStatus: AlreLioTaskStatus.Queued).ConfigureAwait(false);
+							initialTaskStatus: AlreLioTaskStatus.Pending).ConfigureAwait(false);
 					}
 					else
 					{
@@ -433,7 +433,7 @@ internal static class DomainProviderManagementEndpoints
 						provider.ServerAddress,
 						DNSProviderControlCapabilityKindJsonConverter.ToJsonValue(provider.CapabilityKind),
 						provider.RndcPort,
-						CredentialConfiguredOnProvider: !string.IsNullOrEmpty(provider.Credential),
+						HasCredential: !string.IsNullOrEmpty(provider.Credential),
 						provider.TsigAlgorithm,
 						provider.TsigKeyName,
 						provider.LastSyncAttemptAtUtc,
@@ -463,7 +463,7 @@ internal static class DomainProviderManagementEndpoints
 						bool axfrManualOnly =
 							providerRow is not null &&
 							providerRow.ProviderType == DNSProviderType.Bind &&
-							providerRow.CapabilityKind == DNSProviderControlCapabilityKind.ClientAxfr;
+							providerRow.CapabilityKind == DNSProviderControlCapabilityKind.ZoneOnly;
 
 						if (axfrManualOnly)
 						{
@@ -526,7 +526,7 @@ internal static class DomainProviderManagementEndpoints
 									DNSJsonContext.Default.DNSProviderLinkTaskPayload);
 							},
 							cancellationToken: ctx.RequestAborted,
-							initialTaskStatus: AlreLioTaskStatus.Queued).ConfigureAwait(false);
+							initialTaskStatus: AlreLioTaskStatus.Pending).ConfigureAwait(false);
 					}
 					else
 					{
@@ -597,7 +597,7 @@ internal static class DomainProviderManagementEndpoints
 							return JsonSerializer.Serialize(r, DNSJsonContext.Default.DNSProviderRefreshAllResponse);
 						},
 						cancellationToken: ctx.RequestAborted,
-						initialTaskStatus: AlreLioTaskStatus.Queued).ConfigureAwait(false);
+						initialTaskStatus: AlreLioTaskStatus.Pending).ConfigureAwait(false);
 
 					Guid? trackingTaskId = task.Id;
 					// The task id is known only after TrackAsync returns, so it is stamped onto

@@ -126,7 +126,7 @@ internal static class RegistrarProviderManagementEndpoints
                                                 captured.Name));
                                     },
                                     ctx.RequestAborted,
-                                    AlreLioTaskStatus.Succeeded)
+                                    AlreLioTaskStatus.Completed)
                                 .ConfigureAwait(false);
                             // TrackAsync is awaited, so the delegate has run and assigned captured
                             // unless it threw.
@@ -287,7 +287,7 @@ internal static class RegistrarProviderManagementEndpoints
                                             new RegistrarProviderTaskPayload(providerId));
                                     },
                                     ctx.RequestAborted,
-                                    AlreLioTaskStatus.Succeeded)
+                                    AlreLioTaskStatus.Completed)
                                 .ConfigureAwait(false);
                         }
                         else
@@ -352,7 +352,7 @@ internal static class RegistrarProviderManagementEndpoints
                                             new RegistrarProviderTaskPayload(providerId));
                                     },
                                     ctx.RequestAborted,
-                                    AlreLioTaskStatus.Succeeded)
+                                    AlreLioTaskStatus.Completed)
                                 .ConfigureAwait(false);
                         }
                         else
