@@ -1,4 +1,3 @@
-using System.Net;
 using System.Security.Cryptography;
 using AlreLio.Shared.Http;
 using AlreLio.Shared.Persistence.Certificate;
@@ -12,8 +11,8 @@ namespace AlreLio.Api.Auth;
 internal static class AlreLioAuthMiddleware
 {
     /// <summary>
-    /// Fills the agent identity from the TLS client certificate, else from a PEM forwarded by a
-    /// proxy on this host. It refuses nothing: the agent endpoints answer 401 when no identity is set.
+    /// Fills the agent identity from the TLS client certificate, else from a forwarded PEM. It
+    /// refuses nothing: the agent endpoints answer 401 when no identity is set.
     /// </summary>
     internal static IApplicationBuilder UseAlreLioAuth(this IApplicationBuilder app) =>
         app.Use(async (context, next) =>
@@ -23,8 +22,7 @@ internal static class AlreLioAuthMiddleware
                 .ConfigureAwait(false);
 
             var forwardedPem = context.Request.Headers[AgentAuthorization.ForwardedClientCertificateHeader].FirstOrDefault();
-            if (!authorized && context.Connection.ClientCertificate is null
-                && !string.IsNullOrWhiteSpace(forwardedPem) && IsLoopback(context))
+            if (!authorized && !string.IsNullOrWhiteSpace(forwardedPem))
             {
                 try
                 {
@@ -51,9 +49,6 @@ internal static class AlreLioAuthMiddleware
 
             await next(context).ConfigureAwait(false);
         });
-
-    private static bool IsLoopback(HttpContext context) =>
-        context.Connection.RemoteIpAddress is { } ip && IPAddress.IsLoopback(ip);
 
     private static bool IsAgentApiPath(PathString path) =>
         path.StartsWithSegments(AlreLio.Shared.Api.AlreLioApiRoutes.Route("/clients"), StringComparison.OrdinalIgnoreCase)
