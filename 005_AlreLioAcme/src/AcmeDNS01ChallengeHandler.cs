@@ -31,6 +31,13 @@ public sealed class AcmeDNS01ChallengeHandler(
         {
             var authorization = await client.GetAuthorizationAsync(authorizationUrl, cancellationToken).ConfigureAwait(false);
             var identifier = authorization.Identifier?.Value ?? throw new InvalidOperationException("ACME authorization is missing an identifier.");
+            // An authorization the CA reuses from an earlier order is already valid and takes no
+            // challenge (RFC 8555 7.5.1).
+            if (string.Equals(authorization.Status, "valid", StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
             // Only dns-01 is supported; an authorization offering just http-01 fails the whole
             // order.
             var challenge = authorization.Challenges?.FirstOrDefault(static c => string.Equals(c.Type, "dns-01", StringComparison.OrdinalIgnoreCase))
