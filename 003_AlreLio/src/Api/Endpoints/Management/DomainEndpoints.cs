@@ -1,10 +1,6 @@
 using System.Text.Json;
 using AlreLio.Api.Auth;
 using AlreLio.Api.Licensing;
-using AlreLio.Atlas.Management;
-using AlreLio.Atlas.Management.Requests.Domain;
-using AlreLio.Atlas.Management.Responses.Domain;
-using AlreLio.Atlas.Management.Tasks;
 using AlreLio.Kmc;
 using AlreLio.Persistence;
 using AlreLio.Shared;
@@ -356,7 +352,7 @@ internal static class DomainEndpoints
                            null,
                            CreateRollbackAsync,
                            ctx.RequestAborted,
-                           AlreLioTaskStatus.Succeeded).ConfigureAwait(false);
+                           AlreLioTaskStatus.Completed).ConfigureAwait(false);
                    }
                    else
                    {
@@ -440,7 +436,7 @@ internal static class DomainEndpoints
                                 rollbackPayload,
                                 UpdateRollbackAsync,
                                 ctx.RequestAborted,
-                                AlreLioTaskStatus.Succeeded).ConfigureAwait(false);
+                                AlreLioTaskStatus.Completed).ConfigureAwait(false);
                         }
                         else
                         {
@@ -518,7 +514,7 @@ internal static class DomainEndpoints
                            rollbackPayload,
                            DeleteRollbackAsync,
                            ctx.RequestAborted,
-                           AlreLioTaskStatus.Succeeded).ConfigureAwait(false);
+                           AlreLioTaskStatus.Completed).ConfigureAwait(false);
                    }
                    else
                    {

@@ -1,10 +1,8 @@
 using System.Text.Json;
 using AlreLio.Api.Auth;
-using AlreLio.Api.Endpoints.Stream;
 using AlreLio.Api.Licensing;
 using AlreLio.Shared.Api;
 using AlreLio.Shared.Configuration;
-using AlreLio.Shared.Models.Api;
 using AlreLio.Shared.Persistence;
 using AlreLio.Shared.Persistence.Domain;
 using Microsoft.AspNetCore.Builder;
@@ -128,7 +126,7 @@ internal static class RegistrarProviderManagementEndpoints
                                                 captured.Name));
                                     },
                                     ctx.RequestAborted,
-                                    AlreLioTaskStatus.Succeeded)
+                                    AlreLioTaskStatus.Completed)
                                 .ConfigureAwait(false);
                             // TrackAsync is awaited, so the delegate has run and assigned captured
                             // unless it threw.
@@ -289,7 +287,7 @@ internal static class RegistrarProviderManagementEndpoints
                                             new RegistrarProviderTaskPayload(providerId));
                                     },
                                     ctx.RequestAborted,
-                                    AlreLioTaskStatus.Succeeded)
+                                    AlreLioTaskStatus.Completed)
                                 .ConfigureAwait(false);
                         }
                         else
@@ -354,7 +352,7 @@ internal static class RegistrarProviderManagementEndpoints
                                             new RegistrarProviderTaskPayload(providerId));
                                     },
                                     ctx.RequestAborted,
-                                    AlreLioTaskStatus.Succeeded)
+                                    AlreLioTaskStatus.Completed)
                                 .ConfigureAwait(false);
                         }
                         else
