@@ -836,7 +836,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         CancellationToken cancellationToken)
     {
         task.PayloadJson = payloadJson;
-        task.Status = AlreLioTaskStatus.Succeeded;
+        task.Status = AlreLioTaskStatus.Completed;
         task.CompletedAt = DateTime.UtcNow;
         task.ErrorMessage = null;
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
