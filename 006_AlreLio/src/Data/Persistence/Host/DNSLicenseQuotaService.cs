@@ -85,7 +85,7 @@ public sealed class DNSLicenseQuotaService(
         // A binding with no recorded status yet is admitted.
         return status is null
                || status.Phase is HubLicenseOperationalPhase.Active
-               or HubLicenseOperationalPhase.GraceActive;
+               or HubLicenseOperationalPhase.GracePeriodActive;
     }
 
     /// <inheritdoc />

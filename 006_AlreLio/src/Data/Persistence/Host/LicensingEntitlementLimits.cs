@@ -24,4 +24,7 @@ public static class LicensingEntitlementLimits
 
     public static int CertificateCount(SubscriptionLicenseDto? entitlements) =>
         GetCustomLimit(entitlements, "certificate_count");
+
+    public static int ClientSeats(SubscriptionLicenseDto? entitlements) =>
+        GetCustomLimit(entitlements, "client_seats");
 }
