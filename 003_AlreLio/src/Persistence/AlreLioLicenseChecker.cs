@@ -8,7 +8,7 @@ namespace AlreLio.Persistence;
 /// Licence gates of the management endpoints and licensed workers: a product is licensed only
 /// while the hub licence coordinator has it enabled.
 /// </summary>
-public sealed class HubLicenseChecker(IHubLicenseValidationCoordinator coordinator) : IAlreLioLicenseChecker
+public sealed class AlreLioLicenseChecker(IHubLicenseValidationCoordinator coordinator) : IAlreLioLicenseChecker
 {
     public Task<bool> IsDNSLicensedAsync(CancellationToken cancellationToken = default)
         => Task.FromResult(coordinator.IsProductEnabled(AlreLioProductSlugs.AlreLioDns));
