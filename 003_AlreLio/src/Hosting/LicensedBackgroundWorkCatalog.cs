@@ -4,7 +4,6 @@ using AlreLio.Atlas.Hosting;
 using AlreLio.Background;
 using AlreLio.Configuration;
 using AlreLio.Core.Renewal;
-using AlreLio.Data.Background;
 using AlreLio.Persistence;
 using AlreLio.Shared.Licensing;
 using Microsoft.Extensions.DependencyInjection;

@@ -87,7 +87,7 @@ public sealed class AgentIdentityCaService : IAgentIdentityCaService
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
     }
 
-    public async Task<(byte[] AgentIdentityCaCertificateDer, byte[] PlatformRootCaCertificateDer)> GetTrustChainDerAsync(
+    public async Task<(byte[] RootCaDer, byte[] ChainDer)> GetTrustChainDerAsync(
         CancellationToken ct = default)
     {
         // Every read first ensures a CA exists, so FirstAsync below has a row to return.
@@ -102,7 +102,7 @@ public sealed class AgentIdentityCaService : IAgentIdentityCaService
         return (row.CertificateDer, row.PlatformCa.CertificateDer);
     }
 
-    public async Task<(byte[] SigningKeyPkcs8, byte[] IssuerCertificateDer)> LoadSigningMaterialAsync(
+    public async Task<(byte[] RootCaDer, byte[] ChainDer)> LoadSigningMaterialAsync(
         CancellationToken ct = default)
     {
         await EnsureAgentIdentityCaExistsAsync(ct).ConfigureAwait(false);

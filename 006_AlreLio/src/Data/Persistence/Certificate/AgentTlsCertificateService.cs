@@ -14,7 +14,7 @@ public sealed class AgentTlsCertificateService(
     ILogger<AgentTlsCertificateService> logger) : IAgentTlsCertificateService
 {
     /// <inheritdoc />
-    public (string CertificatePath, string PrivateKeyPath) ResolvePaths(
+    public (string CertPath, string KeyPath) ResolvePaths(
         WebServerConfig webServer,
         string configDirectory,
         string configuredStoragePath)

@@ -5,10 +5,8 @@ using AlreLio.Kmc;
 using AlreLio.Shared;
 using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Certificate;
-using AlreLio.Shared.Persistence.Audit;
 using AlreLio.Shared.Persistence.Catalogue;
 using AlreLio.Shared.Persistence.Certificate;
-using AlreLio.Shared.Security;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using AppConfig = AlreLio.Shared.Configuration.AppConfig;
@@ -51,7 +49,7 @@ public sealed class CertificateIssuanceService : ICertificateIssuanceService
         CsrSubjectDefaults? csrSubjectOverrides = null,
         string requestedBy = "system",
         string? correlationId = null,
-        CertificateIssueTaskTriggerKind trigger = CertificateIssueTaskTriggerKind.AgentInitial,
+        CertificateIssueTaskTriggerKind trigger = CertificateIssueTaskTriggerKind.Agent,
         Guid? managedCertificateId = null,
         CertificateKeyAlgorithmKind catalogueKeyAlgorithm = CertificateKeyAlgorithmKind.Unspecified,
         CancellationToken ct = default)

@@ -4,7 +4,6 @@ using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Hosting;
 using AlreLio.Shared.Persistence.Catalogue;
 using AlreLio.Shared.Persistence.Certificate;
-using AlreLio.Shared.Time;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

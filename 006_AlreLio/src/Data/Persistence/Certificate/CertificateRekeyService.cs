@@ -7,7 +7,6 @@ using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Hosting;
 using AlreLio.Shared.Persistence.Catalogue;
 using AlreLio.Shared.Persistence.Certificate;
-using AlreLio.Shared.Persistence.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Npgsql;

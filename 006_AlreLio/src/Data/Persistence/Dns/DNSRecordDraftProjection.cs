@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using AlreLio.Persistence;
 using AlreLio.Shared.Configuration;
-using AlreLio.Shared.Models.Common;
 using AlreLio.Shared.Persistence.Catalogue;
 using System.Text.Json;
 

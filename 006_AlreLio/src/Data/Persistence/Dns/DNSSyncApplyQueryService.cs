@@ -1,5 +1,4 @@
 using AlreLio.DNS.Sync;
-using AlreLio.Shared.Models.Common;
 using Microsoft.EntityFrameworkCore;
 using AlreLio.Shared.Persistence.Catalogue;
 

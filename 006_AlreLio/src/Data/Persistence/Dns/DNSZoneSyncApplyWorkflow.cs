@@ -5,7 +5,6 @@ using AlreLio.Persistence;
 using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Persistence;
 using AlreLio.Shared.Persistence.Catalogue;
-using AlreLio.Shared.Persistence.Catalogue.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -2,6 +2,7 @@ using System.Text.Json;
 using AlreLio.Persistence;
 using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Persistence;
+using AlreLio.Data.Persistence.Domain;
 using AlreLio.Shared.Persistence.Catalogue;
 using AlreLio.Shared.Persistence.Requests;
 

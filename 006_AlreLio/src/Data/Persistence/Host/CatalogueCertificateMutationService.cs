@@ -2,6 +2,7 @@ namespace AlreLio.Data.Persistence.Host;
 
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using AlreLio.Data.Persistence.Certificate;
 using AlreLio.Shared.Persistence;
 using AlreLio.Shared.Persistence.Catalogue;
 using AlreLio.Shared.Persistence.Certificate;
