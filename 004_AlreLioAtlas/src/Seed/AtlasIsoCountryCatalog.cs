@@ -16,7 +16,7 @@ namespace AlreLio.Atlas.Seed;
 internal static class AtlasIsoCountryCatalog
 {
     /// <summary>ISO 3166-1 alpha-2 → (representative city name, approximate latitude, longitude).</summary>
-    internal static IReadOnlyList<(string CountryIso2, string CapitalCity, double CapitalLongitude, double CapitalLatitude)> All { get; } =
+    internal static IReadOnlyList<(string CountryCode, string CapitalCity, double Latitude, double Longitude)> All { get; } =
     [
         ("AD", "Andorra la Vella", 42.5063, 1.5218),
         ("AE", "Dubai", 25.2048, 55.2708),

@@ -322,7 +322,7 @@ public async Task<bool> TryAuditPopAsync(Guid popId,
         // freshness rules would skip it; the value written comes from that refinement, not from
         // freshEstimate, so the logged shift describes the evaluated estimate.
         bool applied = await geoTriangulationService
-            .RefinePopFromClickHouseSamplesAsync(profile.IdAgent, force: true, cancellationToken)
+            .RefinePopFromClickHouseSamplesAsync(profile.IdAgent, skipPriorBlend: true, cancellationToken)
             .ConfigureAwait(false);
         if (!applied)
         {
@@ -348,6 +348,20 @@ public async Task<bool> TryAuditPopAsync(Guid popId,
     /// </summary>
     private bool IsEnabled()
         => atlasConfig.GeoSelfHealEnabled && (atlasConfig.IsRipeConfigured || atlasConfig.RipeProbeLandmarkTriangulationEnabled);
+
+    /// <summary>A hop is audited only when it holds a stored position to score.</summary>
+    private static bool CanAuditHop(AtlasTracerouteHopGeoEntity hop)
+        => hop.Latitude != null && hop.Longitude != null;
+
+    /// <summary>
+    /// Same filter as the scheduled POP selection: a purely estimated position, never an
+    /// operator-declared one.
+    /// </summary>
+    private static bool CanAuditPop(AtlasPopEntity pop)
+        => pop.PopConfidenceKind != AtlasPopConfidenceKind.Declared
+           && pop.DeclaredLatitude == null && pop.DeclaredLongitude == null
+           && pop.EstimatedLatitude != null && pop.EstimatedLongitude != null
+           && pop.GeoTriangulatedAtUtc != null;
 
     private async Task<bool?> EvaluateHopPathContextAsync(
         AlreLioDbContext db,

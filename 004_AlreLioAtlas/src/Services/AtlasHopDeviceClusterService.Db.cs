@@ -59,7 +59,7 @@ public sealed partial class AtlasHopDeviceClusterService
         // status kind is 3.
         var seeds = await db.AtlasTracerouteHopGeos
             .AsNoTracking()
-            .Where(x => x.Asn != null && x.RefinementStatusKind == 3)
+            .Where(x => x.Asn != null && x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
             .GroupBy(x => x.Asn)
             .Select(g => new { Asn = g.Key, Count = g.Count() })
             .Where(x => x.Count > 1)
@@ -578,7 +578,7 @@ public sealed partial class AtlasHopDeviceClusterService
     internal static AtlasTracerouteHopGeoEntity SelectCanonicalRow(IReadOnlyList<AtlasTracerouteHopGeoEntity> rows)
         => rows
             .OrderBy(IsCanonicalCandidate)
-            .ThenByDescending(HasRegisteredCompleteCoords)
+            .ThenByDescending(AtlasHopDeviceGeoRules.HasRegisteredCompleteEstimate)
             .ThenBy(x => x.UpdatedAtUtc)
             .ThenBy(x => x.HopIp, StringComparer.Ordinal)
             .First();

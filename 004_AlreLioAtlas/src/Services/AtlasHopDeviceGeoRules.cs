@@ -128,6 +128,22 @@ internal static partial class AtlasHopDeviceGeoRules
 	}
 
 	/// <summary>
+	/// True when the row has stored coordinates (latitude and longitude both set).
+	/// </summary>
+	internal static bool HasAppliedCoordinateEstimate(AtlasTracerouteHopGeoEntity row)
+	{
+		return row.Latitude is not null && row.Longitude is not null;
+	}
+
+	/// <summary>
+	/// True when the row is registered complete (status 3) and has stored coordinates.
+	/// </summary>
+	internal static bool HasRegisteredCompleteEstimate(AtlasTracerouteHopGeoEntity row)
+	{
+		return row.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete && HasAppliedCoordinateEstimate(row);
+	}
+
+	/// <summary>
 	/// True when the device row has a complete RTT estimate backed by all three standard mesh stripes
 	/// (<see cref="AtlasRttTriangulationRegistrationKind.ReadyComplete"/>).
 	/// </summary>

@@ -59,7 +59,11 @@ internal static class AtlasHopGeoRipeStoredSampleCoordinateApply
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(hop);
-        logger?.RipeRefineStarted(hop.HopIp);
+        if (logger is not null)
+        {
+            AtlasHopGeoTriangulationOperatorLog.RipeRefineStarted(logger, hop.HopIp);
+        }
+
         var storedRefinement =
             await AtlasHopGeoClickHouseTriangulationRefinement.ComputeHopEstimateFromClickHouseAsync(
                     db,
@@ -139,7 +143,7 @@ internal static class AtlasHopGeoRipeStoredSampleCoordinateApply
 
         hop.Latitude = constrained.Value.Latitude;
         hop.Longitude = constrained.Value.Longitude;
-        hop.GeoRadiusKm = constrained.Value.GeoRadiusKm;
+        hop.GeoRadiusKm = constrained.Value.RadiusKm;
         // A hop that was already complete keeps ResolvedRipeLookingGlass whatever the overlay
         // says; only other hops take their status from the overlay-aware rule.
         hop.RefinementStatusKind = wasRegisteredComplete
@@ -164,7 +168,8 @@ internal static class AtlasHopGeoRipeStoredSampleCoordinateApply
         // latitude and longitude were just assigned above.
         if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.ResolvedRipeLookingGlass && logger is not null)
         {
-            logger.Completed(
+            AtlasHopGeoTriangulationOperatorLog.Completed(
+                logger,
                 hop.HopIp,
                 hop.Latitude!.Value,
                 hop.Longitude!.Value,

@@ -59,6 +59,14 @@ public static partial class AtlasPopGeoCoordinates
         return (el, elon);
     }
 
+    /// <summary>Both declared (import or operator) coordinates are set.</summary>
+    public static bool HasDeclaredCoordinates(AtlasPopEntity pop)
+        => pop.DeclaredLatitude is not null && pop.DeclaredLongitude is not null;
+
+    /// <summary>A triangulated estimate is stored: both coordinates and the time it was made.</summary>
+    public static bool HasPersistedTriangulationEstimate(AtlasPopEntity pop)
+        => pop.EstimatedLatitude is not null && pop.EstimatedLongitude is not null && pop.GeoTriangulatedAtUtc is not null;
+
     public static bool HasSavedTriangulationEstimate(AtlasPopEntity pop)
         => pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Triangulated && HasPersistedTriangulationEstimate(pop);
 
