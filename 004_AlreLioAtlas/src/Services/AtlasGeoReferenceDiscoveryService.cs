@@ -45,10 +45,10 @@ public sealed class AtlasGeoReferenceDiscoveryService : IAtlasGeoReferenceDiscov
         // 0.
         await AtlasTaskProgressReporting.ReportPhaseIfPresentAsync(
             progress,
-            taskType: "geo_reference_discover_hops",
+            phaseKind: "geo_reference_discover_hops",
             phaseLabel: "Geo reference discovery: recent hops",
-            processed: 0,
-            total: hopIps.Count == 0 ? null : hopIps.Count,
+            processedCount: 0,
+            totalCount: hopIps.Count == 0 ? null : hopIps.Count,
             cancellationToken: cancellationToken,
             unit: "hops").ConfigureAwait(false);
 
@@ -89,13 +89,13 @@ public sealed class AtlasGeoReferenceDiscoveryService : IAtlasGeoReferenceDiscov
 
         await AtlasTaskProgressReporting.ReportPhaseIfPresentAsync(
             progress,
-            taskType: "geo_reference_discover_hops",
+            phaseKind: "geo_reference_discover_hops",
             phaseLabel: "Geo reference discovery: recent hops",
             processed,
-            total: hopIps.Count == 0 ? null : hopIps.Count,
+            totalCount: hopIps.Count == 0 ? null : hopIps.Count,
             cancellationToken: cancellationToken,
             unit: "hops",
-            producedByUnit: new Dictionary<string, int>
+            counters: new Dictionary<string, int>
             {
                 ["upserted"] = upserted
             }).ConfigureAwait(false);
@@ -111,10 +111,10 @@ public sealed class AtlasGeoReferenceDiscoveryService : IAtlasGeoReferenceDiscov
         };
         // Without a progress sink the result is the empty JSON object "{}".
         return progress?.BuildCompletedPayload(
-                   taskType: "geo_reference_discover_promote",
+                   phaseKind: "geo_reference_discover_promote",
                    phaseLabel: "Geo reference discovery complete",
-                   producedByUnit: produced,
-                   unit: "hops")
+                   outcomeCounters: produced,
+                   unitLabel: "hops")
                ?? "{}";
     }
 
@@ -136,10 +136,10 @@ public sealed class AtlasGeoReferenceDiscoveryService : IAtlasGeoReferenceDiscov
 
         await AtlasTaskProgressReporting.ReportPhaseIfPresentAsync(
             progress,
-            taskType: "geo_reference_discover_promote",
+            phaseKind: "geo_reference_discover_promote",
             phaseLabel: "Geo reference discovery: promote refined hops",
-            processed: 0,
-            total: refined.Count == 0 ? null : refined.Count,
+            processedCount: 0,
+            totalCount: refined.Count == 0 ? null : refined.Count,
             cancellationToken: cancellationToken,
             unit: "hops").ConfigureAwait(false);
 
@@ -170,13 +170,13 @@ public sealed class AtlasGeoReferenceDiscoveryService : IAtlasGeoReferenceDiscov
 
         await AtlasTaskProgressReporting.ReportPhaseIfPresentAsync(
             progress,
-            taskType: "geo_reference_discover_promote",
+            phaseKind: "geo_reference_discover_promote",
             phaseLabel: "Geo reference discovery: promote refined hops",
-            processed: batchProcessed,
-            total: refined.Count == 0 ? null : refined.Count,
+            processedCount: batchProcessed,
+            totalCount: refined.Count == 0 ? null : refined.Count,
             cancellationToken: cancellationToken,
             unit: "hops",
-            producedByUnit: new Dictionary<string, int>
+            counters: new Dictionary<string, int>
             {
                 ["promoted"] = promoted
             }).ConfigureAwait(false);

@@ -526,7 +526,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
             .ConfigureAwait(false);
     }
 
-    private static async Task<HashSet<string>> ListAgentPublicIpv4Async(
+    internal static async Task<HashSet<string>> ListAgentPublicIpv4Async(
         AlreLioDbContext db,
         CancellationToken cancellationToken)
     {

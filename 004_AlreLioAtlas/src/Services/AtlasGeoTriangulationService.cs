@@ -240,9 +240,9 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
             estimatedLon,
             estimate.GeoRadiusKm,
             estimate.InferredCountryCode,
-            contributorSampleCount: allRttSamples.Count,
-            isFullyConfident: result.IsFullyConfident,
-            computedAtUtc: DateTime.UtcNow,
+            sampleCount: allRttSamples.Count,
+            popTriangulationComplete: result.IsFullyConfident,
+            utcNow: DateTime.UtcNow,
             cancellationToken).ConfigureAwait(false);
 
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
@@ -287,7 +287,7 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
             allRttSamples,
             confidentProfile,
             declaredCountryCode: declaredCountry,
-            sameCountryRttSamples: allRttSamples);
+            countryInferenceSamples: allRttSamples);
         if (rttEstimate is not null)
         {
             return new PopEstimateResult(rttEstimate, IsFullyConfident: true);
@@ -305,7 +305,7 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
             allRttSamples,
             provisionalProfile,
             declaredCountryCode: declaredCountry,
-            sameCountryRttSamples: allRttSamples);
+            countryInferenceSamples: allRttSamples);
         if (provisionalEstimate is not null)
         {
             return new PopEstimateResult(provisionalEstimate, IsFullyConfident: false);

@@ -88,7 +88,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         await using var transaction =
             await db.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
 
-        var agentPublicIps = await ListAgentPublicIpv4Async(db, cancellationToken).ConfigureAwait(false);
+        var agentPublicIps = await AtlasGeoTriangulationOrchestrator.ListAgentPublicIpv4Async(db, cancellationToken).ConfigureAwait(false);
         var cooldownCutoff = DateTime.UtcNow - HopTriangulationCooldown;
         var enqueued = 0;
         var now = DateTime.UtcNow;
@@ -229,7 +229,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-        var agentPublicIps = await ListAgentPublicIpv4Async(db, cancellationToken).ConfigureAwait(false);
+        var agentPublicIps = await AtlasGeoTriangulationOrchestrator.ListAgentPublicIpv4Async(db, cancellationToken).ConfigureAwait(false);
         var cooldownCutoff = DateTime.UtcNow - HopTriangulationCooldown;
         // InProgress hops are only retried after one minute without an update, so hops just
         // touched are not queued again at once.
@@ -453,15 +453,13 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
     {
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var recoveryCutoff = DateTime.UtcNow - TimeSpan.FromMinutes(5);
-        // A task is treated as orphaned when it started more than five minutes ago and has no
-        // heartbeat within those five minutes. Pending rows that still carry a StartedAt are
-        // included.
+        // A task is treated as orphaned when it started more than five minutes ago (the task row
+        // keeps no heartbeat). Pending rows that still carry a StartedAt are included.
         var orphanStarted = await db.Tasks
             .Where(x => x.TaskType == "atlas.geo.triangulate" &&
                 (x.Status == AlreLioTaskStatus.InProgress ||
                     x.Status == AlreLioTaskStatus.Pending) &&
-                x.FinishedAt == null &&
-                (x.LastHeartbeat == null || x.LastHeartbeat < recoveryCutoff) &&
+                x.CompletedAt == null &&
                 x.StartedAt != null &&
                 x.StartedAt < recoveryCutoff)
             .Select(x => x.Id)
@@ -470,7 +468,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
         if (orphanStarted.Count > 0)
         {
-            // Orphans go back to Pending with start and heartbeat cleared, so the pick-up query
+            // Orphans go back to Pending with start cleared, so the pick-up query
             // below can select them in this same call.
             await db.Tasks
                 .Where(x => orphanStarted.Contains(x.Id))
@@ -478,7 +476,6 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
                     setters => setters
                         .SetProperty(x => x.Status, AlreLioTaskStatus.Pending)
                         .SetProperty(x => x.StartedAt, (DateTime?)null)
-                        .SetProperty(x => x.LastHeartbeat, (DateTime?)null)
                         .SetProperty(x => x.ErrorMessage, "Released by sweeper; worker restarted."),
                     cancellationToken)
                 .ConfigureAwait(false);

@@ -1,6 +1,7 @@
 using AlreLio.Atlas.Ripe;
 using AlreLio.Data;
 using AlreLio.Data.Persistence.Tasks;
+using AlreLio.Persistence;
 using AlreLio.Shared.Api.Atlas;
 using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Persistence.Atlas;
@@ -30,7 +31,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
             var dismissed = 0;
             var utcNow = DateTime.UtcNow;
             var openTasks = await db.Tasks
-                .Where(t => t.TaskType == AtlasGeoTriangulationTaskCoordinator.TaskType
+                .Where(t => t.TaskType == AlreLioTaskTypes.AtlasGeoTriangulate
                     && (t.Status == AlreLioTaskStatus.Pending || t.Status == AlreLioTaskStatus.Running)
                     && t.PayloadJson.Contains("\"TargetKind\":\"traceroute_hop\""))
                 .OrderBy(t => t.CreatedAt)
@@ -175,7 +176,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
     {
         return AlreLioOpenTaskLookup.HasOpenTaskAsync(
             db,
-            AtlasGeoTriangulationTaskCoordinator.TaskType,
+            AlreLioTaskTypes.AtlasGeoTriangulate,
             payload => payload.TargetIpv4 == hopIp,
             AtlasGeoTriangulateTaskPayload.Deserialize,
             cancellationToken);
@@ -210,7 +211,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
         try
         {
-            var openTasks = await AlreLioOpenTaskLookup.OpenTasks(db.Tasks, AtlasGeoTriangulationTaskCoordinator.TaskType)
+            var openTasks = await AlreLioOpenTaskLookup.OpenTasks(db.Tasks, AlreLioTaskTypes.AtlasGeoTriangulate)
                 .Where(t => t.PayloadJson.Contains("\"TargetKind\":\"traceroute_hop\""))
                 .ToListAsync(cancellationToken);
 
@@ -353,13 +354,15 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
             var taskId = Guid.NewGuid();
             var payload = AtlasGeoTriangulateTaskPayload.ForTracerouteHop(
                 measurementHopIp,
-                hop.Id);
+                hop.Id,
+                Guid.Empty,
+                null);
             payload.Trigger = "sanity";
 
             db.Tasks.Add(new AlreLioTaskEntity
             {
                 Id = taskId,
-                TaskType = AtlasGeoTriangulationTaskCoordinator.TaskType,
+                TaskType = AlreLioTaskTypes.AtlasGeoTriangulate,
                 Status = AlreLioTaskStatus.Pending,
                 RequestedBy = "system",
                 PayloadJson = payload.ToJson(),
@@ -394,7 +397,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         try
         {
             runningIds = await db.Tasks.AsNoTracking()
-                .Where(t => t.TaskType == AtlasGeoTriangulationTaskCoordinator.TaskType
+                .Where(t => t.TaskType == AlreLioTaskTypes.AtlasGeoTriangulate
                     && t.Status == AlreLioTaskStatus.Running
                     && t.PayloadJson.Contains("\"TargetKind\":\"traceroute_hop\""))
                 .OrderBy(t => t.StartedAt ?? t.CreatedAt)
@@ -497,7 +500,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         try
         {
             pendingId = await db.Tasks.AsNoTracking()
-                .Where(t => t.TaskType == AtlasGeoTriangulationTaskCoordinator.TaskType
+                .Where(t => t.TaskType == AlreLioTaskTypes.AtlasGeoTriangulate
                     && t.Status == AlreLioTaskStatus.Pending
                     && t.PayloadJson.Contains("\"TargetKind\":\"pop\""))
                 .OrderBy(t => t.CreatedAt)

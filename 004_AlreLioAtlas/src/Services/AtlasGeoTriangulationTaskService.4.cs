@@ -271,75 +271,9 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
          .AsNoTracking()
          .AnyAsync(
             x => x.HopIp == hopIp &&
-                 x.GeoObservationUpdatedAtUtc >= cooldownCutoff,
+                 x.UpdatedAtUtc >= cooldownCutoff,
             cancellationToken)
          .ConfigureAwait(false);
-   }
-
-   /// <inheritdoc />
-   public async Task<StartAtlasGeoTriangulateResult> EnqueueTriangulationTaskAsync(
-      Guid agentId,
-      string requestedBy,
-      string trigger,
-      string? correlationId = null,
-      CancellationToken cancellationToken = default)
-   {
-      if (agentId == Guid.Empty)
-      {
-         throw new ArgumentException("agentId is required.", nameof(agentId));
-      }
-
-      await using AlreLioDbContext db = await _dbFactory.CreateDbContextAsync(cancellationToken);
-
-      AtlasAgentMeshProfileEntity profile = await db.AtlasAgentMeshProfiles.AsNoTracking()
-                                              .FirstOrDefaultAsync(x => x.IdAgent == agentId, cancellationToken)
-                                           ?? throw new InvalidOperationException("Agent has not heartbeated atlas agent mesh yet.");
-
-      if (profile.IdAtlasPop == null)
-      {
-         throw new InvalidOperationException("Agent has no atlas_pop assigned.");
-      }
-
-      // This check ahead of the insert is not enough when two callers race. The catch below turns
-      // a database constraint error into the same conflict.
-      if (await HasOpenTriangulationTaskForPopAsync(db, profile.IdAtlasPop.Value, cancellationToken))
-      {
-         throw new AtlasGeoTriangulationTaskConflictException();
-      }
-
-      DateTime utcNow = DateTime.UtcNow;
-      var payload = new AtlasGeoTriangulateTaskPayloadDto(
-         agentId.ToString("D"),
-         "agent",
-         trigger,
-         utcNow.ToString("O", CultureInfo.InvariantCulture));
-
-      var row = new AlreLioTaskEntity
-      {
-         Id = Guid.NewGuid(),
-         TaskType = AtlasTaskTypes.GeoTriangulate,
-         Status = AlreLioTaskStatus.Pending,
-         CreatedAt = utcNow,
-         RequestedBy = string.IsNullOrWhiteSpace(requestedBy) ? "system" : requestedBy.Trim(),
-         PayloadJson = AlreLioPayloadJson.Serialize(payload),
-         CorrelationId = correlationId
-      };
-
-      db.Tasks.Add(row);
-
-      try
-      {
-         // The task row is committed before the POP is marked as collecting. If marking fails, the
-         // task still exists.
-         await db.SaveChangesAsync(cancellationToken);
-         await MarkPopCollectingSamplesAsync(db, agentId, cancellationToken);
-      }
-      catch (DbUpdateException ex) when (ex.InnerException?.GetType().Name == "PostgresException")
-      {
-         throw new AtlasGeoTriangulationTaskConflictException();
-      }
-
-      return new StartAtlasGeoTriangulateResult(row.Id);
    }
 
    /// <inheritdoc />
@@ -524,11 +458,11 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
       Guid popId,
       CancellationToken cancellationToken)
    {
-      return await db.AtlasGeoTriangulationTaskPops.AsNoTracking()
-         .AnyAsync(
-            link => link.IdAtlasPop == popId &&
-                    (link.Status == AtlasGeoTriangulationTaskPopStatus.Pending ||
-                     link.Status == AtlasGeoTriangulationTaskPopStatus.Running),
+      return await AlreLio.Data.Persistence.Tasks.AlreLioOpenTaskLookup.HasOpenTaskAsync(
+            db,
+            "atlas.geo.triangulate",
+            payload => payload.IsPopTarget && payload.IdAtlasPop == popId,
+            AtlasGeoTriangulateTaskPayload.Deserialize,
             cancellationToken)
          .ConfigureAwait(false);
    }

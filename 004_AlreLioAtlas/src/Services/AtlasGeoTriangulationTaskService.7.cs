@@ -13,7 +13,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
     /// Checks run in order: arguments, agent-to-site link, site applicability, trigger timing, then
     /// open-task conflict.
     /// </summary>
-    public async Task<StartAtlasGeoTriangulateResult> StartTriangulateTaskAsync(
+    public async Task<StartAtlasGeoTriangulateResult> EnqueueTriangulationTaskAsync(
         Guid agentId,
         string requestedBy,
         string trigger,

@@ -1,4 +1,5 @@
 using AlreLio.Data;
+using AlreLio.Persistence;
 using AlreLio.Shared.Api.Atlas;
 using AlreLio.Shared.Persistence;
 using AlreLio.Shared.Persistence.Atlas;
@@ -71,7 +72,7 @@ public sealed class AtlasHopRefinementPlanner : IAtlasHopRefinementPlanner
         var pending = new List<string>();
         await AtlasTaskProgressReporting.ReportPhaseIfPresentAsync(
             progress,
-            AtlasDashboardTaskTypes.AtlasHopRefinementPlanAssign,
+            AlreLioTaskTypes.AtlasHopRefinementPlan,
             "Hop refinement plan: evaluate hops",
             0,
             hopIps.Count > 0 ? hopIps.Count : null,
@@ -102,7 +103,7 @@ public sealed class AtlasHopRefinementPlanner : IAtlasHopRefinementPlanner
             {
                 await AtlasTaskProgressReporting.ReportPhaseIfPresentAsync(
                     progress,
-                    AtlasDashboardTaskTypes.AtlasHopRefinementPlanAssign,
+                    AlreLioTaskTypes.AtlasHopRefinementPlan,
                     "Hop refinement plan: evaluate hops",
                     processed,
                     hopIps.Count,
@@ -120,7 +121,7 @@ public sealed class AtlasHopRefinementPlanner : IAtlasHopRefinementPlanner
         await AssignAgentsToHopsAsync(pending, assignAllMeshPops: false, cancellationToken).ConfigureAwait(false);
         await AtlasTaskProgressReporting.ReportPhaseIfPresentAsync(
             progress,
-            AtlasDashboardTaskTypes.AtlasHopRefinementPlanAssign,
+            AlreLioTaskTypes.AtlasHopRefinementPlan,
             "Hop refinement plan: evaluate hops",
             processed,
             hopIps.Count > 0 ? hopIps.Count : null,
@@ -135,7 +136,7 @@ public sealed class AtlasHopRefinementPlanner : IAtlasHopRefinementPlanner
         };
         // Returns "{}" when no progress sink is supplied.
         return progress?.BuildCompletedPayload(
-            AtlasDashboardTaskTypes.AtlasHopRefinementPlanAssign,
+            AlreLioTaskTypes.AtlasHopRefinementPlan,
             "Hop refinement plan complete",
             counters,
             "hops") ?? "{}";

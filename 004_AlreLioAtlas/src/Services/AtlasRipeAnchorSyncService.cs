@@ -73,7 +73,7 @@ public sealed class AtlasRipeAnchorSyncService : IAtlasRipeAnchorSyncService
                 0,
                 anchors.Count > 0 ? anchors.Count : null,
                 cancellationToken,
-                itemLabel: "anchors")
+                unit: "anchors")
             .ConfigureAwait(false);
 
         var synced = 0;
@@ -102,8 +102,8 @@ public sealed class AtlasRipeAnchorSyncService : IAtlasRipeAnchorSyncService
                         processed,
                         anchors.Count,
                         cancellationToken,
-                        itemLabel: "anchors",
-                        detailsAppend: new Dictionary<string, int>
+                        unit: "anchors",
+                        counters: new Dictionary<string, int>
                         {
                             ["anchors_synced"] = synced,
                         })
@@ -137,7 +137,7 @@ public sealed class AtlasRipeAnchorSyncService : IAtlasRipeAnchorSyncService
                 0,
                 ripeTargets.Count > 0 ? ripeTargets.Count : null,
                 cancellationToken,
-                itemLabel: "anchors")
+                unit: "anchors")
             .ConfigureAwait(false);
 
         var toggled = 0;

@@ -67,7 +67,7 @@ public sealed class AtlasRipeProbeLandmarkSyncService : IAtlasRipeProbeLandmarkS
                 probes.Count,
                 cancellationToken,
                 unit: "probes",
-                extraCounters: null)
+                counters: null)
             .ConfigureAwait(false);
 
         var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
@@ -167,7 +167,7 @@ public sealed class AtlasRipeProbeLandmarkSyncService : IAtlasRipeProbeLandmarkS
                                 probes.Count,
                                 cancellationToken,
                                 unit: "probes",
-                                extraCounters: new Dictionary<string, int>
+                                counters: new Dictionary<string, int>
                                 {
                                     ["upserted"] = upserted,
                                     ["new_probes"] = newProbes.Count,
@@ -193,7 +193,7 @@ public sealed class AtlasRipeProbeLandmarkSyncService : IAtlasRipeProbeLandmarkS
                     probes.Count,
                     cancellationToken,
                     unit: "probes",
-                    extraCounters: new Dictionary<string, int>
+                    counters: new Dictionary<string, int>
                     {
                         ["upserted"] = upserted,
                         ["new_probes"] = newProbes.Count,

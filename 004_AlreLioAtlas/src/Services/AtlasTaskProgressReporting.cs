@@ -15,9 +15,9 @@ internal static class AtlasTaskProgressReporting
         int processedCount,
         int? totalCount,
         CancellationToken cancellationToken,
-        string? unitLabel = null,
+        string? unit = null,
         IReadOnlyDictionary<string, int>? counters = null)
         => progress is null
             ? Task.CompletedTask
-            : progress.ReportPhaseAsync(phaseKind, phaseLabel, processedCount, totalCount, unitLabel, counters, cancellationToken);
+            : progress.ReportPhaseAsync(phaseKind, phaseLabel, processedCount, totalCount, unit, counters, cancellationToken);
 }
