@@ -1,6 +1,8 @@
 using AlreLio.Api.Auth;
 using AlreLio.Api.Licensing;
 using AlreLio.Background;
+using AlreLio.Core.Renewal;
+using AlreLio.Core.Storage;
 using AlreLio.DomainRegistration;
 using AlreLio.DomainRegistration.OpenSrs;
 using AlreLio.Data.Persistence;
@@ -100,6 +102,8 @@ public static class DataModuleExtensions
         services.AddSingleton<ICertificateRevokeService, CertificateRevokeService>();
         services.AddSingleton<ICertificateCaStatusRefreshService, CertificateCaStatusRefreshService>();
         services.AddSingleton<ICertificatePersistenceService, CertificatePersistenceService>();
+        services.AddSingleton<ICertificateStorageMaterialLoader, CertificateStorageMaterialLoader>();
+        services.AddSingleton<ICertificateRenewalCycleService, CertificateRenewalCycleService>();
         services.AddSingleton<ICatalogueCertificateMutationService>(sp => new CatalogueCertificateMutationService(
             sp.GetRequiredService<IDbContextFactory<AlreLioDbContext>>(),
             sp.GetRequiredService<ICertificatePersistenceService>()));
@@ -217,6 +221,8 @@ public static class DataModuleExtensions
             services.AddSingleton<CertificateCaStatusRefreshWorker>();
             services.AddSingleton<CertificateCaStateReconcilerWorker>();
             services.AddSingleton<CertificateRekeyWorker>();
+            services.AddSingleton<CertificateRenewalService>();
+            services.AddSingleton<AgentGroupRefreshWorker>();
             services.AddSingleton<DomainRegistrationRefreshWorker>();
             services.AddSingleton<DomainRegistrationReconcilerWorker>();
             services.AddSingleton<DomainDnssecRefreshWorker>();

@@ -163,33 +163,20 @@ public sealed class AgentGroupCatalogueQuery : IAgentGroupCatalogueQuery
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 
-        // One timestamp taken before the query, so every membership row is judged against the same
-        // instant.
+        // One timestamp taken before the query, so every grant is judged against the same instant.
         var utcNow = DateTime.UtcNow;
 
-        // Only memberships whose validation time has passed and that are not yet expired count; a
-        // null ExpiresAtUtc means the membership never expires. Both bounds are inclusive, so a
-        // row expiring exactly at utcNow still counts.
-        var rows = await db.AgentGroupAgents
-            .AsNoTracking()
-            .Where(m => m.IdAgent == agentId
-                        && m.ValidatedAtUtc <= utcNow
-                        && (m.ExpiresAtUtc == null || m.ExpiresAtUtc >= utcNow))
+        // Only grants that are active for this agent (not expired, agent in the granting group)
+        // count, and only policies that are not deleted.
+        var rows = await CertificatePolicyGrantQuery.ActiveGrantsForAgent(db, agentId, utcNow)
             .Join(
                 db.AgentGroups.AsNoTracking(),
-                m => m.IdAgentGroup,
+                grant => grant.IdAgentGroup,
                 g => g.Id,
-                (m, g) => g)
+                (grant, g) => new { Grant = grant, Group = g })
             .Join(
-                db.CertificatePolicyTargets
-                    .AsNoTracking()
-                    .Where(t => t.Kind == CertificatePolicyTargetKind.agentGroup),
-                g => (Guid?)g.Id,
-                t => t.IdRef,
-                (g, t) => new { Group = g, Target = t })
-            .Join(
-                db.CertificatePolicyEntries.AsNoTracking(),
-                x => x.Target.IdCertificatePolicy,
+                db.CertificatePolicies.AsNoTracking().Where(p => p.DeletedAt == null),
+                x => x.Grant.IdCertificatePolicy,
                 p => p.Id,
                 (x, policy) => new
                 {

@@ -16,4 +16,6 @@ public interface IDomainRegistrationRefreshService
     Task<bool> TryExecuteNextPendingRefreshTaskAsync(CancellationToken ct = default);
     Task EnqueueDueScheduledRefreshesAsync(int batchSize, CancellationToken ct = default);
     Task EnqueueStartupReconciliationRefreshesAsync(CancellationToken ct = default);
+    bool TryExecuteNextPendingRefreshTask(CancellationToken ct = default);
+    void EnqueueDueScheduledRefreshes(int batchSize, CancellationToken ct = default);
 }

@@ -1,0 +1,21 @@
+using AlreLio.Api.Licensing;
+using AlreLio.Shared.Persistence.Certificate;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace AlreLio.Background;
+
+/// <summary>Drains pending certificate revoke tasks.</summary>
+public sealed class CertificateRevokeWorker(
+    IHostEnvironment environment,
+    ICertificateRevokeService service,
+    IAlreLioLicenseChecker licenseChecker,
+    ILogger<CertificateRevokeWorker> logger) : PollingTaskWorker(environment, logger)
+{
+    protected override TimeSpan PollInterval { get; } = TimeSpan.FromSeconds(5);
+
+    protected override bool IsWorkAllowed(CancellationToken ct) =>
+        LicenseWorkerGate.IsCertificateWorkAllowed(licenseChecker, ct);
+
+    protected override void RunPass(CancellationToken ct) => Drain(service.TryExecuteNextPendingRevokeTask, ct);
+}

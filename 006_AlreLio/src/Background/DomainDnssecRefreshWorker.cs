@@ -1,0 +1,21 @@
+using AlreLio.Api.Licensing;
+using AlreLio.Shared.Persistence.Domain;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace AlreLio.Background;
+
+/// <summary>Drains pending DNSSEC refresh tasks.</summary>
+public sealed class DomainDnssecRefreshWorker(
+    IHostEnvironment environment,
+    IDomainDnssecRefreshService service,
+    IAlreLioLicenseChecker licenseChecker,
+    ILogger<DomainDnssecRefreshWorker> logger) : PollingTaskWorker(environment, logger)
+{
+    protected override TimeSpan PollInterval { get; } = TimeSpan.FromSeconds(5);
+
+    protected override bool IsWorkAllowed(CancellationToken ct) =>
+        LicenseWorkerGate.IsDNSWorkAllowed(licenseChecker, ct);
+
+    protected override void RunPass(CancellationToken ct) => Drain(service.TryExecuteNextPendingRefreshTask, ct);
+}
