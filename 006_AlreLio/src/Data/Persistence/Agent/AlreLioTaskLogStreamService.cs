@@ -150,5 +150,5 @@ internal sealed class AlreLioTaskLogStreamService : IAlreLioTaskLogStreamService
     }
 
     private static bool IsTerminal(AlreLioTaskStatus status)
-        => status is AlreLioTaskStatus.Succeeded or AlreLioTaskStatus.Failed or AlreLioTaskStatus.Cancelled;
+        => status is AlreLioTaskStatus.Completed or AlreLioTaskStatus.Failed;
 }

@@ -326,7 +326,7 @@ public sealed class AcmeDNS01ChallengePresenter : IAcmeDNS01ChallengePresenter
                 t.TaskType == ExecuteTaskType
                 && t.PreviousStateJson == domainId
                 && t.RequestedBy == RequestedBy
-                && (t.Status == AlreLioTaskStatus.Pending || t.Status == AlreLioTaskStatus.Executing))
+                && (t.Status == AlreLioTaskStatus.Pending || t.Status == AlreLioTaskStatus.Running))
             .OrderBy(t => t.CreatedAt)
             .ToListAsync(ct)
             .ConfigureAwait(false);

@@ -13,7 +13,7 @@ public sealed class AcmeNativeProvider : ICertificateAuthorityProvider
         acmeClient = acme;
     }
 
-    public CaProviderKind Kind => CaProviderKind.NativeAcme;
+    public CaProviderKind Kind => CaProviderKind.AcmeNative;
 
     public bool SupportsCertificateStatusRead => false;
 

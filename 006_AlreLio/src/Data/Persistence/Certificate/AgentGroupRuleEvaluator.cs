@@ -74,7 +74,7 @@ internal static class AgentGroupRuleEvaluator
         }
 
         // Every mode other than All is treated as "any condition matches".
-        return mode != AgentGroupConditionMode.All
+        return mode != AgentGroupConditionMode.And
             ? conditions.Any(c => MatchOne(c.Input, c.Regex, agentName, hostname, os, osKernel))
             : conditions.All(c => MatchOne(c.Input, c.Regex, agentName, hostname, os, osKernel));
     }
@@ -92,9 +92,9 @@ internal static class AgentGroupRuleEvaluator
         return kind switch
         {
             AgentGroupConditionParameterKind.AgentName => agentName,
-            AgentGroupConditionParameterKind.Hostname => hostname ?? string.Empty,
-            AgentGroupConditionParameterKind.Os => os ?? string.Empty,
-            AgentGroupConditionParameterKind.OsKernel => osKernel ?? string.Empty,
+            AgentGroupConditionParameterKind.AgentHostname => hostname ?? string.Empty,
+            AgentGroupConditionParameterKind.AgentOS => os ?? string.Empty,
+            AgentGroupConditionParameterKind.AgentOSKernel => osKernel ?? string.Empty,
             _ => string.Empty
         };
     }

@@ -12,7 +12,7 @@ public sealed class CertificateAuthorityProviderRegistry : ICertificateAuthority
         // Only the ACME kind is registered; any other kind makes Get throw.
         _providers = new Dictionary<CaProviderKind, ICertificateAuthorityProvider>
         {
-            [CaProviderKind.Acme] = acmeNative
+            [CaProviderKind.AcmeNative] = acmeNative
         };
     }
 

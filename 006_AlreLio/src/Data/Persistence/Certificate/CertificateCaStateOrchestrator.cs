@@ -112,7 +112,7 @@ public sealed class CertificateCaStateOrchestrator : ICertificateCaRevocationSer
                     certificateId,
                     backend.Id,
                     systemCa.ProviderKind.ToStorageValue(),
-                    CaCertificateStatusKind.NotRevoked.ToStorageValue(),
+                    CaCertificateStatusKind.Valid.ToStorageValue(),
                     RevokedAtUtc: null,
                     RevocationReason: null,
                     LastCheckedAtUtc: nowSeed,

@@ -408,7 +408,7 @@ public sealed class CertificateCaStatusRefreshService : ICertificateCaStatusRefr
 		CancellationToken ct)
 	{
 		task.PayloadJson = payloadJson;
-		task.Status = AlreLioTaskStatus.Success;
+		task.Status = AlreLioTaskStatus.Completed;
 		task.CompletedAt = DateTime.UtcNow;
 		task.ErrorMessage = null;
 		await db.SaveChangesAsync(ct).ConfigureAwait(false);

@@ -101,7 +101,7 @@ public sealed class CertificateIssuanceService : ICertificateIssuanceService
         await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         // Only catalogue re-issues are blocked for decommissioned names. Agent-initiated requests
         // for the same name are still accepted.
-        if (trigger == CertificateIssueTaskTriggerKind.ReIssueFromCatalogue &&
+        if (trigger == CertificateIssueTaskTriggerKind.Management &&
             await CatalogueDecommissionQuery
                 .IsDecommissionedAsync(db, subject.PrimaryDNSName, ct)
                 .ConfigureAwait(false))

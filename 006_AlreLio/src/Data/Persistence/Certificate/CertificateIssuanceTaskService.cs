@@ -140,7 +140,7 @@ public sealed class CertificateIssuanceTaskService : ICertificateIssuanceTaskSer
             request,
             requestedBy: "system",
             correlationId: null,
-            trigger: CertificateIssueTaskTriggerKind.System);
+            trigger: CertificateIssueTaskTriggerKind.Management);
 
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
     }
@@ -232,10 +232,9 @@ public sealed class CertificateIssuanceTaskService : ICertificateIssuanceTaskSer
                     break;
                 }
 
-            // Both outcomes mark the task Failed. The request's FailureReason is sanitized here
+            // A failed request marks the task Failed. The request's FailureReason is sanitized here
             // and then sanitized again inside FailTaskAsync.
             case CertificateRequestStatusKind.Failed:
-            case CertificateRequestStatusKind.Cancelled:
                 await FailTaskAsync(
                         db,
                         task,
@@ -248,8 +247,7 @@ public sealed class CertificateIssuanceTaskService : ICertificateIssuanceTaskSer
             // can observe progress. It has no ExecuteAfterUtc delay, so it is due again on the
             // next poll.
             case CertificateRequestStatusKind.Pending:
-            case CertificateRequestStatusKind.Dispatched:
-            case CertificateRequestStatusKind.Installing:
+            case CertificateRequestStatusKind.Issuing:
                 // Retryable/idempotent path: if request is still pending for installer,
                 // requeue so a later task execution can pick up completions and advance to Issued.
                 await RequeueTaskAsync(db, task, ct).ConfigureAwait(false);

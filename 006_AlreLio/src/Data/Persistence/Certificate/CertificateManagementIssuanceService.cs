@@ -170,7 +170,7 @@ public sealed class CertificateManagementIssuanceService : ICertificateManagemen
             csrSubjectDefaults: null,
             requestedBy: requestedBy,
             correlationId: correlationId,
-            trigger: CertificateIssueTaskTriggerKind.Renewal,
+            trigger: CertificateIssueTaskTriggerKind.Management,
             replacesManagedCertificateId: binding.ManagedCertificateId,
             requestedKeyAlgorithm: binding.KeyAlgorithm,
             ct: ct).ConfigureAwait(false);

@@ -545,16 +545,14 @@ public sealed class CertificatePersistenceService : ICertificatePersistenceServi
             .CreateDbContextAsync(ct)
             .ConfigureAwait(false);
 
-        // Matching is case-insensitive on a trimmed name. Only Accepted, Pending and Waiting
-        // requests are failed; requests in any other state are left unchanged.
+        // Matching is case-insensitive on a trimmed name. Only Pending requests are failed;
+        // requests in any other state are left unchanged.
         var normalized = primaryDNSName.Trim().ToLowerInvariant();
         var utcNow = DateTime.UtcNow;
         var rows = await db.CertificateRequests
             .Where(r =>
                 r.PrimaryDNSName.ToLower() == normalized &&
-                (r.Status == CertificateRequestStatusKind.Accepted ||
-                 r.Status == CertificateRequestStatusKind.Pending ||
-                 r.Status == CertificateRequestStatusKind.Waiting))
+                r.Status == CertificateRequestStatusKind.Pending)
             .ToListAsync(ct)
             .ConfigureAwait(false);
 

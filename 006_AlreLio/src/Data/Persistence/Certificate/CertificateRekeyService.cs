@@ -135,7 +135,7 @@ public sealed class CertificateRekeyService(
                     requesterSubjectDefaults: null,
                     requestedBy,
                     correlationId,
-                    triggerKind: CertificateIssueTaskTriggerKind.ServerRekey,
+                    triggerKind: CertificateIssueTaskTriggerKind.Rekey,
                     managedCertificateId: predecessor.IdManagedCertificate,
                     keySourceOverride: CertificateKeySourceKind.ServerGenerated,
                     ct).ConfigureAwait(false);
@@ -272,7 +272,7 @@ public sealed class CertificateRekeyService(
             requesterSubjectDefaults: null,
             requestedBy,
             correlationId,
-            triggerKind: CertificateIssueTaskTriggerKind.ServerRekey,
+            triggerKind: CertificateIssueTaskTriggerKind.Rekey,
             managedCertificateId: predecessor.IdManagedCertificate,
             keySourceOverride: CertificateKeySourceKind.ServerGenerated,
             ct).ConfigureAwait(false);
@@ -327,7 +327,7 @@ public sealed class CertificateRekeyService(
         // as an Active renewal, is just linked as RenewReplacement.
         if (predecessor.OperationalStatusKind == CertificateOperationalStatusKind.ReKeyPending)
         {
-            predecessor.SuccessorKind = CertificateSuccessorKind.RekeyReplacement;
+            predecessor.SuccessorKind = CertificateSuccessorKind.Rekey;
             successor.SuccessorKind = null;
             var revokeDelay = CertificateRekeyConstants.RekeyRevokeGracePeriod;
             predecessor.ScheduledRevokeAtUtc = DateTime.UtcNow.Add(revokeDelay);
@@ -351,7 +351,7 @@ public sealed class CertificateRekeyService(
         }
         else
         {
-            predecessor.SuccessorKind = CertificateSuccessorKind.RenewReplacement;
+            predecessor.SuccessorKind = CertificateSuccessorKind.Renew;
         }
 
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
@@ -639,14 +639,14 @@ public sealed class CertificateRekeyService(
             return true;
         }
 
-        if (request.Status == CertificateRequestStatusKind.Completed
+        if (request.Status == CertificateRequestStatusKind.Issued
             && await TryCompleteReplacementLinkageAsync(db, task, predecessor, payload, request, ct).ConfigureAwait(false))
         {
             return true;
         }
 
         if (request.Status is CertificateRequestStatusKind.Pending
-            or CertificateRequestStatusKind.InProgress)
+            or CertificateRequestStatusKind.Issuing)
         {
             logger.LogDebug(
                 "Re-key issue task {TaskId} re-queued while replacement request {RequestId} is {RequestStatus}.",
@@ -668,7 +668,7 @@ public sealed class CertificateRekeyService(
         CertificateRequestEntity request,
         CancellationToken ct)
     {
-        if (request.Status != CertificateRequestStatusKind.Completed)
+        if (request.Status != CertificateRequestStatusKind.Issued)
         {
             return false;
         }

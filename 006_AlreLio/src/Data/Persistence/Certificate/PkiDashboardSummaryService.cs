@@ -88,8 +88,7 @@ public sealed class PkiDashboardSummaryService : IPkiDashboardSummaryService
         var pendingRequestCount = await db.CertificateRequests
             .AsNoTracking()
             .CountAsync(r => r.Status == CertificateRequestStatusKind.Pending
-                || r.Status == CertificateRequestStatusKind.AtAgent
-                || r.Status == CertificateRequestStatusKind.Submitted, ct)
+                || r.Status == CertificateRequestStatusKind.Issuing, ct)
             .ConfigureAwait(false);
 
         // Counts today's open requests that were created before the window, not how many were open
@@ -98,8 +97,7 @@ public sealed class PkiDashboardSummaryService : IPkiDashboardSummaryService
             .AsNoTracking()
             .CountAsync(r => r.CreatedAtUtc < windowStart
                 && (r.Status == CertificateRequestStatusKind.Pending
-                    || r.Status == CertificateRequestStatusKind.AtAgent
-                    || r.Status == CertificateRequestStatusKind.Submitted), ct)
+                    || r.Status == CertificateRequestStatusKind.Issuing), ct)
             .ConfigureAwait(false);
 
         var enrollmentPolicyCount = await db.CertificatePolicies
@@ -137,7 +135,7 @@ public sealed class PkiDashboardSummaryService : IPkiDashboardSummaryService
             {
                 c.CreatedAtUtc,
                 IsRenewal = c.IdPredecessorCertificate != null
-                    && c.PredecessorCertificate!.SuccessorKind == CertificateSuccessorKind.ReplacedByRenewal,
+                    && c.PredecessorCertificate!.SuccessorKind == CertificateSuccessorKind.Renew,
             })
             .ToListAsync(ct)
             .ConfigureAwait(false);
@@ -378,8 +376,7 @@ public sealed class PkiDashboardSummaryService : IPkiDashboardSummaryService
             .AsNoTracking()
             .Where(r => r.CreatedAtUtc >= sparklineStart
                 && (r.Status == CertificateRequestStatusKind.Pending
-                    || r.Status == CertificateRequestStatusKind.AtAgent
-                    || r.Status == CertificateRequestStatusKind.Submitted))
+                    || r.Status == CertificateRequestStatusKind.Issuing))
             .Select(r => r.CreatedAtUtc)
             .ToListAsync(ct)
             .ConfigureAwait(false);
@@ -544,7 +541,7 @@ public sealed class PkiDashboardSummaryService : IPkiDashboardSummaryService
         var automationPercent = taskStatuses.Count == 0
             ? 100
             : (int)Math.Round(
-                taskStatuses.Count(s => s == AlreLioTaskStatus.Succeeded) * 100d
+                taskStatuses.Count(s => s == AlreLioTaskStatus.Completed) * 100d
                 / taskStatuses.Count);
 
         // The weights add up to 1.0; for example 90, 80, 100 and 60 give 31.5 + 24 + 20 + 9 =
@@ -629,7 +626,7 @@ public sealed class PkiDashboardSummaryService : IPkiDashboardSummaryService
             .AsNoTracking()
             .Where(c => c.DeletedAt == null
                 && c.IdPredecessorCertificate != null
-                && c.PredecessorCertificate!.SuccessorKind == CertificateSuccessorKind.ReplacedByRenewal)
+                && c.PredecessorCertificate!.SuccessorKind == CertificateSuccessorKind.Renew)
             .OrderByDescending(c => c.CreatedAtUtc)
             .Take(6)
             .Select(c => new
@@ -677,8 +674,7 @@ public sealed class PkiDashboardSummaryService : IPkiDashboardSummaryService
         var pendingRequests = await db.CertificateRequests
             .AsNoTracking()
             .Where(r => r.Status == CertificateRequestStatusKind.Pending
-                || r.Status == CertificateRequestStatusKind.AtAgent
-                || r.Status == CertificateRequestStatusKind.Submitted)
+                || r.Status == CertificateRequestStatusKind.Issuing)
             .OrderByDescending(r => r.CreatedAtUtc)
             .Take(6)
             .Select(r => new

@@ -21,7 +21,7 @@ internal static class CloudEntityConfiguration
             e.Property(x => x.ProvisionStatus)
                 .HasColumnName("provision_status")
                 .HasConversion<byte>()
-                .HasDefaultValue(CloudHostProvisionStatus.NotRequired);
+                .HasDefaultValue(CloudHostProvisionStatus.NotProvisioned);
             e.Property(x => x.ProvisionedAtUtc).HasColumnName("provisioned_at_utc");
             e.Property(x => x.ProvisionError).HasColumnName("provision_error");
             e.Property(x => x.ProvisionPlaybookId).HasColumnName("provision_playbook_id").HasMaxLength(64);

@@ -42,7 +42,7 @@ public sealed partial class CloudHostMutationService(IDbContextFactory<AlreLioDb
 			Id = Guid.NewGuid(),
 			IdAgent = idAgent,
 			Enabled = true,
-			ProvisionStatus = CloudHostProvisionStatus.NotRequired,
+			ProvisionStatus = CloudHostProvisionStatus.NotProvisioned,
 			CreatedAtUtc = utcNow
 		};
 		db.CloudHosts.Add(entity);
@@ -60,15 +60,15 @@ public sealed partial class CloudHostMutationService(IDbContextFactory<AlreLioDb
 		if (entity is null) {
 			throw new InvalidOperationException("Host was not found.");
 		}
-		if (entity.ProvisionStatus == CloudHostProvisionStatus.ProvisioningPending) {
+		if (entity.ProvisionStatus == CloudHostProvisionStatus.Provisioning) {
 			throw new InvalidOperationException("Host provisioning is already in progress.");
 		}
-		if (entity.ProvisionStatus == CloudHostProvisionStatus.Provisioned) {
+		if (entity.ProvisionStatus == CloudHostProvisionStatus.Ready) {
 			throw new InvalidOperationException("Host is already provisioned.");
 		}
 		// Provisioning can start only from NotRequired or Failed. The two checks above only give
 		// clearer messages for the common cases.
-		if (entity.ProvisionStatus is not (CloudHostProvisionStatus.NotRequired or CloudHostProvisionStatus.Failed)) {
+		if (entity.ProvisionStatus is not (CloudHostProvisionStatus.NotProvisioned or CloudHostProvisionStatus.Failed)) {
 			throw new InvalidOperationException("Host cannot start provisioning from the current status.");
 		}
 		await BeginProvisionAsync(db, entity, ct).ConfigureAwait(false);
@@ -114,7 +114,7 @@ public sealed partial class CloudHostMutationService(IDbContextFactory<AlreLioDb
 		}
 		await using AlreLioDbContext db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 		CloudHostEntity? entity = await db.CloudHosts.FirstOrDefaultAsync(h => h.IdAgent == idAgent && h.Enabled, ct).ConfigureAwait(false) ?? throw new InvalidOperationException("Host was not found.");
-		if (entity.ProvisionStatus != CloudHostProvisionStatus.ProvisioningPending) {
+		if (entity.ProvisionStatus != CloudHostProvisionStatus.Provisioning) {
 			throw new InvalidOperationException("Host is not awaiting provisioning.");
 		}
 		if (entity.IdProvisioningAlreLioTask is not { } taskId) {
@@ -142,7 +142,7 @@ public sealed partial class CloudHostMutationService(IDbContextFactory<AlreLioDb
 		// A claim repeated on a task already InProgress keeps the original StartedAt, and with it
 		// the stale-timeout reference used by FailStaleProvisionsAsync.
 		if (task.Status == Shared.Configuration.AlreLioTaskStatus.Pending) {
-			task.Status = Shared.Configuration.AlreLioTaskStatus.InProgress;
+			task.Status = Shared.Configuration.AlreLioTaskStatus.Running;
 			task.StartedAt ??= DateTime.UtcNow;
 		}
 		// Replaces the payload written by BeginProvisionAsync so that the task now also carries
@@ -184,7 +184,7 @@ public sealed partial class CloudHostMutationService(IDbContextFactory<AlreLioDb
 		}
 		DateTime utcNow = DateTime.UtcNow;
 		if (completed) {
-			entity.ProvisionStatus = CloudHostProvisionStatus.Provisioned;
+			entity.ProvisionStatus = CloudHostProvisionStatus.Ready;
 			entity.ProvisionedAtUtc = utcNow;
 			entity.ProvisionError = null;
 			task.Status = Shared.Configuration.AlreLioTaskStatus.Completed;
@@ -213,7 +213,7 @@ public sealed partial class CloudHostMutationService(IDbContextFactory<AlreLioDb
 		DateTime cutoff = DateTime.UtcNow - maxAge;
 		await using AlreLioDbContext db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 		List<CloudHostEntity> pending = await db.CloudHosts
-			.Where(h => h.ProvisionStatus == CloudHostProvisionStatus.ProvisioningPending && h.IdProvisioningAlreLioTask != null)
+			.Where(h => h.ProvisionStatus == CloudHostProvisionStatus.Provisioning && h.IdProvisioningAlreLioTask != null)
 			.ToListAsync(ct)
 			.ConfigureAwait(false);
 		var changed = false;
@@ -230,7 +230,7 @@ public sealed partial class CloudHostMutationService(IDbContextFactory<AlreLioDb
 			host.ProvisionError = "Cloud Host provisioning timed out waiting for the Agent.";
 			// A task that has already finished keeps its own status, and only the host is marked
 			// Failed.
-			if (task is not null && task.Status is Shared.Configuration.AlreLioTaskStatus.Pending or Shared.Configuration.AlreLioTaskStatus.InProgress) {
+			if (task is not null && task.Status is Shared.Configuration.AlreLioTaskStatus.Pending or Shared.Configuration.AlreLioTaskStatus.Running) {
 				task.Status = Shared.Configuration.AlreLioTaskStatus.Failed;
 				task.CompletedAt = DateTime.UtcNow;
 				task.ErrorMessage = "Cloud Host provisioning timed out waiting for the Agent.";
@@ -261,7 +261,7 @@ public sealed partial class CloudHostMutationService(IDbContextFactory<AlreLioDb
 			CreatedAt = utcNow,
 			CorrelationId = entity.Id.ToString("D")
 		});
-		entity.ProvisionStatus = CloudHostProvisionStatus.ProvisioningPending;
+		entity.ProvisionStatus = CloudHostProvisionStatus.Provisioning;
 		entity.IdProvisioningAlreLioTask = taskId;
 		entity.ProvisionError = null;
 		entity.ProvisionPlaybookId = null;

@@ -29,9 +29,9 @@ internal static class DomainMonitoringProvisioner
         {
             await registrationRefresh.StartRefreshAsync(
                 domainId,
-                requestedByUserId: "system",
+                requestedBy: "system",
                 trigger: "initial",
-                operatorNote: null,
+                correlationId: null,
                 ct).ConfigureAwait(false);
         }
         catch (DomainRegistrationRefreshConflictException)
@@ -56,9 +56,9 @@ internal static class DomainMonitoringProvisioner
         {
             await dnssecRefresh.StartRefreshAsync(
                 domainId,
-                requestedByUserId: "system",
+                requestedBy: "system",
                 trigger: "initial",
-                operatorNote: null,
+                correlationId: null,
                 ct).ConfigureAwait(false);
         }
         catch (DomainDnssecRefreshConflictException)

@@ -1,3 +1,4 @@
+using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Persistence;
 using AlreLio.Shared.Persistence.Catalogue;
 using AlreLio.Shared.Hosting;
@@ -53,10 +54,10 @@ public sealed class TaskRetentionService : ITaskRetentionService
 
         return new TaskRetentionCycleResult(
             TasksPurged: tasksPurged,
-            AuditDeleted: auditDeleted,
-            OpsDeleted: opsDeleted,
-            AppliesDeleted: appliesDeleted,
-            DecisionsDeleted: decisionsDeleted);
+            OperatorAuditLogsHardDeleted: auditDeleted,
+            DNSZoneApplyOpsHardDeleted: opsDeleted,
+            DNSSyncAppliesHardDeleted: appliesDeleted,
+            DNSSyncApplyDecisionsHardDeleted: decisionsDeleted);
     }
 
     /// <summary>
@@ -73,8 +74,8 @@ public sealed class TaskRetentionService : ITaskRetentionService
         // task could be hard-deleted without its related rows having been tombstoned first.
         var tasks = await db.Tasks
             .AsNoTracking()
-            .Where(t => t.Status == AlreLioTaskStatus.Succeeded
-                     || t.Status == AlreLioTaskStatus.Cancelled
+            .Where(t => t.Status == AlreLioTaskStatus.Completed
+                     || t.Status == AlreLioTaskStatus.Failed
                      || t.Status == AlreLioTaskStatus.Failed)
             .Where(t => (t.CompletedAt ?? t.CreatedAt) < cutoff)
             .Select(t => new { t.Id, t.CorrelationId })
@@ -201,8 +202,8 @@ public sealed class TaskRetentionService : ITaskRetentionService
         AlreLioDbContext db, DateTime cutoff, CancellationToken ct)
     {
         return await db.Tasks
-            .Where(t => t.Status == AlreLioTaskStatus.Succeeded
-                     || t.Status == AlreLioTaskStatus.Cancelled
+            .Where(t => t.Status == AlreLioTaskStatus.Completed
+                     || t.Status == AlreLioTaskStatus.Failed
                      || t.Status == AlreLioTaskStatus.Failed)
             .Where(t => (t.CompletedAt ?? t.CreatedAt) < cutoff)
             .ExecuteDeleteAsync(ct).ConfigureAwait(false);

@@ -30,26 +30,26 @@ internal sealed class TaskStopService(
         var task = await db.Tasks.FirstOrDefaultAsync(t => t.Id == taskId, ct).ConfigureAwait(false)
                    ?? throw new KeyNotFoundException($"Task '{taskId:D}' was not found.");
 
-        // Stopping a task that is already stopped returns it unchanged, so repeated requests do
-        // not write a second log line or publish another status.
-        if (task.Status == AlreLioTaskStatus.Stopped)
+        // Stopping a task that is already stopped (stored as Failed with the stop message) returns
+        // it unchanged, so repeated requests do not write a second log line or publish another status.
+        if (task.Status == AlreLioTaskStatus.Failed && task.ErrorMessage == StoppedErrorMessage)
         {
             return task;
         }
 
-        if (task.Status is AlreLioTaskStatus.Succeeded or AlreLioTaskStatus.Failed)
+        if (task.Status is AlreLioTaskStatus.Completed or AlreLioTaskStatus.Failed)
         {
             throw new InvalidOperationException("This task has already finished.");
         }
 
-        // Only Queued, Running and PendingReview can be stopped. Any other status is rejected
-        // without touching the row.
-        if (task.Status is not (AlreLioTaskStatus.Queued or AlreLioTaskStatus.Running or AlreLioTaskStatus.PendingReview))
+        // Only Pending, Running and Draft (awaiting review) can be stopped. Any other status is
+        // rejected without touching the row.
+        if (task.Status is not (AlreLioTaskStatus.Pending or AlreLioTaskStatus.Running or AlreLioTaskStatus.Draft))
         {
             throw new InvalidOperationException("This task cannot be stopped.");
         }
 
-        task.Status = AlreLioTaskStatus.Stopped;
+        task.Status = AlreLioTaskStatus.Failed;
         task.CompletedAt = DateTime.UtcNow;
         task.ErrorMessage = StoppedErrorMessage;
         // The status is saved before the log line and the hub publish, so observers never see a
@@ -57,7 +57,7 @@ internal sealed class TaskStopService(
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
 
         await log.AppendAsync(taskId, "info", StoppedLogLine, ct).ConfigureAwait(false);
-        logHub.PublishStatus(taskId, AlreLioTaskStatusJsonConverter.ToStorageValue(AlreLioTaskStatus.Stopped),
+        logHub.PublishStatus(taskId, AlreLioTaskStatusJsonConverter.ToStorageValue(AlreLioTaskStatus.Failed),
             StoppedErrorMessage);
 
         // Only agent.install tasks flag the agent. This runs after the stop is saved, so a failure
