@@ -358,7 +358,7 @@ public async Task<bool> TryAuditPopAsync(Guid popId,
     /// operator-declared one.
     /// </summary>
     private static bool CanAuditPop(AtlasPopEntity pop)
-        => pop.PopConfidenceKind != AtlasPopConfidenceKind.Declared
+        => pop.PopConfidenceKind != AtlasPopConfidenceKind.Manual
            && pop.DeclaredLatitude == null && pop.DeclaredLongitude == null
            && pop.EstimatedLatitude != null && pop.EstimatedLongitude != null
            && pop.GeoTriangulatedAtUtc != null;

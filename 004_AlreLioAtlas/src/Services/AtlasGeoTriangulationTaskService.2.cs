@@ -630,14 +630,12 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
     {
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var promoted = 0;
-        // Only Seed rows whose coordinates came from RIPE, or from a traceroute/RIPE disagreement,
-        // and that already have a latitude are promoted. Rows are tracked and changed in memory;
-        // UpdatedAtUtc is left untouched.
+        // Only Seed rows that already have a latitude are promoted (the hop row keeps no record of
+        // where its coordinates came from). Rows are tracked and changed in memory; UpdatedAtUtc
+        // is left untouched.
         await db.AtlasTracerouteHopGeos
             .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Seed &&
-                (x.SpatialOriginKind == AtlasHopGeoSpatialOriginKind.Ripe ||
-                    x.SpatialOriginKind == AtlasHopGeoSpatialOriginKind.TracerouteRipeDisagreement) &&
-                x.LatitudeDe != null)
+                x.Latitude != null)
             .ForEachAsync(
                 row =>
                 {

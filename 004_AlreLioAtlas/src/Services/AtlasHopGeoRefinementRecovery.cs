@@ -99,9 +99,11 @@ internal static class AtlasHopGeoRefinementRecovery
                     hopDeviceCluster,
                     hop,
                     atlasConfig,
-                    completedAtUtc: utcNow,
+                    sourceAgentId: null,
+                    targetAgentId: null,
+                    utcNow: utcNow,
                     cancellationToken: cancellationToken,
-                    verboseLogger: logger).ConfigureAwait(false)).Applied &&
+                    logger: logger).ConfigureAwait(false)).Applied &&
                 hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
             {
                 finalized++;
@@ -118,7 +120,9 @@ internal static class AtlasHopGeoRefinementRecovery
                         hopDeviceCluster,
                         hop,
                         atlasConfig,
-                        completedAtUtc: utcNow,
+                        sourceAgentId: null,
+                        targetAgentId: null,
+                        utcNow: utcNow,
                         cancellationToken: cancellationToken,
                         logger: logger).ConfigureAwait(false)
                 : await AtlasHopGeoClickHouseTriangulationRefinement.TryApplyStoredSampleRefinementAsync(
@@ -128,9 +132,11 @@ internal static class AtlasHopGeoRefinementRecovery
                         hopDeviceCluster,
                         hop,
                         atlasConfig,
-                        completedAtUtc: utcNow,
+                        sourceAgentId: null,
+                        targetAgentId: null,
+                        utcNow: utcNow,
                         cancellationToken: cancellationToken,
-                        verboseLogger: logger).ConfigureAwait(false);
+                        logger: logger).ConfigureAwait(false);
             // Counted separately from finalized because this path completes hops that the startup
             // finalization did not.
             if (stored.Applied && hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
@@ -157,8 +163,7 @@ internal static class AtlasHopGeoRefinementRecovery
 
         await hopRefinementPlanner.RegisterHopsForRefinementAsync(
             hopIps,
-            refreshAgentPlans: true,
-            cancellationToken).ConfigureAwait(false);
+            cancellationToken: cancellationToken).ConfigureAwait(false);
 
         await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // This counts the mesh profile rows, which is the number reported as agents refreshed.
@@ -291,9 +296,11 @@ internal static class AtlasHopGeoRefinementRecovery
                 hopDeviceCluster,
                 hop,
                 atlasConfig,
-                completedAtUtc: utcNow,
+                sourceAgentId: null,
+                targetAgentId: null,
+                utcNow: utcNow,
                 cancellationToken: cancellationToken,
-                verboseLogger: logger).ConfigureAwait(false)).Applied &&
+                logger: logger).ConfigureAwait(false)).Applied &&
             hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
         {
             return true;
@@ -307,7 +314,9 @@ internal static class AtlasHopGeoRefinementRecovery
                     hopDeviceCluster,
                     hop,
                     atlasConfig,
-                    completedAtUtc: utcNow,
+                    sourceAgentId: null,
+                    targetAgentId: null,
+                    utcNow: utcNow,
                     cancellationToken: cancellationToken,
                     logger: logger).ConfigureAwait(false)
             : await AtlasHopGeoClickHouseTriangulationRefinement.TryApplyStoredSampleRefinementAsync(
@@ -317,9 +326,11 @@ internal static class AtlasHopGeoRefinementRecovery
                     hopDeviceCluster,
                     hop,
                     atlasConfig,
-                    completedAtUtc: utcNow,
+                    sourceAgentId: null,
+                    targetAgentId: null,
+                    utcNow: utcNow,
                     cancellationToken: cancellationToken,
-                    verboseLogger: logger).ConfigureAwait(false);
+                    logger: logger).ConfigureAwait(false);
 
         // True only when the hop ends up Complete. The caller is responsible for saving the
         // changes.

@@ -110,17 +110,17 @@ public sealed class AtlasHopGeoTriangulationLaunchService : IAtlasHopGeoTriangul
                     hopDeviceCluster,
                     trackedHop,
                     atlasConfig,
-                    triggerGuidForForce: null,
-                    ownerAgentIdForSourceFilter: null,
-                    resolvedAtUtc: nowUtc,
+                    sourceAgentId: null,
+                    targetAgentId: null,
+                    utcNow: nowUtc,
                     cancellationToken).ConfigureAwait(false);
             }
 
-            // The requested IP, not the measurement IP, is registered, and including zero attempts
-            // makes it plannable even with no prior tries.
+            // The requested IP, not the measurement IP, is registered, and assigning all mesh PoPs
+            // makes it plannable whatever its prior sample counts.
             await hopRefinementPlanner.RegisterHopsForRefinementAsync(
                 new[] { trimmedHopIp },
-                includeZeroAttempts: true,
+                assignAllMeshPops: true,
                 cancellationToken).ConfigureAwait(false);
 
             // Plans refresh after registration so agents pick up the newly registered hop.

@@ -142,10 +142,10 @@ public sealed class AtlasHopTriangulationService : IAtlasHopTriangulationService
                         hopRow,
                         _atlasConfig,
                         sourceAgentId,
-                        attemptSequence: null,
-                        nowUtc: DateTime.UtcNow,
+                        targetAgentId: null,
+                        utcNow: DateTime.UtcNow,
                         cancellationToken,
-                        sampleBatch: null,
+                        popRttTraceContext: null,
                         logger: _logger)
                     .ConfigureAwait(false);
             }

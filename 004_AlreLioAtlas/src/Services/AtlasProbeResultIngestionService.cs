@@ -162,7 +162,7 @@ public sealed class AtlasProbeResultIngestionService : IAtlasProbeResultIngestio
             await _hopGeolocation.ResolveManyAsync(hopIps, cancellationToken).ConfigureAwait(false);
             // Hops are resolved first and only then registered for refinement. Queueing them
             // immediately lets refinement run without waiting for a periodic sweep.
-            await _hopRefinementPlanner.RegisterHopsForRefinementAsync(hopIps, enqueueImmediately: true, cancellationToken)
+            await _hopRefinementPlanner.RegisterHopsForRefinementAsync(hopIps, cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
             // The sanity pass gets the full hop list, including non-public hops. The task queue
             // below gets both the filtered IPs and the full hops.

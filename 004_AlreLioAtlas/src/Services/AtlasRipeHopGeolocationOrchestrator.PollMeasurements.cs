@@ -268,7 +268,7 @@ public sealed partial class AtlasRipeHopGeolocationOrchestrator
             AtlasRipeHopGeoMeasurementWorkflow.BuildOptions(_atlasConfig),
             pollOptions,
             resume: null,
-            progressSaver: null,
+            saveProgressAsync: null,
             phaseSampleSaver,
             scope.RefinementSearchArea,
             scope.ForceWorldwideDiscovery,
@@ -388,8 +388,8 @@ public sealed partial class AtlasRipeHopGeolocationOrchestrator
                     hop,
                     _atlasConfig,
                     job.IdAgent,
-                    tracerouteRunId: null,
-                    refinementOverlay: _hopRefinementOverlay,
+                    targetAgentId: null,
+                    hopRefinementOverlay: _hopRefinementOverlay,
                     _logger,
                     cancellationToken)
                 .ConfigureAwait(false);
