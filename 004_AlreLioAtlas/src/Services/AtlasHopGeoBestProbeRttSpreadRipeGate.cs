@@ -73,7 +73,7 @@ internal static class AtlasHopGeoBestProbeRttSpreadRipeGate
                         b.RttMsValues
                     ),
                     outlierMadFactor,
-                    minSamplesForOutlierFilter: 1,
+                    minSamplesPerLandmark: 1,
                     out var bestRtt,
                     out _
                 )

@@ -1,4 +1,5 @@
 using AlreLio.Data;
+using AlreLio.Shared.Api.Atlas;
 using AlreLio.Shared.Persistence.Atlas;
 using Microsoft.EntityFrameworkCore;
 
@@ -122,19 +123,19 @@ public static class AtlasHopGeoCompleteEstimateDiskAudit
             return null;
         }
 
-        AtlasTriangulationContributorUnion union =
+        IReadOnlyList<AtlasTriangulationContributorListItemResponse> union =
             await AtlasTriangulationContributorListBuilder
                 .BuildForHopTargetAsync(
                     db,
                     bestRows,
-                    createRipeProbeIngestTask: null,
-                    triangulationOnly: false,
+                    windowSampleCounts: null,
+                    useWindowSampleCounts: false,
                     cancellationToken)
                 .ConfigureAwait(false);
 
         // Only the contributors chosen here become disks; outlier filtering below may drop more,
         // and a null Region means no consistent area remained.
-        IReadOnlyList<AtlasHopGeoRttFeasibleRegion.ProbeDisk> selected =
+        IReadOnlyList<AtlasTriangulationContributorListItemResponse> selected =
             AtlasHopGeoRttFeasibleRegion.SelectContributorsForFeasibleRegion(union);
 
         var filtered =

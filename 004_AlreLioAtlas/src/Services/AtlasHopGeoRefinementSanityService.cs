@@ -191,9 +191,8 @@ public sealed class AtlasHopGeoRefinementSanityService : IAtlasHopGeoRefinementS
     {
         // All open triangulation tasks are loaded and matched in memory, because the target hop is
         // only known from the JSON payload.
-        var openTasks = await db.Tasks
-            .AsNoTracking()
-            .OpenTasks("atlas.geo.triangulate")
+        var openTasks = await AlreLioOpenTaskLookup
+            .OpenTasks(db.Tasks.AsNoTracking(), "atlas.geo.triangulate")
             .Select(t => new
             {
                 t.Status,

@@ -21,6 +21,13 @@ internal static partial class AtlasHopMeshRefinementProbeGate
         => sampleCount >= MinHopRefinementSamplesPerPop;
 
     /// <summary>
+    /// Stored-sample rows still lacking coordinates stay on the periodic mesh refresh until they
+    /// are retriangulated.
+    /// </summary>
+    internal static bool KeepsPeriodicMeshRefresh(AtlasTracerouteHopGeoEntity geo)
+        => AtlasHopGeoRetriangulationRules.NeedsRetriangulation(geo);
+
+    /// <summary>
     /// The checks run in a fixed order. A hop that needs no refinement, or that blocks the
     /// stored-sample shortcut, is refused before the periodic refresh can force a probe. A null geo
     /// skips straight to the sample count.

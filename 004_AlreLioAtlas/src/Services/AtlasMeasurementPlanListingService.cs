@@ -23,13 +23,14 @@ public sealed class AtlasMeasurementPlanListingService : IAtlasMeasurementPlanLi
         CancellationToken cancellationToken = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        // Only the revision flagged as latest is read, so each probe appears once if that flag is
-        // unique per probe. Inner joins drop revisions whose agent or site row is gone.
+        // Only the live revision is read (the planner soft-deletes earlier ones), so each probe
+        // appears once. Inner joins drop revisions whose agent, mesh profile or site row is gone.
         var query =
             from revision in db.AtlasMeasurementPlanRevisions.AsNoTracking()
             join agent in db.Agents.AsNoTracking() on revision.IdAgent equals agent.Id
-            join pop in db.Pops.AsNoTracking() on agent.PopId equals pop.Id
-            where revision.IsLatest
+            join profile in db.AtlasAgentMeshProfiles.AsNoTracking() on agent.Id equals profile.IdAgent
+            join pop in db.AtlasPops.AsNoTracking() on profile.IdAtlasPop equals (Guid?)pop.Id
+            where revision.DeletedAt == null
             select new PlanRevisionRow(revision, agent.Name ?? string.Empty, pop.Name ?? string.Empty);
 
         // Sorted by site name, then probe name; missing names were mapped to empty strings and so
@@ -52,8 +53,9 @@ public sealed class AtlasMeasurementPlanListingService : IAtlasMeasurementPlanLi
         var query =
             from revision in db.AtlasMeasurementPlanRevisions.AsNoTracking()
             join agent in db.Agents.AsNoTracking() on revision.IdAgent equals agent.Id
-            join pop in db.Pops.AsNoTracking() on agent.PopId equals pop.Id
-            where revision.IsLatest
+            join profile in db.AtlasAgentMeshProfiles.AsNoTracking() on agent.Id equals profile.IdAgent
+            join pop in db.AtlasPops.AsNoTracking() on profile.IdAtlasPop equals (Guid?)pop.Id
+            where revision.DeletedAt == null
             select new PlanRevisionRow(revision, agent.Name ?? string.Empty, pop.Name ?? string.Empty);
 
         // The filter composes onto the shared join, so a probe without a latest revision, or

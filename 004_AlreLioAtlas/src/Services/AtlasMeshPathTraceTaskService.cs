@@ -139,6 +139,11 @@ public sealed class AtlasMeshPathTraceTaskService : IAtlasMeshPathTraceTaskServi
         {
             var inventories = await db.AtlasAgentNetworkInventories.AsNoTracking()
                 .ToListAsync(cancellationToken).ConfigureAwait(false);
+            var popByAgent = (await db.AtlasAgentMeshProfiles.AsNoTracking()
+                    .Select(x => new { x.IdAgent, x.IdAtlasPop })
+                    .ToListAsync(cancellationToken).ConfigureAwait(false))
+                .GroupBy(x => x.IdAgent)
+                .ToDictionary(g => g.Key, g => g.First().IdAtlasPop);
             // Only agents that resolve to a public IPv4 address take part in scheduling. Agents
             // without one are skipped rather than causing a failure.
             var eligibleAgents = new List<(Guid AgentId, Guid? PopId, string? PublicIpv4)>();
@@ -150,7 +155,7 @@ public sealed class AtlasMeshPathTraceTaskService : IAtlasMeshPathTraceTaskServi
                     continue;
                 }
 
-                eligibleAgents.Add((inventory.IdAgent, inventory.IdAgentProbePop, publicIpv4));
+                eligibleAgents.Add((inventory.IdAgent, popByAgent.GetValueOrDefault(inventory.IdAgent), publicIpv4));
             }
 
             // At least two eligible agents are needed to form a pair.

@@ -13,9 +13,9 @@ internal static class AtlasTriangulationContributorListBuilder
     internal static async Task<IReadOnlyList<AtlasTriangulationContributorListItemResponse>> BuildForPopTargetAsync(
         AlreLioDbContext db,
         IReadOnlyList<AtlasTriangulationContributorBestRttRow> bestRows,
-        IReadOnlyDictionary<AtlasTriangulationContributorWindowSampleCounts.ContributorObserverKey, int> windowSampleCounts,
-        bool useWindowSampleCounts,
-        CancellationToken cancellationToken)
+        IReadOnlyDictionary<AtlasTriangulationContributorWindowSampleCounts.ContributorObserverKey, int>? windowSampleCounts = null,
+        bool useWindowSampleCounts = false,
+        CancellationToken cancellationToken = default)
     {
         // An empty input returns a shared empty array without touching the database.
         if (bestRows.Count == 0)
@@ -104,9 +104,9 @@ internal static class AtlasTriangulationContributorListBuilder
     internal static async Task<IReadOnlyList<AtlasTriangulationContributorListItemResponse>> BuildForHopTargetAsync(
         AlreLioDbContext db,
         IReadOnlyList<AtlasTriangulationContributorBestRttRow> bestRows,
-        IReadOnlyDictionary<AtlasTriangulationContributorWindowSampleCounts.ContributorObserverKey, int> windowSampleCounts,
-        bool useWindowSampleCounts,
-        CancellationToken cancellationToken)
+        IReadOnlyDictionary<AtlasTriangulationContributorWindowSampleCounts.ContributorObserverKey, int>? windowSampleCounts = null,
+        bool useWindowSampleCounts = false,
+        CancellationToken cancellationToken = default)
     {
         if (bestRows.Count == 0)
             return Array.Empty<AtlasTriangulationContributorListItemResponse>();

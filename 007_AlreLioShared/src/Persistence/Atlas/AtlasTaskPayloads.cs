@@ -25,6 +25,14 @@ public sealed class AtlasMeshPathTraceTaskPayload
 
     public Guid? ResultReturnTraceId { get; set; }
 
+    /// <summary>Round last returned by the path-trace store; sent back on the next poll.</summary>
+    public int ObservationRound { get; set; }
+
+    /// <summary>Final path trace and POP-pair correlation, written when the task completes.</summary>
+    public Guid? PathTraceId { get; set; }
+
+    public Guid? IdPopPairMtrCorrelation { get; set; }
+
     /// <summary>
     /// Goes through the shared generated context, so the JSON shape follows that context's options
     /// rather than runtime reflection defaults.
