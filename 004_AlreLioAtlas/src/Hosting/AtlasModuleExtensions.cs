@@ -129,7 +129,7 @@ public static class AtlasModuleExtensions
         // loops against the database or the probe network API.
         if (!isTesting)
         {
-            services.AddAtlasWorkers();
+            AtlasWorkerRegistration.AddAtlasWorkers(services);
         }
 
         return services;

@@ -237,8 +237,8 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
                         context.ToAgentIds,
                         context.FromAgentId,
                         context.ToAgentId,
-                        missingOutbound: outbound is null,
-                        missingReturn: returnPath is null,
+                        outboundMissing: outbound is null,
+                        returnMissing: returnPath is null,
                         cancellationToken)
                     .ConfigureAwait(false);
                 // Duplicate hints are removed with the other warnings by Distinct below.

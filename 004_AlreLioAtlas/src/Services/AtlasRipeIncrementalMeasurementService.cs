@@ -217,6 +217,8 @@ public sealed class AtlasRipeIncrementalMeasurementService(
                 hop.Id,
                 job.Id,
                 result.Samples,
+                probeCatalogCache: null,
+                credentials: null,
                 logger: logger,
                 cancellationToken: cancellationToken)
             .ConfigureAwait(false);
@@ -359,7 +361,8 @@ public sealed class AtlasRipeIncrementalMeasurementService(
                 result.TargetIpv4,
                 job.Id,
                 result.Samples,
-                logger: null,
+                probeCatalogCache: null,
+                credentials: null,
                 cancellationToken: cancellationToken)
             .ConfigureAwait(false);
 

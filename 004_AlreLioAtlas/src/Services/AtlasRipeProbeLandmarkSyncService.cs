@@ -97,7 +97,7 @@ public sealed class AtlasRipeProbeLandmarkSyncService : IAtlasRipeProbeLandmarkS
                 // existing row untouched rather than deactivating it.
                 existing.TryGetValue(tag, out var row);
 
-                if (!AtlasGeoReferenceTargetRequirements.IsEligibleLandmark(probe.Hostname, probe.Ipv4, pingSucceeded: null))
+                if (!AtlasGeoReferenceTargetRequirements.IsEligibleLandmark(probe.Hostname, probe.Ipv4))
                 {
                     continue;
                 }

@@ -228,7 +228,7 @@ public sealed class AtlasTriangulationRttSampleStore(
             }
 
             medians.Add(new AtlasHopObserverRttMedian(
-                TargetIp: reader.GetString(0),
+                HopIp: reader.GetString(0),
                 ProbeSourceKind: reader.GetString(1),
                 LandmarkId: reader.IsDBNull(2) ? null : reader.GetGuid(2),
                 SourceAgentId: reader.IsDBNull(3) ? null : reader.GetGuid(3),
@@ -821,16 +821,16 @@ public sealed class AtlasTriangulationRttSampleStore(
             }
 
             rows.Add(new AtlasTriangulationContributorBestRttBackfillRow(
-                SubjectKind: "traceroute_hop",
-                SubjectHopIp: reader.GetString(0),
-                SubjectIdAtlasPop: null,
+                TargetKind: "traceroute_hop",
+                TargetIp: reader.GetString(0),
+                IdAtlasPop: null,
                 ProbeSourceKind: reader.GetString(1),
                 SampleKind: reader.IsDBNull(4) ? "mesh_hop" : reader.GetString(4),
                 SourceAgentId: reader.IsDBNull(3) ? null : reader.GetGuid(3),
                 LandmarkId: reader.IsDBNull(2) ? null : reader.GetGuid(2),
                 BestRttMs: bestRttMs,
                 BestDetectedAtUtc: AtlasClickHouseTimestamps.ReadDateTime64UtcColumn(reader, 6),
-                SampleCount: Convert.ToInt32(reader.GetValue(7))));
+                SampleCountTotal: Convert.ToInt32(reader.GetValue(7))));
         }
 
         return rows;
