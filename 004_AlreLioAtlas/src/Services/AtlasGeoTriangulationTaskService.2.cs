@@ -442,10 +442,51 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         }
 
         return await EnqueueOperatorGeoTriangulateAsync(
-                AtlasGeoTriangulateTaskPayload.ForOperatorIpv4(hopIp),
+                new AtlasGeoTriangulateTaskPayload
+                {
+                    TargetKind = AtlasGeoTriangulateTargetKinds.ManualIp,
+                    TargetIpv4 = hopIp.Trim(),
+                    Trigger = "operator",
+                },
                 requestedBy,
                 cancellationToken)
             .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Returns the open task already queued for the payload's IP, otherwise queues a new pending
+    /// task for it.
+    /// </summary>
+    private async Task<Guid?> EnqueueOperatorGeoTriangulateAsync(
+        AtlasGeoTriangulateTaskPayload payload,
+        string? requestedBy,
+        CancellationToken cancellationToken)
+    {
+        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        var openTaskId = await AlreLio.Data.Persistence.Tasks.AlreLioOpenTaskLookup.FindOpenTaskIdAsync(
+                db,
+                "atlas.geo.triangulate",
+                open => open.IsHopTarget && open.TargetIpv4 == payload.TargetIpv4,
+                AtlasGeoTriangulateTaskPayload.Deserialize,
+                cancellationToken)
+            .ConfigureAwait(false);
+        if (openTaskId is not null)
+        {
+            return openTaskId;
+        }
+
+        var taskId = Guid.NewGuid();
+        db.Tasks.Add(new AlreLioTaskEntity
+        {
+            Id = taskId,
+            TaskType = "atlas.geo.triangulate",
+            Status = AlreLioTaskStatus.Pending,
+            RequestedBy = string.IsNullOrWhiteSpace(requestedBy) ? "operator" : requestedBy.Trim(),
+            PayloadJson = payload.ToJson(),
+            CreatedAt = DateTime.UtcNow
+        });
+        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        return taskId;
     }
 
     /// <inheritdoc />
