@@ -327,17 +327,17 @@ public sealed partial class AlreLioDbContext : DbContext
             e.Property(x => x.KeySource).HasColumnName("key_source").HasMaxLength(32).HasConversion(keySourceConverter).IsRequired();
             // EF Core sends a column default only when the property holds the CLR default for its
             // type. An entity whose KeyCustody is left at the enum's zero value is therefore
-            // inserted with PlatformHsmPartitionRsa2048OnlyV1, not with that zero value.
+            // inserted with Either, not with that zero value.
             e.Property(x => x.KeyCustody)
                 .HasColumnName("key_custody")
                 .HasMaxLength(32)
                 .HasConversion(keyCustodyConverter)
-                .HasDefaultValue(CertificateKeyCustodyKind.PlatformHsmPartitionRsa2048OnlyV1)
+                .HasDefaultValue(CertificateKeyCustodyKind.Either)
                 .IsRequired();
             // As with KeyCustody, a KeyAlgorithm left at the enum's zero value on insert is stored
-            // as the database default, Rsa2048V1.
+            // as the database default, Either.
             e.Property(x => x.KeyAlgorithm).HasColumnName("key_algorithm").HasMaxLength(32).HasConversion(keyAlgorithmConverter)
-                .HasDefaultValue(CertificateKeyAlgorithmKind.Rsa2048V1).IsRequired();
+                .HasDefaultValue(CertificateKeyAlgorithmKind.Either).IsRequired();
             e.Property(x => x.IdCaProfile).HasColumnName("id_ca_profile");
             e.Property(x => x.SubjectOrganization).HasColumnName("subject_organization").HasMaxLength(64);
             e.Property(x => x.SubjectOrganizationalUnit).HasColumnName("subject_organizational_unit").HasMaxLength(64);
@@ -385,9 +385,9 @@ public sealed partial class AlreLioDbContext : DbContext
             e.Property(x => x.Status).HasColumnName("status").HasMaxLength(16).HasConversion(requestStatusConverter).IsRequired();
             e.Property(x => x.KeySource).HasColumnName("key_source").HasMaxLength(32).HasConversion(keySourceConverter).IsRequired();
             // The same insert behaviour as the policy's key_algorithm applies: an unset value
-            // becomes Rsa2048V1.
+            // becomes Either.
             e.Property(x => x.KeyAlgorithm).HasColumnName("key_algorithm").HasMaxLength(32).HasConversion(keyAlgorithmConverter)
-                .HasDefaultValue(CertificateKeyAlgorithmKind.Rsa2048V1).IsRequired();
+                .HasDefaultValue(CertificateKeyAlgorithmKind.Either).IsRequired();
             e.Property(x => x.IdCsrSecret).HasColumnName("id_csr_secret");
             e.Property(x => x.CsrSubjectOverrideJson).HasColumnName("csr_subject_override_json");
             e.Property(x => x.FailureReason).HasColumnName("failure_reason").HasMaxLength(1024);

@@ -236,7 +236,7 @@ public sealed class AcmeDNS01ChallengePresenter : IAcmeDNS01ChallengePresenter
 
         // A matching row with a push still pending is not yet public, so it is treated as
         // unpublished and goes through the launch path.
-        if (match.PendingPush != DNSRecordPendingPushState.None)
+        if (match.PendingPush != DNSRecordPendingPushKind.None)
         {
             return false;
         }
@@ -260,7 +260,7 @@ public sealed class AcmeDNS01ChallengePresenter : IAcmeDNS01ChallengePresenter
 
         var draft = await changeSets.GetDraftAsync(parentDNSName, ct).ConfigureAwait(false);
         var stagedItem = draft?.Items.FirstOrDefault(item =>
-            item.Action == DNSRecordDraftActionNames.Create
+            item.Action == DNSRecordDraftAction.Create
             && item.After is { } after
             && MatchesChallengeSnapshot(after, recordName, validationValue));
 
@@ -295,7 +295,7 @@ public sealed class AcmeDNS01ChallengePresenter : IAcmeDNS01ChallengePresenter
         }
 
         return draft.Items.Any(item =>
-            item.Action == DNSRecordDraftActionNames.Create
+            item.Action == DNSRecordDraftAction.Create
             && item.After is not null
             && MatchesChallengeSnapshot(item.After, recordName, validationValue));
     }
@@ -360,7 +360,7 @@ public sealed class AcmeDNS01ChallengePresenter : IAcmeDNS01ChallengePresenter
             }
 
             return payload.Changes.Any(change =>
-                change.Action == DNSRecordDraftActionNames.Create
+                change.Action == DNSRecordDraftAction.Create
                 && change.After is not null
                 && string.Equals(change.After.Name, recordName, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(change.After.RecordType, "TXT", StringComparison.OrdinalIgnoreCase));
@@ -499,7 +499,7 @@ public sealed class AcmeDNS01ChallengePresenter : IAcmeDNS01ChallengePresenter
         // Partial counts as failure, because some provider may not have the record and the ACME
         // check could hit it. A missing or soft-deleted apply matches neither set, so polling
         // continues until the deadline.
-        return state is SyncApplyState.Failed or SyncApplyState.Partial;
+        return state is SyncApplyState.Failed or SyncApplyState.CommittedRolloutFailed or SyncApplyState.CommittedRolloutPartial;
     }
 
     private async Task<bool> IsSyncApplyTerminalSuccessAsync(Guid applyId, CancellationToken ct)
@@ -512,7 +512,7 @@ public sealed class AcmeDNS01ChallengePresenter : IAcmeDNS01ChallengePresenter
             .FirstOrDefaultAsync(ct)
             .ConfigureAwait(false);
 
-        return state is SyncApplyState.Succeeded or SyncApplyState.Skipped;
+        return state is SyncApplyState.CommittedRolloutComplete or SyncApplyState.CommittedNoRollout;
     }
 
     private async Task<Guid> EnsureRecordAlignedAsync(
@@ -551,7 +551,7 @@ public sealed class AcmeDNS01ChallengePresenter : IAcmeDNS01ChallengePresenter
 
         // A pending push here means the rollout wait returned before the record was settled, so
         // Present fails rather than let validation fail at the CA.
-        if (row.PendingPush != DNSRecordPendingPushState.None)
+        if (row.PendingPush != DNSRecordPendingPushKind.None)
         {
             throw new InvalidOperationException(
                 "The ACME challenge record is still pending DNS push. Wait for sync to finish and try again.");

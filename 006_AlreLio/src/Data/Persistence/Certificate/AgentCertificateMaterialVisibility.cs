@@ -70,7 +70,7 @@ internal static class AgentCertificateMaterialVisibility
             var decision = await policyEvaluator
                 .EvaluateAsync(
                     agentId,
-                    CertificatePolicyActionKind.ManagedCertificateRenew,
+                    CertificatePolicyActionKind.Renew,
                     subject,
                     ct)
                 .ConfigureAwait(false);
@@ -122,7 +122,7 @@ internal static class AgentCertificateMaterialVisibility
         var decision = await policyEvaluator
             .EvaluateAsync(
                 agentId,
-                CertificatePolicyActionKind.ManagedCertificateRenew,
+                CertificatePolicyActionKind.Renew,
                 subject,
                 ct)
             .ConfigureAwait(false);

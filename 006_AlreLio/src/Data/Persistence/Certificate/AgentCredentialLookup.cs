@@ -34,7 +34,7 @@ public sealed class AgentCredentialLookup : IAgentCredentialLookup
                 c.ThumbprintSha256 == normalized
                 && c.RevokedAtUtc == null
                 && c.SupersededAtUtc == null
-                && c.Agent.Status == AgentStatus.Active
+                && c.Agent.Status == AgentAccessStatus.Active
                 && c.Agent.DeletedAt == null
                 && c.NotAfterUtc > DateTime.UtcNow)
             .OrderByDescending(c => c.IssuedAtUtc)

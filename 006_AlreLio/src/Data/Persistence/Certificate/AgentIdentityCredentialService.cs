@@ -82,7 +82,7 @@ public sealed class AgentIdentityCredentialService : IAgentIdentityCredentialSer
             csrDer,
             fingerprint,
             current.CustodyProfile ?? agent.IdentityCustodyProfile ??
-            AgentIdentityCustodyProfileKind.LinuxSystemdTpm2,
+            AgentIdentityCustodyProfileKind.TpmBacked,
             current.Id,
             revokeOthers: false,
             ct);
@@ -216,7 +216,7 @@ public sealed class AgentIdentityCredentialService : IAgentIdentityCredentialSer
             : command.NodeFingerprint.Trim();
         // Sets the attestation status only when none is recorded, keeping any existing status on
         // re-enrollment.
-        agent.AttestationStatus ??= AgentAttestationStatusKind.NotConfigured;
+        agent.AttestationStatus ??= AgentAttestationStatusKind.NotRequired;
         // The token is marked consumed together with the issued credential in one save, so a
         // failure during issuance leaves the token unused.
         token.ConsumedAtUtc = DateTime.UtcNow;

@@ -153,7 +153,7 @@ public sealed class CertificateCaStateOrchestrator : ICertificateCaRevocationSer
         // a backed-off next check instead of leaving the previous schedule untouched.
         try
         {
-            outcome = await provider.GetCertificateStatusAsync(statusRequest, backend, profile: null, ct)
+            outcome = await provider.GetCertificateStatusAsync(statusRequest, backend, caProfile: null, ct)
                 .ConfigureAwait(false);
         }
         catch (Exception ex)
@@ -284,7 +284,7 @@ public sealed class CertificateCaStateOrchestrator : ICertificateCaRevocationSer
         // outcome.
         try
         {
-            return await provider.RevokeAsync(revokeRequest, backend, profile: null, ct).ConfigureAwait(false);
+            return await provider.RevokeAsync(revokeRequest, backend, caProfile: null, ct).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

@@ -154,7 +154,7 @@ public sealed class CertificateCsrSubjectResolver : ICertificateCsrSubjectResolv
 		Shared.Persistence.Certificate.PolicyDecision decision = await this.policyEvaluator
 			.EvaluateAsync(
 				request.IdAgent,
-				CertificatePolicyActionKind.Create,
+				CertificatePolicyActionKind.Issue,
 				subjectRequest,
 				ct)
 			.ConfigureAwait(false);

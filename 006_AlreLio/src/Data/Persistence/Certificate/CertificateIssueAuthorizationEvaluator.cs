@@ -74,12 +74,12 @@ public static class CertificateIssueAuthorizationEvaluator
         }
 
         var catalogueCert = config.FindEffectiveTlsCertificate(subject.PrimaryDNSName);
-        // Two explicit key sources must agree. If either side is Unspecified, the check is
-        // skipped. For example, a catalogue entry with Unspecified passes whatever source the
+        // Two explicit key sources must agree. If either side is Either, the check is
+        // skipped. For example, a catalogue entry with Either passes whatever source the
         // policy names.
         if (catalogueCert is not null
-            && catalogueCert.KeySource != CertificateKeySourceKind.Unspecified
-            && decision.KeySource != CertificateKeySourceKind.Unspecified
+            && catalogueCert.KeySource != CertificateKeySourceKind.Either
+            && decision.KeySource != CertificateKeySourceKind.Either
             && catalogueCert.KeySource != decision.KeySource)
         {
             return (null, new CertificateIssueDenial(
@@ -87,9 +87,9 @@ public static class CertificateIssueAuthorizationEvaluator
                 CertificateIssueDenialMessages.OperatorKeySourceConflict(decision.KeySource, catalogueCert.KeySource)));
         }
 
-        // With no catalogue entry, the algorithm falls back to Default. The conflict check then
-        // compares the policy's algorithm against Default.
-        var catalogueKeyAlgorithm = catalogueCert?.KeyAlgorithm ?? CertificateKeyAlgorithmKind.Default;
+        // With no catalogue entry, the algorithm falls back to Either. The conflict check then
+        // compares the policy's algorithm against Either.
+        var catalogueKeyAlgorithm = catalogueCert?.KeyAlgorithm ?? CertificateKeyAlgorithmKind.Either;
         if (CertificateKeyAlgorithmResolution.CatalogueAndPolicyKeyAlgorithmConflict(catalogueKeyAlgorithm, decision.KeyAlgorithm))
         {
             return (null, new CertificateIssueDenial(
@@ -97,7 +97,7 @@ public static class CertificateIssueAuthorizationEvaluator
                 CertificateIssueDenialMessages.OperatorKeyAlgorithmConflict(decision.KeyAlgorithm, catalogueKeyAlgorithm)));
         }
 
-        var catalogueKeyCustody = catalogueCert?.KeyCustody ?? CertificateKeyCustodyKind.Unspecified;
+        var catalogueKeyCustody = catalogueCert?.KeyCustody ?? CertificateKeyCustodyKind.Either;
         // Custody is resolved from the catalogue and policy values together. Only a tier that
         // needs the strict check leads to a read of the agent's reported hardware.
         var effectiveCustody = CertificateKeyCustodyResolution.ResolveEffectiveKeyCustody(catalogueKeyCustody, decision.KeyCustody);

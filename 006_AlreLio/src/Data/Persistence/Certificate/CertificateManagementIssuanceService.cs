@@ -93,16 +93,16 @@ public sealed class CertificateManagementIssuanceService : ICertificateManagemen
         var requestId = await issuance.SubmitIssueRequestAsync(
             CatalogueIssuanceConstants.CatalogueAgentId,
             subject,
-            pkcs10CertificateRequestDer: null,
-            encryptPrivateKeyWithApiKey: true,
+            csrPem: null,
+            generateKeyOnServer: true,
             keyAlgorithm: CertificateKeyAlgorithmKind.Unspecified,
             policyDecision: policyDecision,
-            csrSubjectDefaults: null,
+            csrSubjectOverrides: null,
             requestedBy: requestedBy,
             correlationId: correlationId,
             trigger: trigger,
-            replacesManagedCertificateId: binding.ManagedCertificateId,
-            requestedKeyAlgorithm: binding.KeyAlgorithm,
+            managedCertificateId: binding.ManagedCertificateId,
+            catalogueKeyAlgorithm: binding.KeyAlgorithm,
             ct: ct).ConfigureAwait(false);
 
         // With asynchronous processing the outcome reports success with a request id and no
@@ -163,16 +163,16 @@ public sealed class CertificateManagementIssuanceService : ICertificateManagemen
         var requestId = await issuance.SubmitIssueRequestAsync(
             agentId,
             subject,
-            pkcs10CertificateRequestDer: null,
-            encryptPrivateKeyWithApiKey: true,
+            csrPem: null,
+            generateKeyOnServer: true,
             keyAlgorithm: CertificateKeyAlgorithmKind.Unspecified,
             policyDecision: policyDecision,
-            csrSubjectDefaults: null,
+            csrSubjectOverrides: null,
             requestedBy: requestedBy,
             correlationId: correlationId,
             trigger: CertificateIssueTaskTriggerKind.Management,
-            replacesManagedCertificateId: binding.ManagedCertificateId,
-            requestedKeyAlgorithm: binding.KeyAlgorithm,
+            managedCertificateId: binding.ManagedCertificateId,
+            catalogueKeyAlgorithm: binding.KeyAlgorithm,
             ct: ct).ConfigureAwait(false);
 
         return await CompleteIssuanceAsync(requestId, agentId, ct).ConfigureAwait(false);

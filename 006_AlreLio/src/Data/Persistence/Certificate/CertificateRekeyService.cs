@@ -99,7 +99,7 @@ public sealed class CertificateRekeyService(
             dbFactory,
             policyEvaluator,
             subject,
-            clientHasPrivateKey: false,
+            allowAgentReprovisionAfterCatalogueRemoval: false,
             ct).ConfigureAwait(false);
         if (authzDenial is not null)
         {
@@ -128,17 +128,16 @@ public sealed class CertificateRekeyService(
                 replacementRequestId = await issuance.SubmitIssueRequestAsync(
                     predecessor.IdAgent,
                     subject,
-                    certification: null,
-                    issueServerGeneratedKeyPair: true,
-                    csrKeyAlgorithm: predecessor.KeyAlgorithm,
+                    csrPem: null,
+                    generateKeyOnServer: true,
+                    keyAlgorithm: predecessor.KeyAlgorithm,
                     policyDecision,
-                    requesterSubjectDefaults: null,
+                    csrSubjectOverrides: null,
                     requestedBy,
                     correlationId,
-                    triggerKind: CertificateIssueTaskTriggerKind.Rekey,
+                    trigger: CertificateIssueTaskTriggerKind.Rekey,
                     managedCertificateId: predecessor.IdManagedCertificate,
-                    keySourceOverride: CertificateKeySourceKind.ServerGenerated,
-                    ct).ConfigureAwait(false);
+                    ct: ct).ConfigureAwait(false);
             }
             catch (InvalidOperationException ex)
             {
@@ -252,7 +251,7 @@ public sealed class CertificateRekeyService(
         var subject = CertificateSubjectRequestBuilder.FromPrimaryDNSName(tenant, predecessor.PrimaryDNSName);
         var policyDecision = await policyEvaluator.EvaluateAsync(
             predecessor.IdAgent,
-            CertificatePolicyActionKind.IssueCertificate,
+            CertificatePolicyActionKind.Issue,
             subject,
             ct).ConfigureAwait(false);
         if (!policyDecision.Allowed)
@@ -265,17 +264,16 @@ public sealed class CertificateRekeyService(
         var replacementRequestId = await issuance.SubmitIssueRequestAsync(
             predecessor.IdAgent,
             subject,
-            certification: null,
-            issueServerGeneratedKeyPair: true,
-            csrKeyAlgorithm: predecessor.KeyAlgorithm,
+            csrPem: null,
+            generateKeyOnServer: true,
+            keyAlgorithm: predecessor.KeyAlgorithm,
             policyDecision,
-            requesterSubjectDefaults: null,
+            csrSubjectOverrides: null,
             requestedBy,
             correlationId,
-            triggerKind: CertificateIssueTaskTriggerKind.Rekey,
+            trigger: CertificateIssueTaskTriggerKind.Rekey,
             managedCertificateId: predecessor.IdManagedCertificate,
-            keySourceOverride: CertificateKeySourceKind.ServerGenerated,
-            ct).ConfigureAwait(false);
+            ct: ct).ConfigureAwait(false);
 
         predecessor.IdPendingReplacementRequest = replacementRequestId;
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
@@ -582,7 +580,7 @@ public sealed class CertificateRekeyService(
                     .ConfigureAwait(false);
                 waitReason = request is null
                     ? "replacement issuance request is missing"
-                    : $"replacement request status is {request.Status.ToJsonStatus()}";
+                    : $"replacement request status is {CertificateRequestStatusFormatting.ToJsonStatus(request.Status)}";
             }
             else if (predecessor.KeySource == CertificateKeySourceKind.ClientSupplied)
             {
@@ -652,7 +650,7 @@ public sealed class CertificateRekeyService(
                 "Re-key issue task {TaskId} re-queued while replacement request {RequestId} is {RequestStatus}.",
                 task.Id,
                 request.Id,
-                request.Status.ToJsonStatus());
+                CertificateRequestStatusFormatting.ToJsonStatus(request.Status));
             await RequeueTaskAsync(db, task, ct).ConfigureAwait(false);
             return true;
         }

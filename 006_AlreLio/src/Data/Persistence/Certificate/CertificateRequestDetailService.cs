@@ -64,7 +64,7 @@ public sealed class CertificateRequestDetailService : ICertificateRequestDetailS
             // When no subject resolves, the message depends on key source: agent-submitted
             // requests should already hold a CSR, while others only gain one once processed or
             // issued.
-            csrInspectError = row.KeySource == CertificateKeySourceKind.AgentSubmitsCsr
+            csrInspectError = row.KeySource == CertificateKeySourceKind.ClientSupplied
                 ? "No CSR was stored for this request."
                 : "CSR subject is not available until the request is processed or issued.";
         }

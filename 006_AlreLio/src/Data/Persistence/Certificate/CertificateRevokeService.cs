@@ -64,16 +64,17 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
         {
             case CertificateOperationalStatusKind.Revoked:
                 throw new InvalidOperationException("Certificate is already revoked.");
-            case CertificateOperationalStatusKind.RevocationPending:
+            case CertificateOperationalStatusKind.PendingRevocation:
                 throw new InvalidOperationException("Certificate revocation is already pending.");
             case CertificateOperationalStatusKind.ReKeyPending:
-            case CertificateOperationalStatusKind.ReKeyAuthorizationExpired:
+            case CertificateOperationalStatusKind.RekeyFailed:
                 throw new InvalidOperationException("Certificate is in a re-key workflow. Complete or cancel re-key before revoking at the CA.");
         }
 
         // Catches an open revoke task even when the certificate status does not show it, so at
         // most one open revoke task exists per certificate.
-        if (await db.HasOpenTaskAsync<CertificateRevokeTaskPayload>(
+        if (await AlreLioOpenTaskLookup.HasOpenTaskAsync<CertificateRevokeTaskPayload>(
+                db,
                 "certificate.revoke",
                 openPayload => openPayload.CertificateId == certificateId,
                 CertificateRevokeTaskPayload.Deserialize,
@@ -111,7 +112,7 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
 
         // The status change and the new task are saved in the same SaveChanges, so neither is
         // stored without the other.
-        certificate.OperationalStatusKind = CertificateOperationalStatusKind.RevocationPending;
+        certificate.OperationalStatusKind = CertificateOperationalStatusKind.PendingRevocation;
         certificate.PendingRevocationReason = revocationReasonLabel;
 
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
@@ -225,7 +226,7 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
 
         // Only a certificate still in RevocationPending is sent to the CA. Any other status means
         // the workflow was changed while the task was queued.
-        if (certificate.OperationalStatusKind != CertificateOperationalStatusKind.RevocationPending)
+        if (certificate.OperationalStatusKind != CertificateOperationalStatusKind.PendingRevocation)
         {
             await FailTaskAsync(db, task, "Certificate is not awaiting revocation at the certificate authority.", ct).ConfigureAwait(false);
             return;

@@ -101,7 +101,7 @@ public sealed class PolicyEvaluator : IPolicyEvaluator
         var materialRows = await AgentCertificateMaterialVisibility.ListMaterialRowsForAgentAsync(
                 db,
                 clientId,
-                DateTime.UtcNow,
+                this,
                 ct)
             .ConfigureAwait(false);
         // Newest expiry first, then newest creation, so callers that take the first bundle per

@@ -236,9 +236,9 @@ public sealed class RegistrarProviderDomainsSyncService : IRegistrarProviderDoma
             // when it ended. A start at 10:00 with a 3600 second interval makes the next run due
             // at 11:00.
             DateTime startedAtUtc = DateTime.UtcNow;
-            provider.DomainsSyncStatus = DNSProviderSyncStatus.InProgress;
+            provider.DomainsSyncStatus = DNSProviderSyncStatus.Running;
             provider.DomainsSyncError = null;
-            // InProgress is saved before the remote call so that the status shows the run while it
+            // Running is saved before the remote call so that the status shows the run while it
             // is in progress. Any earlier error is also cleared.
             await db.SaveChangesAsync(ct).ConfigureAwait(false);
 

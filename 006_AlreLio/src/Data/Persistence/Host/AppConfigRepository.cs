@@ -110,10 +110,10 @@ public sealed class AppConfigRepository : IAppConfigRepository
             : string.Empty;
 
         string? tsigKeyName = p.TsigKeyName;
-        // For Rfc2136 and AuroraDns providers with no stored key name, the name is taken from a
+        // For Rfc2136 and Bind providers with no stored key name, the name is taken from a
         // combined credential when it splits; otherwise the key name stays as stored.
         if (string.IsNullOrEmpty(tsigKeyName)
-            && (p.ProviderType == DNSProviderType.Rfc2136 || p.ProviderType == DNSProviderType.AuroraDns)
+            && (p.ProviderType == DNSProviderType.Rfc2136 || p.ProviderType == DNSProviderType.Bind)
             && DNSProviderTsigCredential.TrySplitCombined(credential, out string nameFromCombined, out _))
         {
             tsigKeyName = nameFromCombined;
