@@ -53,8 +53,8 @@ public sealed class AgentRemoteInstallService : IAgentRemoteInstallService
         var agent = await _agentCatalogue.FindAsync(agentId, ct).ConfigureAwait(false);
         if (agent is null)
             throw new InvalidOperationException("Agent was not found.");
-        if (agent.Status == AgentAccessStatus.Paused)
-            throw new InvalidOperationException("Cannot install on a paused agent.");
+        if (agent.Status == AgentAccessStatus.Revoked)
+            throw new InvalidOperationException("Cannot install on a revoked agent.");
 
         var taskId = Guid.NewGuid();
         var now = DateTime.UtcNow;

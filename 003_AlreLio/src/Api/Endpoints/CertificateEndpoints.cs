@@ -180,9 +180,9 @@ internal static class CertificateEndpoints
                         statusCode: useUnprocessable ? StatusCodes.Status422UnprocessableEntity : StatusCodes.Status403Forbidden);
                 }
 
-                // With no binding, custody falls back to SoftwareOnly and the algorithm to
+                // With no binding, custody falls back to Either and the algorithm to
                 // Unspecified, leaving policy's values to decide through the resolvers.
-                CertificateKeyCustodyKind bindingCustody = binding?.KeyCustody ?? CertificateKeyCustodyKind.SoftwareOnly;
+                CertificateKeyCustodyKind bindingCustody = binding?.KeyCustody ?? CertificateKeyCustodyKind.Either;
                 CertificateKeyCustodyKind effectiveCustody = CertificateKeyCustodyResolution.ResolveEffectiveKeyCustody(
                     bindingCustody,
                     decision.KeyCustody);
@@ -412,10 +412,10 @@ internal static class CertificateEndpoints
                 ct).ConfigureAwait(false);
             CsrSubjectDefaultsResponse? csrDefaults = MapCsrSubjectDefaults(issueDecision.CsrSubjectDefaults);
             EffectiveTlsCertificate? binding = config.FindEffectiveTlsCertificate(primaryDNSName.Trim());
-            CertificateKeySourceKind catalogueKeySource = binding?.KeySource ?? CertificateKeySourceKind.Unspecified;
+            CertificateKeySourceKind catalogueKeySource = binding?.KeySource ?? CertificateKeySourceKind.Either;
             CertificateKeySourceKind responseKeySource =
                 CertificateKeySourceResolution.ResolveEffectiveKeySource(catalogueKeySource, issueDecision.KeySource);
-            CertificateKeyCustodyKind catalogueKeyCustody = binding?.KeyCustody ?? CertificateKeyCustodyKind.SoftwareOnly;
+            CertificateKeyCustodyKind catalogueKeyCustody = binding?.KeyCustody ?? CertificateKeyCustodyKind.Either;
             CertificateKeyCustodyKind responseKeyCustody =
                 CertificateKeyCustodyResolution.ResolveEffectiveKeyCustody(catalogueKeyCustody, issueDecision.KeyCustody);
             string formattedKeySource = AgentResponseMapper.FormatKeySource(responseKeySource);
@@ -538,7 +538,7 @@ internal static class CertificateEndpoints
                         policy,
                         dbFactory,
                         primaryDNSName,
-                        CertificatePolicyActionKind.ManagedRenew,
+                        CertificatePolicyActionKind.Renew,
                         ct).ConfigureAwait(false))
                 {
                     return Results.Json(
@@ -571,7 +571,7 @@ internal static class CertificateEndpoints
                 // passed to issuance and its deny reason shown.
                 PolicyDecision decision = await policy.EvaluateAsync(
                     identity.ClientId,
-                    CertificatePolicyActionKind.ManagedRenew,
+                    CertificatePolicyActionKind.Renew,
                     subject,
                     ct).ConfigureAwait(false);
 

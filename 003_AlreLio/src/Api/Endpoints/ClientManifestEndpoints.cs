@@ -104,7 +104,8 @@ internal static class ClientManifestEndpoints
                 // absent, which hides download and lets issuance be offered instead.
                 var selectedDeployable = ResolveDeployableMaterialForManifest(deployable, keySource);
                 var downloadDecision = await policy.EvaluateAsync(identity.ClientId, CertificatePolicyActionKind.Download, subject, ct).ConfigureAwait(false);
-                var retireDecision = await policy.EvaluateAsync(identity.ClientId, CertificatePolicyActionKind.Retire, subject, ct).ConfigureAwait(false);
+                // No policy bit grants retire (allowed_actions holds download, issue and renew only).
+                var retireDecision = new PolicyDecision { Allowed = false };
                 // A name is left out entirely when policy grants none of issue, download or retire
                 // for this agent.
                 if (!issueDecision.Allowed && !downloadDecision.Allowed && !retireDecision.Allowed)
@@ -121,8 +122,8 @@ internal static class ClientManifestEndpoints
                 var revoked = selectedDeployable == null
                               && latestCertificate != null
                               && latestCertificate.OperationalStatusKind == CertificateOperationalStatusKind.Revoked;
-                var missing = latestCertificate != null
-                              && latestCertificate.OperationalStatusKind == CertificateOperationalStatusKind.Missing;
+                // No stored operational status marks a certificate as missing.
+                var missing = false;
                 var inFlightForClient = await certificatePersistence
                     .FindLatestDeployableByPrimaryDNSNameAsync(primaryDNSName, ct)
                     .ConfigureAwait(false);

@@ -450,13 +450,13 @@ internal static class CertificatePolicyManagementEndpoints
         };
 
     /// <summary>
-    /// Blank input means Any; anything else goes through the strict parser, whose exceptions
+    /// Blank input means Either; anything else goes through the strict parser, whose exceptions
     /// surface as 400 only where the caller catches them.
     /// </summary>
     private static CertificateKeyAlgorithmKind ParseKeyAlgorithm(string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
-            return CertificateKeyAlgorithmKind.Any;
+            return CertificateKeyAlgorithmKind.Either;
 
         return CertificateKeyAlgorithmFormatting.ParseStrict(value);
     }
