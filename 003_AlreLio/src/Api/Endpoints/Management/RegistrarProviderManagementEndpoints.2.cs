@@ -107,7 +107,7 @@ internal static class RegistrarProviderManagementEndpoints
                                     "registrar_provider.create",
                                     requestedBy,
                                     correlationId,
-                                    argumentsJson: null,
+                                    previousStateJson: null,
                                     async () =>
                                     {
                                         // AddAsync is given no cancellation token, so a client
@@ -274,7 +274,7 @@ internal static class RegistrarProviderManagementEndpoints
                                     "registrar_provider.update",
                                     requestedBy,
                                     correlationId,
-                                    argumentsJson: null,
+                                    previousStateJson: null,
                                     async () =>
                                     {
                                         // The task result carries only the id; type and name are
@@ -343,7 +343,7 @@ internal static class RegistrarProviderManagementEndpoints
                                     "registrar_provider.delete",
                                     requestedBy,
                                     correlationId,
-                                    argumentsJson: null,
+                                    previousStateJson: null,
                                     async () =>
                                     {
                                         // DeleteAsync gets no cancellation token.
