@@ -277,12 +277,12 @@ internal static class CertificateEndpoints
                         body.GenerateKeyOnServer,
                         requestedAlgorithm,
                         decision,
-                        csrSubjectDefaults: MapCsrSubjectOverrides(body.CsrSubjectOverrides),
-                        agentId: identity.ClientId.ToString("D"),
-                        requestTraceId: ctx.TraceIdentifier,
-                        triggerKind: CertificateIssueTaskTriggerKind.Agent,
-                        priorRenewalTaskId: null,
-                        catalogueEntityTypeOverride: bindingAlgorithm,
+                        csrSubjectOverrides: MapCsrSubjectOverrides(body.CsrSubjectOverrides),
+                        requestedBy: identity.ClientId.ToString("D"),
+                        correlationId: ctx.TraceIdentifier,
+                        trigger: CertificateIssueTaskTriggerKind.Agent,
+                        managedCertificateId: null,
+                        catalogueKeyAlgorithm: bindingAlgorithm,
                         ct).ConfigureAwait(false);
                     return Results.Accepted(
                         AlreLioApiRoutes.Route($"/certificates/requests/{requestId}"),
