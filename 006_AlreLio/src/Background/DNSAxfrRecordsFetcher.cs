@@ -42,7 +42,7 @@ internal static class DNSAxfrRecordsFetcher
                 var anon = await client.ResolveAsync(
                         zone,
                         RecordType.Axfr,
-                        RecordClass.Internet,
+                        RecordClass.INet,
                         new DnsQueryOptions(),
                         cancellationToken)
                     .ConfigureAwait(false);
@@ -62,7 +62,7 @@ internal static class DNSAxfrRecordsFetcher
                 }
 
                 var query = new DnsMessage { IsQuery = true, OperationCode = OperationCode.Query };
-                query.Questions.Add(new DnsQuestion(zone, RecordType.Axfr, RecordClass.Internet));
+                query.Questions.Add(new DnsQuestion(zone, RecordType.Axfr, RecordClass.INet));
                 // The signature allows 5 minutes of clock skew, timed from the current UTC time.
                 query.TSigOptions = new TSigRecord(
                     keyName,

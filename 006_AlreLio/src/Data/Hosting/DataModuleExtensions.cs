@@ -1,6 +1,7 @@
 using AlreLio.Api.Auth;
 using AlreLio.Api.Licensing;
 using AlreLio.Background;
+using AlreLio.DNS.Push;
 using AlreLio.DomainRegistration;
 using AlreLio.DomainRegistration.OpenSrs;
 using AlreLio.Data.Persistence;
@@ -191,7 +192,10 @@ public static class DataModuleExtensions
             sp.GetRequiredService<ILogger<ManagementAuthorizer>>()));
         services.AddSingleton<IDNSProviderConnectionVerifier, DNSProviderConnectionVerifier>();
         services.AddSingleton<IDNSRecordChangeSetService, DNSRecordChangeSetService>();
+        services.AddSingleton<NsupdateDNSRecordPusher>();
+        services.AddSingleton<IDNSRecordPushApplier, DispatchingDNSRecordPusher>();
         services.AddSingleton<IDNSZoneApplyBatchService, DNSZoneApplyBatchService>();
+        services.AddSingleton<IDNSZoneTransferCycleService, DNSZoneTransferCycleService>();
         services.AddSingleton<AlreLio.DNS.Sync.IDNSZoneDriftReportService, DNSZoneDriftReportService>();
         services.AddSingleton<AlreLio.DNS.Sync.IDNSSyncApplyTrackingTaskService, DNSSyncApplyTrackingTaskService>();
         services.AddSingleton<AlreLio.DNS.Sync.IDNSZoneSyncApplyWorkflow, DNSZoneSyncApplyWorkflow>();
@@ -212,6 +216,8 @@ public static class DataModuleExtensions
             services.AddSingleton<IDNSSyncApplyOrphanJanitorService, DNSSyncApplyOrphanJanitorService>();
             services.AddSingleton<DNSZoneApplyWorker>();
             services.AddSingleton<DNSSyncApplyJanitor>();
+            services.AddSingleton<DNSZoneTransferService>();
+            services.AddSingleton<DNSRecordChangeSetWorker>();
             services.AddSingleton<CertificateIssuanceWorker>();
             services.AddSingleton<CertificateRevokeWorker>();
             services.AddSingleton<CertificateCaStatusRefreshWorker>();

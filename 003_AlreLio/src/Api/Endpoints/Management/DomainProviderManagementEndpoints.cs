@@ -203,11 +203,11 @@ internal static class DomainProviderManagementEndpoints
 				try
 				{
 					await tasks.TrackAsync(
-						kind: "dns.axfr.poll",
+						taskType: "dns.axfr.poll",
 						requestedBy: requestedBy,
 						correlationId: correlationId,
-						payloadHash: null,
-						handler: async () =>
+						previousStateJson: null,
+						executeAndDescribePayloadAsync: async () =>
 						{
 							await DNSRecords.SetExternalZoneSyncStatusAsync(
 								DNSName,
@@ -281,8 +281,7 @@ internal static class DomainProviderManagementEndpoints
 									DateTime.UtcNow),
 								DNSJsonContext.Default.DNSAxfrPollTaskPayload);
 						},
-						cancellationToken: ct,
-						initialTaskStatus: AlreLioTaskStatus.Pending).ConfigureAwait(false);
+						ct: ct).ConfigureAwait(false);
 				}
 				catch (Exception ex) when (ex is not OperationCanceledException)
 				{
@@ -366,11 +365,11 @@ internal static class DomainProviderManagementEndpoints
 					if (attachTasks is not null)
 					{
 						await attachTasks.TrackAsync(
-							kind: "provider.attach",
+							taskType: "provider.attach",
 							requestedBy: attachRequestedBy,
 							correlationId: attachCorrelationId,
-							payloadHash: null,
-							handler: async () =>
+							previousStateJson: null,
+							executeAndDescribePayloadAsync: async () =>
 							{
 								// The configuration reload must follow the attach, because the
 								// code after TrackAsync reads the provider from the reloaded
@@ -384,8 +383,7 @@ internal static class DomainProviderManagementEndpoints
 									new DNSProviderLinkTaskPayload(DNSName, providerId),
 									DNSJsonContext.Default.DNSProviderLinkTaskPayload);
 							},
-							cancellationToken: ctx.RequestAborted,
-							initialTaskStatus: AlreLioTaskStatus.Pending).ConfigureAwait(false);
+							ct: ctx.RequestAborted).ConfigureAwait(false);
 					}
 					else
 					{
@@ -513,11 +511,11 @@ internal static class DomainProviderManagementEndpoints
 					if (detachTasks is not null)
 					{
 						await detachTasks.TrackAsync(
-							kind: "provider.detach",
+							taskType: "provider.detach",
 							requestedBy: detachRequestedBy,
 							correlationId: detachCorrelationId,
-							payloadHash: null,
-							handler: async () =>
+							previousStateJson: null,
+							executeAndDescribePayloadAsync: async () =>
 							{
 								await links.DetachAsync(DNSName, providerId).ConfigureAwait(false);
 								cs.ReloadConfiguration();
@@ -525,8 +523,7 @@ internal static class DomainProviderManagementEndpoints
 									new DNSProviderLinkTaskPayload(DNSName, providerId),
 									DNSJsonContext.Default.DNSProviderLinkTaskPayload);
 							},
-							cancellationToken: ctx.RequestAborted,
-							initialTaskStatus: AlreLioTaskStatus.Pending).ConfigureAwait(false);
+							ct: ctx.RequestAborted).ConfigureAwait(false);
 					}
 					else
 					{
@@ -582,11 +579,11 @@ internal static class DomainProviderManagementEndpoints
 				if (tasks is not null)
 				{
 					AlreLioTaskEntity task = await tasks.TrackAsync(
-						kind: "dns.axfr.poll",
+						taskType: "dns.axfr.poll",
 						requestedBy: requestedBy,
 						correlationId: correlationId,
-						payloadHash: null,
-						handler: async () =>
+						previousStateJson: null,
+						executeAndDescribePayloadAsync: async () =>
 						{
 							DNSProviderRefreshAllResponse r = await BuildRefreshAllResponseAsync().ConfigureAwait(false);
 							// The handler stores its result in a captured local. The 200 response
@@ -596,8 +593,7 @@ internal static class DomainProviderManagementEndpoints
 							response = r;
 							return JsonSerializer.Serialize(r, DNSJsonContext.Default.DNSProviderRefreshAllResponse);
 						},
-						cancellationToken: ctx.RequestAborted,
-						initialTaskStatus: AlreLioTaskStatus.Pending).ConfigureAwait(false);
+						ct: ctx.RequestAborted).ConfigureAwait(false);
 
 					Guid? trackingTaskId = task.Id;
 					// The task id is known only after TrackAsync returns, so it is stamped onto

@@ -258,7 +258,7 @@ public sealed class CatalogueDNSProviderMutationService : ICatalogueDNSProviderM
             .AnyAsync(op =>
                     op.IdDNSProvider == providerId
                     && op.DeletedAt == null
-                    && (op.State == DNSZoneApplyState.Pending || op.State == DNSZoneApplyState.InProgress),
+                    && (op.State == DNSZoneApplyOpState.Pending || op.State == DNSZoneApplyOpState.InFlight),
                 ct)
             .ConfigureAwait(false);
         if (inFlight)
@@ -286,7 +286,7 @@ public sealed class CatalogueDNSProviderMutationService : ICatalogueDNSProviderM
             var desiredRecords = await db.DNSRecords
                 .Where(r =>
                     r.IdDNSProvider == providerId
-                    && r.Origin == DNSRecordOrigin.Desired
+                    && r.Origin == DNSRecordOrigin.User
                     && r.DeletedAt == null
                     && linkedDomainIds.Contains(r.IdDNSDomain))
                 .ToListAsync(ct)

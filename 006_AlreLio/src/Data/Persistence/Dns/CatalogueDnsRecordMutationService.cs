@@ -430,7 +430,7 @@ public sealed class CatalogueDNSRecordMutationService : ICatalogueDNSRecordMutat
       // together or not at all.
       providerRow.LastSyncedAtUtc = now;
       providerRow.LastSyncAttemptAtUtc = now;
-      providerRow.ExternalSyncStatus = DNSProviderSyncStatus.Synced;
+      providerRow.ExternalSyncStatus = DNSProviderSyncStatus.Succeeded;
 
       await db.SaveChangesAsync(ct).ConfigureAwait(false);
       return true;

@@ -834,7 +834,7 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
                 .Where(t => t.ExecuteAfterUtc == null || t.ExecuteAfterUtc <= startedAt)
                 .ExecuteUpdateAsync(
                     s => s
-                        .SetProperty(t => t.Status, AlreLioTaskStatus.InProgress)
+                        .SetProperty(t => t.Status, AlreLioTaskStatus.Running)
                         .SetProperty(t => t.StartedAt, startedAt)
                         .SetProperty(t => t.ErrorMessage, (string?)null),
                     ct)

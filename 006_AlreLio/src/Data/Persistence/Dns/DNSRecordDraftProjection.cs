@@ -25,7 +25,7 @@ internal static class DNSRecordDraftProjection
         var draft = await db.Tasks.AsNoTracking()
             .FirstOrDefaultAsync(
                 t => t.TaskType == "dns_record.change_set.draft"
-                     && t.Status == TaskStatus.Draft
+                     && t.Status == AlreLioTaskStatus.Draft
                      && t.PreviousStateJson == domainId.ToString("D"),
                 ct)
             .ConfigureAwait(false);
@@ -125,7 +125,7 @@ internal static class DNSRecordDraftProjection
                 {
                     // Deleting a provider-managed record leaves it in the merged view. Only
                     // non-provider rows, or items with no Before snapshot, are removed here.
-                    if (item.Before?.Origin != DNSRecordOrigin.ProviderManaged)
+                    if (item.Before?.Origin != DNSRecordOrigin.External)
                         merged.Remove(item.RecordId);
                     break;
                 }
@@ -224,7 +224,7 @@ internal static class DNSRecordDraftProjection
         {
             // Only live provider-managed rows count. User-managed rows are expected to be replaced
             // by the draft itself.
-            if (row.Origin != DNSRecordOrigin.ProviderManaged || row.DeletedAt.HasValue)
+            if (row.Origin != DNSRecordOrigin.External || row.DeletedAt.HasValue)
                 continue;
 
             var rrName = DNSZoneRecordClassifier.NormalizeRrsetName(row.Name, DNSName);

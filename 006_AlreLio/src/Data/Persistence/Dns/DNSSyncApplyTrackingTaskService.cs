@@ -52,7 +52,7 @@ public sealed class DNSSyncApplyTrackingTaskService : IDNSSyncApplyTrackingTaskS
         var state = apply.State;
         // Only terminal states are finalized; any other state leaves the task untouched, so
         // calling this before the rollout ends has no effect.
-        if (state is not (SyncApplyState.Succeeded or SyncApplyState.PartiallyFailed or SyncApplyState.Failed))
+        if (state is not (SyncApplyState.CommittedRolloutComplete or SyncApplyState.CommittedRolloutPartial or SyncApplyState.CommittedRolloutFailed))
             return;
 
         // FirstAsync throws if the domain row is gone, so the task is then left unchanged.
@@ -68,18 +68,18 @@ public sealed class DNSSyncApplyTrackingTaskService : IDNSSyncApplyTrackingTaskS
             apply.IdLinkedAlreLioTask);
         switch (state)
         {
-            case SyncApplyState.Succeeded:
-                te.Status = AlreLioTaskStatus.Succeeded;
+            case SyncApplyState.CommittedRolloutComplete:
+                te.Status = AlreLioTaskStatus.Completed;
                 te.CompletedAt = DateTime.UtcNow;
                 // Clears any message left by an earlier MarkFailedAsync on the same task.
                 te.ErrorMessage = null;
                 break;
-            case SyncApplyState.PartiallyFailed:
+            case SyncApplyState.CommittedRolloutPartial:
                 te.Status = AlreLioTaskStatus.Failed;
                 te.CompletedAt = DateTime.UtcNow;
                 te.ErrorMessage = Truncate("DNS sync rollout completed only partially (some provider operations did not succeed).", ErrorMessageMaxLen);
                 break;
-            case SyncApplyState.Failed:
+            case SyncApplyState.CommittedRolloutFailed:
                 te.Status = AlreLioTaskStatus.Failed;
                 te.CompletedAt = DateTime.UtcNow;
                 te.ErrorMessage = Truncate("DNS sync rollout did not succeed.", ErrorMessageMaxLen);

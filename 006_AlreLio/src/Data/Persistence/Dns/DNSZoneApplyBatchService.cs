@@ -71,7 +71,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
         int claimed = await db.DNSZoneApplyOps
             .Where(o => o.Id == opId && o.State == DNSZoneApplyOpState.Pending && o.DeletedAt == null)
             .ExecuteUpdateAsync(s => s
-                .SetProperty(o => o.State, DNSZoneApplyOpState.Running)
+                .SetProperty(o => o.State, DNSZoneApplyOpState.InFlight)
                 .SetProperty(o => o.AttemptCount, o => o.AttemptCount + 1)
                 .SetProperty(o => o.UpdatedAt, stamp), ct)
             .ConfigureAwait(false);
@@ -93,7 +93,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
             .ConfigureAwait(false);
         if (applyDecision is not null)
         {
-            applyDecision.ProviderOutcomeState = DNSSyncProviderOutcomeState.Running;
+            applyDecision.ProviderOutcomeState = DNSSyncProviderOutcomeState.Pending;
             applyDecision.ProviderOutcomeMessage = null;
             await db.SaveChangesAsync(ct).ConfigureAwait(false);
         }
@@ -162,7 +162,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
 
         // Retry rule: a failure goes back to Pending until this attempt is the fifth. With
         // MaxAttempts = 5, attempts 1 to 4 requeue and attempt 5 ends as Failed.
-        op.State = push.Ok ? DNSZoneApplyOpState.Completed
+        op.State = push.Ok ? DNSZoneApplyOpState.Done
             : attemptCountAfterClaim >= MaxAttempts ? DNSZoneApplyOpState.Failed
             : DNSZoneApplyOpState.Pending;
         op.UpdatedAt = DateTime.UtcNow;
@@ -180,7 +180,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
 
         if (applyDecision is not null)
         {
-            applyDecision.ProviderOutcomeState = push.Ok ? DNSSyncProviderOutcomeState.Applied : DNSSyncProviderOutcomeState.Failed;
+            applyDecision.ProviderOutcomeState = push.Ok ? DNSSyncProviderOutcomeState.Done : DNSSyncProviderOutcomeState.Failed;
             applyDecision.ProviderOutcomeMessage = push.Ok ? null : Truncate(err, 2048);
         }
 
@@ -219,7 +219,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
     {
         // Only primary and secondary servers are checked by zone transfer; every other provider
         // type counts as verified.
-        if (provider.ProviderType is not (DNSProviderType.SecondaryDNS or DNSProviderType.PrimaryDNS))
+        if (provider.ProviderType is not (DNSProviderType.Bind or DNSProviderType.Rfc2136))
             return true;
 
         // With no server address there is nothing to transfer from, so this also counts as
@@ -230,7 +230,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
         // Sync status goes to Syncing before the fetch, and every failure path below sets Error,
         // so the status never stays Syncing after a non-cancelled failure.
         await _DNSRecords
-            .SetExternalZoneSyncStatusAsync(zoneDNSName, providerId, DNSProviderSyncStatus.Syncing, null, ct)
+            .SetExternalZoneSyncStatusAsync(zoneDNSName, providerId, DNSProviderSyncStatus.Running, null, ct)
             .ConfigureAwait(false);
 
         try
@@ -246,7 +246,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
             if (!fetch.Ok)
             {
                 await _DNSRecords
-                    .SetExternalZoneSyncStatusAsync(zoneDNSName, providerId, DNSProviderSyncStatus.Error, DateTime.UtcNow, ct)
+                    .SetExternalZoneSyncStatusAsync(zoneDNSName, providerId, DNSProviderSyncStatus.Failed, DateTime.UtcNow, ct)
                     .ConfigureAwait(false);
                 _logger.LogWarning("Post-apply AXFR did not succeed for provider {ProviderId} on {Zone}: {Reason}",
                     providerId, zoneDNSName, fetch.FailureReason);
@@ -257,7 +257,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
             if (!upserted)
             {
                 await _DNSRecords
-                    .SetExternalZoneSyncStatusAsync(zoneDNSName, providerId, DNSProviderSyncStatus.Error, DateTime.UtcNow, ct)
+                    .SetExternalZoneSyncStatusAsync(zoneDNSName, providerId, DNSProviderSyncStatus.Failed, DateTime.UtcNow, ct)
                     .ConfigureAwait(false);
                 return false;
             }
@@ -273,7 +273,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
         {
             _logger.LogWarning(ex, "Post-apply AXFR ingest failed for provider {ProviderId} on {Zone}.", providerId, zoneDNSName);
             await _DNSRecords
-                .SetExternalZoneSyncStatusAsync(zoneDNSName, providerId, DNSProviderSyncStatus.Error, DateTime.UtcNow, ct)
+                .SetExternalZoneSyncStatusAsync(zoneDNSName, providerId, DNSProviderSyncStatus.Failed, DateTime.UtcNow, ct)
                 .ConfigureAwait(false);
             return false;
         }
@@ -288,7 +288,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
             .ConfigureAwait(false);
         // Only an InProgress rollout is finalised, so a rollout already closed by an earlier call
         // is not closed or published twice.
-        if (rollout is null || rollout.State != SyncApplyState.InProgress)
+        if (rollout is null || rollout.State != SyncApplyState.CommittedPendingRollout)
             return;
 
         List<DNSZoneApplyOpEntity> live = rollout.ZoneApplyOps.Where(o => !o.DeletedAt.HasValue).ToList();
@@ -296,19 +296,19 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
         if (live.Count == 0)
             return;
 
-        if (live.Any(o => o.State is DNSZoneApplyOpState.Pending or DNSZoneApplyOpState.Running))
+        if (live.Any(o => o.State is DNSZoneApplyOpState.Pending or DNSZoneApplyOpState.InFlight))
             return;
 
         DateTime stamp = DateTime.UtcNow;
-        bool anyOk = live.Any(o => o.State == DNSZoneApplyOpState.Completed);
+        bool anyOk = live.Any(o => o.State == DNSZoneApplyOpState.Done);
         bool anyFail = live.Any(o => o.State == DNSZoneApplyOpState.Failed);
         // Completed plus Failed gives CompletedPartial, only Failed gives Failed, and anything
         // else gives Completed. For example, 3 Completed and 1 Failed give CompletedPartial.
         rollout.State = anyFail && anyOk
-            ? SyncApplyState.CompletedPartial
+            ? SyncApplyState.CommittedRolloutPartial
             : anyFail
-                ? SyncApplyState.Failed
-                : SyncApplyState.Completed;
+                ? SyncApplyState.CommittedRolloutFailed
+                : SyncApplyState.CommittedRolloutComplete;
         // An existing CompletedAt is kept rather than overwritten.
         rollout.CompletedAt ??= stamp;
         await db.SaveChangesAsync(ct).ConfigureAwait(false);

@@ -79,7 +79,7 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
         // Desired state is catalogue rows minus zone-managed records, so those records never
         // produce ops.
         List<DNSRecordEntity> desired =
-            records.Where(r => r.Origin == DNSRecordOrigin.Catalogue
+            records.Where(r => r.Origin == DNSRecordOrigin.User
                               && !DNSZoneRecordClassifier.IsZoneManaged(r.Name, r.RecordType, domain.DNSName))
                       .ToList();
 
@@ -93,7 +93,7 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
         foreach (DNSProviderEntity provider in domain.Providers.OrderBy(p => p.Id))
         {
             List<DNSRecordEntity> observed = records
-                                              .Where(r => r.Origin == DNSRecordOrigin.ProviderObserved
+                                              .Where(r => r.Origin == DNSRecordOrigin.External
                                                           && r.IdDNSProvider == provider.Id
                                                           && !DNSZoneRecordClassifier.IsZoneManaged(r.Name, r.RecordType, domain.DNSName))
                                               .ToList();
@@ -103,8 +103,8 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
             // the RRset pass.
             bool observationStale =
                 provider.ExternalSyncStatus == DNSProviderSyncStatus.Failed
-                || provider.ExternalSyncStatus == DNSProviderSyncStatus.Unknown
-                || (provider.ExternalSyncStatus == DNSProviderSyncStatus.InSync
+                || provider.ExternalSyncStatus == DNSProviderSyncStatus.None
+                || (provider.ExternalSyncStatus == DNSProviderSyncStatus.Succeeded
                     && provider.LastSyncedAtUtc == null);
 
             (List<string> cnameNotes, HashSet<string> blockedNameKeys) =
@@ -442,9 +442,9 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
             // every zone are fetched and then filtered by name in memory.
             List<AlreLioTaskEntity> taskRows = await db.Tasks.AsNoTracking()
                                                         .Where(t => t.Status == AlreLioTaskStatus.Running
-                                                                    && (t.TaskType == DNSTaskTypes.DNSRecordCreate
-                                                                        || t.TaskType == DNSTaskTypes.DNSRecordUpdate
-                                                                        || t.TaskType == DNSTaskTypes.DNSRecordDelete))
+                                                                    && (t.TaskType == AlreLioTaskTypes.DNSRecordCreate
+                                                                        || t.TaskType == AlreLioTaskTypes.DNSRecordUpdate
+                                                                        || t.TaskType == AlreLioTaskTypes.DNSRecordDelete))
                                                         .OrderByDescending(t => t.CreatedAt)
                                                         .Take(500)
                                                         .ToListAsync(ct)
@@ -454,7 +454,7 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
             {
                 switch (t.TaskType)
                 {
-                    case DNSTaskTypes.DNSRecordCreate:
+                    case AlreLioTaskTypes.DNSRecordCreate:
                     {
                         // Creates mark both the add and the TTL update of the target row as
                         // pending, since either op could be proposed for that value while the task
@@ -487,7 +487,7 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                         break;
                     }
 
-                    case DNSTaskTypes.DNSRecordDelete:
+                    case AlreLioTaskTypes.DNSRecordDelete:
                     {
                         var dto = JsonSerializer.Deserialize(t.PayloadJson, DNSJsonContext.Default.DNSRecordDeletePayloadDto);
 
@@ -512,7 +512,7 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
 
                         break;
                     }
-                    case DNSTaskTypes.DNSRecordUpdate:
+                    case AlreLioTaskTypes.DNSRecordUpdate:
                     {
                         // The update payload is read loosely: only a GUID "id" property is used,
                         // and a blank payload parses as an empty object, which adds no selector.

@@ -177,7 +177,7 @@ public sealed class DNSZoneSyncApplyWorkflow : IDNSZoneSyncApplyWorkflow
                     RrsetType = step.Op.RrsetType,
                     ValueContent = step.Op.Content,
                     Choice = step.Choice,
-                    ProviderOutcomeState = DNSSyncProviderOutcomeState.PendingProviderReconciliation,
+                    ProviderOutcomeState = DNSSyncProviderOutcomeState.Pending,
                     AppliedDbChange = DNSSyncAppliedDbChange.None
                 };
 
@@ -227,7 +227,7 @@ public sealed class DNSZoneSyncApplyWorkflow : IDNSZoneSyncApplyWorkflow
             // Succeeded is only used when no provider operation was queued, so nothing is left to
             // reconcile. Committed means outbox ops are still pending and something else brings
             // the apply to its final state.
-            ticket.State = providerOps > 0 ? SyncApplyState.Committed : SyncApplyState.Succeeded;
+            ticket.State = providerOps > 0 ? SyncApplyState.CommittedPendingRollout : SyncApplyState.CommittedNoRollout;
             ticket.ApplyCommittedAt = now;
             var committedApplyState = ticket.State;
 
@@ -253,9 +253,9 @@ public sealed class DNSZoneSyncApplyWorkflow : IDNSZoneSyncApplyWorkflow
                     ticket.IdLinkedAlreLioTask);
                 // When provider ops are pending, the tracking task stays Running. Only its payload
                 // is updated to the committed counts.
-                if (committedApplyState == SyncApplyState.Succeeded)
+                if (committedApplyState == SyncApplyState.CommittedNoRollout)
                 {
-                    trackTask.Status = AlreLioTaskStatus.Committed;
+                    trackTask.Status = AlreLioTaskStatus.Completed;
                     trackTask.CompletedAt = now;
                     trackTask.ErrorMessage = null;
                 }
@@ -275,7 +275,7 @@ public sealed class DNSZoneSyncApplyWorkflow : IDNSZoneSyncApplyWorkflow
             // which tries to roll back a transaction that has already committed.
             await _syncAudit.PublishCommitSucceededAsync(applyId, ct).ConfigureAwait(false);
 
-            if (committedApplyState == SyncApplyState.Succeeded)
+            if (committedApplyState == SyncApplyState.CommittedNoRollout)
                 await _linkedTasks.FinalizeLinkedTaskForTerminalApplyAsync(applyId, ct).ConfigureAwait(false);
         }
         catch
@@ -453,9 +453,9 @@ public sealed class DNSZoneSyncApplyWorkflow : IDNSZoneSyncApplyWorkflow
     {
         var opType = step.Op.Kind switch
         {
-            "AddOnProvider" => DNSZoneApplyOpType.AddValueOnProvider,
-            "DeleteOnProvider" => DNSZoneApplyOpType.DeleteValueOnProvider,
-            "UpdateTtlOnProvider" => DNSZoneApplyOpType.UpdateRecordTtlOnProvider,
+            "AddOnProvider" => DNSZoneApplyOpType.Add,
+            "DeleteOnProvider" => DNSZoneApplyOpType.Remove,
+            "UpdateTtlOnProvider" => DNSZoneApplyOpType.UpdateTtl,
             _ => throw new InvalidOperationException($"Unknown op kind \"{step.Op.Kind}\".")
         };
 

@@ -82,7 +82,7 @@ namespace AlreLio.Data.Persistence.Dns
                            ?? throw new InvalidOperationException($"DNS provider \"{providerId}\" was not found.");
 
             if (provider.ProviderType == DNSProviderType.Bind ||
-                provider.ProviderType == DNSProviderType.Powerdns)
+                provider.ProviderType == DNSProviderType.PowerDns)
             {
                 // Decrypted only for Bind and PowerDNS providers. A null secret is passed through
                 // as a null credential, and the verifier decides whether that is acceptable.
@@ -222,7 +222,7 @@ namespace AlreLio.Data.Persistence.Dns
             var mirrored = await db.DNSRecords
                                    .Where(r => r.IdDNSDomain == domain.Id
                                             && r.IdDNSProvider == providerId
-                                            && r.Origin == DNSRecordOrigin.ProviderImported
+                                            && r.Origin == DNSRecordOrigin.External
                                             && r.DeletedAt == null)
                                    .ToListAsync(ct)
                                    .ConfigureAwait(false);

@@ -46,22 +46,19 @@ public sealed class LinkedDNSRecordTaskCompletionService : ILinkedDNSRecordTaskC
 
         switch (apply.State)
         {
-            case SyncApplyState.Completed:
-            case SyncApplyState.CompletedWithWarnings:
+            case SyncApplyState.CommittedNoRollout:
+            case SyncApplyState.CommittedRolloutComplete:
                 row.Status = AlreLioTaskStatus.Completed;
                 row.CompletedAt = DateTime.UtcNow;
                 row.ErrorMessage = null;
                 break;
-            // Both rollback outcomes count as failures even when the rollback itself succeeded,
-            // because the requested change was not applied.
-            case SyncApplyState.CompletedWithErrors:
-            case SyncApplyState.RollbackSucceeded:
-            case SyncApplyState.RollbackPartial:
+            case SyncApplyState.CommittedRolloutPartial:
+            case SyncApplyState.CommittedRolloutFailed:
                 row.Status = AlreLioTaskStatus.Failed;
                 row.CompletedAt = DateTime.UtcNow;
                 // Partial completion gets a fixed message; other failures use the apply's reason
                 // capped at 4096 characters, with a generic text when it is null.
-                row.ErrorMessage = apply.State == SyncApplyState.CompletedWithErrors
+                row.ErrorMessage = apply.State == SyncApplyState.CommittedRolloutPartial
                     ? "DNS sync rollout completed only partially (some provider operations did not succeed)."
                     : Truncate(apply.FailureReason ?? "DNS sync apply did not complete successfully.", 4096);
                 break;

@@ -161,7 +161,7 @@ public sealed class SyncApplyAuditPublisher : DNS.Sync.ISyncApplyAuditPublisher
                 {
                     // Only the Completed state counts as success; any other state, including one
                     // not yet terminal, is recorded as a rollout failure.
-                    var ok = a.State == Shared.Configuration.SyncApplyState.Completed;
+                    var ok = a.State == Shared.Configuration.SyncApplyState.CommittedRolloutComplete;
                     var principal = new Api.Auth.ManagementPrincipal(a.RequestedByUserId, "", false);
                     var summary = AuditSummarySanitizer.SerializeSummary(new SyncApplyRolloutSummary
                     (

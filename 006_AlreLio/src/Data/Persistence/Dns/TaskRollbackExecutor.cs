@@ -83,7 +83,7 @@ internal sealed class TaskRollbackExecutor(
                 // Any origin other than "user", case-insensitive, is restored as System.
                 var origin = snapshot.Origin.Equals("user", StringComparison.OrdinalIgnoreCase)
                     ? DNSRecordOrigin.User
-                    : DNSRecordOrigin.System;
+                    : DNSRecordOrigin.External;
                 // Writes every field of the snapshot back onto the record, so the update is
                 // reverted as a whole rather than field by field.
                 await DNSRecords.ApplyRecordStateAsync(

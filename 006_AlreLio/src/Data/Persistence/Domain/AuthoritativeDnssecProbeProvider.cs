@@ -72,7 +72,7 @@ public sealed class AuthoritativeDnssecProbeProvider : IDomainDnssecLookup
             ClassifyPublication(hasDnskey, hasDs),
             HasDnskey: hasDnskey,
             HasDs: hasDs,
-            CheckedVia: "authoritative_dns");
+            LookupSourceKind: "authoritative_dns");
     }
 
     /// <summary>
@@ -129,7 +129,7 @@ public sealed class AuthoritativeDnssecProbeProvider : IDomainDnssecLookup
         DnsMessage? response = await client.ResolveAsync(
             name,
             RecordType.Ns,
-            RecordClass.Inet,
+            RecordClass.INet,
             options,
             ct).ConfigureAwait(false);
 
@@ -190,8 +190,8 @@ public sealed class AuthoritativeDnssecProbeProvider : IDomainDnssecLookup
             {
                 DnsMessage? response = await client.ResolveAsync(
                     name,
-                    RecordType.Dnskey,
-                    RecordClass.Inet,
+                    RecordType.DnsKey,
+                    RecordClass.INet,
                     options,
                     ct).ConfigureAwait(false);
 
@@ -276,7 +276,7 @@ public sealed class AuthoritativeDnssecProbeProvider : IDomainDnssecLookup
                 DnsMessage? response = await client.ResolveAsync(
                     name,
                     RecordType.Ds,
-                    RecordClass.Inet,
+                    RecordClass.INet,
                     options,
                     ct).ConfigureAwait(false);
 
@@ -319,7 +319,7 @@ public sealed class AuthoritativeDnssecProbeProvider : IDomainDnssecLookup
 
         try
         {
-            IPAddress[] addresses = await Dns.GetHostAddressesAsync(hostOrIp, ct).ConfigureAwait(false);
+            IPAddress[] addresses = await System.Net.Dns.GetHostAddressesAsync(hostOrIp, ct).ConfigureAwait(false);
             // Only IPv4 or IPv6 addresses are taken, and only the first one, so hosts with several
             // addresses get just one of them queried.
             return addresses.FirstOrDefault(a =>
