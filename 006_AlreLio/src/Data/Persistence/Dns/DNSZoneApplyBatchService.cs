@@ -65,7 +65,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
     {
         DateTime stamp = DateTime.UtcNow;
         await using AlreLioDbContext db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
-        // Claim by conditional update: only a row still Pending and not deleted flips to Running,
+        // Claim by conditional update: only a row still Pending and not deleted flips to InFlight,
         // so when two workers race for the same op, one sees 1 and the other 0. AttemptCount is
         // bumped here, before the push, so an attempt counts even if the process dies mid-push.
         int claimed = await db.DNSZoneApplyOps
@@ -227,8 +227,8 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
         if (string.IsNullOrWhiteSpace(provider.ServerAddress))
             return true;
 
-        // Sync status goes to Syncing before the fetch, and every failure path below sets Error,
-        // so the status never stays Syncing after a non-cancelled failure.
+        // Sync status goes to Running before the fetch, and every failure path below sets Failed,
+        // so the status never stays Running after a non-cancelled failure.
         await _DNSRecords
             .SetExternalZoneSyncStatusAsync(zoneDNSName, providerId, DNSProviderSyncStatus.Running, null, ct)
             .ConfigureAwait(false);
@@ -266,7 +266,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
         }
         catch (OperationCanceledException)
         {
-            // Cancellation is rethrown without resetting the status, so it can stay at Syncing.
+            // Cancellation is rethrown without resetting the status, so it can stay at Running.
             throw;
         }
         catch (Exception ex)
@@ -286,7 +286,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
             .Include(a => a.ZoneApplyOps)
             .FirstOrDefaultAsync(a => a.Id == applyId, ct)
             .ConfigureAwait(false);
-        // Only an InProgress rollout is finalised, so a rollout already closed by an earlier call
+        // Only a rollout still pending its rollout is finalised, so a rollout already closed by an earlier call
         // is not closed or published twice.
         if (rollout is null || rollout.State != SyncApplyState.CommittedPendingRollout)
             return;
@@ -302,8 +302,9 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
         DateTime stamp = DateTime.UtcNow;
         bool anyOk = live.Any(o => o.State == DNSZoneApplyOpState.Done);
         bool anyFail = live.Any(o => o.State == DNSZoneApplyOpState.Failed);
-        // Completed plus Failed gives CompletedPartial, only Failed gives Failed, and anything
-        // else gives Completed. For example, 3 Completed and 1 Failed give CompletedPartial.
+        // Done plus Failed gives CommittedRolloutPartial, only Failed gives CommittedRolloutFailed,
+        // and anything else gives CommittedRolloutComplete. For example, 3 Done and 1 Failed give
+        // CommittedRolloutPartial.
         rollout.State = anyFail && anyOk
             ? SyncApplyState.CommittedRolloutPartial
             : anyFail

@@ -224,15 +224,15 @@ public sealed class DNSZoneSyncApplyWorkflow : IDNSZoneSyncApplyWorkflow
 
             ticket.DecisionCountApplied = applied;
             ticket.ProviderOpCount = providerOps;
-            // Succeeded is only used when no provider operation was queued, so nothing is left to
-            // reconcile. Committed means outbox ops are still pending and something else brings
+            // CommittedNoRollout is only used when no provider operation was queued, so nothing is left to
+            // reconcile. CommittedPendingRollout means outbox ops are still pending and something else brings
             // the apply to its final state.
             ticket.State = providerOps > 0 ? SyncApplyState.CommittedPendingRollout : SyncApplyState.CommittedNoRollout;
             ticket.ApplyCommittedAt = now;
             var committedApplyState = ticket.State;
 
             // The linked task is set back to Running with its error cleared. It is finished only
-            // after commit, and only when the apply reached Succeeded.
+            // after commit, and only when the apply reached CommittedNoRollout.
             if (ticket.IdLinkedAlreLioTask is { } linkTaskId)
             {
                 var linkTask = await db.Tasks.FirstAsync(t => t.Id == linkTaskId, ct).ConfigureAwait(false);

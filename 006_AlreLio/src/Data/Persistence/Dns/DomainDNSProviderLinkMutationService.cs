@@ -82,9 +82,9 @@ namespace AlreLio.Data.Persistence.Dns
                            ?? throw new InvalidOperationException($"DNS provider \"{providerId}\" was not found.");
 
             if (provider.ProviderType == DNSProviderType.Bind ||
-                provider.ProviderType == DNSProviderType.PowerDns)
+                provider.ProviderType == DNSProviderType.Rfc2136)
             {
-                // Decrypted only for Bind and PowerDNS providers. A null secret is passed through
+                // Decrypted only for Bind and Rfc2136 providers. A null secret is passed through
                 // as a null credential, and the verifier decides whether that is acceptable.
                 var plainCredential = provider.CredentialSecret is null
                     ? null
