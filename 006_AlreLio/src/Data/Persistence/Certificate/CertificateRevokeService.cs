@@ -118,7 +118,7 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
 
         // Tries to run a queued revoke right away. Any failure here is only logged, because the
-        // task and the RevocationPending status are already saved and a later worker pass can
+        // task and the PendingRevocation status are already saved and a later worker pass can
         // still execute it.
         try
         {
@@ -131,7 +131,7 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
 
         // Reads the status again, untracked, because the follow-up used its own context and may
         // already have moved the certificate to Revoked. The tracked entity in this context would
-        // still show RevocationPending.
+        // still show PendingRevocation.
         var statusKind = await db.Certificates
             .AsNoTracking()
             .Where(c => c.Id == certificateId)
@@ -224,7 +224,7 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
             return;
         }
 
-        // Only a certificate still in RevocationPending is sent to the CA. Any other status means
+        // Only a certificate still in PendingRevocation is sent to the CA. Any other status means
         // the workflow was changed while the task was queued.
         if (certificate.OperationalStatusKind != CertificateOperationalStatusKind.PendingRevocation)
         {
@@ -251,7 +251,7 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
         }
 
         // The revocation has already succeeded at the CA at this point. If recording it fails, the
-        // task is marked Failed while the certificate is left in RevocationPending.
+        // task is marked Failed while the certificate is left in PendingRevocation.
         try
         {
             await caRevocation.RecordConfirmedRevocationAtCaAsync(
