@@ -64,16 +64,17 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
         {
             case CertificateOperationalStatusKind.Revoked:
                 throw new InvalidOperationException("Certificate is already revoked.");
-            case CertificateOperationalStatusKind.RevocationPending:
+            case CertificateOperationalStatusKind.PendingRevocation:
                 throw new InvalidOperationException("Certificate revocation is already pending.");
             case CertificateOperationalStatusKind.ReKeyPending:
-            case CertificateOperationalStatusKind.ReKeyAuthorizationExpired:
+            case CertificateOperationalStatusKind.RekeyFailed:
                 throw new InvalidOperationException("Certificate is in a re-key workflow. Complete or cancel re-key before revoking at the CA.");
         }
 
         // Catches an open revoke task even when the certificate status does not show it, so at
         // most one open revoke task exists per certificate.
-        if (await db.HasOpenTaskAsync<CertificateRevokeTaskPayload>(
+        if (await AlreLioOpenTaskLookup.HasOpenTaskAsync<CertificateRevokeTaskPayload>(
+                db,
                 "certificate.revoke",
                 openPayload => openPayload.CertificateId == certificateId,
                 CertificateRevokeTaskPayload.Deserialize,
@@ -111,13 +112,13 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
 
         // The status change and the new task are saved in the same SaveChanges, so neither is
         // stored without the other.
-        certificate.OperationalStatusKind = CertificateOperationalStatusKind.RevocationPending;
+        certificate.OperationalStatusKind = CertificateOperationalStatusKind.PendingRevocation;
         certificate.PendingRevocationReason = revocationReasonLabel;
 
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
 
         // Tries to run a queued revoke right away. Any failure here is only logged, because the
-        // task and the RevocationPending status are already saved and a later worker pass can
+        // task and the PendingRevocation status are already saved and a later worker pass can
         // still execute it.
         try
         {
@@ -130,7 +131,7 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
 
         // Reads the status again, untracked, because the follow-up used its own context and may
         // already have moved the certificate to Revoked. The tracked entity in this context would
-        // still show RevocationPending.
+        // still show PendingRevocation.
         var statusKind = await db.Certificates
             .AsNoTracking()
             .Where(c => c.Id == certificateId)
@@ -223,9 +224,9 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
             return;
         }
 
-        // Only a certificate still in RevocationPending is sent to the CA. Any other status means
+        // Only a certificate still in PendingRevocation is sent to the CA. Any other status means
         // the workflow was changed while the task was queued.
-        if (certificate.OperationalStatusKind != CertificateOperationalStatusKind.RevocationPending)
+        if (certificate.OperationalStatusKind != CertificateOperationalStatusKind.PendingRevocation)
         {
             await FailTaskAsync(db, task, "Certificate is not awaiting revocation at the certificate authority.", ct).ConfigureAwait(false);
             return;
@@ -250,7 +251,7 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
         }
 
         // The revocation has already succeeded at the CA at this point. If recording it fails, the
-        // task is marked Failed while the certificate is left in RevocationPending.
+        // task is marked Failed while the certificate is left in PendingRevocation.
         try
         {
             await caRevocation.RecordConfirmedRevocationAtCaAsync(
