@@ -323,6 +323,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
                         null,
                         null,
                         now,
+                        popRttTraceContext: null,
                         cancellationToken: cancellationToken)
                     .ConfigureAwait(false))
                 {
@@ -371,6 +372,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
                     null,
                     null,
                     now,
+                    popRttTraceContext: null,
                     cancellationToken: cancellationToken)
                 .ConfigureAwait(false))
             {
