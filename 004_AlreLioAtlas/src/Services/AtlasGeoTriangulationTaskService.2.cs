@@ -677,7 +677,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         // where its coordinates came from). Rows are tracked and changed in memory; UpdatedAtUtc
         // is left untouched.
         await db.AtlasTracerouteHopGeos
-            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Seed &&
+            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending &&
                 x.Latitude != null)
             .ForEachAsync(
                 row =>
