@@ -673,7 +673,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
     {
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var promoted = 0;
-        // Only Seed rows that already have a latitude are promoted (the hop row keeps no record of
+        // Only pending rows that already have a latitude are promoted (the hop row keeps no record of
         // where its coordinates came from). Rows are tracked and changed in memory; UpdatedAtUtc
         // is left untouched.
         await db.AtlasTracerouteHopGeos
