@@ -82,7 +82,7 @@ public async Task<int> RunScheduledAuditAsync(CancellationToken cancellationToke
         // declared coordinate keeps the POP out, so self-heal never overwrites an
         // operator-declared location.
         var popIds = await db.AtlasPops.AsNoTracking()
-            .Where(x => x.PopConfidenceKind != AtlasPopConfidenceKind.Declared)
+            .Where(x => x.PopConfidenceKind != AtlasPopConfidenceKind.Manual)
             .Where(x => x.DeclaredLatitude == null && x.DeclaredLongitude == null)
             .Where(x => x.EstimatedLatitude != null && x.EstimatedLongitude != null)
             .Where(x => x.GeoTriangulatedAtUtc != null)

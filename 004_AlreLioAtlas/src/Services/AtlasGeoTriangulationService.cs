@@ -151,7 +151,7 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
         var estimatedLon = estimate.Longitude;
         // Captured before PopConfidenceKind is overwritten at the assignment below, which would
         // otherwise always make this false.
-        var preserveCountryFromPop = pop.PopConfidenceKind == AtlasPopConfidenceKind.AutomaticCountryAreaConfidence;
+        var preserveCountryFromPop = pop.PopConfidenceKind == AtlasPopConfidenceKind.Unknown;
         // Blending requires the stored country to match the inferred one (case-insensitive); a
         // country change takes the fresh estimate unblended. With skipPriorBlend the new position
         // replaces the prior outright.
@@ -212,7 +212,7 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
         pop.EstimatedLatitude = estimatedLat;
         pop.EstimatedLongitude = estimatedLon;
         pop.GeoRadiusKm = estimate.GeoRadiusKm;
-        pop.PopConfidenceKind = AtlasPopConfidenceKind.AutomaticGeolocationConfidence;
+        pop.PopConfidenceKind = AtlasPopConfidenceKind.High;
         // A POP with country-area confidence keeps its country and takes the inferred one only
         // when its own is blank or whitespace.
         if (!preserveCountryFromPop)
@@ -278,7 +278,7 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
 
         // Only a country-area POP passes its country to the estimator; otherwise no country
         // constraint applies.
-        var declaredCountry = pop.PopConfidenceKind == AtlasPopConfidenceKind.AutomaticCountryAreaConfidence
+        var declaredCountry = pop.PopConfidenceKind == AtlasPopConfidenceKind.Unknown
             ? pop.CountryCode
             : null;
 

@@ -458,7 +458,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         // included.
         var orphanStarted = await db.Tasks
             .Where(x => x.TaskType == "atlas.geo.triangulate" &&
-                (x.Status == AlreLioTaskStatus.InProgress ||
+                (x.Status == AlreLioTaskStatus.Running ||
                     x.Status == AlreLioTaskStatus.Pending) &&
                 x.FinishedAt == null &&
                 (x.LastHeartbeat == null || x.LastHeartbeat < recoveryCutoff) &&

@@ -606,7 +606,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
             .ConfigureAwait(false);
 
          AtlasPopGeoCoordinates.ClearTriangulationEstimate(pop);
-         pop.PopConfidenceKind = AtlasPopConfidenceKind.Tentative;
+         pop.PopConfidenceKind = AtlasPopConfidenceKind.Candidate;
          pop.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.Pending;
 
          await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);

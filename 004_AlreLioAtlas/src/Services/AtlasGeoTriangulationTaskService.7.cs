@@ -98,7 +98,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         {
             Id = taskId,
             TaskType = "atlas.geo.triangulate",
-            Status = AlreLioTaskStatus.Queued,
+            Status = AlreLioTaskStatus.Pending,
             RequestedBy = requestedBy.Trim(),
             PayloadJson = payload.ToJson(),
             CreatedAt = now,

@@ -205,7 +205,7 @@ public static class AtlasHopGeoPathContextHelper
             AtlasPathTraceResponse? forward = await tracerouteStore.FindLatestTraceAsync(
                     sourceId,
                     targetId,
-                    AtlasPathDirectionKind.AgentToReferenceTarget,
+                    AtlasPathDirectionKind.Outbound,
                     maxAge,
                     cancellationToken)
                 .ConfigureAwait(false);
@@ -219,7 +219,7 @@ public static class AtlasHopGeoPathContextHelper
             AtlasPathTraceResponse? reverse = await tracerouteStore.FindLatestTraceAsync(
                     targetId,
                     sourceId,
-                    AtlasPathDirectionKind.ReferenceTargetToAgent,
+                    AtlasPathDirectionKind.Return,
                     maxAge,
                     cancellationToken)
                 .ConfigureAwait(false);

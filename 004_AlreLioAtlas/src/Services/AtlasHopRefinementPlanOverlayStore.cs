@@ -64,7 +64,7 @@ public sealed class AtlasHopRefinementPlanOverlayStore
             {
                 TestKey = AtlasRttTriangulationAdapters.BuildHopRefinementTestKey(hop),
                 ProtocolKind = AtlasProtocolKind.Tcp,
-                IpVersionKind = AtlasIpVersionKind.V4,
+                IpVersionKind = AtlasIpVersionKind.Ipv4,
                 TargetHost = hop,
                 IntervalSeconds = 60,
                 SectionKind = "hop_refinement",

@@ -35,14 +35,14 @@ public sealed class AtlasIncidentCorrelator : IAtlasIncidentCorrelator
             var existing = await db.AtlasIncidents.FirstOrDefaultAsync(x => x.IdAtlasPop == pop.Id && x.StatusKind == "open", cancellationToken).ConfigureAwait(false);
             // Confidence is fixed at 0.7, which the clamp keeps, so severity is 3 for every
             // incident this opens.
-            var confidence = _confidenceScorer.Score(AtlasIncidentClassificationKind.GlobalPoPLoss, 0.7);
-            var severity = _severityCalculator.Calculate(AtlasIncidentClassificationKind.GlobalPoPLoss, confidence);
+            var confidence = _confidenceScorer.Score(AtlasIncidentClassificationKind.PopDegraded, 0.7);
+            var severity = _severityCalculator.Calculate(AtlasIncidentClassificationKind.PopDegraded, confidence);
             if (existing is null)
             {
                 var incident = new AtlasIncidentEntity
                 {
                     Id = Guid.NewGuid(),
-                    ClassificationKind = AtlasIncidentClassificationKind.GlobalPoPLoss,
+                    ClassificationKind = AtlasIncidentClassificationKind.PopDegraded,
                     StatusKind = "open",
                     Confidence = confidence,
                     Severity = severity,

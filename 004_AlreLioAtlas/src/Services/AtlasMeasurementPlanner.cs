@@ -142,7 +142,7 @@ public sealed class AtlasMeasurementPlanner(
         {
             TestKey = $"{PathTraceTestKeyPrefix}{peerAgentId:N}:{direction.ToString().ToLowerInvariant()}",
             ProtocolKind = AtlasProtocolKind.Traceroute,
-            IpVersionKind = AtlasIpVersionKind.V4,
+            IpVersionKind = AtlasIpVersionKind.Ipv4,
             TargetHost = peerIpv4,
             SectionKind = AtlasMeasurementPlanSectionKinds.PathTrace,
             PathRoundId = pathRoundId,
@@ -214,8 +214,8 @@ public sealed class AtlasMeasurementPlanner(
             .Select(x => new AtlasMeasurementPlanEntry
             {
                 TestKey = $"{MeshTestKeyPrefix}{x.IdAgent:N}",
-                ProtocolKind = AtlasProtocolKind.Ping,
-                IpVersionKind = AtlasIpVersionKind.V4,
+                ProtocolKind = AtlasProtocolKind.Icmp,
+                IpVersionKind = AtlasIpVersionKind.Ipv4,
                 TargetHost = x.Ip!,
                 SectionKind = "mesh"
             })
@@ -241,8 +241,8 @@ public sealed class AtlasMeasurementPlanner(
             .Select(x => new AtlasMeasurementPlanEntry
             {
                 TestKey = $"{TriangulationTestKeyPrefix}{x.Id:N}",
-                ProtocolKind = AtlasProtocolKind.Ping,
-                IpVersionKind = AtlasIpVersionKind.V4,
+                ProtocolKind = AtlasProtocolKind.Icmp,
+                IpVersionKind = AtlasIpVersionKind.Ipv4,
                 TargetHost = x.Ipv4!,
                 SectionKind = "triangulation",
                 TriangulationCountryCode = x.CountryCode

@@ -381,12 +381,12 @@ public sealed class AtlasMeshPathTraceTaskService : IAtlasMeshPathTraceTaskServi
         string fromIp, string toIp, CancellationToken cancellationToken)
     {
         // Each agent's entry names the other agent as its peer. The source agent gets Outbound
-        // toward the target's address, and the target gets Inbound from the source's address. Both
+        // toward the target's address, and the target gets Return from the source's address. Both
         // share the same round id.
         var fromEntry = AtlasMeasurementPlanner.BuildPathTraceEntry(toAgentId, toIp,
             AtlasPathDirectionKind.Outbound, pathRoundId);
         var toEntry = AtlasMeasurementPlanner.BuildPathTraceEntry(fromAgentId, fromIp,
-            AtlasPathDirectionKind.Inbound, pathRoundId);
+            AtlasPathDirectionKind.Return, pathRoundId);
 
         await MergePathTraceIntoAgentPlanAsync(fromAgentId, fromEntry, cancellationToken).ConfigureAwait(false);
         await MergePathTraceIntoAgentPlanAsync(toAgentId, toEntry, cancellationToken).ConfigureAwait(false);

@@ -14,12 +14,12 @@ internal static class AtlasPathTraceCanonicalDirection
         // fixed total order keeps both ends agreeing on the leg direction.
         return sourcePopId.CompareTo(targetPopId) < 0
             ? AtlasPathDirectionKind.Outbound
-            : AtlasPathDirectionKind.Inbound;
+            : AtlasPathDirectionKind.Return;
     }
 
     /// <summary>
     /// The request needs reorienting only when from sorts after to; equal ids never swap, and
-    /// ForLeg labels that leg Inbound.
+    /// ForLeg labels that leg Return.
     /// </summary>
     public static bool ShouldOrientLegsForPopRequest(Guid fromPopId, Guid toPopId) =>
         fromPopId.CompareTo(toPopId) > 0;

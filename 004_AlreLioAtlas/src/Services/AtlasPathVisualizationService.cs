@@ -581,14 +581,14 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
     }
 
     /// <summary>
-    /// Order: Primary, then Secondary, then any other role; ties go to the earliest created. Index
+    /// Order: PopSentinel, then SubnetSentinel, then any other role; ties go to the earliest created. Index
     /// 0 is the fallback representative everywhere.
     /// </summary>
     private static IReadOnlyList<Guid> OrderPopAgentProfiles(
         IEnumerable<AtlasAgentMeshProfileEntity> profiles) =>
         profiles
-            .OrderBy(x => x.RoleKind == AtlasMeshRoleKind.Primary ? 0 :
-                x.RoleKind == AtlasMeshRoleKind.Secondary ? 1 : 2)
+            .OrderBy(x => x.RoleKind == AtlasMeshRoleKind.PopSentinel ? 0 :
+                x.RoleKind == AtlasMeshRoleKind.SubnetSentinel ? 1 : 2)
             .ThenBy(x => x.CreatedAtUtc)
             .Select(x => x.IdAgent)
             .ToList();

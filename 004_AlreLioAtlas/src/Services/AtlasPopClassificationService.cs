@@ -123,7 +123,7 @@ public sealed class AtlasPopClassificationService : IAtlasPopClassificationServi
             // Declared coordinates alone decide confidence, so clearing them downgrades a location
             // back to candidate.
             pop.PopConfidenceKind = AtlasPopGeoCoordinates.HasDeclaredCoordinates(pop)
-                ? AtlasPopConfidenceKind.Declared
+                ? AtlasPopConfidenceKind.Manual
                 : AtlasPopConfidenceKind.Candidate;
 
             // Only a location without declared coordinates that was never triangulated is put back

@@ -125,7 +125,7 @@ public static partial class AtlasPopGeoCoordinates
         pop.GeoTriangulatedAtUtc = null;
         // A CityHint country code is cleared together with the estimate. Other confidence kinds
         // keep theirs.
-        if (pop.PopConfidenceKind == AtlasPopConfidenceKind.CityHint)
+        if (pop.PopConfidenceKind == AtlasPopConfidenceKind.High)
         {
             pop.CountryCode = null;
         }

@@ -126,7 +126,7 @@ public sealed class AtlasPopPairHopGeoResetService : IAtlasPopPairHopGeoResetSer
 
         // The claim is saved before any work starts, so a second poll no longer sees this task as
         // Pending. A crash after this point leaves the task in Processing.
-        task.Status = AlreLioTaskStatus.Processing;
+        task.Status = AlreLioTaskStatus.Running;
         task.StartedAt = utcNow;
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
@@ -392,10 +392,10 @@ public sealed class AtlasPopPairHopGeoResetService : IAtlasPopPairHopGeoResetSer
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        // Ordering ranks Anchor, then Probe, then every other role, with ties broken by creation
+        // Ordering ranks PopSentinel, then SubnetSentinel, then every other role, with ties broken by creation
         // time, so the fallback pick in ResolvePopAgentsAsync is deterministic.
         return profiles
-            .OrderBy(x => x.RoleKind == AtlasMeshRoleKind.Anchor ? 0 : x.RoleKind == AtlasMeshRoleKind.Probe ? 1 : 2)
+            .OrderBy(x => x.RoleKind == AtlasMeshRoleKind.PopSentinel ? 0 : x.RoleKind == AtlasMeshRoleKind.SubnetSentinel ? 1 : 2)
             .ThenBy(x => x.CreatedAtUtc)
             .Select(x => x.IdAgent)
             .ToList();
@@ -416,7 +416,7 @@ public sealed class AtlasPopPairHopGeoResetService : IAtlasPopPairHopGeoResetSer
         // queue, not with this POP pair.
         List<AlreLioTaskEntity> openTasks = await db.Tasks
             .Where(t => t.TaskType == "atlas.geo.triangulate"
-                && (t.Status == AlreLioTaskStatus.Pending || t.Status == AlreLioTaskStatus.Processing))
+                && (t.Status == AlreLioTaskStatus.Pending || t.Status == AlreLioTaskStatus.Running))
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
 

@@ -187,7 +187,7 @@ public sealed class AtlasPopPathTraceDiagnosticsService : IAtlasPopPathTraceDiag
         var tasks = await db.Tasks
             .AsNoTracking()
             .Where(t => t.TaskType == "atlas.mesh.path_trace"
-                     && (t.Status == AlreLioTaskStatus.Queued
+                     && (t.Status == AlreLioTaskStatus.Pending
                          || t.Status == AlreLioTaskStatus.Running
                          || t.Status == AlreLioTaskStatus.Failed))
             .OrderByDescending(t => t.CreatedAt)
@@ -216,7 +216,7 @@ public sealed class AtlasPopPathTraceDiagnosticsService : IAtlasPopPathTraceDiag
                 continue;
             }
 
-            if (task.Status is AlreLioTaskStatus.Queued or AlreLioTaskStatus.Running)
+            if (task.Status is AlreLioTaskStatus.Pending or AlreLioTaskStatus.Running)
             {
                 return "A mesh path trace task for this POP pair is still queued or running.";
             }

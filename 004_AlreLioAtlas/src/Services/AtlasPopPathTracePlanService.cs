@@ -121,8 +121,8 @@ public sealed class AtlasPopPathTracePlanService : IAtlasPopPathTracePlanService
     {
         var pathRoundId = planPathRoundId ?? Guid.NewGuid();
         // Sorting by POP id fixes the source/target indexes, so the direction of a pair is stable
-        // between runs. For POPs A < B, agents at A trace B as Forward and agents at B trace A as
-        // Reverse.
+        // between runs. For POPs A < B, agents at A trace B as Outbound and agents at B trace A as
+        // Return.
         var orderedReps = reps.OrderBy(rep => rep.PopId).ToList();
         var desiredByAgent = new Dictionary<Guid, List<AtlasMeasurementPlanEntry>>();
 
@@ -151,8 +151,8 @@ public sealed class AtlasPopPathTracePlanService : IAtlasPopPathTracePlanService
 
                 var target = orderedReps[targetIndex];
                 var direction = sourceIndex < targetIndex
-                    ? AtlasPathDirectionKind.Forward
-                    : AtlasPathDirectionKind.Reverse;
+                    ? AtlasPathDirectionKind.Outbound
+                    : AtlasPathDirectionKind.Return;
 
                 // Every agent at the source POP traces the same target representative, not only
                 // the source POP's own representative.
@@ -239,8 +239,8 @@ public sealed class AtlasPopPathTracePlanService : IAtlasPopPathTracePlanService
         {
             foreach (var profile in profiles
                          .Where(x => x.IdAtlasPop == popId)
-                         .OrderBy(x => x.RoleKind == AtlasMeshRoleKind.Excluded ? 0
-                             : x.RoleKind == AtlasMeshRoleKind.Representative ? 1
+                         .OrderBy(x => x.RoleKind == AtlasMeshRoleKind.PopSentinel ? 0
+                             : x.RoleKind == AtlasMeshRoleKind.SubnetSentinel ? 1
                              : 2)
                          .ThenBy(x => x.CreatedAtUtc))
             {
@@ -283,8 +283,8 @@ public sealed class AtlasPopPathTracePlanService : IAtlasPopPathTracePlanService
 
         // This uses the same ordering as the batch resolver, so both pick the same agent for a
         // POP, provided their inventory filters agree.
-        foreach (var profile in profiles.OrderBy(x => x.RoleKind == AtlasMeshRoleKind.Excluded ? 0
-                     : x.RoleKind == AtlasMeshRoleKind.Representative ? 1
+        foreach (var profile in profiles.OrderBy(x => x.RoleKind == AtlasMeshRoleKind.PopSentinel ? 0
+                     : x.RoleKind == AtlasMeshRoleKind.SubnetSentinel ? 1
                      : 2).ThenBy(x => x.CreatedAtUtc).ToList())
         {
             if (!latestByAgent.TryGetValue(profile.IdAgent, out var inventory))

@@ -106,10 +106,10 @@ public static class AtlasRttSampleFeedMapping
             return AtlasProbeKindLabels.ParseProtocol(row.ProtocolKind);
         }
 
-        // Both branches yield Ping, so a missing protocol always maps to Ping.
+        // Both branches yield Icmp, so a missing protocol always maps to Icmp.
         return row.ProbeSourceKind == AtlasRttSampleKind.Ripe
-            ? AtlasProtocolKind.Ping
-            : AtlasProtocolKind.Ping;
+            ? AtlasProtocolKind.Icmp
+            : AtlasProtocolKind.Icmp;
     }
 
     public static string ResolveIngestionKind(AtlasTriangulationRttSampleListItem row)
@@ -129,7 +129,7 @@ public static class AtlasRttSampleFeedMapping
             TimestampUtc = AtlasClickHouseTimestamps.FormatIsoUtcZ(row.TimestampUtc),
             TestKey = ResolveDisplayTestKey(row),
             ProtocolKind = ResolveProtocolKind(row),
-            IpVersionKind = AtlasIpVersionKind.Unknown,
+            IpVersionKind = AtlasIpVersionKind.Ipv4,
             StatusKind = AtlasProbeKindLabels.ParseStatus(row.StatusKind),
             TargetHost = targetIp,
             TargetIp = targetIp,

@@ -11,9 +11,9 @@ public static class AtlasTier1CarrierRegistry
     {
         [3356] = AtlasCarrierKind.Lumen,
         [174] = AtlasCarrierKind.Cogent,
-        [6762] = AtlasCarrierKind.SeabonePirelli,
+        [6762] = AtlasCarrierKind.Sparkle,
         [2914] = AtlasCarrierKind.Lumen,
-        [1299] = AtlasCarrierKind.Twelve99,
+        [1299] = AtlasCarrierKind.Telia,
         [3257] = AtlasCarrierKind.Cogent,
         [6939] = AtlasCarrierKind.Cogent,
     };
@@ -49,13 +49,13 @@ public static class AtlasTier1CarrierRegistry
         if (ptr.Contains("seabone", StringComparison.Ordinal)
             || ptr.Contains("tisparkle", StringComparison.Ordinal))
         {
-            return AtlasCarrierKind.SeabonePirelli;
+            return AtlasCarrierKind.Sparkle;
         }
 
         if (ptr.Contains("twelve99", StringComparison.Ordinal)
             || ptr.Contains("telia", StringComparison.Ordinal))
         {
-            return AtlasCarrierKind.Twelve99;
+            return AtlasCarrierKind.Telia;
         }
 
         // Null means neither the number nor the name matched a known carrier.

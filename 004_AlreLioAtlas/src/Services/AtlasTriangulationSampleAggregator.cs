@@ -202,7 +202,7 @@ public sealed class AtlasTriangulationSampleAggregator : IAtlasTriangulationSamp
                 TimestampUtc = now,
                 TestKey = $"{TriangulationTestKeyPrefix}{batch.LandmarkId:N}",
                 ProtocolKind = AtlasProtocolKind.Icmp,
-                IpVersionKind = AtlasIpVersionKind.V4,
+                IpVersionKind = AtlasIpVersionKind.Ipv4,
                 StatusKind = AtlasProbeStatusKind.Success,
                 RttMs = medianRttMs
             });

@@ -112,7 +112,7 @@ internal static class AtlasEnumStorage
                 "inter_pop_path_degraded" => AtlasIncidentClassificationKind.InterPopPathDegraded,
                 "subnet_degraded" => AtlasIncidentClassificationKind.SubnetDegraded,
                 "protocol_regression" => AtlasIncidentClassificationKind.ProtocolRegression,
-                _ => AtlasIncidentClassificationKind.Unclassified
+                _ => AtlasIncidentClassificationKind.PathChange
             };
             return Unsafe.As<AtlasIncidentClassificationKind, T>(ref incidentClass);
         }
