@@ -276,9 +276,9 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         // caller's SaveChanges.
         var inFlight = await db.AtlasRipeMeasurements
             .Where(x => x.DeletedAt == null
-                && x.PurposeKind == AtlasRipeMeasurementPurposeKind.Triangulation
-                && (x.StatusKind == AtlasRipeMeasurementStatusKind.Pending
-                    || x.StatusKind == AtlasRipeMeasurementStatusKind.Submitted)
+                && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired
+                && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
+                    || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling)
                 && (x.TargetIpv4 == targetIpv4 || x.IdAtlasTracerouteHopGeo == hopGeoId))
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -306,7 +306,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
             measurement = await db.AtlasRipeMeasurements.FirstOrDefaultAsync(
                     x => x.Id == payload.IdAtlasRipeMeasurement.Value
                         && x.DeletedAt == null
-                        && x.PurposeKind == AtlasRipeMeasurementPurposeKind.Triangulation,
+                        && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired,
                     cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -316,9 +316,9 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         // in-flight measurement instead of creating a duplicate.
         measurement ??= await db.AtlasRipeMeasurements
             .Where(x => x.DeletedAt == null
-                && x.PurposeKind == AtlasRipeMeasurementPurposeKind.Triangulation
-                && (x.StatusKind == AtlasRipeMeasurementStatusKind.Pending
-                    || x.StatusKind == AtlasRipeMeasurementStatusKind.Submitted)
+                && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired
+                && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
+                    || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling)
                 && (x.IdAtlasTracerouteHopGeo == payload.IdAtlasTracerouteHopGeo || x.TargetIpv4 == targetIpv4))
             .OrderByDescending(x => x.CreatedAtUtc)
             .FirstOrDefaultAsync(cancellationToken)
@@ -336,11 +336,11 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         measurement = new AtlasRipeMeasurementEntity
         {
             Id = Guid.NewGuid(),
-            PurposeKind = AtlasRipeMeasurementPurposeKind.Triangulation,
+            PurposeKind = AtlasRipeMeasurementPurposeKind.HopGeoPaired,
             TargetIpv4 = targetIpv4,
             IdAtlasTracerouteHopGeo = payload.IdAtlasTracerouteHopGeo,
             IdAgent = payload.IdSourceAgent == Guid.Empty ? null : payload.IdSourceAgent,
-            StatusKind = AtlasRipeMeasurementStatusKind.Pending,
+            StatusKind = AtlasRipeMeasurementStatusKind.Queued,
             CreatedAtUtc = utcNow,
         };
         db.AtlasRipeMeasurements.Add(measurement);
@@ -379,7 +379,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
             progress.Refinement2MsmId,
             progress.Refinement3MsmId);
         task.PayloadJson = recoveryPayload.ToJson();
-        measurement.StatusKind = AtlasRipeMeasurementStatusKind.Submitted;
+        measurement.StatusKind = AtlasRipeMeasurementStatusKind.Polling;
         // The first submission time is kept across repeated progress saves.
         measurement.SubmittedAtUtc ??= DateTime.UtcNow;
         measurement.MsmId = progress.LatestMsmId;
@@ -401,7 +401,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         // in-flight lookup would pick it up again when the deferred task runs.
         if (measurement is not null)
         {
-            measurement.StatusKind = AtlasRipeMeasurementStatusKind.Cancelled;
+            measurement.StatusKind = AtlasRipeMeasurementStatusKind.Failed;
             measurement.CompletedAtUtc = DateTime.UtcNow;
         }
 
@@ -478,7 +478,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
                 errorMessage);
         }
 
-        measurement.StatusKind = AtlasRipeMeasurementStatusKind.Cancelled;
+        measurement.StatusKind = AtlasRipeMeasurementStatusKind.Failed;
         measurement.CompletedAtUtc = DateTime.UtcNow;
         if (payload.IdAtlasTracerouteHopGeo.HasValue)
         {
@@ -793,7 +793,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
             .AsNoTracking()
             .AnyAsync(
                 x => x.TargetIpv4 == hopIp
-                    && x.PurposeKind == AtlasRipeMeasurementPurposeKind.Triangulation
+                    && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired
                     && x.StatusKind == AtlasRipeMeasurementStatusKind.Completed
                     && x.CompletedAtUtc != null
                     && x.CompletedAtUtc >= cooldownCutoff,

@@ -78,9 +78,9 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
             var openRipeMeasurements = await db.AtlasRipeMeasurements
                 .Where(x => x.DeletedAt == null
-                    && x.PurposeKind == AtlasMeasurementPurposeKind.TracerouteToHop
-                    && (x.StatusKind == AtlasRipeMeasurementStatusKind.Pending
-                        || x.StatusKind == AtlasRipeMeasurementStatusKind.Active))
+                    && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired
+                    && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
+                        || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling))
                 .OrderBy(x => x.CreatedAtUtc)
                 .Take(500)
                 .ToListAsync(cancellationToken);
@@ -137,7 +137,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         return await db.AtlasRipeMeasurements.AsNoTracking()
             .AnyAsync(
                 x => x.DeletedAt == null
-                     && x.PurposeKind == AtlasMeasurementPurposeKind.TracerouteToHop
+                     && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired
                      && x.TargetIpv4 == writeTarget.HopIp
                      && x.StatusKind == AtlasRipeMeasurementStatusKind.Completed
                      && x.CompletedAtUtc != null,

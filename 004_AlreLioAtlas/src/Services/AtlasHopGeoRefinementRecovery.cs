@@ -244,9 +244,9 @@ internal static class AtlasHopGeoRefinementRecovery
             .AsNoTracking()
             .AnyAsync(
                 x => x.DeletedAt == null &&
-                     x.PurposeKind == (int)AtlasRipeMeasurementPurpose.GeoTriangulation &&
+                     x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired &&
                      x.TargetIpv4 == writeTarget.HopIp &&
-                     x.StatusKind == (int)AtlasRipeMeasurementStatus.Completed &&
+                     x.StatusKind == AtlasRipeMeasurementStatusKind.Completed &&
                      x.CompletedAtUtc != null,
                 cancellationToken)
             .ConfigureAwait(false);

@@ -258,7 +258,7 @@ public sealed class AtlasPopPairHopGeoResetService : IAtlasPopPairHopGeoResetSer
             // their original DeletedAt and are not counted again.
             List<AtlasRipeMeasurementEntity> measurements = await db.AtlasRipeMeasurements
                 .Where(x => hopIps.Contains(x.TargetIpv4)
-                    && x.PurposeKind == AtlasRipeMeasurementKinds.Hop
+                    && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired
                     && x.DeletedAt == null)
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false);

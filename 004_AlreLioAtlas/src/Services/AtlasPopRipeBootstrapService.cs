@@ -98,9 +98,9 @@ public sealed partial class AtlasPopRipeBootstrapService(
         var runningCount = await db.AtlasRipeMeasurements.AsNoTracking()
             .CountAsync(
                 x => x.DeletedAt == null
-                     && x.PurposeKind == AtlasRipeMeasurementPurposeKind.PopTrace
+                     && x.PurposeKind == AtlasRipeMeasurementPurposeKind.PopGeoBootstrap
                      && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
-                         || x.StatusKind == AtlasRipeMeasurementStatusKind.InProgress),
+                         || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling),
                 cancellationToken)
             .ConfigureAwait(false);
 
@@ -179,11 +179,11 @@ public sealed partial class AtlasPopRipeBootstrapService(
         var now = DateTime.UtcNow;
         var inFlight = await db.AtlasRipeMeasurements
             .Where(x => x.DeletedAt == null
-                        && x.PurposeKind == AtlasRipeMeasurementPurposeKind.PopTrace
+                        && x.PurposeKind == AtlasRipeMeasurementPurposeKind.PopGeoBootstrap
                         && x.IdAgent != null
                         && agentIds.Contains(x.IdAgent.Value)
                         && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
-                            || x.StatusKind == AtlasRipeMeasurementStatusKind.InProgress))
+                            || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling))
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
         foreach (var row in inFlight)
@@ -219,7 +219,7 @@ public sealed partial class AtlasPopRipeBootstrapService(
                 .FirstOrDefaultAsync(
                     x => x.Id == measurementId
                          && x.DeletedAt == null
-                         && x.PurposeKind == AtlasRipeMeasurementPurposeKind.PopTrace,
+                         && x.PurposeKind == AtlasRipeMeasurementPurposeKind.PopGeoBootstrap,
                     cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -228,11 +228,11 @@ public sealed partial class AtlasPopRipeBootstrapService(
         {
             measurement = await db.AtlasRipeMeasurements
                 .Where(x => x.DeletedAt == null
-                            && x.PurposeKind == AtlasRipeMeasurementPurposeKind.PopTrace
+                            && x.PurposeKind == AtlasRipeMeasurementPurposeKind.PopGeoBootstrap
                             && x.IdAgent == agentId
                             && x.TargetIpv4 == normalizedTarget
                             && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
-                                || x.StatusKind == AtlasRipeMeasurementStatusKind.InProgress))
+                                || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling))
                 .OrderByDescending(x => x.CreatedAtUtc)
                 .FirstOrDefaultAsync(cancellationToken)
                 .ConfigureAwait(false);
@@ -245,7 +245,7 @@ public sealed partial class AtlasPopRipeBootstrapService(
         measurement = new AtlasRipeMeasurementEntity
         {
             Id = Guid.NewGuid(),
-            PurposeKind = AtlasRipeMeasurementPurposeKind.PopTrace,
+            PurposeKind = AtlasRipeMeasurementPurposeKind.PopGeoBootstrap,
             TargetIpv4 = normalizedTarget,
             IdAgent = agentId,
             StatusKind = AtlasRipeMeasurementStatusKind.Queued,
@@ -279,7 +279,7 @@ public sealed partial class AtlasPopRipeBootstrapService(
             .WithRipeWorkflow("running", measurementId);
         task.PayloadJson = updatedPayload.ToJson();
 
-        measurement.StatusKind = AtlasRipeMeasurementStatusKind.InProgress;
+        measurement.StatusKind = AtlasRipeMeasurementStatusKind.Polling;
         // The first submission time is kept; later progress saves never overwrite it.
         measurement.SubmittedAtUtc ??= DateTime.UtcNow;
         measurement.MsmId = progress.LatestMsmId;

@@ -50,8 +50,8 @@ public sealed partial class AtlasRipeHopGeolocationOrchestrator
             .Where(x =>
                 x.DeletedAt == null
                 && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeolocation
-                && (x.StatusKind == AtlasRipeMeasurementStatusKind.Pending
-                    || x.StatusKind == AtlasRipeMeasurementStatusKind.Submitted))
+                && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
+                    || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling))
             .OrderBy(x => x.CreatedAtUtc)
             .Take(_atlasConfig.RipeMaxConcurrentMeasurements)
             .ToListAsync(cancellationToken)
@@ -156,7 +156,7 @@ public sealed partial class AtlasRipeHopGeolocationOrchestrator
 
         // Saved before the long wait so the job counts as in flight and is not re-queued in the
         // meantime.
-        job.StatusKind = AtlasRipeMeasurementStatusKind.Submitted;
+        job.StatusKind = AtlasRipeMeasurementStatusKind.Polling;
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
         await AtlasHopDeviceGeoRules.MarkHopInProgressIfPendingAsync(
@@ -195,7 +195,7 @@ public sealed partial class AtlasRipeHopGeolocationOrchestrator
 
         // Marked Submitted and saved before the RIPE call, so a crash mid-submit never leaves a
         // Pending job that gets submitted twice.
-        job.StatusKind = AtlasRipeMeasurementStatusKind.Submitted;
+        job.StatusKind = AtlasRipeMeasurementStatusKind.Polling;
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
         var workflowHop = await AtlasRipeHopGeoPipeline.ResolveWorkflowHopAsync(db, hopGeoId, job.TargetIpv4, cancellationToken)

@@ -78,8 +78,8 @@ public sealed partial class AtlasRipeHopGeolocationOrchestrator : IAtlasRipeHopG
         var inFlight = await db.AtlasRipeMeasurements
             .CountAsync(
                 x => x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeolocation
-                     && (x.StatusKind == AtlasRipeMeasurementStatusKind.Pending
-                         || x.StatusKind == AtlasRipeMeasurementStatusKind.Submitted),
+                     && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
+                         || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling),
                 cancellationToken)
             .ConfigureAwait(false);
         // Clamped at zero because in-flight jobs can exceed the limit after it is lowered; with
@@ -98,8 +98,8 @@ public sealed partial class AtlasRipeHopGeolocationOrchestrator : IAtlasRipeHopG
         var agentPublicIps = await ListAgentPublicIpv4Async(db, cancellationToken).ConfigureAwait(false);
         var activeTargets = await db.AtlasRipeMeasurements
             .Where(x => x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeolocation
-                        && (x.StatusKind == AtlasRipeMeasurementStatusKind.Pending
-                            || x.StatusKind == AtlasRipeMeasurementStatusKind.Submitted))
+                        && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
+                            || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling))
             .Select(x => x.TargetIpv4)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -249,7 +249,7 @@ public sealed partial class AtlasRipeHopGeolocationOrchestrator : IAtlasRipeHopG
                 PurposeKind = AtlasRipeMeasurementPurposeKind.HopGeolocation,
                 TargetIpv4 = hop.HopIp,
                 IdAtlasTracerouteHopGeo = hop.Id,
-                StatusKind = AtlasRipeMeasurementStatusKind.Pending,
+                StatusKind = AtlasRipeMeasurementStatusKind.Queued,
                 CreatedAtUtc = nowEnqueue
             });
 

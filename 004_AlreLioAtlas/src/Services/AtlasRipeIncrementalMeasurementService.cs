@@ -32,10 +32,10 @@ public sealed class AtlasRipeIncrementalMeasurementService(
         await using AlreLioDbContext db = await dbFactory.CreateDbContextAsync(cancellationToken)
             .ConfigureAwait(false);
         int activeCount = await db.AtlasRipeMeasurements.CountAsync(
-            x => (x.PurposeKind == AtlasRipeMeasurementPurposeKind.AgentGeoRefinement ||
-                  x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoRefinement) &&
-                 (x.StatusKind == AtlasRipeMeasurementStatusKind.Pending ||
-                  x.StatusKind == AtlasRipeMeasurementStatusKind.Submitted),
+            x => (x.PurposeKind == AtlasRipeMeasurementPurposeKind.AgentGeo ||
+                  x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoProbeRefinement) &&
+                 (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued ||
+                  x.StatusKind == AtlasRipeMeasurementStatusKind.Polling),
             cancellationToken).ConfigureAwait(false);
         // Jobs already Pending or Submitted count against the limit, so with a limit of 5 and 3
         // active jobs only 2 more are taken. A limit at or below the active count clamps to 0 and
@@ -50,10 +50,10 @@ public sealed class AtlasRipeIncrementalMeasurementService(
         // including ones already Submitted. Those are polled again rather than resubmitted.
         List<AtlasRipeMeasurementEntity> jobs = await db.AtlasRipeMeasurements
             .Where(x =>
-                (x.PurposeKind == AtlasRipeMeasurementPurposeKind.AgentGeoRefinement ||
-                 x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoRefinement) &&
-                (x.StatusKind == AtlasRipeMeasurementStatusKind.Pending ||
-                 x.StatusKind == AtlasRipeMeasurementStatusKind.Submitted))
+                (x.PurposeKind == AtlasRipeMeasurementPurposeKind.AgentGeo ||
+                 x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoProbeRefinement) &&
+                (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued ||
+                 x.StatusKind == AtlasRipeMeasurementStatusKind.Polling))
             .OrderBy(x => x.CreatedAtUtc)
             .Take(availableCapacity)
             .ToListAsync(cancellationToken)
@@ -82,7 +82,7 @@ public sealed class AtlasRipeIncrementalMeasurementService(
             {
                 // Only Pending jobs are submitted. The msm id and Submitted status are saved right
                 // away, so a later pass resumes polling instead of creating a second measurement.
-                if (job.StatusKind == AtlasRipeMeasurementStatusKind.Pending)
+                if (job.StatusKind == AtlasRipeMeasurementStatusKind.Queued)
                 {
                     var command = new RipeAtlasMeasurementCommand(
                         credentials,
@@ -98,7 +98,7 @@ public sealed class AtlasRipeIncrementalMeasurementService(
                         command, cancellationToken).ConfigureAwait(false);
                     job.MsmId = submission.MsmId;
                     job.SubmittedAtUtc = submission.SubmittedAtUtc;
-                    job.StatusKind = AtlasRipeMeasurementStatusKind.Submitted;
+                    job.StatusKind = AtlasRipeMeasurementStatusKind.Polling;
                     await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
                 }
 
@@ -134,7 +134,7 @@ public sealed class AtlasRipeIncrementalMeasurementService(
                                 return;
                             }
 
-                            if (stored.PurposeKind == AtlasRipeMeasurementPurposeKind.AgentGeoRefinement)
+                            if (stored.PurposeKind == AtlasRipeMeasurementPurposeKind.AgentGeo)
                             {
                                 await ApplyAgentGeoResultAsync(applyDb, stored, result, ct).ConfigureAwait(false);
                             }
@@ -147,7 +147,7 @@ public sealed class AtlasRipeIncrementalMeasurementService(
                         pollOptions,
                         async (result, ct) =>
                         {
-                            if (job.PurposeKind != AtlasRipeMeasurementPurposeKind.HopGeoRefinement)
+                            if (job.PurposeKind != AtlasRipeMeasurementPurposeKind.HopGeoProbeRefinement)
                             {
                                 return;
                             }
@@ -305,13 +305,13 @@ public sealed class AtlasRipeIncrementalMeasurementService(
             // refinement throws. The audit still runs.
             logger.LogWarning("RIPE Atlas hop probe refinement could not refine a location from stored samples for {TargetIpv4}.",
                 result.TargetIpv4);
-            job.StatusKind = AtlasRipeMeasurementStatusKind.Success;
+            job.StatusKind = AtlasRipeMeasurementStatusKind.Completed;
             await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
             await geoEstimateSelfHealingService.TryAuditHopAsync(hop.HopIp, cancellationToken).ConfigureAwait(false);
             return;
         }
 
-        job.StatusKind = AtlasRipeMeasurementStatusKind.Success;
+        job.StatusKind = AtlasRipeMeasurementStatusKind.Completed;
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         // Both branches audit the hop, whether or not refinement changed the coordinates.
         if (!refineApplyResult.Applied)
@@ -366,7 +366,7 @@ public sealed class AtlasRipeIncrementalMeasurementService(
         // The no-response record and the Success status go out in the same SaveChanges.
         await RecordRequestedProbeOutcomeIfMissingAsync(db, job, result, cancellationToken).ConfigureAwait(false);
 
-        job.StatusKind = AtlasRipeMeasurementStatusKind.Success;
+        job.StatusKind = AtlasRipeMeasurementStatusKind.Completed;
         // The job is marked Success before triangulation and audit run, so a failure in those
         // later steps does not leave the job Pending or Submitted.
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
@@ -377,7 +377,7 @@ public sealed class AtlasRipeIncrementalMeasurementService(
 
     private static string BuildDescription(AtlasRipeMeasurementEntity job)
     {
-        return job.PurposeKind == AtlasRipeMeasurementPurposeKind.AgentGeoRefinement
+        return job.PurposeKind == AtlasRipeMeasurementPurposeKind.AgentGeo
             ? $"AlreLio POP agent geo refinement {job.TargetIpv4} probe {job.RequestedProbeId}"
             : $"AlreLio hop probe refinement {job.TargetIpv4} probe {job.RequestedProbeId}";
     }

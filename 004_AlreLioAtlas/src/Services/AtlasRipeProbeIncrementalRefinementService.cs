@@ -44,10 +44,10 @@ public sealed class AtlasRipeProbeIncrementalRefinementService : IAtlasRipeProbe
         var maxEnqueue = _atlasConfig.RipeProbeIncrementalRefinementMaxMeasurementsPerSync;
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var pending = await db.AtlasRipeMeasurements.CountAsync(
-            x => (x.PurposeKind == AtlasRipeMeasurementPurposeKind.RefinementTarget
-                   || x.PurposeKind == AtlasRipeMeasurementPurposeKind.PopBootstrap)
-                 && (x.StatusKind == AtlasRipeMeasurementStatusKind.Planned
-                     || x.StatusKind == AtlasRipeMeasurementStatusKind.Submitted),
+            x => (x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoProbeRefinement
+                   || x.PurposeKind == AtlasRipeMeasurementPurposeKind.AgentGeo)
+                 && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
+                     || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling),
             cancellationToken).ConfigureAwait(false);
         // Free capacity is the configured ceiling minus refinement and bootstrap measurements
         // still Planned or Submitted. With a ceiling of 50 and 48 pending, only 2 new rows are
@@ -131,11 +131,11 @@ public sealed class AtlasRipeProbeIncrementalRefinementService : IAtlasRipeProbe
                 db.AtlasRipeMeasurements.Add(new AtlasRipeMeasurementEntity
                 {
                     Id = Guid.NewGuid(),
-                    PurposeKind = AtlasRipeMeasurementPurposeKind.RefinementTarget,
+                    PurposeKind = AtlasRipeMeasurementPurposeKind.HopGeoProbeRefinement,
                     TargetIpv4 = hop.HopIp,
                     IdAtlasTracerouteHopGeo = hop.Id,
                     RequestedProbeId = probe.ProbeId,
-                    StatusKind = AtlasRipeMeasurementStatusKind.Planned,
+                    StatusKind = AtlasRipeMeasurementStatusKind.Queued,
                     CreatedAtUtc = now
                 });
                 enqueued++;
@@ -169,11 +169,11 @@ public sealed class AtlasRipeProbeIncrementalRefinementService : IAtlasRipeProbe
                 db.AtlasRipeMeasurements.Add(new AtlasRipeMeasurementEntity
                 {
                     Id = Guid.NewGuid(),
-                    PurposeKind = AtlasRipeMeasurementPurposeKind.PopBootstrap,
+                    PurposeKind = AtlasRipeMeasurementPurposeKind.AgentGeo,
                     TargetIpv4 = pop.PublicEgressIpv4,
                     IdAgent = pop.AgentId,
                     RequestedProbeId = probe.ProbeId,
-                    StatusKind = AtlasRipeMeasurementStatusKind.Planned,
+                    StatusKind = AtlasRipeMeasurementStatusKind.Queued,
                     CreatedAtUtc = now
                 });
                 enqueued++;
@@ -229,8 +229,8 @@ public sealed class AtlasRipeProbeIncrementalRefinementService : IAtlasRipeProbe
             .AnyAsync(
                 x => x.TargetIpv4 == targetIpv4
                      && x.RequestedProbeId == probeId
-                     && (x.PurposeKind == AtlasRipeMeasurementPurposeKind.RefinementTarget
-                         || x.PurposeKind == AtlasRipeMeasurementPurposeKind.PopBootstrap)
+                     && (x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoProbeRefinement
+                         || x.PurposeKind == AtlasRipeMeasurementPurposeKind.AgentGeo)
                      && x.StatusKind != AtlasRipeMeasurementStatusKind.Completed
                      && x.StatusKind != AtlasRipeMeasurementStatusKind.Failed,
                 cancellationToken)

@@ -161,20 +161,15 @@ public sealed class AtlasTriangulationContributorService(
                     .AsNoTracking()
                     .Where(
                         x => x.DeletedAt == null &&
-                             x.PurposeKind == AtlasRipeMeasurementPurposeKind.ProbeSampling &&
+                             x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeolocation &&
                              x.TargetIpv4 == measurementHopIp &&
-                             (x.StatusKind == AtlasRipeMeasurementStatusKind.Submitted ||
-                              x.StatusKind == AtlasRipeMeasurementStatusKind.Polling))
+                             x.StatusKind == AtlasRipeMeasurementStatusKind.Polling)
                     .OrderByDescending(x => x.CreatedAtUtc)
                     .Select(x => (AtlasRipeMeasurementStatusKind?)x.StatusKind)
                     .FirstOrDefaultAsync(cancellationToken)
                     .ConfigureAwait(false);
 
-                if (activeMeasurementStatus == AtlasRipeMeasurementStatusKind.Submitted)
-                {
-                    ripeHopGeoMeasurementStage = "submitted";
-                }
-                else if (activeMeasurementStatus == AtlasRipeMeasurementStatusKind.Polling)
+                if (activeMeasurementStatus == AtlasRipeMeasurementStatusKind.Polling)
                 {
                     ripeHopGeoMeasurementStage = "polling";
                 }

@@ -2,7 +2,7 @@ namespace AlreLio.Shared.Persistence.Atlas;
 
 /// <summary>
 /// Why a RIPE Atlas measurement was requested; stored as probe_landmark_sync, pop_geo_bootstrap,
-/// agent_geo, hop_geo_paired or hop_geo_probe_refinement (anything else reads as None).
+/// agent_geo, hop_geo_paired, hop_geo_probe_refinement or hop_geolocation (anything else reads as None).
 /// </summary>
 public enum AtlasRipeMeasurementPurposeKind
 {
@@ -12,4 +12,7 @@ public enum AtlasRipeMeasurementPurposeKind
     AgentGeo = 3,
     HopGeoPaired = 4,
     HopGeoProbeRefinement = 5,
+
+    /// <summary>Batch hop geolocation jobs, queued and polled apart from the triangulation task's.</summary>
+    HopGeolocation = 6,
 }

@@ -126,6 +126,7 @@ internal static class AtlasEnumStorage
                 "agent_geo" => AtlasRipeMeasurementPurposeKind.AgentGeo,
                 "hop_geo_paired" => AtlasRipeMeasurementPurposeKind.HopGeoPaired,
                 "hop_geo_probe_refinement" => AtlasRipeMeasurementPurposeKind.HopGeoProbeRefinement,
+                "hop_geolocation" => AtlasRipeMeasurementPurposeKind.HopGeolocation,
                 _ => AtlasRipeMeasurementPurposeKind.None
             };
             return Unsafe.As<AtlasRipeMeasurementPurposeKind, T>(ref purpose);
