@@ -176,7 +176,7 @@ internal static class AtlasGeoReferenceCaidaArkCatalog
         {
             Id = Guid.NewGuid(),
             Name = host,
-            SourceKind = AtlasGeoReferenceSourceKind.CaidaArkVantagePoint,
+            SourceKind = AtlasGeoReferenceSourceKind.TriangulationBootstrap,
             Hostname = host,
             Ipv4 = ipv4,
             Ipv6 = ipv6,

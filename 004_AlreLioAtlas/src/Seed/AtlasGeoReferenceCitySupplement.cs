@@ -36,7 +36,7 @@ internal static class AtlasGeoReferenceCitySupplement
         {
             Id = Guid.NewGuid(),
             Name = host,
-            SourceKind = AtlasGeoReferenceSourceKind.CaidaArkVantagePoint,
+            SourceKind = AtlasGeoReferenceSourceKind.TriangulationBootstrap,
             Hostname = host,
             Ipv4 = ipv4,
             Latitude = lat,

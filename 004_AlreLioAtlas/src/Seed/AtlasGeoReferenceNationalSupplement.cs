@@ -166,7 +166,7 @@ internal static class AtlasGeoReferenceNationalSupplement
   {
   Id = Guid.NewGuid(),
   Name = host,
-            SourceKind = AtlasGeoReferenceSourceKind.Supplemental,
+            SourceKind = AtlasGeoReferenceSourceKind.TriangulationBootstrap,
             Hostname = host,
             Ipv4 = ipv4,
             Latitude = lat,

@@ -23,7 +23,7 @@ internal static partial class AtlasGeoReferenceRipeAnchorCatalog
         {
             Id = Guid.NewGuid(),
             Name = host,
-            SourceKind = AtlasGeoReferenceSourceKind.GlobalSeed,
+            SourceKind = AtlasGeoReferenceSourceKind.TriangulationBootstrap,
             Hostname = host,
             Ipv4 = ipv4,
             Ipv6 = ipv6,

@@ -224,7 +224,7 @@ public static class AtlasGeoReferenceSeed
         foreach (var row in tracked)
         {
             // RIPE-sourced rows stay active even without a probe address.
-            if (row.SourceKind == AtlasGeoReferenceSourceKind.Ripe
+            if (row.SourceKind == AtlasGeoReferenceSourceKind.RipeProbe
                 || AtlasGeoReferenceTargetRequirements.HasProbeAddress(row.Hostname, row.Ipv4))
             {
                 continue;
@@ -337,7 +337,7 @@ public static class AtlasGeoReferenceSeed
             {
                 Id = Guid.NewGuid(),
                 Name = n.Item7,
-                SourceKind = AtlasGeoReferenceSourceKind.GlobalSeed,
+                SourceKind = AtlasGeoReferenceSourceKind.TriangulationBootstrap,
                 CarrierKind = n.Item1,
                 Hostname = n.Item7,
                 Ipv4 = n.Item4,

@@ -46,7 +46,7 @@ public sealed class AtlasGeoReferenceMutationService(
             {
                 Id = Guid.NewGuid(),
                 Name = hostname ?? hopIp,
-                SourceKind = AtlasGeoReferenceSourceKind.DiscoveredHop,
+                SourceKind = AtlasGeoReferenceSourceKind.TracerouteDiscovered,
                 Hostname = hostname,
                 Ipv4 = hopIp,
                 CreatedAtUtc = now,
@@ -178,7 +178,7 @@ public sealed class AtlasGeoReferenceMutationService(
                 CreatedAtUtc = DateTime.UtcNow,
                 IsActive = true,
                 Priority = 1000,
-                SourceKind = AtlasGeoReferenceSourceKind.RipeAtlasBootstrap
+                SourceKind = AtlasGeoReferenceSourceKind.TriangulationBootstrap
             };
             db.AtlasGeoReferenceTargets.Add(row);
         }
@@ -200,7 +200,7 @@ public sealed class AtlasGeoReferenceMutationService(
         row.City = anchor.City;
         row.CountryCode = anchor.CountryCode;
         row.Asn = anchor.Asn;
-        row.SourceKind = AtlasGeoReferenceSourceKind.RipeAtlasBootstrap;
+        row.SourceKind = AtlasGeoReferenceSourceKind.TriangulationBootstrap;
         row.IsActive = true;
         row.DeletedAt = null;
 
@@ -298,7 +298,7 @@ public sealed class AtlasGeoReferenceMutationService(
                 {
                     Id = Guid.NewGuid(),
                     ExternalId = externalId,
-                    SourceKind = AtlasGeoReferenceSourceKind.RipeAtlasProbeActivity,
+                    SourceKind = AtlasGeoReferenceSourceKind.RipeProbe,
                     CreatedAtUtc = now,
                     IsActive = true,
                     Priority = RipeProbeLandmarkPriorityBase + probeId
@@ -319,7 +319,7 @@ public sealed class AtlasGeoReferenceMutationService(
             }
 
             row.Name = displayName;
-            row.SourceKind = AtlasGeoReferenceSourceKind.RipeAtlasProbeActivity;
+            row.SourceKind = AtlasGeoReferenceSourceKind.RipeProbe;
             row.ExternalId = externalId;
             // The non-null assertions hold because BuildRipeProbeLandmarkSamplesByProbeId drops
             // samples without coordinates.

@@ -124,7 +124,7 @@ public sealed class AtlasRipeAnchorSyncService : IAtlasRipeAnchorSyncService
         // Hostname.Contains is translated by the provider, so case sensitivity follows the
         // database collation.
         var ripeTargets = await db.AtlasGeoReferenceTargets
-            .Where(x => x.SourceKind == AtlasGeoReferenceTargetSourceKind.LandmarkAnchor
+            .Where(x => x.SourceKind == AtlasGeoReferenceSourceKind.TriangulationBootstrap
                         && x.Hostname != null
                         && x.Hostname.Contains(".anchors.atlas.ripe.net"))
             .ToListAsync(cancellationToken)

@@ -115,7 +115,7 @@ public sealed class AtlasRipeProbeLandmarkSyncService : IAtlasRipeProbeLandmarkS
                     {
                         Id = Guid.NewGuid(),
                         ExternalId = tag,
-                        SourceKind = AtlasGeoReferenceSourceKind.RipeAtlasProbe,
+                        SourceKind = AtlasGeoReferenceSourceKind.RipeProbe,
                         CreatedAtUtc = utcNow,
                         Priority = RipeProbeLandmarkPriorityBase + probe.ProbeId,
                     };
@@ -152,7 +152,7 @@ public sealed class AtlasRipeProbeLandmarkSyncService : IAtlasRipeProbeLandmarkS
                     row.Latitude = probe.Latitude;
                     row.Longitude = probe.Longitude;
                     row.CountryCode = country;
-                    row.SourceKind = AtlasGeoReferenceSourceKind.RipeAtlasProbe;
+                    row.SourceKind = AtlasGeoReferenceSourceKind.RipeProbe;
                     row.IsActive = true;
 
                     // Progress is reported every 25 processed probes, but only when that probe

@@ -27,7 +27,7 @@ public sealed class AtlasTracerouteHopDiscoveryListingService : IAtlasTraceroute
         // Only promoted hop landmarks count; reference targets from other sources do not mark a
         // hop as promoted.
         var promotedIps = await db.AtlasGeoReferenceTargets.AsNoTracking()
-            .Where(x => x.Ipv4 != null && x.SourceKind == AtlasGeoReferenceSourceKind.PromotedHopGeo)
+            .Where(x => x.Ipv4 != null && x.SourceKind == AtlasGeoReferenceSourceKind.TracerouteDiscovered)
             .Select(x => x.Ipv4!)
             .ToHashSetAsync(StringComparer.Ordinal, cancellationToken)
             .ConfigureAwait(false);

@@ -30,8 +30,8 @@ internal static class AtlasEnumStorage
             return Unsafe.As<AtlasMeshRoleKind, T>(ref meshRole);
         }
 
-        // Only the four current source names get their own member; every other value, including
-        // the retired kinds below, reads as Unknown.
+        // The five current source names get their own member; every other value, including the
+        // retired kinds below, reads as Unknown.
         if (typeof(T) == typeof(AtlasGeoReferenceSourceKind))
         {
             var source = raw switch
@@ -40,8 +40,9 @@ internal static class AtlasEnumStorage
                 "traceroute_discovered" => AtlasGeoReferenceSourceKind.TracerouteDiscovered,
                 "nlnog_ring" => AtlasGeoReferenceSourceKind.NlnogRing,
                 "operator_custom" => AtlasGeoReferenceSourceKind.OperatorCustom,
+                "triangulation_bootstrap" => AtlasGeoReferenceSourceKind.TriangulationBootstrap,
                 // Legacy evidence row kinds.
-                "ripe_atlas_anchor" or "tier1_router" or "triangulation_bootstrap" => AtlasGeoReferenceSourceKind.Unknown,
+                "ripe_atlas_anchor" or "tier1_router" => AtlasGeoReferenceSourceKind.Unknown,
                 _ => AtlasGeoReferenceSourceKind.Unknown
             };
             return Unsafe.As<AtlasGeoReferenceSourceKind, T>(ref source);
