@@ -187,10 +187,10 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
             return;
         }
 
-        // Only an Unknown status moves to CollectingSamples. Any later status is kept.
-        if (pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Unknown)
+        // Only a Pending status moves to InProgress. Any later status is kept.
+        if (pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Pending)
         {
-            pop.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.CollectingSamples;
+            pop.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.InProgress;
         }
 
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);

@@ -178,11 +178,11 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
         }
 
         // Jump guard: only runs when a persisted estimate exists and the POP is not in
-        // BootstrapArea, so provisional positions may still move freely. It compares against the
+        // InProgress, so provisional positions may still move freely. It compares against the
         // stored position, which is read before the new values are assigned below.
         if (!skipPriorBlend
             && hadPersistedEstimate
-            && pop.GeoTriangulationStatusKind != AtlasGeoTriangulationStatusKind.BootstrapArea
+            && pop.GeoTriangulationStatusKind != AtlasGeoTriangulationStatusKind.InProgress
             && pop.EstimatedLatitude is { } lastLat
             && pop.EstimatedLongitude is { } lastLon)
         {
@@ -223,12 +223,12 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
         {
             pop.CountryCode = estimate.InferredCountryCode;
         }
-        // FullyConverged only when the confident profile succeeded; provisional and hop-level
-        // results leave the POP in BootstrapArea, which keeps bootstrap fallbacks enabled next
+        // Complete only when the confident profile succeeded; provisional and hop-level
+        // results leave the POP InProgress, which keeps bootstrap fallbacks enabled next
         // time.
         pop.GeoTriangulationStatusKind = result.IsFullyConfident
-            ? AtlasGeoTriangulationStatusKind.FullyConverged
-            : AtlasGeoTriangulationStatusKind.BootstrapArea;
+            ? AtlasGeoTriangulationStatusKind.Complete
+            : AtlasGeoTriangulationStatusKind.InProgress;
         pop.GeoTriangulatedAtUtc = DateTime.UtcNow;
 
         // The representative hop is updated in the same context, so it is persisted by the single
@@ -318,13 +318,11 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
     }
 
     /// <summary>
-    /// Bootstrapping means the status is BootstrapArea or ExpandingConvergence, or no triangulation
+    /// Bootstrapping means the status is InProgress, or no triangulation
     /// estimate is saved yet.
     /// </summary>
     private static bool IsPopBootstrapActive(AtlasPopEntity pop) =>
-        pop.GeoTriangulationStatusKind is
-            AtlasGeoTriangulationStatusKind.BootstrapArea or
-            AtlasGeoTriangulationStatusKind.ExpandingConvergence ||
+        pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.InProgress ||
         !AtlasPopGeoCoordinates.HasSavedTriangulationEstimate(pop);
 
     /// <summary>

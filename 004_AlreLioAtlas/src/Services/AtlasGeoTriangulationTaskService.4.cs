@@ -472,17 +472,17 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
       await using AlreLioDbContext db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
 
-      // Only POPs without declared coordinates, and not disabled, are considered. A POP is due
+      // Only POPs without declared coordinates, and not failed, are considered. A POP is due
       // when it is Pending or Running, when it was never triangulated, or when its last run is
       // older than the minimum interval. Never-triangulated POPs sort first as DateTime.MinValue.
       List<Guid> duePopIds = await db.AtlasPops.AsNoTracking()
          .Where(pop =>
             pop.DeclaredLatitude == null &&
             pop.DeclaredLongitude == null)
-         .Where(pop => pop.GeoTriangulationStatusKind != AtlasGeoTriangulationStatusKind.Disabled)
+         .Where(pop => pop.GeoTriangulationStatusKind != AtlasGeoTriangulationStatusKind.Failed)
          .Where(pop =>
             pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Pending ||
-            pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Running ||
+            pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.InProgress ||
             pop.GeoTriangulatedAtUtc == null ||
             pop.GeoTriangulatedAtUtc < retriangulationCutoff)
          .OrderBy(pop => pop.GeoTriangulatedAtUtc ?? DateTime.MinValue)
@@ -561,7 +561,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
          return;
       }
 
-      pop.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.Running;
+      pop.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.InProgress;
       await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
    }
 

@@ -16,7 +16,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
     internal static readonly TimeSpan HopTriangulationCooldown = TimeSpan.FromDays(7);
 
     /// <summary>
-    /// Returns one (pop, agent) pair per unlocated, non-ineligible pop that has at least one agent,
+    /// Returns one (pop, agent) pair per unlocated, pop not failed that has at least one agent,
     /// with the oldest-triangulated pops first.
     /// </summary>
     private async Task<IReadOnlyList<(Guid GeoTriangulationPopId, Guid AgentId)>> ListStartupEligiblePopAgentsAsync(
@@ -25,7 +25,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var popIds = await db.AtlasPops.AsNoTracking()
             .Where(pop => pop.DeclaredLatitude == null && pop.DeclaredLongitude == null)
-            .Where(pop => pop.GeoTriangulationStatusKind != AtlasGeoTriangulationStatusKind.Ineligible)
+            .Where(pop => pop.GeoTriangulationStatusKind != AtlasGeoTriangulationStatusKind.Failed)
             .OrderBy(pop => pop.GeoTriangulatedAtUtc ?? DateTime.MinValue)
             .Select(pop => pop.Id)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
@@ -60,7 +60,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         if (pop is null || AtlasPopGeoCoordinates.HasDeclaredCoordinates(pop))
             return;
 
-        pop.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.Active;
+        pop.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.InProgress;
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
     }
 

@@ -57,7 +57,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         // startup, which may rerun it.
         if (trigger == "scheduled")
         {
-            if (pop.GeoTriangulationStatusKind is not (AtlasGeoTriangulationStatusKind.Pending or AtlasGeoTriangulationStatusKind.Running)
+            if (pop.GeoTriangulationStatusKind is not (AtlasGeoTriangulationStatusKind.Pending or AtlasGeoTriangulationStatusKind.InProgress)
                 && !AtlasPopGeoCoordinates.IsTriangulationRefreshDue(pop, DateTime.UtcNow))
             {
                 throw new InvalidOperationException("POP geo triangulation is not due yet.");

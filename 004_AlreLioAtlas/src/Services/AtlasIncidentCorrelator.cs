@@ -27,7 +27,7 @@ public sealed class AtlasIncidentCorrelator : IAtlasIncidentCorrelator
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // Only PoPs awaiting geo review are read, without tracking, since the PoP rows are never
         // changed here.
-        var pops = await db.AtlasPops.AsNoTracking().Where(x => x.GeoTriangulationStatusKind == AtlasPopGeoTriangulationStatus.AckGeoReviewRequired).ToListAsync(cancellationToken).ConfigureAwait(false);
+        var pops = await db.AtlasPops.AsNoTracking().Where(x => x.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Failed).ToListAsync(cancellationToken).ConfigureAwait(false);
         foreach (var pop in pops)
         {
             // At most one open incident per PoP is kept; a PoP that already has one is left alone,

@@ -60,10 +60,10 @@ public static partial class AtlasPopGeoCoordinates
     }
 
     public static bool HasSavedTriangulationEstimate(AtlasPopEntity pop)
-        => pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Triangulated && HasPersistedTriangulationEstimate(pop);
+        => pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Complete && HasPersistedTriangulationEstimate(pop);
 
     /// <summary>
-    /// Declared pops never refresh. A pop without a saved Triangulated estimate is always due.
+    /// Declared pops never refresh. A pop without a saved Complete estimate is always due.
     /// Otherwise it is due once a full interval has passed, e.g. triangulated at 10:00 on one day
     /// means due from 10:00 the next.
     /// </summary>
@@ -87,9 +87,9 @@ public static partial class AtlasPopGeoCoordinates
     /// <summary>
     /// Whether <see cref="AlreLio.Shared.Api.Atlas.AtlasPopDirectoryDto"/> should include map bootstrap observation
     /// points for this community pop. Declared lat/lon short-circuits. Otherwise <c>null</c> or unsaved evidence
-    /// (<see cref="AtlasGeoTriangulationStatusKind.Pending"/> / <see cref="AtlasGeoTriangulationStatusKind.Unknown"/>) always
+    /// (<see cref="AtlasGeoTriangulationStatusKind.Pending"/>) always
     /// bootstraps so map clients retry without waiting on a misleading triangulation-age window. Rows already marked
-    /// <see cref="AtlasGeoTriangulationStatusKind.Triangulated"/> wait until the 24h refresh window.
+    /// <see cref="AtlasGeoTriangulationStatusKind.Complete"/> wait until the 24h refresh window.
     /// </summary>
     public static bool ShouldIncludeTriangulationBootstrap(AtlasPopEntity? pop, DateTime utcNow)
     {
@@ -104,7 +104,7 @@ public static partial class AtlasPopGeoCoordinates
             return false;
         }
 
-        if (pop.GeoTriangulationStatusKind is AtlasGeoTriangulationStatusKind.Pending or AtlasGeoTriangulationStatusKind.Unknown)
+        if (pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Pending)
         {
             return true;
         }

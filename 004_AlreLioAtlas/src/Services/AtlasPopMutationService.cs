@@ -79,7 +79,7 @@ public sealed class AtlasPopMutationService : IAtlasPopMutationService
         }
 
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        // A POP created with declared coordinates starts as DeclaredPopSingle, otherwise Unknown;
+        // A POP created with declared coordinates starts as Complete, otherwise Pending;
         // confidence always starts Unknown.
         var row = new AtlasPopEntity
         {
@@ -91,8 +91,8 @@ public sealed class AtlasPopMutationService : IAtlasPopMutationService
             DeclaredLatitude = request.DeclaredLatitude,
             DeclaredLongitude = request.DeclaredLongitude,
             GeoTriangulationStatusKind = request.DeclaredLatitude != null && request.DeclaredLongitude != null
-                ? AtlasGeoTriangulationStatusKind.DeclaredPopSingle
-                : AtlasGeoTriangulationStatusKind.Unknown,
+                ? AtlasGeoTriangulationStatusKind.Complete
+                : AtlasGeoTriangulationStatusKind.Pending,
             PopConfidenceKind = AtlasPopConfidenceKind.Unknown,
             CreatedAtUtc = DateTime.UtcNow
         };
