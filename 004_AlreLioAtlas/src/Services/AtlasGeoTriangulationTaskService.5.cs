@@ -16,7 +16,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
     internal static readonly TimeSpan HopTriangulationCooldown = TimeSpan.FromDays(7);
 
     /// <summary>
-    /// Returns one (pop, agent) pair per unlocated, pop not failed that has at least one agent,
+    /// Returns one (pop, agent) pair per unlocated, not failed pop that has at least one agent,
     /// with the oldest-triangulated pops first.
     /// </summary>
     private async Task<IReadOnlyList<(Guid GeoTriangulationPopId, Guid AgentId)>> ListStartupEligiblePopAgentsAsync(
