@@ -1,6 +1,9 @@
 using AlreLio.Api.Auth;
 using AlreLio.Api.Licensing;
 using AlreLio.Background;
+using AlreLio.Core.Renewal;
+using AlreLio.Core.Storage;
+using AlreLio.DNS.Push;
 using AlreLio.DomainRegistration;
 using AlreLio.DomainRegistration.OpenSrs;
 using AlreLio.Data.Persistence;
@@ -100,6 +103,8 @@ public static class DataModuleExtensions
         services.AddSingleton<ICertificateRevokeService, CertificateRevokeService>();
         services.AddSingleton<ICertificateCaStatusRefreshService, CertificateCaStatusRefreshService>();
         services.AddSingleton<ICertificatePersistenceService, CertificatePersistenceService>();
+        services.AddSingleton<ICertificateStorageMaterialLoader, CertificateStorageMaterialLoader>();
+        services.AddSingleton<ICertificateRenewalCycleService, CertificateRenewalCycleService>();
         services.AddSingleton<ICatalogueCertificateMutationService>(sp => new CatalogueCertificateMutationService(
             sp.GetRequiredService<IDbContextFactory<AlreLioDbContext>>(),
             sp.GetRequiredService<ICertificatePersistenceService>()));
@@ -191,7 +196,10 @@ public static class DataModuleExtensions
             sp.GetRequiredService<ILogger<ManagementAuthorizer>>()));
         services.AddSingleton<IDNSProviderConnectionVerifier, DNSProviderConnectionVerifier>();
         services.AddSingleton<IDNSRecordChangeSetService, DNSRecordChangeSetService>();
+        services.AddSingleton<NsupdateDNSRecordPusher>();
+        services.AddSingleton<IDNSRecordPushApplier, DispatchingDNSRecordPusher>();
         services.AddSingleton<IDNSZoneApplyBatchService, DNSZoneApplyBatchService>();
+        services.AddSingleton<IDNSZoneTransferCycleService, DNSZoneTransferCycleService>();
         services.AddSingleton<AlreLio.DNS.Sync.IDNSZoneDriftReportService, DNSZoneDriftReportService>();
         services.AddSingleton<AlreLio.DNS.Sync.IDNSSyncApplyTrackingTaskService, DNSSyncApplyTrackingTaskService>();
         services.AddSingleton<AlreLio.DNS.Sync.IDNSZoneSyncApplyWorkflow, DNSZoneSyncApplyWorkflow>();
@@ -212,11 +220,15 @@ public static class DataModuleExtensions
             services.AddSingleton<IDNSSyncApplyOrphanJanitorService, DNSSyncApplyOrphanJanitorService>();
             services.AddSingleton<DNSZoneApplyWorker>();
             services.AddSingleton<DNSSyncApplyJanitor>();
+            services.AddSingleton<DNSZoneTransferService>();
+            services.AddSingleton<DNSRecordChangeSetWorker>();
             services.AddSingleton<CertificateIssuanceWorker>();
             services.AddSingleton<CertificateRevokeWorker>();
             services.AddSingleton<CertificateCaStatusRefreshWorker>();
             services.AddSingleton<CertificateCaStateReconcilerWorker>();
             services.AddSingleton<CertificateRekeyWorker>();
+            services.AddSingleton<CertificateRenewalService>();
+            services.AddSingleton<AgentGroupRefreshWorker>();
             services.AddSingleton<DomainRegistrationRefreshWorker>();
             services.AddSingleton<DomainRegistrationReconcilerWorker>();
             services.AddSingleton<DomainDnssecRefreshWorker>();
