@@ -78,7 +78,7 @@ public static partial class AtlasCarrierHostnameLocationParser
                     iataResolved.Longitude,
                     carrierKind,
                     asn,
-                    AtlasHopRefinementStatusKind.CarrierHostnameCity,
+                    AtlasHopRefinementStatusKind.NotNeeded,
                     IataCarrierGeoRadiusKm);
                 return true;
             }
@@ -94,7 +94,7 @@ public static partial class AtlasCarrierHostnameLocationParser
                     countryResolved.Longitude,
                     carrierKind,
                     asn,
-                    AtlasHopRefinementStatusKind.CarrierHostnameCountry,
+                    AtlasHopRefinementStatusKind.NotNeeded,
                     CountryFallbackGeoRadiusKm);
                 return true;
             }
@@ -115,7 +115,7 @@ public static partial class AtlasCarrierHostnameLocationParser
                 cogent.Longitude,
                 AtlasCarrierKind.Cogent,
                 asn ?? 174,
-                AtlasHopRefinementStatusKind.CarrierHostnameCity,
+                AtlasHopRefinementStatusKind.NotNeeded,
                 IataCarrierGeoRadiusKm);
             return true;
         }
@@ -134,7 +134,7 @@ public static partial class AtlasCarrierHostnameLocationParser
                     lumen.Longitude,
                     AtlasCarrierKind.Lumen,
                     asn ?? 3356,
-                    AtlasHopRefinementStatusKind.CarrierHostnameCity,
+                    AtlasHopRefinementStatusKind.NotNeeded,
                     LumenCityNameGeoRadiusKm);
                 return true;
             }

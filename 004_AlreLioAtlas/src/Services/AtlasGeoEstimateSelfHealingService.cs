@@ -61,7 +61,7 @@ public async Task<int> RunScheduledAuditAsync(CancellationToken cancellationToke
         // runs rotate through the table instead of rechecking the same rows. Rows without both
         // coordinates are excluded because the audit dereferences them.
         var hopIps = await db.AtlasTracerouteHopGeos.AsNoTracking()
-            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.ClickHouseCompleted)
+            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
             .Where(x => x.Latitude != null && x.Longitude != null)
             .OrderBy(x => x.ResolvedAtUtc ?? x.UpdatedAtUtc)
             .Select(x => x.HopIp)
@@ -227,8 +227,8 @@ public async Task<bool> TryAuditHopAsync(string hopIp,
         // A hop currently in the active refinement overlay keeps RipeProbing so the probing flow
         // still owns it; otherwise it returns to the state this audit selects from.
         hop.RefinementStatusKind = hopRefinementOverlay.IsActiveHop(hop.HopIp)
-            ? AtlasHopRefinementStatusKind.RipeProbing
-            : AtlasHopRefinementStatusKind.ClickHouseCompleted;
+            ? AtlasHopRefinementStatusKind.InProgress
+            : AtlasHopRefinementStatusKind.Complete;
         // Setting ResolvedAtUtc to now moves the hop to the back of the audit order above.
         hop.ResolvedAtUtc = DateTime.UtcNow;
         hop.UpdatedAtUtc = DateTime.UtcNow;

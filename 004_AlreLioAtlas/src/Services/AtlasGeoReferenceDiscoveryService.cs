@@ -64,7 +64,7 @@ public sealed class AtlasGeoReferenceDiscoveryService : IAtlasGeoReferenceDiscov
             // A hop becomes a landmark only when it is resolved, has coordinates, belongs to a
             // positive tier-1 ASN, has a hostname and is within 100 km when a radius is known; a
             // missing radius passes.
-            if (hop.RefinementStatusKind != AtlasHopRefinementStatusKind.Resolved
+            if (hop.RefinementStatusKind != AtlasHopRefinementStatusKind.Complete
                 || hop.Latitude is null
                 || hop.Longitude is null
                 || hop.Asn is null or <= 0
@@ -81,7 +81,7 @@ public sealed class AtlasGeoReferenceDiscoveryService : IAtlasGeoReferenceDiscov
                 hop.Longitude.Value,
                 hop.CarrierKind,
                 hop.Asn,
-                AtlasHopRefinementStatusKind.NoGeo,
+                AtlasHopRefinementStatusKind.NotNeeded,
                 hop.GeoRadiusKm ?? 50d);
             await _mutation.UpsertDiscoveredLandmarkAsync(parsed, hopIp, hop.Hostname, cancellationToken).ConfigureAwait(false);
             upserted++;
@@ -128,7 +128,7 @@ public sealed class AtlasGeoReferenceDiscoveryService : IAtlasGeoReferenceDiscov
         // applied here, so any precisely resolved hop is promoted. Without an ordering, the 20
         // rows taken are whichever the database returns first.
         var refined = await db.AtlasTracerouteHopGeos.AsNoTracking()
-            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Resolved
+            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete
                         && x.GeoRadiusKm != null && x.GeoRadiusKm <= 100)
             .Take(PromoteBatchSize)
             .ToListAsync(cancellationToken)
@@ -160,7 +160,7 @@ public sealed class AtlasGeoReferenceDiscoveryService : IAtlasGeoReferenceDiscov
                 hop.Longitude.Value,
                 hop.CarrierKind,
                 hop.Asn,
-                AtlasHopRefinementStatusKind.NoGeo,
+                AtlasHopRefinementStatusKind.NotNeeded,
                 hop.GeoRadiusKm ?? 50d);
             // The same hop may already have been upserted by discovery in this run, so the upsert
             // must tolerate repeats.

@@ -722,7 +722,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         geoRow = await AtlasHopDeviceGeoRules.ResolveGeoWriteTargetAsync(db, hop, cancellationToken)
             .ConfigureAwait(false);
         if (!AtlasHopDeviceGeoRules.HasStableCompleteMeshRttEstimate(geoRow)
-            && geoRow.RefinementStatusKind != AtlasHopRefinementStatusKind.Completed)
+            && geoRow.RefinementStatusKind != AtlasHopRefinementStatusKind.Complete)
         {
             _logger.LogInformation(
                 "Atlas hop geo RIPE enqueue skipped for {HopIp}: stored mesh RTT cluster is sufficient for refinement.",
@@ -749,7 +749,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         // An alias is skipped when its canonical hop is already being refined or has finished
         // refining. A missing canonical row does not block the enqueue.
         return row.RefinementStatusKind is AtlasHopRefinementStatusKind.InProgress
-            or AtlasHopRefinementStatusKind.Completed;
+            or AtlasHopRefinementStatusKind.Complete;
     }
 
     private static async Task<bool> WasTriangulatedRecentlyAsync(
@@ -775,7 +775,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
 
         // For example, with the seven-day cooldown, a hop resolved two days ago counts as recent,
         // and one resolved eight days ago does not.
-        if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Completed
+        if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete
             && hop.ResolvedAtUtc is { } resolvedAt && resolvedAt >= cooldownCutoff)
         {
             return true;

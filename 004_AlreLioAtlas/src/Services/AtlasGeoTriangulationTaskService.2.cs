@@ -240,10 +240,10 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         // many candidates are skipped below. For example, batchSize 10 reads 20 rows and still
         // stops after 10 enqueues.
         var candidates = await db.AtlasTracerouteHopGeos
-            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Seed ||
+            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending ||
                 x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress)
             .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.Pending)
-            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Seed ||
+            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending ||
                 x.UpdatedAtUtc <= inProgressRetryCutoff)
             .OrderByDescending(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress)
             .ThenByDescending(x => x.UpdatedAtUtc)
@@ -637,7 +637,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         // and that already have a latitude are promoted. Rows are tracked and changed in memory;
         // UpdatedAtUtc is left untouched.
         await db.AtlasTracerouteHopGeos
-            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Seed &&
+            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending &&
                 (x.SpatialOriginKind == AtlasHopGeoSpatialOriginKind.Ripe ||
                     x.SpatialOriginKind == AtlasHopGeoSpatialOriginKind.TracerouteRipeDisagreement) &&
                 x.LatitudeDe != null)

@@ -303,7 +303,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
             var hop = await db.AtlasTracerouteHopGeos
                 .FirstOrDefaultAsync(x => x.HopIp == measurementHopIp, cancellationToken);
-            if (hop is null || hop.RefinementStatusKind == AtlasHopRefinementStatusKind.NotStarted)
+            if (hop is null || hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending)
             {
                 return false;
             }

@@ -212,7 +212,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
       // The log line is written only when the refined estimate is neither stable-complete nor
       // clamped. The skip happens in every case.
       if (!AtlasHopDeviceGeoRules.HasStableCompleteMeshRttEstimate(geoRow) &&
-          geoRow.RefinementStatusKind != AtlasHopRefinementStatusKind.ShortTracerouteClamped)
+          geoRow.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
       {
          _logger.LogInformation(
             "Atlas hop geo RIPE enqueue skipped for {HopIp}: stored mesh RTT cluster is sufficient for refinement.",
@@ -247,7 +247,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
       return canonicalRow.RefinementStatusKind is
           AtlasHopRefinementStatusKind.Complete or
-          AtlasHopRefinementStatusKind.ShortTracerouteClamped;
+          AtlasHopRefinementStatusKind.NotNeeded;
    }
 
    /// <summary>

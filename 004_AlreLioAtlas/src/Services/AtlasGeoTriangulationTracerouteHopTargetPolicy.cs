@@ -37,5 +37,5 @@ public sealed class AtlasGeoTriangulationTracerouteHopTargetPolicy : IAtlasGeoTr
     /// (see <see cref="AtlasGeoTriangulationTaskService.EnqueueOperatorMeasurementAsync"/>).
     /// </summary>
     public static bool IsLandmarkOrHostnameFixed(AtlasTracerouteHopGeoEntity hop) =>
-        hop.RefinementStatusKind == AtlasHopRefinementStatusKind.LandmarkOrHostnameFixed;
+        hop.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded;
 }

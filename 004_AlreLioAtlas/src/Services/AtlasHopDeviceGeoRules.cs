@@ -45,7 +45,7 @@ internal static partial class AtlasHopDeviceGeoRules
 		hop.ResolvedAtUtc = null;
 		// Clearing the estimate also requeues refinement, so a cleared row is picked up again
 		// rather than left as finished.
-		hop.RefinementStatusKind = AtlasHopRefinementStatusKind.Queued;
+		hop.RefinementStatusKind = AtlasHopRefinementStatusKind.Pending;
 		hop.UpdatedAtUtc = utcNow;
 	}
 
@@ -250,7 +250,7 @@ internal static partial class AtlasHopDeviceGeoRules
 			.ConfigureAwait(false);
 		// Only queued rows are promoted; in-progress, skipped or other states are left untouched
 		// and report false.
-		if (row is null || row.RefinementStatusKind != AtlasHopRefinementStatusKind.Queued)
+		if (row is null || row.RefinementStatusKind != AtlasHopRefinementStatusKind.Pending)
 		{
 			return false;
 		}
@@ -314,7 +314,7 @@ internal static partial class AtlasHopDeviceGeoRules
 	}
 
 	/// <summary>
-	/// Refinement status after a RIPE estimate is applied: <see cref="AtlasHopRefinementStatusKind.Skipped"/>
+	/// Refinement status after a RIPE estimate is applied: <see cref="AtlasHopRefinementStatusKind.Complete"/>
 	/// when an applied or complete estimate exists or no further geo work remains for the hop, otherwise
 	/// <see cref="AtlasHopRefinementStatusKind.InProgress"/>.
 	/// </summary>
@@ -326,17 +326,17 @@ internal static partial class AtlasHopDeviceGeoRules
 		// remains only for hops still active in the refinement overlay.
 		if (HasAppliedCoordinateEstimate(hop))
 		{
-			return AtlasHopRefinementStatusKind.Skipped;
+			return AtlasHopRefinementStatusKind.Complete;
 		}
 
 		if (HasRegisteredCompleteEstimate(hop))
 		{
-			return AtlasHopRefinementStatusKind.Skipped;
+			return AtlasHopRefinementStatusKind.Complete;
 		}
 
 		if (!hopRefinementOverlay.IsActiveHop(hop.HopIp))
 		{
-			return AtlasHopRefinementStatusKind.Skipped;
+			return AtlasHopRefinementStatusKind.Complete;
 		}
 
 		return AtlasHopRefinementStatusKind.InProgress;
@@ -351,7 +351,7 @@ internal static partial class AtlasHopDeviceGeoRules
 		DateTime utcNow)
 	{
 		// Rows in the None state are never pulled into refinement by an operator refresh.
-		if (hop.RefinementStatusKind != AtlasHopRefinementStatusKind.None)
+		if (hop.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
 		{
 			hop.RefinementStatusKind = AtlasHopRefinementStatusKind.InProgress;
 			hop.UpdatedAtUtc = utcNow;
@@ -360,7 +360,7 @@ internal static partial class AtlasHopDeviceGeoRules
 		// The device row is promoted separately when the hop is an alias, so both reflect the
 		// claimed work.
 		if (!ReferenceEquals(hop, writeTarget)
-			&& writeTarget.RefinementStatusKind != AtlasHopRefinementStatusKind.None)
+			&& writeTarget.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
 		{
 			writeTarget.RefinementStatusKind = AtlasHopRefinementStatusKind.InProgress;
 			writeTarget.UpdatedAtUtc = utcNow;
@@ -378,9 +378,9 @@ internal static partial class AtlasHopDeviceGeoRules
 	{
 		if (HasRegisteredCompleteEstimate(writeTarget))
 		{
-			if (hop.RefinementStatusKind != AtlasHopRefinementStatusKind.Skipped)
+			if (hop.RefinementStatusKind != AtlasHopRefinementStatusKind.Complete)
 			{
-				hop.RefinementStatusKind = AtlasHopRefinementStatusKind.Skipped;
+				hop.RefinementStatusKind = AtlasHopRefinementStatusKind.Complete;
 				hop.UpdatedAtUtc = utcNow;
 			}
 
@@ -462,7 +462,7 @@ internal static partial class AtlasHopDeviceGeoRules
 
 		// Outside the stable-complete case, only skipped rows with both coordinates can be
 		// skipped, and only when the stored point lies inside the best-probe disk.
-		if (geoRow.RefinementStatusKind != AtlasHopRefinementStatusKind.Skipped
+		if (geoRow.RefinementStatusKind != AtlasHopRefinementStatusKind.Complete
 			|| geoRow.Latitude is not { } storedLatitude
 			|| geoRow.Longitude is not { } storedLongitude)
 		{
@@ -493,7 +493,7 @@ internal static partial class AtlasHopDeviceGeoRules
 
 		// Aliases with status 0 stay authoritative on the hydrated row so admin inspect shows the alias
 		// resolved to its own row, not the device's state.
-		if (row.RefinementStatusKind == AtlasHopRefinementStatusKind.None)
+		if (row.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded)
 		{
 			return row;
 		}

@@ -12,7 +12,7 @@ internal static class AtlasHopGeoRetriangulationRules
     /// <summary>Stored-sample triangulation rows that still lack coordinates should be retriangulated.</summary>
     internal static bool NeedsRetriangulation(AtlasTracerouteHopGeoEntity hop)
     {
-        if (hop.RefinementStatusKind is AtlasHopRefinementStatusKind.StoredTraceprobeTriangulation or AtlasHopRefinementStatusKind.StoredMeshTriangulation)
+        if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
         {
             return !hop.Latitude.HasValue || !hop.Longitude.HasValue;
         }
@@ -25,14 +25,14 @@ internal static class AtlasHopGeoRetriangulationRules
     /// only when both are missing.
     /// </summary>
     internal static bool BlocksStoredSampleApplyWithoutPathContext(AtlasTracerouteHopGeoEntity hop) =>
-        hop.RefinementStatusKind is AtlasHopRefinementStatusKind.StoredMeshTriangulation or AtlasHopRefinementStatusKind.StoredTraceprobeTriangulation &&
+        hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete &&
         (!hop.Latitude.HasValue && !hop.Longitude.HasValue);
 
     /// <summary>
     /// Same rule as above, but only for mesh-triangulated rows.
     /// </summary>
     internal static bool BlocksStoredSampleMeshShortcut(AtlasTracerouteHopGeoEntity hop) =>
-        hop.RefinementStatusKind == AtlasHopRefinementStatusKind.StoredMeshTriangulation &&
+        hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete &&
         (!hop.Latitude.HasValue && !hop.Longitude.HasValue);
 }
 
@@ -71,7 +71,7 @@ internal static class AtlasHopGeoRipeStoredSampleCoordinateApply
         // UnresolvedRemote hops are never overwritten, even with an estimate; the stored
         // refinement is still returned so the caller can inspect it.
         if (storedRefinement.Estimate is null ||
-            hop.RefinementStatusKind == AtlasHopRefinementStatusKind.UnresolvedRemote)
+            hop.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded)
         {
             return new ApplyResult(Applied: false, storedRefinement);
         }
@@ -143,7 +143,7 @@ internal static class AtlasHopGeoRipeStoredSampleCoordinateApply
         // A hop that was already complete keeps ResolvedRipeLookingGlass whatever the overlay
         // says; only other hops take their status from the overlay-aware rule.
         hop.RefinementStatusKind = wasRegisteredComplete
-            ? AtlasHopRefinementStatusKind.ResolvedRipeLookingGlass
+            ? AtlasHopRefinementStatusKind.Complete
             : AtlasHopDeviceGeoRules.ResolveRefinementStatusAfterRipeCoordinateApply(hop, hopRefinementOverlay);
         // SampleCount reflects the stored samples behind this estimate, replacing any earlier
         // count.
@@ -162,7 +162,7 @@ internal static class AtlasHopGeoRipeStoredSampleCoordinateApply
 
         // The completion entry is logged only when the hop ended as ResolvedRipeLookingGlass;
         // latitude and longitude were just assigned above.
-        if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.ResolvedRipeLookingGlass && logger is not null)
+        if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete && logger is not null)
         {
             logger.Completed(
                 hop.HopIp,

@@ -137,7 +137,7 @@ internal static class AtlasHopGeoClickHouseTriangulationRefinement
         // Startup finalisation only touches hops whose write target is pending or provisional.
         // Completed or other targets report too few samples, so nothing else is tried.
         if (target.RefinementStatusKind is not (AtlasHopRefinementStatusKind.Pending
-            or AtlasHopRefinementStatusKind.Provisional))
+            or AtlasHopRefinementStatusKind.InProgress))
             return new StoredSampleRefinementResult(false, false);
 
         if (AtlasHopGeoRetriangulationRules.BlocksStoredSampleMeshShortcut(target))
@@ -145,7 +145,7 @@ internal static class AtlasHopGeoClickHouseTriangulationRefinement
 
         // None cannot pass the filter above, so this check has no effect here. It mirrors the
         // shared gate sequence.
-        if (target.RefinementStatusKind == AtlasHopRefinementStatusKind.None)
+        if (target.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded)
             return new StoredSampleRefinementResult(true, false);
 
         IReadOnlyList<AtlasTriangulationContributorBestRttRow> bestRows =
@@ -239,7 +239,7 @@ internal static class AtlasHopGeoClickHouseTriangulationRefinement
         if (AtlasHopGeoRetriangulationRules.BlocksStoredSampleMeshShortcut(hop))
             return new StoredSampleRefinementResult(true, false);
 
-        if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.None)
+        if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded)
             return new StoredSampleRefinementResult(true, false);
 
         if (logger is not null)
@@ -300,7 +300,7 @@ internal static class AtlasHopGeoClickHouseTriangulationRefinement
         if (AtlasHopGeoRetriangulationRules.BlocksStoredSampleMeshShortcut(hop))
             return new StoredSampleRefinementResult(true, false);
 
-        if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.None)
+        if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded)
             return new StoredSampleRefinementResult(true, false);
 
         (double Latitude, double Longitude, double GeoRadiusKm)? constrained =
@@ -355,7 +355,7 @@ internal static class AtlasHopGeoClickHouseTriangulationRefinement
         // if the new estimate lands within 10 km of it (for example 7 km away), the stored point
         // stays as it is. Disk-audit calls pass explicit prior coordinates, so they always go on
         // to apply.
-        if (priorRefinement == AtlasHopRefinementStatusKind.Completed
+        if (priorRefinement == AtlasHopRefinementStatusKind.Complete
             && priorLat is { } pl
             && priorLon is { } pn
             && priorLatitudeForLog is null
@@ -385,7 +385,7 @@ internal static class AtlasHopGeoClickHouseTriangulationRefinement
                 // Suppresses the completion log when a completed location moved by 5 km or less.
                 // This threshold is tighter than the 10 km skip above, so it only matters for
                 // disk-audit calls, which bypass that skip.
-                if (!(priorRefinement == AtlasHopRefinementStatusKind.Completed
+                if (!(priorRefinement == AtlasHopRefinementStatusKind.Complete
                       && priorLat is { } hlat
                       && priorLon is { } hlon
                       && AtlasGeoTriangulationEstimator.HaversineDistanceKm(

@@ -118,7 +118,7 @@ public sealed class AtlasHopGeoPopRttSanityService : IAtlasHopGeoPopRttSanitySer
             AtlasHopDeviceGeoRules.ClearHopGeoEstimate(write, utcNow);
             // Marks the row invalidated so it is distinguishable from a hop that never had an
             // estimate.
-            write.RefinementStatusKind = AtlasHopRefinementStatusKind.CurrentlyInvalidated;
+            write.RefinementStatusKind = AtlasHopRefinementStatusKind.Pending;
             invalidated = true;
 
             var b = violation.BandViolation;

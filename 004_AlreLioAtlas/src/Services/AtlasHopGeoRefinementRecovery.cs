@@ -71,9 +71,8 @@ internal static class AtlasHopGeoRefinementRecovery
         await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var hops = await db.AtlasTracerouteHopGeos
             .Where(x =>
-                x.RefinementStatusKind == AtlasHopRefinementStatusKind.PendingTriangulation ||
-                x.RefinementStatusKind == AtlasHopRefinementStatusKind.PendingDevicePair)
-            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.None)
+                x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending)
+            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
             .OrderByDescending(x => x.UpdatedAtUtc)
             .Take(batchSize)
             .ToListAsync(cancellationToken)
@@ -186,7 +185,7 @@ internal static class AtlasHopGeoRefinementRecovery
         CancellationToken cancellationToken = default)
     {
         // Only hops waiting for triangulation can be completed from a registered estimate.
-        if (hop.RefinementStatusKind != AtlasHopRefinementStatusKind.PendingTriangulation)
+        if (hop.RefinementStatusKind != AtlasHopRefinementStatusKind.Pending)
             return false;
 
         // The write target may be a different entity from the hop, so the check and the status
@@ -204,7 +203,7 @@ internal static class AtlasHopGeoRefinementRecovery
         // When the target is a different entity, the hop is also moved to Complete, but only if it
         // is still pending triangulation. ResolvedAtUtc keeps any earlier value.
         if (!ReferenceEquals(hop, writeTarget) &&
-            hop.RefinementStatusKind == AtlasHopRefinementStatusKind.PendingTriangulation)
+            hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending)
         {
             hop.RefinementStatusKind = AtlasHopRefinementStatusKind.Complete;
             hop.ResolvedAtUtc ??= utcNow;
@@ -222,7 +221,7 @@ internal static class AtlasHopGeoRefinementRecovery
     {
         // Both the hop and its write target must be pending triangulation. The hop must already
         // carry coordinates.
-        if (hop.RefinementStatusKind != AtlasHopRefinementStatusKind.PendingTriangulation ||
+        if (hop.RefinementStatusKind != AtlasHopRefinementStatusKind.Pending ||
             hop.Latitude is null ||
             hop.Longitude is null)
         {
@@ -232,7 +231,7 @@ internal static class AtlasHopGeoRefinementRecovery
         var writeTarget = await AtlasHopDeviceGeoRules
             .ResolveGeoWriteTargetAsync(db, hop, cancellationToken)
             .ConfigureAwait(false);
-        if (writeTarget.RefinementStatusKind != AtlasHopRefinementStatusKind.PendingTriangulation ||
+        if (writeTarget.RefinementStatusKind != AtlasHopRefinementStatusKind.Pending ||
             !AtlasHopDeviceGeoRules.HasAppliedCoordinateEstimate(writeTarget))
         {
             return false;
@@ -258,7 +257,7 @@ internal static class AtlasHopGeoRefinementRecovery
         writeTarget.UpdatedAtUtc = utcNow;
 
         if (!ReferenceEquals(hop, writeTarget) &&
-            hop.RefinementStatusKind == AtlasHopRefinementStatusKind.PendingTriangulation)
+            hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending)
         {
             hop.RefinementStatusKind = AtlasHopRefinementStatusKind.Complete;
             hop.ResolvedAtUtc ??= utcNow;
@@ -281,7 +280,7 @@ internal static class AtlasHopGeoRefinementRecovery
     {
         // Same sequence as one step of the batch loop, applied to a single hop: startup
         // finalization first, then the coordinate-dependent fallback.
-        if (hop.RefinementStatusKind != AtlasHopRefinementStatusKind.PendingTriangulation)
+        if (hop.RefinementStatusKind != AtlasHopRefinementStatusKind.Pending)
             return false;
 
         if ((await AtlasHopGeoClickHouseTriangulationRefinement.TryFinalizeFromStoredSamplesAtStartupAsync(

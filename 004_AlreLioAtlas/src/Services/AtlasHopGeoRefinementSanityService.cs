@@ -89,7 +89,7 @@ public sealed class AtlasHopGeoRefinementSanityService : IAtlasHopGeoRefinementS
         // still limits the real work.
         var candidates = await db.AtlasTracerouteHopGeos
             .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress)
-            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.Failed)
+            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
             .Where(x => x.UpdatedAtUtc <= staleCutoff)
             .OrderBy(x => x.UpdatedAtUtc)
             .Take(batchSize * 2)

@@ -72,7 +72,7 @@ public sealed class AtlasHopGeoTriangulationLaunchService : IAtlasHopGeoTriangul
 
         var hopEntity = await hopGeolocation.ResolveOrEnqueueAsync(trimmedHopIp, cancellationToken).ConfigureAwait(false);
         // A fixed-landmark hop already has a position, so a launch is refused rather than queued.
-        if (hopEntity.RefinementStatusKind == AtlasHopRefinementStatusKind.FixedLandmark)
+        if (hopEntity.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded)
         {
             throw new InvalidOperationException(
                 "This hop already has fixed landmark or hostname geolocation and does not need triangulation.");
@@ -93,7 +93,7 @@ public sealed class AtlasHopGeoTriangulationLaunchService : IAtlasHopGeoTriangul
             // The tracked row is looked up again under the measurement IP, which may not be
             // fixed-landmark even when the requested one was not.
             if (trackedHop is not null &&
-                trackedHop.RefinementStatusKind != AtlasHopRefinementStatusKind.FixedLandmark)
+                trackedHop.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
             {
                 var geoTarget = await AtlasHopDeviceGeoRules
                     .ResolveGeoWriteTargetAsync(db, trackedHop, cancellationToken)
@@ -165,7 +165,7 @@ public sealed class AtlasHopGeoTriangulationLaunchService : IAtlasHopGeoTriangul
                     MeshRefinementRegistered = true,
                     RipeConfigured = atlasConfig.IsRipeConfigured,
                     RipeGeoTaskId = ripeTaskId,
-                    RefinementStatusKind = hopRow?.RefinementStatusKind ?? AtlasHopRefinementStatusKind.Unresolved
+                    RefinementStatusKind = hopRow?.RefinementStatusKind ?? AtlasHopRefinementStatusKind.Pending
                 };
             }
             finally

@@ -41,7 +41,7 @@ internal static class AtlasHopMeshGeoEstimateApply
             return new ApplyResult(Completed: true, inferredCountryCode);
         }
 
-        hop.RefinementStatusKind = AtlasHopRefinementStatusKind.Refining;
+        hop.RefinementStatusKind = AtlasHopRefinementStatusKind.InProgress;
         hop.ResolvedAtUtc = null;
         return new ApplyResult(Completed: false, inferredCountryCode);
     }

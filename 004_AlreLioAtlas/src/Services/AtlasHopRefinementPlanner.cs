@@ -53,8 +53,8 @@ public sealed class AtlasHopRefinementPlanner : IAtlasHopRefinementPlanner
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var pendingDbHopIps = await db.AtlasTracerouteHopGeos.AsNoTracking()
             .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending
-                     || x.RefinementStatusKind == AtlasHopRefinementStatusKind.Running)
-            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.None)
+                     || x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress)
+            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
             .OrderByDescending(x => x.UpdatedAtUtc)
             .Select(x => x.HopIp)
             .Take(MaxActiveHops)
@@ -254,7 +254,7 @@ public sealed class AtlasHopRefinementPlanner : IAtlasHopRefinementPlanner
             // when the gate would not assign a probe.
             if (AtlasHopMeshRefinementProbeGate.ShouldAssignProbe(geo, measuringPopId, sampleCount)
                 || (geo is not null
-                    && geo.RefinementStatusKind == AtlasHopRefinementStatusKind.Running
+                    && geo.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress
                     && _overlayStore.IsActiveHop(hopIp)))
             {
                 stillNeedingProbe.Add(hopIp);
@@ -269,7 +269,7 @@ public sealed class AtlasHopRefinementPlanner : IAtlasHopRefinementPlanner
     /// mesh refresh.
     /// </summary>
     internal static bool HopNeedsMeshRefinement(AtlasTracerouteHopGeoEntity geo) =>
-        geo.RefinementStatusKind is AtlasHopRefinementStatusKind.Pending or AtlasHopRefinementStatusKind.Running
+        geo.RefinementStatusKind is AtlasHopRefinementStatusKind.Pending or AtlasHopRefinementStatusKind.InProgress
         || AtlasHopMeshRefinementProbeGate.KeepsPeriodicMeshRefresh(geo);
 
     private void DeactivateHopAssignments(string hopIp)

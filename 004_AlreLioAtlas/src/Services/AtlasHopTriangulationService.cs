@@ -73,7 +73,7 @@ public sealed class AtlasHopTriangulationService : IAtlasHopTriangulationService
                 .ConfigureAwait(false);
 
             // Blocked hops are skipped outright: no log line, no new row and no refinement.
-            if (hopRow?.RefinementStatusKind == AtlasHopRefinementStatusKind.SkippedMeasurementBlocked)
+            if (hopRow?.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded)
             {
                 continue;
             }
@@ -90,7 +90,7 @@ public sealed class AtlasHopTriangulationService : IAtlasHopTriangulationService
             // A refinement counts as in flight when the row is Resolving or an open
             // "atlas.geo.triangulate" task targets this hop; this only selects the log message,
             // and refinement still runs below.
-            var meshRefinementInFlight = hopRow?.RefinementStatusKind == AtlasHopRefinementStatusKind.Resolving
+            var meshRefinementInFlight = hopRow?.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress
                 || hasOpenTask;
 
             if (meshRefinementInFlight)
@@ -111,14 +111,14 @@ public sealed class AtlasHopTriangulationService : IAtlasHopTriangulationService
                     Id = Guid.NewGuid(),
                     HopIp = measurementIp,
                     CreatedAtUtc = DateTime.UtcNow,
-                    RefinementStatusKind = AtlasHopRefinementStatusKind.Resolving
+                    RefinementStatusKind = AtlasHopRefinementStatusKind.InProgress
                 };
                 db.AtlasTracerouteHopGeos.Add(hopRow);
             }
 
             // Only rows in status None get a full ClickHouse estimate, which updates the sample
             // count and timestamp; every other status goes through stored-sample refinement.
-            if (hopRow.RefinementStatusKind == AtlasHopRefinementStatusKind.None)
+            if (hopRow.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded)
             {
                 var hopResult = await AtlasHopGeoClickHouseTriangulationRefinement.ComputeHopEstimateFromClickHouseAsync(
                         db,

@@ -113,7 +113,7 @@ internal static class AtlasPathHopDeviceHeal
             CountryCode = clearGeo ? null : hop.CountryCode,
             CarrierKind = hop.CarrierKind,
             RefinementStatusKind = clearGeo
-                ? Shared.Persistence.Atlas.AtlasHopRefinementStatusKind.Unknown
+                ? Shared.Persistence.Atlas.AtlasHopRefinementStatusKind.NotNeeded
                 : hop.RefinementStatusKind,
             RttMs = hop.RttMs,
             LossPercent = hop.LossPercent,

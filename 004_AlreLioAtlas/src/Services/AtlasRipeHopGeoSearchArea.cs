@@ -333,7 +333,7 @@ internal sealed record AtlasRipeHopGeoSearchArea(
         double? hintLongitude = null;
         // Hop coordinates are used as a hint only once refinement has reached Refined or Stalled;
         // the hint is not used by the search-area computation below.
-        if (hop?.RefinementStatusKind is AtlasHopRefinementStatusKind.Refined or AtlasHopRefinementStatusKind.Stalled)
+        if (hop?.RefinementStatusKind is AtlasHopRefinementStatusKind.Complete or AtlasHopRefinementStatusKind.NotNeeded)
         {
             hintLatitude = hop.Latitude;
             hintLongitude = hop.Longitude;

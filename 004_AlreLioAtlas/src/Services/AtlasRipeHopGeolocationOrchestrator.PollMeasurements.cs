@@ -409,7 +409,7 @@ public sealed partial class AtlasRipeHopGeolocationOrchestrator
         {
             // A hop in Unknown state is never selected for queueing, so its job is closed as
             // Completed; other hops go back to Pending.
-            if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Unknown)
+            if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded)
             {
                 job.StatusKind = AtlasRipeMeasurementStatusKind.Completed;
                 await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);

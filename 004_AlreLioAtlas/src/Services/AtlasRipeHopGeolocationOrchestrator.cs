@@ -111,7 +111,7 @@ public sealed partial class AtlasRipeHopGeolocationOrchestrator : IAtlasRipeHopG
         var candidates = await db.AtlasTracerouteHopGeos
             .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending
                      || x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress)
-            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.Unknown)
+            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
             .OrderByDescending(x => x.UpdatedAtUtc)
             .Take(capacity * 2)
             .ToListAsync(cancellationToken)

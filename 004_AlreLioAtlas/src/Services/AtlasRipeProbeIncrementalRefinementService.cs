@@ -247,7 +247,7 @@ public sealed class AtlasRipeProbeIncrementalRefinementService : IAtlasRipeProbe
             .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
             .Where(x => x.Latitude != null && x.Longitude != null)
             .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete
-                        || x.RefinementStatusKind == AtlasTracerouteHopRefinementStatusKind.Partial)
+                        || x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
         return rows.Select(x => new HopIncrementalRefinementTarget(

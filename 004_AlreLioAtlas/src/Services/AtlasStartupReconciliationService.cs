@@ -276,7 +276,7 @@ public sealed class AtlasStartupReconciliationService : IAtlasStartupReconciliat
         return await db.AtlasTracerouteHopGeos.AsNoTracking()
             .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending
                         || x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress)
-            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.RipeEnqueueBlocked)
+            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
             .CountAsync(cancellationToken)
             .ConfigureAwait(false);
     }
@@ -295,7 +295,7 @@ public sealed class AtlasStartupReconciliationService : IAtlasStartupReconciliat
         // sweep can make the two differ.
         return await db.AtlasTracerouteHopGeos.AsNoTracking()
             .Where(x => x.Latitude != null && x.Longitude != null)
-            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.RipeEnqueueBlocked)
+            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
             .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete
                         || x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress
                         || x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending)
@@ -345,7 +345,7 @@ public sealed class AtlasStartupReconciliationService : IAtlasStartupReconciliat
             {
                 batch = await db.AtlasTracerouteHopGeos
                     .Where(x => x.Latitude != null && x.Longitude != null)
-                    .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.RipeEnqueueBlocked)
+                    .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
                     .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete
                                 || x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending
                                 || x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress)
@@ -762,7 +762,7 @@ public sealed class AtlasStartupReconciliationService : IAtlasStartupReconciliat
         var hopIps = await db.AtlasTracerouteHopGeos.AsNoTracking()
             .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending
                        || x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress)
-            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.RipeEnqueueBlocked)
+            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
             .OrderByDescending(x => x.UpdatedAtUtc)
             .Select(x => x.HopIp)
             .Take(StoredSampleBatchSize)

@@ -35,7 +35,7 @@ public sealed class AtlasTracerouteHopDiscoveryListingService : IAtlasTraceroute
         // Three times the limit is fetched, 1500 rows for a 500 limit, because the in-memory
         // filter can drop rows; if more than 1000 of them fail, fewer than 500 are returned.
         var rows = await db.AtlasTracerouteHopGeos.AsNoTracking()
-            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.Unresolved)
+            .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.Pending)
             .OrderByDescending(x => x.UpdatedAtUtc)
             .Take(MaxRows * 3)
             .ToListAsync(cancellationToken)
@@ -59,13 +59,12 @@ public sealed class AtlasTracerouteHopDiscoveryListingService : IAtlasTraceroute
 
         // Without coordinates, a hop is listed only when a carrier match or a parsed host name
         // gives it some location.
-        return row.RefinementStatusKind is AtlasHopRefinementStatusKind.CarrierMatched
-            or AtlasHopRefinementStatusKind.HostnameParsed;
+        return row.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded;
     }
 
     private static bool HasHostnameParseHint(AtlasTracerouteHopGeoEntity row)
     {
-        return row.RefinementStatusKind == AtlasHopRefinementStatusKind.Unresolved
+        return row.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending
             && AtlasCarrierHostnameLocationParser.DescribeLocationParseSource(row.Hostname) is not null;
     }
 

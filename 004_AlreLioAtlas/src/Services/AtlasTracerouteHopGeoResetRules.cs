@@ -10,7 +10,7 @@ internal static class AtlasTracerouteHopGeoResetRules
     /// Only Resolved hops are protected; Pending hops of any origin may be reset.
     /// </summary>
     public static bool IsProtectedFromForcedReset(AtlasTracerouteHopGeoEntity hop) =>
-        hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Resolved;
+        hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete;
 
     /// <summary>
     /// Also drops the canonical device link, so a read no longer overlays device geo until the hop

@@ -66,7 +66,7 @@ public sealed class AtlasTracerouteHopGeolocationService : IAtlasTracerouteHopGe
                 // Only Resolved rows are reused as they stand; a cached Pending row is re-queried
                 // and updated in place, so lookups repeat on every call until it resolves.
                 if (existing.TryGetValue(hopIp, out var cached)
-                    && cached.RefinementStatusKind == AtlasHopRefinementStatusKind.Resolved)
+                    && cached.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
                 {
                     result[hopIp] = cached;
                     continue;
@@ -86,7 +86,7 @@ public sealed class AtlasTracerouteHopGeolocationService : IAtlasTracerouteHopGe
                 if (landmark is not null)
                 {
                     ApplyResolved(row, landmark.City, landmark.CountryCode, landmark.Latitude, landmark.Longitude,
-                        landmark.Hostname, landmark.Asn, landmark.CarrierKind, AtlasHopRefinementStatusKind.Resolved,
+                        landmark.Hostname, landmark.Asn, landmark.CarrierKind, AtlasHopRefinementStatusKind.Complete,
                         radiusKm: 10d, now);
                 }
                 else
@@ -264,7 +264,7 @@ public sealed class AtlasTracerouteHopGeolocationService : IAtlasTracerouteHopGe
             Hostname = landmark.Hostname,
             Asn = landmark.Asn,
             CarrierKind = landmark.CarrierKind,
-            RefinementStatusKind = AtlasHopRefinementStatusKind.Resolved,
+            RefinementStatusKind = AtlasHopRefinementStatusKind.Complete,
             SampleCount = 10
         };
 

@@ -195,9 +195,9 @@ public sealed class AtlasTriangulationContributorService(
                 // complete or failed is never moved back. This is the only write this read path
                 // makes.
                 if ((ripeGeoTaskId.HasValue || ripeHopGeoMeasurementStage is not null) &&
-                    geoWriteTarget.RefinementStatusKind == AtlasHopRefinementStatusKind.None)
+                    geoWriteTarget.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded)
                 {
-                    geoWriteTarget.RefinementStatusKind = AtlasHopRefinementStatusKind.QueuedRipe;
+                    geoWriteTarget.RefinementStatusKind = AtlasHopRefinementStatusKind.Pending;
                     geoWriteTarget.UpdatedAtUtc = DateTime.UtcNow;
                     await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
                 }
@@ -249,7 +249,7 @@ public sealed class AtlasTriangulationContributorService(
         // The stored coordinates are passed as an anchor hint only after refinement has finished.
         // Before that, the stored location is not used to shape the region.
         if (refinementStatus is AtlasHopRefinementStatusKind.Complete
-            or AtlasHopRefinementStatusKind.Failed)
+            or AtlasHopRefinementStatusKind.NotNeeded)
         {
             storedHintLat = hopGeo?.Latitude;
             storedHintLon = hopGeo?.Longitude;
@@ -262,7 +262,7 @@ public sealed class AtlasTriangulationContributorService(
             storedHintLat,
             storedHintLon,
             refinementStatus is AtlasHopRefinementStatusKind.Complete
-                or AtlasHopRefinementStatusKind.Failed ||
+                or AtlasHopRefinementStatusKind.NotNeeded ||
             hasOnlyPathTraceContributors);
 
         return liveRegion;
