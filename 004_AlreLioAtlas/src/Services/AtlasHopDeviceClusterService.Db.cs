@@ -56,10 +56,10 @@ public sealed partial class AtlasHopDeviceClusterService
 
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // Seeds are at most 20 ASNs, largest first, each with more than one hop whose refinement
-        // status kind is 3.
+        // status is Complete.
         var seeds = await db.AtlasTracerouteHopGeos
             .AsNoTracking()
-            .Where(x => x.Asn != null && x.RefinementStatusKind == 3)
+            .Where(x => x.Asn != null && x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
             .GroupBy(x => x.Asn)
             .Select(g => new { Asn = g.Key, Count = g.Count() })
             .Where(x => x.Count > 1)

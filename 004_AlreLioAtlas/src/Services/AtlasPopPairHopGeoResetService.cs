@@ -202,8 +202,8 @@ public sealed class AtlasPopPairHopGeoResetService : IAtlasPopPairHopGeoResetSer
 
         // Both the forward and the reverse canonical direction are passed, so runs traced either
         // way between the two POPs are included.
-        AlreLioTracerouteRunDirectionIds direction = AtlasPathTraceCanonicalDirection.ForLeg(fromPopId, toPopId);
-        AlreLioTracerouteRunDirectionIds reverse = AtlasPathTraceCanonicalDirection.ForLeg(toPopId, fromPopId);
+        AtlasPathDirectionKind direction = AtlasPathTraceCanonicalDirection.ForLeg(fromPopId, toPopId);
+        AtlasPathDirectionKind reverse = AtlasPathTraceCanonicalDirection.ForLeg(toPopId, fromPopId);
 
         IReadOnlyList<AtlasPathBetweenPopsTraceRunListItemResponse> traceRuns = await tracerouteStore
             .ListTraceRunsAmongAgentsAsync(
