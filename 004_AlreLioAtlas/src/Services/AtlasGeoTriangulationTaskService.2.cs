@@ -88,7 +88,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         await using var transaction =
             await db.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
 
-        var agentPublicIps = await ListAgentPublicIpv4Async(db, cancellationToken).ConfigureAwait(false);
+        var agentPublicIps = await AtlasGeoTriangulationOrchestrator.ListAgentPublicIpv4Async(db, cancellationToken).ConfigureAwait(false);
         var cooldownCutoff = DateTime.UtcNow - HopTriangulationCooldown;
         var enqueued = 0;
         var now = DateTime.UtcNow;
@@ -229,7 +229,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-        var agentPublicIps = await ListAgentPublicIpv4Async(db, cancellationToken).ConfigureAwait(false);
+        var agentPublicIps = await AtlasGeoTriangulationOrchestrator.ListAgentPublicIpv4Async(db, cancellationToken).ConfigureAwait(false);
         var cooldownCutoff = DateTime.UtcNow - HopTriangulationCooldown;
         // InProgress hops are only retried after one minute without an update, so hops just
         // touched are not queued again at once.
@@ -442,10 +442,51 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         }
 
         return await EnqueueOperatorGeoTriangulateAsync(
-                AtlasGeoTriangulateTaskPayload.ForOperatorIpv4(hopIp),
+                new AtlasGeoTriangulateTaskPayload
+                {
+                    TargetKind = AtlasGeoTriangulateTargetKinds.ManualIp,
+                    TargetIpv4 = hopIp.Trim(),
+                    Trigger = "operator",
+                },
                 requestedBy,
                 cancellationToken)
             .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Returns the open task already queued for the payload's IP, otherwise queues a new pending
+    /// task for it.
+    /// </summary>
+    private async Task<Guid?> EnqueueOperatorGeoTriangulateAsync(
+        AtlasGeoTriangulateTaskPayload payload,
+        string? requestedBy,
+        CancellationToken cancellationToken)
+    {
+        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        var openTaskId = await AlreLio.Data.Persistence.Tasks.AlreLioOpenTaskLookup.FindOpenTaskIdAsync(
+                db,
+                "atlas.geo.triangulate",
+                open => open.IsHopTarget && open.TargetIpv4 == payload.TargetIpv4,
+                AtlasGeoTriangulateTaskPayload.Deserialize,
+                cancellationToken)
+            .ConfigureAwait(false);
+        if (openTaskId is not null)
+        {
+            return openTaskId;
+        }
+
+        var taskId = Guid.NewGuid();
+        db.Tasks.Add(new AlreLioTaskEntity
+        {
+            Id = taskId,
+            TaskType = "atlas.geo.triangulate",
+            Status = AlreLioTaskStatus.Pending,
+            RequestedBy = string.IsNullOrWhiteSpace(requestedBy) ? "operator" : requestedBy.Trim(),
+            PayloadJson = payload.ToJson(),
+            CreatedAt = DateTime.UtcNow
+        });
+        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        return taskId;
     }
 
     /// <inheritdoc />
@@ -453,15 +494,13 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
     {
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var recoveryCutoff = DateTime.UtcNow - TimeSpan.FromMinutes(5);
-        // A task is treated as orphaned when it started more than five minutes ago and has no
-        // heartbeat within those five minutes. Pending rows that still carry a StartedAt are
-        // included.
+        // A task is treated as orphaned when it started more than five minutes ago (the task row
+        // keeps no heartbeat). Pending rows that still carry a StartedAt are included.
         var orphanStarted = await db.Tasks
             .Where(x => x.TaskType == "atlas.geo.triangulate" &&
                 (x.Status == AlreLioTaskStatus.Running ||
                     x.Status == AlreLioTaskStatus.Pending) &&
-                x.FinishedAt == null &&
-                (x.LastHeartbeat == null || x.LastHeartbeat < recoveryCutoff) &&
+                x.CompletedAt == null &&
                 x.StartedAt != null &&
                 x.StartedAt < recoveryCutoff)
             .Select(x => x.Id)
@@ -470,7 +509,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
         if (orphanStarted.Count > 0)
         {
-            // Orphans go back to Pending with start and heartbeat cleared, so the pick-up query
+            // Orphans go back to Pending with start cleared, so the pick-up query
             // below can select them in this same call.
             await db.Tasks
                 .Where(x => orphanStarted.Contains(x.Id))
@@ -478,7 +517,6 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
                     setters => setters
                         .SetProperty(x => x.Status, AlreLioTaskStatus.Pending)
                         .SetProperty(x => x.StartedAt, (DateTime?)null)
-                        .SetProperty(x => x.LastHeartbeat, (DateTime?)null)
                         .SetProperty(x => x.ErrorMessage, "Released by sweeper; worker restarted."),
                     cancellationToken)
                 .ConfigureAwait(false);
@@ -633,14 +671,12 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
     {
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var promoted = 0;
-        // Only Seed rows whose coordinates came from RIPE, or from a traceroute/RIPE disagreement,
-        // and that already have a latitude are promoted. Rows are tracked and changed in memory;
-        // UpdatedAtUtc is left untouched.
+        // Only Seed rows that already have a latitude are promoted (the hop row keeps no record of
+        // where its coordinates came from). Rows are tracked and changed in memory; UpdatedAtUtc
+        // is left untouched.
         await db.AtlasTracerouteHopGeos
             .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending &&
-                (x.SpatialOriginKind == AtlasHopGeoSpatialOriginKind.Ripe ||
-                    x.SpatialOriginKind == AtlasHopGeoSpatialOriginKind.TracerouteRipeDisagreement) &&
-                x.LatitudeDe != null)
+                x.Latitude != null)
             .ForEachAsync(
                 row =>
                 {

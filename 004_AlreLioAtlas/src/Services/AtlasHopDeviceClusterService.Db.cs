@@ -578,7 +578,7 @@ public sealed partial class AtlasHopDeviceClusterService
     internal static AtlasTracerouteHopGeoEntity SelectCanonicalRow(IReadOnlyList<AtlasTracerouteHopGeoEntity> rows)
         => rows
             .OrderBy(IsCanonicalCandidate)
-            .ThenByDescending(HasRegisteredCompleteCoords)
+            .ThenByDescending(AtlasHopDeviceGeoRules.HasRegisteredCompleteEstimate)
             .ThenBy(x => x.UpdatedAtUtc)
             .ThenBy(x => x.HopIp, StringComparer.Ordinal)
             .First();

@@ -98,9 +98,11 @@ internal static class AtlasHopGeoRefinementRecovery
                     hopDeviceCluster,
                     hop,
                     atlasConfig,
-                    completedAtUtc: utcNow,
+                    sourceAgentId: null,
+                    targetAgentId: null,
+                    utcNow: utcNow,
                     cancellationToken: cancellationToken,
-                    verboseLogger: logger).ConfigureAwait(false)).Applied &&
+                    logger: logger).ConfigureAwait(false)).Applied &&
                 hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
             {
                 finalized++;
@@ -117,7 +119,9 @@ internal static class AtlasHopGeoRefinementRecovery
                         hopDeviceCluster,
                         hop,
                         atlasConfig,
-                        completedAtUtc: utcNow,
+                        sourceAgentId: null,
+                        targetAgentId: null,
+                        utcNow: utcNow,
                         cancellationToken: cancellationToken,
                         logger: logger).ConfigureAwait(false)
                 : await AtlasHopGeoClickHouseTriangulationRefinement.TryApplyStoredSampleRefinementAsync(
@@ -127,9 +131,11 @@ internal static class AtlasHopGeoRefinementRecovery
                         hopDeviceCluster,
                         hop,
                         atlasConfig,
-                        completedAtUtc: utcNow,
+                        sourceAgentId: null,
+                        targetAgentId: null,
+                        utcNow: utcNow,
                         cancellationToken: cancellationToken,
-                        verboseLogger: logger).ConfigureAwait(false);
+                        logger: logger).ConfigureAwait(false);
             // Counted separately from finalized because this path completes hops that the startup
             // finalization did not.
             if (stored.Applied && hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
@@ -156,8 +162,7 @@ internal static class AtlasHopGeoRefinementRecovery
 
         await hopRefinementPlanner.RegisterHopsForRefinementAsync(
             hopIps,
-            refreshAgentPlans: true,
-            cancellationToken).ConfigureAwait(false);
+            cancellationToken: cancellationToken).ConfigureAwait(false);
 
         await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // This counts the mesh profile rows, which is the number reported as agents refreshed.
@@ -290,9 +295,11 @@ internal static class AtlasHopGeoRefinementRecovery
                 hopDeviceCluster,
                 hop,
                 atlasConfig,
-                completedAtUtc: utcNow,
+                sourceAgentId: null,
+                targetAgentId: null,
+                utcNow: utcNow,
                 cancellationToken: cancellationToken,
-                verboseLogger: logger).ConfigureAwait(false)).Applied &&
+                logger: logger).ConfigureAwait(false)).Applied &&
             hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
         {
             return true;
@@ -306,7 +313,9 @@ internal static class AtlasHopGeoRefinementRecovery
                     hopDeviceCluster,
                     hop,
                     atlasConfig,
-                    completedAtUtc: utcNow,
+                    sourceAgentId: null,
+                    targetAgentId: null,
+                    utcNow: utcNow,
                     cancellationToken: cancellationToken,
                     logger: logger).ConfigureAwait(false)
             : await AtlasHopGeoClickHouseTriangulationRefinement.TryApplyStoredSampleRefinementAsync(
@@ -316,9 +325,11 @@ internal static class AtlasHopGeoRefinementRecovery
                     hopDeviceCluster,
                     hop,
                     atlasConfig,
-                    completedAtUtc: utcNow,
+                    sourceAgentId: null,
+                    targetAgentId: null,
+                    utcNow: utcNow,
                     cancellationToken: cancellationToken,
-                    verboseLogger: logger).ConfigureAwait(false);
+                    logger: logger).ConfigureAwait(false);
 
         // True only when the hop ends up Complete. The caller is responsible for saving the
         // changes.

@@ -312,7 +312,7 @@ public sealed class AtlasPopPairHopGeoResetService : IAtlasPopPairHopGeoResetSer
             hopIps,
             agents.FromRepresentativeAgentId,
             targetAgentId: agents.ToRepresentativeAgentId,
-            triggerSource: null,
+            tracerouteHops: null,
             cancellationToken).ConfigureAwait(false);
 
         return new AtlasPopPairHopGeoResetResponse
