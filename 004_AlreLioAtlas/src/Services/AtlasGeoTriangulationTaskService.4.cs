@@ -62,8 +62,8 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
       Guid? sourceAgentId,
       Guid? targetAgentId,
       DateTime utcNow,
-      AtlasHopGeoPopRttPathAnchors.HopTraceRttContext? popRttTraceContext,
-      CancellationToken cancellationToken)
+      AtlasHopGeoPopRttPathAnchors.HopTraceRttContext? popRttTraceContext = null,
+      CancellationToken cancellationToken = default)
    {
       // Some hops may never use the stored-sample shortcut; returning false here makes the caller
       // enqueue RIPE probes.
