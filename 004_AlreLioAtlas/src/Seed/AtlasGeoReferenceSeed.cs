@@ -224,7 +224,7 @@ public static class AtlasGeoReferenceSeed
         foreach (var row in tracked)
         {
             // RIPE-sourced rows stay active even without a probe address.
-            if (row.SourceKind == AtlasGeoReferenceSourceKind.Ripe
+            if (row.SourceKind == AtlasGeoReferenceSourceKind.RipeProbe
                 || AtlasGeoReferenceTargetRequirements.HasProbeAddress(row.Hostname, row.Ipv4))
             {
                 continue;
@@ -267,15 +267,15 @@ public static class AtlasGeoReferenceSeed
         // Hostname + IPv4 from CAIDA bdrmapIT reference ITDK mrglnk rows.
         var nodes = new[]
         {
-            (AtlasCarrierKind.Level3, "Frankfurt", "DE", "213.242.119.110", 50.1155, 8.6842,
+            (AtlasCarrierKind.Lumen, "Frankfurt", "DE", "213.242.119.110", 50.1155, 8.6842,
                 "m247-europe.ear4.frankfurt1.level3.net", 3356),
-            (AtlasCarrierKind.Level3, "Paris", "FR", "213.242.120.225", 48.8566, 2.3522,
+            (AtlasCarrierKind.Lumen, "Paris", "FR", "213.242.120.225", 48.8566, 2.3522,
                 "ear1.paris1.level3.net", 3356),
-            (AtlasCarrierKind.Level3, "San Jose", "US", "4.68.88.33", 37.3394, -121.8950,
+            (AtlasCarrierKind.Lumen, "San Jose", "US", "4.68.88.33", 37.3394, -121.8950,
                 "xe-8-3-0.912.edge2.sanjose1.level3.net", 3356),
-            (AtlasCarrierKind.Level3, "London", "GB", "213.242.118.1", 51.5074, -0.1278,
+            (AtlasCarrierKind.Lumen, "London", "GB", "213.242.118.1", 51.5074, -0.1278,
                 "ear1.london1.level3.net", 3356),
-            (AtlasCarrierKind.Level3, "Amsterdam", "NL", "213.242.121.1", 52.3740, 4.8897,
+            (AtlasCarrierKind.Lumen, "Amsterdam", "NL", "213.242.121.1", 52.3740, 4.8897,
                 "ear1.amsterdam1.level3.net", 3356),
 
             (AtlasCarrierKind.Cogent, "Chicago", "US", "66.28.12.1", 41.9742, -87.9073,
@@ -303,29 +303,29 @@ public static class AtlasGeoReferenceSeed
             (AtlasCarrierKind.Cogent, "Bucharest", "RO", "130.117.15.5", 44.4268, 26.1025,
                 "buh01.atlas.cogentco.com", 174),
 
-            (AtlasCarrierKind.Seabone, "Milan", "IT", "195.22.208.197", 45.4643, 9.1895,
+            (AtlasCarrierKind.Sparkle, "Milan", "IT", "195.22.208.197", 45.4643, 9.1895,
                 "Seabone Milan POP", 6762),
-            (AtlasCarrierKind.Seabone, "Milan", "IT", "195.22.208.210", 45.6306, 8.7281,
+            (AtlasCarrierKind.Sparkle, "Milan", "IT", "195.22.208.210", 45.6306, 8.7281,
                 "mil61-loop0.mil.seabone.net", 6762),
-            (AtlasCarrierKind.Seabone, "Milan", "IT", "195.22.208.215", 45.6306, 8.7281,
+            (AtlasCarrierKind.Sparkle, "Milan", "IT", "195.22.208.215", 45.6306, 8.7281,
                 "mil44-loop0.mil.seabone.net", 6762),
-            (AtlasCarrierKind.Seabone, "Palermo", "IT", "195.22.203.1", 38.1166, 13.3636,
+            (AtlasCarrierKind.Sparkle, "Palermo", "IT", "195.22.203.1", 38.1166, 13.3636,
                 "Sicily Hub", 6762),
-            (AtlasCarrierKind.Seabone, "Rome", "IT", "195.22.204.1", 41.9028, 12.4964,
+            (AtlasCarrierKind.Sparkle, "Rome", "IT", "195.22.204.1", 41.9028, 12.4964,
                 "noc1-g0-2-73.noc.seabone.net", 6762),
-            (AtlasCarrierKind.Seabone, "Frankfurt", "DE", "195.22.214.161", 50.1155, 8.6842,
+            (AtlasCarrierKind.Sparkle, "Frankfurt", "DE", "195.22.214.161", 50.1155, 8.6842,
                 "Seabone Frankfurt POP", 6762),
-            (AtlasCarrierKind.Seabone, "Amsterdam", "NL", "195.22.213.146", 52.3740, 4.8897,
+            (AtlasCarrierKind.Sparkle, "Amsterdam", "NL", "195.22.213.146", 52.3740, 4.8897,
                 "Seabone Amsterdam POP", 6762),
-            (AtlasCarrierKind.Seabone, "Amsterdam", "NL", "195.22.213.197", 52.3105, 4.7683,
+            (AtlasCarrierKind.Sparkle, "Amsterdam", "NL", "195.22.213.197", 52.3105, 4.7683,
                 "shadow-router.ams.seabone.net", 6762),
-            (AtlasCarrierKind.Seabone, "London", "GB", "195.22.210.1", 51.4700, -0.4543,
+            (AtlasCarrierKind.Sparkle, "London", "GB", "195.22.210.1", 51.4700, -0.4543,
                 "lon1-gw.seabone.net", 6762),
-            (AtlasCarrierKind.Seabone, "Miami", "US", "195.22.199.129", 25.7743, -80.1937,
+            (AtlasCarrierKind.Sparkle, "Miami", "US", "195.22.199.129", 25.7743, -80.1937,
                 "Miami POP", 6762),
-            (AtlasCarrierKind.Seabone, "Ashburn", "US", "195.22.206.114", 39.0437, -77.4875,
+            (AtlasCarrierKind.Sparkle, "Ashburn", "US", "195.22.206.114", 39.0437, -77.4875,
                 "US East POP", 6762),
-            (AtlasCarrierKind.Seabone, "Sao Paulo", "BR", "195.22.217.1", -23.4356, -46.4731,
+            (AtlasCarrierKind.Sparkle, "Sao Paulo", "BR", "195.22.217.1", -23.4356, -46.4731,
                 "sao1-gw.seabone.net", 6762)
         };
 
@@ -337,7 +337,7 @@ public static class AtlasGeoReferenceSeed
             {
                 Id = Guid.NewGuid(),
                 Name = n.Item7,
-                SourceKind = AtlasGeoReferenceSourceKind.GlobalSeed,
+                SourceKind = AtlasGeoReferenceSourceKind.TriangulationBootstrap,
                 CarrierKind = n.Item1,
                 Hostname = n.Item7,
                 Ipv4 = n.Item4,

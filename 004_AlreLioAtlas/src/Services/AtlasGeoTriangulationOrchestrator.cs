@@ -187,10 +187,10 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
             return;
         }
 
-        // Only an Unknown status moves to CollectingSamples. Any later status is kept.
-        if (pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Unknown)
+        // Only a Pending status moves to InProgress. Any later status is kept.
+        if (pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Pending)
         {
-            pop.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.CollectingSamples;
+            pop.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.InProgress;
         }
 
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
@@ -276,9 +276,9 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         // caller's SaveChanges.
         var inFlight = await db.AtlasRipeMeasurements
             .Where(x => x.DeletedAt == null
-                && x.PurposeKind == AtlasRipeMeasurementPurposeKind.Triangulation
-                && (x.StatusKind == AtlasRipeMeasurementStatusKind.Pending
-                    || x.StatusKind == AtlasRipeMeasurementStatusKind.Submitted)
+                && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired
+                && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
+                    || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling)
                 && (x.TargetIpv4 == targetIpv4 || x.IdAtlasTracerouteHopGeo == hopGeoId))
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -306,7 +306,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
             measurement = await db.AtlasRipeMeasurements.FirstOrDefaultAsync(
                     x => x.Id == payload.IdAtlasRipeMeasurement.Value
                         && x.DeletedAt == null
-                        && x.PurposeKind == AtlasRipeMeasurementPurposeKind.Triangulation,
+                        && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired,
                     cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -316,9 +316,9 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         // in-flight measurement instead of creating a duplicate.
         measurement ??= await db.AtlasRipeMeasurements
             .Where(x => x.DeletedAt == null
-                && x.PurposeKind == AtlasRipeMeasurementPurposeKind.Triangulation
-                && (x.StatusKind == AtlasRipeMeasurementStatusKind.Pending
-                    || x.StatusKind == AtlasRipeMeasurementStatusKind.Submitted)
+                && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired
+                && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
+                    || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling)
                 && (x.IdAtlasTracerouteHopGeo == payload.IdAtlasTracerouteHopGeo || x.TargetIpv4 == targetIpv4))
             .OrderByDescending(x => x.CreatedAtUtc)
             .FirstOrDefaultAsync(cancellationToken)
@@ -336,11 +336,11 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         measurement = new AtlasRipeMeasurementEntity
         {
             Id = Guid.NewGuid(),
-            PurposeKind = AtlasRipeMeasurementPurposeKind.Triangulation,
+            PurposeKind = AtlasRipeMeasurementPurposeKind.HopGeoPaired,
             TargetIpv4 = targetIpv4,
             IdAtlasTracerouteHopGeo = payload.IdAtlasTracerouteHopGeo,
             IdAgent = payload.IdSourceAgent == Guid.Empty ? null : payload.IdSourceAgent,
-            StatusKind = AtlasRipeMeasurementStatusKind.Pending,
+            StatusKind = AtlasRipeMeasurementStatusKind.Queued,
             CreatedAtUtc = utcNow,
         };
         db.AtlasRipeMeasurements.Add(measurement);
@@ -379,7 +379,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
             progress.Refinement2MsmId,
             progress.Refinement3MsmId);
         task.PayloadJson = recoveryPayload.ToJson();
-        measurement.StatusKind = AtlasRipeMeasurementStatusKind.Submitted;
+        measurement.StatusKind = AtlasRipeMeasurementStatusKind.Polling;
         // The first submission time is kept across repeated progress saves.
         measurement.SubmittedAtUtc ??= DateTime.UtcNow;
         measurement.MsmId = progress.LatestMsmId;
@@ -401,7 +401,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         // in-flight lookup would pick it up again when the deferred task runs.
         if (measurement is not null)
         {
-            measurement.StatusKind = AtlasRipeMeasurementStatusKind.Cancelled;
+            measurement.StatusKind = AtlasRipeMeasurementStatusKind.Failed;
             measurement.CompletedAtUtc = DateTime.UtcNow;
         }
 
@@ -478,7 +478,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
                 errorMessage);
         }
 
-        measurement.StatusKind = AtlasRipeMeasurementStatusKind.Cancelled;
+        measurement.StatusKind = AtlasRipeMeasurementStatusKind.Failed;
         measurement.CompletedAtUtc = DateTime.UtcNow;
         if (payload.IdAtlasTracerouteHopGeo.HasValue)
         {
@@ -722,7 +722,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         geoRow = await AtlasHopDeviceGeoRules.ResolveGeoWriteTargetAsync(db, hop, cancellationToken)
             .ConfigureAwait(false);
         if (!AtlasHopDeviceGeoRules.HasStableCompleteMeshRttEstimate(geoRow)
-            && geoRow.RefinementStatusKind != AtlasHopRefinementStatusKind.Completed)
+            && geoRow.RefinementStatusKind != AtlasHopRefinementStatusKind.Complete)
         {
             _logger.LogInformation(
                 "Atlas hop geo RIPE enqueue skipped for {HopIp}: stored mesh RTT cluster is sufficient for refinement.",
@@ -749,7 +749,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
         // An alias is skipped when its canonical hop is already being refined or has finished
         // refining. A missing canonical row does not block the enqueue.
         return row.RefinementStatusKind is AtlasHopRefinementStatusKind.InProgress
-            or AtlasHopRefinementStatusKind.Completed;
+            or AtlasHopRefinementStatusKind.Complete;
     }
 
     private static async Task<bool> WasTriangulatedRecentlyAsync(
@@ -775,7 +775,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
 
         // For example, with the seven-day cooldown, a hop resolved two days ago counts as recent,
         // and one resolved eight days ago does not.
-        if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Completed
+        if (hop.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete
             && hop.ResolvedAtUtc is { } resolvedAt && resolvedAt >= cooldownCutoff)
         {
             return true;
@@ -793,7 +793,7 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
             .AsNoTracking()
             .AnyAsync(
                 x => x.TargetIpv4 == hopIp
-                    && x.PurposeKind == AtlasRipeMeasurementPurposeKind.Triangulation
+                    && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired
                     && x.StatusKind == AtlasRipeMeasurementStatusKind.Completed
                     && x.CompletedAtUtc != null
                     && x.CompletedAtUtc >= cooldownCutoff,

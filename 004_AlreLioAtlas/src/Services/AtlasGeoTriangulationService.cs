@@ -151,7 +151,7 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
         var estimatedLon = estimate.Longitude;
         // Captured before PopConfidenceKind is overwritten at the assignment below, which would
         // otherwise always make this false.
-        var preserveCountryFromPop = pop.PopConfidenceKind == AtlasPopConfidenceKind.AutomaticCountryAreaConfidence;
+        var preserveCountryFromPop = pop.PopConfidenceKind == AtlasPopConfidenceKind.Unknown;
         // Blending requires the stored country to match the inferred one (case-insensitive); a
         // country change takes the fresh estimate unblended. With skipPriorBlend the new position
         // replaces the prior outright.
@@ -178,11 +178,11 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
         }
 
         // Jump guard: only runs when a persisted estimate exists and the POP is not in
-        // BootstrapArea, so provisional positions may still move freely. It compares against the
+        // InProgress, so provisional positions may still move freely. It compares against the
         // stored position, which is read before the new values are assigned below.
         if (!skipPriorBlend
             && hadPersistedEstimate
-            && pop.GeoTriangulationStatusKind != AtlasGeoTriangulationStatusKind.BootstrapArea
+            && pop.GeoTriangulationStatusKind != AtlasGeoTriangulationStatusKind.InProgress
             && pop.EstimatedLatitude is { } lastLat
             && pop.EstimatedLongitude is { } lastLon)
         {
@@ -212,7 +212,7 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
         pop.EstimatedLatitude = estimatedLat;
         pop.EstimatedLongitude = estimatedLon;
         pop.GeoRadiusKm = estimate.GeoRadiusKm;
-        pop.PopConfidenceKind = AtlasPopConfidenceKind.AutomaticGeolocationConfidence;
+        pop.PopConfidenceKind = AtlasPopConfidenceKind.High;
         // A POP with country-area confidence keeps its country and takes the inferred one only
         // when its own is blank or whitespace.
         if (!preserveCountryFromPop)
@@ -223,12 +223,12 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
         {
             pop.CountryCode = estimate.InferredCountryCode;
         }
-        // FullyConverged only when the confident profile succeeded; provisional and hop-level
-        // results leave the POP in BootstrapArea, which keeps bootstrap fallbacks enabled next
+        // Complete only when the confident profile succeeded; provisional and hop-level
+        // results leave the POP InProgress, which keeps bootstrap fallbacks enabled next
         // time.
         pop.GeoTriangulationStatusKind = result.IsFullyConfident
-            ? AtlasGeoTriangulationStatusKind.FullyConverged
-            : AtlasGeoTriangulationStatusKind.BootstrapArea;
+            ? AtlasGeoTriangulationStatusKind.Complete
+            : AtlasGeoTriangulationStatusKind.InProgress;
         pop.GeoTriangulatedAtUtc = DateTime.UtcNow;
 
         // The representative hop is updated in the same context, so it is persisted by the single
@@ -278,7 +278,7 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
 
         // Only a country-area POP passes its country to the estimator; otherwise no country
         // constraint applies.
-        var declaredCountry = pop.PopConfidenceKind == AtlasPopConfidenceKind.AutomaticCountryAreaConfidence
+        var declaredCountry = pop.PopConfidenceKind == AtlasPopConfidenceKind.Unknown
             ? pop.CountryCode
             : null;
 
@@ -318,13 +318,11 @@ public sealed class AtlasGeoTriangulationService : IAtlasGeoTriangulationService
     }
 
     /// <summary>
-    /// Bootstrapping means the status is BootstrapArea or ExpandingConvergence, or no triangulation
+    /// Bootstrapping means the status is InProgress, or no triangulation
     /// estimate is saved yet.
     /// </summary>
     private static bool IsPopBootstrapActive(AtlasPopEntity pop) =>
-        pop.GeoTriangulationStatusKind is
-            AtlasGeoTriangulationStatusKind.BootstrapArea or
-            AtlasGeoTriangulationStatusKind.ExpandingConvergence ||
+        pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.InProgress ||
         !AtlasPopGeoCoordinates.HasSavedTriangulationEstimate(pop);
 
     /// <summary>

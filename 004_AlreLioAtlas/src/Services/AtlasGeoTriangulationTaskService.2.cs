@@ -240,10 +240,10 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         // many candidates are skipped below. For example, batchSize 10 reads 20 rows and still
         // stops after 10 enqueues.
         var candidates = await db.AtlasTracerouteHopGeos
-            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Seed ||
+            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending ||
                 x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress)
             .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.Pending)
-            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Seed ||
+            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending ||
                 x.UpdatedAtUtc <= inProgressRetryCutoff)
             .OrderByDescending(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress)
             .ThenByDescending(x => x.UpdatedAtUtc)
@@ -500,7 +500,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         // keeps no heartbeat). Pending rows that still carry a StartedAt are included.
         var orphanStarted = await db.Tasks
             .Where(x => x.TaskType == "atlas.geo.triangulate" &&
-                (x.Status == AlreLioTaskStatus.InProgress ||
+                (x.Status == AlreLioTaskStatus.Running ||
                     x.Status == AlreLioTaskStatus.Pending) &&
                 x.CompletedAt == null &&
                 x.StartedAt != null &&

@@ -62,8 +62,8 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
       Guid? sourceAgentId,
       Guid? targetAgentId,
       DateTime utcNow,
-      AtlasHopGeoPopRttPathAnchors.HopTraceRttContext? popRttTraceContext,
-      CancellationToken cancellationToken)
+      AtlasHopGeoPopRttPathAnchors.HopTraceRttContext? popRttTraceContext = null,
+      CancellationToken cancellationToken = default)
    {
       // Some hops may never use the stored-sample shortcut; returning false here makes the caller
       // enqueue RIPE probes.
@@ -212,7 +212,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
       // The log line is written only when the refined estimate is neither stable-complete nor
       // clamped. The skip happens in every case.
       if (!AtlasHopDeviceGeoRules.HasStableCompleteMeshRttEstimate(geoRow) &&
-          geoRow.RefinementStatusKind != AtlasHopRefinementStatusKind.ShortTracerouteClamped)
+          geoRow.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
       {
          _logger.LogInformation(
             "Atlas hop geo RIPE enqueue skipped for {HopIp}: stored mesh RTT cluster is sufficient for refinement.",
@@ -247,7 +247,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
       return canonicalRow.RefinementStatusKind is
           AtlasHopRefinementStatusKind.Complete or
-          AtlasHopRefinementStatusKind.ShortTracerouteClamped;
+          AtlasHopRefinementStatusKind.NotNeeded;
    }
 
    /// <summary>
@@ -406,17 +406,17 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
       await using AlreLioDbContext db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
 
-      // Only POPs without declared coordinates, and not disabled, are considered. A POP is due
+      // Only POPs without declared coordinates, and not failed, are considered. A POP is due
       // when it is Pending or Running, when it was never triangulated, or when its last run is
       // older than the minimum interval. Never-triangulated POPs sort first as DateTime.MinValue.
       List<Guid> duePopIds = await db.AtlasPops.AsNoTracking()
          .Where(pop =>
             pop.DeclaredLatitude == null &&
             pop.DeclaredLongitude == null)
-         .Where(pop => pop.GeoTriangulationStatusKind != AtlasGeoTriangulationStatusKind.Disabled)
+         .Where(pop => pop.GeoTriangulationStatusKind != AtlasGeoTriangulationStatusKind.Failed)
          .Where(pop =>
             pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Pending ||
-            pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.Running ||
+            pop.GeoTriangulationStatusKind == AtlasGeoTriangulationStatusKind.InProgress ||
             pop.GeoTriangulatedAtUtc == null ||
             pop.GeoTriangulatedAtUtc < retriangulationCutoff)
          .OrderBy(pop => pop.GeoTriangulatedAtUtc ?? DateTime.MinValue)
@@ -495,7 +495,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
          return;
       }
 
-      pop.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.Running;
+      pop.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.InProgress;
       await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
    }
 
@@ -540,7 +540,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
             .ConfigureAwait(false);
 
          AtlasPopGeoCoordinates.ClearTriangulationEstimate(pop);
-         pop.PopConfidenceKind = AtlasPopConfidenceKind.Tentative;
+         pop.PopConfidenceKind = AtlasPopConfidenceKind.Candidate;
          pop.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.Pending;
 
          await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);

@@ -161,20 +161,15 @@ public sealed class AtlasTriangulationContributorService(
                     .AsNoTracking()
                     .Where(
                         x => x.DeletedAt == null &&
-                             x.PurposeKind == AtlasRipeMeasurementPurposeKind.ProbeSampling &&
+                             x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeolocation &&
                              x.TargetIpv4 == measurementHopIp &&
-                             (x.StatusKind == AtlasRipeMeasurementStatusKind.Submitted ||
-                              x.StatusKind == AtlasRipeMeasurementStatusKind.Polling))
+                             x.StatusKind == AtlasRipeMeasurementStatusKind.Polling)
                     .OrderByDescending(x => x.CreatedAtUtc)
                     .Select(x => (AtlasRipeMeasurementStatusKind?)x.StatusKind)
                     .FirstOrDefaultAsync(cancellationToken)
                     .ConfigureAwait(false);
 
-                if (activeMeasurementStatus == AtlasRipeMeasurementStatusKind.Submitted)
-                {
-                    ripeHopGeoMeasurementStage = "submitted";
-                }
-                else if (activeMeasurementStatus == AtlasRipeMeasurementStatusKind.Polling)
+                if (activeMeasurementStatus == AtlasRipeMeasurementStatusKind.Polling)
                 {
                     ripeHopGeoMeasurementStage = "polling";
                 }
@@ -200,9 +195,9 @@ public sealed class AtlasTriangulationContributorService(
                 // complete or failed is never moved back. This is the only write this read path
                 // makes.
                 if ((ripeGeoTaskId.HasValue || ripeHopGeoMeasurementStage is not null) &&
-                    geoWriteTarget.RefinementStatusKind == AtlasHopRefinementStatusKind.None)
+                    geoWriteTarget.RefinementStatusKind == AtlasHopRefinementStatusKind.NotNeeded)
                 {
-                    geoWriteTarget.RefinementStatusKind = AtlasHopRefinementStatusKind.QueuedRipe;
+                    geoWriteTarget.RefinementStatusKind = AtlasHopRefinementStatusKind.Pending;
                     geoWriteTarget.UpdatedAtUtc = DateTime.UtcNow;
                     await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
                 }
@@ -254,7 +249,7 @@ public sealed class AtlasTriangulationContributorService(
         // The stored coordinates are passed as an anchor hint only after refinement has finished.
         // Before that, the stored location is not used to shape the region.
         if (refinementStatus is AtlasHopRefinementStatusKind.Complete
-            or AtlasHopRefinementStatusKind.Failed)
+            or AtlasHopRefinementStatusKind.NotNeeded)
         {
             storedHintLat = hopGeo?.Latitude;
             storedHintLon = hopGeo?.Longitude;
@@ -267,7 +262,7 @@ public sealed class AtlasTriangulationContributorService(
             storedHintLat,
             storedHintLon,
             refinementStatus is AtlasHopRefinementStatusKind.Complete
-                or AtlasHopRefinementStatusKind.Failed ||
+                or AtlasHopRefinementStatusKind.NotNeeded ||
             hasOnlyPathTraceContributors);
 
         return liveRegion;
