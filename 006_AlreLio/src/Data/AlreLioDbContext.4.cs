@@ -83,7 +83,7 @@ public sealed partial class AlreLioDbContext : DbContext
             // unreadable; names must fit in 32 characters.
             e.Property(x => x.ProviderType).HasColumnName("provider_type").HasConversion<string>().HasMaxLength(32).IsRequired();
             e.Property(x => x.Name).HasColumnName("name").HasMaxLength(256);
-            e.Property(x => x.ServerAddress).HasColumnName("server_address").HasMaxLength(512);
+            e.Property(x => x.ServerAddress).HasColumnName("server_address").HasMaxLength(512).IsRequired(false);
             // The stored text comes from PersistProviderCapabilityKind and must fit in 16
             // characters; ParseProviderCapabilityKind must accept every string it writes.
             var capabilityKindConverter = new ValueConverter<DNSProviderControlCapabilityKind, string>(
@@ -143,7 +143,7 @@ public sealed partial class AlreLioDbContext : DbContext
             e.Property(x => x.Name).HasColumnName("name").HasMaxLength(256);
             e.Property(x => x.ResellerUsername).HasColumnName("reseller_username").HasMaxLength(256).IsRequired();
             e.Property(x => x.EnvironmentKind).HasColumnName("environment_kind").HasMaxLength(16).IsRequired();
-            e.Property(x => x.ServerAddress).HasColumnName("server_address").HasMaxLength(512);
+            e.Property(x => x.ServerAddress).HasColumnName("server_address").HasMaxLength(512).IsRequired(false);
             e.Property(x => x.IdEncryptedSecret).HasColumnName("credential_secret_id");
             e.Property(x => x.LastDomainsSyncAtUtc).HasColumnName("last_domains_sync_at_utc");
             e.Property(x => x.NextDomainsSyncAtUtc).HasColumnName("next_domains_sync_at_utc");
@@ -190,6 +190,11 @@ public sealed partial class AlreLioDbContext : DbContext
             join.HasIndex(l => l.IdDNSProvider);
             join.HasQueryFilter(l => l.DeletedAt == null);
         });
+        // Providers is the domain's provider set through the same link rows.
+        b.Entity<DNSDomainEntity>().HasMany(d => d.Providers).WithMany(p => p.Domains)
+            .UsingEntity<DNSDomainProviderLinkEntity>(
+                r => r.HasOne(l => l.DNSProvider).WithMany(p => p.DomainLinks).HasForeignKey(l => l.IdDNSProvider),
+                l => l.HasOne(l => l.DNSDomain).WithMany(d => d.ProviderLinks).HasForeignKey(l => l.IdDNSDomain));
 
         b.Entity<DNSRecordEntity>(e =>
         {

@@ -105,10 +105,9 @@ namespace AlreLio.Data
                 e.Property(x => x.AppliedDbChange).HasColumnName("applied_db_change").HasMaxLength(32).IsRequired().HasConversion(DNSSyncAppliedDbChangeConverter());
                 e.Property(x => x.IdDNSRecord).HasColumnName("affected_record_id");
                 e.HasOne(x => x.DNSSyncApply).WithMany(a => a.Decisions).HasForeignKey(x => x.IdDNSSyncApply).OnDelete(DeleteBehavior.Cascade);
-                // Restrict means a provider row cannot be hard-deleted while decisions still
-                // reference it, so providers are retired by setting DeletedAt and the filter below
-                // hides their decisions.
-                e.HasOne(x => x.DNSProvider).WithMany().HasForeignKey(x => x.IdDNSProvider).OnDelete(DeleteBehavior.Restrict);
+                // A hard delete of a provider removes its decisions; providers are retired by
+                // setting DeletedAt, and the filter below hides their decisions.
+                e.HasOne(x => x.DNSProvider).WithMany().HasForeignKey(x => x.IdDNSProvider).OnDelete(DeleteBehavior.Cascade);
                 // Removing a provider operation only clears provider_op_id, so the decision and
                 // its pre-image columns stay intact.
                 e.HasOne(x => x.ProviderOp).WithMany().HasForeignKey(x => x.IdDNSZoneApplyOp).OnDelete(DeleteBehavior.SetNull);
