@@ -95,6 +95,7 @@ public static class DataModuleExtensions
         // client by these exact name strings.
         services.AddHttpClient("HttpCertificateAuthorityClient");
         services.AddSingleton<HttpCertificateAuthorityClient>();
+        services.AddSingleton<AcmeNativeProvider>();
         services.AddSingleton<ICertificateAuthorityProviderRegistry, CertificateAuthorityProviderRegistry>();
         services.AddSingleton<CertificateAuthorityOrchestrator>();
         services.AddSingleton<ICertificateIssuanceService, CertificateIssuanceService>();
