@@ -15,22 +15,22 @@ namespace AlreLio.Data.Migrations
         protected override void Up(MigrationBuilder migrationBuilder)
         {
             // Creates the measurement table. msm_id is nullable, so a row can exist before a
-            // measurement number is assigned. server_location_id and node_id carry no foreign keys
-            // here.
+            // measurement number is assigned. atlas_traceroute_hop_geo_id and agent_id carry no
+            // foreign keys here.
             migrationBuilder.CreateTable(
                 name: "atlas_ripe_measurement",
                 columns: table => new
                 {
                     id  = table.Column<Guid>(type: "uuid", nullable: false),
                     msm_id                  = table.Column<int>(type: "integer", nullable: true),
-                    msm_name                = table.Column<string>(type: "character varying(32)", maxLength: 32, nullable: false),
+                    purpose_kind            = table.Column<string>(type: "character varying(32)", maxLength: 32, nullable: false),
                     target_ipv4             = table.Column<string>(type: "character varying(45)", maxLength: 45, nullable: false),
-                    server_location_id      = table.Column<Guid>(type: "uuid", nullable: true),
-                    node_id                 = table.Column<Guid>(type: "uuid", nullable: true),
-                    provider_id             = table.Column<string>(type: "character varying(32)", maxLength: 32, nullable: false),
-                    last_batch_completed_at = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
-                    next_batch_at           = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
-                    updated_at              = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
+                    atlas_traceroute_hop_geo_id = table.Column<Guid>(type: "uuid", nullable: true),
+                    agent_id                = table.Column<Guid>(type: "uuid", nullable: true),
+                    status_kind             = table.Column<string>(type: "character varying(32)", maxLength: 32, nullable: false),
+                    submitted_at_utc        = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
+                    completed_at_utc        = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
+                    created_at_utc          = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
                     deleted_at              = table.Column<DateTime>(type: "timestamp with time zone", nullable: true)
                 },
                 constraints: table =>

@@ -24,29 +24,29 @@ namespace AlreLio.Data.Migrations
                 maxLength: 512,
                 nullable: true);
 
-            // Only id, hop_ip, geo_provider, geo_confidence, geo_version, geo_computed_at and
-            // created_at are required, so a row can exist with no coordinates, city, country or
-            // hostname.
+            // Only id, hop_ip, confidence_kind, refinement_status_kind, sample_count, created_at_utc
+            // and updated_at_utc are required, so a row can exist with no coordinates, city,
+            // country or hostname.
             migrationBuilder.CreateTable(
                 name: "atlas_traceroute_hop_geo",
                 columns: table => new
                 {
                     id = table.Column<Guid>(type: "uuid", nullable: false),
                     hop_ip = table.Column<string>(type: "character varying(45)", maxLength: 45, nullable: false),
-                    hop_latitude = table.Column<double>(type: "double precision", nullable: true),
-                    hop_longitude = table.Column<double>(type: "double precision", nullable: true),
-                    hop_city = table.Column<string>(type: "character varying(128)", maxLength: 128, nullable: true),
-                    hop_country = table.Column<string>(type: "character varying(2)", maxLength: 2, nullable: true),
-                    hop_hostname = table.Column<string>(type: "character varying(512)", maxLength: 512, nullable: true),
-                    geo_provider = table.Column<string>(type: "character varying(32)", maxLength: 32, nullable: false),
-                    geo_confidence = table.Column<string>(type: "character varying(32)", maxLength: 32, nullable: false),
-                    quality_score = table.Column<double>(type: "double precision", nullable: true),
-                    geo_version = table.Column<int>(type: "integer", nullable: false),
-                    enrichment_version = table.Column<int>(type: "integer", nullable: true),
-                    rtt_class = table.Column<string>(type: "character varying(16)", maxLength: 16, nullable: true),
-                    updated_at = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
-                    geo_computed_at = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
-                    created_at = table.Column<DateTime>(type: "timestamp with time zone", nullable: false)
+                    latitude = table.Column<double>(type: "double precision", nullable: true),
+                    longitude = table.Column<double>(type: "double precision", nullable: true),
+                    city = table.Column<string>(type: "character varying(128)", maxLength: 128, nullable: true),
+                    country_code = table.Column<string>(type: "character varying(2)", maxLength: 2, nullable: true),
+                    hostname = table.Column<string>(type: "character varying(512)", maxLength: 512, nullable: true),
+                    asn = table.Column<int>(type: "integer", nullable: true),
+                    carrier_kind = table.Column<string>(type: "character varying(16)", maxLength: 16, nullable: true),
+                    confidence_kind = table.Column<string>(type: "character varying(32)", maxLength: 32, nullable: false),
+                    refinement_status_kind = table.Column<string>(type: "character varying(32)", maxLength: 32, nullable: false),
+                    geo_radius_km = table.Column<double>(type: "double precision", nullable: true),
+                    sample_count = table.Column<int>(type: "integer", nullable: false),
+                    resolved_at_utc = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
+                    created_at_utc = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
+                    updated_at_utc = table.Column<DateTime>(type: "timestamp with time zone", nullable: false)
                 },
                 constraints: table =>
                 {

@@ -32,7 +32,7 @@ namespace AlreLio.Data.Migrations
                     severity = table.Column<int>(type: "integer", nullable: false),
                     opened_at_utc = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
                     resolved_at_utc = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
-                    detail = table.Column<string>(type: "character varying(256)", maxLength: 256, nullable: true),
+                    resolved_by_user_id = table.Column<string>(type: "character varying(256)", maxLength: 256, nullable: true),
                     created_at_utc = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
                     deleted_at = table.Column<DateTime>(type: "timestamp with time zone", nullable: true)
                 },

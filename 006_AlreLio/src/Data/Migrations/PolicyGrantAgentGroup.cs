@@ -38,7 +38,7 @@ namespace AlreLio.Data.Migrations
             // Allows at most one grant per agent group and policy pair; a second insert of the
             // same pair fails.
             migrationBuilder.CreateIndex(
-                name: "IX_certificate_policy_grant_id_agent_group_id_certificate_policy",
+                name: "IX_certificate_policy_grant_id_agent_group_id_certificate_poli~",
                 table: "certificate_policy_grant",
                 columns: new[] { "id_agent_group", "id_certificate_policy" },
                 unique: true);
@@ -68,7 +68,7 @@ namespace AlreLio.Data.Migrations
                 table: "certificate_policy_grant");
 
             migrationBuilder.DropIndex(
-                name: "IX_certificate_policy_grant_id_agent_group_id_certificate_policy",
+                name: "IX_certificate_policy_grant_id_agent_group_id_certificate_poli~",
                 table: "certificate_policy_grant");
 
             migrationBuilder.DropColumn(
