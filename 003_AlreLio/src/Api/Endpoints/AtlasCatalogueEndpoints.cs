@@ -43,10 +43,10 @@ internal static class AtlasCatalogueEndpoints
             ManagementAuth.Require(ctx, authz, "agents.read")
             ?? Results.Ok(await pops.ListAsync(ct).ConfigureAwait(false)));
 
-        api.MapGet("/pops/{id:guid}", async (HttpContext ctx, [FromServices] IManagementAuthorizer authz,
+        api.MapGet("/pops/{id:guid}", (HttpContext ctx, [FromServices] IManagementAuthorizer authz,
             [FromServices] IAtlasPopMutationService pops, Guid id, CancellationToken ct) =>
-            ManagementAuth.Require(ctx, authz, "agents.read")
-            ?? (await pops.GetAsync(id, ct).ConfigureAwait(false) is { } pop ? Results.Ok(pop) : (IResult)Results.NotFound()));
+            RunAsync(ctx, authz, "agents.read", async () =>
+                Results.Ok(await pops.GetAsync(id, ct).ConfigureAwait(false))));
 
         api.MapPost("/pops", (HttpContext ctx, [FromServices] IManagementAuthorizer authz,
             [FromServices] IAtlasPopMutationService pops, CreateAtlasPopRequest request, CancellationToken ct) =>
