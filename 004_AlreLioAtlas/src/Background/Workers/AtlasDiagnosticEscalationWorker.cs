@@ -33,8 +33,7 @@ public sealed class AtlasDiagnosticEscalationWorker : DedicatedThreadWorker
                 using var scope = _scopeFactory.CreateScope();
                 if (!AtlasWorkerPatterns.IsAtlasWorkAllowedInScope(scope, stoppingToken))
                 {
-                    // continue still reaches the 5-minute wait below, because the wait sits
-                    // outside the try.
+                    WorkerThreadDelay.Wait(stoppingToken, TimeSpan.FromMinutes(5));
                     continue;
                 }
             }

@@ -29,9 +29,9 @@ public sealed class AtlasGeoReferenceHealthWorker : DedicatedThreadWorker
             try
             {
                 using var scope = _scopeFactory.CreateScope();
-                // When not allowed, control still reaches the 1-hour wait below.
                 if (!AtlasWorkerPatterns.IsAtlasWorkAllowedInScope(scope, stoppingToken))
                 {
+                    WorkerThreadDelay.Wait(stoppingToken, Interval);
                     continue;
                 }
 

@@ -1,0 +1,175 @@
+using AlreLio.Api.Licensing;
+using AlreLio.Atlas.Background.Workers;
+using AlreLio.Atlas.Services;
+using AlreLio.Shared.Hosting;
+using AlreLio.Shared.Persistence.Atlas;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace AlreLio.Tests.Atlas;
+
+/// <summary>One cycle of each PostgreSQL-side Atlas worker, through the service the worker calls.</summary>
+[Collection(AtlasCollection.Name)]
+public sealed class AtlasWorkerTests(AtlasHostFactory factory)
+{
+    /// <summary>An agent in the mesh: its mesh profile (in a POP when given) and its inventory.</summary>
+    private async Task<Guid> MeshAgentAsync(string publicIpv4, Guid? popId = null)
+    {
+        var (id, _) = await factory.AgentAsync("mesh");
+        await using var db = factory.Db();
+        db.AtlasAgentMeshProfiles.Add(new AtlasAgentMeshProfileEntity { Id = Guid.NewGuid(), IdAgent = id, IdAtlasPop = popId, Enabled = true, CreatedAtUtc = DateTime.UtcNow });
+        db.AtlasAgentNetworkInventories.Add(new AtlasAgentNetworkInventoryEntity
+        {
+            Id = Guid.NewGuid(), IdAgent = id, PublicEgressIpv4 = publicIpv4, PayloadJson = "{}", CollectedAtUtc = DateTime.UtcNow, CreatedAtUtc = DateTime.UtcNow
+        });
+        await db.SaveChangesAsync();
+        return id;
+    }
+
+    private async Task<Guid> PopAsync(Action<AtlasPopEntity>? shape = null)
+    {
+        var pop = new AtlasPopEntity { Id = Guid.NewGuid(), Name = "pop " + Guid.NewGuid().ToString("N")[..8], CreatedAtUtc = DateTime.UtcNow };
+        shape?.Invoke(pop);
+        await using var db = factory.Db();
+        db.AtlasPops.Add(pop);
+        await db.SaveChangesAsync();
+        return pop.Id;
+    }
+
+    [Fact]
+    public async Task POP_classification_puts_agents_sharing_an_egress_into_one_POP_and_queues_its_triangulation()
+    {
+        var first = await MeshAgentAsync("203.0.113.70");
+        var second = await MeshAgentAsync("203.0.113.70");
+
+        await factory.Get<IAtlasPopClassificationService>().ClassifyPendingAgentsAsync();
+
+        await using var db = factory.Db();
+        var pops = await db.AtlasAgentMeshProfiles.Where(x => x.IdAgent == first || x.IdAgent == second).Select(x => x.IdAtlasPop).ToListAsync();
+        var popId = Assert.Single(pops.Distinct());
+        Assert.NotNull(popId);
+        Assert.True(await factory.Get<IAtlasGeoTriangulationTaskService>().HasOpenTriangulationTaskForAgentAsync(first));
+    }
+
+    [Fact]
+    public async Task The_triangulation_reconciler_schedules_a_POP_whose_estimate_is_due()
+    {
+        var popId = await PopAsync(p =>
+        {
+            p.GeoTriangulationStatusKind = AtlasGeoTriangulationStatusKind.Complete;
+            p.EstimatedLatitude = 50;
+            p.EstimatedLongitude = 8;
+            p.GeoTriangulatedAtUtc = DateTime.UtcNow.AddDays(-30);
+        });
+        var agent = await MeshAgentAsync("203.0.113.71", popId);
+        var tasks = factory.Get<IAtlasGeoTriangulationTaskService>();
+        Assert.False(await tasks.HasOpenTriangulationTaskForAgentAsync(agent));
+
+        await tasks.EnqueueDueScheduledTriangulationTasksAsync(50);
+
+        Assert.True(await tasks.HasOpenTriangulationTaskForAgentAsync(agent));
+        await using var db = factory.Db();
+        Assert.Equal(AtlasGeoTriangulationStatusKind.Pending, (await db.AtlasPops.SingleAsync(x => x.Id == popId)).GeoTriangulationStatusKind);
+    }
+
+    [Fact]
+    public async Task The_mesh_path_trace_reconciler_plans_traces_between_POP_representatives()
+    {
+        var (popA, popB) = (await PopAsync(), await PopAsync());
+        var agentA = await MeshAgentAsync("203.0.113.81", popA);
+        var agentB = await MeshAgentAsync("203.0.113.82", popB);
+
+        await factory.Get<IAtlasPopPathTracePlanService>().EnsurePopPairPathTracePlansAsync();
+
+        var planner = factory.Get<IAtlasMeasurementPlanner>();
+        var planA = await planner.GetPersistedPlanAsync(agentA);
+        var planB = await planner.GetPersistedPlanAsync(agentB);
+        Assert.Contains(planA!.Entries, e => AtlasMeasurementPlanner.IsPathTraceEntry(e) && e.TargetHost == "203.0.113.82");
+        Assert.Contains(planB!.Entries, e => AtlasMeasurementPlanner.IsPathTraceEntry(e) && e.TargetHost == "203.0.113.81");
+    }
+
+    [Fact]
+    public async Task The_geo_reference_health_check_retires_carrier_landmarks_without_an_address()
+    {
+        var (bare, addressed) = (Guid.NewGuid(), Guid.NewGuid());
+        await using (var db = factory.Db())
+        {
+            foreach (var (id, ipv4) in new[] { (bare, (string?)null), (addressed, "198.51.100.90") })
+            {
+                db.AtlasGeoReferenceTargets.Add(new AtlasGeoReferenceTargetEntity
+                {
+                    Id = id, Name = "carrier", Hostname = $"{id:N}.carrier.example", Ipv4 = ipv4, Asn = 3356, CarrierKind = AtlasCarrierKind.Lumen,
+                    SourceKind = AtlasGeoReferenceSourceKind.TriangulationBootstrap, IsActive = true, CreatedAtUtc = DateTime.UtcNow
+                });
+            }
+
+            await db.SaveChangesAsync();
+        }
+
+        factory.Get<IAtlasGeoReferenceHealthService>().RunHealthCheck();
+
+        await using var check = factory.Db();
+        Assert.False((await check.AtlasGeoReferenceTargets.SingleAsync(x => x.Id == bare)).IsActive);
+        Assert.True((await check.AtlasGeoReferenceTargets.SingleAsync(x => x.Id == addressed)).IsActive);
+    }
+
+    [Fact]
+    public async Task The_measurement_plan_keeps_its_hash_until_the_mesh_changes()
+    {
+        var agent = await MeshAgentAsync("203.0.113.91");
+        var planner = factory.Get<IAtlasMeasurementPlanner>();
+
+        var first = await planner.BuildPlanForAgentAsync(agent);
+        var same = await planner.BuildPlanForAgentAsync(agent);
+        var peer = await MeshAgentAsync("203.0.113.92");
+        var changed = await planner.BuildPlanForAgentAsync(agent);
+
+        Assert.Equal(first!.PlanHash, same!.PlanHash);
+        Assert.NotEqual(first.PlanHash, changed!.PlanHash);
+        Assert.Contains(changed.Entries, e => e.TestKey == $"mesh:{peer:N}" && e.TargetHost == "203.0.113.92");
+        Assert.Contains(changed.Entries, AtlasMeasurementPlanner.IsTriangulationEntry);
+    }
+
+    /// <summary>
+    /// Without a licence a worker waits out its interval instead of asking again at once. The
+    /// diagnostic escalation worker's whole cycle is this licence check.
+    /// </summary>
+    [Theory]
+    [InlineData(typeof(AtlasDiagnosticEscalationWorker))]
+    [InlineData(typeof(AtlasGeoReferenceHealthWorker))]
+    [InlineData(typeof(AtlasPopClassificationWorker))]
+    public void An_unlicensed_worker_waits_for_its_next_cycle(Type workerType)
+    {
+        var licence = new CountingUnlicensed();
+        using var services = new ServiceCollection().AddSingleton<IAlreLioLicenseChecker>(licence).BuildServiceProvider();
+        var loggerType = typeof(NullLogger<>).MakeGenericType(workerType);
+        var worker = (DedicatedThreadWorker)Activator.CreateInstance(
+            workerType, services.GetRequiredService<IServiceScopeFactory>(), loggerType.GetField("Instance")!.GetValue(null))!;
+
+        worker.Start(CancellationToken.None);
+        // The first cycle starts after a start-up jitter of up to 3 s.
+        SpinWait.SpinUntil(() => licence.Calls > 0, TimeSpan.FromSeconds(5));
+        Thread.Sleep(300);
+        worker.Stop(TimeSpan.FromSeconds(5));
+
+        Assert.Equal(1, licence.Calls);
+    }
+
+    private sealed class CountingUnlicensed : IAlreLioLicenseChecker
+    {
+        private int _calls;
+
+        public int Calls => _calls;
+
+        public Task<bool> IsDNSLicensedAsync(CancellationToken cancellationToken = default) => Task.FromResult(false);
+
+        public Task<bool> IsCertificateLicensedAsync(CancellationToken cancellationToken = default) => Task.FromResult(false);
+
+        public Task<bool> IsAtlasLicensedAsync(CancellationToken cancellationToken = default)
+        {
+            Interlocked.Increment(ref _calls);
+            return Task.FromResult(false);
+        }
+    }
+}
