@@ -52,9 +52,11 @@ internal static class ClientCloudEndpoints
         group.MapPost("/cloud/provision-claim", async Task<IResult> (
             HttpContext ctx,
             [Microsoft.AspNetCore.Mvc.FromServices] ICloudHostMutationService hosts,
-            [Microsoft.AspNetCore.Mvc.FromBody] ClaimCloudHostProvisionRequest body,
             CancellationToken ct) =>
         {
+            if (await ReadBodyAsync(ctx, CloudJsonContext.Default.ClaimCloudHostProvisionRequest, ct).ConfigureAwait(false) is not { } body)
+                return Results.BadRequest(new { error = "Request body is invalid." });
+
             var identity = AgentAuthorization.GetIdentity(ctx);
             if (identity is null)
             {
@@ -121,9 +123,11 @@ internal static class ClientCloudEndpoints
         group.MapPost("/cloud/provision-report", async Task<IResult> (
             HttpContext ctx,
             [Microsoft.AspNetCore.Mvc.FromServices] ICloudHostMutationService hosts,
-            [Microsoft.AspNetCore.Mvc.FromBody] ReportCloudHostProvisionRequest body,
             CancellationToken ct) =>
         {
+            if (await ReadBodyAsync(ctx, CloudJsonContext.Default.ReportCloudHostProvisionRequest, ct).ConfigureAwait(false) is not { } body)
+                return Results.BadRequest(new { error = "Request body is invalid." });
+
             var identity = AgentAuthorization.GetIdentity(ctx);
             if (identity is null)
             {
@@ -167,5 +171,21 @@ internal static class ClientCloudEndpoints
         })
         .WithSummary("Report Cloud Host provision outcome")
         .WithTags("Agents");
+    }
+
+    /// <summary>
+    /// The cloud contracts are snake_case on the wire, as their JSON context names them, so bodies
+    /// are read with that context; malformed JSON gives null.
+    /// </summary>
+    internal static async Task<T?> ReadBodyAsync<T>(HttpContext ctx, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> typeInfo, CancellationToken ct)
+    {
+        try
+        {
+            return await ctx.Request.ReadFromJsonAsync(typeInfo, ct).ConfigureAwait(false);
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            return default;
+        }
     }
 }

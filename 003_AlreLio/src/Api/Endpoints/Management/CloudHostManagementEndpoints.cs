@@ -73,12 +73,14 @@ internal static class CloudHostManagementEndpoints
                 HttpContext ctx,
                 IManagementAuthorizer authz,
                 [FromServices] ICloudHostMutationService hosts,
-                [FromBody] CreateCloudHostRequest body,
                 CancellationToken ct) =>
             {
                 var gate = ManagementAuth.Require(ctx, authz, "cloud.write");
                 if (gate is not null)
                     return gate;
+
+                if (await ClientCloudEndpoints.ReadBodyAsync(ctx, CloudJsonContext.Default.CreateCloudHostRequest, ct).ConfigureAwait(false) is not { } body)
+                    return Results.BadRequest(new { error = "Request body is invalid." });
 
                 try
                 {
