@@ -45,8 +45,8 @@ public static class CertificateCsrKeyAlgorithmInspector
                 // without an OID, is labelled ECDSAP256.
                 return curveOid switch
                 {
-                    "1.3.132.0.34" => CertificateKeyAlgorithmKind.ECDSAP521,
-                    "1.3.132.0.35" => CertificateKeyAlgorithmKind.ECDSAP384,
+                    "1.3.132.0.35" => CertificateKeyAlgorithmKind.ECDSAP521,
+                    "1.3.132.0.34" => CertificateKeyAlgorithmKind.ECDSAP384,
                     _              => CertificateKeyAlgorithmKind.ECDSAP256,
                 };
             }
