@@ -41,6 +41,7 @@ builder.Services.AddSingleton(sp => new ConfigurationService(
     sp.GetRequiredService<IAppConfigRepository>(), confPath, sp.GetRequiredService<IConfiguration>()));
 builder.Services.AddSingleton<IAlreLioConfigurationService>(sp => sp.GetRequiredService<ConfigurationService>());
 builder.Services.AddSingleton<IAcmeStoragePaths>(sp => sp.GetRequiredService<ConfigurationService>());
+builder.Services.AddSingleton(hostConfig.Agents);
 
 builder.Services.AddSingleton<IKeyManagementCore>(sp => new KeyManagementCore(
     new CompositeMasterKeyProvider(new EnvironmentMasterKeyProvider(), new StubTpmMasterKeyProvider()),
@@ -149,8 +150,9 @@ app.Lifetime.ApplicationStarted.Register(() => _ = Task.Run(async () =>
     try
     {
         readiness.SetPhase(StartupReadinessPhase.LicensingRevalidation);
-        await app.Services.GetRequiredService<IHubLicenseValidationCoordinator>()
-            .RevalidateAllAsync(app.Lifetime.ApplicationStopping).ConfigureAwait(false);
+        await app.Services.GetRequiredService<IHubLicenseRevalidationTaskRunner>()
+            .RunFullRevalidationAsync("system", LicensingRevalidateTriggers.Startup, app.Lifetime.ApplicationStopping)
+            .ConfigureAwait(false);
         foreach (var entry in registry.AlwaysOnWorkers)
         {
             (app.Services.GetService(entry.WorkerType) as AlreLio.Shared.Hosting.DedicatedThreadWorker)

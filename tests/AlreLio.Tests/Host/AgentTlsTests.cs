@@ -24,6 +24,7 @@ public sealed class AgentTlsHost : AlreLioHostFactory
 
     public HttpClient Client(bool tls, X509Certificate2? clientCertificate = null)
     {
+        StartServer();
         var handler = new SocketsHttpHandler();
         handler.SslOptions.RemoteCertificateValidationCallback = (_, _, _, _) => true;
         if (clientCertificate is not null)

@@ -43,10 +43,12 @@ public sealed class TaskTests(AlreLioHostFactory factory) : IClassFixture<AlreLi
 
         var first = await (await client.PostAsync($"/v1/api/management/task/{task.Id}/cancel", null)).JsonAsync();
         var repeat = await (await client.PostAsync($"/v1/api/management/task/{task.Id}/cancel", null)).JsonAsync();
+        var log = await (await client.GetAsync($"/v1/api/management/task/{task.Id}/log")).JsonAsync();
 
         Assert.Equal("failed", first.GetProperty("status").GetString());
         Assert.Equal("The task was stopped.", first.GetProperty("errorMessage").GetString());
-        Assert.Equal(first.GetProperty("completedAt").GetDateTime(), repeat.GetProperty("completedAt").GetDateTime());
+        Assert.Equal("failed", repeat.GetProperty("status").GetString());
+        Assert.Equal("Stopped by operator.", Assert.Single(log.GetProperty("lines").EnumerateArray()).GetProperty("text").GetString());
     }
 
     [Fact]
