@@ -31,6 +31,9 @@ bind9_setup() {
     # The distribution's own named would hold port 53.
     if command -v systemctl >/dev/null 2>&1 && systemctl is-active --quiet named 2>/dev/null; then
         systemctl stop named
+    elif [ -f /run/named/named.pid ] && kill -0 "$(cat /run/named/named.pid)" 2>/dev/null; then
+        kill "$(cat /run/named/named.pid)"
+        sleep 1
     fi
     if [ -f "$dir/named.pid" ] && kill -0 "$(cat "$dir/named.pid")" 2>/dev/null; then
         local pid
