@@ -201,7 +201,7 @@ internal static class DomainEndpoints
                    // The response is 202 with a Location header pointing at the task resource,
                    // because the refresh only runs later. Clients poll that task for the result.
                    return Results.Accepted(
-                       AlreLioApiRoutes.Route($"/management/tasks/{started.TaskId}"),
+                       AlreLioApiRoutes.Route($"/management/task/{started.TaskId}"),
                        new { started.TaskId, started.DomainId });
                }
                catch (DomainRegistrationRefreshConflictException ex)
@@ -242,7 +242,7 @@ internal static class DomainEndpoints
                        ctx.RequestAborted).ConfigureAwait(false);
 
                    return Results.Accepted(
-                       AlreLioApiRoutes.Route($"/management/tasks/{started.TaskId}"),
+                       AlreLioApiRoutes.Route($"/management/task/{started.TaskId}"),
                        new { started.TaskId, started.DomainId });
                }
                catch (DomainDnssecRefreshConflictException ex)
