@@ -3,6 +3,7 @@ extern alias peers;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using AlreLio.Api.Licensing;
 using peers::LoopbackPeers.OpenSrsApi;
@@ -42,7 +43,12 @@ internal static class DomainPeers
         Environment.SetEnvironmentVariable("DOMAIN_DNSSEC_RESOLVER", Environment.GetEnvironmentVariable("DOMAIN_DNSSEC_RESOLVER") ?? Bind.Address);
     }
 
-    public static void EnsureStarted()
+    /// <summary>
+    /// Run as the test assembly loads, so no test of any area reaches the public RDAP, WHOIS or DNS
+    /// resolvers, and the RDAP bootstrap is never cached from the outside.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void EnsureStarted()
     {
     }
 }
@@ -61,11 +67,6 @@ internal static class Bind
 /// </summary>
 public class LicensedDomainsHost : AlreLioHostFactory
 {
-    public LicensedDomainsHost()
-    {
-        DomainPeers.EnsureStarted();
-    }
-
     public HttpClient Api()
     {
         var client = CreateClient();
