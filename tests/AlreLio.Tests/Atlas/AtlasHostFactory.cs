@@ -1,4 +1,4 @@
-extern alias LoopbackPeers;
+extern alias peers;
 
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -12,7 +12,7 @@ using AlreLio.Hosting;
 using AlreLio.Shared.Crypto;
 using AlreLio.Shared.Persistence.Catalogue;
 using Aurora.Licensing.ClientSDK;
-using LoopbackPeers::LoopbackPeers.RipeAtlasApi;
+using peers::LoopbackPeers.RipeAtlasApi;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
