@@ -31,7 +31,6 @@ public sealed class AtlasPopMutationService : IAtlasPopMutationService
         // used only when both halves are non-null, declared before estimated. Example: declared
         // (48.1, null) with estimated (50.0, 8.6) yields (50.0, 8.6).
         return await db.AtlasPops.AsNoTracking()
-            .Where(x => x.DeletedAt == null)
             .OrderBy(x => x.Name)
             .Select(x => new AtlasPopResponse
             {

@@ -19,7 +19,6 @@ public sealed class AtlasRegionMutationService(IDbContextFactory<AlreLioDbContex
         // after the query.
         return await db.AtlasRegions
             .AsNoTracking()
-            .Where(x => x.DeletedAt == null)
             .OrderBy(x => x.Name)
             .Select(x => Map(x))
             .ToListAsync(cancellationToken)

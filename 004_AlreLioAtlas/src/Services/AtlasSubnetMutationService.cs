@@ -28,7 +28,6 @@ public sealed class AtlasSubnetMutationService : IAtlasSubnetMutationService
         // Map is static and receives the whole row, so EF Core evaluates it client-side in the
         // final projection.
         return await db.AtlasSubnets.AsNoTracking()
-            .Where(x => x.DeletedAt == null)
             .OrderBy(x => x.Prefix)
             .Select(x => Map(x))
             .ToListAsync(cancellationToken).ConfigureAwait(false);

@@ -61,6 +61,8 @@ internal static class AtlasEntityConfiguration
         modelBuilder.Entity<AtlasGeoReferenceTargetEntity>(e =>
         {
             e.ToTable("atlas_geo_reference_target");
+            // Soft-deleted rows are hidden from every query unless IgnoreQueryFilters is used.
+            e.HasQueryFilter(x => x.DeletedAt == null);
             e.Property(x => x.Id).HasColumnName("id");
             e.HasKey(x => x.Id);
             e.Property(x => x.Asn).HasColumnName("asn");
@@ -116,6 +118,7 @@ internal static class AtlasEntityConfiguration
         modelBuilder.Entity<AtlasPopEntity>(e =>
         {
             e.ToTable("atlas_pop");
+            e.HasQueryFilter(x => x.DeletedAt == null);
             e.Property(x => x.Id).HasColumnName("id");
             e.HasKey(x => x.Id);
             e.Property(x => x.City).HasColumnName("city").HasMaxLength(128);
@@ -137,6 +140,7 @@ internal static class AtlasEntityConfiguration
         modelBuilder.Entity<AtlasRegionEntity>(e =>
         {
             e.ToTable("atlas_region");
+            e.HasQueryFilter(x => x.DeletedAt == null);
             e.Property(x => x.Id).HasColumnName("id");
             e.HasKey(x => x.Id);
             e.Property(x => x.Code).HasColumnName("code").HasMaxLength(32);
@@ -169,6 +173,7 @@ internal static class AtlasEntityConfiguration
         modelBuilder.Entity<AtlasSubnetEntity>(e =>
         {
             e.ToTable("atlas_subnet");
+            e.HasQueryFilter(x => x.DeletedAt == null);
             e.Property(x => x.Id).HasColumnName("id");
             e.HasKey(x => x.Id);
             e.Property(x => x.CreatedAtUtc).HasColumnName("created_at_utc");
