@@ -9,7 +9,7 @@ namespace AlreLio.Tests.Certificates;
 /// The pebble host with the certificate licence answered yes for this test host only, so the jobs
 /// behind the licence check can be reached.
 /// </summary>
-public sealed class LicensedHostFactory : PebbleHostFactory
+public class LicensedHostFactory : PebbleHostFactory
 {
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

@@ -1,0 +1,106 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using AlreLio.Data.Persistence.Certificate;
+using AlreLio.Shared.Persistence.Catalogue;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace AlreLio.Tests.Certificates;
+
+/// <summary>
+/// One enrolled agent under two policies: "*.pki.test" (issue, download, renew; CA pebble) and the
+/// exact name "drop.other.test" (issue only). Catalogue: srv.pki.test (server-generated key),
+/// csr.pki.test and drop.other.test (client-supplied CSR).
+/// </summary>
+public sealed class AgentPkiFixture : AgentPkiHostFactory, IAsyncLifetime
+{
+    public TestAgent Agent { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        using var management = Management();
+        var caProfile = await AddPebbleCaProfileAsync(management);
+        await AddDNSDomainAsync("pki.test");
+        await AddDNSDomainAsync("other.test");
+        await AddCatalogueCertificateAsync("pki.test", "srv.pki.test", CertificateKeySourceKind.ServerGenerated);
+        await AddCatalogueCertificateAsync("pki.test", "csr.pki.test", CertificateKeySourceKind.ClientSupplied);
+        await AddCatalogueCertificateAsync("other.test", "drop.other.test", CertificateKeySourceKind.ClientSupplied);
+        Agent = await EnrollAgentAsync("web-1");
+        await GrantPolicyAsync(management, new
+        {
+            name = "pki",
+            allowedActions = new[] { "issue", "download", "renew" },
+            dnsNamePattern = "*.pki.test",
+            idCaProfile = caProfile,
+        }, Agent.Id);
+        await GrantPolicyAsync(management, new
+        {
+            name = "issue-only",
+            allowedActions = new[] { "issue" },
+            primaryDNSNameExact = "drop.other.test",
+            idCaProfile = caProfile,
+        }, Agent.Id);
+    }
+
+    Task IAsyncLifetime.DisposeAsync() => Task.CompletedTask;
+
+    /// <summary>Runs the issuance queue as its worker would, until no pending task is left.</summary>
+    public void DrainIssuance()
+    {
+        var tasks = Services.GetRequiredService<ICertificateIssuanceTaskService>();
+        while (tasks.TryExecuteNextPending())
+        {
+        }
+    }
+
+    /// <summary>Requests a certificate as the agent and runs the issuance queue; returns the request id.</summary>
+    public async Task<Guid> IssueAsync(object body)
+    {
+        using var agent = AgentClient(Agent);
+        var accepted = await JsonAsync(await agent.PostAsJsonAsync("/v1/api/certificates/requests", body), HttpStatusCode.Accepted);
+        DrainIssuance();
+        return accepted.GetProperty("requestId").GetGuid();
+    }
+
+    public async Task<JsonElement> RequestStatusAsync(Guid requestId)
+    {
+        using var agent = AgentClient(Agent);
+        return await JsonAsync(await agent.GetAsync($"/v1/api/certificates/requests/{requestId}"), HttpStatusCode.OK);
+    }
+}
+
+public sealed class AgentCertificateTests(AgentPkiFixture pki) : IClassFixture<AgentPkiFixture>
+{
+    [Fact]
+    public async Task A_server_generated_key_certificate_is_issued_by_the_CA_listed_and_downloaded()
+    {
+        var requestId = await pki.IssueAsync(new { primaryDNSName = "srv.pki.test", generateKeyOnServer = true, keyAlgorithm = "ecdsa_p256" });
+
+        var status = await pki.RequestStatusAsync(requestId);
+        Assert.True(status.GetProperty("status").GetString() == "issued", status.ToString());
+        using var agent = pki.AgentClient(pki.Agent);
+        var listed = await agent.GetFromJsonAsync<JsonElement>("/v1/api/certificates/");
+        Assert.Contains(listed.EnumerateArray(), c => c.GetProperty("primaryDNSName").GetString() == "srv.pki.test");
+
+        var bundle = await agent.GetStringAsync("/v1/api/certificates/srv.pki.test/download?type=concat");
+        using var cert = X509Certificate2.CreateFromPem(bundle, bundle);
+        Assert.Equal("srv.pki.test", cert.GetNameInfo(X509NameType.DnsName, false));
+        Assert.True(cert.HasPrivateKey);
+    }
+
+    [Fact]
+    public async Task A_certificate_for_the_agents_own_CSR_carries_the_agents_key()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var csr = new CertificateRequest("CN=csr.pki.test", key, HashAlgorithmName.SHA256).CreateSigningRequestPem();
+
+        var requestId = await pki.IssueAsync(new { primaryDNSName = "csr.pki.test", csrPem = csr, keyAlgorithm = "ecdsa_p256" });
+
+        using var agent = pki.AgentClient(pki.Agent);
+        var pem = await agent.GetStringAsync($"/v1/api/certificates/requests/{requestId}/download?type=cert");
+        using var cert = X509Certificate2.CreateFromPem(pem);
+        Assert.Equal(key.ExportSubjectPublicKeyInfo(), cert.PublicKey.ExportSubjectPublicKeyInfo());
+    }
+}
