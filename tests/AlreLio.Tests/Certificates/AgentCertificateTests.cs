@@ -94,7 +94,11 @@ public sealed class AgentCertificateTests(AgentPkiFixture pki) : IClassFixture<A
     public async Task A_certificate_for_the_agents_own_CSR_carries_the_agents_key()
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var csr = new CertificateRequest("CN=csr.pki.test", key, HashAlgorithmName.SHA256).CreateSigningRequestPem();
+        var request = new CertificateRequest("CN=csr.pki.test", key, HashAlgorithmName.SHA256);
+        var san = new SubjectAlternativeNameBuilder();
+        san.AddDnsName("csr.pki.test");
+        request.CertificateExtensions.Add(san.Build());
+        var csr = request.CreateSigningRequestPem();
 
         var requestId = await pki.IssueAsync(new { primaryDNSName = "csr.pki.test", csrPem = csr, keyAlgorithm = "ecdsa_p256" });
 

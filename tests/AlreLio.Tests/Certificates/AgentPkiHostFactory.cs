@@ -63,8 +63,8 @@ public class AgentPkiHostFactory : LicensedHostFactory
         var id = agent.GetProperty("id").GetGuid();
         var token = await JsonAsync(await management.PostAsync($"/v1/api/management/agent/{id}/enrollment-tokens", null), HttpStatusCode.OK);
 
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var csr = new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256).CreateSigningRequestPem();
+        using var key = RSA.Create(2048);
+        var csr = new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSigningRequestPem();
         using var anonymous = CreateClient();
         var enrolled = await JsonAsync(await anonymous.PostAsJsonAsync("/v1/api/clients/enroll", new
         {
