@@ -64,6 +64,18 @@ public sealed class AgentPkiFixture : AgentPkiHostFactory, IAsyncLifetime
         return accepted.GetProperty("requestId").GetGuid();
     }
 
+    /// <summary>A CSR as an agent makes it: the name as CN and as the one DNS SAN.</summary>
+    public static string Csr(string name, AsymmetricAlgorithm key)
+    {
+        var request = key is RSA rsa
+            ? new CertificateRequest($"CN={name}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            : new CertificateRequest($"CN={name}", (ECDsa)key, HashAlgorithmName.SHA256);
+        var san = new SubjectAlternativeNameBuilder();
+        san.AddDnsName(name);
+        request.CertificateExtensions.Add(san.Build());
+        return request.CreateSigningRequestPem();
+    }
+
     public async Task<JsonElement> RequestStatusAsync(Guid requestId)
     {
         using var agent = AgentClient(Agent);
@@ -94,17 +106,59 @@ public sealed class AgentCertificateTests(AgentPkiFixture pki) : IClassFixture<A
     public async Task A_certificate_for_the_agents_own_CSR_carries_the_agents_key()
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var request = new CertificateRequest("CN=csr.pki.test", key, HashAlgorithmName.SHA256);
-        var san = new SubjectAlternativeNameBuilder();
-        san.AddDnsName("csr.pki.test");
-        request.CertificateExtensions.Add(san.Build());
-        var csr = request.CreateSigningRequestPem();
-
-        var requestId = await pki.IssueAsync(new { primaryDNSName = "csr.pki.test", csrPem = csr, keyAlgorithm = "ecdsa_p256" });
+        var requestId = await pki.IssueAsync(new { primaryDNSName = "csr.pki.test", csrPem = AgentPkiFixture.Csr("csr.pki.test", key), keyAlgorithm = "ecdsa_p256" });
 
         using var agent = pki.AgentClient(pki.Agent);
         var pem = await agent.GetStringAsync($"/v1/api/certificates/requests/{requestId}/download?type=cert");
         using var cert = X509Certificate2.CreateFromPem(pem);
         Assert.Equal(key.ExportSubjectPublicKeyInfo(), cert.PublicKey.ExportSubjectPublicKeyInfo());
+    }
+
+    [Theory]
+    [InlineData("srv.pki.test", "ec-csr", "Issuance is denied because the certificate is configured for server-generated keys.")]
+    [InlineData("csr.pki.test", "server", "Issuance is denied because the certificate is configured for client-supplied keys.")]
+    [InlineData("csr.pki.test", "rsa-csr", "Issuance is denied because the CSR key type does not match the required key algorithm (ECDSAP256).")]
+    public async Task A_request_of_the_wrong_key_shape_is_refused_with_422_and_its_reason_recorded(string name, string keyShape, string reason)
+    {
+        using AsymmetricAlgorithm key = keyShape == "rsa-csr" ? RSA.Create(2048) : ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var agent = pki.AgentClient(pki.Agent);
+
+        var refused = await AgentPkiHostFactory.JsonAsync(await agent.PostAsJsonAsync("/v1/api/certificates/requests", new
+        {
+            primaryDNSName = name,
+            generateKeyOnServer = keyShape == "server",
+            csrPem = keyShape == "server" ? null : AgentPkiFixture.Csr(name, key),
+            keyAlgorithm = "ecdsa_p256",
+        }), HttpStatusCode.UnprocessableEntity);
+
+        var status = await pki.RequestStatusAsync(refused.GetProperty("requestId").GetGuid());
+        Assert.Equal("denied", status.GetProperty("status").GetString());
+        Assert.StartsWith(reason, status.GetProperty("failureReason").GetString());
+    }
+
+    [Fact]
+    public async Task A_name_no_granted_policy_matches_is_refused_with_403_and_the_scope_reason_recorded()
+    {
+        using var agent = pki.AgentClient(pki.Agent);
+
+        var refused = await AgentPkiHostFactory.JsonAsync(await agent.PostAsJsonAsync("/v1/api/certificates/requests",
+            new { primaryDNSName = "nope.other.test", generateKeyOnServer = true }), HttpStatusCode.Forbidden);
+
+        var status = await pki.RequestStatusAsync(refused.GetProperty("requestId").GetGuid());
+        Assert.Equal("denied", status.GetProperty("status").GetString());
+        Assert.StartsWith("No granted policy matches \"nope.other.test\" for issue.", status.GetProperty("failureReason").GetString());
+    }
+
+    [Fact]
+    public async Task A_certificate_issued_under_an_issue_only_policy_is_neither_listed_nor_downloadable()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var requestId = await pki.IssueAsync(new { primaryDNSName = "drop.other.test", csrPem = AgentPkiFixture.Csr("drop.other.test", key), keyAlgorithm = "ecdsa_p256" });
+        Assert.Equal("issued", (await pki.RequestStatusAsync(requestId)).GetProperty("status").GetString());
+
+        using var agent = pki.AgentClient(pki.Agent);
+        var listed = await agent.GetFromJsonAsync<JsonElement>("/v1/api/certificates/");
+        Assert.DoesNotContain(listed.EnumerateArray(), c => c.GetProperty("primaryDNSName").GetString() == "drop.other.test");
+        Assert.Equal(HttpStatusCode.Forbidden, (await agent.GetAsync("/v1/api/certificates/drop.other.test/download")).StatusCode);
     }
 }
