@@ -11,7 +11,7 @@ namespace AlreLio.Tests.Certificates;
 
 /// <summary>
 /// One enrolled agent under two policies: "*.pki.test" (issue, download, renew; CA pebble) and the
-/// exact name "drop.other.test" (issue only). Catalogue: srv.pki.test (server-generated key),
+/// exact name "drop.other.test" (issue only). Catalogue: srv.pki.test and auto.pki.test (server-generated key),
 /// csr.pki.test and drop.other.test (client-supplied CSR).
 /// </summary>
 public sealed class AgentPkiFixture : AgentPkiHostFactory, IAsyncLifetime
@@ -25,6 +25,7 @@ public sealed class AgentPkiFixture : AgentPkiHostFactory, IAsyncLifetime
         await AddDNSDomainAsync("pki.test");
         await AddDNSDomainAsync("other.test");
         await AddCatalogueCertificateAsync("pki.test", "srv.pki.test", CertificateKeySourceKind.ServerGenerated);
+        await AddCatalogueCertificateAsync("pki.test", "auto.pki.test", CertificateKeySourceKind.ServerGenerated);
         await AddCatalogueCertificateAsync("pki.test", "csr.pki.test", CertificateKeySourceKind.ClientSupplied);
         await AddCatalogueCertificateAsync("other.test", "drop.other.test", CertificateKeySourceKind.ClientSupplied);
         Agent = await EnrollAgentAsync("web-1");
@@ -100,6 +101,7 @@ public sealed class AgentCertificateTests(AgentPkiFixture pki) : IClassFixture<A
         using var cert = X509Certificate2.CreateFromPem(bundle, bundle);
         Assert.Equal("srv.pki.test", cert.GetNameInfo(X509NameType.DnsName, false));
         Assert.True(cert.HasPrivateKey);
+        Assert.Equal(cert.RawData, await agent.GetByteArrayAsync("/v1/api/certificates/srv.pki.test/download?type=cert&format=der"));
     }
 
     [Fact]

@@ -137,6 +137,7 @@ public sealed class CertificateRekeyService(
                     correlationId,
                     trigger: CertificateIssueTaskTriggerKind.Rekey,
                     managedCertificateId: predecessor.IdManagedCertificate,
+                    catalogueKeyAlgorithm: tenant.FindEffectiveTlsCertificate(predecessor.PrimaryDNSName)?.KeyAlgorithm ?? CertificateKeyAlgorithmKind.Unspecified,
                     ct: ct).ConfigureAwait(false);
             }
             catch (InvalidOperationException ex)
@@ -273,6 +274,7 @@ public sealed class CertificateRekeyService(
             correlationId,
             trigger: CertificateIssueTaskTriggerKind.Rekey,
             managedCertificateId: predecessor.IdManagedCertificate,
+            catalogueKeyAlgorithm: tenant.FindEffectiveTlsCertificate(predecessor.PrimaryDNSName)?.KeyAlgorithm ?? CertificateKeyAlgorithmKind.Unspecified,
             ct: ct).ConfigureAwait(false);
 
         predecessor.IdPendingReplacementRequest = replacementRequestId;

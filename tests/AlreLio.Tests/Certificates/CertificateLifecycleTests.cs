@@ -1,0 +1,161 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using AlreLio.Acme;
+using AlreLio.Core.Renewal;
+using AlreLio.Data.Persistence.Certificate;
+using AlreLio.Shared.Certificate;
+using AlreLio.Shared.Persistence.Catalogue;
+using AlreLio.Shared.Persistence.Certificate;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace AlreLio.Tests.Certificates;
+
+/// <summary>What follows an agent's issuance: revoke, rekey, CA status, renewal, and the operator's views of it.</summary>
+public sealed class CertificateLifecycleTests(AgentPkiFixture pki) : IClassFixture<AgentPkiFixture>
+{
+    private ICertificatePersistenceService Certificates => pki.Services.GetRequiredService<ICertificatePersistenceService>();
+
+    private async Task<CertificateEntity> IssueServerKeyAsync(string name)
+    {
+        var requestId = await pki.IssueAsync(new { primaryDNSName = name, generateKeyOnServer = true, keyAlgorithm = "ecdsa_p256" });
+        var issued = await Certificates.FindByRequestIdAsync(requestId);
+        Assert.NotNull(issued);
+        return issued;
+    }
+
+    private string CertificatePath(CertificateEntity certificate) => Path.Combine(
+        CertificateStoragePaths.ResolveAbsoluteDirectory(
+            pki.Services.GetRequiredService<IAcmeStoragePaths>().GetResolvedStoragePath(), certificate.StorageRelativePath),
+        "cert.pem");
+
+    private X509Certificate2 Stored(CertificateEntity certificate) => X509Certificate2.CreateFromPem(File.ReadAllText(CertificatePath(certificate)));
+
+    private static void Drain(Func<bool> next)
+    {
+        while (next())
+        {
+        }
+    }
+
+    [Fact]
+    public async Task A_revoke_is_queued_carried_out_at_the_CA_and_recorded_as_the_CA_status()
+    {
+        var issued = await IssueServerKeyAsync("srv.pki.test");
+        using var management = pki.Management();
+
+        await AgentPkiHostFactory.JsonAsync(await management.PostAsJsonAsync(
+            $"/v1/api/management/certificate/{issued.Id}/revoke", new { reason = "superseded" }), HttpStatusCode.Accepted);
+        Drain(() => pki.Services.GetRequiredService<ICertificateRevokeService>().TryExecuteNextPendingRevokeTask());
+
+        using var cert = Stored(issued);
+        Assert.Equal("Revoked", await PebblePeer.CertificateStatusAsync(cert.SerialNumber));
+        var status = await management.GetFromJsonAsync<JsonElement>($"/v1/api/management/certificate/{issued.Id}/ca-status");
+        Assert.Equal("revoked", status.GetProperty("statusKind").GetString());
+        Assert.Equal("superseded", status.GetProperty("revocationReason").GetString());
+    }
+
+    [Fact]
+    public async Task A_rekey_issues_a_replacement_with_a_new_key_and_schedules_the_old_ones_revocation()
+    {
+        var issued = await IssueServerKeyAsync("srv.pki.test");
+        using var management = pki.Management();
+
+        await AgentPkiHostFactory.JsonAsync(await management.PostAsJsonAsync(
+            $"/v1/api/management/certificate/{issued.Id}/rekey", new { reason = "key_compromise" }), HttpStatusCode.Accepted);
+        pki.DrainIssuance();
+        Drain(() => pki.Services.GetRequiredService<ICertificateRekeyService>().TryExecuteNextPendingRekeyTask());
+
+        var old = await Certificates.FindByIdAsync(issued.Id);
+        Assert.Equal(CertificateOperationalStatusKind.PendingRevocation, old!.OperationalStatusKind);
+        Assert.True(old.ScheduledRevokeAtUtc > DateTime.UtcNow.AddMinutes(50));
+        var replacement = await Certificates.FindLatestActiveByPrimaryDNSNameAsync("srv.pki.test");
+        Assert.NotEqual(issued.Id, replacement!.Id);
+        using var oldCert = Stored(issued);
+        using var newCert = Stored(replacement);
+        Assert.NotEqual(oldCert.PublicKey.ExportSubjectPublicKeyInfo(), newCert.PublicKey.ExportSubjectPublicKeyInfo());
+    }
+
+    [Fact]
+    public async Task A_CA_status_refresh_replaces_the_issuance_baseline_with_the_ACME_providers_answer()
+    {
+        var issued = await IssueServerKeyAsync("srv.pki.test");
+        using var management = pki.Management();
+        var baseline = await management.GetFromJsonAsync<JsonElement>($"/v1/api/management/certificate/{issued.Id}/ca-status");
+        Assert.Equal("valid", baseline.GetProperty("statusKind").GetString());
+
+        await AgentPkiHostFactory.JsonAsync(await management.PostAsync(
+            $"/v1/api/management/certificate/{issued.Id}/ca-status/refresh", null), HttpStatusCode.Accepted);
+        Drain(() => pki.Services.GetRequiredService<ICertificateCaStatusRefreshService>().TryExecuteNextPendingRefreshTask());
+
+        var refreshed = await management.GetFromJsonAsync<JsonElement>($"/v1/api/management/certificate/{issued.Id}/ca-status");
+        Assert.Equal("unsupported", refreshed.GetProperty("statusKind").GetString());
+        Assert.True(refreshed.GetProperty("lastCheckedAtUtc").GetDateTime() > baseline.GetProperty("lastCheckedAtUtc").GetDateTime());
+        Assert.True(refreshed.GetProperty("nextCheckAtUtc").GetDateTime() > DateTime.UtcNow);
+    }
+
+    [Fact]
+    public async Task The_renewal_cycle_renews_only_the_certificate_close_to_expiry()
+    {
+        var fresh = await IssueServerKeyAsync("srv.pki.test");
+        var expiring = await IssueServerKeyAsync("auto.pki.test");
+        // Time is moved forward for auto.pki.test only: its stored certificate now ends in ten days.
+        using (var key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
+        {
+            var request = new CertificateRequest("CN=auto.pki.test", key, HashAlgorithmName.SHA256);
+            var san = new SubjectAlternativeNameBuilder();
+            san.AddDnsName("auto.pki.test");
+            request.CertificateExtensions.Add(san.Build());
+            using var shortLived = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-80), DateTimeOffset.UtcNow.AddDays(10));
+            File.WriteAllText(CertificatePath(expiring), shortLived.ExportCertificatePem());
+        }
+        var freshLatest = (await Certificates.FindLatestActiveByPrimaryDNSNameAsync("srv.pki.test"))!.Id;
+
+        pki.Services.GetRequiredService<ICertificateRenewalCycleService>().CheckAndRenewCertificates();
+
+        var renewed = await Certificates.FindLatestActiveByPrimaryDNSNameAsync("auto.pki.test");
+        Assert.NotEqual(expiring.Id, renewed!.Id);
+        using var renewedCert = Stored(renewed);
+        Assert.True(renewedCert.NotAfter > DateTime.Now.AddDays(60));
+        Assert.Equal(freshLatest, (await Certificates.FindLatestActiveByPrimaryDNSNameAsync("srv.pki.test"))!.Id);
+    }
+
+    [Fact]
+    public async Task The_operator_sees_issued_and_denied_requests_with_their_status()
+    {
+        var issued = await IssueServerKeyAsync("srv.pki.test");
+        using var agent = pki.AgentClient(pki.Agent);
+        var denied = await AgentPkiHostFactory.JsonAsync(await agent.PostAsJsonAsync("/v1/api/certificates/requests",
+            new { primaryDNSName = "nope.other.test", generateKeyOnServer = true }), HttpStatusCode.Forbidden);
+        using var management = pki.Management();
+
+        var list = (await management.GetFromJsonAsync<JsonElement>("/v1/api/management/certificate-requests/")).EnumerateArray().ToList();
+        var issuedRow = list.Single(r => r.GetProperty("id").GetGuid() == issued.IdCertificateRequest);
+        Assert.Equal(("issued", "web-1"), (issuedRow.GetProperty("status").GetString(), issuedRow.GetProperty("agentName").GetString()));
+        Assert.Equal(JsonValueKind.String, issuedRow.GetProperty("caProfileBackendUsedId").ValueKind);
+        var deniedRow = list.Single(r => r.GetProperty("id").GetGuid() == denied.GetProperty("requestId").GetGuid());
+        Assert.Equal("denied", deniedRow.GetProperty("status").GetString());
+        Assert.StartsWith("No granted policy matches", deniedRow.GetProperty("failureReason").GetString());
+
+        var detail = await management.GetFromJsonAsync<JsonElement>($"/v1/api/management/certificate-requests/{issued.IdCertificateRequest}");
+        Assert.Equal(("ecdsa_p256", false), (detail.GetProperty("keyAlgorithm").GetString(), detail.GetProperty("csrSubmittedByAgent").GetBoolean()));
+    }
+
+    [Fact]
+    public async Task The_PKI_dashboard_counts_the_issued_certificates_and_their_CA()
+    {
+        await IssueServerKeyAsync("srv.pki.test");
+        var active = (await Certificates.ListAllActiveAsync()).Count;
+        using var management = pki.Management();
+
+        var summary = await management.GetFromJsonAsync<JsonElement>("/v1/api/management/pki/dashboard");
+
+        var kpi = summary.GetProperty("kpis").EnumerateArray().Single(k => k.GetProperty("key").GetString() == "active_certificates");
+        Assert.Equal(active, kpi.GetProperty("value").GetInt32());
+        Assert.True(summary.GetProperty("issuanceSeries").GetProperty("totalIssuedCount").GetInt32() >= 1);
+        var pebble = summary.GetProperty("topIssuingCas").EnumerateArray().Single(c => c.GetProperty("name").GetString() == "pebble");
+        Assert.True(pebble.GetProperty("issuedCount").GetInt32() >= 1);
+    }
+}
