@@ -66,7 +66,6 @@ builder.Services.AddSingleton<IStartupReadiness, StartupReadiness>();
 builder.Services.AddSingleton<ITerminalAgentChannelRegistry, TerminalAgentChannelRegistry>();
 builder.Services.AddSingleton<ITerminalTicketStore, TerminalTicketStore>();
 builder.Services.AddSingleton<ITerminalSessionBridge, TerminalSessionBridge>();
-builder.Services.AddSingleton(hostConfig.Agents);
 builder.Services.AddSingleton(new ClientEnrollmentRateLimiter());
 builder.Services.AddMemoryCache();
 
