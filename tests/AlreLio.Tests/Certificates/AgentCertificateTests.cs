@@ -138,17 +138,19 @@ public sealed class AgentCertificateTests(AgentPkiFixture pki) : IClassFixture<A
         Assert.StartsWith(reason, status.GetProperty("failureReason").GetString());
     }
 
-    [Fact]
-    public async Task A_name_no_granted_policy_matches_is_refused_with_403_and_the_scope_reason_recorded()
+    [Theory]
+    [InlineData("nope.other.test", "No granted policy matches \"nope.other.test\" for issue.")]
+    [InlineData("www.unmanaged.test", "AlreLio does not manage DNS domain \"unmanaged.test\"")]
+    public async Task A_name_outside_the_granted_policies_is_refused_with_403_and_the_reason_recorded(string name, string reason)
     {
         using var agent = pki.AgentClient(pki.Agent);
 
         var refused = await AgentPkiHostFactory.JsonAsync(await agent.PostAsJsonAsync("/v1/api/certificates/requests",
-            new { primaryDNSName = "nope.other.test", generateKeyOnServer = true }), HttpStatusCode.Forbidden);
+            new { primaryDNSName = name, generateKeyOnServer = true }), HttpStatusCode.Forbidden);
 
         var status = await pki.RequestStatusAsync(refused.GetProperty("requestId").GetGuid());
         Assert.Equal("denied", status.GetProperty("status").GetString());
-        Assert.StartsWith("No granted policy matches \"nope.other.test\" for issue.", status.GetProperty("failureReason").GetString());
+        Assert.StartsWith(reason, status.GetProperty("failureReason").GetString());
     }
 
     [Fact]
@@ -162,5 +164,31 @@ public sealed class AgentCertificateTests(AgentPkiFixture pki) : IClassFixture<A
         var listed = await agent.GetFromJsonAsync<JsonElement>("/v1/api/certificates/");
         Assert.DoesNotContain(listed.EnumerateArray(), c => c.GetProperty("primaryDNSName").GetString() == "drop.other.test");
         Assert.Equal(HttpStatusCode.Forbidden, (await agent.GetAsync("/v1/api/certificates/drop.other.test/download")).StatusCode);
+    }
+
+    [Fact]
+    public async Task The_agent_renews_a_server_key_certificate_and_gets_a_new_one()
+    {
+        var requestId = await pki.IssueAsync(new { primaryDNSName = "srv.pki.test", generateKeyOnServer = true, keyAlgorithm = "ecdsa_p256" });
+        var certificates = pki.Services.GetRequiredService<ICertificatePersistenceService>();
+        var before = await certificates.FindByRequestIdAsync(requestId);
+        using var agent = pki.AgentClient(pki.Agent);
+
+        await AgentPkiHostFactory.JsonAsync(await agent.PostAsync("/v1/api/certificates/srv.pki.test/renew", null), HttpStatusCode.OK);
+
+        var latest = await certificates.FindLatestDeployableForClientAsync(pki.Agent.Id, "srv.pki.test");
+        Assert.NotEqual(before!.Id, latest!.Id);
+    }
+
+    [Theory]
+    [InlineData("csr.pki.test", HttpStatusCode.UnprocessableEntity)]
+    [InlineData("drop.other.test", HttpStatusCode.Forbidden)]
+    public async Task Renewal_is_refused_for_a_client_key_or_without_the_renew_action(string name, HttpStatusCode expected)
+    {
+        using var agent = pki.AgentClient(pki.Agent);
+
+        var response = await agent.PostAsync($"/v1/api/certificates/{name}/renew", null);
+
+        Assert.Equal(expected, response.StatusCode);
     }
 }

@@ -55,6 +55,8 @@ public sealed class CertificateLifecycleTests(AgentPkiFixture pki) : IClassFixtu
         var status = await management.GetFromJsonAsync<JsonElement>($"/v1/api/management/certificate/{issued.Id}/ca-status");
         Assert.Equal("revoked", status.GetProperty("statusKind").GetString());
         Assert.Equal("superseded", status.GetProperty("revocationReason").GetString());
+        Assert.Equal(HttpStatusCode.Conflict, (await management.PostAsJsonAsync(
+            $"/v1/api/management/certificate/{issued.Id}/revoke", new { reason = "superseded" })).StatusCode);
     }
 
     [Fact]
@@ -76,6 +78,8 @@ public sealed class CertificateLifecycleTests(AgentPkiFixture pki) : IClassFixtu
         using var oldCert = Stored(issued);
         using var newCert = Stored(replacement);
         Assert.NotEqual(oldCert.PublicKey.ExportSubjectPublicKeyInfo(), newCert.PublicKey.ExportSubjectPublicKeyInfo());
+        Assert.Equal(HttpStatusCode.Conflict, (await management.PostAsJsonAsync(
+            $"/v1/api/management/certificate/{issued.Id}/rekey", new { reason = "key_compromise" })).StatusCode);
     }
 
     [Fact]
