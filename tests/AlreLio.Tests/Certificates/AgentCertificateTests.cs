@@ -1,0 +1,119 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using AlreLio.Data.Persistence.Certificate;
+using AlreLio.Shared.Persistence.Catalogue;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace AlreLio.Tests.Certificates;
+
+public sealed class AgentCertificateTests(AgentPkiFixture pki) : IClassFixture<AgentPkiFixture>
+{
+    [Fact]
+    public async Task A_server_generated_key_certificate_is_issued_by_the_CA_listed_and_downloaded()
+    {
+        var requestId = await pki.IssueAsync(new { primaryDNSName = "srv.pki.test", generateKeyOnServer = true, keyAlgorithm = "ecdsa_p256" });
+
+        var status = await pki.RequestStatusAsync(requestId);
+        Assert.True(status.GetProperty("status").GetString() == "issued", status.ToString());
+        using var agent = pki.AgentClient(pki.Agent);
+        var listed = await agent.GetFromJsonAsync<JsonElement>("/v1/api/certificates/");
+        Assert.Contains(listed.EnumerateArray(), c => c.GetProperty("primaryDNSName").GetString() == "srv.pki.test");
+
+        var bundle = await agent.GetStringAsync("/v1/api/certificates/srv.pki.test/download?type=concat");
+        using var cert = X509Certificate2.CreateFromPem(bundle, bundle);
+        Assert.Equal("srv.pki.test", cert.GetNameInfo(X509NameType.DnsName, false));
+        Assert.True(cert.HasPrivateKey);
+        Assert.Equal(cert.RawData, await agent.GetByteArrayAsync("/v1/api/certificates/srv.pki.test/download?type=cert&format=der"));
+    }
+
+    [Fact]
+    public async Task A_certificate_for_the_agents_own_CSR_carries_the_agents_key()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var requestId = await pki.IssueAsync(new { primaryDNSName = "csr.pki.test", csrPem = AgentPkiFixture.Csr("csr.pki.test", key), keyAlgorithm = "ecdsa_p256" });
+
+        using var agent = pki.AgentClient(pki.Agent);
+        var pem = await agent.GetStringAsync($"/v1/api/certificates/requests/{requestId}/download?type=cert");
+        using var cert = X509Certificate2.CreateFromPem(pem);
+        Assert.Equal(key.ExportSubjectPublicKeyInfo(), cert.PublicKey.ExportSubjectPublicKeyInfo());
+    }
+
+    [Theory]
+    [InlineData("srv.pki.test", "ec-csr", "Issuance is denied because the certificate is configured for server-generated keys.")]
+    [InlineData("csr.pki.test", "server", "Issuance is denied because the certificate is configured for client-supplied keys.")]
+    [InlineData("csr.pki.test", "rsa-csr", "Issuance is denied because the CSR key type does not match the required key algorithm (ECDSAP256).")]
+    public async Task A_request_of_the_wrong_key_shape_is_refused_with_422_and_its_reason_recorded(string name, string keyShape, string reason)
+    {
+        using AsymmetricAlgorithm key = keyShape == "rsa-csr" ? RSA.Create(2048) : ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var agent = pki.AgentClient(pki.Agent);
+
+        var refused = await AgentPkiHostFactory.JsonAsync(await agent.PostAsJsonAsync("/v1/api/certificates/requests", new
+        {
+            primaryDNSName = name,
+            generateKeyOnServer = keyShape == "server",
+            csrPem = keyShape == "server" ? null : AgentPkiFixture.Csr(name, key),
+            keyAlgorithm = "ecdsa_p256",
+        }), HttpStatusCode.UnprocessableEntity);
+
+        var status = await pki.RequestStatusAsync(refused.GetProperty("requestId").GetGuid());
+        Assert.Equal("denied", status.GetProperty("status").GetString());
+        Assert.StartsWith(reason, status.GetProperty("failureReason").GetString());
+    }
+
+    [Theory]
+    [InlineData("nope.other.test", "No granted policy matches \"nope.other.test\" for issue.")]
+    [InlineData("www.unmanaged.test", "AlreLio does not manage DNS domain \"unmanaged.test\"")]
+    public async Task A_name_outside_the_granted_policies_is_refused_with_403_and_the_reason_recorded(string name, string reason)
+    {
+        using var agent = pki.AgentClient(pki.Agent);
+
+        var refused = await AgentPkiHostFactory.JsonAsync(await agent.PostAsJsonAsync("/v1/api/certificates/requests",
+            new { primaryDNSName = name, generateKeyOnServer = true }), HttpStatusCode.Forbidden);
+
+        var status = await pki.RequestStatusAsync(refused.GetProperty("requestId").GetGuid());
+        Assert.Equal("denied", status.GetProperty("status").GetString());
+        Assert.StartsWith(reason, status.GetProperty("failureReason").GetString());
+    }
+
+    [Fact]
+    public async Task A_certificate_issued_under_an_issue_only_policy_is_neither_listed_nor_downloadable()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var requestId = await pki.IssueAsync(new { primaryDNSName = "drop.other.test", csrPem = AgentPkiFixture.Csr("drop.other.test", key), keyAlgorithm = "ecdsa_p256" });
+        Assert.Equal("issued", (await pki.RequestStatusAsync(requestId)).GetProperty("status").GetString());
+
+        using var agent = pki.AgentClient(pki.Agent);
+        var listed = await agent.GetFromJsonAsync<JsonElement>("/v1/api/certificates/");
+        Assert.DoesNotContain(listed.EnumerateArray(), c => c.GetProperty("primaryDNSName").GetString() == "drop.other.test");
+        Assert.Equal(HttpStatusCode.Forbidden, (await agent.GetAsync("/v1/api/certificates/drop.other.test/download")).StatusCode);
+    }
+
+    [Fact]
+    public async Task The_agent_renews_a_server_key_certificate_and_gets_a_new_one()
+    {
+        var requestId = await pki.IssueAsync(new { primaryDNSName = "srv.pki.test", generateKeyOnServer = true, keyAlgorithm = "ecdsa_p256" });
+        var certificates = pki.Services.GetRequiredService<ICertificatePersistenceService>();
+        var before = await certificates.FindByRequestIdAsync(requestId);
+        using var agent = pki.AgentClient(pki.Agent);
+
+        await AgentPkiHostFactory.JsonAsync(await agent.PostAsync("/v1/api/certificates/srv.pki.test/renew", null), HttpStatusCode.OK);
+
+        var latest = await certificates.FindLatestDeployableForClientAsync(pki.Agent.Id, "srv.pki.test");
+        Assert.NotEqual(before!.Id, latest!.Id);
+    }
+
+    [Theory]
+    [InlineData("csr.pki.test", HttpStatusCode.UnprocessableEntity)]
+    [InlineData("drop.other.test", HttpStatusCode.Forbidden)]
+    public async Task Renewal_is_refused_for_a_client_key_or_without_the_renew_action(string name, HttpStatusCode expected)
+    {
+        using var agent = pki.AgentClient(pki.Agent);
+
+        var response = await agent.PostAsync($"/v1/api/certificates/{name}/renew", null);
+
+        Assert.Equal(expected, response.StatusCode);
+    }
+}
