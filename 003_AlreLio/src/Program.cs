@@ -50,7 +50,6 @@ builder.Services.AddAlreLioPersistence(connectionString, isTesting, hostConfig.T
 builder.Services.AddAlreLioAtlasModule(hostConfig.Atlas, isTesting);
 builder.Services.AddAlreLioAcmeIssuance();
 builder.Services.AddAgentRemoteInstall();
-builder.Services.AddSingleton(hostConfig.Agents);
 
 builder.Services.AddSingleton<IAlreLioLicensingOptions, AlreLioLicensingOptionsProvider>();
 builder.Services.AddSingleton<IHubLicenseValidationCoordinator, HubLicenseValidationCoordinator>();
