@@ -11,6 +11,8 @@ namespace AlreLio.Tests.Certificates;
 
 public sealed class AgentCertificateTests(AgentPkiFixture pki) : IClassFixture<AgentPkiFixture>
 {
+    private const string Manifest = "/v1/api/clients/me/certificates";
+
     [Fact]
     public async Task A_server_generated_key_certificate_is_issued_by_the_CA_listed_and_downloaded()
     {
@@ -115,5 +117,44 @@ public sealed class AgentCertificateTests(AgentPkiFixture pki) : IClassFixture<A
         var response = await agent.PostAsync($"/v1/api/certificates/{name}/renew", null);
 
         Assert.Equal(expected, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task The_manifest_offers_what_policy_allows_and_ensure_issues_it_then_reports_it_current()
+    {
+        await pki.AddCatalogueCertificateAsync("other.test", "hidden.other.test", CertificateKeySourceKind.ServerGenerated);
+        using var agent = pki.AgentClient(pki.Agent);
+        JsonElement Row(JsonElement rows) => rows.EnumerateArray().Single(r => r.GetProperty("primaryDNSName").GetString() == "auto.pki.test");
+
+        var offered = await AgentPkiHostFactory.JsonAsync(await agent.GetAsync(Manifest), HttpStatusCode.OK);
+        Assert.DoesNotContain(offered.EnumerateArray(), r => r.GetProperty("primaryDNSName").GetString() == "hidden.other.test");
+        Assert.True(Row(offered).GetProperty("allowed").GetProperty("ensure").GetBoolean());
+        Assert.False(Row(offered).GetProperty("allowed").GetProperty("download").GetBoolean());
+
+        var started = await AgentPkiHostFactory.JsonAsync(await agent.PostAsync(Manifest + "/auto.pki.test/ensure", null), HttpStatusCode.Accepted);
+        pki.DrainIssuance();
+        var again = await AgentPkiHostFactory.JsonAsync(await agent.PostAsync(Manifest + "/auto.pki.test/ensure", null), HttpStatusCode.OK);
+        Assert.Equal("current", again.GetProperty("status").GetString());
+
+        var response = await agent.GetAsync(Manifest);
+        var issued = Row(await AgentPkiHostFactory.JsonAsync(response, HttpStatusCode.OK));
+        Assert.Equal(started.GetProperty("idCertificateRequest").GetGuid(), issued.GetProperty("id").GetGuid());
+        Assert.True(issued.GetProperty("allowed").GetProperty("download").GetBoolean());
+        using var unchanged = new HttpRequestMessage(HttpMethod.Get, Manifest);
+        unchanged.Headers.IfNoneMatch.Add(response.Headers.ETag!);
+        Assert.Equal(HttpStatusCode.NotModified, (await agent.SendAsync(unchanged)).StatusCode);
+    }
+
+    [Theory]
+    [InlineData("www.unmanaged.test")]
+    [InlineData("nope.other.test")]
+    public async Task Ensure_for_an_unknown_or_not_allowed_name_is_refused_with_403_and_recorded(string name)
+    {
+        using var agent = pki.AgentClient(pki.Agent);
+
+        var refused = await AgentPkiHostFactory.JsonAsync(await agent.PostAsync($"{Manifest}/{name}/ensure", null), HttpStatusCode.Forbidden);
+
+        var status = await pki.RequestStatusAsync(refused.GetProperty("idCertificateRequest").GetGuid());
+        Assert.Equal("denied", status.GetProperty("status").GetString());
     }
 }

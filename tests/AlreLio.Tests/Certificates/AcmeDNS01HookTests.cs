@@ -1,0 +1,62 @@
+using System.Net;
+using System.Net.Http.Json;
+using AlreLio.Shared.Persistence.Certificate;
+using AlreLio.Tests.Dns;
+using ARSoft.Tools.Net;
+using ARSoft.Tools.Net.Dns;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace AlreLio.Tests.Certificates;
+
+/// <summary>
+/// The internal DNS-01 hook a CA backend calls with its session token: the program's presenter publishes and
+/// removes the TXT record on bind9 in the zone the session is bound to.
+/// </summary>
+public sealed class AcmeDNS01HookTests(LicensedDnsHost host) : IClassFixture<LicensedDnsHost>
+{
+    private const string Hook = "/v1/api/internal/acme/dns-01";
+
+    private Task<HttpResponseMessage> CallAsync(string? token, string action, string domain, string validation)
+    {
+        var client = host.CreateClient();
+        if (token != null)
+        {
+            client.DefaultRequestHeaders.Add("X-Acme-Dns-Token", token);
+        }
+
+        return client.PostAsJsonAsync(Hook, new { action, domain, validation });
+    }
+
+    private static async Task<string[]> LookupTxtAsync(string fqdn)
+    {
+        using var client = new DnsClient(IPAddress.Parse(Bind9Peer.Server), 5000);
+        var answer = await client.ResolveAsync(DomainName.Parse(fqdn), RecordType.Txt);
+        return answer!.AnswerRecords.OfType<TxtRecord>().Select(t => t.TextData).ToArray();
+    }
+
+    [Fact]
+    public async Task Present_publishes_the_challenge_in_the_sessions_zone_and_cleanup_removes_it()
+    {
+        using var api = host.Client();
+        var (zone, _) = await host.ZoneWithProviderAsync(api);
+        var token = host.Services.GetRequiredService<AcmeDNS01SessionStore>().CreateSession(zone, "www." + zone);
+
+        var presented = await CallAsync(token, "present", "www." + zone, " challenge-value ");
+        Assert.Equal(HttpStatusCode.OK, presented.StatusCode);
+        Assert.Equal(["challenge-value"], await LookupTxtAsync($"_acme-challenge.www.{zone}"));
+
+        var cleaned = await CallAsync(token, "cleanup", "www." + zone, "challenge-value");
+        Assert.Equal(HttpStatusCode.OK, cleaned.StatusCode);
+        Assert.Empty(await LookupTxtAsync($"_acme-challenge.www.{zone}"));
+    }
+
+    [Theory]
+    [InlineData(null)]
+    [InlineData("0123456789abcdef0123456789abcdef")]
+    public async Task A_call_without_a_live_session_token_is_refused(string? token)
+    {
+        var response = await CallAsync(token, "present", "www.example.test", "value");
+
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+    }
+}
