@@ -120,8 +120,15 @@ public sealed class AtlasWorkerTests(AtlasHostFactory factory)
         var agent = await MeshAgentAsync("203.0.113.91");
         var planner = factory.Get<IAtlasMeasurementPlanner>();
 
+        // The Atlas start-up seed may still be adding landmarks: wait until the plan has settled.
         var first = await planner.BuildPlanForAgentAsync(agent);
         var same = await planner.BuildPlanForAgentAsync(agent);
+        for (var i = 0; i < 60 && first!.PlanHash != same!.PlanHash; i++)
+        {
+            await Task.Delay(500);
+            (first, same) = (same, await planner.BuildPlanForAgentAsync(agent));
+        }
+
         var peer = await MeshAgentAsync("203.0.113.92");
         var changed = await planner.BuildPlanForAgentAsync(agent);
 
