@@ -1,5 +1,4 @@
 using AlreLio.Api.Licensing;
-using AlreLio.Shared.Hosting;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -10,42 +9,14 @@ public sealed class DNSSyncApplyJanitor(
     IHostEnvironment environment,
     IDNSSyncApplyOrphanJanitorService janitor,
     IAlreLioLicenseChecker licenseChecker,
-    ILogger<DNSSyncApplyJanitor> logger) : DedicatedThreadWorker
+    ILogger<DNSSyncApplyJanitor> logger) : PollingTaskWorker(environment, logger)
 {
-    private static readonly TimeSpan Interval = TimeSpan.FromMinutes(1);
     private static readonly TimeSpan OrphanThreshold = TimeSpan.FromMinutes(15);
 
-    protected override ILogger WorkerLogger => logger;
+    protected override TimeSpan PollInterval { get; } = TimeSpan.FromMinutes(1);
 
-    protected override void RunLoop(CancellationToken stoppingToken)
-    {
-        if (environment.IsEnvironment("Testing"))
-            return;
+    protected override bool IsWorkAllowed(CancellationToken ct) =>
+        LicenseWorkerGate.IsDNSWorkAllowed(licenseChecker, ct);
 
-        logger.LogInformation("DNSSyncApplyJanitor started.");
-        try
-        {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                try
-                {
-                    if (LicenseWorkerGate.IsDNSWorkAllowed(licenseChecker, stoppingToken))
-                        janitor.RunOnce(OrphanThreshold, stoppingToken);
-                }
-                catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
-                {
-                    throw;
-                }
-                catch (Exception ex)
-                {
-                    logger.LogWarning(ex, "DNSSyncApplyJanitor pass failed.");
-                }
-
-                WorkerThreadDelay.Wait(stoppingToken, Interval);
-            }
-        }
-        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
-        {
-        }
-    }
+    protected override void RunPass(CancellationToken ct) => janitor.RunOnce(OrphanThreshold, ct);
 }

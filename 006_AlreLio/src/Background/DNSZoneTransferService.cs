@@ -12,42 +12,16 @@ public sealed class DNSZoneTransferService(
     IHostEnvironment environment,
     IDNSZoneTransferCycleService cycle,
     IAlreLioLicenseChecker licenseChecker,
-    ILogger<DNSZoneTransferService> logger) : DedicatedThreadWorker
+    ILogger<DNSZoneTransferService> logger) : PollingTaskWorker(environment, logger)
 {
     private const int IntervalSeconds = 300;
 
-    protected override ILogger WorkerLogger => logger;
+    protected override TimeSpan PollInterval { get; } = TimeSpan.FromSeconds(IntervalSeconds);
 
-    protected override void RunLoop(CancellationToken stoppingToken)
-    {
-        if (environment.IsEnvironment("Testing"))
-            return;
+    protected override bool IsWorkAllowed(CancellationToken ct) =>
+        LicenseWorkerGate.IsDNSWorkAllowed(licenseChecker, ct);
 
-        logger.LogInformation("DNSZoneTransferService started.");
-        try
-        {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                try
-                {
-                    if (LicenseWorkerGate.IsDNSWorkAllowed(licenseChecker, stoppingToken))
-                        BackgroundWorkerCycleTracker.Run(services, AlreLioTaskTypes.DNSAxfrPoll, nameof(DNSZoneTransferService),
-                            logger, stoppingToken, ct => cycle.RunCycle(IntervalSeconds, ct));
-                }
-                catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
-                {
-                    throw;
-                }
-                catch (Exception ex)
-                {
-                    logger.LogWarning(ex, "DNSZoneTransferService cycle failed.");
-                }
-
-                WorkerThreadDelay.Wait(stoppingToken, TimeSpan.FromSeconds(IntervalSeconds));
-            }
-        }
-        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
-        {
-        }
-    }
+    protected override void RunPass(CancellationToken ct) =>
+        BackgroundWorkerCycleTracker.Run(services, AlreLioTaskTypes.DNSAxfrPoll, nameof(DNSZoneTransferService),
+            logger, ct, token => cycle.RunCycle(IntervalSeconds, token));
 }
