@@ -176,52 +176,36 @@ public sealed class AtlasTracerouteStoreService(string clickHouseConnectionStrin
         var runs = outbound.Select(leg => (Leg: leg, IsOutbound: true))
             .Concat(returns.Select(leg => (Leg: leg, IsOutbound: false)))
             .GroupBy(x => x.Leg.PathRoundId == Guid.Empty ? x.Leg.TraceId : x.Leg.PathRoundId)
-            .Select(group =>
-            {
-                var outLeg = group.Where(x => x.IsOutbound).Select(x => x.Leg).MaxBy(x => x.CapturedAtUtc);
-                var retLeg = group.Where(x => !x.IsOutbound).Select(x => x.Leg).MaxBy(x => x.CapturedAtUtc);
-                var first = outLeg ?? retLeg!;
-                return new AtlasPathBetweenPopsTraceRunListItemResponse
-                {
-                    SourceAgentId = outLeg?.SourceAgentId ?? retLeg?.TargetAgentId,
-                    TargetAgentId = outLeg?.TargetAgentId ?? retLeg?.SourceAgentId,
-                    CapturedAtUtc = group.Max(x => x.Leg.CapturedAtUtc),
-                    OutboundTraceId = outLeg?.TraceId,
-                    ReturnTraceId = retLeg?.TraceId,
-                    OutboundStatusKind = outLeg?.StatusKind,
-                    ReturnStatusKind = retLeg?.StatusKind,
-                    OutboundRttMs = outLeg?.MaxRttMs,
-                    ReturnRttMs = retLeg?.MaxRttMs,
-                    OutboundLossPercent = outLeg?.LossPercent,
-                    ReturnLossPercent = retLeg?.LossPercent,
-                    PathRoundId = first.PathRoundId == Guid.Empty ? null : first.PathRoundId,
-                };
-            })
+            .Select(group => (
+                Out: group.Where(x => x.IsOutbound).Select(x => x.Leg).MaxBy(x => x.CapturedAtUtc),
+                Ret: group.Where(x => !x.IsOutbound).Select(x => x.Leg).MaxBy(x => x.CapturedAtUtc),
+                CapturedAtUtc: group.Max(x => x.Leg.CapturedAtUtc)))
             .OrderByDescending(x => x.CapturedAtUtc)
             .Take(limit)
             .ToList();
 
-        var traceIds = runs.SelectMany(r => new[] { r.OutboundTraceId, r.ReturnTraceId })
-            .Where(id => id.HasValue)
-            .Select(id => id!.Value)
-            .ToList();
+        var traceIds = runs.SelectMany(r => new[] { r.Out, r.Ret }).OfType<LegRow>().Select(leg => leg.TraceId).ToList();
         var hopCounts = await CountHopsAsync(conn, traceIds, cancellationToken).ConfigureAwait(false);
-        return runs.Select(r => new AtlasPathBetweenPopsTraceRunListItemResponse
+        return runs.Select(r =>
             {
-                SourceAgentId = r.SourceAgentId,
-                TargetAgentId = r.TargetAgentId,
-                CapturedAtUtc = r.CapturedAtUtc,
-                OutboundTraceId = r.OutboundTraceId,
-                ReturnTraceId = r.ReturnTraceId,
-                OutboundStatusKind = r.OutboundStatusKind,
-                ReturnStatusKind = r.ReturnStatusKind,
-                OutboundRttMs = r.OutboundRttMs,
-                ReturnRttMs = r.ReturnRttMs,
-                OutboundLossPercent = r.OutboundLossPercent,
-                ReturnLossPercent = r.ReturnLossPercent,
-                OutboundHopCount = r.OutboundTraceId is { } o && hopCounts.TryGetValue(o, out var oc) ? oc : null,
-                ReturnHopCount = r.ReturnTraceId is { } t && hopCounts.TryGetValue(t, out var rc) ? rc : null,
-                PathRoundId = r.PathRoundId,
+                var first = r.Out ?? r.Ret!;
+                return new AtlasPathBetweenPopsTraceRunListItemResponse
+                {
+                    SourceAgentId = r.Out?.SourceAgentId ?? r.Ret?.TargetAgentId,
+                    TargetAgentId = r.Out?.TargetAgentId ?? r.Ret?.SourceAgentId,
+                    CapturedAtUtc = r.CapturedAtUtc,
+                    OutboundTraceId = r.Out?.TraceId,
+                    ReturnTraceId = r.Ret?.TraceId,
+                    OutboundStatusKind = r.Out?.StatusKind,
+                    ReturnStatusKind = r.Ret?.StatusKind,
+                    OutboundRttMs = r.Out?.MaxRttMs,
+                    ReturnRttMs = r.Ret?.MaxRttMs,
+                    OutboundLossPercent = r.Out?.LossPercent,
+                    ReturnLossPercent = r.Ret?.LossPercent,
+                    OutboundHopCount = r.Out is { } o && hopCounts.TryGetValue(o.TraceId, out var oc) ? oc : null,
+                    ReturnHopCount = r.Ret is { } t && hopCounts.TryGetValue(t.TraceId, out var rc) ? rc : null,
+                    PathRoundId = first.PathRoundId == Guid.Empty ? null : first.PathRoundId,
+                };
             })
             .ToList();
     }
