@@ -123,6 +123,10 @@ public sealed class AgentEnrollmentTests(LicensedAgentHost host)
         var agent = await host.EnrolledAgentAsync(AgentKeys.Unique("status"));
         using var client = host.AgentClient(agent.CertificatePem);
         using var management = host.Management();
+        // The reports come from another address than the enrollment, so the last-seen address tells them apart.
+        var address = AgentKeys.RandomAddress();
+        client.DefaultRequestHeaders.Add("X-Forwarded-For", address);
+        var before = DateTime.UtcNow;
 
         var reported = await client.PostAsJsonAsync("/v1/api/clients/me/status", new
         {
@@ -135,6 +139,7 @@ public sealed class AgentEnrollmentTests(LicensedAgentHost host)
             tpmPkcs11Available = false, tpmSealAvailable = false, operationalIssues = Array.Empty<object>(),
         });
         var afterClear = await management.GetFromJsonAsync<JsonNode>($"/v1/api/management/agent/{agent.Id}");
+        var listed = (await management.GetFromJsonAsync<JsonArray>("/v1/api/management/agent"))!.Single(a => a!["id"]!.GetValue<Guid>() == agent.Id)!;
 
         Assert.Equal(HttpStatusCode.NoContent, reported.StatusCode);
         var issue = Assert.Single(detail!["operationalIssues"]!.AsArray());
@@ -143,6 +148,9 @@ public sealed class AgentEnrollmentTests(LicensedAgentHost host)
         Assert.Equal(HttpStatusCode.NoContent, cleared.StatusCode);
         Assert.False(afterClear!["hasOperationalIssues"]!.GetValue<bool>());
         Assert.Empty(afterClear["operationalIssues"]!.AsArray());
+        Assert.Equal("running", listed["agentStatus"]!.GetValue<string>());
+        Assert.Equal(address, listed["lastSeenIp"]!.GetValue<string>());
+        Assert.True(listed["lastSeenAtUtc"]!.GetValue<DateTime>() >= before);
     }
 
     public static TheoryData<object?> BadIssueLists => new()

@@ -2,6 +2,7 @@ using AlreLio.Api.Auth;
 using AlreLio.Api.Licensing;
 using AlreLio.Data.Persistence.Certificate;
 using AlreLio.Shared.Api;
+using AlreLio.Shared.Http;
 using AlreLio.Shared.Persistence.Certificate;
 using Microsoft.AspNetCore.Mvc;
 
@@ -117,6 +118,7 @@ internal static class ClientAgentStatusEndpoints
                 [FromServices] IAgentMutationService agents,
                 [FromServices] IAgentOperationalIssueMutationService issues,
                 [FromServices] AgentOperationalAlarmProducer alarmProducer,
+                [FromServices] IAgentPresenceService presence,
                 CancellationToken ct) =>
             {
                 var identity = AgentAuthorization.GetIdentity(ctx);
@@ -132,6 +134,7 @@ internal static class ClientAgentStatusEndpoints
                     return Results.BadRequest(new { error = issueValidationError });
                 }
 
+                await presence.TouchAsync(identity.ClientId, HttpContextClientIp.GetClientIp(ctx), ct).ConfigureAwait(false);
                 await agents.UpdateReportedTpmAvailabilityAsync(
                         identity.ClientId,
                         body.TpmPkcs11Available,
