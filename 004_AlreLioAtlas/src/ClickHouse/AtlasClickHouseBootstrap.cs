@@ -16,7 +16,9 @@ public static class AtlasClickHouseBootstrap
     /// hops get a NULL max_rtt_ms.
     /// </summary>
     private const string PathTraceLegBackfillSql = """
-        INSERT INTO atlas_path_trace_leg
+        INSERT INTO atlas_path_trace_leg (
+            captured_at, source_agent_id, target_agent_id, direction_kind, trace_id,
+            max_rtt_ms, status_kind, loss_percent, test_key)
         SELECT
             max(pr.timestamp) AS captured_at,
             argMax(pr.source_agent_id, pr.timestamp) AS source_agent_id,

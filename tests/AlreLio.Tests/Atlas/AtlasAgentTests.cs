@@ -107,7 +107,9 @@ public sealed class AtlasAgentTests(AtlasHostFactory factory)
 
         var (targetId, _) = await factory.AgentAsync("trace-target");
         var (sourceId, agent) = await factory.AgentAsync("trace-source");
-        var (targetPop, sourcePop) = (Guid.NewGuid(), Guid.NewGuid());
+        // A POP pair's outbound leg runs from the lower POP id to the higher one.
+        var pops = new[] { Guid.NewGuid(), Guid.NewGuid() }.Order().ToArray();
+        var (sourcePop, targetPop) = (pops[0], pops[1]);
         await using (var db = factory.Db())
         {
             foreach (var (pop, agentId, lat) in new[] { (targetPop, targetId, 48.85), (sourcePop, sourceId, 52.37) })
@@ -138,9 +140,6 @@ public sealed class AtlasAgentTests(AtlasHostFactory factory)
         var response = await agent.PostAsJsonAsync($"{Agent}/probe-results", batch);
 
         Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
-        // The RTT sample store writes only into a table the server lists, and the stand-in lists none.
-        foreach (var table in new[] { "atlas_probe_result", "atlas_path_trace_leg", "atlas_traceroute_hop" })
-            Assert.Contains(factory.ClickHouseStatements, s => s.StartsWith($"INSERT INTO {table}", StringComparison.Ordinal));
         await using (var db = factory.Db())
         {
             var located = await db.AtlasTracerouteHopGeos.SingleAsync(x => x.HopIp == landmarkIp);
@@ -149,15 +148,22 @@ public sealed class AtlasAgentTests(AtlasHostFactory factory)
             Assert.False(await db.AtlasTracerouteHopGeos.AnyAsync(x => x.HopIp == "10.0.0.1"));
         }
 
+        // What the agent posted comes back through the management views, read from ClickHouse.
         using var management = await factory.ManagementAsync();
-        foreach (var view in new[]
-                 {
-                     "path-agents", $"path-between?fromAgentId={sourceId}&toAgentId={targetId}",
-                     $"path-between-pop?fromPopId={sourcePop}&toPopId={targetPop}"
-                 })
-        {
-            var read = await management.GetAsync($"/v1/api/management/atlas/{view}");
-            Assert.True(read.StatusCode == HttpStatusCode.OK, $"{view}: {await read.Content.ReadAsStringAsync()}");
-        }
+        const string Atlas = "/v1/api/management/atlas";
+        var listed = await management.GetFromJsonAsync<List<AtlasProbeResultListItemResponse>>($"{Atlas}/probe-results?agentId={sourceId}");
+        Assert.Contains(listed!, r => r.TargetAgentId == targetId && r.ProtocolKind == AtlasProtocolKind.Icmp && r.RttMs == 12.5);
+        Assert.Empty((await management.GetFromJsonAsync<List<AtlasProbeResultListItemResponse>>($"{Atlas}/probe-results?agentId={targetId}"))!);
+
+        var traceId = batch.Results[1].TraceId;
+        var path = await management.GetFromJsonAsync<AtlasPathBetweenResponse>($"{Atlas}/path-between?fromAgentId={sourceId}&toAgentId={targetId}");
+        Assert.Equal(traceId, path!.Outbound.TraceId);
+        Assert.Equal([0.5, 4.2, 9.1], path.Outbound.Hops.Select(h => h.RttMs));
+        var runs = await management.GetFromJsonAsync<List<AtlasPathBetweenPopsTraceRunListItemResponse>>(
+            $"{Atlas}/path-between-pop/traces?fromPopId={sourcePop}&toPopId={targetPop}");
+        var run = Assert.Single(runs!);
+        Assert.Equal((traceId, 3), (run.OutboundTraceId, run.OutboundHopCount));
+        var matrix = await management.GetFromJsonAsync<AtlasPopMatrixResponse>($"{Atlas}/pop-matrix");
+        Assert.Contains(matrix!.Cells, c => c.SourcePopId == sourcePop && c.TargetPopId == targetPop && c.SampleCount > 0);
     }
 }

@@ -34,43 +34,44 @@ public sealed class AtlasCollection : ICollectionFixture<AtlasHostFactory>
 
 /// <summary>
 /// The server with the "alrelio-atlas" product licensed for this host only, ClickHouse pointed at
-/// the stand-in (started as its own process) and RIPE Atlas at the loopback stand-in.
+/// the stand-in (started as its own process over its own data directory) and RIPE Atlas at the loopback stand-in.
 /// </summary>
 public sealed class AtlasHostFactory : AlreLioHostFactory
 {
     private readonly Process _clickHouse;
+    private readonly string _clickHouseData = Directory.CreateTempSubdirectory("alrelio-clickhouse-").FullName;
     private readonly WebApplication _ripe;
 
-    /// <summary>First lines of every statement the ClickHouse stand-in received.</summary>
-    public ConcurrentQueue<string> ClickHouseStatements { get; } = new();
+    /// <summary>The connection string the server is given for the ClickHouse stand-in.</summary>
+    public string ClickHouseConnection { get; }
 
     public AtlasHostFactory()
     {
         var clickHousePort = FreeLoopbackPort();
-        _clickHouse = Process.Start(new ProcessStartInfo("dotnet")
+        var standIn = Path.Combine(RepositoryRoot(), "stubs", "ClickHouse", "clickhouse-standin.js");
+        _clickHouse = Process.Start(new ProcessStartInfo("node")
         {
-            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "ClickHouseStandIn.dll"), clickHousePort.ToString() },
+            ArgumentList = { standIn, clickHousePort.ToString(), _clickHouseData },
             RedirectStandardOutput = true,
             UseShellExecute = false,
         })!;
         var listening = new TaskCompletionSource();
         _clickHouse.OutputDataReceived += (_, e) =>
         {
-            if (e.Data is null) return;
-            if (e.Data.StartsWith("ClickHouse stand-in listening", StringComparison.Ordinal)) listening.TrySetResult();
-            else ClickHouseStatements.Enqueue(e.Data);
+            if (e.Data?.StartsWith("ClickHouse stand-in listening", StringComparison.Ordinal) == true) listening.TrySetResult();
         };
         _clickHouse.BeginOutputReadLine();
-        if (!listening.Task.Wait(TimeSpan.FromSeconds(30)))
+        if (!listening.Task.Wait(TimeSpan.FromSeconds(60)))
             throw new InvalidOperationException("The ClickHouse stand-in did not start.");
 
+        ClickHouseConnection = $"Host=127.0.0.1;Port={clickHousePort};Database=atlas;Username=default;Password=x;Compression=false";
         _ripe = RipeAtlasApiStandIn.StartAsync(
             "http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "RipeAtlasApi", "ripe-atlas.json")).GetAwaiter().GetResult();
 
         File.AppendAllText(Path.Combine(ConfDirectory, "alrelio.conf"), $"""
 
             <Atlas>
-                ClickHouseConnection Host=127.0.0.1;Port={clickHousePort};Database=atlas;Username=default;Password=x
+                ClickHouseConnection {ClickHouseConnection}
                 RipeApiKey loopback-ripe-key
                 RipeApiBaseUrl {_ripe.Urls.First()}/
                 RipeMeasurementsEnabled true
@@ -133,7 +134,17 @@ public sealed class AtlasHostFactory : AlreLioHostFactory
         await base.DisposeAsync();
         await _ripe.DisposeAsync();
         _clickHouse.Kill();
+        await _clickHouse.WaitForExitAsync();
         _clickHouse.Dispose();
+        Directory.Delete(_clickHouseData, recursive: true);
+    }
+
+    private static string RepositoryRoot()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(directory.FullName, "stubs", "ClickHouse")))
+            directory = directory.Parent ?? throw new DirectoryNotFoundException("stubs/ClickHouse");
+        return directory.FullName;
     }
 
     private static int FreeLoopbackPort()

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Headers;
+using AlreLio.Atlas.ClickHouse;
 using AlreLio.Atlas.Seed;
+using ClickHouse.Client.ADO;
 using AlreLio.Data;
 using AlreLio.Hosting;
 using Microsoft.EntityFrameworkCore;
@@ -29,18 +31,19 @@ public sealed class AtlasUnlicensedTests(AlreLioHostFactory factory) : IClassFix
 public sealed class AtlasStartTests(AtlasHostFactory factory)
 {
     [Fact]
-    public async Task The_ClickHouse_bootstrap_applies_the_schema_at_start()
+    public async Task The_ClickHouse_bootstrap_completes_on_an_empty_store()
     {
         await factory.ManagementAsync();
-        string[] tables = ["atlas_probe_result", "atlas_traceroute_hop", "atlas_path_trace_leg", "atlas_triangulation_rtt_sample"];
+        var empty = factory.ClickHouseConnection.Replace("Database=atlas", "Database=bootstrap_check");
 
-        // After the schema the bootstrap looks up three tables before it ends.
-        await Until(() => factory.ClickHouseStatements.SkipWhile(s => !s.Contains("atlas_triangulation_rtt_sample"))
-            .Count(s => s.StartsWith("SELECT count()", StringComparison.Ordinal)) >= 3);
+        await AtlasClickHouseBootstrap.ApplyMigrationsAsync(empty);
 
-        foreach (var table in tables)
-            Assert.Contains($"CREATE TABLE IF NOT EXISTS {table}", factory.ClickHouseStatements);
-        Assert.DoesNotContain(factory.Errors, e => e.StartsWith("AtlasClickHouseBootstrap", StringComparison.Ordinal));
+        await using var conn = new ClickHouseConnection(empty);
+        await using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT count() FROM system.tables WHERE database = currentDatabase() AND name IN "
+            + "('atlas_probe_result', 'atlas_traceroute_hop', 'atlas_path_trace_leg', 'atlas_triangulation_rtt_sample')";
+        Assert.Equal(4UL, await cmd.ExecuteScalarAsync());
+        Assert.DoesNotContain(factory.Errors, e => e.Contains("ClickHouse", StringComparison.Ordinal));
     }
 
     [Fact]

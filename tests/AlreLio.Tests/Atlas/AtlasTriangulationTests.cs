@@ -42,8 +42,8 @@ public sealed class AtlasTriangulationTests(AtlasHostFactory factory)
         var measurement = await db.AtlasRipeMeasurements.SingleAsync(x => x.Id == payload.IdAtlasRipeMeasurement);
         Assert.Equal(AtlasRipeMeasurementStatusKind.Completed, measurement.StatusKind);
         Assert.Equal("81.2.69.160", measurement.TargetIpv4);
-        // The estimate comes from RTT samples kept in ClickHouse; the stand-in keeps none, so the
-        // task stays open for the mesh to add them.
+        // The estimate comes from mesh RTT samples kept in ClickHouse; there are none yet for this
+        // POP, so the task stays open for the mesh to add them.
         Assert.Equal(AlreLioTaskStatus.Running, task.Status);
         Assert.Null((await db.AtlasPops.SingleAsync(x => x.Id == popId)).EstimatedLatitude);
     }
