@@ -343,14 +343,18 @@ public sealed class AtlasMeshPathTraceTaskService : IAtlasMeshPathTraceTaskServi
                 payload.ObservationRound = pathResponse.ObservationRound;
                 await _hopRipeCorrelation.AdvanceRipeObservationsAsync(cancellationToken).ConfigureAwait(false);
 
-                // A null result means the trace is not yet ready. A value completes the task with
-                // the final trace and correlation ids written into the payload.
+                // A null result means the trace is not yet ready. A value queues the pair's hop
+                // correlation and completes the task with the final trace and correlation ids
+                // written into the payload.
                 var finalized = await _tracerouteStore.FinalizePathTraceWhenReadyAsync(
                     payload.IdSourceAgent, payload.IdTargetAgent, cancellationToken).ConfigureAwait(false);
                 if (finalized.HasValue)
                 {
                     payload.PathTraceId = finalized.Value.PathTraceId;
                     payload.IdPopPairMtrCorrelation = finalized.Value.IdPopPairMtrCorrelation;
+                    await _hopRipeCorrelation.EnqueueAfterPathTraceAsync(payload.IdSourceAgent, payload.IdTargetAgent,
+                        finalized.Value.PathTraceId, finalized.Value.ReturnTraceId, task.RequestedBy, cancellationToken)
+                        .ConfigureAwait(false);
                     await CompleteTaskAsync(db, task, payload.ToJson(), cancellationToken).ConfigureAwait(false);
                     return;
                 }

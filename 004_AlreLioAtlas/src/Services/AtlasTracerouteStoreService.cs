@@ -23,8 +23,8 @@ public sealed record AtlasPathTraceUpsertRequest
 }
 
 /// <summary>
-/// Trace ids are null until the agent has reported that leg; AgentPlatformRoundId is the round id
-/// the agents' plan entries carry for this observation round.
+/// The ids of the round's two directional path traces (source to target, target to source);
+/// AgentPlatformRoundId is the round id the agents' plan entries carry for this observation round.
 /// </summary>
 public sealed record AtlasPathTraceUpsertResponse(
     string? FromPathTraceId,
@@ -33,9 +33,10 @@ public sealed record AtlasPathTraceUpsertResponse(
     int ObservationRound);
 
 /// <summary>
-/// A finished pair: the outbound trace and, when both legs came from one round, that round's id.
+/// A finished pair: the outbound and return traces and, when both legs came from one round, that
+/// round's id.
 /// </summary>
-public readonly record struct AtlasPathTraceFinalization(Guid PathTraceId, Guid? IdPopPairMtrCorrelation);
+public readonly record struct AtlasPathTraceFinalization(Guid PathTraceId, Guid ReturnTraceId, Guid? IdPopPairMtrCorrelation);
 
 /// <summary>
 /// Traceroute hops and path trace legs in ClickHouse (atlas_traceroute_hop, atlas_path_trace_leg).
@@ -232,22 +233,21 @@ public sealed class AtlasTracerouteStoreService(string clickHouseConnectionStrin
     }
 
     /// <summary>
-    /// Reads the newest legs of the pair in both directions. The round id is fixed per pair and
-    /// round number, so repeated polls hand the agents the same plan entries.
+    /// Opens the pair's observation round: the round id and the ids of its two directional path
+    /// traces are fixed per pair, round number and direction, so repeated polls hand the agents the
+    /// same plan entries.
     /// </summary>
-    public async Task<AtlasPathTraceUpsertResponse> UpsertPathTraceAsync(
+    public Task<AtlasPathTraceUpsertResponse> UpsertPathTraceAsync(
         AtlasPathTraceUpsertRequest request,
         CancellationToken cancellationToken = default)
     {
         var round = Math.Max(1, request.ObservationRound);
-        await using var conn = await OpenAsync(cancellationToken).ConfigureAwait(false);
-        var (outbound, returnLeg) = await FindLatestLegPairAsync(conn, request.SourceAgentId, request.TargetAgentId, cancellationToken)
-            .ConfigureAwait(false);
-        return new AtlasPathTraceUpsertResponse(
-            outbound?.TraceId.ToString(),
-            returnLeg?.TraceId.ToString(),
-            BuildPathRoundId(request.SourceAgentId, request.TargetAgentId, round),
-            round);
+        var roundId = BuildPathRoundId(request.SourceAgentId, request.TargetAgentId, round);
+        return Task.FromResult(new AtlasPathTraceUpsertResponse(
+            DeriveGuid($"{roundId:N}:outbound").ToString(),
+            DeriveGuid($"{roundId:N}:return").ToString(),
+            roundId,
+            round));
     }
 
     /// <summary>
@@ -269,7 +269,7 @@ public sealed class AtlasTracerouteStoreService(string clickHouseConnectionStrin
         Guid? roundId = outbound.PathRoundId != Guid.Empty && outbound.PathRoundId == returnLeg.PathRoundId
             ? outbound.PathRoundId
             : null;
-        return new AtlasPathTraceFinalization(outbound.TraceId, roundId);
+        return new AtlasPathTraceFinalization(outbound.TraceId, returnLeg.TraceId, roundId);
     }
 
     private async Task<(LegRow? Outbound, LegRow? Return)> FindLatestLegPairAsync(
@@ -285,11 +285,10 @@ public sealed class AtlasTracerouteStoreService(string clickHouseConnectionStrin
         return (outbound.FirstOrDefault(), returns.FirstOrDefault());
     }
 
-    private static Guid BuildPathRoundId(Guid sourceAgentId, Guid targetAgentId, int round)
-    {
-        var hash = SHA256.HashData(Encoding.UTF8.GetBytes($"{sourceAgentId:N}:{targetAgentId:N}:{round}"));
-        return new Guid(hash.AsSpan(0, 16));
-    }
+    private static Guid BuildPathRoundId(Guid sourceAgentId, Guid targetAgentId, int round) =>
+        DeriveGuid($"{sourceAgentId:N}:{targetAgentId:N}:{round}");
+
+    private static Guid DeriveGuid(string key) => new(SHA256.HashData(Encoding.UTF8.GetBytes(key)).AsSpan(0, 16));
 
     private async Task<ClickHouseConnection> OpenAsync(CancellationToken cancellationToken)
     {

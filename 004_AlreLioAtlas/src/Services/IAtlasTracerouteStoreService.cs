@@ -90,7 +90,8 @@ public interface IAtlasTracerouteStoreService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Reads the pair's current legs and gives the round id their plan entries carry.
+    /// Opens the pair's observation round and gives its directional path trace ids and the round id
+    /// their plan entries carry.
     /// </summary>
     Task<AtlasPathTraceUpsertResponse> UpsertPathTraceAsync(
         AtlasPathTraceUpsertRequest request,

@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using AlreLio.Atlas.Services;
 using AlreLio.Shared.Api.Atlas;
+using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Persistence.Atlas;
 using Microsoft.EntityFrameworkCore;
 
@@ -165,5 +167,41 @@ public sealed class AtlasAgentTests(AtlasHostFactory factory)
         Assert.Equal((traceId, 3), (run.OutboundTraceId, run.OutboundHopCount));
         var matrix = await management.GetFromJsonAsync<AtlasPopMatrixResponse>($"{Atlas}/pop-matrix");
         Assert.Contains(matrix!.Cells, c => c.SourcePopId == sourcePop && c.TargetPopId == targetPop && c.SampleCount > 0);
+    }
+
+    [Fact]
+    public async Task An_operator_path_trace_reaches_both_agents_and_its_hops_are_queued_for_correlation()
+    {
+        var (sourceId, source) = await factory.AgentAsync("op-source");
+        var (targetId, target) = await factory.AgentAsync("op-target");
+        Assert.Equal(HttpStatusCode.NoContent, (await source.PutAsJsonAsync($"{Agent}/network-inventory", Inventory("203.0.113.51"))).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await target.PutAsJsonAsync($"{Agent}/network-inventory", Inventory("203.0.113.52"))).StatusCode);
+        using var management = await factory.ManagementAsync();
+
+        var started = await management.PostAsync($"/v1/api/management/atlas/path-between/trace?fromAgentId={sourceId}&toAgentId={targetId}", null);
+
+        Assert.Equal(HttpStatusCode.Accepted, started.StatusCode);
+        var sourcePlan = await source.GetFromJsonAsync<AtlasMeasurementPlanResponse>($"{Agent}/measurement-plan");
+        Assert.Contains(sourcePlan!.Entries, e => e.TestKey == $"path:{targetId:N}:outbound" && e.TargetHost == "203.0.113.52");
+        var targetPlan = await target.GetFromJsonAsync<AtlasMeasurementPlanResponse>($"{Agent}/measurement-plan");
+        Assert.Contains(targetPlan!.Entries, e => e.TestKey == $"path:{sourceId:N}:return" && e.TargetHost == "203.0.113.51");
+
+        List<AtlasTracerouteHopItem> hops = [new() { HopIndex = 1, HopIp = "62.115.44.20", RttMs = 3.1 }];
+        var outbound = Result($"path:{targetId:N}:outbound", AtlasProtocolKind.Traceroute, targetAgentId: targetId, hops: hops, direction: AtlasPathDirectionKind.Outbound);
+        var back = Result($"path:{sourceId:N}:return", AtlasProtocolKind.Traceroute, targetAgentId: sourceId, hops: hops, direction: AtlasPathDirectionKind.Return);
+        Assert.Equal(HttpStatusCode.NoContent, (await source.PostAsJsonAsync($"{Agent}/probe-results", new AtlasProbeResultBatchRequest { Results = [outbound] })).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await target.PostAsJsonAsync($"{Agent}/probe-results", new AtlasProbeResultBatchRequest { Results = [back] })).StatusCode);
+
+        bool Has(string taskType, string payloadPart, bool completed = false)
+        {
+            using var db = factory.Db();
+            return db.Tasks.Any(t => t.TaskType == taskType && t.PayloadJson.Contains(payloadPart) && (!completed || t.Status == AlreLioTaskStatus.Completed));
+        }
+
+        // The test host runs no Atlas workers: one cycle of the path trace task worker.
+        await factory.Get<IAtlasMeshPathTraceTaskService>().TryAdvanceRunningPathTraceTaskAsync();
+
+        Assert.True(Has("atlas.mesh.path_trace", sourceId.ToString(), completed: true));
+        Assert.True(Has("atlas.pop_pair.hop_ripe_correlation", outbound.TraceId!.Value.ToString()));
     }
 }
