@@ -41,6 +41,32 @@ public sealed class CertificateLifecycleTests(AgentPkiFixture pki) : IClassFixtu
     }
 
     [Fact]
+    public async Task A_certificate_created_with_two_alternative_names_is_issued_for_all_three_names()
+    {
+        using var management = pki.Management();
+        await AgentPkiHostFactory.JsonAsync(await management.PostAsJsonAsync("/v1/api/management/certificate/", new
+        {
+            parentDomain = "pki.test",
+            primaryDnsName = "multi.pki.test",
+            email = "ops@pki.test",
+            subjectAlternativeNames = new[] { "alt1.pki.test", "alt2.pki.test" },
+        }), HttpStatusCode.Created);
+
+        // Issuance starts in the background after the create; its result is awaited here.
+        CertificateEntity? issued = null;
+        for (var i = 0; i < 120 && issued is null; i++)
+        {
+            await Task.Delay(500);
+            issued = await Certificates.FindLatestActiveByPrimaryDNSNameAsync("multi.pki.test");
+        }
+
+        Assert.NotNull(issued);
+        using var cert = Stored(issued);
+        var names = cert.Extensions.OfType<X509SubjectAlternativeNameExtension>().Single().EnumerateDnsNames();
+        Assert.Equal(["alt1.pki.test", "alt2.pki.test", "multi.pki.test"], names.Order());
+    }
+
+    [Fact]
     public async Task A_revoke_is_queued_carried_out_at_the_CA_and_recorded_as_the_CA_status()
     {
         var issued = await IssueServerKeyAsync("srv.pki.test");

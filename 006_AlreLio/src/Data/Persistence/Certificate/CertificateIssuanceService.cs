@@ -437,7 +437,7 @@ public sealed class CertificateIssuanceService : ICertificateIssuanceService
 
             try
             {
-                (csrPem, generatedKeyPem) = TlsCsrGenerator.Generate(request.PrimaryDNSName, sans, csrKeyAlgorithm, defaults);
+                (csrPem, generatedKeyPem) = TlsCsrGenerator.Generate(request.PrimaryDNSName, [request.PrimaryDNSName, .. sans], csrKeyAlgorithm, defaults);
             }
             catch (ArgumentException)
             {
