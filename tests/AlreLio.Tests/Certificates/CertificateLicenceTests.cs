@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
+using AlreLio.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace AlreLio.Tests.Certificates;
 
@@ -14,6 +16,7 @@ public sealed class CertificateLicenceTests(AlreLioHostFactory factory) : IClass
     public async Task Licensed_certificate_endpoints_answer_403_in_a_normal_start(string path)
     {
         using var client = factory.CreateClient();
+        await factory.Services.GetRequiredService<IStartupReadiness>().WaitUntilReadyAsync();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "123456");
 
         var response = await client.GetAsync(path);

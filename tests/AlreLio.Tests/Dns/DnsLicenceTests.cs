@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
+using AlreLio.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace AlreLio.Tests.Dns;
 
@@ -9,6 +11,7 @@ public sealed class DnsLicenceTests(AlreLioHostFactory factory) : IClassFixture<
     public async Task Without_a_DNS_licence_the_DNS_endpoints_answer_403()
     {
         using var client = factory.CreateClient();
+        await factory.Services.GetRequiredService<IStartupReadiness>().WaitUntilReadyAsync();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "123456");
 
         foreach (var route in new[] { "dns/zones", "dns-provider", "domain/example.org/dns-provider", "domain/example.org/sync/diff" })
