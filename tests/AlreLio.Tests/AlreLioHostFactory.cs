@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Hosting;
+using AlreLio.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 
 namespace AlreLio.Tests;
@@ -70,6 +72,14 @@ public class AlreLioHostFactory : WebApplicationFactory<Program>
     {
         builder.UseEnvironment("Testing");
         builder.UseSetting("AlreLio:ConfigPath", Path.Combine(ConfDirectory, "alrelio.conf"));
+    }
+
+    /// <summary>A client once the start has marked the host ready; until then the startup gate answers 503.</summary>
+    public HttpClient CreateReadyClient()
+    {
+        var client = CreateClient();
+        Services.GetRequiredService<IStartupReadiness>().WaitUntilReadyAsync().GetAwaiter().GetResult();
+        return client;
     }
 
     private static int FreePort()

@@ -182,7 +182,7 @@ public sealed class AgentLicenceTests(AlreLioHostFactory factory) : IClassFixtur
     [Fact]
     public async Task Agent_creation_is_refused_without_a_licence()
     {
-        using var client = factory.CreateClient();
+        using var client = factory.CreateReadyClient();
         client.DefaultRequestHeaders.Authorization = new("Bearer", "123456");
 
         var response = await client.PostAsJsonAsync("/v1/api/management/agent", new { name = "unlicensed", description = "" });

@@ -29,7 +29,7 @@ public sealed class LicensedAgentHost : AlreLioHostFactory
 
     public HttpClient Management()
     {
-        var client = CreateClient();
+        var client = CreateReadyClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "123456");
         return client;
     }
@@ -37,7 +37,7 @@ public sealed class LicensedAgentHost : AlreLioHostFactory
     /// <summary>An agent client presents its identity certificate as the forwarded PEM.</summary>
     public HttpClient AgentClient(string certificatePem)
     {
-        var client = CreateClient();
+        var client = CreateReadyClient();
         client.DefaultRequestHeaders.Add("X-Forwarded-Client-Certificate", Uri.EscapeDataString(certificatePem));
         client.DefaultRequestHeaders.Add("X-Testing-Client-Id", "agent-tests");
         return client;
@@ -62,7 +62,7 @@ public sealed class LicensedAgentHost : AlreLioHostFactory
     /// <summary>Posts an enrollment from its own client address, so no two callers share a rate bucket.</summary>
     public async Task<HttpResponseMessage> PostEnrollAsync(object body, string? address = null)
     {
-        using var client = CreateClient();
+        using var client = CreateReadyClient();
         using var request = new HttpRequestMessage(HttpMethod.Post, "/v1/api/clients/enroll") { Content = JsonContent.Create(body) };
         request.Headers.Add("X-Forwarded-For", address ?? AgentKeys.RandomAddress());
         return await client.SendAsync(request);

@@ -123,7 +123,7 @@ public sealed class AtlasHostFactory : AlreLioHostFactory
             await db.SaveChangesAsync();
         }
 
-        var client = CreateClient();
+        var client = CreateReadyClient();
         client.DefaultRequestHeaders.Add("X-Forwarded-Client-Certificate", Uri.EscapeDataString(cert.ExportCertificatePem()));
         client.DefaultRequestHeaders.Add("X-Testing-Client-Id", id.ToString());
         return (id, client);

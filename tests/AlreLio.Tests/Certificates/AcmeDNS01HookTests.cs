@@ -18,7 +18,7 @@ public sealed class AcmeDNS01HookTests(LicensedDnsHost host) : IClassFixture<Lic
 
     private Task<HttpResponseMessage> CallAsync(string? token, string action, string domain, string validation)
     {
-        var client = host.CreateClient();
+        var client = host.CreateReadyClient();
         if (token != null)
         {
             client.DefaultRequestHeaders.Add("X-Acme-Dns-Token", token);

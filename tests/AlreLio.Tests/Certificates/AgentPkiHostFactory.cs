@@ -35,14 +35,14 @@ public class AgentPkiHostFactory : LicensedHostFactory
 
     public HttpClient Management()
     {
-        var client = CreateClient();
+        var client = CreateReadyClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "123456");
         return client;
     }
 
     public HttpClient AgentClient(TestAgent agent)
     {
-        var client = CreateClient();
+        var client = CreateReadyClient();
         client.DefaultRequestHeaders.Add("X-Forwarded-Client-Certificate", Uri.EscapeDataString(agent.CertificatePem));
         client.DefaultRequestHeaders.Add("X-Testing-Client-Id", agent.Id.ToString("D"));
         return client;
@@ -65,7 +65,7 @@ public class AgentPkiHostFactory : LicensedHostFactory
 
         using var key = RSA.Create(2048);
         var csr = new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSigningRequestPem();
-        using var anonymous = CreateClient();
+        using var anonymous = CreateReadyClient();
         var enrolled = await JsonAsync(await anonymous.PostAsJsonAsync("/v1/api/clients/enroll", new
         {
             token = token.GetProperty("token").GetString(),

@@ -1,7 +1,5 @@
 using System.Net;
 using System.Net.Http.Headers;
-using AlreLio.Hosting;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace AlreLio.Tests.Certificates;
 
@@ -15,8 +13,7 @@ public sealed class CertificateLicenceTests(AlreLioHostFactory factory) : IClass
     [InlineData("/v1/api/management/pki/dashboard")]
     public async Task Licensed_certificate_endpoints_answer_403_in_a_normal_start(string path)
     {
-        using var client = factory.CreateClient();
-        await factory.Services.GetRequiredService<IStartupReadiness>().WaitUntilReadyAsync();
+        using var client = factory.CreateReadyClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "123456");
 
         var response = await client.GetAsync(path);

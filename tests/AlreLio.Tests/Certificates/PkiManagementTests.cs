@@ -10,7 +10,7 @@ public sealed class PkiManagementTests(LicensedHostFactory factory) : IClassFixt
 {
     private HttpClient Management()
     {
-        var client = factory.CreateClient();
+        var client = factory.CreateReadyClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "123456");
         return client;
     }

@@ -1,7 +1,5 @@
 using System.Net;
 using System.Net.Http.Headers;
-using AlreLio.Hosting;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace AlreLio.Tests.Dns;
 
@@ -10,8 +8,7 @@ public sealed class DnsLicenceTests(AlreLioHostFactory factory) : IClassFixture<
     [Fact]
     public async Task Without_a_DNS_licence_the_DNS_endpoints_answer_403()
     {
-        using var client = factory.CreateClient();
-        await factory.Services.GetRequiredService<IStartupReadiness>().WaitUntilReadyAsync();
+        using var client = factory.CreateReadyClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "123456");
 
         foreach (var route in new[] { "dns/zones", "dns-provider", "domain/example.org/dns-provider", "domain/example.org/sync/diff" })

@@ -25,7 +25,7 @@ public sealed class LicensedDnsHost : AlreLioHostFactory
 
     public HttpClient Client()
     {
-        var client = CreateClient();
+        var client = CreateReadyClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "123456");
         return client;
     }

@@ -69,7 +69,7 @@ public class LicensedDomainsHost : AlreLioHostFactory
 {
     public HttpClient Api()
     {
-        var client = CreateClient();
+        var client = CreateReadyClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "123456");
         return client;
     }
