@@ -9,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace AlreLio.Tests.Certificates;
 
+[Collection(PkiIssuanceCollection.Name)]
 public sealed class AgentCertificateTests(AgentPkiFixture pki) : IClassFixture<AgentPkiFixture>
 {
     private const string Manifest = "/v1/api/clients/me/certificates";

@@ -10,6 +10,16 @@ using Microsoft.Extensions.DependencyInjection;
 namespace AlreLio.Tests.Certificates;
 
 /// <summary>
+/// The classes on this fixture issue the same names through pebble's one challenge server, so they run
+/// one after the other.
+/// </summary>
+[CollectionDefinition(Name)]
+public sealed class PkiIssuanceCollection
+{
+    public const string Name = "pki.test issuance";
+}
+
+/// <summary>
 /// One enrolled agent under two policies: "*.pki.test" (issue, download, renew; CA pebble) and the
 /// exact name "drop.other.test" (issue only). Catalogue: srv.pki.test and auto.pki.test (server-generated key),
 /// csr.pki.test and drop.other.test (client-supplied CSR).

@@ -14,6 +14,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace AlreLio.Tests.Certificates;
 
 /// <summary>What follows an agent's issuance: revoke, rekey, CA status, renewal, and the operator's views of it.</summary>
+[Collection(PkiIssuanceCollection.Name)]
 public sealed class CertificateLifecycleTests(AgentPkiFixture pki) : IClassFixture<AgentPkiFixture>
 {
     private ICertificatePersistenceService Certificates => pki.Services.GetRequiredService<ICertificatePersistenceService>();
