@@ -72,7 +72,14 @@ public sealed class AgentPkiFixture : AgentPkiHostFactory, IAsyncLifetime
         using var agent = AgentClient(Agent);
         var accepted = await JsonAsync(await agent.PostAsJsonAsync("/v1/api/certificates/requests", body), HttpStatusCode.Accepted);
         DrainIssuance();
-        return accepted.GetProperty("requestId").GetGuid();
+        var requestId = accepted.GetProperty("requestId").GetGuid();
+        // The host's own issuance worker may have claimed the task first: wait until it has settled.
+        for (var i = 0; i < 120 && (await RequestStatusAsync(requestId)).GetProperty("status").GetString() is "pending" or "validating" or "issuing"; i++)
+        {
+            await Task.Delay(500);
+        }
+
+        return requestId;
     }
 
     /// <summary>A CSR as an agent makes it: the name as CN and as the one DNS SAN.</summary>
