@@ -41,14 +41,14 @@ async function execute(url, body) {
   // The statement is the "query" parameter followed by the body; a bulk copy's body is one line
   // "INSERT INTO t (cols) FORMAT RowBinary" and then the rows as bytes.
   const query = url.searchParams.get('query');
-  const text = body.toString('utf8');
   const newline = body.indexOf(0x0a);
-  const firstLine = (newline < 0 ? text : body.subarray(0, newline).toString('utf8')).trim();
-  if (!query && newline >= 0 && /^INSERT\b.*\bFORMAT\s+RowBinary\s*$/i.test(firstLine)) {
+  const firstLine = newline < 0 ? '' : body.subarray(0, newline).toString('utf8').trim();
+  if (!query && /^INSERT\b.*\bFORMAT\s+RowBinary\s*$/i.test(firstLine)) {
     await engine.InsertRawAsyncConnection(session.connection, firstLine, body.subarray(newline + 1), false);
     return Buffer.alloc(0);
   }
 
+  const text = body.toString('utf8');
   const sql = query ? (text ? `${query}\n${text}` : query) : text;
   const format = url.searchParams.get('default_format') || 'TabSeparated';
   const result = Object.keys(params).length > 0

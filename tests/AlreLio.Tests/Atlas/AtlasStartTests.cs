@@ -4,9 +4,7 @@ using AlreLio.Atlas.ClickHouse;
 using AlreLio.Atlas.Seed;
 using ClickHouse.Client.ADO;
 using AlreLio.Data;
-using AlreLio.Hosting;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace AlreLio.Tests.Atlas;
 
@@ -16,8 +14,7 @@ public sealed class AtlasUnlicensedTests(AlreLioHostFactory factory) : IClassFix
     [Fact]
     public async Task The_management_API_is_refused_without_an_Atlas_licence()
     {
-        using var client = factory.CreateClient();
-        await factory.Services.GetRequiredService<IStartupReadiness>().WaitUntilReadyAsync();
+        using var client = factory.CreateReadyClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "123456");
 
         var response = await client.GetAsync("/v1/api/management/atlas/regions");
