@@ -429,6 +429,13 @@ public sealed class RipeAtlasMeasurementClient : IRipeAtlasMeasurementClient
                 msmId,
                 "RIPE Atlas API could not be reached while stopping the measurement.");
         }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            RipeAtlasOperatorLog.MeasurementStopRequestFailed(
+                _logger,
+                msmId,
+                "RIPE Atlas API did not respond in time while stopping the measurement.");
+        }
     }
 
     private async Task<string> GetMeasurementStatusAsync(
