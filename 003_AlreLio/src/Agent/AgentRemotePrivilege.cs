@@ -29,7 +29,7 @@ public sealed class AgentRemotePrivilege
 
         if (_rootPassword is null)
         {
-            var sudoCommand = $"sudo -n {rootCommand}";
+            var sudoCommand = $"sudo -n sh -c {ShellSingleQuote(rootCommand)}";
             return (sudoCommand, sudoCommand);
         }
 
