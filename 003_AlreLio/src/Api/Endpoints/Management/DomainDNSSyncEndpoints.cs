@@ -91,7 +91,7 @@ internal static class DomainDNSSyncEndpoints
                             // header, so it is marked failed before rethrowing; otherwise it would
                             // stay open with no outcome. Exceptions from this phase still reach
                             // the outer handlers below.
-                            await workflow.MarkTicketFailedAsync(applyId, ex, ctx.RequestAborted).ConfigureAwait(false);
+                            await workflow.MarkTicketFailedAsync(applyId, ex, CancellationToken.None).ConfigureAwait(false);
                             throw;
                         }
 
