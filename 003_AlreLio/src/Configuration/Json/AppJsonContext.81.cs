@@ -5,7 +5,6 @@ using AlreLio.Shared.Configuration;
 
 namespace AlreLio.Configuration.Json
 {
-    [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
     [JsonSerializable(typeof(AppConfig))]
     [JsonSerializable(typeof(ManagedDNSDomain))]
     [JsonSerializable(typeof(ManagedCertificate))]
