@@ -103,6 +103,14 @@ public sealed class TerminalSessionBridge : ITerminalSessionBridge
             throw new InvalidOperationException("Could not open a terminal session on the host agent.");
         }
 
+        _ = Task.Delay(TerminalLimits.TicketTtl).ContinueWith(
+            t =>
+            {
+                if (_sessions.TryGetValue(sessionId, out var pending) && pending.BrowserSocket is null)
+                    CloseSession(sessionId, "ticket_expired");
+            },
+            TaskScheduler.Default);
+
         _logger.LogInformation(
             "Terminal session opened (sessionId={SessionId}, hostId={HostId}, agentId={AgentId}, mode={Mode}, operator={Operator})",
             sessionId,
@@ -291,8 +299,11 @@ public sealed class TerminalSessionBridge : ITerminalSessionBridge
                 TerminalLimits.ClampRows(frame.Rows)),
             "close_session" => TerminalFrame.CloseSession(session.SessionId, frame.Reason),
             "ping" => TerminalFrame.Ping(session.SessionId),
-            _ => frame,
+            _ => (TerminalFrame?)null,
         };
+
+        if (forwarded is null)
+            return;
 
         if (string.Equals(forwarded.Type, "resize", StringComparison.Ordinal))
         {
