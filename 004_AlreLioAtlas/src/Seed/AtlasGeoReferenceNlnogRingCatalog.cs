@@ -60,9 +60,9 @@ internal static class AtlasGeoReferenceNlnogRingCatalog
         yield return Row(now, ref priority, "Sydney", "AU", "121.200.47.99", "2400:ec40:11:1::99", -31.864000, 115.895, "pentanet01.ring.nlnog.net", 10214);
         yield return Row(now, ref priority, "Sydney", "AU", "117.120.13.125", "2400:8100:ffff:0:117:120:13:125", -33.918198, 151.1893, "serversaustralia01.ring.nlnog.net", 45671);
         yield return Row(now, ref priority, "Sydney", "AU", "95.111.216.171", "2a04:3546:8000:1000:d42a:dcff:fe53:5a6e", -33.918198, 151.1893, "upcloud10.ring.nlnog.net", 202053);
-        // This latitude is positive while the other Sydney rows are negative. The value is stored
+        // This latitude is negative like the other Sydney rows. The value is stored
         // exactly as written, and nothing here checks coordinates against the city or country.
-        yield return Row(now, ref priority, "Sydney", "AU", "149.28.178.229", "2401:c080:1800:4048:5400:4ff:fe9b:4808", 33.8600000, 151.2, "vultr04.ring.nlnog.net", 20473);
+        yield return Row(now, ref priority, "Sydney", "AU", "149.28.178.229", "2401:c080:1800:4048:5400:4ff:fe9b:4808", -33.8600000, 151.2, "vultr04.ring.nlnog.net", 20473);
         yield return Row(now, ref priority, "ঢাকা", "BD", "103.12.179.13", "2404:D900:0:A::d", 23.7800000, 90.41, "bdhub01.ring.nlnog.net", 58656);
         yield return Row(now, ref priority, "Burcht", "BE", "203.0.113.1", "2001:db8::1", 51.210870, 4.346331, "ringnode-p01.example", 57225);
         yield return Row(now, ref priority, "Evere", "BE", "193.191.68.50", "2001:6a8:3c80:4::50", 50.857720, 4.41212, "belnet01.ring.nlnog.net", 2611);
