@@ -319,7 +319,8 @@ public sealed partial class AtlasGeoTriangulationOrchestrator : IAtlasGeoTriangu
                 && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoPaired
                 && (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued
                     || x.StatusKind == AtlasRipeMeasurementStatusKind.Polling)
-                && (x.IdAtlasTracerouteHopGeo == payload.IdAtlasTracerouteHopGeo || x.TargetIpv4 == targetIpv4))
+                && ((payload.IdAtlasTracerouteHopGeo != null && x.IdAtlasTracerouteHopGeo == payload.IdAtlasTracerouteHopGeo)
+                    || x.TargetIpv4 == targetIpv4))
             .OrderByDescending(x => x.CreatedAtUtc)
             .FirstOrDefaultAsync(cancellationToken)
             .ConfigureAwait(false);
