@@ -226,7 +226,7 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
 
             return new StartAtlasGeoTriangulateResult(
                 existing.Id,
-                AtlasGeoTriangulateWorkflow.ClampRipeMaxRetries(state, null),
+                ripeMaxRetries,
                 GeoGateDialSummary.FromState(state));
         }
 
