@@ -13,7 +13,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace AlreLio.Atlas.Services;
 
-public sealed class AtlasGeoTriangulationTaskService : IAtlasGeoTriangulationTaskService
+public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangulationTaskService
 {
     private const string AtlasGeoTriangulateTaskType = "atlas.geo.triangulate";
 
