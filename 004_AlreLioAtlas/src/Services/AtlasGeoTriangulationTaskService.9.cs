@@ -156,9 +156,9 @@ public sealed partial class AtlasGeoTriangulationTaskService : IAtlasGeoTriangul
         if (targetDef.FullTaskKind != (int)FullTaskKind.AtlasGeoTriangulate)
             throw new ArgumentException("Stored definition is not AtlasGeoTriangulate", nameof(atlasPopId));
 
-        // The next IdTasks is the count of existing tasks for this definition plus one. For
-        // example, 4 existing rows give 5.
-        var nextId = await db.AlreLioTasks.CountAsync(x => x.IdTaskDefinitions == atlasPopId, cancellationToken) + 1;
+        // The next IdTasks is the highest existing IdTasks for this definition plus one. For
+        // example, a highest id of 4 gives 5.
+        var nextId = (await db.AlreLioTasks.Where(x => x.IdTaskDefinitions == atlasPopId).MaxAsync(x => (int?)x.IdTasks, cancellationToken) ?? 0) + 1;
 
         var task = new AlreLioTaskEntity
         {
