@@ -10,11 +10,10 @@ internal static class AtlasHopDeviceClusterMergeRules
 {
     public static bool CanMerge(AtlasTracerouteHopGeoEntity left, AtlasTracerouteHopGeoEntity right)
     {
-        // Identical IPs are never merged with each other, so duplicate rows for one hop stay apart
-        // unless linked through a third row.
+        // Identical IPs always belong to the same device.
         if (left.HopIp.Equals(right.HopIp, StringComparison.Ordinal))
         {
-            return false;
+            return true;
         }
 
         // Two ends of a point-to-point link are different routers even when their hostnames look
@@ -36,9 +35,8 @@ internal static class AtlasHopDeviceClusterMergeRules
     {
         if (rows.Count <= 1)
         {
-            // One row yields a single one-row group, but with two or more rows singletons are
-            // dropped, so callers see different results for a lone row.
-            return rows.Count == 1 ? [rows] : [];
+            // A lone row cannot form a group of two or more, so nothing is returned.
+            return [];
         }
 
         var parent = Enumerable.Range(0, rows.Count).ToArray();
