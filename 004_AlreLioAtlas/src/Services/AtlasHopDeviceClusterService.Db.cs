@@ -225,6 +225,16 @@ public sealed partial class AtlasHopDeviceClusterService
             {
                 linkedIps.Add(peer);
             }
+
+            // Tracked rows may hold a normalized hostname that is not saved yet.
+            foreach (var local in db.AtlasTracerouteHopGeos.Local)
+            {
+                if (local.HopIp != hopIp
+                    && string.Equals(local.NormalizedHostname, row.NormalizedHostname, StringComparison.Ordinal))
+                {
+                    linkedIps.Add(local.HopIp);
+                }
+            }
         }
 
         if (linkedIps.Count <= 1)
