@@ -27,6 +27,7 @@ internal static class AtlasHopGeoRefinementRecovery
         var evaluated = 0;
         var finalized = 0;
         var meshGateCompleted = 0;
+        var evaluatedIds = new HashSet<Guid>();
         while (true)
         {
             var batch = await ApplyStoredSampleRefinementBatchAsync(
@@ -37,6 +38,7 @@ internal static class AtlasHopGeoRefinementRecovery
                 atlasConfig,
                 batchSize,
                 logger,
+                evaluatedIds,
                 cancellationToken).ConfigureAwait(false);
             evaluated += batch.Evaluated;
             finalized += batch.Finalized;
@@ -45,10 +47,8 @@ internal static class AtlasHopGeoRefinementRecovery
             // the last batch.
             if (onBatchComplete is not null)
                 await onBatchComplete(evaluated, finalized, meshGateCompleted, cancellationToken).ConfigureAwait(false);
-            // A short batch means the pending set is exhausted; a full batch loops again. If a
-            // batch evaluates hops without moving them out of the pending statuses, the same
-            // newest rows are fetched again, so the loop ends only once some batch comes back
-            // short.
+            // A short batch means the pending set is exhausted; a full batch loops again. Hops
+            // already evaluated in this run are not fetched again, even when they stay pending.
             if (batch.Evaluated < batchSize)
                 break;
         }
@@ -64,6 +64,7 @@ internal static class AtlasHopGeoRefinementRecovery
         AtlasConfig atlasConfig,
         int batchSize,
         Microsoft.Extensions.Logging.ILogger logger,
+        HashSet<Guid> evaluatedIds,
         CancellationToken cancellationToken = default)
     {
         // One context per batch, so tracked entities stay bounded by batchSize and are saved
@@ -73,6 +74,7 @@ internal static class AtlasHopGeoRefinementRecovery
             .Where(x =>
                 x.RefinementStatusKind == AtlasHopRefinementStatusKind.Pending)
             .Where(x => x.RefinementStatusKind != AtlasHopRefinementStatusKind.NotNeeded)
+            .Where(x => !evaluatedIds.Contains(x.Id))
             .OrderByDescending(x => x.UpdatedAtUtc)
             .Take(batchSize)
             .ToListAsync(cancellationToken)
@@ -89,6 +91,7 @@ internal static class AtlasHopGeoRefinementRecovery
         foreach (var hop in hops)
         {
             cancellationToken.ThrowIfCancellationRequested();
+            evaluatedIds.Add(hop.Id);
             // A hop counts as finalized only when the call reports Applied and the hop itself is
             // now Complete; Applied alone is not enough.
             if ((await AtlasHopGeoClickHouseTriangulationRefinement.TryFinalizeFromStoredSamplesAtStartupAsync(
