@@ -736,12 +736,12 @@ public static class AtlasHopGeoRttFeasibleRegion
         {
             var (lat1, lon1) = polygon[i];
             var (lat2, lon2) = polygon[(i + 1) % polygon.Count];
-            // Shoelace sum in degree space with longitude on the x axis. A negative total means
+            // Shoelace sum in degree space with longitude on the x axis. A positive total means
             // clockwise order, so the list is reversed in place to make it counter-clockwise.
             signedArea += (lon2 - lon1) * (lat2 + lat1);
         }
 
-        if (signedArea < 0)
+        if (signedArea > 0)
         {
             polygon.Reverse();
         }
