@@ -16,9 +16,9 @@ public static class AtlasHopGeoRttPhysics
 
     /// <summary>
     /// One-way path kilometres per RTT millisecond before slack; 10 ms delta with slack 1.5 gives
-    /// 10 × 0.2 × 1.5 = 3 km.
+    /// 10 × 250 × 1.5 = 3750 km.
     /// </summary>
-    private const double PathSegmentKmPerRttMs = 0.2d;
+    private const double PathSegmentKmPerRttMs = 250d;
 
     /// <summary>RTT slack added before the RTT×300 km outer band ceiling is applied.</summary>
     public const double PopRttGeoOuterToleranceMs = 5d;
