@@ -31,13 +31,12 @@ public sealed class AtlasMeasurementPlanListingService : IAtlasMeasurementPlanLi
             join profile in db.AtlasAgentMeshProfiles.AsNoTracking() on agent.Id equals profile.IdAgent
             join pop in db.AtlasPops.AsNoTracking() on profile.IdAtlasPop equals (Guid?)pop.Id
             where revision.DeletedAt == null
+            orderby pop.Name ?? string.Empty, agent.Name ?? string.Empty
             select new PlanRevisionRow(revision, agent.Name ?? string.Empty, pop.Name ?? string.Empty);
 
         // Sorted by site name, then probe name; missing names were mapped to empty strings and so
         // sort first.
         var rows = await query
-            .OrderBy(row => row.PopName)
-            .ThenBy(row => row.AgentName)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
         // Plan JSON is parsed after the query, in memory, because the database cannot run the
@@ -56,12 +55,12 @@ public sealed class AtlasMeasurementPlanListingService : IAtlasMeasurementPlanLi
             join profile in db.AtlasAgentMeshProfiles.AsNoTracking() on agent.Id equals profile.IdAgent
             join pop in db.AtlasPops.AsNoTracking() on profile.IdAtlasPop equals (Guid?)pop.Id
             where revision.DeletedAt == null
+            where revision.IdAgent == agentId
             select new PlanRevisionRow(revision, agent.Name ?? string.Empty, pop.Name ?? string.Empty);
 
         // The filter composes onto the shared join, so a probe without a latest revision, or
         // without a site, yields null.
         var row = await query
-            .Where(row => row.Revision.IdAgent == agentId)
             .FirstOrDefaultAsync(cancellationToken)
             .ConfigureAwait(false);
         return row is null ? null : MapDetail(row);
