@@ -158,7 +158,7 @@ public sealed class AtlasPopPairHopGeoResetService : IAtlasPopPairHopGeoResetSer
             task.ErrorMessage = null;
             await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         }
-        catch (InvalidOperationException ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             this.logger.LogWarning(
                 "POP pair hop geo reset task {TaskId} failed for POPs {FromPopId} and {ToPopId}: {Reason}.",
