@@ -37,10 +37,10 @@ public sealed class AtlasRipeIncrementalMeasurementService(
                  (x.StatusKind == AtlasRipeMeasurementStatusKind.Queued ||
                   x.StatusKind == AtlasRipeMeasurementStatusKind.Polling),
             cancellationToken).ConfigureAwait(false);
-        // Jobs already Pending or Submitted count against the limit, so with a limit of 5 and 3
-        // active jobs only 2 more are taken. A limit at or below the active count clamps to 0 and
-        // the pass does nothing.
-        int availableCapacity = Math.Max(0, atlasConfig.RipeMaxConcurrentMeasurements - activeCount);
+        // The pass takes its jobs from the same Pending and Submitted set and handles them one at a
+        // time, so up to the limit of the oldest active jobs are taken on each pass. A limit at or
+        // below zero clamps to 0 and the pass does nothing.
+        int availableCapacity = Math.Max(0, atlasConfig.RipeMaxConcurrentMeasurements);
         if (availableCapacity == 0)
         {
             return 0;
