@@ -327,6 +327,9 @@ public static class AtlasRttTriangulationEstimator
 
         if (profile.HighRttCountryGapThresholdMs > 0
             && profile.HighRttMinAbsoluteCountryGapMs > 0
+            && countryScores.OrderByDescending(x => x.Value)
+                .ThenBy(x => x.Key, StringComparer.Ordinal)
+                .First().Key.Equals(inferredCountry, StringComparison.OrdinalIgnoreCase)
             && HasHighRttAbsoluteCountryGap(inferenceInput, profile))
         {
             return true;
