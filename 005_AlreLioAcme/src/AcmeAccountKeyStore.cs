@@ -31,13 +31,23 @@ public sealed class AcmeAccountKeyStore(IAcmeStoragePaths paths, ILogger<AcmeAcc
         else
         {
             key = AcmeAccountKey.Generate();
-            // The key is written with default permissions first and only narrowed afterwards, so
-            // there is a short window before chmod runs.
-            await File.WriteAllTextAsync(keyPath, key.ToPem(), cancellationToken).ConfigureAwait(false);
+            // On Unix the key file is created with owner-only permissions from the start.
+            var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, Options = FileOptions.Asynchronous };
+            if (!OperatingSystem.IsWindows())
+            {
+                options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            }
+
+            await using (var stream = new FileStream(keyPath, options))
+            await using (var writer = new StreamWriter(stream))
+            {
+                await writer.WriteAsync(key.ToPem().AsMemory(), cancellationToken).ConfigureAwait(false);
+            }
+
             if (OperatingSystem.IsLinux())
             {
-                // chmod runs only on Linux; its exit code is not checked, so a failed chmod leaves
-                // the file with default permissions and no log entry.
+                // chmod runs only on Linux and reaffirms the owner-only mode set at creation; its
+                // exit code is not checked.
                 await SetPrivateKeyPermissionsAsync(keyPath, cancellationToken).ConfigureAwait(false);
             }
 
