@@ -78,7 +78,7 @@ public static class AcmeDNS01HookScriptGenerator
             HTTP_CODE=$(curl -sS -o /tmp/cp-acme-dns-resp.$$ -w '%{http_code}' \
               -X POST "$CALLBACK_URL" \
               -H "Content-Type: application/json" \
-              -H "X-Acme-Dns-Token: $TOKEN" \
+              -H @<(printf 'X-Acme-Dns-Token: %s\n' "$TOKEN") \
               -d "$PAYLOAD") || {
               echo "curl failed for ACME DNS hook" >> "$LOG"
               rm -f /tmp/cp-acme-dns-resp.$$
