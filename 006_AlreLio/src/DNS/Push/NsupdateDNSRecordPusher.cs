@@ -9,7 +9,7 @@ namespace AlreLio.DNS.Push;
 
 /// <summary>
 /// Pushes RFC 2136 dynamic updates by launching the BIND utility <c>nsupdate</c>.
-/// TSIG material is passed as process <c>-y algorithm:keyName:base64Secret</c> argv only — never write secrets to stdout/stderr breadcrumbs.
+/// TSIG material is passed on stdin as a <c>key algorithm:keyName base64Secret</c> line only — never write secrets to stdout/stderr breadcrumbs.
 /// </summary>
 public sealed class NsupdateDNSRecordPusher : IDNSRecordPushApplier
 {
@@ -68,6 +68,8 @@ public sealed class NsupdateDNSRecordPusher : IDNSRecordPushApplier
                 // Each field is written as one script line; a CR or LF would start a new nsupdate
                 // command, so such input is rejected before any script is built.
                 if (ContainsLineBreak(context.ServerHostOrIp)
+                    || ContainsLineBreak(keyName)
+                    || ContainsLineBreak(base64Secret)
                     || ContainsLineBreak(zoneApex)
                     || ContainsLineBreak(ownerFqdn)
                     || ContainsLineBreak(normalizedType)
@@ -126,9 +128,9 @@ public sealed class NsupdateDNSRecordPusher : IDNSRecordPushApplier
                 script.AppendLine("send");
 
                 var scriptText = script.ToString();
-                // The -y value is algorithm:keyName:base64Secret, e.g. "hmac-sha256:k1:QUJD"; it
-                // goes to the process argument list and is never logged.
-                var yAuth = $"{algorithmTrim}:{keyName}:{base64Secret}";
+                // The key value is algorithm:keyName base64Secret, e.g. "hmac-sha256:k1 QUJD"; it
+                // goes to the process stdin as a key command and is never logged.
+                var yAuth = $"{algorithmTrim}:{keyName} {base64Secret}";
 
                 var result = RunNsupdate(scriptText, yAuth, cancellationToken);
 
@@ -153,14 +155,13 @@ public sealed class NsupdateDNSRecordPusher : IDNSRecordPushApplier
     {
         try
         {
-            // nsupdate reads the update script from stdin and the TSIG key from argv, so only the
-            // -y argument carries the secret and the script never does.
+            // nsupdate reads the TSIG key command and the update script from stdin, so the secret
+            // never appears in the process argument list.
             using var process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
                     FileName = "nsupdate",
-                    ArgumentList = { "-y", yAuth },
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
@@ -173,13 +174,25 @@ public sealed class NsupdateDNSRecordPusher : IDNSRecordPushApplier
                 return new DNSRecordPushResult(false, "Could not start nsupdate process.");
             }
 
+            using var cancelRegistration = ct.Register(() =>
+            {
+                try
+                {
+                    process.Kill(entireProcessTree: true);
+                }
+                catch (Exception)
+                {
+                }
+            });
+
+            process.StandardInput.WriteLine("key " + yAuth);
             process.StandardInput.Write(script);
             process.StandardInput.Close();
 
-            // Both streams are read to end before waiting, so the 120-second limit below applies
-            // only after the process has closed its output pipes.
-            var stdout = process.StandardOutput.ReadToEnd();
-            var stderr = process.StandardError.ReadToEnd();
+            // Both streams are read concurrently while waiting, so the 120-second limit below
+            // applies regardless of output.
+            var stdoutTask = process.StandardOutput.ReadToEndAsync();
+            var stderrTask = process.StandardError.ReadToEndAsync();
 
             if (!process.WaitForExit(120_000))
             {
@@ -194,6 +207,10 @@ public sealed class NsupdateDNSRecordPusher : IDNSRecordPushApplier
 
                 return new DNSRecordPushResult(false, "nsupdate timed out after 120 seconds.");
             }
+
+            ct.ThrowIfCancellationRequested();
+            var stdout = stdoutTask.GetAwaiter().GetResult();
+            var stderr = stderrTask.GetAwaiter().GetResult();
 
             if (process.ExitCode != 0)
             {
