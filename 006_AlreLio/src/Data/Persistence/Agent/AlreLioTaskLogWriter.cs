@@ -12,6 +12,7 @@ internal sealed class AlreLioTaskLogWriter
 {
     private readonly IDbContextFactory<AlreLioDbContext> _dbFactory;
     private readonly AlreLioTaskLogHub _hub;
+    private static readonly SemaphoreSlim AppendLock = new(1, 1);
 
     public AlreLioTaskLogWriter(IDbContextFactory<AlreLioDbContext> dbFactory, AlreLioTaskLogHub hub)
     {
@@ -21,43 +22,51 @@ internal sealed class AlreLioTaskLogWriter
 
     public async Task AppendAsync(Guid taskId, string kind, string text, CancellationToken ct)
     {
-        foreach (var line in SplitLines(text))
+        await AppendLock.WaitAsync(ct).ConfigureAwait(false);
+        try
         {
-            await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
-            // The next sequence is one past the current maximum, for example 41 becomes 42; a task
-            // with no rows gets 1. The read and insert are separate steps, so two writers for one
-            // task can pick the same number.
-            var maxSequence = await db.TaskLogEntries
-                .AsNoTracking()
-                .Where(e => e.IdAlreLioTask == taskId)
-                .Select(e => (int?)e.Sequence)
-                .MaxAsync(ct)
-                .ConfigureAwait(false);
-
-            var sequence = maxSequence.GetValueOrDefault() + 1;
-            var entry = new AlreLioTaskLogEntryEntity
+            foreach (var line in SplitLines(text))
             {
-                Id = Guid.NewGuid(),
-                IdAlreLioTask = taskId,
-                Sequence = sequence,
-                Kind = kind,
-                Text = line,
-                CreatedAtUtc = DateTime.UtcNow,
-            };
+                await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
+                // The next sequence is one past the current maximum, for example 41 becomes 42; a task
+                // with no rows gets 1. The read and insert are separate steps, so appends are
+                // serialised to keep two writers for one task from picking the same number.
+                var maxSequence = await db.TaskLogEntries
+                    .AsNoTracking()
+                    .Where(e => e.IdAlreLioTask == taskId)
+                    .Select(e => (int?)e.Sequence)
+                    .MaxAsync(ct)
+                    .ConfigureAwait(false);
 
-            db.TaskLogEntries.Add(entry);
-            await db.SaveChangesAsync(ct).ConfigureAwait(false);
-
-            // Publishing only after the save means live viewers never see a line a later read
-            // would not return.
-            _hub.PublishLine(
-                taskId,
-                new AlreLioTaskLogLine
+                var sequence = maxSequence.GetValueOrDefault() + 1;
+                var entry = new AlreLioTaskLogEntryEntity
                 {
+                    Id = Guid.NewGuid(),
+                    IdAlreLioTask = taskId,
                     Sequence = sequence,
                     Kind = kind,
                     Text = line,
-                });
+                    CreatedAtUtc = DateTime.UtcNow,
+                };
+
+                db.TaskLogEntries.Add(entry);
+                await db.SaveChangesAsync(ct).ConfigureAwait(false);
+
+                // Publishing only after the save means live viewers never see a line a later read
+                // would not return.
+                _hub.PublishLine(
+                    taskId,
+                    new AlreLioTaskLogLine
+                    {
+                        Sequence = sequence,
+                        Kind = kind,
+                        Text = line,
+                    });
+            }
+        }
+        finally
+        {
+            AppendLock.Release();
         }
     }
 
