@@ -124,8 +124,8 @@ public sealed class AcmeDNS01ChallengePresenter : IAcmeDNS01ChallengePresenter
             }
 
             // A pending or executing task from this presenter that already creates the same TXT
-            // name is waited on instead of launching a second change task for the zone. Only the
-            // record name and type are compared, not the value.
+            // name is waited on instead of launching a second change task for the zone, since only
+            // one may be open per zone. Only the record name and type are compared, not the value.
             var launchTaskId = await FindInFlightAcmeExecuteTaskForRecordAsync(
                     parentDNSName,
                     recordName,
@@ -147,6 +147,14 @@ public sealed class AcmeDNS01ChallengePresenter : IAcmeDNS01ChallengePresenter
             }
 
             await WaitForLaunchAndRolloutAsync(parentDNSName, launchTaskId.Value, ct).ConfigureAwait(false);
+
+            // A value staged after the waited-on task was launched, such as the second TXT value of
+            // an apex and wildcard order, is still in the draft and is launched now.
+            if (await DraftAlreadyStagesChallengeAsync(parentDNSName, recordName, validationValue, ct).ConfigureAwait(false))
+            {
+                var launch = await changeSets.LaunchAsync(parentDNSName, RequestedBy, null, ct).ConfigureAwait(false);
+                await WaitForLaunchAndRolloutAsync(parentDNSName, launch.TaskId, ct).ConfigureAwait(false);
+            }
         }
 
         // The delay runs even after a confirmed rollout, because providers apply changes before
