@@ -45,13 +45,18 @@ internal static class AgentCertificateMaterialVisibility
             .ConfigureAwait(false);
 
         var accessible = new List<CertificateEntity>();
-        // Grouping makes one policy call per primary DNS name rather than one per stored row.
-        var groups = catalogue.GroupBy(m => m.PrimaryDNSName, StringComparer.OrdinalIgnoreCase);
+        // Grouping makes one policy call per primary DNS name and managed certificate rather than
+        // one per stored row.
+        var groups = catalogue
+            .GroupBy(m => m.PrimaryDNSName, StringComparer.OrdinalIgnoreCase)
+            .SelectMany(g => g.GroupBy(
+                m => m.IdManagedCertificate!.Value,
+                (_, rows) => (Key: g.Key, Rows: rows)));
 
         foreach (var group in groups) {
-            var first = group.First();
-            // Only the first row's managed certificate decides the whole group, so every row
-            // sharing a DNS name (ignoring case) is kept or dropped together.
+            var first = group.Rows.First();
+            // Every row in a group shares one managed certificate and a DNS name (ignoring case),
+            // so the rows are kept or dropped together.
             if (!managedRows.TryGetValue(first.IdManagedCertificate!.Value, out var managed)) {
                 continue;
             }
@@ -75,7 +80,7 @@ internal static class AgentCertificateMaterialVisibility
                     ct)
                 .ConfigureAwait(false);
             if (decision.Allowed) {
-                accessible.AddRange(group);
+                accessible.AddRange(group.Rows);
             }
         }
 
