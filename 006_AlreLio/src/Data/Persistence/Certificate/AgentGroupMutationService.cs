@@ -165,6 +165,7 @@ public sealed class AgentGroupMutationService : IAgentGroupMutationService
         }
         else
         {
+            await SoftDeleteDynamicMembersAsync(db, id, utcNow, ct);
             if (manualAgentIds is not null)
             {
                 await ReplaceManualMembersAsync(db, id, manualAgentIds, utcNow, ct);
@@ -314,6 +315,7 @@ public sealed class AgentGroupMutationService : IAgentGroupMutationService
 
         // Soft-delete all active manual memberships not in desired list.
         var existing = await db.AgentGroupAgents
+            .IgnoreQueryFilters()
             .Where(m => m.IdAgentGroup == groupId && m.SourceKind == AgentGroupMemberSourceKind.Manual)
             .ToListAsync(ct);
 
@@ -321,9 +323,10 @@ public sealed class AgentGroupMutationService : IAgentGroupMutationService
         {
             if (!desired.Contains(m.IdAgent))
             {
-                m.DeletedAt = utcNow;
+                m.DeletedAt ??= utcNow;
             }
-            else if (m.DeletedAt.HasValue)
+            else if (m.DeletedAt.HasValue
+                && !existing.Any(o => o != m && o.IdAgent == m.IdAgent && !o.DeletedAt.HasValue))
             {
                 // Restore soft-deleted member.
                 m.DeletedAt = null;
