@@ -116,8 +116,8 @@ public sealed class CaProfileMutationService(
         // profile with no backends.
         await EnsureProfileExistsAsync(db, profileId, ct).ConfigureAwait(false);
 
-        // Backends with DeletedAt set are not filtered out here, so removed rows still appear in
-        // this list.
+        // Backends with DeletedAt set are left out by the entity's query filter, so removed rows
+        // do not appear in this list.
         return await db.CaProfileBackends
             .AsNoTracking()
             .Where(b => b.IdCaProfile == profileId)
