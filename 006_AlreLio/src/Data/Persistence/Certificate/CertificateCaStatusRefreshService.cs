@@ -215,7 +215,8 @@ public sealed class CertificateCaStatusRefreshService : ICertificateCaStatusRefr
 			.AsNoTracking()
 			.Where(x => x.StatusKind != "unsupported"
 				&& x.StatusKind != "pending_revocation"
-				&& (x.NextCheckAtUtc == null || x.NextCheckAtUtc <= utcNow))
+				&& (x.NextCheckAtUtc == null || x.NextCheckAtUtc <= utcNow)
+				&& db.Certificates.Any(c => c.Id == x.IdCertificate && c.DeletedAt == null))
 			.OrderBy(x => x.NextCheckAtUtc ?? DateTime.MinValue)
 			.Select(x => x.IdCertificate)
 			.Take(batchSize)
