@@ -35,6 +35,14 @@ public sealed class CertificateCsrSubjectResolver : ICertificateCsrSubjectResolv
 		CertificateRequestEntity request,
 		CancellationToken ct = default)
 	{
+		return await this.ResolveForRequestCoreAsync(request, true, ct).ConfigureAwait(false);
+	}
+
+	private async Task<CsrSubjectResolution?> ResolveForRequestCoreAsync(
+		CertificateRequestEntity request,
+		bool fallBackToPolicy,
+		CancellationToken ct)
+	{
 		if (request.IdCsrSecret.HasValue)
 		{
 			// The context is disposed as soon as the secret is read, so decryption and inspection
@@ -69,6 +77,11 @@ public sealed class CertificateCsrSubjectResolver : ICertificateCsrSubjectResolv
 			}
 		}
 
+		if (!fallBackToPolicy)
+		{
+			return null;
+		}
+
 		// Null here means the policy denied creation for this agent, so no subject can be offered.
 		CsrSubjectResolution? fromPolicy = await this.ResolveFromRequestPolicyAsync(request, ct).ConfigureAwait(false);
 		return fromPolicy;
@@ -99,7 +112,7 @@ public sealed class CertificateCsrSubjectResolver : ICertificateCsrSubjectResolv
 
 			if (latestRequest is not null)
 			{
-				CsrSubjectResolution? fromSubmission = await this.ResolveForRequestAsync(latestRequest, ct).ConfigureAwait(false);
+				CsrSubjectResolution? fromSubmission = await this.ResolveForRequestCoreAsync(latestRequest, false, ct).ConfigureAwait(false);
 				// A submitted CSR carrying only a common name is passed over, so richer subject
 				// fields from the issued certificate can win.
 				if (fromSubmission is not null && HasSubjectBeyondCommonName(fromSubmission.Subject))
