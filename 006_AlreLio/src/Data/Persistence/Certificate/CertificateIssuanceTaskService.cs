@@ -244,8 +244,8 @@ public sealed class CertificateIssuanceTaskService : ICertificateIssuanceTaskSer
                 break;
 
             // These request states are not final, so the task goes back to Pending and a later run
-            // can observe progress. It has no ExecuteAfterUtc delay, so it is due again on the
-            // next poll.
+            // can observe progress. It gets an ExecuteAfterUtc delay, so it is not due again until
+            // that delay has passed.
             case CertificateRequestStatusKind.Pending:
             case CertificateRequestStatusKind.Issuing:
                 // Retryable/idempotent path: if request is still pending for installer,
@@ -418,6 +418,7 @@ public sealed class CertificateIssuanceTaskService : ICertificateIssuanceTaskSer
         task.Status = AlreLioTaskStatus.Pending;
         // StartedAt is cleared so that a requeued task is never mistaken for a stale Running one.
         task.StartedAt = null;
+        task.ExecuteAfterUtc = DateTime.UtcNow.Add(StaleRunningThreshold);
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
     }
 
