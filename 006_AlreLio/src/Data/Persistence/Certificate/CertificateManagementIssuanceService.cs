@@ -207,18 +207,25 @@ public sealed class CertificateManagementIssuanceService : ICertificateManagemen
     }
 
     /// <summary>
-    /// The existence check counts only agents that are not soft-deleted. If the id belongs to a
-    /// deleted row, the insert reuses the same id and may fail on the key, so it is not idempotent
-    /// in that case.
+    /// The existence check also sees soft-deleted agents. If the id belongs to a deleted row, that
+    /// row is restored instead of inserting a new one with the same id.
     /// </summary>
     private async Task EnsureCatalogueAgentAsync(CancellationToken ct)
     {
         await using var db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
-        var exists = await db.Agents.AsNoTracking()
-            .AnyAsync(a => a.Id == CatalogueIssuanceConstants.CatalogueAgentId && a.DeletedAt == null, ct)
+        var existing = await db.Agents.IgnoreQueryFilters()
+            .FirstOrDefaultAsync(a => a.Id == CatalogueIssuanceConstants.CatalogueAgentId, ct)
             .ConfigureAwait(false);
-        if (exists)
+        if (existing is not null)
         {
+            if (existing.DeletedAt == null)
+            {
+                return;
+            }
+
+            existing.DeletedAt = null;
+            existing.Status = AgentAccessStatus.Active;
+            await db.SaveChangesAsync(ct).ConfigureAwait(false);
             return;
         }
 
