@@ -438,7 +438,7 @@ public sealed class CertificateRekeyService(
 
         var pendingTasks = db.Tasks
             .AsNoTracking()
-            .Where(t => (t.TaskType == "certificate.rekey.issue" || t.TaskType == "certificate.rekey.revoke")
+            .Where(t => t.TaskType == "certificate.rekey.issue"
                         && t.Status == AlreLioTaskStatus.Pending);
         var next = await AlreLioTaskExecutionScheduling.WhereDueForExecution(pendingTasks, utcNow)
             .OrderBy(t => t.CreatedAt)
@@ -461,8 +461,7 @@ public sealed class CertificateRekeyService(
         var pendingRevokes = db.Tasks
             .AsNoTracking()
             .Where(t => t.TaskType == "certificate.rekey.revoke" && t.Status == AlreLioTaskStatus.Pending);
-        // At most 32 candidates are checked per pass. A due revoke beyond those is still found by
-        // the general query below, in CreatedAt order.
+        // At most 32 candidates are checked per pass, in CreatedAt order.
         var candidates = await AlreLioTaskExecutionScheduling.WhereDueForExecution(pendingRevokes, utcNow)
             .OrderBy(t => t.CreatedAt)
             .Take(32)
@@ -868,8 +867,8 @@ public sealed class CertificateRekeyService(
         }
 
         var utcNow = DateTime.UtcNow;
-        // The grace period is checked again at run time, since the task may have been claimed
-        // through the general query before the certificate became due.
+        // The grace period is checked again at run time, since the certificate may not yet be
+        // due when the task is claimed.
         if (predecessor.ScheduledRevokeAtUtc is not null && predecessor.ScheduledRevokeAtUtc > utcNow)
         {
             task.Status = AlreLioTaskStatus.Pending;
@@ -906,10 +905,10 @@ public sealed class CertificateRekeyService(
                     ct)
                 .ConfigureAwait(false);
 
-            // The predecessor goes back to Active once revocation at the CA is confirmed, and the
-            // re-key bookkeeping is cleared. RecordConfirmedRevocationAtCaAsync runs before this,
-            // so it must be kept ahead of the status change.
-            predecessor.OperationalStatusKind = CertificateOperationalStatusKind.Active;
+            // The predecessor is Revoked once revocation at the CA is confirmed, and the re-key
+            // bookkeeping is cleared. RecordConfirmedRevocationAtCaAsync runs before this, so it
+            // must be kept ahead of the status change.
+            predecessor.OperationalStatusKind = CertificateOperationalStatusKind.Revoked;
             predecessor.ScheduledRevokeAtUtc = null;
             predecessor.PendingRevocationReason = null;
             predecessor.RekeyNextRevokeAttemptAtUtc = null;
