@@ -74,15 +74,14 @@ public sealed class PkiDashboardSummaryService : IPkiDashboardSummaryService
                 && c.NotAfterUtc <= expiringThreshold, ct)
             .ConfigureAwait(false);
 
-        // Uses the same 30-day expiry span as the current count but anchored at
-        // previousWindowStart (60 days back), so the two counts are not measured over the same
-        // window.
+        // Uses the same 30-day expiry span as the current count but anchored at windowStart
+        // (30 days back), so the baseline covers the span that was upcoming at the window start.
         var expiringSoonCountAtWindowStart = await db.Certificates
             .AsNoTracking()
             .CountAsync(c =>
                 c.DeletedAt == null
-                && c.NotAfterUtc >= previousWindowStart
-                && c.NotAfterUtc <= previousWindowStart.AddDays(ExpiringSoonDays), ct)
+                && c.NotAfterUtc >= windowStart
+                && c.NotAfterUtc <= windowStart.AddDays(ExpiringSoonDays), ct)
             .ConfigureAwait(false);
 
         var pendingRequestCount = await db.CertificateRequests
