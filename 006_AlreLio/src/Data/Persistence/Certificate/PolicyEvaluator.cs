@@ -44,10 +44,9 @@ public sealed class PolicyEvaluator : IPolicyEvaluator
         if (grantedPolicies.Count == 0)
             return Deny("This agent has no active policy grants. Open Policies, select a policy, and grant it to an agent group that includes this agent.");
 
-        // AllowedActions is a flags value. A policy is kept if it shares any bit with the
-        // requested action, so a combined request passes when the policy allows only one of its
-        // parts.
-        var actionMatches = grantedPolicies.Where(p => (p.AllowedActions & action) != 0).ToList();
+        // AllowedActions is a flags value. A policy is kept only if it allows every bit of the
+        // requested action, so a combined request needs a policy that allows all of its parts.
+        var actionMatches = grantedPolicies.Where(p => (p.AllowedActions & action) == action).ToList();
         if (actionMatches.Count == 0)
         {
             var actionName = FormatAction(action);
