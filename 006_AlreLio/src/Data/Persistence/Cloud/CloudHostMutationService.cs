@@ -99,21 +99,21 @@ public sealed partial class CloudHostMutationService(IDbContextFactory<AlreLioDb
 		}
 		await using AlreLioDbContext db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 		return await db.CloudHosts.AsNoTracking()
-			.FirstOrDefaultAsync(h => h.IdAgent == idAgent && h.Enabled, ct)
+			.FirstOrDefaultAsync(h => h.IdAgent == idAgent && h.Enabled && h.DeletedAt == null, ct)
 			.ConfigureAwait(false);
 	}
 
 	/// <summary>
 	/// Lets an agent take its own pending provisioning task. A non-blank failError, or a blank
 	/// playbookId, fails both the host and the task and then throws, so the caller never gets a
-	/// task to run. Only an enabled host row for the agent is matched.
+	/// task to run. Only an enabled, not deleted host row for the agent is matched.
 	/// </summary>
 	public async Task<(CloudHostEntity Host, Guid TaskId)> ClaimProvisionAsync(Guid idAgent, string? playbookId, string? failError, CancellationToken ct = default) {
 		if (idAgent == Guid.Empty) {
 			throw new ArgumentException("Agent id is required.", nameof(idAgent));
 		}
 		await using AlreLioDbContext db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
-		CloudHostEntity? entity = await db.CloudHosts.FirstOrDefaultAsync(h => h.IdAgent == idAgent && h.Enabled, ct).ConfigureAwait(false) ?? throw new InvalidOperationException("Host was not found.");
+		CloudHostEntity? entity = await db.CloudHosts.FirstOrDefaultAsync(h => h.IdAgent == idAgent && h.Enabled && h.DeletedAt == null, ct).ConfigureAwait(false) ?? throw new InvalidOperationException("Host was not found.");
 		if (entity.ProvisionStatus != CloudHostProvisionStatus.Provisioning) {
 			throw new InvalidOperationException("Host is not awaiting provisioning.");
 		}
