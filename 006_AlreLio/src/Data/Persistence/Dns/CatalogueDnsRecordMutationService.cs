@@ -569,6 +569,7 @@ public sealed class CatalogueDNSRecordMutationService : ICatalogueDNSRecordMutat
           .AnyAsync(r =>
               r.IdDNSDomain == domainId &&
               r.DeletedAt == null &&
+              r.Origin != DNSRecordOrigin.External &&
               r.RecordType.ToLower() == "soa" &&
               (currentRecordId == null || r.Id != currentRecordId.Value),
               ct)
