@@ -989,7 +989,7 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
             job.Status = AlreLioTaskStatus.Failed;
             job.CompletedAt = DateTime.UtcNow;
             job.ErrorMessage = ManagementApiErrors.SanitizeTaskError(ex.Message);
-            await db.SaveChangesAsync(ct).ConfigureAwait(false);
+            await db.SaveChangesAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogWarning(ex, "DNS change-set task {TaskId} failed.", taskId);
         }
     }
