@@ -214,15 +214,14 @@ public sealed class AuthoritativeDnssecProbeProvider : IDomainDnssecLookup
 
     private async Task<bool> QueryHasParentDsAsync(string zoneName, IPAddress resolver, CancellationToken ct)
     {
-        // For "a.b.example.com" the loop checks DS for "a.b.example.com" in "b.example.com", then
-        // "b.example.com" in "example.com", then "example.com" in "com".
+        // For "a.b.example.com" the loop checks DS for "a.b.example.com" in "b.example.com" only.
         string[] labels = zoneName.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // A single label has no parent to hold a DS record.
         if (labels.Length < 2)
             return false;
 
-        // Stopping at Length - 1 keeps the parent non-empty, so the root is never queried.
-        for (int splitIndex = 0; splitIndex < labels.Length - 1; splitIndex++)
+        // Only the domain's own delegation is checked; the parent is non-empty, so the root is never queried.
+        for (int splitIndex = 0; splitIndex < 1; splitIndex++)
         {
             string childZone = string.Join('.', labels.AsSpan(splitIndex, labels.Length - splitIndex));
             string parentZone = string.Join('.', labels.AsSpan(splitIndex + 1, labels.Length - splitIndex - 1));
@@ -230,7 +229,7 @@ public sealed class AuthoritativeDnssecProbeProvider : IDomainDnssecLookup
             if (string.IsNullOrWhiteSpace(parentZone))
                 continue;
 
-            // Any signed ancestor delegation along the chain counts as a DS match for the domain.
+            // Only a DS for the domain itself counts; ancestor delegations are not considered.
             bool hasDs = await QueryDsAtParentAsync(childZone, parentZone, resolver, ct).ConfigureAwait(false);
             if (hasDs)
                 return true;
@@ -253,8 +252,8 @@ public sealed class AuthoritativeDnssecProbeProvider : IDomainDnssecLookup
         }
         catch (InvalidOperationException)
         {
-            // A parent whose name servers cannot be listed counts as having no DS, so the walk
-            // moves up one level instead of failing.
+            // A parent whose name servers cannot be listed counts as having no DS, so the check
+            // reports no DS instead of failing.
             return false;
         }
 
