@@ -222,15 +222,19 @@ public static class DomainRegistrationAttentionClassifier
         IReadOnlyList<DomainRegistrationContactSnapshot> current,
         IReadOnlyList<DomainRegistrationContactSnapshot> previous)
     {
-        // ToDictionary throws if one list holds the same monitored role twice, ignoring case.
-        var currentByRole = FilterMonitoredContacts(current).ToDictionary(
-            c => c.Role,
-            ContactFingerprint,
-            StringComparer.OrdinalIgnoreCase);
-        var previousByRole = FilterMonitoredContacts(previous).ToDictionary(
-            c => c.Role,
-            ContactFingerprint,
-            StringComparer.OrdinalIgnoreCase);
+        // Contacts sharing a monitored role, ignoring case, are combined into one ordered fingerprint.
+        var currentByRole = FilterMonitoredContacts(current)
+            .GroupBy(c => c.Role, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(
+                g => g.Key,
+                g => string.Join("\n", g.Select(ContactFingerprint).OrderBy(f => f, StringComparer.Ordinal)),
+                StringComparer.OrdinalIgnoreCase);
+        var previousByRole = FilterMonitoredContacts(previous)
+            .GroupBy(c => c.Role, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(
+                g => g.Key,
+                g => string.Join("\n", g.Select(ContactFingerprint).OrderBy(f => f, StringComparer.Ordinal)),
+                StringComparer.OrdinalIgnoreCase);
 
         // A role present on one side only compares a fingerprint against null, so it counts as a
         // change.
