@@ -413,21 +413,19 @@ public sealed class RegistrarProviderDomainsSyncService : IRegistrarProviderDoma
         DateTime startedAt,
         CancellationToken ct)
     {
-        AlreLioTaskEntity? task = await db.Tasks
-            .FirstOrDefaultAsync(
+        int claimed = await db.Tasks
+            .Where(
                 t => t.Id == taskId
                     && t.Status == AlreLioTaskStatus.Pending
-                    && (t.ExecuteAfterUtc == null || t.ExecuteAfterUtc <= startedAt),
+                    && (t.ExecuteAfterUtc == null || t.ExecuteAfterUtc <= startedAt))
+            .ExecuteUpdateAsync(
+                s => s
+                    .SetProperty(t => t.Status, AlreLioTaskStatus.Running)
+                    .SetProperty(t => t.StartedAt, startedAt),
                 ct)
             .ConfigureAwait(false);
 
-        if (task is null)
-            return false;
-
-        task.Status = AlreLioTaskStatus.Running;
-        task.StartedAt = startedAt;
-        await db.SaveChangesAsync(ct).ConfigureAwait(false);
-        return true;
+        return claimed == 1;
     }
 
     private static async Task CompleteTaskAsync(
