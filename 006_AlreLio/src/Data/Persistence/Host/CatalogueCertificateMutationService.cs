@@ -102,6 +102,10 @@ public sealed class CatalogueCertificateMutationService(
             if (domain is null)
                 throw new InvalidOperationException($"Parent domain \"{parent}\" was not found.");
 
+            if (!IsPrimaryDNSNameWithinParentDomain(cert.PrimaryDNSName, domain.DNSName))
+                throw new InvalidOperationException(
+                    "Primary DNS name must be within the selected parent domain.");
+
             cert.IdDNSDomain = domain.Id;
             cert.DNSDomain   = domain;
         }
