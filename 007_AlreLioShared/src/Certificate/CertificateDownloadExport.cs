@@ -488,7 +488,7 @@ public static class CertificateDownloadExport
 
             return rsa;
         }
-        catch (CryptographicException)
+        catch (Exception ex) when (ex is CryptographicException or ArgumentException)
         {
             rsa.Dispose();
 
