@@ -1,4 +1,5 @@
 using System.Net;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace AlreLio.Shared.Crypto;
@@ -66,6 +67,7 @@ public static class PlatformCaChainValidator
         policyChain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
         policyChain.ChainPolicy.CustomTrustStore.Add(platformCa);
         policyChain.ChainPolicy.ExtraStore.Add(agentIdentityCa);
+        policyChain.ChainPolicy.ApplicationPolicy.Add(new Oid("1.3.6.1.5.5.7.3.2"));
         policyChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
         // Without this flag the agent-identity CA is rejected for its empty non-critical
         // BasicConstraints, so every agent certificate fails.
@@ -87,7 +89,23 @@ public static class PlatformCaChainValidator
             }
         }
 
-        return policyChain.Build(leaf);
+        if (!policyChain.Build(leaf))
+        {
+            return false;
+        }
+
+        for (var i = 1; i < policyChain.ChainElements.Count; i++)
+        {
+            if (string.Equals(
+                    policyChain.ChainElements[i].Certificate.Thumbprint,
+                    agentIdentityCa.Thumbprint,
+                    StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
+        }
+
+        return false;
     }
 
     /// <summary>
