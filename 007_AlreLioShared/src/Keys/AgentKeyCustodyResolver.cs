@@ -67,8 +67,13 @@ namespace AlreLio.Shared.Keys
 
         public static bool IsPrivateKeyDownloadToken(string? token)
         {
-            // A null token throws NullReferenceException here; matching ignores surrounding
+            // A null token yields false; matching ignores surrounding
             // whitespace and case, so " PrivKey " counts.
+            if (token is null)
+            {
+                return false;
+            }
+
             var normalized = token.Trim().ToLowerInvariant();
             return normalized is "privkey" or "key" or "concat" or "pem-bundle";
         }
