@@ -58,7 +58,7 @@ internal sealed class RdapDomainLookup
                 // A 404 means the name is not registered, so other servers are not tried.
                 throw;
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 lastError = ex;
                 _logger.LogDebug(ex, "RDAP lookup failed for {DNSName} via {BaseUrl}.", normalizedDnsName, baseUrl);
@@ -119,7 +119,7 @@ internal sealed class RdapDomainLookup
                 var registrar = RdapDomainParser.ParseDomain(doc.RootElement);
                 return RdapDomainParser.MergeLookupResults(registryResult, registrar);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 _logger.LogDebug(ex, "Related RDAP lookup failed for {RelatedUrl} (attempt {Attempt}).", relatedUrl, attempt + 1);
             }
