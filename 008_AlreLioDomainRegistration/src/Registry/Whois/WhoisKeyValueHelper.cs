@@ -68,19 +68,20 @@ internal static partial class WhoisKeyValueHelper
             "dd MMM yyyy"
         ];
 
-        // The general parse runs first, and the exact formats only catch what it rejects. A value
+        // The exact formats run first, and the general parse only catches what they reject. A value
         // with no zone is read as UTC.
-        if (DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsed))
-        {
-            return parsed.ToUniversalTime();
-        }
-
+        DateTime parsed;
         foreach (var format in formats)
         {
             if (DateTime.TryParseExact(value, format, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out parsed))
             {
                 return parsed.ToUniversalTime();
             }
+        }
+
+        if (DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out parsed))
+        {
+            return parsed.ToUniversalTime();
         }
 
         return null;
