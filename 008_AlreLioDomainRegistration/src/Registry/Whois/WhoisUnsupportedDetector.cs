@@ -40,7 +40,7 @@ internal static class WhoisUnsupportedDetector
         }
 
         // Any field that belongs to a domain record means this is not the IANA TLD-only reply.
-        if (normalized.Contains("registrar") ||
+        if (normalized.Contains("registrar iana id") ||
             normalized.Contains("expire-date") ||
             normalized.Contains("registry expiry date") ||
             normalized.Contains("paid-till") ||
