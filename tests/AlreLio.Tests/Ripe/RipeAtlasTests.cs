@@ -1,4 +1,5 @@
 using AlreLio.Atlas.Ripe;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AlreLio.Tests.Ripe;
@@ -25,6 +26,37 @@ public sealed class RipeAtlasTests(RipeAtlasHost host) : IClassFixture<RipeAtlas
         Assert.Equal("Stopped", (string?)measurement["status"]!["name"]);
         Assert.Equal(4, (int?)measurement["probes_scheduled"]);
         Assert.Equal(3, (int?)measurement["packets"]);
+    }
+
+    [Fact]
+    public async Task A_stop_request_that_times_out_still_completes_the_wait_with_the_results()
+    {
+        using var slowStops = host.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddHttpClient(RipeAtlasHttpClients.Api)
+            .ConfigureHttpClient(c => c.Timeout = TimeSpan.FromSeconds(2))
+            .AddHttpMessageHandler(() => new SlowStopHandler())));
+        var client = slowStops.Services.GetRequiredService<IRipeAtlasMeasurementClient>();
+        var command = new RipeAtlasMeasurementCommand(
+            RipeHost.Key, "193.0.14.129", "slow stop", 4, RipeAtlasProbeSelectionKind.Countries, "nl,de,fr,gb");
+        RipeAtlasPingMeasurementResult? completed = null;
+
+        await client.SubmitAndNotifyAsync(command, (result, _) => Task.FromResult(completed = result), RipeHost.ShortPolls);
+
+        Assert.NotNull(completed);
+        Assert.Equal([1001, 1002, 1003, 1004], completed.Samples.Select(s => s.ProbeId).Order());
+    }
+
+    /// <summary>Holds every measurement stop past the client's time limit.</summary>
+    private sealed class SlowStopHandler : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.Method == HttpMethod.Delete)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(10), cancellationToken);
+            }
+
+            return await base.SendAsync(request, cancellationToken);
+        }
     }
 
     [Theory]
