@@ -1038,7 +1038,7 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
         }
         catch (Exception ex)
         {
-            await _syncWorkflow.MarkTicketFailedAsync(inserted.ApplyId, ex, ct).ConfigureAwait(false);
+            await _syncWorkflow.MarkTicketFailedAsync(inserted.ApplyId, ex, CancellationToken.None).ConfigureAwait(false);
             throw;
         }
     }
