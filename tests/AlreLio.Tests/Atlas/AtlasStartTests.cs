@@ -44,6 +44,40 @@ public sealed class AtlasStartTests(AtlasHostFactory factory)
     }
 
     [Fact]
+    public async Task The_unified_sample_backfill_keeps_the_landmark_and_hop_address_of_stored_probe_results()
+    {
+        await factory.ManagementAsync();
+        var store = factory.ClickHouseConnection.Replace("Database=atlas", "Database=backfill_check");
+        await AtlasClickHouseBootstrap.ApplyMigrationsAsync(store);
+        var landmark = Guid.NewGuid();
+
+        await using var conn = new ClickHouseConnection(store);
+        await using (var insert = conn.CreateCommand())
+        {
+            insert.CommandText = """
+                INSERT INTO atlas_probe_result (timestamp, source_agent_id, protocol_kind, ip_version_kind, status_kind, rtt_ms, test_key)
+                VALUES (now64(3), generateUUIDv4(), 'icmp', 'ipv4', 'success', 12.5, {landmark:String}),
+                       (now64(3), generateUUIDv4(), 'icmp', 'ipv4', 'success', 14.5, 'hop_refinement:198.51.100.7')
+                """;
+            insert.Parameters.Add(new ClickHouse.Client.ADO.Parameters.ClickHouseDbParameter
+            {
+                ParameterName = "landmark",
+                Value = $"triangulation:{landmark:N}",
+            });
+            await insert.ExecuteNonQueryAsync();
+        }
+
+        // The samples table is still empty, so the next start fills it from the probe results.
+        await AtlasClickHouseBootstrap.ApplyMigrationsAsync(store);
+
+        await using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT toString(landmark_id) FROM atlas_triangulation_rtt_sample WHERE target_kind = 'pop'";
+        Assert.Equal(landmark.ToString(), await cmd.ExecuteScalarAsync());
+        cmd.CommandText = "SELECT target_ip FROM atlas_triangulation_rtt_sample WHERE target_kind = 'traceroute_hop'";
+        Assert.Equal("198.51.100.7", await cmd.ExecuteScalarAsync());
+    }
+
+    [Fact]
     public async Task The_geo_reference_seed_fills_the_targets_and_a_second_run_adds_nothing()
     {
         await factory.ManagementAsync();
