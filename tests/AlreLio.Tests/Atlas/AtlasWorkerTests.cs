@@ -115,6 +115,32 @@ public sealed class AtlasWorkerTests(AtlasHostFactory factory)
     }
 
     [Fact]
+    public async Task The_hop_cluster_backfill_links_two_new_hops_that_share_a_hostname()
+    {
+        var (first, second) = (Guid.NewGuid(), Guid.NewGuid());
+        await using (var db = factory.Db())
+        {
+            foreach (var (id, ip) in new[] { (first, "198.51.100.121"), (second, "198.51.100.137") })
+            {
+                db.AtlasTracerouteHopGeos.Add(new AtlasTracerouteHopGeoEntity
+                {
+                    Id = id, HopIp = ip, Hostname = "Core1.Backfill.Example.net.", CreatedAtUtc = DateTime.UtcNow, UpdatedAtUtc = DateTime.UtcNow.AddYears(-1)
+                });
+            }
+
+            await db.SaveChangesAsync();
+        }
+
+        await factory.Get<IAtlasHopDeviceClusterService>().BackfillHostnameClustersAsync(100);
+
+        await using var check = factory.Db();
+        var rows = await check.AtlasTracerouteHopGeos.Where(x => x.Id == first || x.Id == second).ToListAsync();
+        Assert.All(rows, x => Assert.Equal("core1.backfill.example.net", x.NormalizedHostname));
+        var alias = Assert.Single(rows, x => x.IdCanonicalTracerouteHopGeo is not null);
+        Assert.Contains(rows, x => x.Id == alias.IdCanonicalTracerouteHopGeo);
+    }
+
+    [Fact]
     public async Task The_measurement_plan_keeps_its_hash_until_the_mesh_changes()
     {
         var agent = await MeshAgentAsync("203.0.113.91");
