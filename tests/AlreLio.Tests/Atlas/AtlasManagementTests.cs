@@ -122,4 +122,29 @@ public sealed class AtlasManagementTests(AtlasHostFactory factory)
 
         Assert.Contains(pop.GetProperty("id").GetGuid(), Ids(matrix.GetProperty("pops")));
     }
+
+    [Fact]
+    public async Task A_stored_measurement_plan_is_listed_and_read_for_its_agent()
+    {
+        using var client = await factory.ManagementAsync();
+        var (agentId, _) = await factory.AgentAsync("plan");
+        var pop = await OkAsync(await client.PostAsJsonAsync($"{Api}/pops", new { name = "Plan POP" }));
+        await using (var db = factory.Db())
+        {
+            db.AtlasAgentMeshProfiles.Add(new AtlasAgentMeshProfileEntity
+            {
+                Id = Guid.NewGuid(), IdAgent = agentId, IdAtlasPop = pop.GetProperty("id").GetGuid(), Enabled = true, CreatedAtUtc = DateTime.UtcNow
+            });
+            await db.SaveChangesAsync();
+        }
+
+        var planner = factory.Get<IAtlasMeasurementPlanner>();
+        await planner.PersistPlanAsync(agentId, (await planner.BuildPlanForAgentAsync(agentId))!);
+
+        var listed = await OkAsync(await client.GetAsync($"{Api}/measurement-plans"));
+        var one = await OkAsync(await client.GetAsync($"{Api}/measurement-plans/{agentId}"));
+
+        Assert.Contains(listed.EnumerateArray(), x => x.GetProperty("agentId").GetGuid() == agentId && x.GetProperty("popName").GetString() == "Plan POP");
+        Assert.Equal("Plan POP", one.GetProperty("popName").GetString());
+    }
 }
