@@ -1,6 +1,7 @@
 using AlreLio.Api.Licensing;
 using AlreLio.Atlas.Background.Workers;
 using AlreLio.Atlas.Services;
+using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Hosting;
 using AlreLio.Shared.Persistence.Atlas;
 using Microsoft.EntityFrameworkCore;
@@ -162,6 +163,35 @@ public sealed class AtlasWorkerTests(AtlasHostFactory factory)
         Assert.NotEqual(first.PlanHash, changed!.PlanHash);
         Assert.Contains(changed.Entries, e => e.TestKey == $"mesh:{peer:N}" && e.TargetHost == "203.0.113.92");
         Assert.Contains(changed.Entries, AtlasMeasurementPlanner.IsTriangulationEntry);
+    }
+
+    [Fact]
+    public async Task The_incremental_RIPE_pass_measures_its_queue_when_it_holds_as_many_jobs_as_may_run_at_once()
+    {
+        var popId = await PopAsync();
+        var agent = await MeshAgentAsync("81.2.69.170", popId);
+        var limit = factory.Get<AtlasConfig>().RipeMaxConcurrentMeasurements;
+        var jobIds = Enumerable.Range(0, limit).Select(_ => Guid.NewGuid()).ToList();
+        await using (var db = factory.Db())
+        {
+            foreach (var (id, i) in jobIds.Select((id, i) => (id, i)))
+            {
+                db.AtlasRipeMeasurements.Add(new AtlasRipeMeasurementEntity
+                {
+                    Id = id, PurposeKind = AtlasRipeMeasurementPurposeKind.AgentGeo, TargetIpv4 = "81.2.69.170", IdAgent = agent,
+                    RequestedProbeId = new[] { 1001, 1002, 1003, 1005 }[i % 4], StatusKind = AtlasRipeMeasurementStatusKind.Queued,
+                    CreatedAtUtc = DateTime.UtcNow
+                });
+            }
+
+            await db.SaveChangesAsync();
+        }
+
+        await factory.Get<IAtlasRipeIncrementalMeasurementService>().ProcessPendingMeasurementsAsync();
+
+        await using var check = factory.Db();
+        var statuses = await check.AtlasRipeMeasurements.Where(x => jobIds.Contains(x.Id)).Select(x => x.StatusKind).ToListAsync();
+        Assert.All(statuses, status => Assert.Equal(AtlasRipeMeasurementStatusKind.Completed, status));
     }
 
     /// <summary>
