@@ -2165,8 +2165,8 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
     }
 
     /// <summary>
-    /// Allows at most one SOA per zone, counting the catalogue and the draft. Pending Deletes and
-    /// the record being edited are not counted.
+    /// Allows at most one SOA per zone, counting the catalogue and the draft. External rows, pending
+    /// Deletes and the record being edited are not counted.
     /// </summary>
     private static void EnsureSoaCanBeStaged(
         string recordType,
@@ -2180,6 +2180,7 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
         }
 
         var existingSoaInDatabase = baseRows.Any(r =>
+            r.Origin != DNSRecordOrigin.External &&
             string.Equals(r.RecordType, "SOA", StringComparison.OrdinalIgnoreCase) &&
             (currentRecordId is null || r.Id != currentRecordId.Value));
 
