@@ -56,6 +56,21 @@ public sealed class CloudHostTests(LicensedAgentHost host)
     }
 
     [Fact]
+    public async Task A_deleted_host_is_no_longer_a_cloud_host_for_its_agent()
+    {
+        var (agent, hostId) = await EnabledHostAsync();
+        using var client = host.AgentClient(agent.CertificatePem);
+        using var management = host.Management();
+
+        Assert.Equal(HttpStatusCode.NoContent, (await management.DeleteAsync($"/v1/api/management/cloud-host/{hostId}")).StatusCode);
+
+        var status = await client.GetFromJsonAsync<JsonNode>("/v1/api/clients/me/cloud");
+        Assert.False(status!["enabled"]!.GetValue<bool>());
+        var claim = await client.PostAsJsonAsync("/v1/api/clients/me/cloud/provision-claim", new { os_id = "debian", os_version_codename = "bookworm" });
+        Assert.Equal(HttpStatusCode.NotFound, claim.StatusCode);
+    }
+
+    [Fact]
     public async Task A_claim_never_reported_times_out_through_the_worker()
     {
         var (agent, hostId) = await EnabledHostAsync();
