@@ -75,6 +75,28 @@ public sealed class DnsRecordChangeSetTests(LicensedDnsHost host) : IClassFixtur
     }
 
     [Fact]
+    public async Task An_imported_soa_is_edited_and_launched()
+    {
+        using var api = host.Client();
+        var (zone, _) = await host.ZoneWithProviderAsync(api);
+        var records = (await ReadAsync(await api.GetAsync($"{Mgmt}/domain/{zone}/records"))).AsArray();
+        var soa = records.Single(r => r!["recordType"]!.GetValue<string>() == "SOA")!;
+        var recordId = soa["id"]!.GetValue<Guid>();
+        Assert.Equal(HttpStatusCode.OK, (await api.PostAsync($"{Mgmt}/domain/{zone}/records/{recordId}/import", null)).StatusCode);
+
+        var tokens = soa["content"]!.GetValue<string>().Split(' ');
+        tokens[^1] = tokens[^1] == "600" ? "900" : "600";
+        var content = string.Join(' ', tokens);
+        var updated = await api.PutAsJsonAsync($"{Mgmt}/domain/{zone}/records/{recordId}",
+            new { name = soa["name"]!.GetValue<string>(), recordType = "SOA", content, ttlSeconds = soa["ttlSeconds"]!.GetValue<int>() });
+        Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
+        await LaunchAndRunAsync(api, zone);
+
+        var stored = await ReadAsync(await api.GetAsync($"{Mgmt}/domain/{zone}/records/{recordId}"));
+        Assert.Equal(tokens[^1], stored["content"]!.GetValue<string>().Split(' ')[^1]);
+    }
+
+    [Fact]
     public async Task A_launch_without_staged_changes_is_refused()
     {
         using var api = host.Client();
