@@ -75,6 +75,19 @@ public sealed class CertificateDownloadTests : IDisposable
         Assert.Equal(("application/x-pkcs12", ".p12"), CertificateDownloadExport.ContentTypeAndExtension("pkcs12"));
     }
 
+    [Fact]
+    public async Task A_stored_ec_private_key_is_exported_encrypted()
+    {
+        using var ec = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        File.WriteAllText(_cert.PrivateKeyPath, ec.ExportECPrivateKeyPem() + "\n");
+
+        var (p8, _) = await Export("privkey", "pkcs8", Password);
+
+        using var key = ECDsa.Create();
+        key.ImportFromEncryptedPem(Encoding.UTF8.GetString(p8), Password);
+        Assert.Equal(ec.ExportSubjectPublicKeyInfo(), key.ExportSubjectPublicKeyInfo());
+    }
+
     [Theory]
     [InlineData("fullchain", "der", null)]
     [InlineData("privkey", "pkcs7", null)]
