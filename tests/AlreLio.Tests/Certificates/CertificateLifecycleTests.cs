@@ -5,10 +5,12 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using AlreLio.Acme;
 using AlreLio.Core.Renewal;
+using AlreLio.Data;
 using AlreLio.Data.Persistence.Certificate;
 using AlreLio.Shared.Certificate;
 using AlreLio.Shared.Persistence.Catalogue;
 using AlreLio.Shared.Persistence.Certificate;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AlreLio.Tests.Certificates;
@@ -107,6 +109,40 @@ public sealed class CertificateLifecycleTests(AgentPkiFixture pki) : IClassFixtu
         Assert.NotEqual(oldCert.PublicKey.ExportSubjectPublicKeyInfo(), newCert.PublicKey.ExportSubjectPublicKeyInfo());
         Assert.Equal(HttpStatusCode.Conflict, (await management.PostAsJsonAsync(
             $"/v1/api/management/certificate/{issued.Id}/rekey", new { reason = "key_compromise" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_rekeyed_certificate_is_revoked_when_its_grace_period_ends_and_stays_revoked()
+    {
+        var issued = await IssueServerKeyAsync("srv.pki.test");
+        using var management = pki.Management();
+        await AgentPkiHostFactory.JsonAsync(await management.PostAsJsonAsync(
+            $"/v1/api/management/certificate/{issued.Id}/rekey", new { reason = "superseded" }), HttpStatusCode.Accepted);
+        pki.DrainIssuance();
+        var rekey = pki.Services.GetRequiredService<ICertificateRekeyService>();
+        Drain(() => rekey.TryExecuteNextPendingRekeyTask());
+
+        // The grace period is over.
+        await using (var db = await pki.Services.GetRequiredService<IDbContextFactory<AlreLioDbContext>>().CreateDbContextAsync())
+        {
+            await db.Certificates.Where(c => c.Id == issued.Id)
+                .ExecuteUpdateAsync(s => s.SetProperty(c => c.ScheduledRevokeAtUtc, DateTime.UtcNow.AddMinutes(-1)));
+        }
+
+        Drain(() => rekey.TryExecuteNextPendingRekeyTask());
+        // The host's own re-key worker may have claimed the revoke first: wait until it has settled.
+        var old = await Certificates.FindByIdAsync(issued.Id);
+        for (var i = 0; i < 60 && old!.OperationalStatusKind == CertificateOperationalStatusKind.PendingRevocation; i++)
+        {
+            await Task.Delay(500);
+            old = await Certificates.FindByIdAsync(issued.Id);
+        }
+
+        using var cert = Stored(issued);
+        Assert.Equal("Revoked", await PebblePeer.CertificateStatusAsync(cert.SerialNumber));
+        Assert.Equal(CertificateOperationalStatusKind.Revoked, old!.OperationalStatusKind);
+        Assert.Equal(HttpStatusCode.Conflict, (await management.PostAsJsonAsync(
+            $"/v1/api/management/certificate/{issued.Id}/rekey", new { reason = "superseded" })).StatusCode);
     }
 
     [Fact]
