@@ -70,6 +70,17 @@ public sealed class CertificateLifecycleTests(AgentPkiFixture pki) : IClassFixtu
     }
 
     [Fact]
+    public async Task Server_side_issuance_still_works_after_the_catalogue_agent_was_deleted()
+    {
+        using var management = pki.Management();
+        Assert.Equal(HttpStatusCode.OK, (await management.PostAsync("/v1/api/management/certificate/srv.pki.test/renew", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent,
+            (await management.DeleteAsync($"/v1/api/management/agent/{CatalogueIssuanceConstants.CatalogueAgentId}")).StatusCode);
+
+        Assert.Equal(HttpStatusCode.OK, (await management.PostAsync("/v1/api/management/certificate/srv.pki.test/renew", null)).StatusCode);
+    }
+
+    [Fact]
     public async Task A_revoke_is_queued_carried_out_at_the_CA_and_recorded_as_the_CA_status()
     {
         var issued = await IssueServerKeyAsync("srv.pki.test");
