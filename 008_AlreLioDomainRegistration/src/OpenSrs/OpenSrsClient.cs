@@ -121,7 +121,7 @@ public sealed class OpenSrsClient : IOpenSrsClient
         {
             httpResponse = await client.SendAsync(request, ct).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _logger.LogDebug(ex, "OpenSRS request failed for endpoint {Endpoint}.", endpoint);
             throw new OpenSrsRequestException(
