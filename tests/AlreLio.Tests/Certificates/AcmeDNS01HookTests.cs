@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
+using AlreLio.Persistence;
 using AlreLio.Shared.Persistence.Certificate;
+using AlreLio.Shared.Persistence.Requests;
 using AlreLio.Tests.Dns;
 using ARSoft.Tools.Net;
 using ARSoft.Tools.Net.Dns;
@@ -48,6 +50,23 @@ public sealed class AcmeDNS01HookTests(LicensedDnsHost host) : IClassFixture<Lic
         var cleaned = await CallAsync(token, "cleanup", "www." + zone, "challenge-value");
         Assert.Equal(HttpStatusCode.OK, cleaned.StatusCode);
         Assert.Empty(await LookupTxtAsync($"_acme-challenge.www.{zone}"));
+    }
+
+    [Fact]
+    public async Task A_second_value_for_a_name_whose_first_value_is_still_being_pushed_is_published_beside_it()
+    {
+        using var api = host.Client();
+        var (zone, _) = await host.ZoneWithProviderAsync(api);
+        var token = host.Services.GetRequiredService<AcmeDNS01SessionStore>().CreateSession(zone, zone);
+        // The apex value of an apex and wildcard order, launched by the presenter and not yet run.
+        var changeSets = host.Services.GetRequiredService<IDNSRecordChangeSetService>();
+        await changeSets.StageCreateAsync(zone, new CreateDNSRecordRequest("_acme-challenge", "TXT", "apex-value", 120), "acme-dns-01");
+        await changeSets.LaunchAsync(zone, "acme-dns-01", null);
+
+        var presented = await CallAsync(token, "present", zone, "wildcard-value");
+
+        Assert.Equal(HttpStatusCode.OK, presented.StatusCode);
+        Assert.Equal(["apex-value", "wildcard-value"], (await LookupTxtAsync($"_acme-challenge.{zone}")).Order());
     }
 
     [Theory]
