@@ -31,6 +31,30 @@ public sealed class AgentGroupTests(LicensedAgentHost host)
         Assert.Equal(groupId, Assert.Single(groups!)!["groupId"]!.GetValue<Guid>());
     }
 
+    [Fact]
+    public async Task A_dynamic_group_switched_to_manual_holds_only_the_agents_it_names()
+    {
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var matched = await host.CreateAgentAsync($"matched-{tag}");
+        var named = await host.CreateAgentAsync($"named-{tag}");
+        await host.Services.GetRequiredService<IAgentObservationMutationService>().UpsertAsync(matched, $"web.{tag}", "debian", "6.1");
+        using var management = host.Management();
+        var created = await management.PostAsJsonAsync("/v1/api/management/agent-group", new
+        {
+            name = "switched-" + tag, description = "", groupKind = "dynamic", conditionMode = "and",
+            conditions = new[] { new { parameter = "Agent.Hostname", regex = $"^web\\.{tag}$" } },
+        });
+        var groupId = (await created.Content.ReadFromJsonAsync<JsonNode>())!["id"]!.GetValue<Guid>();
+
+        var switched = await management.PatchAsJsonAsync($"/v1/api/management/agent-group/{groupId}", new { groupKind = "manual", agentIds = new[] { named } });
+        var members = await management.GetFromJsonAsync<JsonArray>($"/v1/api/management/agent-group/{groupId}/members");
+
+        Assert.Equal(HttpStatusCode.OK, switched.StatusCode);
+        var row = Assert.Single(members!);
+        Assert.Equal(named, row!["agentId"]!.GetValue<Guid>());
+        Assert.Equal("manual", row["sourceKind"]!.GetValue<string>());
+    }
+
     private static readonly (string Name, string Hostname, string OS, string Kernel)[] Hosts =
         [("a", "web", "debian", "6.1"), ("b", "db", "debian", "6.12"), ("c", "web", "ubuntu", "6.1")];
 
