@@ -144,12 +144,12 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
 
         void Add(string name, string type)
         {
-            string nk = DNSZoneRecordClassifier.NormalizeRrsetName(name, zoneDNSName);
+            string rrsetNameKey = DNSZoneRecordClassifier.NormalizeRrsetName(name, zoneDNSName);
 
-            if (!byName.TryGetValue(nk, out HashSet<string>? set))
+            if (!byName.TryGetValue(rrsetNameKey, out HashSet<string>? set))
             {
                 set        = new HashSet<string>(StringComparer.Ordinal);
-                byName[nk] = set;
+                byName[rrsetNameKey] = set;
             }
 
             set.Add(DNSZoneRecordClassifier.NormalizeType(type));
@@ -191,7 +191,7 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
         bool                 observationStale,
         HashSet<string>      blockedNameKeys)
     {
-        static (string nk, string tk) Key(DNSRecordEntity r, string z) =>
+        static (string RrsetNameKey, string RrsetType) Key(DNSRecordEntity r, string z) =>
             (DNSZoneRecordClassifier.NormalizeRrsetName(r.Name, z), DNSZoneRecordClassifier.NormalizeType(r.RecordType));
 
         Dictionary<(string, string), List<DNSRecordEntity>> catalogueByRrset = desired
@@ -204,7 +204,7 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
 
         // Keys from both sides are merged and sorted ordinally, by owner key then type, so each
         // RRset appears once and the output order stays stable.
-        SortedSet<(string Nk, string Tk)> allKeys = new(
+        SortedSet<(string RrsetNameKey, string RrsetType)> allKeys = new(
             catalogueByRrset.Keys.Concat(observedByRrset.Keys),
             Comparer<(string, string)>.Create((a, b) =>
             {
@@ -215,10 +215,10 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
 
         var outList = new List<RrsetDriftDto>();
 
-        foreach ((string nk, string tk) in allKeys)
+        foreach ((string rrsetNameKey, string rrsetType) in allKeys)
         {
-            catalogueByRrset.TryGetValue((nk, tk), out List<DNSRecordEntity>? catRows);
-            observedByRrset.TryGetValue((nk, tk), out List<DNSRecordEntity>? provRows);
+            catalogueByRrset.TryGetValue((rrsetNameKey, rrsetType), out List<DNSRecordEntity>? catRows);
+            observedByRrset.TryGetValue((rrsetNameKey, rrsetType), out List<DNSRecordEntity>? provRows);
             catRows ??= new List<DNSRecordEntity>();
             provRows ??= new List<DNSRecordEntity>();
 
@@ -228,7 +228,7 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
             string tkOut = catRows.Count > 0 ? catRows[0].Name : provRows[0].Name;
             string typeOut = catRows.Count > 0 ? catRows[0].RecordType : provRows[0].RecordType;
 
-            bool blocked = blockedNameKeys.Contains(nk);
+            bool blocked = blockedNameKeys.Contains(rrsetNameKey);
 
             List<CatalogueValueSnapshotDto> catSnap = catRows
                 .OrderBy(r => r.Content, StringComparer.Ordinal)
@@ -241,11 +241,11 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                 .ToList();
 
             Dictionary<string, CatalogueValueSnapshotDto> catByContent = catSnap
-                .GroupBy(s => NormalizeContent(s.Content, tk), StringComparer.Ordinal)
+                .GroupBy(s => NormalizeContent(s.Content, rrsetType), StringComparer.Ordinal)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
 
             Dictionary<string, ObservedValueSnapshotDto> obsByContent = obsSnap
-                .GroupBy(s => NormalizeContent(s.Content, tk), StringComparer.Ordinal)
+                .GroupBy(s => NormalizeContent(s.Content, rrsetType), StringComparer.Ordinal)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
 
             // Comparison is by normalized content, so two raw values that normalize alike count as
@@ -276,8 +276,8 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                 foreach (ObservedValueSnapshotDto? o in obsSnap)
                 {
                     ops.Add(new DNSSyncValueOpDto(
-                                DNSSyncValueOpIds.Compute(providerId, nk, tk, DNSZoneDriftReportService.OpDelete, o.Content),
-                                nk, tk, DNSZoneDriftReportService.OpDelete, o.Content, o.TtlSeconds, true, null));
+                                DNSSyncValueOpIds.Compute(providerId, rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpDelete, o.Content),
+                                rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpDelete, o.Content, o.TtlSeconds, true, null));
                 }
             }
             else if (catKeys.Count > 0 && obsKeys.Count == 0)
@@ -288,8 +288,8 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                 foreach (CatalogueValueSnapshotDto? c in catSnap)
                 {
                     ops.Add(new DNSSyncValueOpDto(
-                                DNSSyncValueOpIds.Compute(providerId, nk, tk, DNSZoneDriftReportService.OpAdd, c.Content),
-                                nk, tk, DNSZoneDriftReportService.OpAdd, c.Content, c.TtlSeconds, false, null));
+                                DNSSyncValueOpIds.Compute(providerId, rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpAdd, c.Content),
+                                rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpAdd, c.Content, c.TtlSeconds, false, null));
                 }
             }
             else if (!catKeys.SetEquals(obsKeys))
@@ -309,8 +309,8 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                     ObservedValueSnapshotDto o = obsByContent[k];
 
                     ops.Add(new DNSSyncValueOpDto(
-                                DNSSyncValueOpIds.Compute(providerId, nk, tk, DNSZoneDriftReportService.OpDelete, o.Content),
-                                nk, tk, DNSZoneDriftReportService.OpDelete, o.Content, o.TtlSeconds, true, null));
+                                DNSSyncValueOpIds.Compute(providerId, rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpDelete, o.Content),
+                                rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpDelete, o.Content, o.TtlSeconds, true, null));
                 }
 
                 foreach (string k in catKeys)
@@ -323,8 +323,8 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                     CatalogueValueSnapshotDto c = catByContent[k];
 
                     ops.Add(new DNSSyncValueOpDto(
-                                DNSSyncValueOpIds.Compute(providerId, nk, tk, DNSZoneDriftReportService.OpAdd, c.Content),
-                                nk, tk, DNSZoneDriftReportService.OpAdd, c.Content, c.TtlSeconds, false, null));
+                                DNSSyncValueOpIds.Compute(providerId, rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpAdd, c.Content),
+                                rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpAdd, c.Content, c.TtlSeconds, false, null));
                 }
             }
             else
@@ -368,8 +368,8 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                         // The op carries the catalogue TTL as target and the provider TTL as the
                         // previous value.
                         ops.Add(new DNSSyncValueOpDto(
-                                    DNSSyncValueOpIds.Compute(providerId, nk, tk, DNSZoneDriftReportService.OpUpdateTtl, cat.Content),
-                                    nk, tk, DNSZoneDriftReportService.OpUpdateTtl, cat.Content,
+                                    DNSSyncValueOpIds.Compute(providerId, rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpUpdateTtl, cat.Content),
+                                    rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpUpdateTtl, cat.Content,
                                     dbTtl, false, prTtl));
                     }
                 }
@@ -383,7 +383,7 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
             outList.Add(new RrsetDriftDto(
                             tkOut,
                             typeOut,
-                            nk,
+                            rrsetNameKey,
                             driftClass,
                             catSnap,
                             obsSnap,
@@ -477,12 +477,12 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                             break;
                         }
 
-                        string nk = DNSZoneRecordClassifier.NormalizeRrsetName(row.Name, DNSName);
-                        string tk = DNSZoneRecordClassifier.NormalizeType(row.RecordType);
+                        string rrsetNameKey = DNSZoneRecordClassifier.NormalizeRrsetName(row.Name, DNSName);
+                        string rrsetType = DNSZoneRecordClassifier.NormalizeType(row.RecordType);
 
-                        selectors.Add(new PendingOpSelector(nk, tk, DNSZoneDriftReportService.OpAdd, NormalizeContent(row.Content, tk)));
-                        selectors.Add(new PendingOpSelector(nk, tk, DNSZoneDriftReportService.OpUpdateTtl,
-                                      NormalizeContent(row.Content, tk)));
+                        selectors.Add(new PendingOpSelector(rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpAdd, NormalizeContent(row.Content, rrsetType)));
+                        selectors.Add(new PendingOpSelector(rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpUpdateTtl,
+                                      NormalizeContent(row.Content, rrsetType)));
 
                         break;
                     }
@@ -505,10 +505,10 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                             break;
                         }
 
-                        string nk = DNSZoneRecordClassifier.NormalizeRrsetName(rb.Name, DNSName);
-                        string tk = DNSZoneRecordClassifier.NormalizeType(rb.RecordType);
+                        string rrsetNameKey = DNSZoneRecordClassifier.NormalizeRrsetName(rb.Name, DNSName);
+                        string rrsetType = DNSZoneRecordClassifier.NormalizeType(rb.RecordType);
 
-                        selectors.Add(new PendingOpSelector(nk, tk, DNSZoneDriftReportService.OpDelete, NormalizeContent(rb.Content, tk)));
+                        selectors.Add(new PendingOpSelector(rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpDelete, NormalizeContent(rb.Content, rrsetType)));
 
                         break;
                     }
@@ -533,12 +533,12 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                             break;
                         }
 
-                        string nk = DNSZoneRecordClassifier.NormalizeRrsetName(row.Name, DNSName);
-                        string tk = DNSZoneRecordClassifier.NormalizeType(row.RecordType);
+                        string rrsetNameKey = DNSZoneRecordClassifier.NormalizeRrsetName(row.Name, DNSName);
+                        string rrsetType = DNSZoneRecordClassifier.NormalizeType(row.RecordType);
 
-                        selectors.Add(new PendingOpSelector(nk, tk, DNSZoneDriftReportService.OpAdd, NormalizeContent(row.Content, tk)));
-                        selectors.Add(new PendingOpSelector(nk, tk, DNSZoneDriftReportService.OpUpdateTtl,
-                                      NormalizeContent(row.Content, tk)));
+                        selectors.Add(new PendingOpSelector(rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpAdd, NormalizeContent(row.Content, rrsetType)));
+                        selectors.Add(new PendingOpSelector(rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpUpdateTtl,
+                                      NormalizeContent(row.Content, rrsetType)));
 
                         // An update can move a record, so the pre-update value from the rollback
                         // state is marked as a pending delete alongside the new value's add and
@@ -547,14 +547,14 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
 
                         if (rbU != null)
                         {
-                            string nkPre = DNSZoneRecordClassifier.NormalizeRrsetName(rbU.Name, DNSName);
-                            string tkPre = DNSZoneRecordClassifier.NormalizeType(rbU.RecordType);
+                            string previousRrsetNameKey = DNSZoneRecordClassifier.NormalizeRrsetName(rbU.Name, DNSName);
+                            string previousRrsetType = DNSZoneRecordClassifier.NormalizeType(rbU.RecordType);
 
                             selectors.Add(new PendingOpSelector(
-                                              nkPre,
-                                              tkPre,
+                                              previousRrsetNameKey,
+                                              previousRrsetType,
                                               DNSZoneDriftReportService.OpDelete,
-                                              NormalizeContent(rbU.Content, tkPre)));
+                                              NormalizeContent(rbU.Content, previousRrsetType)));
                         }
 
                         break;
@@ -573,17 +573,17 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                 {
                     // Type is normalized again before matching, since the report stores the type
                     // as the row spelled it.
-                    string nk = rr.RrsetNameKey, tk = DNSZoneRecordClassifier.NormalizeType(rr.RrsetType);
+                    string rrsetNameKey = rr.RrsetNameKey, rrsetType = DNSZoneRecordClassifier.NormalizeType(rr.RrsetType);
 
                     // Matching uses the kind, owner key, type and normalized content; an RRset
                     // whose ops all fail to match keeps its drift class but ends with an empty op
                     // list.
                     List<DNSSyncValueOpDto> kept = rr.ProposedValueOps.Where(op =>
                                                             selectors.Any(s => s.Kind == op.Kind
-                                                                               && s.RrsetNameKey == nk
-                                                                               && s.RrsetType == tk
+                                                                               && s.RrsetNameKey == rrsetNameKey
+                                                                               && s.RrsetType == rrsetType
                                                                                && s.ContentNorm == NormalizeContent(
-                                                                                   op.Content, tk))) // TTL intentionally ignored.
+                                                                                   op.Content, rrsetType))) // TTL intentionally ignored.
                                                         .ToList();
 
                     return rr with { ProposedValueOps = kept };
