@@ -225,7 +225,7 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
             // At least one side is non-empty for every key, so indexing the provider rows when the
             // catalogue is empty cannot run out of range; the display name and type come from the
             // catalogue when it has rows.
-            string tkOut = catRows.Count > 0 ? catRows[0].Name : provRows[0].Name;
+            string rrsetName = catRows.Count > 0 ? catRows[0].Name : provRows[0].Name;
             string typeOut = catRows.Count > 0 ? catRows[0].RecordType : provRows[0].RecordType;
 
             bool blocked = blockedNameKeys.Contains(rrsetNameKey);
@@ -381,7 +381,7 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
             }
 
             outList.Add(new RrsetDriftDto(
-                            tkOut,
+                            rrsetName,
                             typeOut,
                             rrsetNameKey,
                             driftClass,
