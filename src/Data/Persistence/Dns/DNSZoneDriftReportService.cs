@@ -498,17 +498,17 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
 
                         // Delete tasks take the owner, type and content from the rollback state; a
                         // missing rollback state parses as an empty object.
-                        var rb = JsonSerializer.Deserialize(t.PreviousStateJson ?? "{}", DNSJsonContext.Default.DNSRecordRollbackDto);
+                        var rollback = JsonSerializer.Deserialize(t.PreviousStateJson ?? "{}", DNSJsonContext.Default.DNSRecordRollbackDto);
 
-                        if (rb == null)
+                        if (rollback == null)
                         {
                             break;
                         }
 
-                        string rrsetNameKey = DNSZoneRecordClassifier.NormalizeRrsetName(rb.Name, DNSName);
-                        string rrsetType = DNSZoneRecordClassifier.NormalizeType(rb.RecordType);
+                        string rrsetNameKey = DNSZoneRecordClassifier.NormalizeRrsetName(rollback.Name, DNSName);
+                        string rrsetType = DNSZoneRecordClassifier.NormalizeType(rollback.RecordType);
 
-                        selectors.Add(new PendingOpSelector(rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpDelete, NormalizeContent(rb.Content, rrsetType)));
+                        selectors.Add(new PendingOpSelector(rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpDelete, NormalizeContent(rollback.Content, rrsetType)));
 
                         break;
                     }
@@ -543,18 +543,18 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                         // An update can move a record, so the pre-update value from the rollback
                         // state is marked as a pending delete alongside the new value's add and
                         // TTL update.
-                        var rbU = JsonSerializer.Deserialize(t.PreviousStateJson ?? "{}", DNSJsonContext.Default.DNSRecordRollbackDto);
+                        var previousState = JsonSerializer.Deserialize(t.PreviousStateJson ?? "{}", DNSJsonContext.Default.DNSRecordRollbackDto);
 
-                        if (rbU != null)
+                        if (previousState != null)
                         {
-                            string previousRrsetNameKey = DNSZoneRecordClassifier.NormalizeRrsetName(rbU.Name, DNSName);
-                            string previousRrsetType = DNSZoneRecordClassifier.NormalizeType(rbU.RecordType);
+                            string previousRrsetNameKey = DNSZoneRecordClassifier.NormalizeRrsetName(previousState.Name, DNSName);
+                            string previousRrsetType = DNSZoneRecordClassifier.NormalizeType(previousState.RecordType);
 
                             selectors.Add(new PendingOpSelector(
                                               previousRrsetNameKey,
                                               previousRrsetType,
                                               DNSZoneDriftReportService.OpDelete,
-                                              NormalizeContent(rbU.Content, previousRrsetType)));
+                                              NormalizeContent(previousState.Content, previousRrsetType)));
                         }
 
                         break;
