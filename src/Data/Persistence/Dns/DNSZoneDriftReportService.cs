@@ -338,10 +338,10 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                     CatalogueValueSnapshotDto     cat = catByContent[contentKey];
                     ObservedValueSnapshotDto obs = obsByContent[contentKey];
 
-                    int? dbTtl = cat.TtlSeconds;
-                    int? prTtl   = obs.TtlSeconds;
+                    int? catalogueTtl = cat.TtlSeconds;
+                    int? providerTtl = obs.TtlSeconds;
 
-                    if (!DNSCatalogueObservationTtl.Aligned(dbTtl, prTtl))
+                    if (!DNSCatalogueObservationTtl.Aligned(catalogueTtl, providerTtl))
                     {
                         anyTtlMismatch = true;
                     }
@@ -357,10 +357,10 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                         CatalogueValueSnapshotDto     cat = catByContent[contentKey];
                         ObservedValueSnapshotDto obs = obsByContent[contentKey];
 
-                        int? dbTtl = cat.TtlSeconds;
-                        int? prTtl   = obs.TtlSeconds;
+                        int? catalogueTtl = cat.TtlSeconds;
+                        int? providerTtl = obs.TtlSeconds;
 
-                        if (DNSCatalogueObservationTtl.Aligned(dbTtl, prTtl))
+                        if (DNSCatalogueObservationTtl.Aligned(catalogueTtl, providerTtl))
                         {
                             continue;
                         }
@@ -370,7 +370,7 @@ public sealed class DNSZoneDriftReportService : IDNSZoneDriftReportService
                         ops.Add(new DNSSyncValueOpDto(
                                     DNSSyncValueOpIds.Compute(providerId, rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpUpdateTtl, cat.Content),
                                     rrsetNameKey, rrsetType, DNSZoneDriftReportService.OpUpdateTtl, cat.Content,
-                                    dbTtl, false, prTtl));
+                                    catalogueTtl, false, providerTtl));
                     }
                 }
                 else
