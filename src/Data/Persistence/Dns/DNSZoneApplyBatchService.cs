@@ -17,7 +17,7 @@ namespace AlreLio.Data.Persistence.Dns;
 public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
 {
     private IDbContextFactory<AlreLioDbContext> _dbFactory;
-    private IDNSRecordPushApplier _recordManager;
+    private IDNSRecordPushApplier _recordPusher;
     private IKeyManagementCore _kmc;
     private ICatalogueDNSRecordMutationService _DNSRecords;
     private ISyncApplyAuditPublisher _syncAudit;
@@ -28,7 +28,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
 
     public DNSZoneApplyBatchService(
         IDbContextFactory<AlreLioDbContext> dbFactory,
-        IDNSRecordPushApplier recordManager,
+        IDNSRecordPushApplier recordPusher,
         IKeyManagementCore kmc,
         ICatalogueDNSRecordMutationService DNSRecords,
         ISyncApplyAuditPublisher syncAudit,
@@ -37,7 +37,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
         ILogger<DNSZoneApplyBatchService> logger)
     {
         _dbFactory = dbFactory;
-        _recordManager = recordManager;
+        _recordPusher = recordPusher;
         _kmc = kmc;
         _DNSRecords = DNSRecords;
         _syncAudit = syncAudit;
@@ -130,7 +130,7 @@ public sealed class DNSZoneApplyBatchService : IDNSZoneApplyBatchService
         DNSRecordPushResult push;
         try
         {
-            push = await _recordManager.ApplyAsync(
+            push = await _recordPusher.ApplyAsync(
                 new DNSZonePushOperationContext(
                     zoneDNSName,
                     op.DNSProvider.ServerAddress ?? "",
