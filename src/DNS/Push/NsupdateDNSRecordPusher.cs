@@ -130,9 +130,9 @@ public sealed class NsupdateDNSRecordPusher : IDNSRecordPushApplier
                 var scriptText = script.ToString();
                 // The key value is algorithm:keyName base64Secret, e.g. "hmac-sha256:k1 QUJD"; it
                 // goes to the process stdin as a key command and is never logged.
-                var yAuth = $"{algorithmTrim}:{keyName} {base64Secret}";
+                var tsigKeySpec = $"{algorithmTrim}:{keyName} {base64Secret}";
 
-                var result = RunNsupdate(scriptText, yAuth, cancellationToken);
+                var result = RunNsupdate(scriptText, tsigKeySpec, cancellationToken);
 
                 return Task.FromResult(result);
             }
@@ -151,7 +151,7 @@ public sealed class NsupdateDNSRecordPusher : IDNSRecordPushApplier
         return value is not null && value.IndexOfAny(new[] { '\r', '\n' }) >= 0;
     }
 
-    private DNSRecordPushResult RunNsupdate(string script, string yAuth, CancellationToken ct)
+    private DNSRecordPushResult RunNsupdate(string script, string tsigKeySpec, CancellationToken ct)
     {
         try
         {
@@ -185,7 +185,7 @@ public sealed class NsupdateDNSRecordPusher : IDNSRecordPushApplier
                 }
             });
 
-            process.StandardInput.WriteLine("key " + yAuth);
+            process.StandardInput.WriteLine("key " + tsigKeySpec);
             process.StandardInput.Write(script);
             process.StandardInput.Close();
 
