@@ -132,9 +132,7 @@ public sealed class NsupdateDNSRecordPusher : IDNSRecordPushApplier
                 // goes to the process stdin as a key command and is never logged.
                 var tsigKeySpec = $"{algorithmTrim}:{keyName} {base64Secret}";
 
-                var result = RunNsupdate(scriptText, tsigKeySpec, cancellationToken);
-
-                return Task.FromResult(result);
+                return Task.FromResult(RunNsupdate(scriptText, tsigKeySpec, cancellationToken));
             }
 
             // Only the two RFC 2136 style provider types are pushed here; any other type returns a
