@@ -44,9 +44,9 @@ internal static class AgentGroupDynamicMatcher
             // Agents with no observation get null hostname, OS and kernel, and the evaluator
             // decides whether those can match.
             latestObs.TryGetValue(a.Id, out var last);
-            var okNom = AgentGroupRuleEvaluator.Matches(
+            var matches = AgentGroupRuleEvaluator.Matches(
                 conditionMode, compiled, a.Name, last?.Hostname, last?.OS, last?.OSKernel);
-            if (!okNom)
+            if (!matches)
                 continue;
 
             list.Add(new AgentGroupMemberRow
