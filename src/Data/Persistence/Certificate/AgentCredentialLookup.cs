@@ -7,11 +7,11 @@ namespace AlreLio.Data.Persistence.Certificate;
 
 public sealed class AgentCredentialLookup : IAgentCredentialLookup
 {
-    private readonly IDbContextFactory<AlreLioDbContext> dbf;
+    private readonly IDbContextFactory<AlreLioDbContext> _dbFactory;
 
     public AgentCredentialLookup(IDbContextFactory<AlreLioDbContext> dbFactory)
     {
-        dbf = dbFactory;
+        _dbFactory = dbFactory;
     }
 
     public async Task<AgentIdentity?> FindByThumbprintAsync(
@@ -25,7 +25,7 @@ public sealed class AgentCredentialLookup : IAgentCredentialLookup
         // Stored thumbprints are compared in lower case. A padded or upper-case hex thumbprint
         // such as " AB12 " matches the stored "ab12".
         var normalized = thumbprintSha256.Trim().ToLowerInvariant();
-        await using var db = await dbf.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 
         var credential = await db.AgentCredentials
             .AsNoTracking()
