@@ -30,15 +30,15 @@ public sealed class DNSSyncApplyTrackingTaskService : IDNSSyncApplyTrackingTaskS
             .ConfigureAwait(false);
         // A missing apply row and an apply with no tracking task both land here, so neither case
         // is an error and nothing is written.
-        if (trackId is not { } tid)
+        if (trackId is not { } trackingTaskId)
             return;
 
         // FirstAsync throws if the tracking task row is missing, unlike the apply lookup above,
         // which tolerates absence.
-        var te = await db.Tasks.FirstAsync(t => t.Id == tid, ct).ConfigureAwait(false);
-        te.Status = AlreLioTaskStatus.Failed;
-        te.CompletedAt = DateTime.UtcNow;
-        te.ErrorMessage = Truncate(failureSummary, ErrorMessageMaxLen);
+        var trackingTask = await db.Tasks.FirstAsync(t => t.Id == trackingTaskId, ct).ConfigureAwait(false);
+        trackingTask.Status = AlreLioTaskStatus.Failed;
+        trackingTask.CompletedAt = DateTime.UtcNow;
+        trackingTask.ErrorMessage = Truncate(failureSummary, ErrorMessageMaxLen);
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
     }
 
@@ -57,8 +57,8 @@ public sealed class DNSSyncApplyTrackingTaskService : IDNSSyncApplyTrackingTaskS
 
         // FirstAsync throws if the domain row is gone, so the task is then left unchanged.
         var DNSName = await db.DNSDomains.AsNoTracking().Where(d => d.Id == apply.IdDNSDomain).Select(d => d.DNSName).FirstAsync(ct).ConfigureAwait(false);
-        var te = await db.Tasks.FirstAsync(t => t.Id == trackId, ct).ConfigureAwait(false);
-        te.PayloadJson = DNSSyncApplyTrackingPayloadBuilder.TerminalRollout(
+        var trackingTask = await db.Tasks.FirstAsync(t => t.Id == trackId, ct).ConfigureAwait(false);
+        trackingTask.PayloadJson = DNSSyncApplyTrackingPayloadBuilder.TerminalRollout(
             applyId,
             DNSName,
             apply.SnapshotId,
@@ -69,20 +69,20 @@ public sealed class DNSSyncApplyTrackingTaskService : IDNSSyncApplyTrackingTaskS
         switch (state)
         {
             case SyncApplyState.CommittedRolloutComplete:
-                te.Status = AlreLioTaskStatus.Completed;
-                te.CompletedAt = DateTime.UtcNow;
+                trackingTask.Status = AlreLioTaskStatus.Completed;
+                trackingTask.CompletedAt = DateTime.UtcNow;
                 // Clears any message left by an earlier MarkFailedAsync on the same task.
-                te.ErrorMessage = null;
+                trackingTask.ErrorMessage = null;
                 break;
             case SyncApplyState.CommittedRolloutPartial:
-                te.Status = AlreLioTaskStatus.Failed;
-                te.CompletedAt = DateTime.UtcNow;
-                te.ErrorMessage = Truncate("DNS sync rollout completed only partially (some provider operations did not succeed).", ErrorMessageMaxLen);
+                trackingTask.Status = AlreLioTaskStatus.Failed;
+                trackingTask.CompletedAt = DateTime.UtcNow;
+                trackingTask.ErrorMessage = Truncate("DNS sync rollout completed only partially (some provider operations did not succeed).", ErrorMessageMaxLen);
                 break;
             case SyncApplyState.CommittedRolloutFailed:
-                te.Status = AlreLioTaskStatus.Failed;
-                te.CompletedAt = DateTime.UtcNow;
-                te.ErrorMessage = Truncate("DNS sync rollout did not succeed.", ErrorMessageMaxLen);
+                trackingTask.Status = AlreLioTaskStatus.Failed;
+                trackingTask.CompletedAt = DateTime.UtcNow;
+                trackingTask.ErrorMessage = Truncate("DNS sync rollout did not succeed.", ErrorMessageMaxLen);
                 break;
         }
 
