@@ -31,7 +31,7 @@ public static class EncryptedSecretFactory
     {
         // Every field the key service returned is stored and passed back unchanged; altering any
         // of them is expected to make decryption fail.
-        byte[] pl = kmc.Decrypt(new EncryptedBlob
+        byte[] plaintext = kmc.Decrypt(new EncryptedBlob
         {
             TenantId = e.TenantId,
             SecretType = e.SecretType,
@@ -44,12 +44,12 @@ public static class EncryptedSecretFactory
         });
         try
         {
-            return Encoding.UTF8.GetString(pl);
+            return Encoding.UTF8.GetString(plaintext);
         }
         finally
         {
             // Plaintext bytes are wiped even if decoding throws; the returned string is not wiped.
-            CryptographicOperations.ZeroMemory(pl);
+            CryptographicOperations.ZeroMemory(plaintext);
         }
     }
 }
