@@ -36,9 +36,9 @@ public sealed partial class AlreLioDbContext : DbContext
             _ => AgentAttestationStatusKind.Unknown
         };
 
-    protected override void OnModelCreating(ModelBuilder b)
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
-        b.Entity<DNSDomainEntity>(e =>
+        modelBuilder.Entity<DNSDomainEntity>(e =>
         {
             e.ToTable("dns_domain");
             e.HasKey(x => x.Id);
@@ -74,7 +74,7 @@ public sealed partial class AlreLioDbContext : DbContext
         });
 
 
-        b.Entity<DNSProviderEntity>(e =>
+        modelBuilder.Entity<DNSProviderEntity>(e =>
         {
             e.ToTable("dns_provider");
             e.HasKey(x => x.Id);
@@ -128,7 +128,7 @@ public sealed partial class AlreLioDbContext : DbContext
             e.HasQueryFilter(x => x.DeletedAt == null);
         });
 
-        b.Entity<RegistrarProviderEntity>(e =>
+        modelBuilder.Entity<RegistrarProviderEntity>(e =>
         {
             e.ToTable("registrar_provider");
             e.HasKey(x => x.Id);
@@ -163,7 +163,7 @@ public sealed partial class AlreLioDbContext : DbContext
             e.HasQueryFilter(x => x.DeletedAt == null);
         });
 
-        b.Entity<DNSDomainProviderLinkEntity>(join =>
+        modelBuilder.Entity<DNSDomainProviderLinkEntity>(join =>
         {
             join.ToTable("dns_domain_dns_provider");
             join.HasKey(l => l.Id);
@@ -191,12 +191,12 @@ public sealed partial class AlreLioDbContext : DbContext
             join.HasQueryFilter(l => l.DeletedAt == null);
         });
         // Providers is the domain's provider set through the same link rows.
-        b.Entity<DNSDomainEntity>().HasMany(d => d.Providers).WithMany(p => p.Domains)
+        modelBuilder.Entity<DNSDomainEntity>().HasMany(d => d.Providers).WithMany(p => p.Domains)
             .UsingEntity<DNSDomainProviderLinkEntity>(
                 r => r.HasOne(l => l.DNSProvider).WithMany(p => p.DomainLinks).HasForeignKey(l => l.IdDNSProvider),
                 l => l.HasOne(l => l.DNSDomain).WithMany(d => d.ProviderLinks).HasForeignKey(l => l.IdDNSDomain));
 
-        b.Entity<DNSRecordEntity>(e =>
+        modelBuilder.Entity<DNSRecordEntity>(e =>
         {
             e.ToTable("dns_record");
             e.HasKey(x => x.Id);
@@ -222,7 +222,7 @@ public sealed partial class AlreLioDbContext : DbContext
             e.HasIndex(x => new { x.IdDNSDomain, x.Name, x.RecordType, x.Content, x.Priority });
         });
 
-        b.Entity<DNSZoneApplyOpEntity>(e =>
+        modelBuilder.Entity<DNSZoneApplyOpEntity>(e =>
         {
             e.ToTable("dns_zone_apply_op");
             e.HasKey(x => x.Id);
@@ -258,7 +258,7 @@ public sealed partial class AlreLioDbContext : DbContext
             e.HasQueryFilter(x => x.DNSProvider.DeletedAt == null);
         });
 
-        b.Entity<AlreLioTaskEntity>(e =>
+        modelBuilder.Entity<AlreLioTaskEntity>(e =>
         {
             e.ToTable("task");
             e.HasKey(x => x.Id);
@@ -282,7 +282,7 @@ public sealed partial class AlreLioDbContext : DbContext
             e.HasIndex(x => x.TaskType);
         });
 
-        b.Entity<AlreLioTaskLogEntryEntity>(e =>
+        modelBuilder.Entity<AlreLioTaskLogEntryEntity>(e =>
         {
             e.ToTable("alrelio_task_log_entry");
             e.HasKey(x => x.Id);
@@ -301,7 +301,7 @@ public sealed partial class AlreLioDbContext : DbContext
                 .OnDelete(DeleteBehavior.Cascade);
         });
 
-        b.Entity<ManagedCertificateEntity>(e =>
+        modelBuilder.Entity<ManagedCertificateEntity>(e =>
         {
             e.ToTable("managed_certificate");
             e.HasKey(x => x.Id);
@@ -339,7 +339,7 @@ public sealed partial class AlreLioDbContext : DbContext
             e.HasQueryFilter(x => x.DeletedAt == null);
         });
 
-        b.Entity<EncryptedSecretEntity>(e =>
+        modelBuilder.Entity<EncryptedSecretEntity>(e =>
         {
             e.ToTable("encrypted_secret");
             e.HasKey(x => x.Id);
@@ -356,7 +356,7 @@ public sealed partial class AlreLioDbContext : DbContext
             e.HasIndex(x => x.KeyReference).IsUnique();
         });
 
-        b.Entity<LicensingInstallEntity>(e =>
+        modelBuilder.Entity<LicensingInstallEntity>(e =>
         {
             e.ToTable("licensing_install");
             e.HasKey(x => x.Id);
@@ -365,7 +365,7 @@ public sealed partial class AlreLioDbContext : DbContext
             e.Property(x => x.CreatedAtUtc).HasColumnName("created_at").IsRequired();
         });
 
-        b.Entity<LicensingHubBindingEntity>(e =>
+        modelBuilder.Entity<LicensingHubBindingEntity>(e =>
         {
             e.ToTable("licensing_hub_binding");
             e.HasKey(x => x.Id);
@@ -398,7 +398,7 @@ public sealed partial class AlreLioDbContext : DbContext
         });
 
         // Append-only audit rows: no soft delete and no query filter.
-        b.Entity<KmcAuditLogEntity>(e =>
+        modelBuilder.Entity<KmcAuditLogEntity>(e =>
         {
             e.ToTable("kmc_audit_log");
             e.HasKey(x => x.Id);
@@ -413,7 +413,7 @@ public sealed partial class AlreLioDbContext : DbContext
             e.HasIndex(x => x.TimestampUtc);
         });
 
-        ConfigureSyncApplyModel(b);
-        ConfigureCertificatePkiEntities(b);
+        ConfigureSyncApplyModel(modelBuilder);
+        ConfigureCertificatePkiEntities(modelBuilder);
     }
 }
