@@ -204,12 +204,12 @@ internal static class DNSCatalogueSyncClassifier
     {
         var sa = TrySplitIntPrefixAndHostname(a);
         var sb = TrySplitIntPrefixAndHostname(b);
-        if (sa is null || sb is null || sa.Value.I != sb.Value.I)
+        if (sa is null || sb is null || sa.Value.Prefix != sb.Value.Prefix)
             return false;
-        return HostnameRdataEquals(sa.Value.H, sb.Value.H);
+        return HostnameRdataEquals(sa.Value.Hostname, sb.Value.Hostname);
     }
 
-    private static (int I, string H)? TrySplitIntPrefixAndHostname(string s)
+    private static (int Prefix, string Hostname)? TrySplitIntPrefixAndHostname(string s)
     {
         var t = s.Trim();
         var sp = t.IndexOf(' ', StringComparison.Ordinal);
