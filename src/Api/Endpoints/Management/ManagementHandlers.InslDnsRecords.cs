@@ -202,11 +202,11 @@ internal static class DNSCatalogueSyncClassifier
 
     private static bool PrefixedHostnameRdataEquals(string a, string b)
     {
-        var sa = TrySplitIntPrefixAndHostname(a);
-        var sb = TrySplitIntPrefixAndHostname(b);
-        if (sa is null || sb is null || sa.Value.Prefix != sb.Value.Prefix)
+        var left = TrySplitIntPrefixAndHostname(a);
+        var right = TrySplitIntPrefixAndHostname(b);
+        if (left is null || right is null || left.Value.Prefix != right.Value.Prefix)
             return false;
-        return HostnameRdataEquals(sa.Value.Hostname, sb.Value.Hostname);
+        return HostnameRdataEquals(left.Value.Hostname, right.Value.Hostname);
     }
 
     private static (int Prefix, string Hostname)? TrySplitIntPrefixAndHostname(string s)
