@@ -212,10 +212,10 @@ internal static class DNSCatalogueSyncClassifier
     private static (int Prefix, string Hostname)? TrySplitIntPrefixAndHostname(string s)
     {
         var t = s.Trim();
-        var sp = t.IndexOf(' ', StringComparison.Ordinal);
-        if (sp <= 0 || !int.TryParse(t.AsSpan(0, sp), out var n))
+        var spaceIndex = t.IndexOf(' ', StringComparison.Ordinal);
+        if (spaceIndex <= 0 || !int.TryParse(t.AsSpan(0, spaceIndex), out var n))
             return null;
-        var rest = t[(sp + 1)..].Trim();
+        var rest = t[(spaceIndex + 1)..].Trim();
         return rest.Length > 0 ? (n, rest) : null;
     }
 
