@@ -110,8 +110,8 @@ public static class DNSProviderTsigCredential
         // Combined form is validated as-is; the column gets the parsed key name, and the stored
         // text keeps the caller's spacing around the colon.
         DNSProviderValidation.ValidateTsigCredentialKeyNameFormat(type, cred);
-        if (TrySplitCombined(cred, out var kn, out _))
-            tsigKeyNameForColumn = kn;
+        if (TrySplitCombined(cred, out var keyName, out _))
+            tsigKeyNameForColumn = keyName;
         return cred;
     }
 
@@ -154,8 +154,8 @@ public static class DNSProviderTsigCredential
         if (keyName == null)
         {
             keyName = string.IsNullOrWhiteSpace(entityKeyName) ? null : entityKeyName.Trim();
-            if (keyName == null && TrySplitCombined(decryptedPreviousCredential, out var pkn, out _))
-                keyName = pkn;
+            if (keyName == null && TrySplitCombined(decryptedPreviousCredential, out var previousKeyName, out _))
+                keyName = previousKeyName;
         }
 
         // Throws when none of the three sources gives a key name.
