@@ -16,31 +16,31 @@ public static class DNSZoneRecordClassifier
     {
         // Null or blank input and a bare "." both normalize to empty, so they map to the apex
         // marker.
-        var o = NormalizeLabel(ownerFromTransfer);
-        var z = NormalizeLabel(zoneDNSName);
-        if (o.Length == 0)
+        var owner = NormalizeLabel(ownerFromTransfer);
+        var zone = NormalizeLabel(zoneDNSName);
+        if (owner.Length == 0)
         {
             return "@";
         }
 
-        if (o.Equals(z, StringComparison.OrdinalIgnoreCase))
+        if (owner.Equals(zone, StringComparison.OrdinalIgnoreCase))
         {
             return "@";
         }
 
         // The leading dot keeps a name like "badexample.com" from matching zone "example.com";
         // only whole trailing labels are stripped.
-        var zoneSuffix = "." + z;
-        if (o.Length > zoneSuffix.Length
-            && o.EndsWith(zoneSuffix, StringComparison.OrdinalIgnoreCase))
+        var zoneSuffix = "." + zone;
+        if (owner.Length > zoneSuffix.Length
+            && owner.EndsWith(zoneSuffix, StringComparison.OrdinalIgnoreCase))
         {
-            var head = o[..^zoneSuffix.Length];
+            var head = owner[..^zoneSuffix.Length];
             return head;
         }
 
         // Names outside the zone come back trimmed but otherwise unchanged, in their original
         // case.
-        return o;
+        return owner;
     }
 
     public static string NormalizeRrsetName(string recordName, string zoneDNSName)
@@ -84,10 +84,10 @@ public static class DNSZoneRecordClassifier
     /// <summary>True for an owner that denotes the zone apex (empty/@/zone name), after FQDN normalization.</summary>
     public static bool IsApexOwner(string recordName, string zoneDNSName)
     {
-        var n = NormalizeLabel(recordName);
-        var z = NormalizeLabel(zoneDNSName);
-        return n.Length == 0 || n.Equals("@", StringComparison.Ordinal)
-               || n.Equals(z, StringComparison.OrdinalIgnoreCase);
+        var owner = NormalizeLabel(recordName);
+        var zone = NormalizeLabel(zoneDNSName);
+        return owner.Length == 0 || owner.Equals("@", StringComparison.Ordinal)
+               || owner.Equals(zone, StringComparison.OrdinalIgnoreCase);
     }
 
     private static string NormalizeLabel(string? name)
