@@ -34,8 +34,7 @@ public static class DNSZoneRecordClassifier
         if (owner.Length > zoneSuffix.Length
             && owner.EndsWith(zoneSuffix, StringComparison.OrdinalIgnoreCase))
         {
-            var head = owner[..^zoneSuffix.Length];
-            return head;
+            return owner[..^zoneSuffix.Length];
         }
 
         // Names outside the zone come back trimmed but otherwise unchanged, in their original
