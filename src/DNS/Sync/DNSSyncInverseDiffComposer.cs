@@ -26,49 +26,49 @@ internal static class DNSSyncInverseDiffComposer
 
         // Decisions are undone in Id order, so when two decisions touch the same record the one
         // with the higher Id is applied last and its pre-image wins.
-        foreach (var d in decisions.OrderBy(x => x.Id))
+        foreach (var decision in decisions.OrderBy(x => x.Id))
         {
             // Skip decisions have no inverse here and leave the list untouched.
-            if (d.Choice == DNSSyncDecisionChoice.Skip)
+            if (decision.Choice == DNSSyncDecisionChoice.Skip)
                 continue;
 
             // Each handler returns at once unless the choice is its own, so at most one of these
             // two calls changes anything.
-            ApplyCatalogueInverse(domain.Id, list, d);
-            ApplyExternalInverse(domain, list, d);
+            ApplyCatalogueInverse(domain.Id, list, decision);
+            ApplyExternalInverse(domain, list, decision);
         }
 
         return list;
     }
 
-    private static void ApplyCatalogueInverse(Guid domainId, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity d)
+    private static void ApplyCatalogueInverse(Guid domainId, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity decision)
     {
         // El snapshot es el estado pre-apply: el inverso descarta siempre lo aplicado y restaura el
         // estado anterior, independientemente de si el apply se ejecutó (FR-031).
-        if (d.Choice != DNSSyncDecisionChoice.KeepProvider)
+        if (decision.Choice != DNSSyncDecisionChoice.KeepProvider)
             return;
 
         // Other AppliedDbChange values fall through with no effect.
-        switch (d.AppliedDbChange)
+        switch (decision.AppliedDbChange)
         {
             case DNSSyncAppliedDbChange.RecordSoftDeleted:
-                RestoreUserRow(domainId, list, d);
+                RestoreUserRow(domainId, list, decision);
                 break;
             case DNSSyncAppliedDbChange.RecordAdded:
-                SoftDeleteById(list, domainId, d.IdDNSRecord);
+                SoftDeleteById(list, domainId, decision.IdDNSRecord);
                 break;
             case DNSSyncAppliedDbChange.RecordUpdated:
-                RestoreUserTtl(domainId, list, d);
+                RestoreUserTtl(domainId, list, decision);
                 break;
         }
     }
 
-    private static void ApplyExternalInverse(DNSDomainEntity domain, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity d)
+    private static void ApplyExternalInverse(DNSDomainEntity domain, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity decision)
     {
-        if (d.Choice != DNSSyncDecisionChoice.KeepDb)
+        if (decision.Choice != DNSSyncDecisionChoice.KeepDb)
             return;
 
-        var op = d.ProviderOp;
+        var op = decision.ProviderOp;
         // Only a provider operation that was actually applied and not soft-deleted is undone;
         // pending, failed or removed operations leave the observed records as they are.
         if (op is null || op.State != DNSZoneApplyOpState.Done || op.DeletedAt.HasValue)
@@ -79,34 +79,34 @@ internal static class DNSSyncInverseDiffComposer
             case DNSZoneApplyOpType.Add:
                 // Undoing a provider create removes the external row whose value the operation
                 // created.
-                SoftDeleteExternalMatch(list, domain.DNSName, d.IdDNSProvider, d.RrsetName, d.RrsetType, op.ValueContent);
+                SoftDeleteExternalMatch(list, domain.DNSName, decision.IdDNSProvider, decision.RrsetName, decision.RrsetType, op.ValueContent);
                 break;
             case DNSZoneApplyOpType.Remove:
                 // Undoing a provider delete re-adds the observed row from the pre-image.
-                AddExternalFromPreimage(list, domain, d);
+                AddExternalFromPreimage(list, domain, decision);
                 break;
             case DNSZoneApplyOpType.UpdateTtl:
-                RestoreExternalTtl(list, domain, d, op.ValueContent);
+                RestoreExternalTtl(list, domain, decision, op.ValueContent);
                 break;
         }
     }
 
-    private static void RestoreUserRow(Guid domainId, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity d)
+    private static void RestoreUserRow(Guid domainId, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity decision)
     {
         // Without a pre-image there is nothing to restore, so the decision is skipped.
-        if (string.IsNullOrWhiteSpace(d.PreImageDbValueJson))
+        if (string.IsNullOrWhiteSpace(decision.PreImageDbValueJson))
             return;
 
         try
         {
-            var pre = JsonSerializer.Deserialize(d.PreImageDbValueJson, DNSJsonContext.Default.DNSSyncPreImageDbRecordState);
+            var pre = JsonSerializer.Deserialize(decision.PreImageDbValueJson, DNSJsonContext.Default.DNSSyncPreImageDbRecordState);
             if (pre is null)
                 return;
 
             // The pre-image record id is tried first; the decision's own record id is the
             // fallback. Only user rows of this domain are eligible.
             var target = list.FirstOrDefault(x => x.Id == pre.RecordId && x.Origin == DNSRecordOrigin.User && x.IdDNSDomain == domainId);
-            target ??= d.IdDNSRecord is { } rid
+            target ??= decision.IdDNSRecord is { } rid
                 ? list.FirstOrDefault(x => x.Id == rid && x.Origin == DNSRecordOrigin.User && x.IdDNSDomain == domainId)
                 : null;
 
@@ -141,19 +141,19 @@ internal static class DNSSyncInverseDiffComposer
             target.DeletedAt ??= DateTime.UtcNow;
     }
 
-    private static void RestoreUserTtl(Guid domainId, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity d)
+    private static void RestoreUserTtl(Guid domainId, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity decision)
     {
-        if (string.IsNullOrWhiteSpace(d.PreImageDbValueJson) || d.IdDNSRecord is null)
+        if (string.IsNullOrWhiteSpace(decision.PreImageDbValueJson) || decision.IdDNSRecord is null)
             return;
 
         try
         {
-            var pre = JsonSerializer.Deserialize(d.PreImageDbValueJson, DNSJsonContext.Default.DNSSyncPreImageDbRecordState);
+            var pre = JsonSerializer.Deserialize(decision.PreImageDbValueJson, DNSJsonContext.Default.DNSSyncPreImageDbRecordState);
             if (pre is null)
                 return;
 
             // Only the TTL is put back; name, type and content stay as they are on the clone.
-            var target = list.FirstOrDefault(x => x.Id == d.IdDNSRecord.Value && x.Origin == DNSRecordOrigin.User && x.IdDNSDomain == domainId);
+            var target = list.FirstOrDefault(x => x.Id == decision.IdDNSRecord.Value && x.Origin == DNSRecordOrigin.User && x.IdDNSDomain == domainId);
             if (target is not null)
                 target.TtlSeconds = pre.TtlSeconds;
         }
@@ -178,14 +178,14 @@ internal static class DNSSyncInverseDiffComposer
         }
     }
 
-    private static void AddExternalFromPreimage(List<DNSRecordEntity> list, DNSDomainEntity domain, DNSSyncApplyDecisionEntity d)
+    private static void AddExternalFromPreimage(List<DNSRecordEntity> list, DNSDomainEntity domain, DNSSyncApplyDecisionEntity decision)
     {
-        if (string.IsNullOrWhiteSpace(d.PreImageObservedValueJson))
+        if (string.IsNullOrWhiteSpace(decision.PreImageObservedValueJson))
             return;
 
         try
         {
-            var obs = JsonSerializer.Deserialize(d.PreImageObservedValueJson, DNSJsonContext.Default.DNSSyncPreImageObservedState);
+            var obs = JsonSerializer.Deserialize(decision.PreImageObservedValueJson, DNSJsonContext.Default.DNSSyncPreImageObservedState);
             if (obs is null)
                 return;
 
@@ -195,13 +195,13 @@ internal static class DNSSyncInverseDiffComposer
             {
                 Id = Guid.NewGuid(),
                 IdDNSDomain = domain.Id,
-                Name = d.RrsetName,
-                RecordType = d.RrsetType,
+                Name = decision.RrsetName,
+                RecordType = decision.RrsetType,
                 Content = obs.Content,
                 Priority = obs.Priority ?? MxRecordPriorityCodec.ResolvePriority(obs.Content, null),
                 TtlSeconds = obs.TtlSeconds,
                 Origin = DNSRecordOrigin.External,
-                IdDNSProvider = d.IdDNSProvider,
+                IdDNSProvider = decision.IdDNSProvider,
                 CreatedAt = DateTime.UtcNow,
                 UpdatedAt = DateTime.UtcNow,
                 DeletedAt = null
@@ -213,23 +213,23 @@ internal static class DNSSyncInverseDiffComposer
         }
     }
 
-    private static void RestoreExternalTtl(List<DNSRecordEntity> list, DNSDomainEntity domain, DNSSyncApplyDecisionEntity d, string content)
+    private static void RestoreExternalTtl(List<DNSRecordEntity> list, DNSDomainEntity domain, DNSSyncApplyDecisionEntity decision, string content)
     {
-        if (string.IsNullOrWhiteSpace(d.PreImageObservedValueJson))
+        if (string.IsNullOrWhiteSpace(decision.PreImageObservedValueJson))
             return;
 
         try
         {
-            var obs = JsonSerializer.Deserialize(d.PreImageObservedValueJson, DNSJsonContext.Default.DNSSyncPreImageObservedState);
+            var obs = JsonSerializer.Deserialize(decision.PreImageObservedValueJson, DNSJsonContext.Default.DNSSyncPreImageObservedState);
             // A pre-image without a TTL leaves the row unchanged.
             if (obs?.TtlSeconds is not { } ttl)
                 return;
 
             var target = list.FirstOrDefault(r =>
                 r.Origin == DNSRecordOrigin.External
-                && r.IdDNSProvider == d.IdDNSProvider
+                && r.IdDNSProvider == decision.IdDNSProvider
                 && r.DeletedAt is null
-                && RowMatches(r, domain.DNSName, d.RrsetName, d.RrsetType, content));
+                && RowMatches(r, domain.DNSName, decision.RrsetName, decision.RrsetType, content));
 
             if (target is not null)
                 target.TtlSeconds = ttl;
