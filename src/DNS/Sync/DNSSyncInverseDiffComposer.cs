@@ -44,7 +44,7 @@ internal static class DNSSyncInverseDiffComposer
     private static void ApplyCatalogueInverse(Guid domainId, List<DNSRecordEntity> list, DNSSyncApplyDecisionEntity decision)
     {
         // El snapshot es el estado pre-apply: el inverso descarta siempre lo aplicado y restaura el
-        // estado anterior, independientemente de si el apply se ejecutó (FR-031).
+        // estado anterior, independientemente de si el apply se ejecutó.
         if (decision.Choice != DNSSyncDecisionChoice.KeepProvider)
             return;
 
