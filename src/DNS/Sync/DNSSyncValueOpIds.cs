@@ -6,7 +6,7 @@ using AlreLio.Shared.Persistence.Catalogue;
 namespace AlreLio.DNS.Sync;
 
 /// <summary>
-/// Clave estable de correlación de una operación de saneamiento (FR-026). Depende solo del valor,
+/// Clave estable de correlación de una operación de saneamiento. Depende solo del valor,
 /// nunca del ciclo ni del apply, para que una operación nunca sea re-encolada ni aparezca duplicada.
 /// </summary>
 public static class DNSSyncValueOpIds
