@@ -31,7 +31,7 @@ public sealed class AgentEntity
     /// <summary>Latest heartbeat TPM seal-parent flag; null when never reported.</summary>
     public bool? TpmSealReportedAvailable { get; set; }
 
-    /// <summary>UTC deadline to finish first bootstrap after enrollment (Stage 1.6); null when not awaiting finish-setup.</summary>
+    /// <summary>UTC deadline to finish first bootstrap after enrollment; null when not awaiting finish-setup.</summary>
     public DateTime? SetupFailedAtUtc { get; set; }
 
     /// <summary>
