@@ -24,7 +24,7 @@ public sealed class CertificateEntity
     public DateTime CreatedAtUtc { get; set; }
     public DateTime? DeletedAt { get; set; }
 
-    // Operational status (Stage 35.12)
+    // Operational status
     public CertificateOperationalStatusKind OperationalStatusKind { get; set; }
 
     // Re-key forward link: this cert was superseded by IdSuccessorCertificate via SuccessorKind.
