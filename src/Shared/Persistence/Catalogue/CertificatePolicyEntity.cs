@@ -31,7 +31,7 @@ public sealed class CertificatePolicyEntity
     public CaProfileEntity? CaProfile { get; set; }
     public CertificateKeySourceKind KeySource { get; set; } = CertificateKeySourceKind.Either;
     public CertificateKeyCustodyKind KeyCustody { get; set; } = CertificateKeyCustodyKind.Either;
-    // Subject DN constraint fields (Stage 35.4)
+    // Subject DN constraint fields
     public string? SubjectOrganization { get; set; }
     public string? SubjectOrganizationalUnit { get; set; }
     public string? SubjectLocality { get; set; }
