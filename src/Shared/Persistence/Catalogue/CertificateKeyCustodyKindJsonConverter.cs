@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace AlreLio.Shared.Persistence.Catalogue;
 
-/// <summary>Serializes <see cref="CertificateKeyCustodyKind"/> as snake_case strings (Stage 37.6).</summary>
+/// <summary>Serializes <see cref="CertificateKeyCustodyKind"/> as snake_case strings.</summary>
 public sealed class CertificateKeyCustodyKindJsonConverter : JsonConverter<CertificateKeyCustodyKind>
 {
     /// <summary>
