@@ -3,7 +3,7 @@ using AlreLio.Shared.Configuration;
 namespace AlreLio.Shared.Persistence.Catalogue;
 
 /// <summary>
-/// Durable sync-apply lifecycle with optional per-decision provider progression (<c>docs/sync_apply.md</c>).
+/// Durable sync-apply lifecycle with optional per-decision provider progression.
 /// </summary>
 public sealed class DNSSyncApplyEntity
 {
@@ -40,7 +40,7 @@ public sealed class DNSSyncApplyEntity
 
     public AlreLioTaskEntity? TrackingAlreLioTask { get; set; }
 
-    /// <summary>Prior apply in chained apply-with-repeat workflows (<c>docs/sync_apply.md</c> phase 7.3.3).</summary>
+    /// <summary>Prior apply in chained apply-with-repeat workflows.</summary>
     public Guid? IdPredecessorDNSSyncApply { get; set; }
 
     /// <summary>
