@@ -36,7 +36,7 @@ public sealed class OperatorAuditLogEntity
     /// </summary>
     public DateTime CompletedAt { get; set; }
 
-    /// <summary>Optional sync-apply join target (<c>docs/sync_apply.md</c> phase 7.3.3).</summary>
+    /// <summary>Optional sync-apply join target.</summary>
     public Guid? IdDNSSyncApply { get; set; }
 
     public DNSSyncApplyEntity? DNSSyncApply { get; set; }
