@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace AlreLio.Shared.Persistence.Atlas;
 
-/// <summary>Wire provenance for rows in <c>atlas_geo_reference_table</c> (T23).</summary>
+/// <summary>Wire provenance for rows in <c>atlas_geo_reference_table</c>.</summary>
 [JsonConverter(typeof(AtlasGeoReferenceSourceKindJsonConverter))]
 public enum AtlasGeoReferenceSourceKind
 {
@@ -19,7 +19,7 @@ public enum AtlasGeoReferenceSourceKind
     /// <summary>Operator-supplied reference (awaits /operator-reference-resolution).</summary>
     OperatorCustom = 3,
 
-    /// <summary>RIPE Atlas full-mesh probe (tx170) — producer of OperatorCustom references; future rows with smaller footprint.</summary>
+    /// <summary>RIPE Atlas full-mesh probe — producer of OperatorCustom references; future rows with smaller footprint.</summary>
     RipeProbe = 4,
 
     /// <summary>Storage reading of retired source names (ripe_atlas_anchor, tier1_router, ...).</summary>
