@@ -1,6 +1,6 @@
 namespace AlreLio.Shared.Persistence.Atlas;
 
-/// <summary>Trigger kinds for <c>POST /api/atlas/triangulation/trigger</c> (T23 round 2 operator-action-always-applies).</summary>
+/// <summary>Trigger kinds for <c>POST /api/atlas/triangulation/trigger</c>.</summary>
 public static class AtlasGeoTriangulateTriggerKinds
 {
     /// <summary>Scheduled cycle — subject to the plan's 30-day reluctance window.</summary>
