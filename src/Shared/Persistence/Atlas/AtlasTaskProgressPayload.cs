@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace AlreLio.Shared.Persistence.Atlas;
 
-/// <summary>JSON snake_case for <c>job_task.result_json</c> poll progress (CP-138, CP-143).</summary>
+/// <summary>JSON snake_case for <c>job_task.result_json</c> poll progress.</summary>
 public sealed class AtlasTaskProgressPayload
 {
     /// <summary>
