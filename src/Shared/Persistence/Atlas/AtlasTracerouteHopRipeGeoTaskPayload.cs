@@ -5,7 +5,7 @@ namespace AlreLio.Shared.Persistence.Atlas;
 
 /// <summary>
 /// JSON body for <see cref="AlreLio.Shared.Persistence.AtlasTaskKinds.TracerouteHopRipeGeo"/>.
-/// Agent runs one traceroute <c>GeoTriangulate</c>; server applies successive refinement (CP-82).
+/// Agent runs one traceroute <c>GeoTriangulate</c>; server applies successive refinement.
 /// </summary>
 public sealed class AtlasTracerouteHopRipeGeoTaskPayload
 {
