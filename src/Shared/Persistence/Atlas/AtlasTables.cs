@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace AlreLio.Shared.Persistence.Atlas;
 
-/// <summary>Active incident row (spec 06 `atlas_incident`).</summary>
+/// <summary>Active incident row (`atlas_incident`).</summary>
 public sealed class AtlasIncidentEntity
 {
     public Guid Id { get; set; }
@@ -30,7 +30,7 @@ public sealed class AtlasIncidentEntity
     public DateTime? DeletedAt { get; set; }
 }
 
-/// <summary>Planner snapshot (spec 06 `atlas_measurement_plan_revision`).</summary>
+/// <summary>Planner snapshot (`atlas_measurement_plan_revision`).</summary>
 public sealed class AtlasMeasurementPlanRevisionEntity
 {
     public Guid Id { get; set; }
@@ -44,7 +44,7 @@ public sealed class AtlasMeasurementPlanRevisionEntity
     public DateTime? DeletedAt { get; set; }
 }
 
-/// <summary>Shared ASN lookup cache (spec 07).</summary>
+/// <summary>Shared ASN lookup cache.</summary>
 public sealed class AtlasAsnEnrichmentCacheEntity
 {
     public Guid Id { get; set; }
@@ -114,7 +114,7 @@ public sealed class AtlasTriangulationContributorBestRttEntity
 }
 
 /// <summary>
-/// Canonical geography keyed by <c>hop_ip</c> (spec 12). One row per IP — same geo and refinement
+/// Canonical geography keyed by <c>hop_ip</c>. One row per IP — same geo and refinement
 /// reused by every agent tracing through that hop.
 /// </summary>
 public sealed class AtlasTracerouteHopGeoEntity
