@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace AlreLio.Shared.Persistence.Atlas;
 
-/// <summary>snake_case enum wire form (<c>atlas-06-ai</c>, <c>atlas-16-triangulation</c>).</summary>
+/// <summary>snake_case enum wire form.</summary>
 internal static class SnakeEnum
 {
     /// <summary>
@@ -156,7 +156,7 @@ public sealed class AtlasPathDirectionKindJsonConverter : JsonConverter<AtlasPat
         writer.WriteStringValue(value == AtlasPathDirectionKind.Return ? "return" : "outbound");
 }
 
-/// <summary>AI incident classification wire form (<c>atlas-06-ai</c>).</summary>
+/// <summary>AI incident classification wire form.</summary>
 public sealed class AtlasIncidentClassificationKindJsonConverter : JsonConverter<AtlasIncidentClassificationKind>
 {
     public override AtlasIncidentClassificationKind Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
