@@ -7,7 +7,7 @@ using AlreLio.Shared.Persistence.Requests;
 
 namespace AlreLio.Shared.Persistence;
 
-/// <summary>Mutations and credential reads for <c>dns_providers</c> (dip2-4 T10.4).</summary>
+/// <summary>Mutations and credential reads for <c>dns_providers</c>.</summary>
 public interface ICatalogueDNSProviderMutationService
 {
   /// <summary>
