@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace AlreLio.Shared.Persistence;
 
 /// <summary>
-/// Marks operator <c>dns-record</c> tasks linked via <c>dns_sync_apply_attempts.task_id</c> completed or failed (tx082 §E).
+/// Marks operator <c>dns-record</c> tasks linked via <c>dns_sync_apply_attempts.task_id</c> completed or failed.
 /// </summary>
 public interface ILinkedDNSRecordTaskCompletionService
 {
