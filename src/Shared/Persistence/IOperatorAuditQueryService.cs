@@ -6,7 +6,7 @@ using AlreLio.Shared.Persistence.Catalogue;
 namespace AlreLio.Shared.Persistence;
 
 /// <summary>
-/// Read-only operator access to <c>audit_log</c> for the Management API / UI (tx214).
+/// Read-only operator access to <c>audit_log</c> for the Management API / UI.
 /// </summary>
 public interface IOperatorAuditQueryService
 {
