@@ -19,7 +19,7 @@ public sealed class ClientCsrSubjectOptions
 
     /// <summary>Builds subject options from a standing rule alone, without policy defaults.</summary>
     public static ClientCsrSubjectOptions FromCertificateRule(ClientCertificateRule? rule, string primaryDNSName) =>
-        Merge((CsrSubjectDefaults?)null, CsrSubjectDefaults.FromCertificateRule(rule), primaryDNSName);
+        Merge(null, CsrSubjectDefaults.FromCertificateRule(rule), primaryDNSName);
 
     /// <summary>
     /// Resolves the rule through FromCertificateRule, so a rule column holding only whitespace
