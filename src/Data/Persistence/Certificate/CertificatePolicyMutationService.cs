@@ -103,12 +103,11 @@ public sealed class CertificatePolicyMutationService : ICertificatePolicyMutatio
     public async Task<IReadOnlyList<CertificatePolicyEntity>> ListAsync(CancellationToken ct = default)
     {
         await using AlreLioDbContext db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
-        List<CertificatePolicyEntity> list = await db.CertificatePolicies.AsNoTracking()
+        return await db.CertificatePolicies.AsNoTracking()
             .OrderByDescending(p => p.Priority)
             .ThenBy(p => p.Name)
             .ToListAsync(ct)
             .ConfigureAwait(false);
-        return list;
     }
 
     /// <summary>
@@ -307,13 +306,12 @@ public sealed class CertificatePolicyMutationService : ICertificatePolicyMutatio
         }
 
         // The agent group is loaded so results can be ordered by and show the group name.
-        List<CertificatePolicyGrantEntity> list = await db.CertificatePolicyGrants.AsNoTracking()
+        return await db.CertificatePolicyGrants.AsNoTracking()
             .Include(g => g.AgentGroup)
             .Where(g => g.IdCertificatePolicy == policyId)
             .OrderBy(g => g.AgentGroup.Name)
             .ToListAsync(ct)
             .ConfigureAwait(false);
-        return list;
     }
 
     public async Task RevokeGrantAsync(Guid policyId, Guid grantId, CancellationToken ct = default)
