@@ -198,10 +198,8 @@ public sealed class CertificateIssuanceService : ICertificateIssuanceService
             throw new ArgumentException("denyReason is required.", nameof(denyReason));
         }
 
-        var requestId = await RecordDeniedIssueRequestAsync(clientId, subject, denyReason, ct)
+        return await RecordDeniedIssueRequestAsync(clientId, subject, denyReason, ct)
             .ConfigureAwait(false);
-
-        return requestId;
     }
 
     public async Task<CertificateRequestStatus?> FindRequestForClientAsync(
