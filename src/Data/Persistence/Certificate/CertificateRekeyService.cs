@@ -329,8 +329,7 @@ public sealed class CertificateRekeyService(
         {
             predecessor.SuccessorKind = CertificateSuccessorKind.Rekey;
             successor.SuccessorKind = null;
-            var revokeDelay = CertificateRekeyConstants.RekeyRevokeGracePeriod;
-            predecessor.ScheduledRevokeAtUtc = DateTime.UtcNow.Add(revokeDelay);
+            predecessor.ScheduledRevokeAtUtc = DateTime.UtcNow.Add(CertificateRekeyConstants.RekeyRevokeGracePeriod);
             predecessor.OperationalStatusKind = CertificateOperationalStatusKind.PendingRevocation;
             predecessor.RekeyErrorMessage = null;
             // The issue-task completion and the new revoke task are saved together with the
