@@ -13,8 +13,7 @@ internal static class DNSSyncPreImageJson
     {
         if (r is null) return null;
 
-        DNSSyncPreImageDbRecordState st = new(r.Id, r.Name, r.RecordType, r.Content, r.TtlSeconds, r.Priority);
-        return System.Text.Json.JsonSerializer.Serialize(st, DNSJsonContext.Default.DNSSyncPreImageDbRecordState);
+        return System.Text.Json.JsonSerializer.Serialize(new DNSSyncPreImageDbRecordState(r.Id, r.Name, r.RecordType, r.Content, r.TtlSeconds, r.Priority), DNSJsonContext.Default.DNSSyncPreImageDbRecordState);
     }
 
     /// <summary>
