@@ -27,6 +27,7 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
     private readonly IDNSZoneSyncApplyWorkflow _syncWorkflow;
     private readonly ITaskTrackingService _taskTracking;
     private readonly ILogger<DNSRecordChangeSetService> _logger;
+    private const string KeySeparator = "\u001f";
 
     public DNSRecordChangeSetService(
         IDbContextFactory<AlreLioDbContext> dbFactory,
@@ -1499,10 +1500,9 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
     {
         // The unit separator character keeps fields from running into one another. Action rank
         // sorts Deletes before Adds within the same RRset.
-        const string sep = "\u001f";
         var normalizedType = NormalizeType(x.RecordType);
         return string.Join(
-            sep,
+            KeySeparator,
             x.ProviderId.ToString("D"),
             NormalizeOwner(x.Name),
             normalizedType,
@@ -1524,9 +1524,8 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
 
     private static string CommitPlanOpSortKey(DNSSyncValueOpDto op)
     {
-        const string sep = "\u001f";
         return string.Join(
-            sep,
+            KeySeparator,
             op.Kind,
             NormalizeContent(op.Content, NormalizeType(op.RrsetType)),
             NormalizePriority(NormalizeType(op.RrsetType), op.Content, null)?.ToString() ?? string.Empty,
@@ -1596,7 +1595,7 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
 
     private static string BuildDeleteIntentKey(string rrsetNameKey, string normalizedType, string content, int? priority) =>
         string.Join(
-            "\u001f",
+            KeySeparator,
             rrsetNameKey,
             normalizedType,
             BuildValueIdentityKey(normalizedType, content, priority));
@@ -1622,7 +1621,7 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
 
     private static string BuildRrsetKeyFromEntity(DNSRecordEntity row) =>
         string.Join(
-            "\u001f",
+            KeySeparator,
             NormalizeOwner(row.Name),
             NormalizeType(row.RecordType));
 
@@ -1641,7 +1640,7 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
 
     private static string BuildRrsetKeyFromSnapshot(DNSRecordDraftSnapshot row) =>
         string.Join(
-            "\u001f",
+            KeySeparator,
             NormalizeOwner(row.Name),
             NormalizeType(row.RecordType));
 
@@ -1861,9 +1860,8 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
     private static string BuildLogicalRecordKey(DNSRecordResponse row)
     {
         var normalizedType = NormalizeType(row.RecordType);
-        const string sep = "\u001f";
         return string.Join(
-            sep,
+            KeySeparator,
             NormalizeOwner(row.Name),
             normalizedType,
             NormalizeContent(row.Content, normalizedType),
@@ -1873,16 +1871,14 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
     private static string BuildRrsetKey(DNSRecordResponse row)
     {
         var normalizedType = NormalizeType(row.RecordType);
-        const string sep = "\u001f";
-        return string.Join(sep, NormalizeOwner(row.Name), normalizedType);
+        return string.Join(KeySeparator, NormalizeOwner(row.Name), normalizedType);
     }
 
     private static string BuildLogicalRecordKey(DNSRecordDraftSnapshot row)
     {
         var normalizedType = NormalizeType(row.RecordType);
-        const string sep = "\u001f";
         return string.Join(
-            sep,
+            KeySeparator,
             NormalizeOwner(row.Name),
             normalizedType,
             NormalizeContent(row.Content, normalizedType),
@@ -2270,9 +2266,8 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
     private static string BuildProviderObservationGroupKey(DNSRecordEntity row)
     {
         var normalizedType = NormalizeType(row.RecordType);
-        const string sep = "\u001f";
         return string.Join(
-            sep,
+            KeySeparator,
             NormalizeOwner(row.Name),
             normalizedType,
             NormalizeContent(row.Content, normalizedType),
@@ -2325,9 +2320,8 @@ public sealed partial class DNSRecordChangeSetService : IDNSRecordChangeSetServi
 
     private static string BuildValueIdentityKey(string? normalizedType, string? content, int? priority)
     {
-        const string sep = "\u001f";
         return string.Join(
-            sep,
+            KeySeparator,
             NormalizeContent(content, normalizedType),
             NormalizePriority(normalizedType, content, priority)?.ToString() ?? string.Empty);
     }
