@@ -855,7 +855,7 @@ public sealed class PkiDashboardSummaryService : IPkiDashboardSummaryService
     private static PkiDashboardMetricTrend FormatCountTrend(int delta, bool lowerIsBetter = false)
     {
         if (delta == 0)
-            return new PkiDashboardMetricTrend("No change vs last 30 days", "neutral", "flat");
+            return new PkiDashboardMetricTrend($"No change vs last {TrendWindowDays} days", "neutral", "flat");
 
         // For example, pending going from 5 to 8 gives delta +3, shown as "+3 vs last 30 days",
         // marked "negative", direction "up".
@@ -863,7 +863,7 @@ public sealed class PkiDashboardSummaryService : IPkiDashboardSummaryService
         var direction = delta > 0 ? "up" : "down";
         var prefix = delta > 0 ? "+" : "";
         return new PkiDashboardMetricTrend(
-            $"{prefix}{delta} vs last 30 days",
+            $"{prefix}{delta} vs last {TrendWindowDays} days",
             desired,
             direction);
     }
@@ -898,14 +898,14 @@ public sealed class PkiDashboardSummaryService : IPkiDashboardSummaryService
     private static string FormatPercentTrend(double current, double previous)
     {
         if (Math.Abs(current - previous) < 0.5)
-            return "No change vs last 30 days";
+            return $"No change vs last {TrendWindowDays} days";
 
         if (previous <= 0)
-            return current <= 0 ? "No change vs last 30 days" : "+100% vs last 30 days";
+            return current <= 0 ? $"No change vs last {TrendWindowDays} days" : $"+100% vs last {TrendWindowDays} days";
 
         // For example current 120 and previous 100 gives "+20.0% vs last 30 days".
         var percent = (current - previous) / previous * 100;
         var prefix = percent >= 0 ? "+" : "";
-        return $"{prefix}{percent:F1}% vs last 30 days";
+        return $"{prefix}{percent:F1}% vs last {TrendWindowDays} days";
     }
 }
