@@ -326,7 +326,7 @@ public sealed class DomainDashboardSummaryService : IDomainDashboardSummaryServi
     {
         if (delta == 0)
         {
-            return new DomainDashboardMetricTrend("No change vs last 30 days", "neutral", "flat");
+            return new DomainDashboardMetricTrend($"No change vs last {TrendWindowDays} days", "neutral", "flat");
         }
 
         // With lowerIsBetter, an increase is reported as "negative"; otherwise as "positive".
@@ -335,7 +335,7 @@ public sealed class DomainDashboardSummaryService : IDomainDashboardSummaryServi
         // Negative deltas already format with their own minus sign, so only positive ones need a
         // prefix.
         var sign = delta > 0 ? "+" : "";
-        return new DomainDashboardMetricTrend($"{sign}{delta} vs last 30 days", good, direction);
+        return new DomainDashboardMetricTrend($"{sign}{delta} vs last {TrendWindowDays} days", good, direction);
     }
 
     private static DomainDashboardMetricTrend FormatPercentTrendMetric(
@@ -363,20 +363,20 @@ public sealed class DomainDashboardSummaryService : IDomainDashboardSummaryServi
         // equal.
         if (Math.Abs(current - previous) < 0.5)
         {
-            return "No change vs last 30 days";
+            return $"No change vs last {TrendWindowDays} days";
         }
 
         // With no previous value a percentage cannot be computed, so any rise from zero is shown
         // as +100%.
         if (previous <= 0)
         {
-            return current > 0 ? "+100% vs last 30 days" : "No change vs last 30 days";
+            return current > 0 ? $"+100% vs last {TrendWindowDays} days" : $"No change vs last {TrendWindowDays} days";
         }
 
         // For example, previous 8 and current 10 give (10 - 8) / 8 * 100 = 25, shown as "+25.0% vs
         // last 30 days".
         var delta = (current - previous) / previous * 100;
         var sign = delta >= 0 ? "+" : "";
-        return $"{sign}{delta:F1}% vs last 30 days";
+        return $"{sign}{delta:F1}% vs last {TrendWindowDays} days";
     }
 }
