@@ -38,10 +38,10 @@ internal static class AtlasTriangulationEndpoints
                 // Require returns a result only when the caller lacks the scope, and that result
                 // is returned unchanged. A null result means the request may proceed. Read
                 // endpoints use agents.read and mutating ones use agents.write.
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 var operations = await ops.GetOperationsAsync(ct).ConfigureAwait(false);
@@ -54,10 +54,10 @@ internal static class AtlasTriangulationEndpoints
                 [FromServices] IAtlasTriangulationPendingListingService pending,
                 CancellationToken ct) =>
             {
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 var response = await pending.ListAsync(ct).ConfigureAwait(false);
@@ -72,10 +72,10 @@ internal static class AtlasTriangulationEndpoints
                 [FromServices] ILoggerFactory loggerFactory,
                 CancellationToken ct) =>
             {
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 // The body runs inside the shared metrics-query wrapper, so its results and
@@ -109,10 +109,10 @@ internal static class AtlasTriangulationEndpoints
                 [FromServices] IAtlasMeasurementPlanListingService plans,
                 CancellationToken ct) =>
             {
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 var response = await plans.ListAsync(ct).ConfigureAwait(false);
@@ -126,10 +126,10 @@ internal static class AtlasTriangulationEndpoints
                 [FromServices] IAtlasMeasurementPlanListingService plans,
                 CancellationToken ct) =>
             {
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 // An ArgumentException from the lookup becomes 400. A null result means no stored
@@ -164,10 +164,10 @@ internal static class AtlasTriangulationEndpoints
                 [FromQuery] string? targetKind,
                 CancellationToken ct) =>
             {
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 string? normalizedProbeSourceKind;
@@ -297,10 +297,10 @@ internal static class AtlasTriangulationEndpoints
                 [FromServices] IDbContextFactory<AlreLioDbContext> dbFactory,
                 CancellationToken ct) =>
             {
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 await using var db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
@@ -319,10 +319,10 @@ internal static class AtlasTriangulationEndpoints
                 CancellationToken ct) =>
             {
                 // Adding a landmark needs agents.write; read scope alone is not enough.
-                var b = ManagementAuth.Require(ctx, authz, "agents.write");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.write");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 try
@@ -352,10 +352,10 @@ internal static class AtlasTriangulationEndpoints
                 [FromServices] IAtlasTracerouteHopDiscoveryListingService discoveries,
                 CancellationToken ct) =>
             {
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 var rows = await discoveries.ListAsync(ct).ConfigureAwait(false);
@@ -369,10 +369,10 @@ internal static class AtlasTriangulationEndpoints
                 [FromQuery] string hopIp,
                 CancellationToken ct) =>
             {
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 // A blank hopIp is rejected with 422 before the service is called. Malformed but
@@ -405,10 +405,10 @@ internal static class AtlasTriangulationEndpoints
             {
                 // Launching triangulation changes state, so it requires agents.write like the
                 // landmark add.
-                var b = ManagementAuth.Require(ctx, authz, "agents.write");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.write");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 if (string.IsNullOrWhiteSpace(hopIp))
@@ -454,10 +454,10 @@ internal static class AtlasTriangulationEndpoints
                 [FromServices] IAtlasTriangulationContributorService contributors,
                 CancellationToken ct) =>
             {
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 // targetKind is trimmed, then compared ordinally and case-sensitively. "POP" or a
@@ -515,10 +515,10 @@ internal static class AtlasTriangulationEndpoints
                 [FromServices] IDbContextFactory<AlreLioDbContext> dbFactory,
                 CancellationToken ct) =>
             {
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 await using var db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
@@ -537,10 +537,10 @@ internal static class AtlasTriangulationEndpoints
                 [FromServices] IDbContextFactory<AlreLioDbContext> dbFactory,
                 CancellationToken ct) =>
             {
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 await using var db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
@@ -558,10 +558,10 @@ internal static class AtlasTriangulationEndpoints
                 [FromServices] IAtlasPopMatrixService matrix,
                 CancellationToken ct) =>
             {
-                var b = ManagementAuth.Require(ctx, authz, "agents.read");
-                if (b is not null)
+                var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+                if (denied is not null)
                 {
-                    return b;
+                    return denied;
                 }
 
                 var result = await matrix.ComputeAsync(ct).ConfigureAwait(false);
