@@ -19,7 +19,7 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
     /// the list never reaches back more than 72 hours.
     /// </summary>
     private static readonly TimeSpan TraceRunListMaxAge = TimeSpan.FromHours(72);
-    private readonly IDbContextFactory<AlreLioDbContext> _db;
+    private readonly IDbContextFactory<AlreLioDbContext> _dbFactory;
     private readonly IAtlasTracerouteStoreService _tracerouteStore;
     private readonly IAtlasTracerouteHopGeolocationService _hopGeolocation;
     private readonly IAtlasHopDeviceClusterService _hopDeviceCluster;
@@ -34,7 +34,7 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
         IAtlasPopPathTraceDiagnosticsService pathTraceDiagnostics,
         IAtlasPathTraceScheduler pathTraceScheduler)
     {
-        _db = dbFactory;
+        _dbFactory = dbFactory;
         _tracerouteStore = tracerouteStore;
         _hopGeolocation = hopGeolocation;
         _hopDeviceCluster = hopDeviceCluster;
@@ -47,7 +47,7 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
     {
         // Each public call opens its own short-lived context from the factory, so the service
         // holds no context between calls.
-        await using var db = await _db.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var profiles = await db.AtlasAgentMeshProfiles.AsNoTracking()
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -103,7 +103,7 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
     {
         // Without maxAge, traces up to 24 hours old are considered.
         var window = maxAge ?? TimeSpan.FromHours(24);
-        await using var db = await _db.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var warnings = new List<string>();
 
         var fromEndpoint = await BuildEndpointAsync(db, fromAgentId, cancellationToken).ConfigureAwait(false);
@@ -392,7 +392,7 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
         Guid toPopId,
         CancellationToken cancellationToken)
     {
-        await using var db = await _db.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
 
         // Representatives for both POPs come from one call; a POP without one falls back to its
         // first ordered mesh agent.
@@ -433,7 +433,7 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
     private async Task<PopPathContext> ResolvePopPathContextAsync(
         Guid fromPopId, Guid toPopId, CancellationToken cancellationToken)
     {
-        await using var db = await _db.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
 
         // Soft-deleted POPs count as missing.
         var fromPop = await db.AtlasPops.AsNoTracking()
@@ -535,7 +535,7 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
     /// </summary>
     public async Task SchedulePopTraceAsync(Guid fromPopId, Guid toPopId, CancellationToken cancellationToken = default)
     {
-        await using var db = await _db.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var fromAgentId = await ResolveRepresentativeAgentAsync(db, fromPopId, cancellationToken).ConfigureAwait(false);
         var toAgentId = await ResolveRepresentativeAgentAsync(db, toPopId, cancellationToken).ConfigureAwait(false);
 
@@ -679,7 +679,7 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
         // SaveChanges.
         if (splitHopIps.Count > 0)
         {
-            await using var db = await _db.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             await _hopDeviceCluster
                 .SplitClustersAndClearGeoAsync(db, splitHopIps.ToList(), cancellationToken)
                 .ConfigureAwait(false);
@@ -721,7 +721,7 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
             return new Dictionary<Guid, string>();
         }
 
-        await using var db = await _db.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         return await db.AtlasTracerouteHopGeos.AsNoTracking()
             .Where(x => canonicalIds.Contains(x.Id))
             .ToDictionaryAsync(x => x.Id, x => x.HopIp, cancellationToken)
@@ -744,7 +744,7 @@ public sealed class AtlasPathVisualizationService : IAtlasPathVisualizationServi
             return new Dictionary<Guid, AtlasTracerouteHopGeoEntity>();
         }
 
-        await using var db = await _db.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         return await db.AtlasTracerouteHopGeos.AsNoTracking()
             .Where(x => deviceIds.Contains(x.Id))
             .ToDictionaryAsync(x => x.Id, cancellationToken)
