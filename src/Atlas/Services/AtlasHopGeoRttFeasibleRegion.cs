@@ -876,15 +876,15 @@ public static class AtlasHopGeoRttFeasibleRegion
 
     private static double HaversineDistanceKm(double lat1, double lon1, double lat2, double lon2)
     {
-        var leg1 = DegreesToRadians(lat2 - lat1);
-        var w2 = DegreesToRadians(lon2 - lon1);
-        var intermediate = Math.Sin(leg1 / 2) * Math.Sin(leg1 / 2)
+        var dLat = DegreesToRadians(lat2 - lat1);
+        var dLon = DegreesToRadians(lon2 - lon1);
+        var a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2)
             + (Math.Cos(DegreesToRadians(lat1))
                 * Math.Cos(DegreesToRadians(lat2))
-                * Math.Sin(w2 / 2)
-                * Math.Sin(w2 / 2));
+                * Math.Sin(dLon / 2)
+                * Math.Sin(dLon / 2));
         // The atan2 form stays stable for very small and near-antipodal distances.
-        var c = 2 * Math.Atan2(Math.Sqrt(intermediate), Math.Sqrt(1 - intermediate));
+        var c = 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
         return EarthRadiusKm * c;
     }
 
