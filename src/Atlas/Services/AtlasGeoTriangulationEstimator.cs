@@ -16,7 +16,7 @@ public static class AtlasGeoTriangulationEstimator
         AtlasRttTriangulationProfile? profile = null)
     {
         var countrySource = countryInferenceSamples ?? positionSamples;
-        var trianglProfile = profile
+        var triangulationProfile = profile
             ?? AtlasRttTriangulationProfile.PopTriangulation(new AlreLio.Shared.Configuration.AtlasConfig());
         // Position and country inference may use different sample sets; when no country set is
         // given both use the position samples.
@@ -24,7 +24,7 @@ public static class AtlasGeoTriangulationEstimator
         var countryTri = AtlasRttTriangulationAdapters.FromLandmarkSamples(countrySource, landmarksById);
         return AtlasRttTriangulationEstimator.Compute(
             positionTri,
-            trianglProfile,
+            triangulationProfile,
             declaredPopCountryCode,
             countryTri);
     }
