@@ -70,13 +70,13 @@ public static class AtlasHopGeoPathContextValidator
         {
             // The RTT rise from the previous hop bounds how far the proposed point may lie from
             // it; the slack factor widens that bound.
-            var recvDelta = currentRtt - prevRtt;
+            var rttDeltaMs = currentRtt - prevRtt;
             if (AtlasHopGeoRttPhysics.ViolatesRttEnvelope(
                     proposedLatitude,
                     proposedLongitude,
                     prevLat,
                     prevLon,
-                    recvDelta,
+                    rttDeltaMs,
                     rttPhysicsSlackFactor))
                 return false;
         }
@@ -86,13 +86,13 @@ public static class AtlasHopGeoPathContextValidator
             next.TraceRttMs is { } nextRtt)
         {
             // Mirrored check against the next hop, using the next hop's RTT minus this hop's RTT.
-            var recvDelta = nextRtt - curRtt;
+            var rttDeltaMs = nextRtt - curRtt;
             if (AtlasHopGeoRttPhysics.ViolatesRttEnvelope(
                     proposedLatitude,
                     proposedLongitude,
                     nextLat,
                     nextLon,
-                    recvDelta,
+                    rttDeltaMs,
                     rttPhysicsSlackFactor))
                 return false;
         }
