@@ -43,10 +43,10 @@ public static class AtlasHopGeoPathContextValidator
         {
             // Plain coordinate averaging, e.g. (10,20) and (30,40) give (20,30); it does not wrap
             // across the antimeridian.
-            var mlat = (pLat + nLat) / 2.0;
-            var mlon = (pLon + nLon) / 2.0;
-            var dKm = AtlasGeoTriangulationEstimator.HaversineDistanceKm(proposedLatitude, proposedLongitude, mlat, mlon);
-            if (dKm > maxContextJumpKm)
+            var midLatitude = (pLat + nLat) / 2.0;
+            var midLongitude = (pLon + nLon) / 2.0;
+            var distanceFromMidpointKm = AtlasGeoTriangulationEstimator.HaversineDistanceKm(proposedLatitude, proposedLongitude, midLatitude, midLongitude);
+            if (distanceFromMidpointKm > maxContextJumpKm)
             {
                 var proposedCc = proposedCountryCode?.Trim().ToUpperInvariant();
                 var prevCc = prev.CountryCode?.Trim().ToUpperInvariant();
