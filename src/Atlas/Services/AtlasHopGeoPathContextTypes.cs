@@ -38,13 +38,13 @@ public static class AtlasHopGeoPathContextValidator
 
         // The jump test needs both neighbours placed; a first or last hop, or one beside an
         // unplaced hop, skips it.
-        if (prev is { Latitude: { } pLat, Longitude: { } pLon } &&
-            next is { Latitude: { } nLat, Longitude: { } nLon })
+        if (prev is { Latitude: { } previousLatitude, Longitude: { } previousLongitude } &&
+            next is { Latitude: { } nextLatitude, Longitude: { } nextLongitude })
         {
             // Plain coordinate averaging, e.g. (10,20) and (30,40) give (20,30); it does not wrap
             // across the antimeridian.
-            var midLatitude = (pLat + nLat) / 2.0;
-            var midLongitude = (pLon + nLon) / 2.0;
+            var midLatitude = (previousLatitude + nextLatitude) / 2.0;
+            var midLongitude = (previousLongitude + nextLongitude) / 2.0;
             var distanceFromMidpointKm = AtlasGeoTriangulationEstimator.HaversineDistanceKm(proposedLatitude, proposedLongitude, midLatitude, midLongitude);
             if (distanceFromMidpointKm > maxContextJumpKm)
             {
