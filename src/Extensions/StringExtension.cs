@@ -129,16 +129,16 @@ public static class StringExtension
     /// <summary>
     /// Only validates; no formatted text is produced since neither prettify nor compact is set.
     /// </summary>
-    public static bool IsValidJson(this string strInput, out string expMsg) => strInput.IsValidJson(out expMsg, out _);
+    public static bool IsValidJson(this string strInput, out string errorMessage) => strInput.IsValidJson(out errorMessage, out _);
 
     /// <summary>
     /// Accepts only objects or arrays; bare values such as numbers or strings return false without
     /// parsing.
     /// </summary>
-    private static bool IsValidJson(this string strInput, out string expMsg, out string jsonString, bool prettify = false, bool compact = false)
+    private static bool IsValidJson(this string strInput, out string errorMessage, out string jsonString, bool prettify = false, bool compact = false)
     {
         jsonString = "";
-        expMsg = "";
+        errorMessage = "";
         if (string.IsNullOrWhiteSpace(strInput))
         {
             return false;
@@ -171,13 +171,13 @@ public static class StringExtension
             }
             catch (JsonException jex)
             {
-                // Parse errors return false with the message in expMsg instead of throwing.
-                expMsg = jex.Message;
+                // Parse errors return false with the message in errorMessage instead of throwing.
+                errorMessage = jex.Message;
                 return false;
             }
             catch (Exception ex)
             {
-                expMsg = ex.Message;
+                errorMessage = ex.Message;
                 return false;
             }
         }
