@@ -129,28 +129,28 @@ public static class StringExtension
     /// <summary>
     /// Only validates; no formatted text is produced since neither prettify nor compact is set.
     /// </summary>
-    public static bool IsValidJson(this string strInput, out string errorMessage) => strInput.IsValidJson(out errorMessage, out _);
+    public static bool IsValidJson(this string input, out string errorMessage) => input.IsValidJson(out errorMessage, out _);
 
     /// <summary>
     /// Accepts only objects or arrays; bare values such as numbers or strings return false without
     /// parsing.
     /// </summary>
-    private static bool IsValidJson(this string strInput, out string errorMessage, out string jsonString, bool prettify = false, bool compact = false)
+    private static bool IsValidJson(this string input, out string errorMessage, out string jsonString, bool prettify = false, bool compact = false)
     {
         jsonString = "";
         errorMessage = "";
-        if (string.IsNullOrWhiteSpace(strInput))
+        if (string.IsNullOrWhiteSpace(input))
         {
             return false;
         }
         // Trimming lets leading or trailing whitespace pass the bracket checks.
-        strInput = strInput.Trim();
-        if ((strInput.StartsWith("{") && strInput.EndsWith("}")) || //For object
-            (strInput.StartsWith("[") && strInput.EndsWith("]"))) //For array
+        input = input.Trim();
+        if ((input.StartsWith("{") && input.EndsWith("}")) || //For object
+            (input.StartsWith("[") && input.EndsWith("]"))) //For array
         {
             try
             {
-                using var jsonElement = JsonDocument.Parse(strInput);
+                using var jsonElement = JsonDocument.Parse(input);
                 if (prettify)
                 {
                     jsonString = System.Text.Json.JsonSerializer.Serialize(jsonElement, new JsonSerializerOptions()
