@@ -150,10 +150,10 @@ public static class StringExtension
         {
             try
             {
-                using var jsonElement = JsonDocument.Parse(input);
+                using var document = JsonDocument.Parse(input);
                 if (prettify)
                 {
-                    jsonString = System.Text.Json.JsonSerializer.Serialize(jsonElement, new JsonSerializerOptions()
+                    jsonString = System.Text.Json.JsonSerializer.Serialize(document, new JsonSerializerOptions()
                     {
                         WriteIndented = true
                     });
@@ -161,7 +161,7 @@ public static class StringExtension
                 // When both flags are set, compact output replaces the indented one.
                 if (compact)
                 {
-                    jsonString = System.Text.Json.JsonSerializer.Serialize(jsonElement, new JsonSerializerOptions()
+                    jsonString = System.Text.Json.JsonSerializer.Serialize(document, new JsonSerializerOptions()
                     {
                         WriteIndented = false
                     });
