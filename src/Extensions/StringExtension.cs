@@ -169,10 +169,10 @@ public static class StringExtension
                 // On success with neither flag set, jsonString stays empty.
                 return true;
             }
-            catch (JsonException jex)
+            catch (JsonException ex)
             {
                 // Parse errors return false with the message in errorMessage instead of throwing.
-                errorMessage = jex.Message;
+                errorMessage = ex.Message;
                 return false;
             }
             catch (Exception ex)
