@@ -35,8 +35,8 @@ internal static class AtlasTriangulationContributorListBuilder
         // landmark.
         var meshAgentIds = bestRows
             .Where(b => string.Equals(b.ProbeSourceKind, "mesh", StringComparison.Ordinal)
-                        && b.SourceAgentId is { } sa
-                        && sa != Guid.Empty)
+                        && b.SourceAgentId is { } sourceAgentId
+                        && sourceAgentId != Guid.Empty)
             .Select(b => b.SourceAgentId!.Value)
             .Distinct()
             .ToList();
@@ -78,7 +78,7 @@ internal static class AtlasTriangulationContributorListBuilder
 
             // Any kind other than "ripe" is treated as mesh from here on, so it needs a real agent
             // id or the row is skipped.
-            if (s.SourceAgentId is not { } ag || ag == Guid.Empty) continue;
+            if (s.SourceAgentId is not { } sourceAgentId || sourceAgentId == Guid.Empty) continue;
 
             contributors.Add(new AtlasTriangulationContributorListItemResponse
             {
@@ -93,7 +93,7 @@ internal static class AtlasTriangulationContributorListBuilder
                 ObserverLabel = lm.Name ?? lm.Hostname,
                 ObserverLatitude = lm.Latitude,
                 ObserverLongitude = lm.Longitude,
-                SourceLabel = agentNames.TryGetValue(ag, out var an) ? an : ag.ToString("N"),
+                SourceLabel = agentNames.TryGetValue(sourceAgentId, out var an) ? an : sourceAgentId.ToString("N"),
                 LastSampleDetectedAtUtc = FormatLastSampleDetectedAtUtc(s.BestDetectedAtUtc)
             });
         }
@@ -121,8 +121,8 @@ internal static class AtlasTriangulationContributorListBuilder
 
         var meshAgentIds = bestRows
             .Where(b => string.Equals(b.ProbeSourceKind, "mesh", StringComparison.Ordinal)
-                        && b.SourceAgentId is { } sa
-                        && sa != Guid.Empty)
+                        && b.SourceAgentId is { } sourceAgentId
+                        && sourceAgentId != Guid.Empty)
             .Select(b => b.SourceAgentId!.Value)
             .Distinct()
             .ToList();
@@ -186,7 +186,7 @@ internal static class AtlasTriangulationContributorListBuilder
                 continue;
             }
 
-            if (s.SourceAgentId is not { } ag || ag == Guid.Empty) continue;
+            if (s.SourceAgentId is not { } sourceAgentId || sourceAgentId == Guid.Empty) continue;
             var observerLatitude = default(double?);
             var observerLongitude = default(double?);
             string? metroCode = null;
@@ -194,7 +194,7 @@ internal static class AtlasTriangulationContributorListBuilder
             // The observer position comes from the pop linked through the agent's mesh profile. If
             // there is no such pop, only the agent name is used as the label, and coordinates and
             // country stay null.
-            if (meshLocalityByAgentId.TryGetValue(ag, out var popId) && popEntities.TryGetValue(popId, out var pop))
+            if (meshLocalityByAgentId.TryGetValue(sourceAgentId, out var popId) && popEntities.TryGetValue(popId, out var pop))
             {
                 // Effective decides which coordinates stand for the pop. Use it rather than
                 // reading the pop's fields directly.
@@ -204,7 +204,7 @@ internal static class AtlasTriangulationContributorListBuilder
                 metroCode = pop.Name;
                 countryCode = pop.CountryCode;
             }
-            else if (agentNames.TryGetValue(ag, out var agentName) && !string.IsNullOrWhiteSpace(agentName))
+            else if (agentNames.TryGetValue(sourceAgentId, out var agentName) && !string.IsNullOrWhiteSpace(agentName))
             {
                 // A blank agent name is not used as the label. The label then stays null.
                 metroCode = agentName;
@@ -223,7 +223,7 @@ internal static class AtlasTriangulationContributorListBuilder
                 ObserverLabel = metroCode,
                 ObserverLongitude = observerLongitude,
                 ObserverLatitude = observerLatitude,
-                SourceLabel = agentNames.TryGetValue(ag, out var an) ? an : ag.ToString("N"),
+                SourceLabel = agentNames.TryGetValue(sourceAgentId, out var an) ? an : sourceAgentId.ToString("N"),
                 LastSampleDetectedAtUtc = FormatLastSampleDetectedAtUtc(s.BestDetectedAtUtc)
             });
         }
