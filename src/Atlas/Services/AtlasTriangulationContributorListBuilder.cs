@@ -93,7 +93,7 @@ internal static class AtlasTriangulationContributorListBuilder
                 ObserverLabel = lm.Name ?? lm.Hostname,
                 ObserverLatitude = lm.Latitude,
                 ObserverLongitude = lm.Longitude,
-                SourceLabel = agentNames.TryGetValue(sourceAgentId, out var an) ? an : sourceAgentId.ToString("N"),
+                SourceLabel = agentNames.TryGetValue(sourceAgentId, out var sourceAgentName) ? sourceAgentName : sourceAgentId.ToString("N"),
                 LastSampleDetectedAtUtc = FormatLastSampleDetectedAtUtc(s.BestDetectedAtUtc)
             });
         }
@@ -223,7 +223,7 @@ internal static class AtlasTriangulationContributorListBuilder
                 ObserverLabel = metroCode,
                 ObserverLongitude = observerLongitude,
                 ObserverLatitude = observerLatitude,
-                SourceLabel = agentNames.TryGetValue(sourceAgentId, out var an) ? an : sourceAgentId.ToString("N"),
+                SourceLabel = agentNames.TryGetValue(sourceAgentId, out var sourceAgentName) ? sourceAgentName : sourceAgentId.ToString("N"),
                 LastSampleDetectedAtUtc = FormatLastSampleDetectedAtUtc(s.BestDetectedAtUtc)
             });
         }
