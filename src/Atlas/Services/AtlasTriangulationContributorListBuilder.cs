@@ -52,7 +52,7 @@ internal static class AtlasTriangulationContributorListBuilder
             // In the pop-target path every row, mesh or ripe, needs a known landmark, because the
             // landmark is the observer whose location is reported. Rows with a non-positive RTT or
             // a landmark missing from the lookup are dropped.
-            if (s.BestRttMs <= 0 || s.LandmarkId is not { } lmId || !landmarks.TryGetValue(lmId, out var lm))
+            if (s.BestRttMs <= 0 || s.LandmarkId is not { } landmarkId || !landmarks.TryGetValue(landmarkId, out var landmark))
                 continue;
 
             if (string.Equals(s.ProbeSourceKind, "ripe", StringComparison.Ordinal))
@@ -66,11 +66,11 @@ internal static class AtlasTriangulationContributorListBuilder
                         s,
                         windowSampleCounts,
                         useWindowSampleCounts),
-                    CountryCode = lm.CountryCode,
-                    ObserverLabel = lm.Name ?? lm.Hostname,
-                    ObserverLatitude = lm.Latitude,
-                    ObserverLongitude = lm.Longitude,
-                    SourceLabel = lm.Hostname ?? lm.Name ?? $"landmark {lmId:N}",
+                    CountryCode = landmark.CountryCode,
+                    ObserverLabel = landmark.Name ?? landmark.Hostname,
+                    ObserverLatitude = landmark.Latitude,
+                    ObserverLongitude = landmark.Longitude,
+                    SourceLabel = landmark.Hostname ?? landmark.Name ?? $"landmark {landmarkId:N}",
                     LastSampleDetectedAtUtc = FormatLastSampleDetectedAtUtc(s.BestDetectedAtUtc)
                 });
                 continue;
@@ -89,10 +89,10 @@ internal static class AtlasTriangulationContributorListBuilder
                     s,
                     windowSampleCounts,
                     useWindowSampleCounts),
-                CountryCode = lm.CountryCode,
-                ObserverLabel = lm.Name ?? lm.Hostname,
-                ObserverLatitude = lm.Latitude,
-                ObserverLongitude = lm.Longitude,
+                CountryCode = landmark.CountryCode,
+                ObserverLabel = landmark.Name ?? landmark.Hostname,
+                ObserverLatitude = landmark.Latitude,
+                ObserverLongitude = landmark.Longitude,
                 SourceLabel = agentNames.TryGetValue(sourceAgentId, out var sourceAgentName) ? sourceAgentName : sourceAgentId.ToString("N"),
                 LastSampleDetectedAtUtc = FormatLastSampleDetectedAtUtc(s.BestDetectedAtUtc)
             });
@@ -166,7 +166,7 @@ internal static class AtlasTriangulationContributorListBuilder
             {
                 // In the hop path only ripe rows need a landmark. Mesh rows take their location
                 // from the agent's pop instead.
-                if (s.LandmarkId is not { } lmId || !landmarks.TryGetValue(lmId, out var lm)) continue;
+                if (s.LandmarkId is not { } landmarkId || !landmarks.TryGetValue(landmarkId, out var landmark)) continue;
                 contributors.Add(new AtlasTriangulationContributorListItemResponse
                 {
                     ProbeSourceKind = "ripe",
@@ -176,11 +176,11 @@ internal static class AtlasTriangulationContributorListBuilder
                         s,
                         windowSampleCounts,
                         useWindowSampleCounts),
-                    CountryCode = lm.CountryCode,
-                    ObserverLabel = lm.Name ?? lm.Hostname,
-                    ObserverLatitude = lm.Latitude,
-                    ObserverLongitude = lm.Longitude,
-                    SourceLabel = lm.Hostname ?? lm.Name ?? $"landmark {lmId:N}",
+                    CountryCode = landmark.CountryCode,
+                    ObserverLabel = landmark.Name ?? landmark.Hostname,
+                    ObserverLatitude = landmark.Latitude,
+                    ObserverLongitude = landmark.Longitude,
+                    SourceLabel = landmark.Hostname ?? landmark.Name ?? $"landmark {landmarkId:N}",
                     LastSampleDetectedAtUtc = FormatLastSampleDetectedAtUtc(s.BestDetectedAtUtc)
                 });
                 continue;
