@@ -34,20 +34,20 @@ internal static class CaProfileManagementEndpoints
     private static CaProfileResponse ToProfileResponse(CaProfileEntity p) =>
         new(p.Id, p.Name);
 
-    private static CaProfileBackendResponse ToBackendResponse(CaProfileBackendEntity b)
+    private static CaProfileBackendResponse ToBackendResponse(CaProfileBackendEntity backend)
     {
         // Display name and capabilities come from the system catalogue, keyed by the stored kind,
         // not from the backend row. GetRequired means a stored kind missing from the catalogue
         // fails the whole response rather than being skipped.
-        var def = SystemCaCatalog.GetRequired(b.SystemCaKind);
+        var def = SystemCaCatalog.GetRequired(backend.SystemCaKind);
         return new CaProfileBackendResponse(
-            b.Id,
-            b.IdCaProfile,
-            b.SystemCaKind,
+            backend.Id,
+            backend.IdCaProfile,
+            backend.SystemCaKind,
             def.DisplayName,
-            b.Priority,
+            backend.Priority,
             ToCapabilitiesDto(def.Capabilities),
-            b.IdCredentialSecret);
+            backend.IdCredentialSecret);
     }
 
     private static SystemCaResponse ToSystemCaResponse(SystemCaDefinition d) =>
@@ -276,12 +276,12 @@ internal static class CaProfileManagementEndpoints
                 {
                     // Kind, priority and the credential secret id are forwarded unchanged.
                     // Validating them against the catalogue is left to the service.
-                    var b = await caProfiles
+                    var backend = await caProfiles
                         .AddBackendAsync(id, body.SystemCaKind, body.Priority, body.IdCredentialSecret, ct)
                         .ConfigureAwait(false);
                     return Results.Created(
-                        AlreLioApiRoutes.Route("/management/ca-profile/" + id + "/backends/" + b.Id),
-                        ToBackendResponse(b));
+                        AlreLioApiRoutes.Route("/management/ca-profile/" + id + "/backends/" + backend.Id),
+                        ToBackendResponse(backend));
                 }
                 catch (InvalidOperationException ex)
                 {
@@ -314,8 +314,8 @@ internal static class CaProfileManagementEndpoints
                 {
                     // The profile id is passed along with the backend id, so a backend looked up
                     // under another profile's id fails like a missing one.
-                    var b = await caProfiles.GetBackendAsync(id, backendId, ct).ConfigureAwait(false);
-                    return Results.Ok(ToBackendResponse(b));
+                    var backend = await caProfiles.GetBackendAsync(id, backendId, ct).ConfigureAwait(false);
+                    return Results.Ok(ToBackendResponse(backend));
                 }
                 catch (InvalidOperationException)
                 {
@@ -345,7 +345,7 @@ internal static class CaProfileManagementEndpoints
                     {
                         // Both the optional secret id and the ClearCredentialSecret flag are
                         // forwarded. How they combine is decided by the service.
-                        var b = await caProfiles
+                        var backend = await caProfiles
                             .UpdateBackendAsync(
                                 id,
                                 backendId,
@@ -355,7 +355,7 @@ internal static class CaProfileManagementEndpoints
                                 body.ClearCredentialSecret,
                                 ct)
                             .ConfigureAwait(false);
-                        return Results.Ok(ToBackendResponse(b));
+                        return Results.Ok(ToBackendResponse(backend));
                     }
                     catch (InvalidOperationException)
                     {
