@@ -39,14 +39,14 @@ internal static class CaProfileManagementEndpoints
         // Display name and capabilities come from the system catalogue, keyed by the stored kind,
         // not from the backend row. GetRequired means a stored kind missing from the catalogue
         // fails the whole response rather than being skipped.
-        var def = SystemCaCatalog.GetRequired(backend.SystemCaKind);
+        var definition = SystemCaCatalog.GetRequired(backend.SystemCaKind);
         return new CaProfileBackendResponse(
             backend.Id,
             backend.IdCaProfile,
             backend.SystemCaKind,
-            def.DisplayName,
+            definition.DisplayName,
             backend.Priority,
-            ToCapabilitiesDto(def.Capabilities),
+            ToCapabilitiesDto(definition.Capabilities),
             backend.IdCredentialSecret);
     }
 
