@@ -156,8 +156,8 @@ internal static class DomainDNSSyncEndpoints
                     if (svc == null)
                         return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
 
-                    var d = await svc.GetDetailAsync(DNSName, applyId, ctx.RequestAborted).ConfigureAwait(false);
-                    return d == null ? Results.NotFound() : Results.Ok(d);
+                    var detail = await svc.GetDetailAsync(DNSName, applyId, ctx.RequestAborted).ConfigureAwait(false);
+                    return detail == null ? Results.NotFound() : Results.Ok(detail);
                 })
             .WithSummary("Get DNS sync apply detail (decisions and outcomes)")
             .WithTags("Management — DNS sync");
@@ -176,8 +176,8 @@ internal static class DomainDNSSyncEndpoints
 
                     // Null covers both an unknown domain and an unknown apply id; the result is
                     // meant to be sent back through the normal apply flow.
-                    var inv = await svc.ComputeInverseDiffAsync(DNSName, applyId, ctx.RequestAborted).ConfigureAwait(false);
-                    return inv == null ? Results.NotFound() : Results.Ok(inv);
+                    var inverseDiff = await svc.ComputeInverseDiffAsync(DNSName, applyId, ctx.RequestAborted).ConfigureAwait(false);
+                    return inverseDiff == null ? Results.NotFound() : Results.Ok(inverseDiff);
                 })
             .WithSummary("Assisted rollback: current forward diff tagged with rollback context (same POST apply flow)")
             .WithTags("Management — DNS sync");
