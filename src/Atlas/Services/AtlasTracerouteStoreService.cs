@@ -178,33 +178,33 @@ public sealed class AtlasTracerouteStoreService(string clickHouseConnectionStrin
             .Concat(returns.Select(leg => (Leg: leg, IsOutbound: false)))
             .GroupBy(x => x.Leg.PathRoundId == Guid.Empty ? x.Leg.TraceId : x.Leg.PathRoundId)
             .Select(group => (
-                Out: group.Where(x => x.IsOutbound).Select(x => x.Leg).MaxBy(x => x.CapturedAtUtc),
-                Ret: group.Where(x => !x.IsOutbound).Select(x => x.Leg).MaxBy(x => x.CapturedAtUtc),
+                Outbound: group.Where(x => x.IsOutbound).Select(x => x.Leg).MaxBy(x => x.CapturedAtUtc),
+                Return: group.Where(x => !x.IsOutbound).Select(x => x.Leg).MaxBy(x => x.CapturedAtUtc),
                 CapturedAtUtc: group.Max(x => x.Leg.CapturedAtUtc)))
             .OrderByDescending(x => x.CapturedAtUtc)
             .Take(limit)
             .ToList();
 
-        var traceIds = runs.SelectMany(r => new[] { r.Out, r.Ret }).OfType<LegRow>().Select(leg => leg.TraceId).ToList();
+        var traceIds = runs.SelectMany(r => new[] { r.Outbound, r.Return }).OfType<LegRow>().Select(leg => leg.TraceId).ToList();
         var hopCounts = await CountHopsAsync(conn, traceIds, cancellationToken).ConfigureAwait(false);
         return runs.Select(r =>
             {
-                var first = r.Out ?? r.Ret!;
+                var first = r.Outbound ?? r.Return!;
                 return new AtlasPathBetweenPopsTraceRunListItemResponse
                 {
-                    SourceAgentId = r.Out?.SourceAgentId ?? r.Ret?.TargetAgentId,
-                    TargetAgentId = r.Out?.TargetAgentId ?? r.Ret?.SourceAgentId,
+                    SourceAgentId = r.Outbound?.SourceAgentId ?? r.Return?.TargetAgentId,
+                    TargetAgentId = r.Outbound?.TargetAgentId ?? r.Return?.SourceAgentId,
                     CapturedAtUtc = r.CapturedAtUtc,
-                    OutboundTraceId = r.Out?.TraceId,
-                    ReturnTraceId = r.Ret?.TraceId,
-                    OutboundStatusKind = r.Out?.StatusKind,
-                    ReturnStatusKind = r.Ret?.StatusKind,
-                    OutboundRttMs = r.Out?.MaxRttMs,
-                    ReturnRttMs = r.Ret?.MaxRttMs,
-                    OutboundLossPercent = r.Out?.LossPercent,
-                    ReturnLossPercent = r.Ret?.LossPercent,
-                    OutboundHopCount = r.Out is { } o && hopCounts.TryGetValue(o.TraceId, out var oc) ? oc : null,
-                    ReturnHopCount = r.Ret is { } t && hopCounts.TryGetValue(t.TraceId, out var rc) ? rc : null,
+                    OutboundTraceId = r.Outbound?.TraceId,
+                    ReturnTraceId = r.Return?.TraceId,
+                    OutboundStatusKind = r.Outbound?.StatusKind,
+                    ReturnStatusKind = r.Return?.StatusKind,
+                    OutboundRttMs = r.Outbound?.MaxRttMs,
+                    ReturnRttMs = r.Return?.MaxRttMs,
+                    OutboundLossPercent = r.Outbound?.LossPercent,
+                    ReturnLossPercent = r.Return?.LossPercent,
+                    OutboundHopCount = r.Outbound is { } o && hopCounts.TryGetValue(o.TraceId, out var oc) ? oc : null,
+                    ReturnHopCount = r.Return is { } t && hopCounts.TryGetValue(t.TraceId, out var rc) ? rc : null,
                     PathRoundId = first.PathRoundId == Guid.Empty ? null : first.PathRoundId,
                 };
             })
