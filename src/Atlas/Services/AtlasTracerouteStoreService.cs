@@ -203,8 +203,8 @@ public sealed class AtlasTracerouteStoreService(string clickHouseConnectionStrin
                     ReturnRttMs = r.Return?.MaxRttMs,
                     OutboundLossPercent = r.Outbound?.LossPercent,
                     ReturnLossPercent = r.Return?.LossPercent,
-                    OutboundHopCount = r.Outbound is { } o && hopCounts.TryGetValue(o.TraceId, out var oc) ? oc : null,
-                    ReturnHopCount = r.Return is { } t && hopCounts.TryGetValue(t.TraceId, out var rc) ? rc : null,
+                    OutboundHopCount = r.Outbound is { } outboundLeg && hopCounts.TryGetValue(outboundLeg.TraceId, out var outboundHopCount) ? outboundHopCount : null,
+                    ReturnHopCount = r.Return is { } returnLeg && hopCounts.TryGetValue(returnLeg.TraceId, out var returnHopCount) ? returnHopCount : null,
                     PathRoundId = first.PathRoundId == Guid.Empty ? null : first.PathRoundId,
                 };
             })
