@@ -20,14 +20,14 @@ public static partial class AtlasPopGeoCoordinates
     /// </summary>
     public static (double? Latitude, double? Longitude) Effective(AtlasPopEntity pop)
     {
-        if (pop.DeclaredLatitude is { } dl && pop.DeclaredLongitude is { } dlon)
+        if (pop.DeclaredLatitude is { } declaredLat && pop.DeclaredLongitude is { } declaredLon)
         {
-            return (dl, dlon);
+            return (declaredLat, declaredLon);
         }
 
-        if (pop.EstimatedLatitude is { } el && pop.EstimatedLongitude is { } elon)
+        if (pop.EstimatedLatitude is { } estimatedLat && pop.EstimatedLongitude is { } estimatedLon)
         {
-            return (el, elon);
+            return (estimatedLat, estimatedLon);
         }
 
         return (null, null);
@@ -39,12 +39,12 @@ public static partial class AtlasPopGeoCoordinates
     /// </summary>
     public static (double? Latitude, double? Longitude) EffectiveForHopObserver(AtlasPopEntity pop)
     {
-        if (pop.DeclaredLatitude is { } dl && pop.DeclaredLongitude is { } dlon)
+        if (pop.DeclaredLatitude is { } declaredLat && pop.DeclaredLongitude is { } declaredLon)
         {
-            return (dl, dlon);
+            return (declaredLat, declaredLon);
         }
 
-        if (pop.EstimatedLatitude is not { } el || pop.EstimatedLongitude is not { } elon)
+        if (pop.EstimatedLatitude is not { } estimatedLat || pop.EstimatedLongitude is not { } estimatedLon)
         {
             return (null, null);
         }
@@ -56,7 +56,7 @@ public static partial class AtlasPopGeoCoordinates
             return (null, null);
         }
 
-        return (el, elon);
+        return (estimatedLat, estimatedLon);
     }
 
     /// <summary>Both declared (import or operator) coordinates are set.</summary>
