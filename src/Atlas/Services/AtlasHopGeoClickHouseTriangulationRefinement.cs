@@ -356,14 +356,14 @@ internal static class AtlasHopGeoClickHouseTriangulationRefinement
         // stays as it is. Disk-audit calls pass explicit prior coordinates, so they always go on
         // to apply.
         if (priorRefinement == AtlasHopRefinementStatusKind.Complete
-            && priorLat is { } pl
-            && priorLon is { } pn
+            && priorLat is { } priorLatitude
+            && priorLon is { } priorLongitude
             && priorLatitudeForLog is null
             && priorLongitudeForLog is null)
         {
             if (AtlasGeoTriangulationEstimator.HaversineDistanceKm(
-                    pl,
-                    pn,
+                    priorLatitude,
+                    priorLongitude,
                     constrained.Value.Latitude,
                     constrained.Value.Longitude) <= 10d)
                 return new StoredSampleRefinementResult(true, false);
@@ -386,11 +386,11 @@ internal static class AtlasHopGeoClickHouseTriangulationRefinement
                 // This threshold is tighter than the 10 km skip above, so it only matters for
                 // disk-audit calls, which bypass that skip.
                 if (!(priorRefinement == AtlasHopRefinementStatusKind.Complete
-                      && priorLat is { } hlat
-                      && priorLon is { } hlon
+                      && priorLat is { } priorCompletedLatitude
+                      && priorLon is { } priorCompletedLongitude
                       && AtlasGeoTriangulationEstimator.HaversineDistanceKm(
-                          hlat,
-                          hlon,
+                          priorCompletedLatitude,
+                          priorCompletedLongitude,
                           constrained.Value.Latitude,
                           constrained.Value.Longitude) <= 5d))
                 {
