@@ -14,7 +14,7 @@ public sealed class AtlasHopGeoTriangulationLaunchService : IAtlasHopGeoTriangul
     private readonly IAtlasHopDeviceClusterService hopDeviceCluster;
     private readonly IAtlasHopRefinementPlanner hopRefinementPlanner;
     private readonly IAtlasMeasurementPlanner measurementPlanner;
-    private readonly IAtlasGeoTriangulationTaskService ripeGeoTasks;
+    private readonly IAtlasGeoTriangulationTaskService geoTriangulationTasks;
     private readonly IAtlasTriangulationContributorBestRttService contributorBestRtt;
     private readonly IAtlasTracerouteStoreService tracerouteStore;
     private readonly AtlasConfig atlasConfig;
@@ -26,7 +26,7 @@ public sealed class AtlasHopGeoTriangulationLaunchService : IAtlasHopGeoTriangul
         IAtlasHopDeviceClusterService hopDeviceCluster,
         IAtlasHopRefinementPlanner hopRefinementPlanner,
         IAtlasMeasurementPlanner measurementPlanner,
-        IAtlasGeoTriangulationTaskService ripeGeoTasks,
+        IAtlasGeoTriangulationTaskService geoTriangulationTasks,
         IAtlasTriangulationContributorBestRttService contributorBestRtt,
         IAtlasTracerouteStoreService tracerouteStore,
         AtlasConfig atlasConfig)
@@ -36,7 +36,7 @@ public sealed class AtlasHopGeoTriangulationLaunchService : IAtlasHopGeoTriangul
         this.hopDeviceCluster = hopDeviceCluster;
         this.hopRefinementPlanner = hopRefinementPlanner;
         this.measurementPlanner = measurementPlanner;
-        this.ripeGeoTasks = ripeGeoTasks;
+        this.geoTriangulationTasks = geoTriangulationTasks;
         this.contributorBestRtt = contributorBestRtt;
         this.tracerouteStore = tracerouteStore;
         this.atlasConfig = atlasConfig;
@@ -126,14 +126,14 @@ public sealed class AtlasHopGeoTriangulationLaunchService : IAtlasHopGeoTriangul
             // Plans refresh after registration so agents pick up the newly registered hop.
             await AtlasMeasurementPlanRefresh.RefreshAllAgentPlansAsync(
                 measurementPlanner,
-                ripeGeoTasks,
+                geoTriangulationTasks,
                 dbFactory,
                 cancellationToken).ConfigureAwait(false);
 
             Guid? ripeTaskId = null;
             if (atlasConfig.IsRipeConfigured)
             {
-                ripeTaskId = await ripeGeoTasks.EnqueueOperatorMeasurementAsync(
+                ripeTaskId = await geoTriangulationTasks.EnqueueOperatorMeasurementAsync(
                     measurementHopIp,
                     requestedBy,
                     cancellationToken).ConfigureAwait(false);
@@ -142,7 +142,7 @@ public sealed class AtlasHopGeoTriangulationLaunchService : IAtlasHopGeoTriangul
                 // configured concurrency.
                 if (ripeTaskId.HasValue)
                 {
-                    await ripeGeoTasks.TryExecutePendingHopTasksAsync(
+                    await geoTriangulationTasks.TryExecutePendingHopTasksAsync(
                         atlasConfig.HopGeoMaxConcurrentTriangulationTasks,
                         cancellationToken).ConfigureAwait(false);
                 }

@@ -15,7 +15,7 @@ public sealed class AtlasPopPairHopGeoResetService : IAtlasPopPairHopGeoResetSer
 {
     private IDbContextFactory<AlreLioDbContext> dbFactory;
     private IAtlasTracerouteStoreService tracerouteStore;
-    private IAtlasGeoTriangulationTaskService ripeGeoTasks;
+    private IAtlasGeoTriangulationTaskService geoTriangulationTasks;
     private IAtlasTriangulationRttSampleStore triangulationRttSampleStore;
     private ILogger<AtlasPopPairHopGeoResetService> logger;
 
@@ -24,13 +24,13 @@ public sealed class AtlasPopPairHopGeoResetService : IAtlasPopPairHopGeoResetSer
     public AtlasPopPairHopGeoResetService(
         IDbContextFactory<AlreLioDbContext> dbFactory,
         IAtlasTracerouteStoreService tracerouteStore,
-        IAtlasGeoTriangulationTaskService ripeGeoTasks,
+        IAtlasGeoTriangulationTaskService geoTriangulationTasks,
         IAtlasTriangulationRttSampleStore triangulationRttSampleStore,
         ILogger<AtlasPopPairHopGeoResetService> logger)
     {
         this.dbFactory = dbFactory;
         this.tracerouteStore = tracerouteStore;
-        this.ripeGeoTasks = ripeGeoTasks;
+        this.geoTriangulationTasks = geoTriangulationTasks;
         this.triangulationRttSampleStore = triangulationRttSampleStore;
         this.logger = logger;
     }
@@ -308,7 +308,7 @@ public sealed class AtlasPopPairHopGeoResetService : IAtlasPopPairHopGeoResetSer
 
         // Queued last, after old tasks were failed and samples cleared, so the new tasks do not
         // sit next to still-open tasks for the same hop or reuse the old round-trip samples.
-        Int32 ripeGeoEnqueued = await this.ripeGeoTasks.EnqueueHopIpsAfterTracerouteAsync(
+        Int32 ripeGeoEnqueued = await this.geoTriangulationTasks.EnqueueHopIpsAfterTracerouteAsync(
             hopIps,
             agents.FromRepresentativeAgentId,
             targetAgentId: agents.ToRepresentativeAgentId,

@@ -62,7 +62,7 @@ public sealed class AtlasProbeResultIngestionService : IAtlasProbeResultIngestio
     private readonly IAtlasTracerouteStoreService _tracerouteStore;
     private readonly IAtlasTracerouteHopGeolocationService _hopGeolocation;
     private readonly IAtlasHopGeoPopRttSanityService _hopGeoPopRttSanity;
-    private readonly IAtlasGeoTriangulationTaskService _hopRipeGeoTasks;
+    private readonly IAtlasGeoTriangulationTaskService _geoTriangulationTasks;
     private readonly IAtlasHopTriangulationService _hopTriangulation;
     private readonly IAtlasHopRefinementPlanner _hopRefinementPlanner;
     private readonly IAtlasAgentMeshProfileService _meshProfileService;
@@ -75,7 +75,7 @@ public sealed class AtlasProbeResultIngestionService : IAtlasProbeResultIngestio
         IAtlasTracerouteStoreService tracerouteStore,
         IAtlasTracerouteHopGeolocationService hopGeolocation,
         IAtlasHopGeoPopRttSanityService hopGeoPopRttSanity,
-        IAtlasGeoTriangulationTaskService hopRipeGeoTasks,
+        IAtlasGeoTriangulationTaskService geoTriangulationTasks,
         IAtlasHopTriangulationService hopTriangulation,
         IAtlasHopRefinementPlanner hopRefinementPlanner,
         IAtlasAgentMeshProfileService meshProfileService,
@@ -87,7 +87,7 @@ public sealed class AtlasProbeResultIngestionService : IAtlasProbeResultIngestio
         _tracerouteStore = tracerouteStore;
         _hopGeolocation = hopGeolocation;
         _hopGeoPopRttSanity = hopGeoPopRttSanity;
-        _hopRipeGeoTasks = hopRipeGeoTasks;
+        _geoTriangulationTasks = geoTriangulationTasks;
         _hopTriangulation = hopTriangulation;
         _hopRefinementPlanner = hopRefinementPlanner;
         _meshProfileService = meshProfileService;
@@ -169,7 +169,7 @@ public sealed class AtlasProbeResultIngestionService : IAtlasProbeResultIngestio
             await _hopGeoPopRttSanity
                 .SanitizeHopsAfterTracerouteAsync(sourceAgentId, r.TargetAgentId, r.Hops, cancellationToken)
                 .ConfigureAwait(false);
-            await _hopRipeGeoTasks.EnqueueHopIpsAfterTracerouteAsync(
+            await _geoTriangulationTasks.EnqueueHopIpsAfterTracerouteAsync(
                 hopIps,
                 sourceAgentId,
                 r.TargetAgentId,
