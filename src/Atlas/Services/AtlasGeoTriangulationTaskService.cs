@@ -43,7 +43,6 @@ public interface IAtlasGeoTriangulationTaskService
     /// task instead of throwing <see cref="AtlasGeoTriangulationTaskConflictException"/> on
     /// <c>geo_triangulation_operator_tiebreaker</c>, so the evidence row exists afterwards.
     /// Ignored for scheduled/startup/allow_guard_bypass calls.
-    /// See `doc/atlas-rules.md` rule 9 and `doc/bugfix-log.md` entry "2026-07-17".
     /// </param>
     Task<StartAtlasGeoTriangulateResult> EnqueueTriangulationTaskAsync(
         Guid agentId,
@@ -80,7 +79,7 @@ public interface IAtlasGeoTriangulationTaskService
     /// <summary>
     /// Step every RUNNING agent triangulation task forward (collect / decide / stop on
     /// convergence). Idempotent per task: a task already RUNNING when this pass starts is
-    /// advanced exactly once even if its step spans minutes (see <c>doc/architecture.md</c>).
+    /// advanced exactly once even if its step spans minutes.
     /// </summary>
     Task<bool> TryAdvanceRunningTriangulationTaskAsync(CancellationToken cancellationToken = default);
 
@@ -88,8 +87,7 @@ public interface IAtlasGeoTriangulationTaskService
     /// Step every RUNNING hop triangulation target forward and promote target-level
     /// MEASUREMENT_PENDING rows into resumable target lanes. The target token lives in the
     /// persistent <c>geo_triangulation_hop_targets</c> ledger so restart/release can reuse the
-    /// collected dataset instead of resetting the task. See `doc/atlas-rules.md` rule 9 and
-    /// `doc/architecture.md`.
+    /// collected dataset instead of resetting the task.
     /// </summary>
     Task<int> TryAdvanceRunningHopTriangulationTasksAsync(
         CancellationToken cancellationToken = default);
@@ -100,7 +98,7 @@ public interface IAtlasGeoTriangulationTaskService
     /// public IPv4, and one operation probe for a hostname-only operation endpoint. No readiness
     /// gates on hops/endpoints — a full measurement is explicitly requested. In test (private)
     /// address space triangulation cannot run at all, so the POP receives "simulated measurement:
-    /// success" instead (META coordinates; see <c>doc/mega-rules.md</c>). Throws
+    /// success" instead (META coordinates). Throws
     /// <see cref="AtlasGeoTriangulationTaskConflictException"/> while an agent task for the POP is
     /// actively measuring. Bound to the operator "Force triangulation" action.
     /// </summary>
@@ -108,8 +106,7 @@ public interface IAtlasGeoTriangulationTaskService
 
     /// <summary>
     /// Enqueue a bounded scheduler-owned hop geo refinement after traceroute has persisted the
-    /// traceroute identities for this hop. See `doc/atlas-rules.md` rule 9 and
-    /// `doc/architecture.md`.
+    /// traceroute identities for this hop.
     /// </summary>
     Task<int> EnqueueHopIpsAfterTracerouteAsync(
         IReadOnlyList<string> hopIps,
@@ -118,20 +115,20 @@ public interface IAtlasGeoTriangulationTaskService
         IReadOnlyList<AtlasTracerouteHopItem>? tracerouteHops = null,
         CancellationToken cancellationToken = default);
 
-    /// <summary>Enqueue stale or startup-ready hop geo refinements in small batches. See `doc/atlas-rules.md` rule 9.</summary>
+    /// <summary>Enqueue stale or startup-ready hop geo refinements in small batches.</summary>
     Task<int> EnqueueDuePendingHopMeasurementsAsync(int batchSize, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Operator-initiated geo-hop action ("Measure" / "Mark correct" / "Mark incorrect"). A
-    /// measurable ("pending") hop is enqueued with bypass semantics (see
-    /// `doc/atlas-rules.md` rule 9) — including <see cref="HopTargetTrigger.OperatorMarkIncorrect"/>,
+    /// measurable ("pending") hop is enqueued with bypass semantics —
+    /// including <see cref="HopTargetTrigger.OperatorMarkIncorrect"/>,
     /// which may re-probe a hop already marked incorrect because its measurement is incomplete, but
     /// never one "marked correct" (i.e. <see cref="AtlasHopRefinementStatusKind.GeoConfirmed"/>).
     /// Every other status is rejected with <c>ArgumentException</c> and no row is written — the
     /// caller (the ASP.NET route) surfaces this to the operator as 422, rather than creating a
-    /// queued row the scheduler would immediately dismiss. See `doc/bugfix-log.md` entry "2026-07-17".
+    /// queued row the scheduler would immediately dismiss.
     /// All three triggers may still deliberately displace an in-flight task via a
-    /// <c>geo_triangulation_operator_tiebreaker</c> evidence row (`doc/atlas-rules.md` rule 9).
+    /// <c>geo_triangulation_operator_tiebreaker</c> evidence row.
     /// Returns the task id for this hop's active triage row.
     /// </summary>
     Task<Guid?> EnqueueOperatorMeasurementAsync(string hopIp, string requestedBy,
@@ -149,22 +146,20 @@ public interface IAtlasGeoTriangulationTaskService
     /// RIPE partition audit hook: enqueue at most one due <c>disk_base_reseed</c> retriangulation
     /// for an existing <c>traceroute_hop</c> row, bounded by <c>maxHopsPerPass</c>/<c>minGapSeconds</c>.
     /// Never touches coordinates. Returns false when not found / not a hop / already queued /
-    /// throttled / an operator target wasn't validated. See `doc/atlas-rules.md` rule 10 and
-    /// `doc/architecture.md` ("Disk estimate passes").
+    /// throttled / an operator target wasn't validated.
     /// </summary>
     Task<bool> TryEnqueueHopRetriangulationForDiskAuditAsync(
         string hopIp,
         CancellationToken cancellationToken = default);
 
-    /// <summary>One-time lifecycle sweep; never a permanent per-pass filter. See doc/architecture.md ("Who triages what").</summary>
+    /// <summary>One-time lifecycle sweep; never a permanent per-pass filter.</summary>
     Task<int> DismissHopGeoWorkForRegisteredCompleteEstimatesAsync(
         CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Hourly sweep: promote hops whose RIPE assignment + disk no longer supports carrying a
     /// <c>RIPE_ATLAS_VALUE</c> estimate, auditing and, when they have measurement history, restoring
-    /// the persisted pairwise-disk estimate (otherwise requeueing a raw triangulation) — see
-    /// <c>doc/bugfix-log.md</c> entry "2026-07-18".
+    /// the persisted pairwise-disk estimate (otherwise requeueing a raw triangulation).
     /// </summary>
     Task<int> PromoteHopGeoRefinementAfterRipeCoordinateApplyAsync(CancellationToken cancellationToken = default);
 
@@ -192,7 +187,7 @@ public interface IAtlasGeoTriangulationTaskService
     /// <summary>
     /// Used by `ProbeConsensusScan` Phase A to decide whether to Defer a fresh/manual
     /// POP triangulation: returns true only when a scheduler-owned target for this agent
-    /// is still running or pending. See `doc/atlas-rules.md` rule 9.
+    /// is still running or pending.
     /// </summary>
     Task<bool> HasOpenTriangulationTaskForAgentAsync(Guid agentId, CancellationToken cancellationToken = default);
 
