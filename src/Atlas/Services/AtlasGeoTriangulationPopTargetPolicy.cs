@@ -5,8 +5,7 @@ namespace AlreLio.Atlas.Services;
 
 /// <summary>
 /// Agent (POP) triangulation target rules. Automatic-vs-manual trigger policy is handled by
-/// <see cref="AtlasGeoTriangulationTaskService"/> independently of this type (see doc/architecture.md
-/// "Who triages what").
+/// <see cref="AtlasGeoTriangulationTaskService"/> independently of this type.
 /// </summary>
 public sealed class AtlasGeoTriangulationPopTargetPolicy : IAtlasGeoTriangulationTargetPolicy
 {

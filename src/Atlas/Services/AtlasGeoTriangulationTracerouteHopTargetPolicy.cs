@@ -8,7 +8,7 @@ namespace AlreLio.Atlas.Services;
 /// guard forbid this target, is it public-routable), not <i>when</i> or <i>why</i> — automatic
 /// vs. manual trigger lifecycle (classification rules, stabilization, fail-soft retry,
 /// registration-trust dismissal) lives in <see cref="AtlasGeoTriangulationTaskService"/> and must
-/// not be borrowed from the regional POP policy; see doc/architecture.md "Who triages what".
+/// not be borrowed from the regional POP policy.
 /// </summary>
 public sealed class AtlasGeoTriangulationTracerouteHopTargetPolicy : IAtlasGeoTriangulationTargetPolicy
 {
