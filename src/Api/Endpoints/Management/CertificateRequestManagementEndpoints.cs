@@ -224,9 +224,7 @@ internal static class CertificateRequestManagementEndpoints
                         r.FailureReason))
                     .ToListAsync(ct).ConfigureAwait(false);
 
-                // The cast to IResult lets this branch share a return type with the authorization
-                // failure returned earlier.
-                return (IResult)Results.Ok(rows.Select(ToListResponse));
+                return Results.Ok(rows.Select(ToListResponse));
             })
             .WithSummary("List recent certificate issuance requests");
 
@@ -241,7 +239,7 @@ internal static class CertificateRequestManagementEndpoints
                 // not a GUID fails the route constraint and never reaches this handler.
                 return model is null
                     ? Results.NotFound()
-                    : (IResult)Results.Ok(ToDetailResponse(model));
+                    : Results.Ok(ToDetailResponse(model));
             })
             .WithSummary("Get certificate issuance request detail including CSR subject");
     }
