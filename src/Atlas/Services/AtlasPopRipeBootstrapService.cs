@@ -310,7 +310,7 @@ public sealed partial class AtlasPopRipeBootstrapService(
         {
             return new AtlasRipeHopGeoWorkflowResume
             {
-                RefinementMsmId = (int)measurement.MsmId.Value
+                RefinementMsmId = measurement.MsmId.Value
             };
         }
 
@@ -447,7 +447,7 @@ public sealed partial class AtlasPopRipeBootstrapService(
 
         var candidateMsmIds = new List<int>();
         if (measurement?.MsmId is > 0)
-            candidateMsmIds.Add((int)measurement.MsmId.Value);
+            candidateMsmIds.Add(measurement.MsmId.Value);
 
         // A parsed id is added after the stored MsmId, and a duplicate of it is not filtered here.
         if (TryParseMeasurementIdFromFailureReason(failureReason, out var parsedMsmId))
