@@ -32,7 +32,7 @@ public sealed class AtlasGeoReferenceSyncCycleService : IAtlasGeoReferenceSyncCy
     /// </summary>
     public async System.Threading.Tasks.Task<string> RunSyncCycleAsync(ITaskCycleProgress progress, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
     {
-        await progress.ReportPhaseAsync("geo_reference_sync_anchors", "Geo reference sync: RIPE anchors", 0, (int?)null, "anchors", null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        await progress.ReportPhaseAsync("geo_reference_sync_anchors", "Geo reference sync: RIPE anchors", 0, null, "anchors", null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         int anchorsSynced = await _anchorSync.SyncAnchorsAsync(progress, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         // A total of null is reported when nothing synced, so progress shows no denominator rather
         // than zero of zero.
