@@ -299,7 +299,7 @@ public sealed class TerminalSessionBridge : ITerminalSessionBridge
                 TerminalLimits.ClampRows(frame.Rows)),
             "close_session" => TerminalFrame.CloseSession(session.SessionId, frame.Reason),
             "ping" => TerminalFrame.Ping(session.SessionId),
-            _ => (TerminalFrame?)null,
+            _ => null,
         };
 
         if (forwarded is null)
