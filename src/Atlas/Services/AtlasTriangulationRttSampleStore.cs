@@ -64,8 +64,8 @@ public sealed class AtlasTriangulationRttSampleStore(
         // Values are written as SQL literals through AtlasClickHouseSqlLiterals rather than as
         // parameters.
         var sql = new StringBuilder();
-        sql.Append("""
-            INSERT INTO atlas_triangulation_rtt_sample (
+        sql.Append($"""
+            INSERT INTO {TableName} (
                 timestamp, target_kind, id_atlas_pop, id_agent, target_ip,
                 id_atlas_traceroute_hop_geo, probe_source_kind, landmark_id,
                 source_agent_id, rtt_ms, status_kind, id_atlas_ripe_measurement,
@@ -547,8 +547,8 @@ public sealed class AtlasTriangulationRttSampleStore(
 
             await using var cmd = conn.CreateCommand();
             cmd.CommandText =
-                """
-                ALTER TABLE atlas_triangulation_rtt_sample DELETE
+                $$"""
+                ALTER TABLE {{TableName}} DELETE
                 WHERE target_kind = 'pop'
                   AND source_agent_id = {src:UUID}
                 """;
@@ -678,7 +678,7 @@ public sealed class AtlasTriangulationRttSampleStore(
             SELECT timestamp, target_kind, target_ip, id_agent, id_atlas_pop, probe_source_kind,
                    landmark_id, source_agent_id, rtt_ms, status_kind, test_key, protocol_kind,
                    trace_id, hop_index, direction_kind
-            FROM atlas_triangulation_rtt_sample{{whereClause}} ORDER BY timestamp DESC LIMIT {lim:UInt32}
+            FROM {{TableName}}{{whereClause}} ORDER BY timestamp DESC LIMIT {lim:UInt32}
             """;
         // Each parameter is added under the same condition as its filter, so a bound name always
         // matches a placeholder in the text.
