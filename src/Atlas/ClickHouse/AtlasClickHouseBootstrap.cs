@@ -394,7 +394,7 @@ public static class AtlasClickHouseBootstrap
 
         // The whole unified backfill is gated on this one count. If any later insert fails
         // partway, the table is no longer empty and the rest is never retried on a later start.
-        var unifiedCount = await ScalarUInt64Async(conn, "SELECT count() FROM atlas_triangulation_rtt_sample", cancellationToken)
+        var unifiedCount = await ScalarUInt64Async(conn, $"SELECT count() FROM {TriangulationRttSampleTable}", cancellationToken)
             .ConfigureAwait(false);
         if (unifiedCount > 0)
             return;
@@ -449,7 +449,7 @@ public static class AtlasClickHouseBootstrap
         if (!await TableExistsAsync(conn, PathTraceLegTable, cancellationToken).ConfigureAwait(false))
             return;
 
-        var legCount = await ScalarUInt64Async(conn, "SELECT count() FROM atlas_path_trace_leg", cancellationToken)
+        var legCount = await ScalarUInt64Async(conn, $"SELECT count() FROM {PathTraceLegTable}", cancellationToken)
             .ConfigureAwait(false);
         if (legCount > 0)
             return;
