@@ -504,7 +504,7 @@ internal static class CertificateEndpoints
                 if (binding == null)
                     return Results.NotFound();
 
-                IResult? outcome = await CertificateDownloadSupport.DownloadAsync(
+                return await CertificateDownloadSupport.DownloadAsync(
                     ctx,
                     result,
                     primaryDNSName,
@@ -517,7 +517,6 @@ internal static class CertificateEndpoints
                         Logger = logger
                     },
                     ct: ct).ConfigureAwait(false);
-                return outcome;
             })
             .WithSummary("Download certificate material for a certificate")
             .WithTags("Certificates")
