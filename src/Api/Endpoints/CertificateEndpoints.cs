@@ -680,8 +680,7 @@ internal static class CertificateEndpoints
         // Issue policy must not imply Download. Allow metadata when either action is allowed (e.g. download-only clients).
         bool download = await AuthorizeAsync(ctx, cs, policy, dbFactory, primaryDNSName, CertificatePolicyActionKind.Download, ct).ConfigureAwait(false);
         if (download) return true;
-        bool issue = await AuthorizeAsync(ctx, cs, policy, dbFactory, primaryDNSName, CertificatePolicyActionKind.Issue, ct).ConfigureAwait(false);
-        return issue;
+        return await AuthorizeAsync(ctx, cs, policy, dbFactory, primaryDNSName, CertificatePolicyActionKind.Issue, ct).ConfigureAwait(false);
     }
 
     /// <summary>
