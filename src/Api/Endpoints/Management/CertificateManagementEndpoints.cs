@@ -691,9 +691,8 @@ internal static class CertificateManagementEndpoints
             var denied = ManagementAuth.Require(ctx, authz, "certificates.download");
             if (denied is not null)
                 return denied;
-            var result = await DownloadManagementLatestMaterialAsync(primaryDNSName, ctx, cs, materialLoader,
+            return await DownloadManagementLatestMaterialAsync(primaryDNSName, ctx, cs, materialLoader,
                 certificatePersistence, logger, null, ct).ConfigureAwait(false);
-            return result;
         }).WithSummary("Download latest certificate material for a catalogue DNS name")
             .WithTags("Management — Certificates");
 
@@ -706,9 +705,8 @@ internal static class CertificateManagementEndpoints
             var denied = ManagementAuth.Require(ctx, authz, "certificates.download");
             if (denied is not null)
                 return denied;
-            var result = await DownloadManagementLatestMaterialAsync(primaryDNSName, ctx, cs, materialLoader,
+            return await DownloadManagementLatestMaterialAsync(primaryDNSName, ctx, cs, materialLoader,
                 certificatePersistence, logger, ToDownloadRequest(body), ct).ConfigureAwait(false);
-            return result;
         }).WithSummary("Download latest certificate material with password-protected private key export")
             .WithTags("Management — Certificates");
     }
