@@ -145,13 +145,10 @@ internal static class CertificateDownloadSupport
         try
         {
             var normalizedFormat = CertificateDownloadExport.NormalizeFormat(format);
-            var (bytes, suggestedFilename) = await CertificateDownloadExport
+            (content, filename) = await CertificateDownloadExport
                 .ExportAsync(cert, primaryDNSName, type, normalizedFormat, password, ct)
                 .ConfigureAwait(false);
-            content = bytes;
-            filename = suggestedFilename;
-            var (ct2, _) = CertificateDownloadExport.ContentTypeAndExtension(normalizedFormat);
-            contentType = ct2;
+            (contentType, _) = CertificateDownloadExport.ContentTypeAndExtension(normalizedFormat);
         }
         catch (ArgumentException ex)
         {
