@@ -96,7 +96,7 @@ public sealed class AtlasWorkerTests(AtlasHostFactory factory)
         var (bare, addressed) = (Guid.NewGuid(), Guid.NewGuid());
         await using (var db = factory.Db())
         {
-            foreach (var (id, ipv4) in new[] { (bare, (string?)null), (addressed, "198.51.100.90") })
+            foreach (var (id, ipv4) in new[] { (bare, null), (addressed, "198.51.100.90") })
             {
                 db.AtlasGeoReferenceTargets.Add(new AtlasGeoReferenceTargetEntity
                 {
