@@ -209,7 +209,7 @@ public static class RipeAtlasApiStandIn
             {
                 var probeId = (int)probe["id"]!;
                 var answers = (bool?)probe["answers"] != false;
-                var seed = (uint)$"{m.Target}/{probeId}".Aggregate(2166136261u, (h, c) => (h ^ c) * 16777619u);
+                var seed = $"{m.Target}/{probeId}".Aggregate(2166136261u, (h, c) => (h ^ c) * 16777619u);
                 var rtts = Enumerable.Range(0, m.Packets)
                     .Select(i => Math.Round(3 + seed % 180 + (seed >> 8) % 100 / 100.0 + i * 0.37, 3))
                     .ToList();
