@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using AlreLio.Data;
 using AlreLio.Kmc;
 using AlreLio.Data.Persistence.Dns;
@@ -102,30 +101,10 @@ public sealed class ManagementAuthorizer : IManagementAuthorizer
 
         try
         {
-            var sw = Stopwatch.StartNew();
             using var db = _dbFactory.CreateDbContext();
             var row = db.EncryptedSecrets
                 .AsNoTracking()
                 .FirstOrDefault(e => e.TenantId == "system" && e.SecretType == "management-admin-token");
-
-            try
-            {
-                var line = System.Text.Json.JsonSerializer.Serialize(new
-                {
-                    sessionId = "015044",
-                    runId = "pre-fix",
-                    hypothesisId = "E",
-                    location = "ManagementAuthorizer.cs:ResolveExpectedAdminTokenUnsafe",
-                    message = "management token DB lookup finished",
-                    data = new { elapsedMs = sw.ElapsedMilliseconds, foundRow = row is not null },
-                    timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
-                });
-                File.AppendAllText("/home/dev/Projects/sample/shared/sample.ui/.cursor/debug-015044.log", line + Environment.NewLine);
-            }
-            catch
-            {
-                // ignore
-            }
 
             if (row is not null)
                 return EncryptedSecretFactory.DecryptUtf8(row, _kmc);
