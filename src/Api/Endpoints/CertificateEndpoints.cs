@@ -68,7 +68,7 @@ internal static class CertificateEndpoints
                 HttpContext ctx,
                 CreateCertificateIssueRequest body,
                 ICertificateIssuanceService issuance,
-                AlreLio.Configuration.ConfigurationService cs,
+                AlreLio.Configuration.ConfigurationService configuration,
                 IPolicyEvaluator policy,
                 IDbContextFactory<AlreLioDbContext> dbFactory,
                 CancellationToken ct) =>
@@ -80,7 +80,7 @@ internal static class CertificateEndpoints
                     return Results.BadRequest(new { message = "PrimaryDNSName is required." });
                 }
 
-                AppConfig config = cs.LoadConfiguration();
+                AppConfig config = configuration.LoadConfiguration();
                 // Trimmed once so config lookup, subject building and the stored request all use
                 // the same name.
                 string normalizedPrimary = body.PrimaryDNSName.Trim();
@@ -310,7 +310,7 @@ internal static class CertificateEndpoints
                 HttpContext ctx,
                 AgentRecordIssueDenialRequest body,
                 ICertificateIssuanceService issuance,
-                AlreLio.Configuration.ConfigurationService cs,
+                AlreLio.Configuration.ConfigurationService configuration,
                 CancellationToken ct) =>
             {
                 AgentIdentity? identity = AgentAuthorization.GetIdentity(ctx);
@@ -320,7 +320,7 @@ internal static class CertificateEndpoints
                     return Results.BadRequest(new { message = "PrimaryDNSName is required." });
                 }
 
-                AppConfig config = cs.LoadConfiguration();
+                AppConfig config = configuration.LoadConfiguration();
                 string normalizedPrimary = body.PrimaryDNSName.Trim();
                 CertificateSubjectRequest subject = CertificateSubjectRequestBuilder.FromPrimaryDNSName(config, normalizedPrimary);
                 // The agent's reason is mapped before storage; the Try method may record nothing,
@@ -388,17 +388,17 @@ internal static class CertificateEndpoints
             .WithDescription("Query param 'type': cert | privkey | chain | fullchain (default) | concat | pem-bundle.");
 
         group.MapGet("/{primaryDNSName}", async (string primaryDNSName, HttpContext ctx,
-            AlreLio.Configuration.ConfigurationService cs, IPolicyEvaluator policy,
+            AlreLio.Configuration.ConfigurationService configuration, IPolicyEvaluator policy,
             ICertificatePersistenceService certificatePersistence,
             IDbContextFactory<AlreLioDbContext> dbFactory,
             CancellationToken ct) =>
         {
             // Either Download or Issue permission is enough to see metadata, so issue-only clients
             // can read CSR defaults before any certificate exists.
-            if (!await AuthorizeIssueOrDownloadAsync(ctx, cs, policy, dbFactory, primaryDNSName, ct))
+            if (!await AuthorizeIssueOrDownloadAsync(ctx, configuration, policy, dbFactory, primaryDNSName, ct))
                 return Results.Json(new { message = "You are not allowed to access this certificate." }, statusCode: StatusCodes.Status403Forbidden);
 
-            AppConfig config = cs.LoadConfiguration();
+            AppConfig config = configuration.LoadConfiguration();
             CertificateSubjectRequest subject = await ResolveAuthorizationSubjectAsync(config, dbFactory, primaryDNSName, ct)
                 .ConfigureAwait(false);
 
@@ -458,7 +458,7 @@ internal static class CertificateEndpoints
                 string primaryDNSName,
                 HttpContext ctx,
             ICertificateStorageMaterialLoader materialLoader,
-            AlreLio.Configuration.ConfigurationService cs,
+            AlreLio.Configuration.ConfigurationService configuration,
             IPolicyEvaluator policy,
             ICertificatePersistenceService certificatePersistence,
             IDbContextFactory<AlreLioDbContext> dbFactory,
@@ -467,7 +467,7 @@ internal static class CertificateEndpoints
             {
                 if (!await AuthorizeAsync(
                         ctx,
-                        cs,
+                        configuration,
                         policy,
                         dbFactory,
                         primaryDNSName,
@@ -500,7 +500,7 @@ internal static class CertificateEndpoints
 
                 // Uncatalogued names get 404 even when material exists, because the key source
                 // cannot be resolved without a binding.
-                EffectiveTlsCertificate? binding = cs.LoadConfiguration().FindEffectiveTlsCertificate(primaryDNSName);
+                EffectiveTlsCertificate? binding = configuration.LoadConfiguration().FindEffectiveTlsCertificate(primaryDNSName);
                 if (binding == null)
                     return Results.NotFound();
 
@@ -526,14 +526,14 @@ internal static class CertificateEndpoints
                 string primaryDNSName,
                 HttpContext ctx,
                 ICertificateManagementIssuanceService managementIssuance,
-                AlreLio.Configuration.ConfigurationService cs,
+                AlreLio.Configuration.ConfigurationService configuration,
                 IPolicyEvaluator policy,
                 IDbContextFactory<AlreLioDbContext> dbFactory,
                 CancellationToken ct) =>
             {
                 if (!await AuthorizeAsync(
                         ctx,
-                        cs,
+                        configuration,
                         policy,
                         dbFactory,
                         primaryDNSName,
@@ -547,7 +547,7 @@ internal static class CertificateEndpoints
 
                 // Renewal needs a catalogue binding, and only key sources where the server keeps
                 // the private key can be renewed server-side.
-                EffectiveTlsCertificate? binding = cs.LoadConfiguration().FindEffectiveTlsCertificate(primaryDNSName);
+                EffectiveTlsCertificate? binding = configuration.LoadConfiguration().FindEffectiveTlsCertificate(primaryDNSName);
                 if (binding == null)
                     return Results.NotFound();
 
@@ -563,7 +563,7 @@ internal static class CertificateEndpoints
                 }
 
                 AgentIdentity identity = AgentAuthorization.GetIdentity(ctx)!;
-                AppConfig config = cs.LoadConfiguration();
+                AppConfig config = configuration.LoadConfiguration();
                 CertificateSubjectRequest subject =
                     await ResolveAuthorizationSubjectAsync(config, dbFactory, primaryDNSName, ct).ConfigureAwait(false);
                 // Policy is evaluated a second time so its decision, not just a yes or no, can be
@@ -653,7 +653,7 @@ internal static class CertificateEndpoints
     /// </summary>
     private static async Task<bool> AuthorizeAsync(
         HttpContext ctx,
-        AlreLio.Configuration.ConfigurationService cs,
+        AlreLio.Configuration.ConfigurationService configuration,
         IPolicyEvaluator policy,
         IDbContextFactory<AlreLioDbContext> dbFactory,
         string primaryDNSName,
@@ -662,7 +662,7 @@ internal static class CertificateEndpoints
     {
         AgentIdentity? identity = AgentAuthorization.GetIdentity(ctx);
         if (identity == null) return false;
-        AppConfig config = cs.LoadConfiguration();
+        AppConfig config = configuration.LoadConfiguration();
         CertificateSubjectRequest subject = await ResolveAuthorizationSubjectAsync(config, dbFactory, primaryDNSName, ct)
             .ConfigureAwait(false);
         var decision = await policy.EvaluateAsync(identity.ClientId, action, subject, ct).ConfigureAwait(false);
@@ -671,16 +671,16 @@ internal static class CertificateEndpoints
 
     private static async Task<bool> AuthorizeIssueOrDownloadAsync(
         HttpContext ctx,
-        AlreLio.Configuration.ConfigurationService cs,
+        AlreLio.Configuration.ConfigurationService configuration,
         IPolicyEvaluator policy,
         IDbContextFactory<AlreLioDbContext> dbFactory,
         string primaryDNSName,
         CancellationToken ct)
     {
         // Issue policy must not imply Download. Allow metadata when either action is allowed (e.g. download-only clients).
-        bool download = await AuthorizeAsync(ctx, cs, policy, dbFactory, primaryDNSName, CertificatePolicyActionKind.Download, ct).ConfigureAwait(false);
+        bool download = await AuthorizeAsync(ctx, configuration, policy, dbFactory, primaryDNSName, CertificatePolicyActionKind.Download, ct).ConfigureAwait(false);
         if (download) return true;
-        return await AuthorizeAsync(ctx, cs, policy, dbFactory, primaryDNSName, CertificatePolicyActionKind.Issue, ct).ConfigureAwait(false);
+        return await AuthorizeAsync(ctx, configuration, policy, dbFactory, primaryDNSName, CertificatePolicyActionKind.Issue, ct).ConfigureAwait(false);
     }
 
     /// <summary>

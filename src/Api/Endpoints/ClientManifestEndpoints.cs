@@ -25,7 +25,7 @@ internal static class ClientManifestEndpoints
                 HttpContext ctx,
                 [FromServices] IPolicyEvaluator policy,
                 [FromServices] ICertificatePersistenceService certificatePersistence,
-                [FromServices] ConfigurationService cs,
+                [FromServices] ConfigurationService configuration,
                 [FromServices] IDbContextFactory<AlreLioDbContext> dbFactory,
                 CancellationToken ct)
             =>
@@ -35,7 +35,7 @@ internal static class ClientManifestEndpoints
             {
                 return Results.Unauthorized();
             }
-            var config = cs.LoadConfiguration();
+            var config = configuration.LoadConfiguration();
             var configured = await certificatePersistence.ListClientManifestMaterialSlicesForClientAsync(identity.ClientId, ct)
                 .ConfigureAwait(false);
             var configuredByName = configured.ToDictionary(s => s.PrimaryDNSName, StringComparer.OrdinalIgnoreCase);
@@ -245,7 +245,7 @@ internal static class ClientManifestEndpoints
                 [FromServices] IPolicyEvaluator policy,
                 [FromServices] ICertificateIssuanceService issuance,
                 [FromServices] ICertificatePersistenceService certificatePersistence,
-                [FromServices] ConfigurationService cs,
+                [FromServices] ConfigurationService configuration,
                 [FromServices] IDbContextFactory<AlreLioDbContext> dbFactory,
                 CancellationToken ct)
             =>
@@ -255,7 +255,7 @@ internal static class ClientManifestEndpoints
             {
                 return Results.Unauthorized();
             }
-            var config = cs.LoadConfiguration();
+            var config = configuration.LoadConfiguration();
             // The trimmed name is used for policy and lookups, while responses echo the route
             // value as received.
             var trimmedDNSName = primaryDNSName.Trim();

@@ -35,14 +35,14 @@ internal static class CertificateManagementEndpoints
     {
         var api = app.MapAlreLioApiGroup("/management/certificate").RequireCertificateLicense();
 
-        api.MapGet("/", async (HttpContext ctx, IManagementAuthorizer authz, ConfigurationService cs,
+        api.MapGet("/", async (HttpContext ctx, IManagementAuthorizer authz, ConfigurationService configuration,
                 ICertificatePersistenceService certificatePersistence, CancellationToken ct) =>
         {
             var denied = ManagementAuth.Require(ctx, authz, "certificates.read");
             if (denied is not null)
                 return denied;
             var items = new List<CertificateListItemResponse>();
-            foreach (var c in cs.LoadConfiguration().EnumerateEffectiveTlsCertificates())
+            foreach (var c in configuration.LoadConfiguration().EnumerateEffectiveTlsCertificates())
             {
                 // One lookup per catalogue row is made, so the cost of this endpoint grows with
                 // the size of the catalogue.
@@ -60,14 +60,14 @@ internal static class CertificateManagementEndpoints
 
         api.MapGet(
             "/versions",
-            async (HttpContext ctx, IManagementAuthorizer authz, ConfigurationService cs,
+            async (HttpContext ctx, IManagementAuthorizer authz, ConfigurationService configuration,
                 ICertificatePersistenceService certificatePersistence, ICertificateCaStateService caStates,
                 [FromQuery] string? primaryDNSName, CancellationToken ct) =>
             {
                 var denied = ManagementAuth.Require(ctx, authz, "certificates.read");
                 if (denied is not null)
                     return denied;
-                var cfgList = cs.LoadConfiguration().EnumerateEffectiveTlsCertificates().ToList();
+                var cfgList = configuration.LoadConfiguration().EnumerateEffectiveTlsCertificates().ToList();
                 // ToDictionary throws if two effective catalogue rows share a primary DNS name
                 // under case-insensitive comparison.
                 var configByName = cfgList.ToDictionary(c => c.PrimaryDNSName, StringComparer.OrdinalIgnoreCase);
@@ -113,7 +113,7 @@ internal static class CertificateManagementEndpoints
 
         api.MapGet(
             "/versions/{certificateId:guid}",
-            async (Guid certificateId, HttpContext ctx, IManagementAuthorizer authz, ConfigurationService cs,
+            async (Guid certificateId, HttpContext ctx, IManagementAuthorizer authz, ConfigurationService configuration,
                 ICertificatePersistenceService certificatePersistence, CancellationToken ct) =>
             {
                 var denied = ManagementAuth.Require(ctx, authz, "certificates.read");
@@ -123,7 +123,7 @@ internal static class CertificateManagementEndpoints
                 if (summary is null)
                     return Results.NotFound();
 
-                var cfg = cs.LoadConfiguration().FindEffectiveTlsCertificate(summary.PrimaryDNSName);
+                var cfg = configuration.LoadConfiguration().FindEffectiveTlsCertificate(summary.PrimaryDNSName);
                 if (cfg is null)
                     return Results.NotFound();
 
@@ -144,13 +144,13 @@ internal static class CertificateManagementEndpoints
 
         api.MapGet(
             "/{primaryDNSName}",
-            async (string primaryDNSName, HttpContext ctx, IManagementAuthorizer authz, ConfigurationService cs,
+            async (string primaryDNSName, HttpContext ctx, IManagementAuthorizer authz, ConfigurationService configuration,
                 ICertificatePersistenceService certificatePersistence, CancellationToken ct) =>
             {
                 var denied = ManagementAuth.Require(ctx, authz, "certificates.read");
                 if (denied is not null)
                     return denied;
-                var config = cs.LoadConfiguration();
+                var config = configuration.LoadConfiguration();
                 var cert = config.FindEffectiveTlsCertificate(primaryDNSName);
                 if (cert is null)
                     return Results.NotFound();
@@ -169,7 +169,7 @@ internal static class CertificateManagementEndpoints
             .WithTags("Management — Certificates");
 
         api.MapPost("/", async (CreateCertificateRequest body, HttpContext ctx, IManagementAuthorizer authz,
-                ConfigurationService cs, ILogger<Program> logger) =>
+                ConfigurationService configuration, ILogger<Program> logger) =>
         {
             var denied = ManagementAuth.Require(ctx, authz, "certificates.write");
             if (denied is not null)
@@ -195,8 +195,8 @@ internal static class CertificateManagementEndpoints
                             // The configuration cache is reloaded before the read-back; otherwise
                             // the lookup could miss the row that was just written and raise the
                             // not-found error.
-                            cs.ReloadConfiguration();
-                            var created = cs.LoadConfiguration()
+                            configuration.ReloadConfiguration();
+                            var created = configuration.LoadConfiguration()
                                 .FindEffectiveTlsCertificate(body.PrimaryDNSName.Trim());
                             if (created is null)
                                 throw new InvalidOperationException("Certificate row was not found after create.");
@@ -209,12 +209,12 @@ internal static class CertificateManagementEndpoints
                 else
                 {
                     await mutations.CreateAsync(body).ConfigureAwait(false);
-                    cs.ReloadConfiguration();
+                    configuration.ReloadConfiguration();
                 }
 
                 // The row is read back again outside the tracked task so that both the tracked and
                 // untracked paths build the 201 body from the same data.
-                var cert = cs.LoadConfiguration().FindEffectiveTlsCertificate(body.PrimaryDNSName.Trim());
+                var cert = configuration.LoadConfiguration().FindEffectiveTlsCertificate(body.PrimaryDNSName.Trim());
                 if (cert is null)
                     return Results.Json(
                         new { error = "The certificate could not be loaded after create. Try again or contact support." },
@@ -281,7 +281,7 @@ internal static class CertificateManagementEndpoints
         }).WithSummary("Create a certificate row (PostgreSQL catalogue)").WithTags("Management — Certificates");
 
         api.MapPut("/{primaryDNSName}", async (string primaryDNSName, UpdateCertificateRequest body, HttpContext ctx,
-            IManagementAuthorizer authz, ConfigurationService cs) =>
+            IManagementAuthorizer authz, ConfigurationService configuration) =>
         {
             var denied = ManagementAuth.Require(ctx, authz, "certificates.write");
             if (denied is not null)
@@ -304,8 +304,8 @@ internal static class CertificateManagementEndpoints
                         async () =>
                         {
                             await mutations.UpdateAsync(primaryDNSName, body).ConfigureAwait(false);
-                            cs.ReloadConfiguration();
-                            var updated = cs.LoadConfiguration().FindEffectiveTlsCertificate(primaryDNSName);
+                            configuration.ReloadConfiguration();
+                            var updated = configuration.LoadConfiguration().FindEffectiveTlsCertificate(primaryDNSName);
                             if (updated is null)
                                 throw new InvalidOperationException("Certificate was not found.");
                             return JsonSerializer.Serialize(new CertificateConfigResponse(
@@ -320,9 +320,9 @@ internal static class CertificateManagementEndpoints
                 else
                 {
                     await mutations.UpdateAsync(primaryDNSName, body).ConfigureAwait(false);
-                    cs.ReloadConfiguration();
+                    configuration.ReloadConfiguration();
                 }
-                var cert = cs.LoadConfiguration().FindEffectiveTlsCertificate(primaryDNSName);
+                var cert = configuration.LoadConfiguration().FindEffectiveTlsCertificate(primaryDNSName);
                 if (cert is null)
                     return Results.NotFound();
                 return Results.Ok(new CertificateConfigResponse(cert.PrimaryDNSName, cert.ParentDNSDomainName, cert.Email,
@@ -346,7 +346,7 @@ internal static class CertificateManagementEndpoints
         }).WithSummary("Update a certificate row (PostgreSQL catalogue)").WithTags("Management — Certificates");
 
         api.MapDelete("/{primaryDNSName}", async (string primaryDNSName, HttpContext ctx, IManagementAuthorizer authz,
-            ConfigurationService cs) =>
+            ConfigurationService configuration) =>
         {
             var denied = ManagementAuth.Require(ctx, authz, "certificates.write");
             if (denied is not null)
@@ -369,7 +369,7 @@ internal static class CertificateManagementEndpoints
                         async () =>
                         {
                             await mutations.DeleteAsync(primaryDNSName).ConfigureAwait(false);
-                            cs.ReloadConfiguration();
+                            configuration.ReloadConfiguration();
                             return JsonSerializer.Serialize(new CertificateTaskDNSNamePayload(primaryDNSName),
                                 AppJsonContext.Default.CertificateTaskDNSNamePayload);
                         },
@@ -378,7 +378,7 @@ internal static class CertificateManagementEndpoints
                 else
                 {
                     await mutations.DeleteAsync(primaryDNSName).ConfigureAwait(false);
-                    cs.ReloadConfiguration();
+                    configuration.ReloadConfiguration();
                 }
                 return Results.NoContent();
             }
@@ -403,7 +403,7 @@ internal static class CertificateManagementEndpoints
 
         api.MapDelete(
             "/{certificateId:guid}",
-            async (Guid certificateId, HttpContext ctx, IManagementAuthorizer authz, ConfigurationService cs,
+            async (Guid certificateId, HttpContext ctx, IManagementAuthorizer authz, ConfigurationService configuration,
                 ICertificatePersistenceService certificatePersistence) =>
             {
                 var denied = ManagementAuth.Require(ctx, authz, "certificates.write");
@@ -413,7 +413,7 @@ internal static class CertificateManagementEndpoints
                 {
                     await certificatePersistence.SoftDeleteAsync(certificateId, ctx.RequestAborted)
                         .ConfigureAwait(false);
-                    cs.ReloadConfiguration();
+                    configuration.ReloadConfiguration();
                     return Results.NoContent();
                 }
                 catch (InvalidOperationException)
@@ -425,7 +425,7 @@ internal static class CertificateManagementEndpoints
         api.MapPost(
             "/bulk-delete",
             async (BulkDeleteCertificatesRequest request, HttpContext ctx, IManagementAuthorizer authz,
-                ConfigurationService cs, ICertificatePersistenceService certificatePersistence) =>
+                ConfigurationService configuration, ICertificatePersistenceService certificatePersistence) =>
             {
                 var denied = ManagementAuth.Require(ctx, authz, "certificates.write");
                 if (denied is not null)
@@ -443,7 +443,7 @@ internal static class CertificateManagementEndpoints
                 if (deleted == 0)
                     return Results.NotFound();
 
-                cs.ReloadConfiguration();
+                configuration.ReloadConfiguration();
                 return Results.Json(new BulkDeleteCertificatesResponse(deleted), AppJsonContext.Default.BulkDeleteCertificatesResponse);
             }).WithSummary("Bulk-remove issued certificates from disk and mark them deleted")
             .WithTags("Management — Certificates");
@@ -451,12 +451,12 @@ internal static class CertificateManagementEndpoints
         api.MapPost(
             "/{primaryDNSName}/renew",
             async (string primaryDNSName, HttpContext ctx, IManagementAuthorizer authz,
-                ICertificateManagementIssuanceService managementIssuance, ConfigurationService cs) =>
+                ICertificateManagementIssuanceService managementIssuance, ConfigurationService configuration) =>
             {
                 var denied = ManagementAuth.Require(ctx, authz, "certificates.renew");
                 if (denied is not null)
                     return denied;
-                var cert = cs.LoadConfiguration().FindEffectiveTlsCertificate(primaryDNSName);
+                var cert = configuration.LoadConfiguration().FindEffectiveTlsCertificate(primaryDNSName);
                 if (cert is null)
                     return Results.NotFound();
                 // Renewal is refused with 422 before any issuance starts when the configured key
@@ -683,7 +683,7 @@ internal static class CertificateManagementEndpoints
             .WithTags("Management — Certificates");
 
         api.MapGet("/{primaryDNSName}/download", async (string primaryDNSName, HttpContext ctx,
-            IManagementAuthorizer authz, ConfigurationService cs,
+            IManagementAuthorizer authz, ConfigurationService configuration,
             ICertificateStorageMaterialLoader materialLoader,
             ICertificatePersistenceService certificatePersistence,
             ILogger<Program> logger, CancellationToken ct) =>
@@ -691,32 +691,32 @@ internal static class CertificateManagementEndpoints
             var denied = ManagementAuth.Require(ctx, authz, "certificates.download");
             if (denied is not null)
                 return denied;
-            return await DownloadManagementLatestMaterialAsync(primaryDNSName, ctx, cs, materialLoader,
+            return await DownloadManagementLatestMaterialAsync(primaryDNSName, ctx, configuration, materialLoader,
                 certificatePersistence, logger, null, ct).ConfigureAwait(false);
         }).WithSummary("Download latest certificate material for a catalogue DNS name")
             .WithTags("Management — Certificates");
 
         api.MapPost("/{primaryDNSName}/download", async (string primaryDNSName, HttpContext ctx,
             IManagementAuthorizer authz, [FromBody] CertificateDownloadRequest body,
-            ConfigurationService cs, ICertificateStorageMaterialLoader materialLoader,
+            ConfigurationService configuration, ICertificateStorageMaterialLoader materialLoader,
             ICertificatePersistenceService certificatePersistence,
             ILogger<Program> logger, CancellationToken ct) =>
         {
             var denied = ManagementAuth.Require(ctx, authz, "certificates.download");
             if (denied is not null)
                 return denied;
-            return await DownloadManagementLatestMaterialAsync(primaryDNSName, ctx, cs, materialLoader,
+            return await DownloadManagementLatestMaterialAsync(primaryDNSName, ctx, configuration, materialLoader,
                 certificatePersistence, logger, ToDownloadRequest(body), ct).ConfigureAwait(false);
         }).WithSummary("Download latest certificate material with password-protected private key export")
             .WithTags("Management — Certificates");
     }
 
     private static async Task<IResult> DownloadManagementLatestMaterialAsync(string primaryDNSName, HttpContext ctx,
-        ConfigurationService cs, ICertificateStorageMaterialLoader materialLoader,
+        ConfigurationService configuration, ICertificateStorageMaterialLoader materialLoader,
         ICertificatePersistenceService certificatePersistence, ILogger<Program> logger,
         CertificateDownloadSupport.DownloadRequest? downloadRequest, CancellationToken ct)
     {
-        var config = cs.LoadConfiguration();
+        var config = configuration.LoadConfiguration();
         var cfg = config.FindEffectiveTlsCertificate(primaryDNSName);
         if (cfg is null)
             return Results.NotFound();

@@ -14,11 +14,11 @@ internal static class DNSManagementEndpoints
     {
         var dnsMgmt = app.MapAlreLioApiGroup("/management/dns").RequireDNSLicense();
 
-        dnsMgmt.MapGet("/zones", (HttpContext ctx, IManagementAuthorizer authz, IAlreLioConfigurationService cs) =>
+        dnsMgmt.MapGet("/zones", (HttpContext ctx, IManagementAuthorizer authz, IAlreLioConfigurationService configuration) =>
         {
             var denied = ManagementAuth.Require(ctx, authz, "dns.read");
             if (denied != null) return denied;
-            var cfg = cs.LoadConfiguration();
+            var cfg = configuration.LoadConfiguration();
             var zones = cfg.DNSDomains.Select(DomainManagementMapper.ToDNSZoneResponse).ToList();
             return Results.Ok(zones);
         })

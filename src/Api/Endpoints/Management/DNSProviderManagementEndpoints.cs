@@ -127,7 +127,7 @@ internal static class DNSProviderManagementEndpoints
                 CreateDNSProviderManagementRequest body,
                 HttpContext ctx,
                 IManagementAuthorizer authz,
-                IAlreLioConfigurationService cs) =>
+                IAlreLioConfigurationService configuration) =>
         {
             var authFailure = ManagementAuth.Require(ctx, authz, "domains.write");
             if (authFailure is not null)
@@ -184,7 +184,7 @@ internal static class DNSProviderManagementEndpoints
                             captured = entity;
                             // The reload runs after the row is saved, so the reloaded
                             // configuration already includes the new provider.
-                            cs.ReloadConfiguration();
+                            configuration.ReloadConfiguration();
                             return JsonSerializer.Serialize(
                                 new DNSProviderCreateTaskPayload(
                                     entity.Id,
@@ -202,7 +202,7 @@ internal static class DNSProviderManagementEndpoints
                     captured = await catalogue.AddAsync(
                         DNSManagementRequestMapping.ToCommand(body),
                         CancellationToken.None).ConfigureAwait(false);
-                    cs.ReloadConfiguration();
+                    configuration.ReloadConfiguration();
                 }
 
                 // A provider that was just created has no attached domains, so the list is empty.
@@ -370,7 +370,7 @@ internal static class DNSProviderManagementEndpoints
                 UpdateDNSProviderManagementRequest body,
                 HttpContext ctx,
                 IManagementAuthorizer authz,
-                IAlreLioConfigurationService cs) =>
+                IAlreLioConfigurationService configuration) =>
         {
             var authFailure = ManagementAuth.Require(ctx, authz, "domains.write");
             if (authFailure is not null)
@@ -406,7 +406,7 @@ internal static class DNSProviderManagementEndpoints
                                 providerId,
                                 DNSManagementRequestMapping.ToCommand(body),
                                 CancellationToken.None).ConfigureAwait(false);
-                            cs.ReloadConfiguration();
+                            configuration.ReloadConfiguration();
                             return JsonSerializer.Serialize(
                                 new DNSProviderUpdateTaskPayload(
                                     providerId,
@@ -422,7 +422,7 @@ internal static class DNSProviderManagementEndpoints
                         providerId,
                         DNSManagementRequestMapping.ToCommand(body),
                         CancellationToken.None).ConfigureAwait(false);
-                    cs.ReloadConfiguration();
+                    configuration.ReloadConfiguration();
                 }
 
                 // The provider is read again after the update so the response shows the stored
@@ -452,7 +452,7 @@ internal static class DNSProviderManagementEndpoints
                 Guid providerId,
                 HttpContext ctx,
                 IManagementAuthorizer authz,
-                IAlreLioConfigurationService cs) =>
+                IAlreLioConfigurationService configuration) =>
         {
             var authFailure = ManagementAuth.Require(ctx, authz, "domains.write");
             if (authFailure is not null)
@@ -485,7 +485,7 @@ internal static class DNSProviderManagementEndpoints
                             // The delete uses CancellationToken.None so that a disconnect cannot
                             // leave the soft-delete and detaching half-done.
                             await catalogue.DeleteAsync(providerId, CancellationToken.None).ConfigureAwait(false);
-                            cs.ReloadConfiguration();
+                            configuration.ReloadConfiguration();
                             return JsonSerializer.Serialize(
                                 new IdDNSProviderTaskPayload(providerId),
                                 DNSJsonContext.Default.IdDNSProviderTaskPayload);
@@ -498,7 +498,7 @@ internal static class DNSProviderManagementEndpoints
                     // This is the untracked path. The configuration still reloads after every
                     // successful delete.
                     await catalogue.DeleteAsync(providerId, CancellationToken.None).ConfigureAwait(false);
-                    cs.ReloadConfiguration();
+                    configuration.ReloadConfiguration();
                 }
 
                 return Results.NoContent();

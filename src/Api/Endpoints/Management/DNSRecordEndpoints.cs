@@ -18,7 +18,7 @@ internal static class DNSRecordEndpoints
     public static void MapDNSRecordRoutes(this RouteGroupBuilder domains)
     {
         domains.MapGet("/{DNSName}/records", async (string DNSName, HttpContext ctx, IManagementAuthorizer authz,
-                [FromServices] IDNSRecordChangeSetService? changeSets, [FromServices] IAlreLioConfigurationService cs) =>
+                [FromServices] IDNSRecordChangeSetService? changeSets, [FromServices] IAlreLioConfigurationService configuration) =>
             {
                 // The permission check runs before the service check, so a caller without
                 // "dns.read" is refused rather than told the service is unavailable.
@@ -38,7 +38,7 @@ internal static class DNSRecordEndpoints
                 // An empty list alone does not mean 404. A configured domain with no records
                 // returns 200 with an empty array. Only an empty result for a name missing from
                 // configuration becomes 404.
-                if (records.Count == 0 && !DomainExists(DNSName, cs))
+                if (records.Count == 0 && !DomainExists(DNSName, configuration))
                 {
                     return Results.NotFound();
                 }
@@ -50,7 +50,7 @@ internal static class DNSRecordEndpoints
 
         domains.MapGet("/{DNSName}/records/{recordId:guid}", async (string DNSName, Guid recordId, HttpContext ctx,
                 IManagementAuthorizer authz, [FromServices] IDNSRecordChangeSetService? changeSets,
-                [FromServices] IAlreLioConfigurationService cs) =>
+                [FromServices] IAlreLioConfigurationService configuration) =>
             {
                 if (ManagementAuth.Require(ctx, authz, "dns.read") is { } denied)
                 {
@@ -65,7 +65,7 @@ internal static class DNSRecordEndpoints
                 var record = await changeSets.FindEffectiveAsync(DNSName, recordId, ctx.RequestAborted).ConfigureAwait(false);
                 if (record is null)
                 {
-                    _ = DomainExists(DNSName, cs);
+                    _ = DomainExists(DNSName, configuration);
                     return Results.NotFound();
                 }
 
@@ -76,7 +76,7 @@ internal static class DNSRecordEndpoints
 
         domains.MapGet("/{DNSName}/records/{recordId:guid}/provider-records", async (string DNSName, Guid recordId, HttpContext ctx,
                 IManagementAuthorizer authz, [FromServices] IDNSRecordChangeSetService? changeSets,
-                [FromServices] IAlreLioConfigurationService cs) =>
+                [FromServices] IAlreLioConfigurationService configuration) =>
             {
                 if (ManagementAuth.Require(ctx, authz, "dns.read") is { } denied)
                 {
@@ -91,7 +91,7 @@ internal static class DNSRecordEndpoints
                 var record = await changeSets.FindEffectiveAsync(DNSName, recordId, ctx.RequestAborted).ConfigureAwait(false);
                 if (record is null)
                 {
-                    _ = DomainExists(DNSName, cs);
+                    _ = DomainExists(DNSName, configuration);
                     return Results.NotFound();
                 }
 
@@ -241,7 +241,7 @@ internal static class DNSRecordEndpoints
 
         domains.MapGet("/{DNSName}/records/changes",
                 async (string DNSName, HttpContext ctx, IManagementAuthorizer authz,
-                    [FromServices] IDNSRecordChangeSetService? changeSets, [FromServices] IAlreLioConfigurationService cs) =>
+                    [FromServices] IDNSRecordChangeSetService? changeSets, [FromServices] IAlreLioConfigurationService configuration) =>
                 {
                     if (ManagementAuth.Require(ctx, authz, "dns.read") is { } denied)
                     {
@@ -255,7 +255,7 @@ internal static class DNSRecordEndpoints
 
                     // The domain is checked against configuration before the plan is computed, so
                     // an unknown name is 404. A known domain without a draft is not.
-                    if (!DomainExists(DNSName, cs))
+                    if (!DomainExists(DNSName, configuration))
                     {
                         return Results.NotFound();
                     }
@@ -374,8 +374,8 @@ internal static class DNSRecordEndpoints
     /// Configuration is loaded on every call, and names match without regard to case, so
     /// "Example.org" and "example.org" find the same domain.
     /// </summary>
-    private static bool DomainExists(string DNSName, IAlreLioConfigurationService cs) =>
-        cs.LoadConfiguration().DNSDomains.Any(d =>
+    private static bool DomainExists(string DNSName, IAlreLioConfigurationService configuration) =>
+        configuration.LoadConfiguration().DNSDomains.Any(d =>
             d.DNSName.Equals(DNSName, StringComparison.OrdinalIgnoreCase));
 
     private sealed record DNSCommitPlanResponse(

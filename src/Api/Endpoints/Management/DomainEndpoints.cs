@@ -121,14 +121,14 @@ internal static class DomainEndpoints
            .WithTags("Management — Domains").WithSummary("Domain attention counts for the Domains dashboard");
 
         api.MapGet("/", async (HttpContext ctx, IManagementAuthorizer authz,
-               IAlreLioConfigurationService cs,
+               IAlreLioConfigurationService configuration,
                [FromServices] IDomainRegistrationStateQuery? registrationQuery,
                [FromServices] IDomainDnssecStateQuery? dnssecQuery,
                [FromServices] IDomainRegistrarProviderQuery? registrarProviderQuery) =>
            {
                var deny = ManagementAuth.Require(ctx, authz, "domains.read");
                if (deny is not null) return deny;
-               var domains = cs.LoadConfiguration().DNSDomains;
+               var domains = configuration.LoadConfiguration().DNSDomains;
                var list = await BuildDomainResponsesAsync(domains, registrationQuery, dnssecQuery, registrarProviderQuery, ctx.RequestAborted)
                    .ConfigureAwait(false);
                return Results.Ok(list);
@@ -138,14 +138,14 @@ internal static class DomainEndpoints
         // Unlike the list, this single lookup uses FindByDomainIdAsync for registration and
         // DNSSEC, and the batch registrar query with a one-element array.
         api.MapGet("/{DNSName}", async (string DNSName, HttpContext ctx, IManagementAuthorizer authz,
-               IAlreLioConfigurationService cs,
+               IAlreLioConfigurationService configuration,
                [FromServices] IDomainRegistrationStateQuery? registrationQuery,
                [FromServices] IDomainDnssecStateQuery? dnssecQuery,
                [FromServices] IDomainRegistrarProviderQuery? registrarProviderQuery) =>
            {
                var deny = ManagementAuth.Require(ctx, authz, "domains.read");
                if (deny is not null) return deny;
-               var domain = cs.LoadConfiguration().DNSDomains
+               var domain = configuration.LoadConfiguration().DNSDomains
                    .FirstOrDefault(d => d.DNSName.Equals(DNSName, StringComparison.OrdinalIgnoreCase));
                if (domain is null) return Results.NotFound();
                DomainRegistrationState? registration = null;
@@ -170,7 +170,7 @@ internal static class DomainEndpoints
            }).WithTags("Management — Domains").WithSummary("Get a DNS domain by name");
 
         api.MapPost("/{DNSName}/registration/refresh", async (string DNSName, HttpContext ctx, IManagementAuthorizer authz,
-               IAlreLioConfigurationService cs) =>
+               IAlreLioConfigurationService configuration) =>
            {
                var deny = ManagementAuth.Require(ctx, authz, "domains.write");
                if (deny is not null) return deny;
@@ -181,7 +181,7 @@ internal static class DomainEndpoints
                if (refresh is null)
                    return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
 
-               var domain = cs.LoadConfiguration().DNSDomains
+               var domain = configuration.LoadConfiguration().DNSDomains
                    .FirstOrDefault(d => d.DNSName.Equals(DNSName, StringComparison.OrdinalIgnoreCase));
                if (domain is null)
                    return Results.NotFound();
@@ -218,7 +218,7 @@ internal static class DomainEndpoints
            }).WithTags("Management — Domains").WithSummary("Queue a manual registrar registration refresh for a domain");
 
         api.MapPost("/{DNSName}/dnssec/refresh", async (string DNSName, HttpContext ctx, IManagementAuthorizer authz,
-               IAlreLioConfigurationService cs) =>
+               IAlreLioConfigurationService configuration) =>
            {
                var deny = ManagementAuth.Require(ctx, authz, "domains.write");
                if (deny is not null) return deny;
@@ -226,7 +226,7 @@ internal static class DomainEndpoints
                if (dnssec is null)
                    return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
 
-               var domain = cs.LoadConfiguration().DNSDomains
+               var domain = configuration.LoadConfiguration().DNSDomains
                    .FirstOrDefault(d => d.DNSName.Equals(DNSName, StringComparison.OrdinalIgnoreCase));
                if (domain is null)
                    return Results.NotFound();
@@ -256,7 +256,7 @@ internal static class DomainEndpoints
            }).WithTags("Management — Domains").WithSummary("Queue a manual DNSSEC publication refresh for a domain");
 
         api.MapPost("/{DNSName}/registration/acknowledge-contacts-change", async (string DNSName, HttpContext ctx,
-               IManagementAuthorizer authz, IAlreLioConfigurationService cs) =>
+               IManagementAuthorizer authz, IAlreLioConfigurationService configuration) =>
            {
                var deny = ManagementAuth.Require(ctx, authz, "domains.write");
                if (deny is not null) return deny;
@@ -265,7 +265,7 @@ internal static class DomainEndpoints
                if (regMutations is null)
                    return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
 
-               var domain = cs.LoadConfiguration().DNSDomains
+               var domain = configuration.LoadConfiguration().DNSDomains
                    .FirstOrDefault(d => d.DNSName.Equals(DNSName, StringComparison.OrdinalIgnoreCase));
                if (domain is null)
                    return Results.NotFound();
@@ -292,7 +292,7 @@ internal static class DomainEndpoints
            }).WithTags("Management — Domains").WithSummary("Accept the current registrar contacts as acknowledged for a domain");
 
         api.MapPost("/", async (CreateDomainRequest body, HttpContext ctx, IManagementAuthorizer authz,
-               IAlreLioConfigurationService cs) =>
+               IAlreLioConfigurationService configuration) =>
            {
                var deny = ManagementAuth.Require(ctx, authz, "domains.write");
                if (deny is not null) return deny;
@@ -325,12 +325,12 @@ internal static class DomainEndpoints
                    // The configuration is reloaded after every mutation so the following
                    // LoadConfiguration sees the new row. Without the reload, First would throw
                    // because the domain would not be found.
-                   cs.ReloadConfiguration();
+                   configuration.ReloadConfiguration();
 
                    // The lookup uses the trimmed request name, so a body such as " example.com "
                    // still finds the stored domain. This assumes the create step stores the
                    // trimmed name.
-                   var created = cs.LoadConfiguration().DNSDomains
+                   var created = configuration.LoadConfiguration().DNSDomains
                        .First(x => x.DNSName.Equals(body.DNSName.Trim(), StringComparison.OrdinalIgnoreCase));
 
                    return JsonSerializer.Serialize(
@@ -357,10 +357,10 @@ internal static class DomainEndpoints
                    else
                    {
                        await mutations.CreateAsync(body).ConfigureAwait(false);
-                       cs.ReloadConfiguration();
+                       configuration.ReloadConfiguration();
                    }
 
-                   var domain = cs.LoadConfiguration().DNSDomains
+                   var domain = configuration.LoadConfiguration().DNSDomains
                        .First(x => x.DNSName.Equals(body.DNSName.Trim(), StringComparison.OrdinalIgnoreCase));
 
                    var regQuery = ctx.RequestServices.GetService<IDomainRegistrationStateQuery>();
@@ -395,7 +395,7 @@ internal static class DomainEndpoints
 
         api.MapPut("/{DNSName}",
                 async (string DNSName, UpdateDomainRequest body, HttpContext ctx, IManagementAuthorizer authz,
-                    IAlreLioConfigurationService cs) =>
+                    IAlreLioConfigurationService configuration) =>
                 {
                     var deny = ManagementAuth.Require(ctx, authz, "domains.write");
                     if (deny is not null) return deny;
@@ -409,9 +409,9 @@ internal static class DomainEndpoints
                     async Task<string> UpdateRollbackAsync()
                     {
                         await mutations.UpdateAsync(DNSName, body).ConfigureAwait(false);
-                        cs.ReloadConfiguration();
+                        configuration.ReloadConfiguration();
 
-                        var updated = cs.LoadConfiguration().DNSDomains
+                        var updated = configuration.LoadConfiguration().DNSDomains
                             .First(x => x.DNSName.Equals(DNSName, StringComparison.OrdinalIgnoreCase));
 
                         return JsonSerializer.Serialize(
@@ -441,10 +441,10 @@ internal static class DomainEndpoints
                         else
                         {
                             await mutations.UpdateAsync(DNSName, body).ConfigureAwait(false);
-                            cs.ReloadConfiguration();
+                            configuration.ReloadConfiguration();
                         }
 
-                        var updated = cs.LoadConfiguration().DNSDomains
+                        var updated = configuration.LoadConfiguration().DNSDomains
                             .First(x => x.DNSName.Equals(DNSName, StringComparison.OrdinalIgnoreCase));
 
                         var regQuery = ctx.RequestServices.GetService<IDomainRegistrationStateQuery>();
@@ -475,7 +475,7 @@ internal static class DomainEndpoints
             .WithSummary("Update a DNS domain (PostgreSQL catalogue)");
 
         api.MapDelete("/{DNSName}", async (string DNSName, HttpContext ctx, IManagementAuthorizer authz,
-               IAlreLioConfigurationService cs) =>
+               IAlreLioConfigurationService configuration) =>
            {
                var deny = ManagementAuth.Require(ctx, authz, "domains.write");
                if (deny is not null) return deny;
@@ -499,7 +499,7 @@ internal static class DomainEndpoints
                        async Task<string> DeleteRollbackAsync()
                        {
                            await mutations.DeleteAsync(DNSName).ConfigureAwait(false);
-                           cs.ReloadConfiguration();
+                           configuration.ReloadConfiguration();
 
                            // Only the name is recorded as the delete result, since the domain no
                            // longer exists to be read back.
@@ -519,7 +519,7 @@ internal static class DomainEndpoints
                    else
                    {
                        await mutations.DeleteAsync(DNSName).ConfigureAwait(false);
-                       cs.ReloadConfiguration();
+                       configuration.ReloadConfiguration();
                    }
 
                    return Results.NoContent();

@@ -309,7 +309,7 @@ internal static class DomainProviderManagementEndpoints
 				string DNSName,
 				HttpContext ctx,
 				IManagementAuthorizer authz,
-				IAlreLioConfigurationService cs) =>
+				IAlreLioConfigurationService configuration) =>
 			{
 				IResult? denied = ManagementAuth.Require(ctx, authz, "domains.read");
 				if (denied is not null)
@@ -318,7 +318,7 @@ internal static class DomainProviderManagementEndpoints
 				}
 
 				// Domain names are matched case-insensitively, here and in the other routes.
-				ManagedDNSDomain? row = cs.LoadConfiguration().DNSDomains.FirstOrDefault(d =>
+				ManagedDNSDomain? row = configuration.LoadConfiguration().DNSDomains.FirstOrDefault(d =>
 					d.DNSName.Equals(DNSName, StringComparison.OrdinalIgnoreCase));
 				if (row is null)
 				{
@@ -336,7 +336,7 @@ internal static class DomainProviderManagementEndpoints
 				AttachDNSProviderRequest? body,
 				HttpContext ctx,
 				IManagementAuthorizer authz,
-				IAlreLioConfigurationService cs) =>
+				IAlreLioConfigurationService configuration) =>
 			{
 				IResult? denied = ManagementAuth.Require(ctx, authz, "domains.write");
 				if (denied is not null)
@@ -378,7 +378,7 @@ internal static class DomainProviderManagementEndpoints
 									DNSName,
 									providerId,
 									createZoneIfMissing).ConfigureAwait(false);
-								cs.ReloadConfiguration();
+								configuration.ReloadConfiguration();
 								return JsonSerializer.Serialize(
 									new DNSProviderLinkTaskPayload(DNSName, providerId),
 									DNSJsonContext.Default.DNSProviderLinkTaskPayload);
@@ -388,12 +388,12 @@ internal static class DomainProviderManagementEndpoints
 					else
 					{
 						await links.AttachAsync(DNSName, providerId, createZoneIfMissing).ConfigureAwait(false);
-						cs.ReloadConfiguration();
+						configuration.ReloadConfiguration();
 					}
 
 					// The domain and provider are read back after attaching, so a 404 here can
 					// also mean the attach did not take effect by the time the response is built.
-					ManagedDNSDomain? after = cs.LoadConfiguration().DNSDomains.FirstOrDefault(d =>
+					ManagedDNSDomain? after = configuration.LoadConfiguration().DNSDomains.FirstOrDefault(d =>
 						d.DNSName.Equals(DNSName, StringComparison.OrdinalIgnoreCase));
 					if (after is null)
 					{
@@ -486,7 +486,7 @@ internal static class DomainProviderManagementEndpoints
 				Guid providerId,
 				HttpContext ctx,
 				IManagementAuthorizer authz,
-				IAlreLioConfigurationService cs) =>
+				IAlreLioConfigurationService configuration) =>
 			{
 				IResult? denied = ManagementAuth.Require(ctx, authz, "domains.write");
 				if (denied is not null)
@@ -518,7 +518,7 @@ internal static class DomainProviderManagementEndpoints
 							executeAndDescribePayloadAsync: async () =>
 							{
 								await links.DetachAsync(DNSName, providerId).ConfigureAwait(false);
-								cs.ReloadConfiguration();
+								configuration.ReloadConfiguration();
 								return JsonSerializer.Serialize(
 									new DNSProviderLinkTaskPayload(DNSName, providerId),
 									DNSJsonContext.Default.DNSProviderLinkTaskPayload);
@@ -528,7 +528,7 @@ internal static class DomainProviderManagementEndpoints
 					else
 					{
 						await links.DetachAsync(DNSName, providerId).ConfigureAwait(false);
-						cs.ReloadConfiguration();
+						configuration.ReloadConfiguration();
 					}
 
 					return Results.NoContent();
@@ -545,7 +545,7 @@ internal static class DomainProviderManagementEndpoints
 				string DNSName,
 				HttpContext ctx,
 				IManagementAuthorizer authz,
-				IAlreLioConfigurationService cs) =>
+				IAlreLioConfigurationService configuration) =>
 			{
 				IResult? denied = ManagementAuth.Require(ctx, authz, "domains.write");
 				if (denied is not null)
@@ -567,8 +567,8 @@ internal static class DomainProviderManagementEndpoints
 
 				// The configuration is reloaded before the existence check so that a domain added
 				// or removed by another request is seen.
-				cs.ReloadConfiguration();
-				if (!cs.LoadConfiguration().DNSDomains.Any(d =>
+				configuration.ReloadConfiguration();
+				if (!configuration.LoadConfiguration().DNSDomains.Any(d =>
 						d.DNSName.Equals(DNSName, StringComparison.OrdinalIgnoreCase)))
 				{
 					return Results.NotFound();
@@ -608,11 +608,11 @@ internal static class DomainProviderManagementEndpoints
 
 				async Task<DNSProviderRefreshAllResponse> BuildRefreshAllResponseAsync()
 				{
-					cs.ReloadConfiguration();
+					configuration.ReloadConfiguration();
 					// First (not FirstOrDefault) throws if the domain vanished between the
 					// existence check above and this reload, for example after a concurrent detach
 					// or removal.
-					ManagedDNSDomain domain = cs.LoadConfiguration().DNSDomains.First(d =>
+					ManagedDNSDomain domain = configuration.LoadConfiguration().DNSDomains.First(d =>
 						d.DNSName.Equals(DNSName, StringComparison.OrdinalIgnoreCase));
 					ILogger logger = ctx.RequestServices.GetRequiredService<ILoggerFactory>()
 						.CreateLogger(nameof(DomainProviderManagementEndpoints));
@@ -636,7 +636,7 @@ internal static class DomainProviderManagementEndpoints
 					// cancellation still yields a "failed" row, because RefreshProviderAxfrAsync
 					// converts its exceptions into results.
 					await Task.WhenAll(tasks).ConfigureAwait(false);
-					cs.ReloadConfiguration();
+					configuration.ReloadConfiguration();
 
 					// Counts are computed from the result strings, so a new outcome value would be
 					// counted in none of these totals while still adding to rows.Length.
