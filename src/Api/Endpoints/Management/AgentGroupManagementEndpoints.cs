@@ -24,8 +24,8 @@ internal static class AgentGroupManagementEndpoints
         {
             // Returns a ready-made result when the caller lacks the permission, and null when the
             // request may proceed.
-            var unauthorized = ManagementAuth.Require(ctx, authz, "agents.read");
-            if (unauthorized is not null) return unauthorized;
+            var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+            if (denied is not null) return denied;
 
             var rows = await catalogue.ListAsync(ct).ConfigureAwait(false);
             return Results.Ok(rows.Select(ToListItemResponse));
@@ -41,8 +41,8 @@ internal static class AgentGroupManagementEndpoints
             [FromBody] CreateAgentGroupRequest body,
             CancellationToken ct) =>
         {
-            var unauthorized = ManagementAuth.Require(ctx, authz, "agents.write");
-            if (unauthorized is not null) return unauthorized;
+            var denied = ManagementAuth.Require(ctx, authz, "agents.write");
+            if (denied is not null) return denied;
 
             try
             {
@@ -89,8 +89,8 @@ internal static class AgentGroupManagementEndpoints
             [FromServices] IAgentGroupCatalogueQuery catalogue,
             CancellationToken ct) =>
         {
-            var unauthorized = ManagementAuth.Require(ctx, authz, "agents.read");
-            if (unauthorized is not null) return unauthorized;
+            var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+            if (denied is not null) return denied;
 
             var group = await catalogue.FindAsync(id, ct).ConfigureAwait(false);
             return group is null
@@ -108,8 +108,8 @@ internal static class AgentGroupManagementEndpoints
             [FromBody] PatchAgentGroupRequest body,
             CancellationToken ct) =>
         {
-            var unauthorized = ManagementAuth.Require(ctx, authz, "agents.write");
-            if (unauthorized is not null) return unauthorized;
+            var denied = ManagementAuth.Require(ctx, authz, "agents.write");
+            if (denied is not null) return denied;
 
             try
             {
@@ -157,8 +157,8 @@ internal static class AgentGroupManagementEndpoints
             [FromServices] IAgentGroupMutationService groups,
             CancellationToken ct) =>
         {
-            var unauthorized = ManagementAuth.Require(ctx, authz, "agents.write");
-            if (unauthorized is not null) return unauthorized;
+            var denied = ManagementAuth.Require(ctx, authz, "agents.write");
+            if (denied is not null) return denied;
 
             try
             {
@@ -179,8 +179,8 @@ internal static class AgentGroupManagementEndpoints
             [FromServices] IAgentGroupCatalogueQuery catalogue,
             CancellationToken ct) =>
         {
-            var unauthorized = ManagementAuth.Require(ctx, authz, "agents.read");
-            if (unauthorized is not null) return unauthorized;
+            var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+            if (denied is not null) return denied;
 
             var group = await catalogue.FindAsync(id, ct).ConfigureAwait(false);
             // Existence is checked first so an unknown id gives 404 instead of an empty member
@@ -200,8 +200,8 @@ internal static class AgentGroupManagementEndpoints
             [FromBody] PreviewAgentGroupRequest body,
             CancellationToken ct) =>
         {
-            var unauthorized = ManagementAuth.Require(ctx, authz, "agents.read");
-            if (unauthorized is not null) return unauthorized;
+            var denied = ManagementAuth.Require(ctx, authz, "agents.read");
+            if (denied is not null) return denied;
 
             try
             {
@@ -234,8 +234,8 @@ internal static class AgentGroupManagementEndpoints
             [FromServices] IAgentGroupCatalogueQuery catalogue,
             CancellationToken ct) =>
         {
-            var unauthorized = ManagementAuth.Require(ctx, authz, "agents.write");
-            if (unauthorized is not null) return unauthorized;
+            var denied = ManagementAuth.Require(ctx, authz, "agents.write");
+            if (denied is not null) return denied;
 
             try
             {

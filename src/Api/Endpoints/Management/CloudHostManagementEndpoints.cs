@@ -32,9 +32,9 @@ internal static class CloudHostManagementEndpoints
             {
                 // Require returns a non-null result (the denial response) when the caller lacks
                 // the permission; only a null result lets the handler go on.
-                var gate = ManagementAuth.Require(ctx, authz, "cloud.read");
-                if (gate is not null)
-                    return gate;
+                var denied = ManagementAuth.Require(ctx, authz, "cloud.read");
+                if (denied is not null)
+                    return denied;
 
                 var items = await hosts.ListAsync(ct).ConfigureAwait(false);
                 // Uses the source-generated JSON context, so the list type must be registered in
@@ -51,9 +51,9 @@ internal static class CloudHostManagementEndpoints
                 [FromServices] ICloudHostMutationService hosts,
                 CancellationToken ct) =>
             {
-                var gate = ManagementAuth.Require(ctx, authz, "cloud.read");
-                if (gate is not null)
-                    return gate;
+                var denied = ManagementAuth.Require(ctx, authz, "cloud.read");
+                if (denied is not null)
+                    return denied;
 
                 // Any InvalidOperationException from GetAsync becomes 404, whatever its message.
                 try
@@ -75,9 +75,9 @@ internal static class CloudHostManagementEndpoints
                 [FromServices] ICloudHostMutationService hosts,
                 CancellationToken ct) =>
             {
-                var gate = ManagementAuth.Require(ctx, authz, "cloud.write");
-                if (gate is not null)
-                    return gate;
+                var denied = ManagementAuth.Require(ctx, authz, "cloud.write");
+                if (denied is not null)
+                    return denied;
 
                 if (await ClientCloudEndpoints.ReadBodyAsync(ctx, CloudJsonContext.Default.CreateCloudHostRequest, ct).ConfigureAwait(false) is not { } body)
                     return Results.BadRequest(new { error = "Request body is invalid." });
@@ -123,9 +123,9 @@ internal static class CloudHostManagementEndpoints
                 [FromServices] ICloudHostMutationService hosts,
                 CancellationToken ct) =>
             {
-                var gate = ManagementAuth.Require(ctx, authz, "cloud.write");
-                if (gate is not null)
-                    return gate;
+                var denied = ManagementAuth.Require(ctx, authz, "cloud.write");
+                if (denied is not null)
+                    return denied;
 
                 try
                 {
@@ -156,9 +156,9 @@ internal static class CloudHostManagementEndpoints
                 [FromServices] ICloudHostMutationService hosts,
                 CancellationToken ct) =>
             {
-                var gate = ManagementAuth.Require(ctx, authz, "cloud.write");
-                if (gate is not null)
-                    return gate;
+                var denied = ManagementAuth.Require(ctx, authz, "cloud.write");
+                if (denied is not null)
+                    return denied;
 
                 try
                 {

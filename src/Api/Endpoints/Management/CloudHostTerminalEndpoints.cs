@@ -32,9 +32,9 @@ internal static class CloudHostTerminalEndpoints
                 CancellationToken ct) =>
             {
                 // Opening a terminal needs write permission, not just read.
-                var gate = ManagementAuth.Require(ctx, authz, "cloud.write");
-                if (gate is not null)
-                    return gate;
+                var denied = ManagementAuth.Require(ctx, authz, "cloud.write");
+                if (denied is not null)
+                    return denied;
 
                 OpenCloudHostTerminalRequest? body;
                 try

@@ -42,10 +42,10 @@ internal static class DNSProviderManagementEndpoints
     {
         api.MapGet("/", async (HttpContext ctx, IManagementAuthorizer authz) =>
         {
-            var authFailure = ManagementAuth.Require(ctx, authz, "domains.read");
-            if (authFailure is not null)
+            var denied = ManagementAuth.Require(ctx, authz, "domains.read");
+            if (denied is not null)
             {
-                return authFailure;
+                return denied;
             }
 
             // The catalogue service may not be registered. In that case every endpoint answers
@@ -73,10 +73,10 @@ internal static class DNSProviderManagementEndpoints
 
         api.MapGet("/{providerId:guid}", async (Guid providerId, HttpContext ctx, IManagementAuthorizer authz) =>
         {
-            var authFailure = ManagementAuth.Require(ctx, authz, "domains.read");
-            if (authFailure is not null)
+            var denied = ManagementAuth.Require(ctx, authz, "domains.read");
+            if (denied is not null)
             {
-                return authFailure;
+                return denied;
             }
 
             var catalogue = ctx.RequestServices.GetService<ICatalogueDNSProviderMutationService>();
@@ -99,10 +99,10 @@ internal static class DNSProviderManagementEndpoints
 
         api.MapGet("/{providerId:guid}/domains", async (Guid providerId, HttpContext ctx, IManagementAuthorizer authz) =>
         {
-            var authFailure = ManagementAuth.Require(ctx, authz, "domains.read");
-            if (authFailure is not null)
+            var denied = ManagementAuth.Require(ctx, authz, "domains.read");
+            if (denied is not null)
             {
-                return authFailure;
+                return denied;
             }
 
             var catalogue = ctx.RequestServices.GetService<ICatalogueDNSProviderMutationService>();
@@ -129,10 +129,10 @@ internal static class DNSProviderManagementEndpoints
                 IManagementAuthorizer authz,
                 IAlreLioConfigurationService configuration) =>
         {
-            var authFailure = ManagementAuth.Require(ctx, authz, "domains.write");
-            if (authFailure is not null)
+            var denied = ManagementAuth.Require(ctx, authz, "domains.write");
+            if (denied is not null)
             {
-                return authFailure;
+                return denied;
             }
 
             var catalogue = ctx.RequestServices.GetService<ICatalogueDNSProviderMutationService>();
@@ -221,10 +221,10 @@ internal static class DNSProviderManagementEndpoints
 
         api.MapPost("/test", async (TestDNSProviderRequest body, HttpContext ctx, IManagementAuthorizer authz) =>
         {
-            var authFailure = ManagementAuth.Require(ctx, authz, "domains.write");
-            if (authFailure is not null)
+            var denied = ManagementAuth.Require(ctx, authz, "domains.write");
+            if (denied is not null)
             {
-                return authFailure;
+                return denied;
             }
 
             var catalogue = ctx.RequestServices.GetService<ICatalogueDNSProviderMutationService>();
@@ -372,10 +372,10 @@ internal static class DNSProviderManagementEndpoints
                 IManagementAuthorizer authz,
                 IAlreLioConfigurationService configuration) =>
         {
-            var authFailure = ManagementAuth.Require(ctx, authz, "domains.write");
-            if (authFailure is not null)
+            var denied = ManagementAuth.Require(ctx, authz, "domains.write");
+            if (denied is not null)
             {
-                return authFailure;
+                return denied;
             }
 
             var catalogue = ctx.RequestServices.GetService<ICatalogueDNSProviderMutationService>();
@@ -454,10 +454,10 @@ internal static class DNSProviderManagementEndpoints
                 IManagementAuthorizer authz,
                 IAlreLioConfigurationService configuration) =>
         {
-            var authFailure = ManagementAuth.Require(ctx, authz, "domains.write");
-            if (authFailure is not null)
+            var denied = ManagementAuth.Require(ctx, authz, "domains.write");
+            if (denied is not null)
             {
-                return authFailure;
+                return denied;
             }
 
             var catalogue = ctx.RequestServices.GetService<ICatalogueDNSProviderMutationService>();

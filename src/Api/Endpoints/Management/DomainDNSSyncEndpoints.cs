@@ -20,9 +20,9 @@ internal static class DomainDNSSyncEndpoints
                 "/diff",
                 async (string DNSName, HttpContext ctx, IManagementAuthorizer authz) =>
                 {
-                    var guard = ManagementAuth.Require(ctx, authz, "domains.read");
-                    if (guard != null)
-                        return guard;
+                    var denied = ManagementAuth.Require(ctx, authz, "domains.read");
+                    if (denied != null)
+                        return denied;
 
                     // Resolved per request rather than injected, so a deployment without DNS sync
                     // services answers 503 instead of failing at startup.
@@ -50,9 +50,9 @@ internal static class DomainDNSSyncEndpoints
                 "/apply",
                 async (string DNSName, DNSSyncApplyRequest body, HttpContext ctx, IManagementAuthorizer authz) =>
                 {
-                    var guard = ManagementAuth.Require(ctx, authz, "domains.write");
-                    if (guard != null)
-                        return guard;
+                    var denied = ManagementAuth.Require(ctx, authz, "domains.write");
+                    if (denied != null)
+                        return denied;
 
                     // The guard has already required "domains.write"; the principal is read again
                     // here so the ticket records who applied it.
@@ -130,9 +130,9 @@ internal static class DomainDNSSyncEndpoints
                 "/audit",
                 async (string DNSName, HttpContext ctx, IManagementAuthorizer authz) =>
                 {
-                    var guard = ManagementAuth.Require(ctx, authz, "domains.read");
-                    if (guard != null)
-                        return guard;
+                    var denied = ManagementAuth.Require(ctx, authz, "domains.read");
+                    if (denied != null)
+                        return denied;
 
                     var svc = ctx.RequestServices.GetService<IDNSSyncApplyQueryService>();
                     if (svc == null)
@@ -148,9 +148,9 @@ internal static class DomainDNSSyncEndpoints
                 "/audit/{applyId:guid}",
                 async (string DNSName, Guid applyId, HttpContext ctx, IManagementAuthorizer authz) =>
                 {
-                    var guard = ManagementAuth.Require(ctx, authz, "domains.read");
-                    if (guard != null)
-                        return guard;
+                    var denied = ManagementAuth.Require(ctx, authz, "domains.read");
+                    if (denied != null)
+                        return denied;
 
                     var svc = ctx.RequestServices.GetService<IDNSSyncApplyQueryService>();
                     if (svc == null)
@@ -166,9 +166,9 @@ internal static class DomainDNSSyncEndpoints
                 "/audit/{applyId:guid}/inverse-diff",
                 async (string DNSName, Guid applyId, HttpContext ctx, IManagementAuthorizer authz) =>
                 {
-                    var guard = ManagementAuth.Require(ctx, authz, "domains.read");
-                    if (guard != null)
-                        return guard;
+                    var denied = ManagementAuth.Require(ctx, authz, "domains.read");
+                    if (denied != null)
+                        return denied;
 
                     var svc = ctx.RequestServices.GetService<IDNSSyncApplyQueryService>();
                     if (svc == null)

@@ -96,8 +96,8 @@ internal static class DomainEndpoints
         api.MapGet("/dashboard", async (HttpContext ctx, IManagementAuthorizer authz,
                [FromServices] IDomainDashboardSummaryService? summaryService) =>
            {
-               var deny = ManagementAuth.Require(ctx, authz, "domains.read");
-               if (deny is not null) return deny;
+               var denied = ManagementAuth.Require(ctx, authz, "domains.read");
+               if (denied is not null) return denied;
                // The summary service is optional in DI. When it is missing the endpoint answers
                // 503 rather than an empty summary, so clients can tell "not configured" apart from
                // "no data".
@@ -111,8 +111,8 @@ internal static class DomainEndpoints
         api.MapGet("/attention-summary", async (HttpContext ctx, IManagementAuthorizer authz,
                [FromServices] IOperatorAlarmQuery? alarmQuery) =>
            {
-               var deny = ManagementAuth.Require(ctx, authz, "domains.read");
-               if (deny is not null) return deny;
+               var denied = ManagementAuth.Require(ctx, authz, "domains.read");
+               if (denied is not null) return denied;
                if (alarmQuery is null)
                    return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
                var summary = await alarmQuery.GetDomainAttentionSummaryAsync(ctx.RequestAborted).ConfigureAwait(false);
@@ -126,8 +126,8 @@ internal static class DomainEndpoints
                [FromServices] IDomainDnssecStateQuery? dnssecQuery,
                [FromServices] IDomainRegistrarProviderQuery? registrarProviderQuery) =>
            {
-               var deny = ManagementAuth.Require(ctx, authz, "domains.read");
-               if (deny is not null) return deny;
+               var denied = ManagementAuth.Require(ctx, authz, "domains.read");
+               if (denied is not null) return denied;
                var domains = configuration.LoadConfiguration().DNSDomains;
                var list = await BuildDomainResponsesAsync(domains, registrationQuery, dnssecQuery, registrarProviderQuery, ctx.RequestAborted)
                    .ConfigureAwait(false);
@@ -143,8 +143,8 @@ internal static class DomainEndpoints
                [FromServices] IDomainDnssecStateQuery? dnssecQuery,
                [FromServices] IDomainRegistrarProviderQuery? registrarProviderQuery) =>
            {
-               var deny = ManagementAuth.Require(ctx, authz, "domains.read");
-               if (deny is not null) return deny;
+               var denied = ManagementAuth.Require(ctx, authz, "domains.read");
+               if (denied is not null) return denied;
                var domain = configuration.LoadConfiguration().DNSDomains
                    .FirstOrDefault(d => d.DNSName.Equals(DNSName, StringComparison.OrdinalIgnoreCase));
                if (domain is null) return Results.NotFound();
@@ -172,8 +172,8 @@ internal static class DomainEndpoints
         api.MapPost("/{DNSName}/registration/refresh", async (string DNSName, HttpContext ctx, IManagementAuthorizer authz,
                IAlreLioConfigurationService configuration) =>
            {
-               var deny = ManagementAuth.Require(ctx, authz, "domains.write");
-               if (deny is not null) return deny;
+               var denied = ManagementAuth.Require(ctx, authz, "domains.write");
+               if (denied is not null) return denied;
                // The refresh service is resolved from the request scope instead of being injected
                // as a handler parameter. The handler can then answer 503 when it is not registered
                // instead of failing parameter binding.
@@ -220,8 +220,8 @@ internal static class DomainEndpoints
         api.MapPost("/{DNSName}/dnssec/refresh", async (string DNSName, HttpContext ctx, IManagementAuthorizer authz,
                IAlreLioConfigurationService configuration) =>
            {
-               var deny = ManagementAuth.Require(ctx, authz, "domains.write");
-               if (deny is not null) return deny;
+               var denied = ManagementAuth.Require(ctx, authz, "domains.write");
+               if (denied is not null) return denied;
                var dnssec = ctx.RequestServices.GetService<IDomainDnssecRefreshService>();
                if (dnssec is null)
                    return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
@@ -258,8 +258,8 @@ internal static class DomainEndpoints
         api.MapPost("/{DNSName}/registration/acknowledge-contacts-change", async (string DNSName, HttpContext ctx,
                IManagementAuthorizer authz, IAlreLioConfigurationService configuration) =>
            {
-               var deny = ManagementAuth.Require(ctx, authz, "domains.write");
-               if (deny is not null) return deny;
+               var denied = ManagementAuth.Require(ctx, authz, "domains.write");
+               if (denied is not null) return denied;
                var regMutations =
                    ctx.RequestServices.GetService<IDomainRegistrationStateMutationService>();
                if (regMutations is null)
@@ -294,8 +294,8 @@ internal static class DomainEndpoints
         api.MapPost("/", async (CreateDomainRequest body, HttpContext ctx, IManagementAuthorizer authz,
                IAlreLioConfigurationService configuration) =>
            {
-               var deny = ManagementAuth.Require(ctx, authz, "domains.write");
-               if (deny is not null) return deny;
+               var denied = ManagementAuth.Require(ctx, authz, "domains.write");
+               if (denied is not null) return denied;
                var mutations = ctx.RequestServices.GetService<ICatalogueDomainMutationService>();
                if (mutations is null)
                    return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
@@ -397,8 +397,8 @@ internal static class DomainEndpoints
                 async (string DNSName, UpdateDomainRequest body, HttpContext ctx, IManagementAuthorizer authz,
                     IAlreLioConfigurationService configuration) =>
                 {
-                    var deny = ManagementAuth.Require(ctx, authz, "domains.write");
-                    if (deny is not null) return deny;
+                    var denied = ManagementAuth.Require(ctx, authz, "domains.write");
+                    if (denied is not null) return denied;
                     var mutations = ctx.RequestServices.GetService<ICatalogueDomainMutationService>();
                     if (mutations is null)
                         return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
@@ -477,8 +477,8 @@ internal static class DomainEndpoints
         api.MapDelete("/{DNSName}", async (string DNSName, HttpContext ctx, IManagementAuthorizer authz,
                IAlreLioConfigurationService configuration) =>
            {
-               var deny = ManagementAuth.Require(ctx, authz, "domains.write");
-               if (deny is not null) return deny;
+               var denied = ManagementAuth.Require(ctx, authz, "domains.write");
+               if (denied is not null) return denied;
                var mutations = ctx.RequestServices.GetService<ICatalogueDomainMutationService>();
                if (mutations is null)
                    return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);

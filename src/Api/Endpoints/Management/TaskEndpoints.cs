@@ -42,10 +42,10 @@ internal static class TaskEndpoints
                         return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
                     }
 
-                    var authError = ManagementAuth.Require(ctx, authz, "tasks.read");
-                    if (authError is not null)
+                    var denied = ManagementAuth.Require(ctx, authz, "tasks.read");
+                    if (denied is not null)
                     {
-                        return authError;
+                        return denied;
                     }
 
                     if (!TryParseTaskStatus(status, out var parsedStatus))
@@ -76,10 +76,10 @@ internal static class TaskEndpoints
                         return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
                     }
 
-                    var authError = ManagementAuth.Require(ctx, authz, "tasks.read");
-                    if (authError is not null)
+                    var denied = ManagementAuth.Require(ctx, authz, "tasks.read");
+                    if (denied is not null)
                     {
-                        return authError;
+                        return denied;
                     }
 
                     var types = await tasks.ListTaskTypesAsync(ct).ConfigureAwait(false);
@@ -97,10 +97,10 @@ internal static class TaskEndpoints
                         return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
                     }
 
-                    var authError = ManagementAuth.Require(ctx, authz, "tasks.read");
-                    if (authError is not null)
+                    var denied = ManagementAuth.Require(ctx, authz, "tasks.read");
+                    if (denied is not null)
                     {
-                        return authError;
+                        return denied;
                     }
 
                     var t = await tasks.FindAsync(taskId, ct).ConfigureAwait(false);
@@ -118,10 +118,10 @@ internal static class TaskEndpoints
                         return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
                     }
 
-                    var authError = ManagementAuth.Require(ctx, authz, "tasks.rollback");
-                    if (authError is not null)
+                    var denied = ManagementAuth.Require(ctx, authz, "tasks.rollback");
+                    if (denied is not null)
                     {
-                        return authError;
+                        return denied;
                     }
 
                     // The current trace activity id is preferred so the rollback can be tied to
@@ -156,10 +156,10 @@ internal static class TaskEndpoints
                         return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
                     }
 
-                    var authError = ManagementAuth.Require(ctx, authz, "tasks.cancel");
-                    if (authError is not null)
+                    var denied = ManagementAuth.Require(ctx, authz, "tasks.cancel");
+                    if (denied is not null)
                     {
-                        return authError;
+                        return denied;
                     }
 
                     try
@@ -192,10 +192,10 @@ internal static class TaskEndpoints
                         return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
                     }
 
-                    var authError = ManagementAuth.Require(ctx, authz, "tasks.read");
-                    if (authError is not null)
+                    var denied = ManagementAuth.Require(ctx, authz, "tasks.read");
+                    if (denied is not null)
                     {
-                        return authError;
+                        return denied;
                     }
 
                     // A missing afterSequence is treated as 0, meaning lines after sequence 0;
@@ -229,13 +229,13 @@ internal static class TaskEndpoints
                         return;
                     }
 
-                    var authError = ManagementAuth.Require(ctx, authz, "tasks.read");
-                    if (authError is not null)
+                    var denied = ManagementAuth.Require(ctx, authz, "tasks.read");
+                    if (denied is not null)
                     {
                         // This handler returns a plain Task rather than IResult, so error results
                         // must be executed against the response directly; returning them would
                         // send nothing.
-                        await authError.ExecuteAsync(ctx).ConfigureAwait(false);
+                        await denied.ExecuteAsync(ctx).ConfigureAwait(false);
                         return;
                     }
 
