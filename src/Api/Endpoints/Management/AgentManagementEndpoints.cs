@@ -104,9 +104,9 @@ internal static class AgentManagementEndpoints
                     // Every handler checks its permission first and returns the denial result
                     // right away. The install endpoint is the only one that checks something else
                     // first.
-                    if (ManagementAuth.Require(ctx, authz, "agents.read") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.read") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     var rows = await catalogue.ListAsync(ct).ConfigureAwait(false);
@@ -128,9 +128,9 @@ internal static class AgentManagementEndpoints
                     [FromBody] CreateAgentRequest body,
                     CancellationToken ct) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.write") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.write") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     try
@@ -186,9 +186,9 @@ internal static class AgentManagementEndpoints
                     [FromServices] AgentsConfig clientsConfig,
                     CancellationToken ct) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.read") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.read") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     var row = await catalogue.FindAsync(id, ct).ConfigureAwait(false);
@@ -217,9 +217,9 @@ internal static class AgentManagementEndpoints
                     [FromBody] PatchAgentRequest body,
                     CancellationToken ct) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.write") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.write") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     try
@@ -259,9 +259,9 @@ internal static class AgentManagementEndpoints
                     [FromServices] IAgentMutationService clients,
                     CancellationToken ct) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.write") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.write") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     try
@@ -287,9 +287,9 @@ internal static class AgentManagementEndpoints
                     [FromServices] IAgentMutationService clients,
                     CancellationToken ct) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.write") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.write") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     // A missing or empty id list is rejected here, so the mutation service is
@@ -322,9 +322,9 @@ internal static class AgentManagementEndpoints
                     [FromServices] IAgentMutationService clients,
                     CancellationToken ct) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.enroll") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.enroll") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     try
@@ -358,9 +358,9 @@ internal static class AgentManagementEndpoints
                     [FromBody] EnrollmentSetupRequest body,
                     CancellationToken ct) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.enroll") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.enroll") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     try
@@ -400,9 +400,9 @@ internal static class AgentManagementEndpoints
                     [FromQuery] string? distribution,
                     [FromQuery] string? release_channel) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.enroll") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.enroll") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     try
@@ -432,9 +432,9 @@ internal static class AgentManagementEndpoints
                     HttpContext ctx,
                     IManagementAuthorizer authz) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.enroll") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.enroll") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     var items = AgentInstallPlaybookCatalog.List()
@@ -456,9 +456,9 @@ internal static class AgentManagementEndpoints
                     [FromServices] IAgentGroupCatalogueQuery groups,
                     CancellationToken ct) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.read") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.read") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     // The agent is checked first so an unknown id gives 404 rather than an empty
@@ -490,9 +490,9 @@ internal static class AgentManagementEndpoints
                     [FromServices] IAgentGroupCatalogueQuery groups,
                     CancellationToken ct) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.read") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.read") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     var row = await agents.FindAsync(id, ct).ConfigureAwait(false);
@@ -534,9 +534,9 @@ internal static class AgentManagementEndpoints
                         return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
                     }
 
-                    if (ManagementAuth.Require(ctx, authz, "agents.install") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.install") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     try
@@ -576,9 +576,9 @@ internal static class AgentManagementEndpoints
                     [FromServices] IAgentCatalogueQuery catalogue,
                     CancellationToken ct) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.read") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.read") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     var client = await catalogue.FindAsync(id, ct).ConfigureAwait(false);
@@ -614,9 +614,9 @@ internal static class AgentManagementEndpoints
                     [FromServices] IAgentMutationService clients,
                     CancellationToken ct) =>
                 {
-                    if (ManagementAuth.Require(ctx, authz, "agents.write") is { } deny)
+                    if (ManagementAuth.Require(ctx, authz, "agents.write") is { } denied)
                     {
-                        return deny;
+                        return denied;
                     }
 
                     try
