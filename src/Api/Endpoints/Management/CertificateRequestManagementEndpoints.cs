@@ -202,7 +202,7 @@ internal static class CertificateRequestManagementEndpoints
                 [FromServices] IDbContextFactory<AlreLioDbContext> dbFactory,
                 CancellationToken ct) =>
             {
-                if (ManagementAuth.Require(ctx, authz, "certificates.read") is { } fail) return fail;
+                if (ManagementAuth.Require(ctx, authz, "certificates.read") is { } denied) return denied;
                 await using var db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
                 // The list is newest first and has no paging or limit, so every stored request is
                 // read. AsNoTracking fits because the rows are only projected and never saved.
@@ -232,7 +232,7 @@ internal static class CertificateRequestManagementEndpoints
                 [FromServices] ICertificateRequestDetailService details,
                 CancellationToken ct) =>
             {
-                if (ManagementAuth.Require(ctx, authz, "certificates.read") is { } fail) return fail;
+                if (ManagementAuth.Require(ctx, authz, "certificates.read") is { } denied) return denied;
 
                 var model = await details.GetAsync(id, ct).ConfigureAwait(false);
                 // A detail service that returns null for an unknown id gives 404. An id that is
