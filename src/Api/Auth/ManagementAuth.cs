@@ -7,7 +7,7 @@ public static class ManagementAuth
     /// <summary>
     /// Returns the result to send if the caller isn't authorized, or null if they are.
     /// Usage at the top of every protected endpoint:
-    ///   if (ManagementAuth.Require(ctx, authz, ManagementPermissions.X) is { } bad) return bad;
+    ///   if (ManagementAuth.Require(ctx, authz, ManagementPermissions.X) is { } denied) return denied;
     /// </summary>
     public static IResult? Require(HttpContext ctx, IManagementAuthorizer authz, string permission)
     {
