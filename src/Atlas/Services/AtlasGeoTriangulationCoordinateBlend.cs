@@ -25,12 +25,8 @@ internal static class AtlasGeoTriangulationCoordinateBlend
         var priorWeight = Math.Min(0.85, 1.0 / Math.Sqrt(landmarkSampleCount));
         var newWeight = 1.0 - priorWeight;
 
-        var deltaLongitude = newLongitude - priorLongitude;
-        if (deltaLongitude > 180.0) deltaLongitude -= 360.0;
-        else if (deltaLongitude < -180.0) deltaLongitude += 360.0;
-        var longitude = priorLongitude + deltaLongitude * newWeight;
-        if (longitude > 180.0) longitude -= 360.0;
-        else if (longitude < -180.0) longitude += 360.0;
+        var deltaLongitude = AtlasHopGeoRttFeasibleRegion.NormalizeLongitude(newLongitude - priorLongitude);
+        var longitude = AtlasHopGeoRttFeasibleRegion.NormalizeLongitude(priorLongitude + deltaLongitude * newWeight);
 
         return (
             priorLatitude * priorWeight + newLatitude * newWeight,

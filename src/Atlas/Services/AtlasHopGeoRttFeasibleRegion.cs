@@ -784,7 +784,7 @@ public static class AtlasHopGeoRttFeasibleRegion
             NormalizeLongitude(RadiansToDegrees(lon2)));
     }
 
-    private static double NormalizeLongitude(double longitudeDeg)
+    internal static double NormalizeLongitude(double longitudeDeg)
     {
         while (longitudeDeg > 180)
         {
