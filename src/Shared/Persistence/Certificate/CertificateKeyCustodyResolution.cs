@@ -90,10 +90,10 @@ public static class CertificateKeyCustodyResolution
             or CertificateKeyCustodyKind.TpmRequired;
 
     /// <summary>
-    /// Hardware tiers that may use TPM object import/generate (OpenSSL or PKCS#11).
+    /// Hardware tiers that the TPM object tier (TpmWrappedDisk) satisfies.
     /// </summary>
     public static bool AllowsTpmObjectTier(CertificateKeyCustodyKind requirement) =>
-        requirement is CertificateKeyCustodyKind.TpmRequired or CertificateKeyCustodyKind.TpmPreferred;
+        requirement is CertificateKeyCustodyKind.TpmWrappedDisk or CertificateKeyCustodyKind.TpmPreferred;
 
     /// <summary>
     /// Any tier other than the two TPM tiers counts as 1, so unknown tiers rank with SoftwareSealed.
