@@ -24,3 +24,19 @@ public sealed class DomainDashboardTests(LicensedDomainsHost host) : IClassFixtu
         Assert.Equal(2, kpis["managed"].GetProperty("sparklineValues").EnumerateArray().Last().GetInt32());
     }
 }
+
+/// <summary>On a database of its own, so the domain added here is the only one.</summary>
+public sealed class DomainDashboardHistoryTests(LicensedDomainsHost host) : IClassFixture<LicensedDomainsHost>
+{
+    [Fact]
+    public async Task A_domain_added_today_is_not_counted_as_needing_attention_on_earlier_days()
+    {
+        using var api = host.Api();
+        await host.AddDomainAsync(api, "alrelio-loopback.org");
+
+        var summary = await api.GetFromJsonAsync<JsonElement>("/v1/api/management/domain/dashboard");
+
+        var attention = summary.GetProperty("kpis").EnumerateArray().Single(k => k.GetProperty("key").GetString() == "attention");
+        Assert.Equal(0, attention.GetProperty("sparklineValues").EnumerateArray().First().GetInt32());
+    }
+}

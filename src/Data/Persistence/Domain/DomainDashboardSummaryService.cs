@@ -192,17 +192,18 @@ public sealed class DomainDashboardSummaryService : IDomainDashboardSummaryServi
                 .ToListAsync(ct)
                 .ConfigureAwait(false));
 
-        // All domains are read without any deletion or creation filter, so the historical count
-        // for an earlier instant still includes domains added since then.
+        // Domains carry no timestamps of their own, so a domain counts as existing at asOfUtc when
+        // it has a live state row created by then; domains added since, or retired, are left out.
         var allDomainIds = await db.DNSDomains
             .AsNoTracking()
+            .Where(d => registrationDomainIds.Contains(d.Id) || dnssecDomainIds.Contains(d.Id))
             .Select(d => d.Id)
             .ToListAsync(ct)
             .ConfigureAwait(false);
 
-        // A domain counts when it has an open alarm, or lacks a live registration state, or lacks
-        // a live DNSSEC state as of asOfUtc; domains are counted once even if several conditions
-        // hold.
+        // An existing domain counts when it has an open alarm, or lacks a live registration state,
+        // or lacks a live DNSSEC state as of asOfUtc; domains are counted once even if several
+        // conditions hold.
         return allDomainIds.Count(id =>
             alarmDomainIds.Contains(id) || !registrationDomainIds.Contains(id) || !dnssecDomainIds.Contains(id));
     }
