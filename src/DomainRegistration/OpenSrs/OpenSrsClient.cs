@@ -26,7 +26,7 @@ public sealed class OpenSrsClient : IOpenSrsClient
         EnsureSuccess(response, "Registrar credentials could not be verified.");
     }
 
-    public async Task<OpenSrsDomainInfo?> LookupDomainAsync(
+    public async Task<OpenSrsDomainInfo> LookupDomainAsync(
         OpenSrsCredentials credentials,
         string dnsName,
         CancellationToken ct = default)
@@ -41,10 +41,10 @@ public sealed class OpenSrsClient : IOpenSrsClient
         var response = await SendAsync(credentials, xml, ct).ConfigureAwait(false);
         EnsureLookupSuccess(response, normalized, "Domain lookup failed for \"" + normalized + "\".");
 
-        // 210 passes EnsureLookupSuccess yet yields null, so callers see no info rather than an
-        // exception.
+        // 210 passes EnsureLookupSuccess but means the domain is available, so the account holds
+        // no record of it.
         if (response.ResponseCode == 210)
-            return null;
+            throw new OpenSrsDomainNotFoundException(normalized);
 
         return MapDomainInfo(normalized, response);
     }

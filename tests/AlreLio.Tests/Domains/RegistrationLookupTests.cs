@@ -52,6 +52,24 @@ public sealed class RegistrationLookupTests(RegistrarHost host) : IClassFixture<
     }
 
     [Fact]
+    public async Task Testing_a_registrar_provider_with_a_name_the_account_does_not_hold_is_refused()
+    {
+        using var api = host.Api();
+
+        var response = await api.PostAsJsonAsync("/v1/api/management/registrar-provider/test", new
+        {
+            providerType = "opensrs",
+            resellerUsername = DomainPeers.OpenSrsUser,
+            environmentKind = "test",
+            serverAddress = DomainPeers.OpenSrsUrl,
+            apiKey = DomainPeers.OpenSrsKey,
+            testDnsName = "nobody-knows-this.net",
+        });
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+    }
+
+    [Fact]
     public async Task Adding_a_registrar_provider_syncs_its_inventory_as_observed_domains()
     {
         var providerId = await host.ProviderAsync();
