@@ -272,7 +272,7 @@ public sealed class DNSZoneSyncApplyWorkflow : IDNSZoneSyncApplyWorkflow
 
             // Publishing and finalizing happen only after CommitAsync, so they never report work
             // that a rollback could still undo. A failure here still goes through the catch block,
-            // which tries to roll back a transaction that has already committed.
+            // which leaves the committed transaction alone and rethrows.
             await _syncAudit.PublishCommitSucceededAsync(applyId, ct).ConfigureAwait(false);
 
             if (committedApplyState == SyncApplyState.CommittedNoRollout)
@@ -281,8 +281,10 @@ public sealed class DNSZoneSyncApplyWorkflow : IDNSZoneSyncApplyWorkflow
         catch
         {
             // Rollback uses CancellationToken.None so that a cancelled request still releases the
-            // lock and drops the partial writes before the exception is rethrown.
-            await tx.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
+            // lock and drops the partial writes before the exception is rethrown. Once CommitAsync
+            // has completed the context no longer holds the transaction, and it is not rolled back.
+            if (db.Database.CurrentTransaction is not null)
+                await tx.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             throw;
         }
     }
