@@ -125,11 +125,13 @@ public sealed class AtlasGeoReferenceDiscoveryService : IAtlasGeoReferenceDiscov
         await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
 
         // The radius bound matches the discovery filter, but the ASN and tier-1 checks are not
-        // applied here, so any precisely resolved hop is promoted. Without an ordering, the 20
-        // rows taken are whichever the database returns first.
+        // applied here, so any precisely resolved hop is promoted. Hops without a hostname, or
+        // whose address or hostname a landmark already holds (the upsert's key), are left out,
+        // so each run takes up to 20 hops not promoted before, in no particular order.
         var refined = await db.AtlasTracerouteHopGeos.AsNoTracking()
             .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete
-                        && x.GeoRadiusKm != null && x.GeoRadiusKm <= 100)
+                        && x.GeoRadiusKm != null && x.GeoRadiusKm <= 100
+                        && x.Hostname != null && !db.AtlasGeoReferenceTargets.Any(t => t.Ipv4 == x.HopIp || t.Hostname == x.Hostname))
             .Take(PromoteBatchSize)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -162,8 +164,8 @@ public sealed class AtlasGeoReferenceDiscoveryService : IAtlasGeoReferenceDiscov
                 hop.Asn,
                 AtlasHopRefinementStatusKind.NotNeeded,
                 hop.GeoRadiusKm ?? 50d);
-            // The same hop may already have been upserted by discovery in this run, so the upsert
-            // must tolerate repeats.
+            // Hops a live landmark holds, including those discovery upserted in this run, are
+            // left out above; a soft-deleted landmark on the same key is revived by the upsert.
             await _mutation.UpsertDiscoveredLandmarkAsync(parsed, hop.HopIp, hop.Hostname, cancellationToken).ConfigureAwait(false);
             promoted++;
         }

@@ -194,6 +194,34 @@ public sealed class AtlasWorkerTests(AtlasHostFactory factory)
         Assert.All(statuses, status => Assert.Equal(AtlasRipeMeasurementStatusKind.Completed, status));
     }
 
+    [Fact]
+    public async Task Geo_reference_discovery_promotes_every_refined_hop_over_successive_runs()
+    {
+        var hopIps = Enumerable.Range(1, 30).Select(i => $"80.249.208.{i}").ToList();
+        await using (var db = factory.Db())
+        {
+            foreach (var ip in hopIps)
+            {
+                db.AtlasTracerouteHopGeos.Add(new AtlasTracerouteHopGeoEntity
+                {
+                    Id = Guid.NewGuid(), HopIp = ip, Hostname = $"r{ip.Split('.')[3]}.promote.example.net", Latitude = 52.35, Longitude = 4.92,
+                    GeoRadiusKm = 40, Asn = 1299, RefinementStatusKind = AtlasHopRefinementStatusKind.Complete,
+                    CreatedAtUtc = DateTime.UtcNow, UpdatedAtUtc = DateTime.UtcNow
+                });
+            }
+
+            await db.SaveChangesAsync();
+        }
+
+        var discovery = factory.Get<IAtlasGeoReferenceDiscoveryService>();
+        for (var run = 0; run < 3; run++)
+            await discovery.DiscoverFromRecentHopsAsync();
+
+        await using var check = factory.Db();
+        var promoted = await check.AtlasGeoReferenceTargets.Where(x => x.Ipv4 != null && hopIps.Contains(x.Ipv4)).Select(x => x.Ipv4).ToListAsync();
+        Assert.Equal(hopIps.Count, promoted.Distinct().Count());
+    }
+
     /// <summary>
     /// Without a licence a worker waits out its interval instead of asking again at once. The
     /// diagnostic escalation worker's whole cycle is this licence check.
