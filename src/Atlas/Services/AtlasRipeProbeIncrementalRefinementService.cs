@@ -244,7 +244,6 @@ public sealed class AtlasRipeProbeIncrementalRefinementService : IAtlasRipeProbe
         // Hop targets must have coordinates, since relevance is judged against the hop's position
         // and radius.
         var rows = await db.AtlasTracerouteHopGeos.AsNoTracking()
-            .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete)
             .Where(x => x.Latitude != null && x.Longitude != null)
             .Where(x => x.RefinementStatusKind == AtlasHopRefinementStatusKind.Complete
                         || x.RefinementStatusKind == AtlasHopRefinementStatusKind.InProgress)

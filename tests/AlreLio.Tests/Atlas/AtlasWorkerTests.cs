@@ -222,6 +222,34 @@ public sealed class AtlasWorkerTests(AtlasHostFactory factory)
         Assert.Equal(hopIps.Count, promoted.Distinct().Count());
     }
 
+    [Fact]
+    public async Task A_new_RIPE_probe_is_asked_to_measure_a_nearby_hop_still_being_refined()
+    {
+        const string hopIp = "203.119.88.17";
+        const int probeId = 990017;
+        await using (var db = factory.Db())
+        {
+            db.AtlasTracerouteHopGeos.Add(new AtlasTracerouteHopGeoEntity
+            {
+                Id = Guid.NewGuid(), HopIp = hopIp, Latitude = -43.53, Longitude = 172.63, CountryCode = "NZ", GeoRadiusKm = 80,
+                RefinementStatusKind = AtlasHopRefinementStatusKind.InProgress, CreatedAtUtc = DateTime.UtcNow, UpdatedAtUtc = DateTime.UtcNow
+            });
+            db.AtlasGeoReferenceTargets.Add(new AtlasGeoReferenceTargetEntity
+            {
+                Id = Guid.NewGuid(), Name = "probe", SourceKind = AtlasGeoReferenceSourceKind.RipeProbe, ExternalId = $"prb:{probeId}",
+                Hostname = "probe.christchurch.example.nz", Ipv4 = "202.36.75.10", Latitude = -43.5, Longitude = 172.6, IsActive = true, CreatedAtUtc = DateTime.UtcNow
+            });
+            await db.SaveChangesAsync();
+        }
+
+        await factory.Get<IAtlasRipeProbeIncrementalRefinementService>().EnqueueMeasurementsForNewProbesAsync(
+            [new AtlasRipeProbeLandmarkNewProbe(probeId, -43.5, 172.6, "NZ", "probe.christchurch.example.nz", "202.36.75.10")]);
+
+        await using var check = factory.Db();
+        Assert.True(await check.AtlasRipeMeasurements.AnyAsync(x => x.TargetIpv4 == hopIp && x.RequestedProbeId == probeId
+                                                                     && x.PurposeKind == AtlasRipeMeasurementPurposeKind.HopGeoProbeRefinement));
+    }
+
     /// <summary>
     /// Without a licence a worker waits out its interval instead of asking again at once. The
     /// diagnostic escalation worker's whole cycle is this licence check.
