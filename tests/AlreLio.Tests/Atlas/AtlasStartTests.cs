@@ -109,6 +109,19 @@ public sealed class AtlasStartTests(AtlasHostFactory factory)
         }
     }
 
+    [Fact]
+    public async Task The_geo_reference_seed_places_a_CAIDA_US_vantage_point_at_its_own_city()
+    {
+        await factory.ManagementAsync();
+        await Until(() => { using var db = factory.Db(); return db.AtlasGeoReferenceTargets.Any(x => x.Hostname == "hnl-us.ark.caida.org"); });
+
+        await using var db = factory.Db();
+        var honolulu = await db.AtlasGeoReferenceTargets.SingleAsync(x => x.Hostname == "hnl-us.ark.caida.org");
+        Assert.Equal("Honolulu", honolulu.City);
+        Assert.Equal(21.3069, honolulu.Latitude, 2);
+        Assert.Equal(-157.8583, honolulu.Longitude, 2);
+    }
+
     internal static async Task Until(Func<bool> condition, int seconds = 60)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
