@@ -681,11 +681,9 @@ internal static class AtlasGeoReferenceNlnogRingCatalog
         yield return Row(now, ref priority, "University City", "US", "65.254.96.18", "2606:fd80:2::2", 38.649284, -90.312367, "wustl01.ring.nlnog.net", 2552);
         yield return Row(now, ref priority, "Urbana", "US", "72.36.116.232", "2620:0:e00:1b10::11", 40.1131082, -88.2265234, "iccn01.ring.nlnog.net", 38);
         yield return Row(now, ref priority, "Washington", "US", "128.164.88.188", "2606:69c0:5120:5285:385:1039:0:2f", 38.897575, -77.048053, "gwu01.ring.nlnog.net", 11039);
-        yield return Row(now, ref priority, "Weihai", "US", "128.114.126.2", "2607:f5f0:103:2::2", 37.000000, -122.060000, "ucsc01.ring.nlnog.net", 5739);
+        yield return Row(now, ref priority, "Santa Cruz", "US", "128.114.126.2", "2607:f5f0:103:2::2", 37.000000, -122.060000, "ucsc01.ring.nlnog.net", 5739);
         yield return Row(now, ref priority, "West Chicago", "US", "204.130.133.181", "2607:fae0:f202:44c::181", 41.875998, -88.248779, "20c01.ring.nlnog.net", 63311);
-        // Country code, city and coordinates are taken as given per entry and are not
-        // cross-checked, so a row's fields may not describe the same place.
-        yield return Row(now, ref priority, "察布乡", "US", "170.39.177.153", "2607:29c0:1001:12::a", 33.76132, 84.39069, "shift01.ring.nlnog.net", 394177);
+        yield return Row(now, ref priority, "Atlanta", "US", "170.39.177.153", "2607:29c0:1001:12::a", 33.76132, -84.39069, "shift01.ring.nlnog.net", 394177);
         yield return Row(now, ref priority, "Cape Town", "ZA", "196.10.54.133", "2001:43f8:1f4:a00::133", -33.918665, 18.420637, "inxza02.ring.nlnog.net", 37663);
         yield return Row(now, ref priority, "Durban", "ZA", "41.223.244.135", "2c0f:f178:ffff:ffff::2", -29.77930, 30.992610, "edgeconnect01.ring.nlnog.net", 32437);
         yield return Row(now, ref priority, "Germiston", "ZA", "45.121.183.100", "2403:6b80:ffff:0000:0000:0000:2d79:b764", -26.1379478, 28.1958262, "automattic01.ring.nlnog.net", 2635);
