@@ -55,6 +55,20 @@ public sealed class AgentGroupTests(LicensedAgentHost host)
         Assert.Equal("manual", row["sourceKind"]!.GetValue<string>());
     }
 
+    [Fact]
+    public async Task A_dynamic_group_with_a_backreference_pattern_is_refused_as_a_bad_request()
+    {
+        using var management = host.Management();
+
+        var created = await management.PostAsJsonAsync("/v1/api/management/agent-group", new
+        {
+            name = AgentKeys.Unique("backreference"), description = "", groupKind = "dynamic", conditionMode = "and",
+            conditions = new[] { new { parameter = "Agent.Name", regex = "^(web)-\\1$" } },
+        });
+
+        Assert.Equal(HttpStatusCode.BadRequest, created.StatusCode);
+    }
+
     private static readonly (string Name, string Hostname, string OS, string Kernel)[] Hosts =
         [("a", "web", "debian", "6.1"), ("b", "db", "debian", "6.12"), ("c", "web", "ubuntu", "6.1")];
 

@@ -40,10 +40,11 @@ internal static class AgentGroupRuleEvaluator
                 RegexOptions.CultureInvariant | RegexOptions.NonBacktracking,
                 RegexTimeout);
         }
-        catch (ArgumentException ex)
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException)
         {
-            // Parse errors are rewrapped with a fixed message; the original error stays available
-            // as the inner exception.
+            // Parse errors, and constructs the non-backtracking engine does not support (such as
+            // backreferences or lookarounds), are rewrapped with a fixed message; the original
+            // error stays available as the inner exception.
             throw new ArgumentException("regex is not valid.", ex);
         }
     }
