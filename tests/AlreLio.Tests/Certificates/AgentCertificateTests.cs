@@ -3,8 +3,12 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using AlreLio.Data;
 using AlreLio.Data.Persistence.Certificate;
+using AlreLio.Shared.Configuration;
 using AlreLio.Shared.Persistence.Catalogue;
+using AlreLio.Shared.Persistence.Certificate;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AlreLio.Tests.Certificates;
@@ -79,6 +83,36 @@ public sealed class AgentCertificateTests(AgentPkiFixture pki) : IClassFixture<A
         var status = await pki.RequestStatusAsync(refused.GetProperty("requestId").GetGuid());
         Assert.Equal("denied", status.GetProperty("status").GetString());
         Assert.StartsWith(reason, status.GetProperty("failureReason").GetString());
+    }
+
+    [Fact]
+    public async Task A_request_another_worker_has_just_claimed_is_not_processed_a_second_time()
+    {
+        using var agent = pki.AgentClient(pki.Agent);
+        var accepted = await AgentPkiHostFactory.JsonAsync(await agent.PostAsJsonAsync("/v1/api/certificates/requests",
+            new { primaryDNSName = "srv.pki.test", generateKeyOnServer = true, keyAlgorithm = "ecdsa_p256" }), HttpStatusCode.Accepted);
+        var requestId = accepted.GetProperty("requestId").GetGuid();
+        var dbFactory = pki.Services.GetRequiredService<IDbContextFactory<AlreLioDbContext>>();
+        // The request waited a minute in the queue; another worker has just claimed its task and the request.
+        await using (var db = await dbFactory.CreateDbContextAsync())
+        {
+            var taskId = (await db.CertificateRequests.SingleAsync(r => r.Id == requestId)).IdProcessingAlreLioTask;
+            await db.Tasks.Where(t => t.Id == taskId).ExecuteUpdateAsync(s => s
+                .SetProperty(t => t.Status, AlreLioTaskStatus.Running).SetProperty(t => t.StartedAt, DateTime.UtcNow));
+            await db.CertificateRequests.Where(r => r.Id == requestId).ExecuteUpdateAsync(s => s
+                .SetProperty(r => r.Status, CertificateRequestStatusKind.Processing).SetProperty(r => r.CreatedAtUtc, DateTime.UtcNow.AddMinutes(-1)));
+        }
+
+        await pki.Services.GetRequiredService<ICertificateIssuanceService>().ProcessPendingRequestAsync(requestId);
+
+        Assert.Equal("issuing", (await pki.RequestStatusAsync(requestId)).GetProperty("status").GetString());
+        Assert.Null(await pki.Services.GetRequiredService<ICertificatePersistenceService>().FindByRequestIdAsync(requestId));
+        // The other worker's claim ends without a certificate.
+        await using (var db = await dbFactory.CreateDbContextAsync())
+        {
+            await db.CertificateRequests.Where(r => r.Id == requestId)
+                .ExecuteUpdateAsync(s => s.SetProperty(r => r.Status, CertificateRequestStatusKind.Failed));
+        }
     }
 
     [Fact]
