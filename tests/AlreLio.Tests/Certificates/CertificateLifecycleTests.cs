@@ -100,6 +100,28 @@ public sealed class CertificateLifecycleTests(AgentPkiFixture pki) : IClassFixtu
     }
 
     [Fact]
+    public async Task A_revoke_the_CA_refuses_leaves_the_certificate_active_and_can_be_requested_again()
+    {
+        var issued = await IssueServerKeyAsync("srv.pki.test");
+        // The stored chain now holds a certificate the CA never issued, so the CA refuses to revoke it.
+        using (var key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
+        {
+            using var foreign = new CertificateRequest("CN=srv.pki.test", key, HashAlgorithmName.SHA256)
+                .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(CertificatePath(issued))!, "fullchain.pem"), foreign.ExportCertificatePem());
+        }
+        using var management = pki.Management();
+
+        await AgentPkiHostFactory.JsonAsync(await management.PostAsJsonAsync(
+            $"/v1/api/management/certificate/{issued.Id}/revoke", new { reason = "superseded" }), HttpStatusCode.Accepted);
+        Drain(() => pki.Services.GetRequiredService<ICertificateRevokeService>().TryExecuteNextPendingRevokeTask());
+
+        Assert.Equal(CertificateOperationalStatusKind.Active, (await Certificates.FindByIdAsync(issued.Id))!.OperationalStatusKind);
+        Assert.Equal(HttpStatusCode.Accepted, (await management.PostAsJsonAsync(
+            $"/v1/api/management/certificate/{issued.Id}/revoke", new { reason = "superseded" })).StatusCode);
+    }
+
+    [Fact]
     public async Task A_rekey_issues_a_replacement_with_a_new_key_and_schedules_the_old_ones_revocation()
     {
         var issued = await IssueServerKeyAsync("srv.pki.test");

@@ -240,18 +240,24 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
         catch (Exception ex)
         {
             logger.LogError(ex, "Certificate revoke task {TaskId} failed while revoking certificate {CertificateId}.", taskId, payload.CertificateId);
+            // The CA did not revoke, so the certificate goes back to Active (saved together with
+            // the Failed task) and a new revoke can be requested.
+            certificate.OperationalStatusKind = CertificateOperationalStatusKind.Active;
+            certificate.PendingRevocationReason = null;
             await FailTaskAsync(db, task, "The operation could not be completed. Try again or contact support.", ct).ConfigureAwait(false);
             return;
         }
 
         if (!revokeOutcome.Succeeded)
         {
+            certificate.OperationalStatusKind = CertificateOperationalStatusKind.Active;
+            certificate.PendingRevocationReason = null;
             await FailTaskAsync(db, task, SanitizeOperatorMessage(revokeOutcome.ErrorMessage), ct).ConfigureAwait(false);
             return;
         }
 
         // The revocation has already succeeded at the CA at this point. If recording it fails, the
-        // task is marked Failed while the certificate is left in PendingRevocation.
+        // task is marked Failed while the certificate is still marked Revoked.
         try
         {
             await caRevocation.RecordConfirmedRevocationAtCaAsync(
@@ -263,6 +269,7 @@ public sealed class CertificateRevokeService : ICertificateRevokeService
         catch (Exception ex)
         {
             logger.LogError(ex, "Certificate revoke task {TaskId} failed while recording CA revocation state for certificate {CertificateId}.", taskId, payload.CertificateId);
+            certificate.OperationalStatusKind = CertificateOperationalStatusKind.Revoked;
             await FailTaskAsync(db, task, "The operation could not be completed. Try again or contact support.", ct).ConfigureAwait(false);
             return;
         }
