@@ -258,4 +258,28 @@ public sealed class CertificateLifecycleTests(AgentPkiFixture pki) : IClassFixtu
         var pebble = summary.GetProperty("topIssuingCas").EnumerateArray().Single(c => c.GetProperty("name").GetString() == "pebble");
         Assert.True(pebble.GetProperty("issuedCount").GetInt32() >= 1);
     }
+
+    [Fact]
+    public async Task The_PKI_dashboard_pending_trend_counts_a_request_open_at_the_window_start_in_its_baseline()
+    {
+        var issued = await IssueServerKeyAsync("srv.pki.test");
+        using var management = pki.Management();
+        async Task<int> PendingDeltaAsync()
+        {
+            var summary = await management.GetFromJsonAsync<JsonElement>("/v1/api/management/pki/dashboard");
+            var label = summary.GetProperty("kpis").EnumerateArray().Single(k => k.GetProperty("key").GetString() == "pending_requests")
+                .GetProperty("trend").GetProperty("label").GetString()!;
+            return label.StartsWith("No change") ? 0 : int.Parse(label.Split(' ')[0]);
+        }
+        var before = await PendingDeltaAsync();
+
+        // The request was made 40 days ago and completed 10 days ago: it was still open when the window began.
+        await using (var db = await pki.Services.GetRequiredService<IDbContextFactory<AlreLioDbContext>>().CreateDbContextAsync())
+        {
+            await db.CertificateRequests.Where(r => r.Id == issued.IdCertificateRequest).ExecuteUpdateAsync(s => s
+                .SetProperty(r => r.CreatedAtUtc, DateTime.UtcNow.AddDays(-40)).SetProperty(r => r.CompletedAtUtc, DateTime.UtcNow.AddDays(-10)));
+        }
+
+        Assert.Equal(before - 1, await PendingDeltaAsync());
+    }
 }

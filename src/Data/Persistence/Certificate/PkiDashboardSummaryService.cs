@@ -90,13 +90,14 @@ public sealed class PkiDashboardSummaryService : IPkiDashboardSummaryService
                 || r.Status == CertificateRequestStatusKind.Issuing, ct)
             .ConfigureAwait(false);
 
-        // Counts today's open requests that were created before the window, not how many were open
-        // at that moment; the difference feeds the pending KPI as a plain count delta.
+        // Counts the requests open at the window start: created before it and either still open
+        // or completed since; the difference feeds the pending KPI as a plain count delta.
         var pendingRequestCountAtWindowStart = await db.CertificateRequests
             .AsNoTracking()
             .CountAsync(r => r.CreatedAtUtc < windowStart
                 && (r.Status == CertificateRequestStatusKind.Pending
-                    || r.Status == CertificateRequestStatusKind.Issuing), ct)
+                    || r.Status == CertificateRequestStatusKind.Issuing
+                    || r.CompletedAtUtc >= windowStart), ct)
             .ConfigureAwait(false);
 
         var enrollmentPolicyCount = await db.CertificatePolicies
