@@ -290,13 +290,14 @@ public sealed class CertificateIssuanceService : ICertificateIssuanceService
             }
         }
 
-        // A Processing request older than 15 minutes with no live certificate is put back to
-        // Pending so the claim below can take it again. The row keeps no claim time: a request is
-        // claimed right after it is submitted (synchronous management issue) or while its issue
-        // task runs, and a running issue task is only reclaimed as stale after 15 minutes, so a
-        // younger request may still be held by an active claim and is left alone.
+        // A Processing request older than the issue task's stale-running threshold with no live
+        // certificate is put back to Pending so the claim below can take it again. The row keeps
+        // no claim time: a request is claimed right after it is submitted (synchronous management
+        // issue) or while its issue task runs, and a running issue task is only reclaimed as stale
+        // after that threshold, so a younger request may still be held by an active claim and is
+        // left alone.
         if (request.Status == CertificateRequestStatusKind.Processing
-            && request.CreatedAtUtc < DateTime.UtcNow.AddMinutes(-15))
+            && request.CreatedAtUtc < DateTime.UtcNow.Subtract(CertificateIssuanceTaskService.StaleRunningThreshold))
         {
             await ResetRequestStatusAsync(db, requestId, CertificateRequestStatusKind.Pending, ct).ConfigureAwait(false);
         }

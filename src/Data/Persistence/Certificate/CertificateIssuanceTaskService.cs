@@ -16,7 +16,7 @@ public sealed class CertificateIssuanceTaskService : ICertificateIssuanceTaskSer
     /// When a worker process dies mid-ACME, <c>alrelio_tasks</c> can stay Running forever.
     /// The issuance row may still be <c>Pending</c> so the API enqueue guard sees nothing to do.
     /// </summary>
-    static readonly TimeSpan StaleRunningThreshold = TimeSpan.FromMinutes(15);
+    internal static readonly TimeSpan StaleRunningThreshold = TimeSpan.FromMinutes(15);
 
     readonly IDbContextFactory<AlreLioDbContext> _dbFactory;
     readonly IServiceProvider _serviceProvider;
