@@ -2,7 +2,8 @@
 # ACME CA peer for the certificate tests: pebble (directory https://127.0.0.1:14000/dir) validating
 # DNS-01 against pebble-challtestsrv (DNS on 127.0.0.1:18053, management API on 127.0.0.1:18055,
 # where the tests publish TXT records). pebble's TLS certificate comes from a minica CA; the test
-# process trusts it through SSL_CERT_FILE=$PEBBLE_STATE_DIR/cacert.crt.
+# process trusts it through SSL_CERT_FILE=$PEBBLE_STATE_DIR/cacert.crt. pebble rejects no good nonce
+# (by default it refuses 5% at random, which now and then outlasts the client's badNonce retries).
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 state="${PEBBLE_STATE_DIR:-/var/tmp/alrelio-pebble}"
@@ -25,7 +26,7 @@ if ! listening 18055; then
         -http01 "" -https01 "" -tlsalpn01 "" -defaultIPv6 "" >challtestsrv.log 2>&1 </dev/null &
 fi
 if ! listening 14000; then
-    PEBBLE_VA_NOSLEEP=1 setsid nohup pebble -config pebble-config.json -dnsserver 127.0.0.1:18053 \
+    PEBBLE_VA_NOSLEEP=1 PEBBLE_WFE_NONCEREJECT=0 setsid nohup pebble -config pebble-config.json -dnsserver 127.0.0.1:18053 \
         >pebble.log 2>&1 </dev/null &
 fi
 
